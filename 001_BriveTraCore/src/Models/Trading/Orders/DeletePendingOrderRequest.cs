@@ -1,0 +1,14 @@
+#nullable disable
+using BriveTra.Core.Models.ValueObject;
+
+namespace BriveTra.Core.Models.Trading.Orders
+{
+    /// <summary>
+    /// Identifies the pending order by account and ticket. No checks happen here.
+    /// </summary>
+    public sealed class DeletePendingOrderRequest
+    {
+        public AccountId AccountId { get; set; }
+        public TicketId Id { get; set; }
+    }
+}

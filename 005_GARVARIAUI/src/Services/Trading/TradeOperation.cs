@@ -1,0 +1,50 @@
+using Avalonia.Controls;
+using Bramevo.Application.DTOs.Response.Client;
+using Bramevo.Domain.Enums.Trading;
+using GARVARIA.Core.Models.Client;
+using GARVARIA.Core.Models.Risk;
+using GARVARIA.Trading.Models.Requests;
+using GARVARIA.UI.Helpers;
+using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.Views;
+using GARVARIA.UI.Views.ToolWindow;
+using GARVARIA.UI.Views.ToolWindow.Chart.Helpers;
+using GARVARIA.UtilitiesLibrary.Constant;
+
+namespace GARVARIA.UI.Services.Trading;
+
+/// <summary>
+/// Identifies the kind of trade operation to perform.
+/// </summary>
+public enum TradeOperation
+{
+    // Market order operations
+    OpenBuy,
+    /// <summary>
+    /// Members are numbered by position, so inserting one mid-list shifts every later value
+    /// wherever a TradeOperation is stored or cast to int.
+    /// </summary>
+    OpenSell,
+    Close,
+
+    PartialClose,
+    ModifySLTP,
+
+    //For Modify SL/TP, clear stop loss (set to 0) || clear TP
+    ClearStopLoss,
+    ClearTakeProfit,
+    CreatePendingBuy,
+    CreatePendingSell,
+    ModifyPending,
+    DeletePending,
+
+    //Special Orders
+    Inverse,
+    Double,
+    Hedge,
+    CloseByHedge,
+
+    CloseAll,
+    ClosePositionsBySymbol,
+    DeletePendingBySymbol
+}

@@ -1,0 +1,229 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Threading;
+using BriveTra.Infrastructure.Session;
+using GARVARIA.Application.Journal;
+using GARVARIA.Domain.Journal;
+using GARVARIA.Infrastructure.Services;
+using GARVARIA.UI.Services;
+using GARVARIA.UI.Services.Trading;
+
+namespace GARVARIA.UI.ViewModels
+{
+    public partial class TradePanelViewModel
+    {
+        /// <summary>
+        /// Removes only the take-profit level of an open position and mirrors the result on the UI
+        /// thread. Returns quietly when the position is null, the operation is not allowed or no
+        /// client exists.
+        /// </summary>
+        private async Task ClearTakeProfitAsync(PositionViewModel position)
+        {
+            if (position == null)
+                return;
+
+            if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(position.SymbolId, TradeOperation.ClearTakeProfit, 0d, position.Symbol, true))
+                return;
+
+            try
+            {
+                var client = BriveTraClientService.Instance.Client;
+                if (client == null)
+                    return;
+
+                var ordersResponse = await client.Trading.GetAllSLTPOrdersAsync();
+                // Ids are matched by their string forms, so the ticket and the order id may have
+                // different numeric types. A null response or null data leaves sltpOrder null.
+                var sltpOrder = ordersResponse?.Data?.FirstOrDefault(o => o.Id.ToString() == position.Ticket.ToString());
+
+                if (sltpOrder != null)
+                {
+                    // A stop loss above zero means the order must survive, so it is updated with a
+                    // null take profit; otherwise the whole order is deleted, since nothing else
+                    // would remain on it.
+                    if (sltpOrder.StopLoss.HasValue && sltpOrder.StopLoss.Value > 0d)
+                    {
+                        // Keep the stop loss, drop only the take profit
+                        var updateResult = await client.Trading.UpdateSLTPOrderAsync(sltpOrder.Id, double.Parse(position.Volume), sltpOrder.StopLoss, null);
+                        if (updateResult?.Success == true)
+                        {
+                            Journal.Add(JournalSource.Trading, $"✅ Take Profit cleared for {position.Symbol} #{position.Ticket}");
+                            // Position properties are bound to the view, so they are set through
+                            // the dispatcher rather than from the continuation thread.
+                            await Dispatcher.UIThread.InvokeAsync(() => position.TakeProfit = null);
+                        }
+                        else
+                        {
+                            Journal.Add(JournalSource.Trading, $"❌ Failed to clear Take Profit for #{position.Ticket}: {updateResult?.Message}");
+                        }
+                    }
+                    else
+                    {
+                        var deleteResult = await client.Trading.DeleteSLTPOrderAsync(sltpOrder.Id);
+                        if (deleteResult?.Success == true)
+                        {
+                            Journal.Add(JournalSource.Trading, $"✅ Take Profit cleared for {position.Symbol} #{position.Ticket}");
+                            await Dispatcher.UIThread.InvokeAsync(() => position.TakeProfit = null);
+                        }
+                        else
+                        {
+                            Journal.Add(JournalSource.Trading, $"❌ Failed to clear Take Profit for #{position.Ticket}: {deleteResult?.Message}");
+                        }
+                    }
+                }
+                else
+                {
+                    // No server order for this ticket means there is no take profit to remove, so
+                    // only the display is cleared.
+                    await Dispatcher.UIThread.InvokeAsync(() => position.TakeProfit = null);
+                }
+            }
+            catch (Exception ex)
+            {
+                Journal.Add(JournalSource.Trading, "Error clearing Take Profit: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Closes every open position after one batch approval from the server; positions are
+        /// closed only after that approval succeeds.
+        /// </summary>
+        private async Task CloseAllPositionsAsync()
+        {
+            try
+            {
+                // A snapshot is taken so that later edits to Positions during the awaits do not
+                // change the set being closed or the counts reported.
+                var positions = Positions.ToList();
+                if (positions.Count == 0)
+                    return;
+
+                var client = BriveTraClientService.Instance.Client;
+                if (client == null)
+                {
+                    Journal.Add(JournalSource.Trading, "Close All aborted: client not initialized");
+                    return;
+                }
+
+                var accountId = SessionContextManager.Instance.AccountId;
+                int count = positions.Count;
+                Journal.Add(JournalSource.Trading, $"Close All: requesting server approval for {count} positions");
+
+                var approvalWatch = Stopwatch.StartNew();
+                bool approved = false;
+                string message = null;
+                try
+                {
+                    var response = await client.Trading.CloseAllMarketOrdersBatchAsync(accountId);
+                    // A null response counts as a rejection.
+                    approved = response?.Success ?? false;
+                    message = response?.Message;
+                }
+                catch (Exception ex)
+                {
+                    // The inner catch keeps a failed approval call out of the generic outer
+                    // handler, so it is reported through the guard as a trade operation error
+                    // instead.
+                    approvalWatch.Stop();
+                    TradeOperationGuard.ReportException("Close All Positions", true, ex);
+                    return;
+                }
+                approvalWatch.Stop();
+
+                if (!approved)
+                {
+                    TradeOperationGuard.ReportResult("Close All Positions", true, false, message, $"Server rejected closing {count} positions");
+                    return;
+                }
+
+                Journal.Add(JournalSource.Trading, $"✅ Server approved Close All for {count} positions in {approvalWatch.Elapsed.TotalMilliseconds:F3}ms — closing now");
+
+                var closeWatch = Stopwatch.StartNew();
+                // All closes start at once and run concurrently; the elapsed time measures the
+                // whole batch, not each position.
+                var tasks = new List<Task<bool>>(positions.Count);
+                foreach (var position in positions)
+                {
+                    tasks.Add(CloseSinglePositionAsync(client, position));
+                }
+
+                bool[] results = await Task.WhenAll(tasks);
+                closeWatch.Stop();
+
+                int closed = results.Count(r => r);
+                // Each task yields true for a closed position, so failed is the count minus
+                // successes, e.g. 5 positions with 4 true give 1 failed.
+                int failed = results.Length - closed;
+                Journal.Add(JournalSource.Trading,
+                    $"✅ Close All complete: {closed}/{count} closed in {closeWatch.Elapsed.TotalMilliseconds:F3}ms" + (failed > 0 ? $", {failed} failed" : ""));
+
+                try
+                {
+                    // A sound failure is ignored so it cannot reach the outer catch and report a
+                    // close that already completed as failed.
+                    SoundService.Instance.PlaySound(SoundType.PositionClose);
+                }
+                catch
+                {
+                }
+
+                // The refresh is not awaited; the method returns once the closes finish, and the
+                // list is rebuilt from the server afterwards.
+                _ = RefreshPositionsFromApiAsync();
+            }
+            catch (Exception ex)
+            {
+                Journal.Add(JournalSource.Trading, "Failed to close all positions: " + ex.Message);
+            }
+        }
+
+        private async Task DeletePendingOrderAsync(PendingOrderViewModel orderViewModel)
+        {
+            if (orderViewModel == null)
+                return;
+
+            if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(orderViewModel.SymbolId, TradeOperation.DeletePending, 0d, orderViewModel.Symbol, true))
+                return;
+
+            try
+            {
+                var client = BriveTraClientService.Instance.Client;
+                if (client == null)
+                {
+                    Journal.Add(JournalSource.Trading, "Cannot delete order: Client not initialized");
+                    return;
+                }
+
+                var ordersResponse = await client.Trading.GetAllPendingOrdersAsync();
+                // The order is looked up on the server first, so an order that is already gone is
+                // reported as not found instead of sending a delete.
+                var pendingOrder = ordersResponse?.Data?.FirstOrDefault(o => o.Id.ToString() == orderViewModel.Ticket.ToString());
+                if (pendingOrder == null)
+                {
+                    Journal.Add(JournalSource.Trading, $"❌ Pending order #{orderViewModel.Ticket} ({orderViewModel.Symbol}) not found");
+                    return;
+                }
+
+                var result = await client.Trading.DeletePendingOrderAsync(pendingOrder.Id);
+                if (result?.Success == true)
+                {
+                    Journal.Add(JournalSource.Trading, $"✅ Deleted pending order: {orderViewModel.Symbol} {orderViewModel.Type} #{orderViewModel.Ticket}");
+                    // The row is removed only after the server confirms the delete, and the
+                    // removal runs on the UI thread because the collection is bound to the view.
+                    await Dispatcher.UIThread.InvokeAsync(() => PendingOrders.Remove(orderViewModel));
+                }
+                else
+                {
+                    Journal.Add(JournalSource.Trading, $"❌ Failed to delete pending order #{orderViewModel.Ticket}: {result?.Message}");
+                }
+            }
+            catch (Exception ex)
+            {
+                Journal.Add(JournalSource.Trading, $"❌ Exception deleting pending order #{orderViewModel.Ticket}: {ex.Message}");
+            }
+        }
+    }
+}

@@ -1,0 +1,26 @@
+using Avalonia.Controls;
+using System;
+
+namespace GARVARIA.UI.Windows
+{
+    /// <summary>
+    /// Provides data for the event that is raised when a floating chart window
+    /// requests to be re-integrated into the docking layout.
+    /// </summary>
+    public partial class DockBackEventArgs : EventArgs
+    {
+        /// <summary>
+        /// The content argument is not stored by this constructor; only Title and ChartId are kept
+        /// as properties.
+        /// </summary>
+        public DockBackEventArgs(Control content, string title, string chartId)
+        {
+            Content = content;
+            Title = title;
+            ChartId = chartId;
+        }
+
+        public string Title { get; }
+        public string ChartId { get; }
+    }
+}

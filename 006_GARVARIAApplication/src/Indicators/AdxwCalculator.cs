@@ -1,0 +1,337 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GARVARIA.Domain.Models;
+using GARVARIA.Domain.Models.Indicators;
+
+namespace GARVARIA.Application.Indicators;
+
+/// <summary>
+/// Calculator for ADXW (Average Directional Movement Index) using Wilder's smoothing
+/// </summary>
+public class AdxwCalculator : IIndicatorCalculatorEnhanced
+{
+    /// <summary>
+    /// Must equal the Type in AdxwDefinition so the definition and this calculator refer to the
+    /// same indicator.
+    /// </summary>
+    public string IndicatorType => "ADXW";
+
+    /// <summary>
+    /// Reads the state stored on the instance and writes the new state back, so repeated calls on
+    /// one instance take the incremental path whenever CanCalculateIncrementally allows it.
+    /// </summary>
+    public List<(DateTime Time, double? Value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
+    {
+        var previousState = instance.CalculationState;
+        var result = CalculateIncremental(ohlcData, instance, previousState, out var newState);
+        instance.CalculationState = newState;
+        return result;
+    }
+
+    public List<(DateTime Time, double? Value)> CalculateIncremental(
+        List<OHLCData> ohlcData,
+        IndicatorInstance instance,
+        IndicatorCalculationState? previousState,
+        out IndicatorCalculationState newState)
+    {
+        var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+
+        // Period comes from the instance inputs, falling back to 14. Convert.ToInt32 accepts a
+        // boxed number or a numeric string and throws FormatException on anything else.
+        var period = Convert.ToInt32(instance.InputValues.GetValueOrDefault("Period", 14));
+
+        List<(DateTime Time, double? Value)> adxwValues;
+        List<(DateTime Time, double? Value)> pdiValues;
+        List<(DateTime Time, double? Value)> ndiValues;
+
+        // The cached lists are copied first, so appending new candles leaves the lists held by the
+        // previous state unchanged.
+        if (CanCalculateIncrementally(ohlcData, previousState))
+        {
+            // Incremental calculation
+            adxwValues = new List<(DateTime, double?)>(previousState!.CachedResults["ADXW"]);
+            pdiValues = new List<(DateTime, double?)>(previousState!.CachedResults["PDI"]);
+            ndiValues = new List<(DateTime, double?)>(previousState!.CachedResults["NDI"]);
+
+            var atr = Convert.ToDouble(previousState.StateData["ATR"]);
+            var pds = Convert.ToDouble(previousState.StateData["PDS"]);
+            var nds = Convert.ToDouble(previousState.StateData["NDS"]);
+            var pdi = Convert.ToDouble(previousState.StateData["PDI"]);
+            var ndi = Convert.ToDouble(previousState.StateData["NDI"]);
+            var adxw = Convert.ToDouble(previousState.StateData["ADXW"]);
+
+            // Candles below CandleCount count as already computed. Only indices from there to the
+            // end are appended.
+            int startIndex = previousState.CandleCount;
+            int endIndex = ohlcData.Count;
+
+            for (int i = startIndex; i < endIndex; i++)
+            {
+                // Index 0 has no previous candle to measure directional movement against, so all
+                // three lines are null there.
+                if (i < 1)
+                {
+                    adxwValues.Add((ohlcData[i].Time, null));
+                    pdiValues.Add((ohlcData[i].Time, null));
+                    ndiValues.Add((ohlcData[i].Time, null));
+                    continue;
+                }
+
+                var (tr, pdm, ndm) = CalculateDirectionalMovements(ohlcData, i);
+
+                // This branch emits nothing before index period + 1. The full branch below gives
+                // its first DI values at index period.
+                if (i < period + 1)
+                {
+                    adxwValues.Add((ohlcData[i].Time, null));
+                    pdiValues.Add((ohlcData[i].Time, null));
+                    ndiValues.Add((ohlcData[i].Time, null));
+                    continue;
+                }
+
+                // Wilder's smoothing
+                atr = SmoothedMA(period, atr, tr);
+                pds = SmoothedMA(period, pds, pdm);
+                nds = SmoothedMA(period, nds, ndm);
+
+                // A zero smoothed true range, as on flat candles, gives a DI of 0 instead of a
+                // division by zero.
+                pdi = atr != 0 ? 100 * (pds / atr) : 0;
+                ndi = atr != 0 ? 100 * (nds / atr) : 0;
+
+                var diSum = pdi + ndi;
+                // DX lies between 0 and 100. For example, pdi 30 and ndi 10 give 100 * 20 / 40 =
+                // 50.
+                var di = diSum != 0 ? 100 * Math.Abs((pdi - ndi) / diSum) : 0;
+
+                adxw = SmoothedMA(period, adxw, di);
+
+                adxwValues.Add((ohlcData[i].Time, adxw));
+                pdiValues.Add((ohlcData[i].Time, pdi));
+                ndiValues.Add((ohlcData[i].Time, ndi));
+            }
+
+            stopwatch.Stop();
+        }
+        else
+        {
+            // Full calculation
+            adxwValues = new List<(DateTime, double?)>();
+            pdiValues = new List<(DateTime, double?)>();
+            ndiValues = new List<(DateTime, double?)>();
+
+            double atr = 0;
+            double pds = 0;
+            double nds = 0;
+            double pdi = 0;
+            double ndi = 0;
+            double adxw = 0;
+
+            var tr = new List<double>();
+            var pdm = new List<double>();
+            var ndm = new List<double>();
+
+            // Index 0 adds no movement, so at i == period the tr list holds exactly period values.
+            // With period 14 that means 14 values at i = 14.
+            for (int i = 0; i < ohlcData.Count; i++)
+            {
+                if (i == 0)
+                {
+                    adxwValues.Add((ohlcData[i].Time, null));
+                    pdiValues.Add((ohlcData[i].Time, null));
+                    ndiValues.Add((ohlcData[i].Time, null));
+                    continue;
+                }
+
+                var (trValue, pdmValue, ndmValue) = CalculateDirectionalMovements(ohlcData, i);
+                tr.Add(trValue);
+                pdm.Add(pdmValue);
+                ndm.Add(ndmValue);
+
+                if (i < period)
+                {
+                    // Not enough data yet
+                    adxwValues.Add((ohlcData[i].Time, null));
+                    pdiValues.Add((ohlcData[i].Time, null));
+                    ndiValues.Add((ohlcData[i].Time, null));
+                }
+                else if (i == period)
+                {
+                    // First value - use SMA
+                    atr = tr.Sum() / period;
+                    pds = pdm.Sum() / period;
+                    nds = ndm.Sum() / period;
+
+                    pdi = atr != 0 ? 100 * (pds / atr) : 0;
+                    ndi = atr != 0 ? 100 * (nds / atr) : 0;
+
+                    var diSum = pdi + ndi;
+                    var di = diSum != 0 ? 100 * Math.Abs((pdi - ndi) / diSum) : 0;
+                    // ADXW is seeded from the first DX, but this candle still shows a null ADXW.
+                    // The first plotted ADXW appears at index period + 1.
+                    adxw = di;  // First ADXW equals first DI
+
+                    adxwValues.Add((ohlcData[i].Time, null));  // First period has no ADXW
+                    pdiValues.Add((ohlcData[i].Time, pdi));
+                    ndiValues.Add((ohlcData[i].Time, ndi));
+                }
+                else
+                {
+                    // Wilder's smoothing for subsequent values
+                    atr = SmoothedMA(period, atr, trValue);
+                    pds = SmoothedMA(period, pds, pdmValue);
+                    nds = SmoothedMA(period, nds, ndmValue);
+
+                    pdi = atr != 0 ? 100 * (pds / atr) : 0;
+                    ndi = atr != 0 ? 100 * (nds / atr) : 0;
+
+                    var diSum = pdi + ndi;
+                    var di = diSum != 0 ? 100 * Math.Abs((pdi - ndi) / diSum) : 0;
+                    adxw = SmoothedMA(period, adxw, di);
+
+                    adxwValues.Add((ohlcData[i].Time, adxw));
+                    pdiValues.Add((ohlcData[i].Time, pdi));
+                    ndiValues.Add((ohlcData[i].Time, ndi));
+                }
+            }
+
+            stopwatch.Stop();
+        }
+
+        // The three series are stored on the instance as well. Only ADXW is returned.
+        instance.Series["ADXW"] = adxwValues;
+        instance.Series["PDI"] = pdiValues;
+        instance.Series["NDI"] = ndiValues;
+
+        double lastAtr = 0;
+        double lastPds = 0;
+        double lastNds = 0;
+        double lastPdi = 0;
+        double lastNdi = 0;
+        double lastAdxw = 0;
+
+        // Every saved state value stays 0 unless there are more than period + 1 candles.
+        if (ohlcData.Count > period + 1)
+        {
+            var lastCandle = adxwValues.Last();
+            lastAdxw = lastCandle.Value ?? 0;
+
+            var lastPdiCandle = pdiValues.Last();
+            lastPdi = lastPdiCandle.Value ?? 0;
+
+            var lastNdiCandle = ndiValues.Last();
+            lastNdi = lastNdiCandle.Value ?? 0;
+
+            // Get last state variables
+            if (adxwValues.Count > period + 1)
+            {
+                // lastAtr, lastPds and lastNds are still 0 here, so each becomes the last candle's
+                // value divided by period.
+                var lastIndex = ohlcData.Count - 1;
+                var (trLast, pdmLast, ndmLast) = CalculateDirectionalMovements(ohlcData, lastIndex);
+                lastAtr = (trLast + lastAtr * (period - 1)) / period;
+                lastPds = (pdmLast + lastPds * (period - 1)) / period;
+                lastNds = (ndmLast + lastNds * (period - 1)) / period;
+            }
+        }
+
+        // Create new calculation state
+        newState = new IndicatorCalculationState
+        {
+            CandleCount = ohlcData.Count,
+            LastCandleTime = ohlcData.Last().Time,
+            CachedResults = new Dictionary<string, List<(DateTime, double?)>>
+            {
+                // These are the same list instances just stored in instance.Series.
+                ["ADXW"] = adxwValues,
+                ["PDI"] = pdiValues,
+                ["NDI"] = ndiValues
+            },
+            StateData = new Dictionary<string, object>
+            {
+                ["Period"] = period,
+                ["ATR"] = lastAtr,
+                ["PDS"] = lastPds,
+                ["NDS"] = lastNds,
+                ["PDI"] = lastPdi,
+                ["NDI"] = lastNdi,
+                ["ADXW"] = lastAdxw
+            }
+        };
+
+        return adxwValues;
+    }
+
+    /// <summary>
+    /// The only checks are that a cached ADXW result exists and that the candle count did not
+    /// shrink. Period and candle times are not compared.
+    /// </summary>
+    public bool CanCalculateIncrementally(List<OHLCData> ohlcData, IndicatorCalculationState? previousState)
+    {
+        if (previousState == null || !previousState.CachedResults.ContainsKey("ADXW"))
+            return false;
+
+        int previousCount = previousState.CandleCount;
+        if (ohlcData.Count < previousCount)
+            return false; // Data was replaced/truncated
+
+        return true;
+    }
+
+    /// <summary>
+    /// Requires i &gt;= 1, because it reads the previous candle.
+    /// </summary>
+    private (double tr, double pdm, double ndm) CalculateDirectionalMovements(List<OHLCData> ohlcData, int i)
+    {
+        // True Range
+        var h1 = ohlcData[i].High;
+        var l1 = ohlcData[i].Low;
+        var h2 = ohlcData[i - 1].High;
+        var l2 = ohlcData[i - 1].Low;
+        var pc = ohlcData[i - 1].Close;
+
+        // True range also covers a gap from the previous close. With high 12, low 10 and previous
+        // close 8 it is max(2, 4, 2) = 4.
+        var tr = Math.Max(Math.Max(h1 - l1, Math.Abs(h1 - pc)), Math.Abs(l1 - pc));
+
+        // Directional Movement
+        var up = h1 - h2;
+        var down = l2 - l1;
+
+        // Avoid negative values
+        if (up < 0) up = 0;
+        if (down < 0) down = 0;
+
+        double plusDm, minusDm;
+
+        // Only the larger of the two moves counts. When they are equal, both are 0.
+        if (up == down)
+        {
+            plusDm = 0;
+            minusDm = 0;
+        }
+        else if (up < down)
+        {
+            plusDm = 0;
+            minusDm = down;
+        }
+        else
+        {
+            plusDm = up;
+            minusDm = 0;
+        }
+
+        return (tr, plusDm, minusDm);
+    }
+
+    /// <summary>
+    /// With period 14, previous value 10 and current value 24, the result is (10 * 13 + 24) / 14 =
+    /// 11.
+    /// </summary>
+    private double SmoothedMA(int period, double prevSmoothed, double currentValue)
+    {
+        // Wilder's smoothing: (prev * (period - 1) + current) / period
+        return (prevSmoothed * (period - 1) + currentValue) / period;
+    }
+}
