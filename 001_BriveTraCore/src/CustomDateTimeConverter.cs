@@ -4,7 +4,7 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 
-namespace BriveTra.Core
+namespace BriveTra.Core.Converters
 {
     /// <summary>
     /// Newtonsoft.Json converter for nullable DateTime. Reading accepts only the listed formats and

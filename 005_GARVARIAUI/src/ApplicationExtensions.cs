@@ -9,7 +9,7 @@ namespace GARVARIA.UI
         /// Returns null when the app is not running under the classic desktop lifetime, when no
         /// main window is set yet, or when the main window is not a T.
         /// </summary>
-        public static T? GetMainView<T>(this Application app) where T : class
+        public static T? GetMainView<T>(this Avalonia.Application app) where T : class
         {
             return (app.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow as T;
         }

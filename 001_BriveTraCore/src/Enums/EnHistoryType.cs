@@ -68,6 +68,11 @@ namespace BriveTra.Core.Enums
         /// <summary>
         /// Delivery.
         /// </summary>
-        Delivery = 12
+        Delivery = 12,
+
+        /// <summary>
+        /// Part of a position closed.
+        /// </summary>
+        PartialClose = 13
     }
 }

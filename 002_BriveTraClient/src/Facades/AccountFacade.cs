@@ -345,7 +345,7 @@ public class AccountFacade
     }
 
     /// <summary>
-    /// Builds closed positions by pairing each POSITION_CLOSE record with the record whose ticket
+    /// Builds closed positions by pairing each Close record with the record whose ticket
     /// equals its OpenTicket. For example, a close with ticket 12 and OpenTicket 7 becomes one
     /// position only if ticket 7 is in the same history batch. Records of any other type serve only
     /// as possible opening records.
@@ -357,7 +357,7 @@ public class AccountFacade
         
         // Only close records drive the output, so a position that is still open never produces an
         // entry.
-        var closeRecords = historyRecords.Where(static w => w.Type == EnHistoryType.POSITION_CLOSE)?.ToList();
+        var closeRecords = historyRecords.Where(static w => w.Type == EnHistoryType.Close)?.ToList();
         if (closeRecords == null)
             return [];
 
@@ -384,7 +384,7 @@ public class AccountFacade
 
     /// <summary>
     /// Uses an exclusion list rather than an inclusion list. Every history type not named below is
-    /// treated as an order, including POSITION_CLOSE and any type added to EnHistoryType later.
+    /// treated as an order, including Close and any type added to EnHistoryType later.
     /// Adding a new money or modification type to the enum therefore requires adding it here, or it
     /// will show up among the orders.
     /// </summary>
@@ -394,16 +394,16 @@ public class AccountFacade
         var historyRecords = await _accountService.GetAccountHistory(from, to, cancellationToken);
         
         // The four money types excluded here are exactly the ones GetHistoryTransactions includes,
-        // and CHANGE_SLTP is the one GetHistorySLTP includes. Keep these three filters in step so
+        // and SLTP is the one GetHistorySLTP includes. Keep these three filters in step so
         // that a record type lands in only one history view.
         return historyRecords.Where(static w =>
-            w.Type != EnHistoryType.PLACE_PENDING_ORDER &&
-            w.Type != EnHistoryType.DEPOSITE &&
-            w.Type != EnHistoryType.WITHDRAW &&
-            w.Type != EnHistoryType.CREDIT &&
-            w.Type != EnHistoryType.COMMISSION &&
-            w.Type != EnHistoryType.PARTIAL_CLOSE &&
-            w.Type != EnHistoryType.CHANGE_SLTP
+            w.Type is not (EnHistoryType.SellLimit or EnHistoryType.BuyLimit or EnHistoryType.BuyStop or EnHistoryType.SellStop) &&
+            w.Type != EnHistoryType.Deposit &&
+            w.Type != EnHistoryType.Withdrawal &&
+            w.Type is not (EnHistoryType.CreditIn or EnHistoryType.CreditOut) &&
+            w.Type != EnHistoryType.Adjustment &&
+            w.Type != EnHistoryType.PartialClose &&
+            w.Type != EnHistoryType.SLTP
         ).ToList();
 
     }
@@ -420,10 +420,10 @@ public class AccountFacade
         var historyRecords = await _accountService.GetAccountHistory(from, to, cancellationToken);
         
         return historyRecords.Where(static w =>
-            w.Type == EnHistoryType.DEPOSITE ||
-            w.Type == EnHistoryType.WITHDRAW ||
-            w.Type == EnHistoryType.CREDIT ||
-            w.Type == EnHistoryType.COMMISSION
+            w.Type == EnHistoryType.Deposit ||
+            w.Type == EnHistoryType.Withdrawal ||
+            w.Type is EnHistoryType.CreditIn or EnHistoryType.CreditOut ||
+            w.Type == EnHistoryType.Adjustment
             ).ToList();
     }
 
@@ -436,7 +436,7 @@ public class AccountFacade
         var historyRecords = await _accountService.GetAccountHistory(from, to, cancellationToken);
         
         return historyRecords.Where(static w =>
-            w.Type == EnHistoryType.CHANGE_SLTP
+            w.Type == EnHistoryType.SLTP
         ).ToList();
         
     }

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using BriveTra.Core.Enums;
-using BriveTra.Core.Extensions;
 using BriveTra.Core.Models.Common.Requests;
 using BriveTra.Core.Models.Common.Responses;
 using BriveTra.Core.Models.Market.Candles;

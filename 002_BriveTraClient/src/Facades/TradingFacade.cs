@@ -996,7 +996,7 @@ public class TradingFacade
             var sideLabel = side == Core.Enums.EnSideType.Buy ? "Buy" : "Sell";
             var described = BriveTra.Trading.Symbols.TradabilityGuard.Describe(
                 result.Reason, sideLabel);
-            return new TradeRejection(described.errorCode, described.message);
+            return new TradeRejection(described.ErrorCode, described.Message);
         }
         catch
         {

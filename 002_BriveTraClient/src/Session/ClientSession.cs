@@ -1,4 +1,3 @@
-using BriveTra.Core.Contracts;
 using BriveTra.Core.Models.ValueObject;
 using BriveTra.Infrastructure.Logging;
 

@@ -154,11 +154,11 @@ namespace BriveTra.Client.TradeClient
             // Subscribe to position events from unified handler
             _positionHandler.PositionReceived += (sender, args) =>
             {
-                if (args.EventType == PositionEventType.Added || args.EventType == PositionEventType.Updated)
+                if (args.EventType == PositionEventType.New || args.EventType == PositionEventType.Update)
                 {
                     if (args.Position != null)
                     {
-                        if (args.EventType == PositionEventType.Added)
+                        if (args.EventType == PositionEventType.New)
                         {
                             // Symbol digits and margin are filled only for new positions. Updates
                             // keep the server's values because they go straight to AddOrUpdate.
@@ -192,13 +192,13 @@ namespace BriveTra.Client.TradeClient
                         _positionRepository.AddOrUpdate(args.Position);
                         Session.EventHandler.OnPositionUpdated(args.Position);
                         Session.EventHandler.OnPositionChanged(
-                            args.EventType == PositionEventType.Added
-                                ? EnEventType.PositionAdded
-                                : EnEventType.PositionUpdated,
+                            args.EventType == PositionEventType.New
+                                ? EnEventType.NewPosition
+                                : EnEventType.UpdatePosition,
                             args.Position);
 
                         // Auto-subscribe to symbol for new positions
-                        if (args.EventType == PositionEventType.Added)
+                        if (args.EventType == PositionEventType.New)
                         {
                             // Hub calls run off the event thread so socket message handling does
                             // not wait on SignalR. Failures are only logged.
@@ -231,7 +231,7 @@ namespace BriveTra.Client.TradeClient
                         }
                     }
                 }
-                else if (args.EventType == PositionEventType.Closed)
+                else if (args.EventType == PositionEventType.Close)
                 {
                     // Closed events carry only an id. A zero id is ignored.
                     if (args.PositionId.Value > 0)
@@ -246,7 +246,7 @@ namespace BriveTra.Client.TradeClient
                         if (_positionRepository.Remove(args.PositionId))
                         {
                             Session.EventHandler.OnPositionClosed(previous);
-                            Session.EventHandler.OnPositionChanged(EnEventType.PositionClosed, previous);
+                            Session.EventHandler.OnPositionChanged(EnEventType.ClosePosition, previous);
 
                             // Check if symbol should be unsubscribed (no other positions for this symbol)
                             _ = Task.Run(() =>
@@ -280,16 +280,16 @@ namespace BriveTra.Client.TradeClient
             // Subscribe to order events from unified handler
             _orderHandler.MarketOrderReceived += (sender, args) =>
             {
-                if (args.EventType == OrderEventType.Added || args.EventType == OrderEventType.Updated)
+                if (args.EventType == OrderEventType.New || args.EventType == OrderEventType.Update)
                 {
                     if (args.Order != null)
                     {
                         _marketOrderRepository.AddOrUpdate(args.Order);
                         Session.EventHandler.OnOrderExecuted(args.Order);
                         Session.EventHandler.OnOrderChanged(
-                            args.EventType == OrderEventType.Added
-                                ? EnEventType.MarketOrderAdded
-                                : EnEventType.MarketOrderUpdated,
+                            args.EventType == OrderEventType.New
+                                ? EnEventType.NewMarketOrder
+                                : EnEventType.UpdateMarketOrder,
                             args.Order);
 
                         // Auto-accept re-quoted orders
@@ -328,7 +328,7 @@ namespace BriveTra.Client.TradeClient
                         }
                     }
                 }
-                else if (args.EventType == OrderEventType.Closed)
+                else if (args.EventType == OrderEventType.Delete)
                 {
                     if (args.OrderId.IsValid)
                     {
@@ -340,7 +340,7 @@ namespace BriveTra.Client.TradeClient
                             if (previous != null)
                             {
                                 Session.EventHandler.OnOrderClosed(previous);
-                                Session.EventHandler.OnOrderChanged(EnEventType.MarketOrderClosed, previous);
+                                Session.EventHandler.OnOrderChanged(EnEventType.DeleteAcceptedMarketOrder, previous);
                             }
                         }
                     }
@@ -349,20 +349,20 @@ namespace BriveTra.Client.TradeClient
 
             _orderHandler.PendingOrderReceived += (sender, args) =>
             {
-                if (args.EventType == OrderEventType.Added || args.EventType == OrderEventType.Updated)
+                if (args.EventType == OrderEventType.New || args.EventType == OrderEventType.Update)
                 {
                     if (args.Order != null)
                     {
                         _pendingOrderRepository.AddOrUpdate(args.Order);
                         Session.EventHandler.OnPendingOrderCreated(args.Order);
                         Session.EventHandler.OnOrderChanged(
-                            args.EventType == OrderEventType.Added
-                                ? EnEventType.PendingOrderAdded
-                                : EnEventType.PendingOrderUpdated,
+                            args.EventType == OrderEventType.New
+                                ? EnEventType.NewPendingOrder
+                                : EnEventType.UpdatePendingOrder,
                             pendingOrder: args.Order);
                     }
                 }
-                else if (args.EventType == OrderEventType.Closed)
+                else if (args.EventType == OrderEventType.Delete)
                 {
                     if (args.OrderId.IsValid)
                     {
@@ -372,7 +372,7 @@ namespace BriveTra.Client.TradeClient
                             if (previous != null)
                             {
                                 Session.EventHandler.OnPendingOrderCancelled(previous);
-                                Session.EventHandler.OnOrderChanged(EnEventType.PendingOrderClosed, pendingOrder: previous);
+                                Session.EventHandler.OnOrderChanged(EnEventType.DeletePendingOrder, pendingOrder: previous);
                             }
                         }
                     }
@@ -381,20 +381,20 @@ namespace BriveTra.Client.TradeClient
 
             _orderHandler.SLTPOrderReceived += (sender, args) =>
             {
-                if (args.EventType == OrderEventType.Added || args.EventType == OrderEventType.Updated)
+                if (args.EventType == OrderEventType.New || args.EventType == OrderEventType.Update)
                 {
                     if (args.Order != null)
                     {
                         _sltpOrderRepository.AddOrUpdate(args.Order);
                         Session.EventHandler.OnSLTPOrderUpdated(args.Order);
                         Session.EventHandler.OnOrderChanged(
-                            args.EventType == OrderEventType.Added
-                                ? EnEventType.SLTPOrderAdded
-                                : EnEventType.SLTPOrderUpdated,
+                            args.EventType == OrderEventType.New
+                                ? EnEventType.NewSLTPOrder
+                                : EnEventType.UpdateSLTPOrder,
                             sltpOrder: args.Order);
                     }
                 }
-                else if (args.EventType == OrderEventType.Closed)
+                else if (args.EventType == OrderEventType.Delete)
                 {
                     if (args.OrderId.IsValid)
                     {
@@ -404,7 +404,7 @@ namespace BriveTra.Client.TradeClient
                             if (previous != null)
                             {
                                 Session.EventHandler.OnSLTPOrderDeleted(previous);
-                                Session.EventHandler.OnOrderChanged(EnEventType.SLTPOrderDeleted, sltpOrder: previous);
+                                Session.EventHandler.OnOrderChanged(EnEventType.DeleteSLTPOrder, sltpOrder: previous);
                             }
                         }
                     }
@@ -414,12 +414,12 @@ namespace BriveTra.Client.TradeClient
             // Subscribe to alert events from unified handler
             _alertHandler.AlertReceived += (sender, args) =>
             {
-                if (args.EventType == AlertEventType.Added || args.EventType == AlertEventType.Updated)
+                if (args.EventType == AlertEventType.New || args.EventType == AlertEventType.Update)
                 {
                     if (args.Alert != null)
                         alertService.OnAlertReceived(args.Alert);
                 }
-                else if (args.EventType == AlertEventType.Closed)
+                else if (args.EventType == AlertEventType.Delete)
                 {
                     // A zero alert id is ignored.
                     if (args.AlertId > 0)
@@ -430,7 +430,7 @@ namespace BriveTra.Client.TradeClient
             // Subscribe to mail events from unified handler
             _mailHandler.MailReceived += (sender, args) =>
             {
-                if (args.EventType == MailEventType.Received && args.Mail != null)
+                if (args.EventType == MailEventType.New && args.Mail != null)
                 {
                     mailService.OnMailReceived(args.Mail);
                 }
@@ -463,27 +463,27 @@ namespace BriveTra.Client.TradeClient
             {
                 switch (args.EventType)
                 {
-                    case SymbolEventType.Added:
+                    case SymbolEventType.New:
                         if (args.Symbol != null)
                         {
                             symbolRepository.AddOrUpdate(args.Symbol);
-                            Session.EventHandler.OnSymbolChanged(EnEventType.SymbolAdded, args.Symbol);
+                            Session.EventHandler.OnSymbolChanged(EnEventType.NewSymbol, args.Symbol);
                         }
 
                         break;
-                    case SymbolEventType.Updated:
+                    case SymbolEventType.Update:
                         if (args.Symbol != null)
                         {
                             symbolRepository.AddOrUpdate(args.Symbol);
-                            Session.EventHandler.OnSymbolChanged(EnEventType.SymbolUpdated, args.Symbol);
+                            Session.EventHandler.OnSymbolChanged(EnEventType.UpdateSymbol, args.Symbol);
                         }
 
                         break;
-                    case SymbolEventType.Closed:
+                    case SymbolEventType.Delete:
                         if (args.SymbolId.IsValid)
                         {
                             symbolRepository.Remove(args.SymbolId);
-                            Session.EventHandler.OnSymbolChanged(EnEventType.SymbolClosed, null, args.SymbolId);
+                            Session.EventHandler.OnSymbolChanged(EnEventType.DeleteSymbol, null, args.SymbolId);
                         }
                         break;
                     default:
@@ -493,7 +493,7 @@ namespace BriveTra.Client.TradeClient
 
             _symbolParametersHandler.SymbolParametersReceived += (sender, args) =>
             {
-                if (args.EventType == SymbolParametersEventType.Updated)
+                if (args.EventType == SymbolParametersEventType.Update)
                 {
                     if (args.SymbolParameters == null)
                     {
@@ -504,7 +504,7 @@ namespace BriveTra.Client.TradeClient
                     // are kept in step here and in the full-list branch below.
                     ParametersCache.Instance.AddOrUpdateSymbolParameter(args.SymbolParameters);
                     symbolParametersCache.AddOrUpdate(args.SymbolParameters);
-                    Session.EventHandler.OnSymbolParametersChanged(EnEventType.SymbolParametersUpdated, args.SymbolParameters);
+                    Session.EventHandler.OnSymbolParametersChanged(EnEventType.UpdateClientSymbolParameters, args.SymbolParameters);
                     return;
                 }
 
@@ -514,7 +514,7 @@ namespace BriveTra.Client.TradeClient
                 {
                     ParametersCache.Instance.SetSymbolParameters(args.SymbolParametersList.ToList());
                     symbolParametersCache.ReplaceAll(args.SymbolParametersList);
-                    Session.EventHandler.OnSymbolParametersChanged(EnEventType.SymbolParametersRefreshed,
+                    Session.EventHandler.OnSymbolParametersChanged(EnEventType.AllClientSymbolsParametersChanged,
                         symbolParametersList: args.SymbolParametersList);
                     return;
                 }
@@ -800,9 +800,10 @@ namespace BriveTra.Client.TradeClient
                 throw new InvalidOperationException("ClientId is not available.");
 
             // The events socket stays subscribed to the previous account; only the local session,
-            // the account facade and the loaded data move to the new account.
+            // the account and trading facades and the loaded data move to the new account.
             Session.SwitchAccount(accountId);
             Account.SetCurrentAccountId(accountId);
+            Trading.SetAccountId(accountId);
             await LoadInitialDataAsync(Session.ClientId.Value, accountId, cancellationToken);
             StartTradingPolling();
         }
@@ -1054,7 +1055,7 @@ namespace BriveTra.Client.TradeClient
             {
                 var refreshedList = await Account.RefreshSymbolParametersAsync(cancellationToken);
                 SymbolParametersCache.Instance.ReplaceAll(refreshedList);
-                Session.EventHandler.OnSymbolParametersChanged(EnEventType.SymbolParametersRefreshed,
+                Session.EventHandler.OnSymbolParametersChanged(EnEventType.AllClientSymbolsParametersChanged,
                     symbolParametersList: refreshedList);
                 _logger.Info($"All symbol parameters refreshed. Count={refreshedList.Count}");
             }
@@ -1063,7 +1064,7 @@ namespace BriveTra.Client.TradeClient
                 _logger.Warning("Failed to refresh all symbol parameters after websocket event.", ex);
                 // A refresh event with a null list still fires on failure, so listeners waiting
                 // for the refresh are released.
-                Session.EventHandler.OnSymbolParametersChanged(EnEventType.SymbolParametersRefreshed,
+                Session.EventHandler.OnSymbolParametersChanged(EnEventType.AllClientSymbolsParametersChanged,
                     symbolParametersList: null);
             }
         }
@@ -1159,10 +1160,11 @@ namespace BriveTra.Client.TradeClient
             // Reconnect and resync on connection state changes
             _eventsWebSocket.StateChanged += (_, state) =>
             {
-                // State changes during logout, dispose or before authentication must not start
-                // reconnects. Without this check, logout's own disconnect would start the
-                // reconnect loop.
-                if (_disposed || !Session.IsAuthenticated || _isLoggingOut)
+                // State changes during logout, dispose, a reconnect or before authentication must
+                // not start reconnects. Without this check, the own disconnect of logout or of
+                // ReconnectAsync would start the reconnect loop, which then races for the refresh token.
+                if (_disposed || !Session.IsAuthenticated || _isLoggingOut
+                    || Session.CurrentState == SessionState.Reconnecting)
                 {
                     return;
                 }
@@ -1486,7 +1488,7 @@ namespace BriveTra.Client.TradeClient
                     _positionRepository.AddOrUpdate(position);
                     Session.EventHandler.OnPositionUpdated(position);
                     Session.EventHandler.OnPositionChanged(
-                        hasPrevious ? EnEventType.PositionUpdated : EnEventType.PositionAdded,
+                        hasPrevious ? EnEventType.UpdatePosition : EnEventType.NewPosition,
                         position);
                 }
             }
@@ -1498,7 +1500,7 @@ namespace BriveTra.Client.TradeClient
                 if (!latestMap.ContainsKey(previous.Id) && _positionRepository.Remove(previous.Id))
                 {
                     Session.EventHandler.OnPositionClosed(previous);
-                    Session.EventHandler.OnPositionChanged(EnEventType.PositionClosed, previous);
+                    Session.EventHandler.OnPositionChanged(EnEventType.ClosePosition, previous);
                 }
             }
         }
@@ -1516,7 +1518,7 @@ namespace BriveTra.Client.TradeClient
                     _marketOrderRepository.AddOrUpdate(order);
                     Session.EventHandler.OnOrderExecuted(order);
                     Session.EventHandler.OnOrderChanged(
-                        hasPrevious ? EnEventType.MarketOrderUpdated : EnEventType.MarketOrderAdded,
+                        hasPrevious ? EnEventType.UpdateMarketOrder : EnEventType.NewMarketOrder,
                         marketOrder: order);
                 }
             }
@@ -1526,7 +1528,7 @@ namespace BriveTra.Client.TradeClient
                 if (!latestMap.ContainsKey(previous.Id) && _marketOrderRepository.Remove(previous.Id))
                 {
                     Session.EventHandler.OnOrderClosed(previous);
-                    Session.EventHandler.OnOrderChanged(EnEventType.MarketOrderClosed, previous);
+                    Session.EventHandler.OnOrderChanged(EnEventType.DeleteAcceptedMarketOrder, previous);
                 }
             }
         }
@@ -1544,7 +1546,7 @@ namespace BriveTra.Client.TradeClient
                     _pendingOrderRepository.AddOrUpdate(order);
                     Session.EventHandler.OnPendingOrderCreated(order);
                     Session.EventHandler.OnOrderChanged(
-                        hasPrevious ? EnEventType.PendingOrderUpdated : EnEventType.PendingOrderAdded,
+                        hasPrevious ? EnEventType.UpdatePendingOrder : EnEventType.NewPendingOrder,
                         pendingOrder: order);
                 }
             }
@@ -1554,7 +1556,7 @@ namespace BriveTra.Client.TradeClient
                 if (!latestMap.ContainsKey(previous.Id) && _pendingOrderRepository.Remove(previous.Id))
                 {
                     Session.EventHandler.OnPendingOrderCancelled(previous);
-                    Session.EventHandler.OnOrderChanged(EnEventType.PendingOrderClosed, pendingOrder: previous);
+                    Session.EventHandler.OnOrderChanged(EnEventType.DeletePendingOrder, pendingOrder: previous);
                 }
             }
         }
@@ -1572,7 +1574,7 @@ namespace BriveTra.Client.TradeClient
                     _sltpOrderRepository.AddOrUpdate(order);
                     Session.EventHandler.OnSLTPOrderUpdated(order);
                     Session.EventHandler.OnOrderChanged(
-                        hasPrevious ? EnEventType.SLTPOrderUpdated : EnEventType.SLTPOrderAdded,
+                        hasPrevious ? EnEventType.UpdateSLTPOrder : EnEventType.NewSLTPOrder,
                         sltpOrder: order);
                 }
             }
@@ -1582,7 +1584,7 @@ namespace BriveTra.Client.TradeClient
                 if (!latestMap.ContainsKey(previous.Id) && _sltpOrderRepository.Remove(previous.Id))
                 {
                     Session.EventHandler.OnSLTPOrderDeleted(previous);
-                    Session.EventHandler.OnOrderChanged(EnEventType.SLTPOrderDeleted, sltpOrder: previous);
+                    Session.EventHandler.OnOrderChanged(EnEventType.DeleteSLTPOrder, sltpOrder: previous);
                 }
             }
         }
@@ -1682,13 +1684,12 @@ namespace BriveTra.Client.TradeClient
         {
             // All of these statuses are treated as a requote and get accepted automatically at the
             // server's new price, with no input from the user.
-            return status is EnChatOrderStatus.PriceChanged
-                or EnChatOrderStatus.RetryPlaceOrder
-                or EnChatOrderStatus.InstantOrder
-                or EnChatOrderStatus.CloseByPrice
-                or EnChatOrderStatus.CloseByTime
-                or EnChatOrderStatus.OrderPriceChanged
-                or EnChatOrderStatus.RemovedAndPlacedNew;
+            return status is EnChatOrderStatus.NewBuyPriceChanged
+                or EnChatOrderStatus.NewSellPriceChanged
+                or EnChatOrderStatus.LiqBuyPriceChanged
+                or EnChatOrderStatus.LiqSellPriceChanged
+                or EnChatOrderStatus.FutureBuyPriceChanged
+                or EnChatOrderStatus.FutureSellPriceChanged;
         }
 
     }

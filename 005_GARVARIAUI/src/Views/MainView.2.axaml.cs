@@ -24,18 +24,9 @@ using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Services;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Layout;
-using Bramevo.Application.DTOs;
-using GARVARIA.Views;
 using GARVARIA.Infrastructure.Services;
 using BriveTra.Core.Models.ValueObject;
-using GARVARIA.CoreFeatures.UI.Controls;
-using GARVARIA.CoreFeatures.Common;
-using GARVARIA.CoreFeatures.UI.ViewModels;
 using GARVARIA.Domain.DTOs;
-using GARVARIA.Plugins.Internal.Navigation;
-using GARVARIA.Services;
-using GARVARIA.Interfaces;
-using GARVARIA.UI.Themes;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace GARVARIA.UI.Views

@@ -40,10 +40,7 @@ public partial class MainView : UserControl
 
 		var configurableToolbar = Named(nameScope, "ConfigurableToolbar", new ConfigurableToolbarView());
 		Grid.SetRow(configurableToolbar, 1);
-		configurableToolbar.Bind(DataContextProperty, new CompiledBindingExtension(
-			new CompiledBindingPathBuilder()
-				.Property(CompiledAvaloniaXaml.XamlIlHelpers.nrj(), PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
-				.Build()));
+		configurableToolbar.Bind(DataContextProperty, new Avalonia.Data.Binding(nameof(GARVARIA.UI.ViewModels.MainViewModel.ToolbarViewModel)));
 		rootGrid.Children.Add(configurableToolbar);
 
 		var separator = new Border

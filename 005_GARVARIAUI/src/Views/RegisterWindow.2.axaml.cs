@@ -1,11 +1,13 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
+using GARVARIA.UI.ViewModels;
 
 namespace GARVARIA.UI.Views;
 
@@ -13,7 +15,20 @@ public partial class RegisterWindow : Window
 {
     public RegisterWindow()
     {
-        AvaloniaXamlLoader.Load(this);
+        InitializeComponent();
+        ViewModel = new RegisterWindowModel();
+        DataContext = ViewModel;
+
+        // The company cards are the compiled item template of RegisterWindow.axaml.g.cs.
+        var companyList = this.FindControl<ListBox>("CompanyResultsList");
+        if (companyList != null)
+            companyList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_41.Build_1(null), supportsRecycling: true);
+
+        ViewModel.RegistrationCompleted += OnRegistrationCompleted;
+        ViewModel.CloseRequested += OnCloseRequested;
+        ViewModel.SaveTxtRequested += OnSaveTxtRequested;
+        Opened += OnWindowOpened;
+        Closed += OnWindowClosed;
     }
 
     private static Control BuildEntryRow()

@@ -21,7 +21,22 @@ namespace GARVARIA.UI.Views
     public partial class RegisterWindow : Window
     {
         [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.6.0")]
+        internal Button MinimizeBtn;
+
+        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.6.0")]
+        internal Button CloseBtn;
+
+        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.6.0")]
+        internal Border DemoCard;
+
+        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.6.0")]
+        internal Border ExistingCard;
+
+        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.6.0")]
         internal Avalonia.Controls.AutoCompleteBox CountryAutoComplete;
+
+        [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.6.0")]
+        internal Button CountryDropdownToggle;
 
         public RegisterWindowModel ViewModel { get; }
         public bool PreSelectExistingAccount { get; set; } = false;

@@ -18,7 +18,7 @@ namespace GARVARIA.Application.Indicators
         /// <summary>
         /// Backward-compatible method. Calculates ADX using the instance's cached state and stores the new state on it.
         /// </summary>
-        public List<(DateTime Date, double? Value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
+        public List<(DateTime Time, double? Value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
         {
             // Reads the state from the previous run and writes the new one back, so repeated calls
             // on the same instance take the incremental path.
@@ -32,7 +32,7 @@ namespace GARVARIA.Application.Indicators
         /// Incremental calculation that reuses cached Wilder-smoothed state when possible.
         /// ADX uses Wilder's smoothing which is iterative and stateful.
         /// </summary>
-        public List<(DateTime Date, double? Value)> CalculateIncremental(
+        public List<(DateTime Time, double? Value)> CalculateIncremental(
             List<OHLCData> ohlcData,
             IndicatorInstance instance,
             IndicatorCalculationState? previousState,
@@ -67,12 +67,12 @@ namespace GARVARIA.Application.Indicators
 
                 // Keys here must match the StateData dictionary written at the end of this method.
                 var sd = (Dictionary<string, object?>)previousState.StateData!;
-                sumTrueRange = Convert.ToDouble(sd["SumTR"]);
-                sumPlusDM = Convert.ToDouble(sd["SumPD"]);
-                sumMinusDM = Convert.ToDouble(sd["SumND"]);
-                pdi = Convert.ToDouble(sd["PDI"]);
-                ndi = Convert.ToDouble(sd["NDI"]);
-                adx = Convert.ToDouble(sd["ADX"]);
+                sumTrueRange = IndicatorStateValue.ToDouble(sd["SumTR"]);
+                sumPlusDM = IndicatorStateValue.ToDouble(sd["SumPD"]);
+                sumMinusDM = IndicatorStateValue.ToDouble(sd["SumND"]);
+                pdi = IndicatorStateValue.ToDouble(sd["PDI"]);
+                ndi = IndicatorStateValue.ToDouble(sd["NDI"]);
+                adx = IndicatorStateValue.ToDouble(sd["ADX"]);
                 int prevCount = previousState.CandleCount;
 
                 for (int i = prevCount; i < ohlcData.Count; i++)

@@ -45,6 +45,10 @@ public class AdxwCalculator : IIndicatorCalculatorEnhanced
         List<(DateTime Time, double? Value)> pdiValues;
         List<(DateTime Time, double? Value)> ndiValues;
 
+        // The running Wilder sums and the last values; both branches leave them at the last candle
+        // so the state can continue from there.
+        double atr = 0, pds = 0, nds = 0, pdi = 0, ndi = 0, adxw = 0;
+
         // The cached lists are copied first, so appending new candles leaves the lists held by the
         // previous state unchanged.
         if (CanCalculateIncrementally(ohlcData, previousState))
@@ -54,12 +58,12 @@ public class AdxwCalculator : IIndicatorCalculatorEnhanced
             pdiValues = new List<(DateTime, double?)>(previousState!.CachedResults["PDI"]);
             ndiValues = new List<(DateTime, double?)>(previousState!.CachedResults["NDI"]);
 
-            var atr = Convert.ToDouble(previousState.StateData["ATR"]);
-            var pds = Convert.ToDouble(previousState.StateData["PDS"]);
-            var nds = Convert.ToDouble(previousState.StateData["NDS"]);
-            var pdi = Convert.ToDouble(previousState.StateData["PDI"]);
-            var ndi = Convert.ToDouble(previousState.StateData["NDI"]);
-            var adxw = Convert.ToDouble(previousState.StateData["ADXW"]);
+            atr = IndicatorStateValue.ToDouble(previousState.StateData["ATR"]);
+            pds = IndicatorStateValue.ToDouble(previousState.StateData["PDS"]);
+            nds = IndicatorStateValue.ToDouble(previousState.StateData["NDS"]);
+            pdi = IndicatorStateValue.ToDouble(previousState.StateData["PDI"]);
+            ndi = IndicatorStateValue.ToDouble(previousState.StateData["NDI"]);
+            adxw = IndicatorStateValue.ToDouble(previousState.StateData["ADXW"]);
 
             // Candles below CandleCount count as already computed. Only indices from there to the
             // end are appended.
@@ -120,13 +124,6 @@ public class AdxwCalculator : IIndicatorCalculatorEnhanced
             adxwValues = new List<(DateTime, double?)>();
             pdiValues = new List<(DateTime, double?)>();
             ndiValues = new List<(DateTime, double?)>();
-
-            double atr = 0;
-            double pds = 0;
-            double nds = 0;
-            double pdi = 0;
-            double ndi = 0;
-            double adxw = 0;
 
             var tr = new List<double>();
             var pdm = new List<double>();
@@ -204,38 +201,6 @@ public class AdxwCalculator : IIndicatorCalculatorEnhanced
         instance.Series["PDI"] = pdiValues;
         instance.Series["NDI"] = ndiValues;
 
-        double lastAtr = 0;
-        double lastPds = 0;
-        double lastNds = 0;
-        double lastPdi = 0;
-        double lastNdi = 0;
-        double lastAdxw = 0;
-
-        // Every saved state value stays 0 unless there are more than period + 1 candles.
-        if (ohlcData.Count > period + 1)
-        {
-            var lastCandle = adxwValues.Last();
-            lastAdxw = lastCandle.Value ?? 0;
-
-            var lastPdiCandle = pdiValues.Last();
-            lastPdi = lastPdiCandle.Value ?? 0;
-
-            var lastNdiCandle = ndiValues.Last();
-            lastNdi = lastNdiCandle.Value ?? 0;
-
-            // Get last state variables
-            if (adxwValues.Count > period + 1)
-            {
-                // lastAtr, lastPds and lastNds are still 0 here, so each becomes the last candle's
-                // value divided by period.
-                var lastIndex = ohlcData.Count - 1;
-                var (trLast, pdmLast, ndmLast) = CalculateDirectionalMovements(ohlcData, lastIndex);
-                lastAtr = (trLast + lastAtr * (period - 1)) / period;
-                lastPds = (pdmLast + lastPds * (period - 1)) / period;
-                lastNds = (ndmLast + lastNds * (period - 1)) / period;
-            }
-        }
-
         // Create new calculation state
         newState = new IndicatorCalculationState
         {
@@ -251,12 +216,12 @@ public class AdxwCalculator : IIndicatorCalculatorEnhanced
             StateData = new Dictionary<string, object>
             {
                 ["Period"] = period,
-                ["ATR"] = lastAtr,
-                ["PDS"] = lastPds,
-                ["NDS"] = lastNds,
-                ["PDI"] = lastPdi,
-                ["NDI"] = lastNdi,
-                ["ADXW"] = lastAdxw
+                ["ATR"] = atr,
+                ["PDS"] = pds,
+                ["NDS"] = nds,
+                ["PDI"] = pdi,
+                ["NDI"] = ndi,
+                ["ADXW"] = adxw
             }
         };
 

@@ -20,7 +20,7 @@ public class AmaCalculator : IIndicatorCalculatorEnhanced
     /// Runs through the incremental path using the state stored on the instance, then stores the
     /// new state back, so repeated calls reuse earlier results.
     /// </summary>
-    public List<(DateTime time, double? value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
+    public List<(DateTime Time, double? Value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
     {
         var previousState = instance.CalculationState;
         var values = CalculateIncremental(ohlcData, instance, previousState, out var newState);
@@ -28,7 +28,7 @@ public class AmaCalculator : IIndicatorCalculatorEnhanced
         return values;
     }
 
-    public List<(DateTime time, double? value)> CalculateIncremental(
+    public List<(DateTime Time, double? Value)> CalculateIncremental(
         List<OHLCData> ohlcData,
         IndicatorInstance instance,
         IndicatorCalculationState? previousState,

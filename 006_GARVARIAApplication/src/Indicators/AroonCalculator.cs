@@ -18,13 +18,13 @@ public class AroonCalculator : IIndicatorCalculatorEnhanced
     /// <summary>
     /// Always passes no previous state, so every call recomputes the whole series.
     /// </summary>
-    public List<(DateTime time, double? value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
+    public List<(DateTime Time, double? Value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
     {
         // Backwards compatibility - delegate to CalculateIncremental
         return CalculateIncremental(ohlcData, instance, null, out _);
     }
 
-    public List<(DateTime time, double? value)> CalculateIncremental(
+    public List<(DateTime Time, double? Value)> CalculateIncremental(
         List<OHLCData> ohlcData,
         IndicatorInstance instance,
         IndicatorCalculationState? previousState,

@@ -16,13 +16,13 @@ public class AroonOscillatorCalculator : IIndicatorCalculatorEnhanced
     /// </summary>
     public string IndicatorType => "AroonOscillator";
 
-    public List<(DateTime time, double? value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
+    public List<(DateTime Time, double? Value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
     {
         // Backwards compatibility - delegate to CalculateIncremental
         return CalculateIncremental(ohlcData, instance, null, out _);
     }
 
-    public List<(DateTime time, double? value)> CalculateIncremental(
+    public List<(DateTime Time, double? Value)> CalculateIncremental(
         List<OHLCData> ohlcData,
         IndicatorInstance instance,
         IndicatorCalculationState? previousState,

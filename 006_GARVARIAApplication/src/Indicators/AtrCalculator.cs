@@ -54,7 +54,7 @@ namespace GARVARIA.Application.Indicators
                 results = new List<(DateTime, double?)>(previousState!.CachedResults["ATR"]);
 
                 // Get last ATR value from metadata
-                prevATR = ((System.Text.Json.JsonElement)previousState.StateData["PrevATR"]).GetDouble();
+                prevATR = IndicatorStateValue.ToDouble(previousState.StateData["PrevATR"]);
 
                 // Resumes at the first candle not in the cache, so the cached list must hold
                 // exactly CandleCount entries for new values to line up with their candles.

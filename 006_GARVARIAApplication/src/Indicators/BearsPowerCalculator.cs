@@ -54,8 +54,7 @@ namespace GARVARIA.Application.Indicators
                 );
 
                 // Get last EMA value from metadata
-                var prevEMAElement = (System.Text.Json.JsonElement)previousState.StateData["PrevEMA"];
-                prevEMA = prevEMAElement.GetDouble();
+                prevEMA = IndicatorStateValue.ToDouble(previousState.StateData["PrevEMA"]);
 
                 // Continues from the first uncached candle, relying on the cached list having
                 // exactly CandleCount entries.

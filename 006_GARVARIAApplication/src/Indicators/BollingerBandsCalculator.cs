@@ -74,11 +74,8 @@ namespace GARVARIA.Application.Indicators
                     (List<(DateTime Time, double? Value)>)previousState.CachedResults["Lower"]);
 
                 // Restore previous rolling state
-                sum = ((JsonElement)previousState.StateData["Sum"]).GetDouble();
-                // The stored sums are read as JsonElement, so this path only works with state that
-                // was round-tripped through System.Text.Json; freshly built state holds raw
-                // doubles, and this cast would throw on it.
-                sumOfSquares = ((JsonElement)previousState.StateData["SumOfSquares"]).GetDouble();
+                sum = IndicatorStateValue.ToDouble(previousState.StateData["Sum"]);
+                sumOfSquares = IndicatorStateValue.ToDouble(previousState.StateData["SumOfSquares"]);
 
                 // When the candle count is unchanged, the loop runs zero times and the cached
                 // series are republished as they are.

@@ -47,7 +47,7 @@ namespace GARVARIA.Application.Indicators
                     (List<(DateTime Time, double? Value)>)previousState.CachedResults["BullsPower"]);
 
                 // Restore previous EMA value
-                prevEMA = ((JsonElement)previousState.StateData["PrevEMA"]).GetDouble();
+                prevEMA = IndicatorStateValue.ToDouble(previousState.StateData["PrevEMA"]);
 
                 var startIndex = previousState.CandleCount;
                 var endIndex = ohlcData.Count;

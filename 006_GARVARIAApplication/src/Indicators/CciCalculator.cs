@@ -24,7 +24,7 @@ public class CciCalculator : IIndicatorCalculatorEnhanced
     /// <param name="ohlcData">OHLC candle data</param>
     /// <param name="instance">Indicator instance containing input values</param>
     /// <returns>CCI values with timestamps</returns>
-    public List<(DateTime time, double? value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
+    public List<(DateTime Time, double? Value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
     {
         // For backward compatibility, call the enhanced version without caching
         var result = CalculateIncremental(ohlcData, instance, null, out _);
@@ -41,7 +41,7 @@ public class CciCalculator : IIndicatorCalculatorEnhanced
     /// <param name="previousState">Previous calculation state, or null for full calculation</param>
     /// <param name="newState">New calculation state to be stored</param>
     /// <returns>CCI values with timestamps</returns>
-    public List<(DateTime time, double? value)> CalculateIncremental(
+    public List<(DateTime Time, double? Value)> CalculateIncremental(
         List<OHLCData> ohlcData,
         IndicatorInstance instance,
         IndicatorCalculationState previousState,

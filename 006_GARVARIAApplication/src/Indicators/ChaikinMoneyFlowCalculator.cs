@@ -23,7 +23,7 @@ public class ChaikinMoneyFlowCalculator : IIndicatorCalculatorEnhanced
     /// <param name="ohlcData">OHLC candle data</param>
     /// <param name="instance">Indicator instance containing input values</param>
     /// <returns>CMF values with timestamps</returns>
-    public List<(DateTime time, double? value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
+    public List<(DateTime Time, double? Value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
     {
         // For backward compatibility, call the enhanced version without caching
         List<(DateTime time, double? value)> result = CalculateIncremental(ohlcData, instance, null, out _);
@@ -40,7 +40,7 @@ public class ChaikinMoneyFlowCalculator : IIndicatorCalculatorEnhanced
     /// <param name="previousState">Previous calculation state, or null for full calculation</param>
     /// <param name="newState">New calculation state to be stored</param>
     /// <returns>CMF values with timestamps</returns>
-    public List<(DateTime time, double? value)> CalculateIncremental(
+    public List<(DateTime Time, double? Value)> CalculateIncremental(
         List<OHLCData> ohlcData,
         IndicatorInstance instance,
         IndicatorCalculationState previousState,

@@ -24,7 +24,7 @@ public class ChaikinOscillatorCalculator : IIndicatorCalculatorEnhanced
     /// <param name="ohlcData">OHLC candle data</param>
     /// <param name="instance">Indicator instance containing input values</param>
     /// <returns>CHO values with timestamps</returns>
-    public List<(DateTime time, double? value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
+    public List<(DateTime Time, double? Value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
     {
         // For backward compatibility, call the enhanced version without caching
         var result = CalculateIncremental(ohlcData, instance, null, out _);
@@ -45,7 +45,7 @@ public class ChaikinOscillatorCalculator : IIndicatorCalculatorEnhanced
     /// <param name="previousState">Previous calculation state, or null for full calculation</param>
     /// <param name="newState">New calculation state to be stored</param>
     /// <returns>CHO values with timestamps</returns>
-    public List<(DateTime time, double? value)> CalculateIncremental(
+    public List<(DateTime Time, double? Value)> CalculateIncremental(
         List<OHLCData> ohlcData,
         IndicatorInstance instance,
         IndicatorCalculationState previousState,
@@ -82,11 +82,9 @@ public class ChaikinOscillatorCalculator : IIndicatorCalculatorEnhanced
             result = new List<(DateTime time, double? value)>(previousState.CachedResults["CHO"]);
 
             // Restore previous EMA values from state
-            prevFastEMA = ((JsonElement)previousState.StateData["PrevFastEMA"]).GetDouble();
-            // The stored values are read as JsonElement, the form they take after the state is
-            // read back through System.Text.Json.
-            prevSlowEMA = ((JsonElement)previousState.StateData["PrevSlowEMA"]).GetDouble();
-            cumulativeAD = ((JsonElement)previousState.StateData["CumulativeAD"]).GetDouble();
+            prevFastEMA = IndicatorStateValue.ToDouble(previousState.StateData["PrevFastEMA"]);
+            prevSlowEMA = IndicatorStateValue.ToDouble(previousState.StateData["PrevSlowEMA"]);
+            cumulativeAD = IndicatorStateValue.ToDouble(previousState.StateData["CumulativeAD"]);
 
             int previousCount = previousState.CandleCount;
             int currentCount = ohlcData.Count;

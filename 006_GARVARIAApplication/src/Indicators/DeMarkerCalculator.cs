@@ -58,11 +58,8 @@ public class DeMarkerCalculator : IIndicatorCalculatorEnhanced
             results = new List<(DateTime, double?)>(previousState!.CachedResults["DeMarker"]);
 
             // Get cached moving averages from state
-            avgDeMax = ((System.Text.Json.JsonElement)((Dictionary<string, object>)previousState.StateData)["AvgDeMax"]).GetDouble();
-            // A StateData value is only a JsonElement after the state has been through
-            // System.Text.Json; a state fresh from memory holds a boxed double here, and this cast
-            // throws.
-            avgDeMin = ((System.Text.Json.JsonElement)((Dictionary<string, object>)previousState.StateData)["AvgDeMin"]).GetDouble();
+            avgDeMax = IndicatorStateValue.ToDouble(previousState.StateData["AvgDeMax"]);
+            avgDeMin = IndicatorStateValue.ToDouble(previousState.StateData["AvgDeMin"]);
 
             // Calculate only for new candles
             int startIndex = previousState.CandleCount;

@@ -58,12 +58,12 @@ public class EnvelopesCalculator : IIndicatorCalculatorEnhanced
         MovingAverageHelpers.CalculateMA(
             maMethod,
             ohlcData.Count,
-            totalBars: 0,
-            rates_total: 0,
-            InpMAPeriod: period,
+            prevCalculated: 0,
+            begin: 0,
+            period: period,
             price: sourceData.ToArray(),
-            ExtMapBuffer: maResults,
-            mabegin: ref mabegin
+            buffer: maResults,
+            weightSum: ref mabegin
         );
 
         // Calculate upper and lower bands

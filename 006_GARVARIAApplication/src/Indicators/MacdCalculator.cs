@@ -70,23 +70,11 @@ public class MacdCalculator : IIndicatorCalculatorEnhanced
                 (List<(DateTime Time, double? Value)>)previousState.CachedResults["Histogram"]);
             
             // Get previous EMA values
-            var fastEmaElem = (System.Text.Json.JsonElement)previousState.StateData["FastEMA"];
-            if (fastEmaElem.ValueKind != System.Text.Json.JsonValueKind.Null)
-            {
-                fastEma = fastEmaElem.GetDouble();
-            }
+            fastEma = IndicatorStateValue.ToNullableDouble(previousState.StateData["FastEMA"]);
 
-            var slowEmaElem = (System.Text.Json.JsonElement)previousState.StateData["SlowEMA"];
-            if (slowEmaElem.ValueKind != System.Text.Json.JsonValueKind.Null)
-            {
-                slowEma = slowEmaElem.GetDouble();
-            }
+            slowEma = IndicatorStateValue.ToNullableDouble(previousState.StateData["SlowEMA"]);
 
-            var signalEmaElem = (System.Text.Json.JsonElement)previousState.StateData["SignalEMA"];
-            if (signalEmaElem.ValueKind != System.Text.Json.JsonValueKind.Null)
-            {
-                signalEma = signalEmaElem.GetDouble();
-            }
+            signalEma = IndicatorStateValue.ToNullableDouble(previousState.StateData["SignalEMA"]);
             
             // Candles below this index are never revisited, so if the count is unchanged the loop
             // runs zero times and the cached series are returned as they are.
@@ -243,9 +231,9 @@ public class MacdCalculator : IIndicatorCalculatorEnhanced
             },
             StateData = new Dictionary<string, object>
             {
-                ["FastEMA"] = (object?)fastEma ?? DBNull.Value,
-                ["SlowEMA"] = (object?)slowEma ?? DBNull.Value,
-                ["SignalEMA"] = (object?)signalEma ?? DBNull.Value,
+                ["FastEMA"] = fastEma,
+                ["SlowEMA"] = slowEma,
+                ["SignalEMA"] = signalEma,
                 ["FastLength"] = fastLength,
                 ["SlowLength"] = slowLength,
                 ["SignalLength"] = signalLength,

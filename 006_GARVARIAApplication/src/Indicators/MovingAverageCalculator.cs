@@ -16,13 +16,13 @@ namespace GARVARIA.Application.Indicators
         /// </summary>
         public string IndicatorType => "MovingAverage";
 
-        public List<(DateTime time, double? value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
+        public List<(DateTime Time, double? Value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
         {
             // Passing no previous state forces a full calculation from the first candle.
             return CalculateIncremental(ohlcData, instance, null, out _);
         }
 
-        public List<(DateTime time, double? value)> CalculateIncremental(
+        public List<(DateTime Time, double? Value)> CalculateIncremental(
             List<OHLCData> ohlcData,
             IndicatorInstance instance,
             IndicatorCalculationState? previousState,
@@ -65,17 +65,21 @@ namespace GARVARIA.Application.Indicators
 
             // Calculate main MA
             var prevCalc = 0;
-            if (CanCalculateIncrementally(ohlcData, previousState))
-            {
-                // Resumes from the cached candle count; the helpers then restart one bar back, so
-                // the buffer must already hold the value before that bar.
-                prevCalc = previousState!.CandleCount;
-            }
-
-            // The buffer is new and all zeros on every call, so a resumed calculation reads 0 as
-            // the previous MA value instead of the cached one.
             var maBuffer = new double[ratesTotal];
             var weightSum = 0;
+            // Resuming continues the cached main line, so it needs that line unshifted, past its
+            // first full window, and no level lines (their buffers are not cached).
+            if (CanCalculateIncrementally(ohlcData, previousState) && shift == 0 &&
+                !levels.Any(l => l.IsVisible) && previousState!.CandleCount > period)
+            {
+                // The helpers restart one bar back, so the buffer is filled with the cached values
+                // first; the linear weighted MA also needs its weight sum back.
+                prevCalc = previousState.CandleCount;
+                var cached = previousState.CachedResults["MA"];
+                for (int i = 0; i < prevCalc; i++)
+                    maBuffer[i] = cached[i].Value ?? 0;
+                weightSum = IndicatorStateValue.ToInt32(previousState.StateData["WeightSum"]);
+            }
             // The helpers return 0 and leave the buffer zero when period is 1 or larger than the
             // bar count.
             MovingAverageHelpers.CalculateMA(maMethod, ratesTotal, prevCalc, 0, period, priceArray, maBuffer, ref weightSum);

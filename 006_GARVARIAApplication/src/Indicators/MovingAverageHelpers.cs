@@ -192,6 +192,28 @@ namespace GARVARIA.Application.Indicators
         }
 
         /// <summary>
+        /// EMA of the first length values, seeded with the simple average of the first period
+        /// values; entries before index period - 1 stay null.
+        /// </summary>
+        public static double?[] ComputeEMA(double[] values, int length, int period)
+        {
+            var result = new double?[length];
+            if (period < 1 || period > length)
+                return result;
+
+            double sum = 0.0;
+            for (int i = 0; i < period; i++)
+                sum += values[i];
+            result[period - 1] = sum / period;
+
+            double sMul = 2.0 / (1.0 + period);
+            for (int i = period; i < length; i++)
+                result[i] = values[i] * sMul + result[i - 1]!.Value * (1.0 - sMul);
+
+            return result;
+        }
+
+        /// <summary>
         /// Apply horizontal shift to MA values
         /// </summary>
         public static void ApplyShift(double[] buffer, int shift, int count)

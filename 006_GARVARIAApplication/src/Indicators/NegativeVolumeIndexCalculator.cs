@@ -12,12 +12,12 @@ namespace GARVARIA.Application.Indicators
     {
         public string IndicatorType => "NegativeVolumeIndex";
 
-        public List<(DateTime time, double? value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
+        public List<(DateTime Time, double? Value)> Calculate(List<OHLCData> ohlcData, IndicatorInstance instance)
         {
             return CalculateIncremental(ohlcData, instance, null, out _);
         }
 
-        public List<(DateTime time, double? value)> CalculateIncremental(
+        public List<(DateTime Time, double? Value)> CalculateIncremental(
             List<OHLCData> ohlcData,
             IndicatorInstance instance,
             IndicatorCalculationState? previousState,

@@ -47,9 +47,7 @@ public class OnBalanceVolumeCalculator : IIndicatorCalculatorEnhanced
         {
             // Use cached results
             result = new List<(DateTime, double?)>(previousState!.CachedResults["OBV"]);
-            // Casts the boxed value directly, so it assumes the state was kept in memory as a
-            // double rather than round-tripped through JSON.
-            currentOBV = (double)previousState.StateData["CurrentOBV"];
+            currentOBV = IndicatorStateValue.ToDouble(previousState.StateData["CurrentOBV"]);
             
             // Calculate new candles only
             int startIndex = previousState.CandleCount;

@@ -49,17 +49,17 @@ public class OsMACalculator : IIndicatorCalculatorEnhanced
         {
             // Use cached results
             result = new List<(DateTime, double?)>(previousState!.CachedResults["OsMA"]);
-            // Unlike the OBV calculator, these reads expect JsonElement values, so state kept in
-            // memory as doubles would fail this cast.
-            prevFastEma = (double)((System.Text.Json.JsonElement)previousState.StateData["PrevFastEMA"]).GetDouble();
-            prevSlowEma = (double)((System.Text.Json.JsonElement)previousState.StateData["PrevSlowEMA"]).GetDouble();
+            prevFastEma = IndicatorStateValue.ToDouble(previousState.StateData["PrevFastEMA"]);
+            prevSlowEma = IndicatorStateValue.ToDouble(previousState.StateData["PrevSlowEMA"]);
             
             // Calculate new candles only
             int startIndex = previousState.CandleCount;
             
-            // Recalculate EMAs for new data
-            CalculateOsMAIncremental(priceData, startIndex, fastPeriod, slowPeriod, signalPeriod,
-                                    ref prevFastEma, ref prevSlowEma, result, ohlcData);
+            // The saved EMAs are those of the last candle, and the signal average needs MACD values
+            // the state does not keep, so replaying part of the series cannot continue it: the new
+            // candles are reached by calculating the whole series again.
+            result = CalculateOsMAFull(priceData, fastPeriod, slowPeriod, signalPeriod,
+                                      out prevFastEma, out prevSlowEma, ohlcData);
             
             sw.Stop();
         }

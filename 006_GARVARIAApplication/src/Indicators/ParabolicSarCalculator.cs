@@ -43,12 +43,10 @@ public class ParabolicSarCalculator : IIndicatorCalculatorEnhanced
         {
             // Use cached results - append new SAR values
             result = new List<(DateTime, double?)>(previousState!.CachedResults["SAR"]);
-            // State values are expected as JsonElement, so the state must come from JSON
-            // deserialisation.
-            lastSar = ((JsonElement)previousState.StateData["LastSAR"]).GetDouble();
-            lastEp = ((JsonElement)previousState.StateData["LastEP"]).GetDouble();
-            lastAf = ((JsonElement)previousState.StateData["LastAF"]).GetDouble();
-            lastIsLong = ((JsonElement)previousState.StateData["LastIsLong"]).GetBoolean();
+            lastSar = IndicatorStateValue.ToDouble(previousState.StateData["LastSAR"]);
+            lastEp = IndicatorStateValue.ToDouble(previousState.StateData["LastEP"]);
+            lastAf = IndicatorStateValue.ToDouble(previousState.StateData["LastAF"]);
+            lastIsLong = IndicatorStateValue.ToBoolean(previousState.StateData["LastIsLong"]);
             
             // Calculate new SAR values incrementally
             for (int i = previousState.CandleCount; i < ohlcData.Count; i++)

@@ -14,14 +14,14 @@ public class VerticalHorizontalFilterCalculator : IIndicatorCalculatorEnhanced
 {
     public string IndicatorType => "VerticalHorizontalFilter";
 
-    public List<(DateTime time, double? value)> Calculate(
+    public List<(DateTime Time, double? Value)> Calculate(
         List<OHLCData> ohlcData,
         IndicatorInstance instance)
     {
         return CalculateIncremental(ohlcData, instance, null, out _);
     }
 
-    public List<(DateTime time, double? value)> CalculateIncremental(
+    public List<(DateTime Time, double? Value)> CalculateIncremental(
         List<OHLCData> ohlcData,
         IndicatorInstance instance,
         IndicatorCalculationState? previousState,

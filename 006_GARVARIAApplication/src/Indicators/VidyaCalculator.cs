@@ -17,7 +17,7 @@ namespace GARVARIA.Application.Indicators
         /// </summary>
         public string IndicatorType => "VIDYA";
 
-        public List<(DateTime time, double? value)> Calculate(
+        public List<(DateTime Time, double? Value)> Calculate(
             List<OHLCData> ohlcData,
             IndicatorInstance instance)
         {
@@ -27,7 +27,7 @@ namespace GARVARIA.Application.Indicators
             return results;
         }
 
-        public List<(DateTime time, double? value)> CalculateIncremental(
+        public List<(DateTime Time, double? Value)> CalculateIncremental(
             List<OHLCData> ohlcData,
             IndicatorInstance instance,
             IndicatorCalculationState? previousState,

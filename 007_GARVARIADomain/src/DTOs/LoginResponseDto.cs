@@ -1,5 +1,6 @@
 using System;
 using System.Text.Json.Serialization;
+using ClientDto = BriveTra.Core.Models.Account.Profile.ClientDTO;
 
 namespace GARVARIA.Domain.DTOs
 {

@@ -22,6 +22,22 @@ namespace GARVARIA.Domain.Journal
         /// <summary>Vstup do UniPrimu, uloženie účtu a nastavenia, výpadky a zmeny stránok.</summary>
         System,
         /// <summary>Aktivity a akcie pod rejstríkom obchodov.</summary>
-        Trades
+        Trades,
+        Connection = Network,
+        Trade = Trades,
+        Trading = Trades,
+        UI,
+        Core,
+        General,
+        Error,
+        TodaysTrades,
+        OrderOpened,
+        OrderModified,
+        OrderClosed,
+        OrderCancelled,
+        ExtendedTradeClosed,
+        ExtendedEditWindowError,
+        Bar,
+        ApiError
     }
 }

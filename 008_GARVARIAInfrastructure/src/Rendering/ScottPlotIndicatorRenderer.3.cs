@@ -3,10 +3,7 @@ using ScottPlot;
 using ScottPlot.Avalonia;
 using ScottPlot.TickGenerators;
 using GARVARIA.Domain.Models.Indicators;
-using GARVARIA.Domain.DataProviders;
 using GARVARIA.Application.Services;
-using Bramevo.Domain.Models;
-using Bramevo.Domain.Enums;
 using ScottPlot.Plottables;
 
 namespace GARVARIA.Infrastructure.Rendering;

@@ -3,9 +3,7 @@ using ScottPlot.Avalonia;
 using GARVARIA.Domain;
 using GARVARIA.Domain.Models;
 using GARVARIA.Domain.Models.Indicators;
-using GARVARIA.Domain.Services;
 using GARVARIA.Infrastructure;
-using GARVARIA.Infrastructure.Domain.Repositories;
 
 namespace GARVARIA.Infrastructure.Rendering;
 

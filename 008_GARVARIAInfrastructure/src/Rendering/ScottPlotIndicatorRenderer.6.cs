@@ -1,7 +1,6 @@
 using ScottPlot;
 using ScottPlot.Plottables;
 using GARVARIA.Domain.Models.Indicators;
-using GARVARIA.Infrastructure.Indicators.Models;
 
 namespace GARVARIA.Infrastructure.Rendering;
 

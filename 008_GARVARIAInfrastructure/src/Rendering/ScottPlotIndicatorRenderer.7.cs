@@ -74,7 +74,7 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
       var values = new double[adData.Count];
 
       for (int i = 0; i < adData.Count; i++)
-        values[i] = adData[i].value.GetValueOrDefault(double.NaN);
+        values[i] = adData[i].Value.GetValueOrDefault(double.NaN);
 
       var signal = plot.Add.Signal(values);
       signal.Color = mainColor;
@@ -189,7 +189,7 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
       var values = new double[mfiData.Count];
 
       for (int i = 0; i < mfiData.Count; i++)
-        values[i] = mfiData[i].value.GetValueOrDefault(double.NaN);
+        values[i] = mfiData[i].Value.GetValueOrDefault(double.NaN);
 
       var signal = plot.Add.Signal(values);
       signal.Color = mainColor;
@@ -294,7 +294,7 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
       var values = new double[obvData.Count];
 
       for (int i = 0; i < obvData.Count; i++)
-        values[i] = obvData[i].value.GetValueOrDefault(double.NaN);
+        values[i] = obvData[i].Value.GetValueOrDefault(double.NaN);
 
       var signal = plot.Add.Signal(values);
       signal.Color = mainColor;
@@ -391,14 +391,14 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
       
       for (int i = 0; i < acData.Count; i++)
       {
-        var value = acData[i].value;
+        var value = acData[i].Value;
         // Null and NaN points are skipped, not drawn as zero. Position keeps index i, so later
         // bars still line up with their candles.
         if (!value.HasValue || double.IsNaN(value.Value)) continue;
 
         // A null or NaN previous value gives NaN, and any comparison with NaN is false, so a bar
         // after a gap counts as falling. The first bar (i == 0) always counts as rising.
-        var isRising = i == 0 || value.Value > acData[i - 1].value.GetValueOrDefault(double.NaN);
+        var isRising = i == 0 || value.Value > acData[i - 1].Value.GetValueOrDefault(double.NaN);
         // Sign picks the hue and momentum picks the opacity. Rising bars use alpha 0.8 and falling
         // ones 0.5. For example, -0.3 after -0.5 draws as a strong red bar.
         var barColor = value.Value >= 0 
@@ -501,10 +501,10 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
       
       for (int i = 0; i < aoData.Count; i++)
       {
-        var value = aoData[i].value;
+        var value = aoData[i].Value;
         if (!value.HasValue || double.IsNaN(value.Value)) continue;
 
-        var isRising = i == 0 || value.Value > aoData[i - 1].value.GetValueOrDefault(double.NaN);
+        var isRising = i == 0 || value.Value > aoData[i - 1].Value.GetValueOrDefault(double.NaN);
         // Unlike AC, colour here depends only on momentum, not on sign. A rising negative bar is
         // green.
         var barColor = isRising ? greenColor.WithAlpha(0.8) : redColor.WithAlpha(0.8);

@@ -11,6 +11,8 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
 {
     private object? _chartSyncManager; // Use object? to avoid circular dependency with Bramevo.Application
     private Func<Guid, object?>? _getOscillatorPane;
+    // Every indicator handed to Render, so RenderAll can draw them again on a rebuilt chart.
+    private readonly Dictionary<Guid, (IndicatorInstance Instance, IndicatorDefinition Definition)> _renderedIndicators = new();
     
     /// <summary>
     /// 渲染指标
@@ -25,6 +27,7 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
     /// </summary>
     public void Clear(Guid instanceId)
     {
+        _renderedIndicators.Remove(instanceId);
         Clear(instanceId, null);
     }
     
@@ -65,6 +68,19 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
         
         _renderedPlottables.Clear();
         _indicatorPoints.Clear();
+        _renderedIndicators.Clear();
+    }
+
+    /// <summary>
+    /// Draws every indicator rendered so far again on the given chart, e.g. after its price
+    /// plottables were rebuilt for another timeframe or chart type.
+    /// </summary>
+    public void RenderAll(object chartContext)
+    {
+        foreach (var (instance, definition) in _renderedIndicators.Values.ToList())
+        {
+            Render(instance, definition, chartContext, RenderReason.DataUpdate);
+        }
     }
     
     /// <summary>
@@ -78,6 +94,8 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
         {
             throw new ArgumentException("Chart context must be a ScottPlot.Plot instance");
         }
+
+        _renderedIndicators[instance.Id] = (instance, definition);
 
         // A hidden instance returns before Clear runs, so its existing plottables stay on the
         // plot. Visibility is toggled through UpdateVisibility instead.

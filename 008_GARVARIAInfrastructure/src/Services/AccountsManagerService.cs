@@ -321,14 +321,17 @@ namespace GARVARIA.Infrastructure.Services
             }
         }
 
-        private string GetServerUrl(string serverName)
+        /// <summary>
+        /// The company's URL from the licence list; otherwise the program's configured server
+        /// (Brand.ApiBaseUrl); the fixed address only when neither is set.
+        /// </summary>
+        public string GetServerUrl(string serverName)
         {
-            if (string.IsNullOrEmpty(serverName))
-            {
-                return "http://203.0.113.10:8080";
-            }
-
-            var url = CompaniesRepository.Instance.GetBaseUrlByCompanyName(serverName);
+            var url = string.IsNullOrEmpty(serverName)
+                ? null
+                : CompaniesRepository.Instance.GetBaseUrlByCompanyName(serverName);
+            if (string.IsNullOrEmpty(url))
+                url = Brand.ApiBaseUrl;
             if (string.IsNullOrEmpty(url))
             {
                 return "http://203.0.113.10:8080";

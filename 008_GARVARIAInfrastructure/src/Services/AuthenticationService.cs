@@ -76,12 +76,20 @@ public class AuthenticationService
     /// <summary>
     /// GMT Offset
     /// </summary>
-    public TimeSpan GmtOffset => _loginData?.GmtOffset ?? TimeSpan.Zero;
+    public TimeSpan GmtOffset => ParseOffset(_loginData?.GmtOffset);
 
     /// <summary>
     /// GMT Offset للسيرفر
     /// </summary>
-    public TimeSpan ServerGmtOffset => _loginData?.ServerGmtOffset ?? TimeSpan.Zero;
+    public TimeSpan ServerGmtOffset => ParseOffset(_loginData?.ServerGmtOffset);
+
+    /// <summary>
+    /// The login reply carries the offsets as text such as "03:00:00"; missing or unreadable is zero.
+    /// </summary>
+    private static TimeSpan ParseOffset(string? offset) =>
+        TimeSpan.TryParse(offset?.TrimStart('+'), System.Globalization.CultureInfo.InvariantCulture, out var value)
+            ? value
+            : TimeSpan.Zero;
 
     /// <summary>
     /// هل الأخبار مفعلة؟

@@ -10,6 +10,9 @@ using BriveTra.Trading.Symbols;
 
 namespace GARVARIA.Infrastructure.Services;
 
+// GARVARIA.Infrastructure.Journal (the journal logs) would otherwise hide the facade here.
+using Journal = GARVARIA.Application.Journal.Journal;
+
 /// <summary>
 /// Process-wide singleton owning the current BriveTraClient; every change to Client or _disposed
 /// that affects creation is done under Lock.
@@ -57,6 +60,11 @@ public class BriveTraClientService : IDisposable
     public bool IsInitialized => Client != null && !_disposed;
     public bool IsConnectedAndAuthenticated => Client?.IsAuthenticated ?? false;
     public string CurrentBaseUrl => _currentBaseUrl;
+
+    /// <summary>
+    /// The user name the current session signed in with; null before login.
+    /// </summary>
+    public string? CurrentSessionIdentity => Client?.Session?.Username;
 
     public void Dispose()
     {
@@ -215,6 +223,9 @@ public class BriveTraClientService : IDisposable
         {
             if (Client == null)
                 throw new InvalidOperationException("Client is null after initialization");
+
+            // The REST calls of RequestsApiService (candles, parameters) go to the client's server.
+            RequestsApiService.SetBaseUrl(_currentBaseUrl);
 
             var response = await Client.LoginAsync(username, password, cancellationToken);
 

@@ -100,6 +100,7 @@ public class ChartDataService {
         _indicatorCache = new IndicatorCacheService();
         var indicatorService = new IndicatorService((IndicatorPersistenceService?)null);
         _chartingService = new ChartingService(_candleCache, _indicatorCache, _apiService, indicatorService);
+        _chartingService.CandlesRefreshed += OnChartingServiceCandlesRefreshed;
     }
     
     #region Public Methods - Acceso Rápido al Cache
@@ -618,6 +619,72 @@ public class ChartDataService {
         
         // Si hay datos en cache, se puede cargar más
         return _chartDataCache.TryGetValue(cacheKey, out var currentCandles) && currentCandles.Count > 0;
+    }
+
+    /// <summary>
+    /// Carga las últimas velas de un símbolo por su nombre (el id sale del repositorio de símbolos
+    /// del SDK) y devuelve la copia en cache. Lista vacía si el símbolo no se conoce o no hay datos.
+    /// </summary>
+    public async Task<List<OHLCData>> GetChartDataAsync(string symbolName, int period, int candleCount = 500) {
+        var symbol = BriveTra.Trading.Symbols.SymbolRepository.Instance.GetByName(symbolName);
+        if (symbol == null)
+            return [];
+
+        var loaded = await LoadLastCandlesAsync(symbol.Id, symbolName, period, candleCount).ConfigureAwait(false);
+        return loaded ? GetChartData(symbolName, period) : [];
+    }
+
+    /// <summary>
+    /// Refresca las velas recientes (relleno del hueco desde la cache en disco hasta ahora) y
+    /// devuelve la lista en memoria del símbolo y período.
+    /// </summary>
+    public async Task<List<OHLCData>> RefreshRecentCandlesAsync(string symbolName, SymbolId symbolId, int period, int candleCount = 500) {
+        await LoadLastCandlesAsync(symbolId, symbolName, period, candleCount).ConfigureAwait(false);
+        return GetChartData(symbolName, period);
+    }
+
+    /// <summary>
+    /// Descarga en segundo plano el histórico completo de un timeframe alto a la cache en disco.
+    /// Lanza si no llega nada, para que el llamador pueda reintentar más tarde.
+    /// </summary>
+    public async Task DownloadExtendedTimeframeHistoryAsync(SymbolId symbolId, string symbolName, int period) {
+        var result = await _chartingService.LoadInitialChartAsync(symbolId, period).ConfigureAwait(false);
+        if (!result.Success)
+            throw new InvalidOperationException($"No history for {symbolName} ({period}): {result.Message}");
+    }
+
+    /// <summary>
+    /// Dibuja las velas en el gráfico (sustituye las velas anteriores). Con resetChart se muestran
+    /// las últimas 100 barras; sin él se conservan el zoom y el desplazamiento actuales.
+    /// tabId identifica el gráfico que llama; las velas solo van al AvaPlot recibido.
+    /// </summary>
+    public void LoadChartDataToPlot(ScottPlot.Avalonia.AvaPlot avaPlot, List<OHLCData> candles, int period, bool resetChart = true, string? tabId = null) {
+        if (avaPlot == null || candles == null || candles.Count == 0)
+            return;
+
+        var plot = avaPlot.Plot;
+        lock (plot.Sync) {
+            var limits = plot.Axes.GetLimits();
+            foreach (var old in plot.GetPlottables().OfType<ScottPlot.Plottables.CandlestickPlot>().ToList())
+                plot.Remove(old);
+
+            var span = TimeSpan.FromMinutes(TimeframeMinutes(period));
+            var ohlcs = candles.Select(c => new ScottPlot.OHLC(c.Open, c.High, c.Low, c.Close, c.Time, span)).ToList();
+            var candlePlot = plot.Add.Candlestick(ohlcs);
+            // X es el índice de la vela, como en el resto del gráfico.
+            candlePlot.Sequential = true;
+
+            if (resetChart) {
+                var visibleBars = Math.Min(100, candles.Count);
+                plot.Axes.SetLimitsX(candles.Count - visibleBars, candles.Count - 1);
+                plot.Axes.AutoScaleY();
+            }
+            else {
+                plot.Axes.SetLimits(limits);
+            }
+        }
+
+        avaPlot.Refresh();
     }
     #endregion
 }

@@ -5,6 +5,9 @@ using GARVARIA.Domain.Journal;
 
 namespace GARVARIA.Infrastructure.Services;
 
+// GARVARIA.Infrastructure.Journal (the journal logs) would otherwise hide the facade here.
+using Journal = GARVARIA.Application.Journal.Journal;
+
 /// <summary>
 /// Weights compute across GPU, CPU and RAM with one policy.
 /// GPU is the primary engine (chart rendering), CPU handles preprocessing, RAM holds caches.
@@ -129,8 +132,7 @@ public sealed class ComputeBudgetService
             Journal.Add(JournalSource.System,
                 $"Compute policy → GPU {(HasGpu ? GpuDescription : "absent")}, " +
                 $"CPU cores {LogicalCores} (parallel cap {CpuMaxDegreeOfParallelism}), RAM {ram}, " +
-                $"weights GPU={GpuWeight:P0} CPU={CpuWeight:P0} RAM={RamWeight:P0}.",
-                "info");
+                $"weights GPU={GpuWeight:P0} CPU={CpuWeight:P0} RAM={RamWeight:P0}.");
         }
         catch (Exception)
         {

@@ -8,6 +8,9 @@ using BriveTra.Infrastructure.SignalR;
 
 namespace GARVARIA.Infrastructure.Services;
 
+// GARVARIA.Infrastructure.Journal (the journal logs) would otherwise hide the facade here.
+using Journal = GARVARIA.Application.Journal.Journal;
+
 /// <summary>
 /// Centralized service for integrating connection monitoring into the application.
 /// Use this service to register connections and handle connection events.

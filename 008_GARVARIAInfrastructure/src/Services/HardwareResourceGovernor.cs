@@ -352,9 +352,9 @@ public sealed class HardwareResourceGovernor : IDisposable
         try
         {
             if (level == PressureLevel.Critical)
-                MemoryPressureMonitor.Instance.ForceSweep(includeGc: true);
+                MemoryPressureMonitor.Instance.ForceSweep(hard: true);
             else
-                MemoryPressureMonitor.Instance.ForceSweep(includeGc: false);
+                MemoryPressureMonitor.Instance.ForceSweep(hard: false);
         }
         catch (Exception) { }
     }
@@ -383,7 +383,7 @@ public sealed class HardwareResourceGovernor : IDisposable
         {
             // 1) RAM spikers first so caches/queues drop before responders
             //    rebuild their own state into the freed space.
-            try { MemoryPressureMonitor.Instance.ForceSweep(includeGc: true); }
+            try { MemoryPressureMonitor.Instance.ForceSweep(hard: true); }
             catch { }
 
             // 2) Tell every registered hot path to shed what it can before

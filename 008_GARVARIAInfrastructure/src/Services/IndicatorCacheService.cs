@@ -93,8 +93,8 @@ public class IndicatorCacheService
                 (indicator.Values.Count > 0 ? indicator.Values.Count : 
                  (indicator.Series.Values.FirstOrDefault()?.Count ?? 0)),
             LastCandleTime = lastCandleTime ?? 
-                (indicator.Values.Count > 0 ? indicator.Values.Last().time : 
-                 (indicator.Series.Values.FirstOrDefault()?.LastOrDefault().time ?? DateTime.MinValue)),
+                (indicator.Values.Count > 0 ? indicator.Values.Last().Time : 
+                 (indicator.Series.Values.FirstOrDefault()?.LastOrDefault().Time ?? DateTime.MinValue)),
             CachedResults = new Dictionary<string, List<(DateTime time, double? value)>>(),
             StateData = stateData ?? new Dictionary<string, object>(),
             LastUpdate = DateTime.UtcNow
@@ -272,7 +272,7 @@ public class IndicatorCacheService
                     if (firstSeries != null && firstSeries.Count > 0)
                     {
                         state.CandleCount = firstSeries.Count;
-                        state.LastCandleTime = firstSeries.Last().time;
+                        state.LastCandleTime = firstSeries.Last().Time;
                     }
                 }
 
@@ -349,6 +349,36 @@ public class IndicatorCacheService
             resultDict[kvp.Key] = kvp.Value;
         }
         return resultDict;
+    }
+
+    /// <summary>
+    /// Cached values of an indicator as one row per candle, one column per output series (the
+    /// named series in key order, else the main values). Empty when nothing is cached.
+    /// </summary>
+    public async Task<List<decimal?[]>> LoadIndicatorValuesAsync(SymbolId symbolId, int timeframe, IndicatorInstance indicator)
+    {
+        var state = await LoadIndicatorStateAsync(symbolId, timeframe, indicator);
+        if (state == null || state.CachedResults.Count == 0)
+            return new List<decimal?[]>();
+
+        var columns = state.CachedResults.Where(kv => kv.Key != "__Values").OrderBy(kv => kv.Key).Select(kv => kv.Value).ToList();
+        if (columns.Count == 0)
+            columns.Add(state.CachedResults["__Values"]);
+
+        var rowCount = columns.Max(c => c.Count);
+        var rows = new List<decimal?[]>(rowCount);
+        for (int i = 0; i < rowCount; i++)
+        {
+            var row = new decimal?[columns.Count];
+            for (int j = 0; j < columns.Count; j++)
+            {
+                var value = i < columns[j].Count ? columns[j][i].Value : null;
+                // NaN and infinities have no decimal form and count as gaps.
+                row[j] = value.HasValue && double.IsFinite(value.Value) ? (decimal)value.Value : null;
+            }
+            rows.Add(row);
+        }
+        return rows;
     }
 
     /// <summary>

@@ -77,10 +77,18 @@ public class RequestsApiService
     public static void SetBaseUrl(string baseUrl)
     {
         var normalized = baseUrl.TrimEnd('/');
-        _rootBaseUrl = normalized;
         // The trailing slash on "api/" is required so relative paths such as "Candles/Last"
         // resolve beneath it instead of replacing the last segment.
-        _httpClient.BaseAddress = new Uri(normalized + "/api/");
+        var apiBase = new Uri(normalized + "/api/");
+        lock (_lock)
+        {
+            // HttpClient refuses a new BaseAddress once it has sent a request, so the same address
+            // is kept as is and another one gets a fresh client (see Reset).
+            if (_httpClient.BaseAddress == apiBase) return;
+            if (_httpClient.BaseAddress != null) Reset();
+            _rootBaseUrl = normalized;
+            _httpClient.BaseAddress = apiBase;
+        }
     }
 
     /// <summary>
@@ -258,7 +266,7 @@ public class RequestsApiService
         6 => EnTimeframe.H4,
         7 => EnTimeframe.D1,
         8 => EnTimeframe.W1,
-        9 => EnTimeframe.MN1,
+        9 => EnTimeframe.MN,
         10 => EnTimeframe.M2,
         11 => EnTimeframe.M3,
         12 => EnTimeframe.M4,
@@ -300,7 +308,7 @@ public class RequestsApiService
         EnTimeframe.H20 => 1200,
         EnTimeframe.D1 => 1440,
         EnTimeframe.W1 => 10080,
-        EnTimeframe.MN1 => 43200,
+        EnTimeframe.MN => 43200,
         _ => 1
     };
 

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using GARVARIA.Application.Utilities;
 using GARVARIA.Domain.Branding;
 
 namespace GARVARIA.Infrastructure.Services;

@@ -117,7 +117,7 @@ public class ThemeService : IThemeService
     public void SetTheme(bool isDark) => SetMode(isDark ? ThemeMode.Dark : ThemeMode.Light);
 
     /// <summary>
-    /// Applies an explicit <see cref="ThemeMode"/>. <see cref="ThemeMode.System"/>
+    /// Applies an explicit <see cref="ThemeMode"/>. <see cref="ThemeMode.Auto"/>
     /// resolves the OS appearance now and subscribes to OS changes; forced
     /// Dark/Light unsubscribes and ignores the OS.
     /// </summary>
@@ -125,7 +125,7 @@ public class ThemeService : IThemeService
     {
         _currentMode = mode;
 
-        if (mode == ThemeMode.System)
+        if (mode == ThemeMode.Auto)
         {
             // Resolve now AND track OS changes while still in System mode.
             bool osIsDark = DetectOsIsDarkMode();
@@ -227,7 +227,7 @@ public class ThemeService : IThemeService
     /// </summary>
     private void OnPlatformColorValuesChanged(object? sender, Avalonia.Platform.PlatformColorValues e)
     {
-        if (_currentMode != ThemeMode.System)
+        if (_currentMode != ThemeMode.Auto)
             return;
         // Read on the platform thread and captured for the posted callback.
         var osIsDark = e.ThemeVariant == Avalonia.Platform.PlatformThemeVariant.Dark;
@@ -236,7 +236,7 @@ public class ThemeService : IThemeService
         {
             // Checked again on the UI thread because SetMode may switch to a forced mode between
             // the post and this callback.
-            if (_currentMode != ThemeMode.System)
+            if (_currentMode != ThemeMode.Auto)
                 return;
             // Goes through the property, so ThemeChanged fires only if the OS change flips the
             // resolved value, and it fires before ApplyTheme.
@@ -356,7 +356,7 @@ public class ThemeService : IThemeService
 
         // Resolve the saved mode: System tracks the OS (subscribing), forced
         // Dark/Light uses the stored flag without subscribing.
-        if (_currentMode == ThemeMode.System)
+        if (_currentMode == ThemeMode.Auto)
         {
             _isDarkMode = DetectOsIsDarkMode();
             SubscribeToOsThemeChanges();

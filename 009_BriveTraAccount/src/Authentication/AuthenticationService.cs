@@ -9,6 +9,8 @@ using BriveTra.Infrastructure.Logging;
 
 namespace BriveTra.Account.Authentication;
 
+using Client = BriveTra.Core.Models.Account.Profile.Client;
+
 /// <summary>
 /// High-level authentication service coordinating login, logout, and token refresh.
 /// </summary>

@@ -7,6 +7,8 @@ using BriveTra.Infrastructure.Session;
 
 namespace BriveTra.Account.Profile;
 
+using Client = BriveTra.Core.Models.Account.Profile.Client;
+
 /// <summary>
 /// Hedging-compliant profile manager
 /// Manages account data WITHOUT instrument selection state

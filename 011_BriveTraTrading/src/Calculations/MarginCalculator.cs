@@ -45,14 +45,14 @@ namespace BriveTra.Trading.Calculations
                 throw new ArgumentOutOfRangeException(nameof(conversionRate), "Conversion rate must be positive.");
             }
 
-            // Amount mode gives initialMargin per lot; otherwise it is a percent of notional. For
+            // Value mode gives initialMargin per lot; otherwise it is a percent of notional. For
             // example 1% × 1.10 × 100000 × 2 lots = 2200.
-            double margin = type == EnInitialMarginType.Amount
+            double margin = type == EnInitialMarginType.Value
                 ? initialMargin * amount
                 : (initialMargin / 100.0) * priceOpen * contractSize * amount;
 
             // Convert based on calculation type.
-            margin = symbolCalculationType == EnReferenceSymbolCalculationType.Multiply
+            margin = symbolCalculationType == EnReferenceSymbolCalculationType.Multiplication
                 ? margin * conversionRate
                 : margin / conversionRate;
 

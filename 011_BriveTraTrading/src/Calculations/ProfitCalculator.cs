@@ -31,17 +31,17 @@ namespace BriveTra.Trading.Calculations
             // Conversion rate depends on how the reference instrument maps into the account currency.
             double conversionRate = referenceSymbolCalculationType switch
             {
-                EnReferenceSymbolCalculationType.Divide => 1.0 / referencePrice,
-                EnReferenceSymbolCalculationType.Multiply => referencePrice,
+                EnReferenceSymbolCalculationType.Division => 1.0 / referencePrice,
+                EnReferenceSymbolCalculationType.Multiplication => referencePrice,
                 _ => throw new ArgumentOutOfRangeException(nameof(referenceSymbolCalculationType), "Invalid reference symbol calculation type.")
             };
 
             // Price movement depends on whether the position is long or short and how the price is quoted.
             double difference = calculationType switch
             {
-                EnCalculationType.Forex => side == EnSideType.Buy ? closePrice - openPrice : openPrice - closePrice,
+                EnCalculationType.Direct => side == EnSideType.Buy ? closePrice - openPrice : openPrice - closePrice,
 
-                EnCalculationType.CFD => side == EnSideType.Buy
+                EnCalculationType.Indirect => side == EnSideType.Buy
                     ? (1.0 / closePrice) - (1.0 / openPrice)
                     : (1.0 / openPrice) - (1.0 / closePrice),
 
@@ -67,9 +67,9 @@ namespace BriveTra.Trading.Calculations
             return commissionType switch
             {
                 EnCommissionType.NoCommission => 0,
-                EnCommissionType.PerLotByPercentage => amount * contractSize * closePrice * commissionValue * 0.01 * ReferenceSymbolCalculation(referenceSymbolCalculationType, referencePrice),
+                EnCommissionType.PercentOfTurnover => amount * contractSize * closePrice * commissionValue * 0.01 * ReferenceSymbolCalculation(referenceSymbolCalculationType, referencePrice),
                 EnCommissionType.PerLot => amount * commissionValue,
-                EnCommissionType.PerDeal => commissionValue,
+                EnCommissionType.PerTrade => commissionValue,
                 _ => 0
             };
         }
@@ -80,12 +80,12 @@ namespace BriveTra.Trading.Calculations
             // Point size is derived from the symbol's own digits (spread × 10^-digits); see DecimalScale.
             double point = spread * DecimalScale.GetPowerOfTen(-digits);
 
-            // Unknown spread types fall back to bid plus the spread, as BidSpread does.
+            // Unknown spread types fall back to bid plus the spread, as Fixed does.
             double quote = spreadType switch
             {
-                EnSpreadType.BidSpread => bidPrice + point,
-                EnSpreadType.AskSpread => askPrice + point,
-                EnSpreadType.BidSpreadAskSpread => askPrice - point,
+                EnSpreadType.Fixed => bidPrice + point,
+                EnSpreadType.SourcePlus => askPrice + point,
+                EnSpreadType.SourceMinus => askPrice - point,
                 _ => bidPrice + point
             };
 
@@ -126,7 +126,7 @@ namespace BriveTra.Trading.Calculations
         /// </summary>
         private static double ReferenceSymbolCalculation(EnReferenceSymbolCalculationType referenceSymbolCalculationType, double price)
         {
-            if (referenceSymbolCalculationType == EnReferenceSymbolCalculationType.Multiply)
+            if (referenceSymbolCalculationType == EnReferenceSymbolCalculationType.Multiplication)
             {
                 return price;
             }

@@ -6,6 +6,7 @@ using BriveTra.Core.Interfaces.Connections;
 using BriveTra.Core.Interfaces.Repositories;
 using BriveTra.Core.Interfaces.Services.Trading;
 using BriveTra.Core.Models.Common.Responses;
+using BriveTra.Core.Models.Trading.Orders;
 using BriveTra.Core.Models.Trading.Positions;
 using BriveTra.Core.Models.ValueObject;
 using BriveTra.Infrastructure.Logging;
@@ -167,13 +168,20 @@ public sealed class PositionService : IPositionService
             }
 
             _logger.Debug($"Closing position: {positionId}.");
-            var result = await _apiClient.PostAsync<object, bool>(
+            // The same call and body as MarketOrderService.CloseOrderAsync: the whole cached
+            // amount of the position is closed, and the server answers with the closed order.
+            var result = await _apiClient.PostAsync<object, CloseMarketOrder>(
                 "/api/MarketOrders/Close",
-                new { PositionId = positionId },
+                new CloseMarketOrderRequest
+                {
+                    AccountId = cachedPosition?.AccountId ?? default,
+                    Amount = cachedPosition?.Amount ?? 0,
+                    PositionId = positionId
+                },
                 cancellationToken);
-            // The cached entry is removed only after the server confirms with true; a false or
-            // failed call leaves it cached.
-            if (result)
+            // The cached entry is removed only after the server returns the closed order; an
+            // empty answer or a failed call leaves it cached.
+            if (result != null)
             {
                 _repository.Remove(positionId);
                 _logger.Debug($"Closed position: {positionId}.");
@@ -298,14 +306,25 @@ public sealed class PositionService : IPositionService
             }
 
             _logger.Debug($"Updating SL/TP for position: {positionId}.");
-            var position = await _apiClient.PostAsync<object, Position>(
+            // The server answers /api/SLTPOrders/New with the SL/TP order (as SLTPOrderService
+            // reads it); its levels are copied onto the cached position.
+            var order = await _apiClient.PostAsync<object, SLTPOrder>(
                 "/api/SLTPOrders/New",
-                new { PositionId = positionId, StopLoss = stopLoss, TakeProfit = takeProfit },
+                new NewSLTPOrderRequest
+                {
+                    AccountId = cachedPosition?.AccountId ?? default,
+                    PositionId = positionId,
+                    Amount = cachedPosition?.Amount ?? 0,
+                    StopLoss = stopLoss,
+                    TakeProfit = takeProfit
+                },
                 cancellationToken);
+            var position = order == null ? null : cachedPosition ?? _repository.Get(positionId);
             if (position != null)
             {
-                // The server's returned position replaces the cached one, so its SL/TP values
-                // become the source of truth.
+                // The server's SL/TP values become the source of truth.
+                position.StopLoss = order!.StopLoss;
+                position.TakeProfit = order.TakeProfit;
                 _repository.AddOrUpdate(position);
                 _logger.Debug($"Updated SL/TP for position: {positionId}.");
                 return new ApiResponse<Position>

@@ -58,18 +58,18 @@ public sealed class PositionUpdateHandler
 
         switch (eventType)
         {
-            case EnWebSocketEventType.Open:
+            case EnWebSocketEventType.NewPosition:
                 // Position opened - add to repository
                 HandleNewPosition(position);
                 break;
 
-            case EnWebSocketEventType.Update:
+            case EnWebSocketEventType.UpdatePosition:
                 // Position updated - update in repository
                 HandleUpdatePosition(position);
                 break;
 
-            case EnWebSocketEventType.Close:
-            case EnWebSocketEventType.Delete:
+            case EnWebSocketEventType.ClosePosition:
+            case EnWebSocketEventType.DeletePosition:
                 // Position closed - remove from repository
                 HandleClosePosition(position.Id);
                 break;

@@ -352,7 +352,7 @@ namespace BriveTra.Trading.Symbols
             // 1) Volume sanity (finite, positive).
             if (!IsFinitePositive(volume))
             {
-                return SymbolTradabilityResult.Deny(EnTradabilityReason.InvalidVolume);
+                return SymbolTradabilityResult.Deny(EnTradabilityReason.VolumeInvalid);
             }
 
             double min = symbol.MinVolume;
@@ -364,13 +364,13 @@ namespace BriveTra.Trading.Symbols
             // 2) Min volume: instrument's floor.
             if (min > 0d && volume + VolumeEpsilon < min)
             {
-                return SymbolTradabilityResult.Deny(EnTradabilityReason.VolumeTooSmall);
+                return SymbolTradabilityResult.Deny(EnTradabilityReason.VolumeBelowMinimum);
             }
 
             // 3) Max volume: instrument's ceiling (0 == unlimited).
             if (max > 0d && volume - VolumeEpsilon > max)
             {
-                return SymbolTradabilityResult.Deny(EnTradabilityReason.VolumeTooLarge);
+                return SymbolTradabilityResult.Deny(EnTradabilityReason.VolumeAboveMaximum);
             }
 
             // 4) Volume step: must land on a step multiple relative to min.
@@ -383,7 +383,7 @@ namespace BriveTra.Trading.Symbols
                 // already denied above.
                 if (delta < -VolumeEpsilon)
                 {
-                    return SymbolTradabilityResult.Deny(EnTradabilityReason.VolumeTooSmall);
+                    return SymbolTradabilityResult.Deny(EnTradabilityReason.VolumeBelowMinimum);
                 }
 
                 // A modulus near zero or near step both count as on the grid: volume 0.3, min 0,
@@ -391,32 +391,32 @@ namespace BriveTra.Trading.Symbols
                 double modulus = Math.Abs(delta) % step;
                 if (modulus > VolumeEpsilon && step - modulus > VolumeEpsilon)
                 {
-                    return SymbolTradabilityResult.Deny(EnTradabilityReason.VolumeNotOnStep);
+                    return SymbolTradabilityResult.Deny(EnTradabilityReason.VolumeNotMultipleOfStep);
                 }
             }
 
             // 5) Trading-hours window.
             if (!IsInsideTradingWindow(symbol.TradingTimes, utcNow ?? DateTime.UtcNow))
             {
-                return SymbolTradabilityResult.Deny(EnTradabilityReason.OutsideTradingWindow);
+                return SymbolTradabilityResult.Deny(EnTradabilityReason.MarketClosed);
             }
 
             // 6) Trade status (enabled/disabled).
-            if (symbol.TradeStatus != EnTradeStatus.Enabled)
+            if (symbol.TradeStatus != EnTradeStatus.Open)
             {
-                return SymbolTradabilityResult.Deny(EnTradabilityReason.StatusDisabled);
+                return SymbolTradabilityResult.Deny(EnTradabilityReason.TradeStatusClosed);
             }
 
             // 7) Trade mode vs. side.
             if (!IsSideAllowed(symbol.TradeMode, side))
             {
-                return SymbolTradabilityResult.Deny(EnTradabilityReason.SideNotAllowedByMode);
+                return SymbolTradabilityResult.Deny(EnTradabilityReason.SideNotAllowedByTradeMode);
             }
 
-            // 8) Trade type sanity: disabled symbols cannot be traded at all.
-            if (symbol.TradeType == EnTradeType.Disabled)
+            // 8) Trade type: a close-only symbol cannot be opened.
+            if (symbol.TradeType == EnTradeType.JustClose)
             {
-                return SymbolTradabilityResult.Deny(EnTradabilityReason.TradeTypeNotTradable);
+                return SymbolTradabilityResult.Deny(EnTradabilityReason.TradeTypeJustClose);
             }
 
             return SymbolTradabilityResult.Allow();
@@ -429,9 +429,9 @@ namespace BriveTra.Trading.Symbols
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
         private static bool IsSideAllowed(EnTradeMode mode, EnSideType side) => mode switch
         {
-            EnTradeMode.OnlyLong => side == EnSideType.Buy,
-            EnTradeMode.Close => side == EnSideType.Buy,
-            EnTradeMode.Full => true,
+            EnTradeMode.BuyOnlyMode => side == EnSideType.Buy,
+            EnTradeMode.BuyFixing => side == EnSideType.Buy,
+            EnTradeMode.BuySellMode => true,
             _ => false,
         };
 

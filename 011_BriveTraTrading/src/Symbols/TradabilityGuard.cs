@@ -91,23 +91,23 @@ public static class TradabilityGuard
     {
         switch (reason)
         {
-            case EnTradabilityReason.SymbolUnavailable:
+            case EnTradabilityReason.SymbolNotFound:
                 return ($"{operation} rejected: symbol is not available.", "SYMBOL_NOT_FOUND");
-            case EnTradabilityReason.VolumeNonPositive:
+            case EnTradabilityReason.VolumeInvalid:
                 return ($"{operation} rejected: volume must be a positive number.", "VOLUME_INVALID");
             case EnTradabilityReason.VolumeBelowMinimum:
                 return ($"{operation} rejected: volume is below the symbol's minimum.", "VOLUME_BELOW_MIN");
             case EnTradabilityReason.VolumeAboveMaximum:
                 return ($"{operation} rejected: volume exceeds the symbol's maximum.", "VOLUME_ABOVE_MAX");
-            case EnTradabilityReason.VolumeNotOnStep:
+            case EnTradabilityReason.VolumeNotMultipleOfStep:
                 return ($"{operation} rejected: volume must be a multiple of the symbol's step.", "VOLUME_STEP");
             case EnTradabilityReason.MarketClosed:
                 return ($"{operation} rejected: market is closed for this symbol.", "MARKET_CLOSED");
             case EnTradabilityReason.TradeStatusClosed:
                 return ($"{operation} rejected: trading is currently disabled for this symbol.", "TRADE_STATUS_CLOSED");
-            case EnTradabilityReason.SideNotAllowed:
+            case EnTradabilityReason.SideNotAllowedByTradeMode:
                 return ($"{operation} rejected: this side is not allowed by the symbol's trade mode.", "SIDE_NOT_ALLOWED");
-            case EnTradabilityReason.JustClose:
+            case EnTradabilityReason.TradeTypeJustClose:
                 return ($"{operation} rejected: only closing is allowed for this symbol.", "JUST_CLOSE");
             case EnTradabilityReason.EquityNonPositive:
                 return ($"{operation} rejected: account equity is zero or negative.", "EQUITY_NON_POSITIVE");

@@ -179,8 +179,8 @@ namespace BriveTra.Utilities.Helpers
             // Unknown calculation types fall back to division. 1000 at rate 1.25 gives 1250 when
             // multiplicative and 800 when divisive.
             return calculationType switch {
-                EnReferenceSymbolCalculationType.Multiplicative => amount * exchangeRate,
-                EnReferenceSymbolCalculationType.Divisive => amount / exchangeRate,
+                EnReferenceSymbolCalculationType.Multiplication => amount * exchangeRate,
+                EnReferenceSymbolCalculationType.Division => amount / exchangeRate,
                 _ => amount / exchangeRate
             };
         }
@@ -196,7 +196,7 @@ namespace BriveTra.Utilities.Helpers
             // Non-multiplicative types get the reciprocal: price 1.25 gives 0.8. A zero price
             // gives 0 rather than infinity.
             return calculationType switch {
-                EnReferenceSymbolCalculationType.Multiplicative => price,
+                EnReferenceSymbolCalculationType.Multiplication => price,
                 _ => price != 0 ? 1 / price : 0
             };
         }

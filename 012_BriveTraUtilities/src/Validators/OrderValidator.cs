@@ -235,13 +235,13 @@ namespace BriveTra.Utilities.Validators {
         {
             // Each case constrains only the side it names. Any other side passes, and so does any
             // type not listed, such as Market or StopLimit. Comparisons are strict, so a price
-            // equal to the current price fails. Example: a Buy-side PendingBuyStop at 1.1050 with
+            // equal to the current price fails. Example: a Buy-side BuyStop at 1.1050 with
             // current 1.1000 passes; at 1.0990 it fails.
             var isValid = orderType switch {
-                EnOrderType.PendingBuyStop => side == EnSideType.Buy ? price > currentPrice : true,
-                EnOrderType.PendingSellStop => side == EnSideType.Sell ? price < currentPrice : true,
-                EnOrderType.PendingBuyLimit => side == EnSideType.Buy ? price < currentPrice : true,
-                EnOrderType.PendingSellLimit => side == EnSideType.Sell ? price > currentPrice : true,
+                EnOrderType.BuyStop => side == EnSideType.Buy ? price > currentPrice : true,
+                EnOrderType.SellStop => side == EnSideType.Sell ? price < currentPrice : true,
+                EnOrderType.BuyLimit => side == EnSideType.Buy ? price < currentPrice : true,
+                EnOrderType.SellLimit => side == EnSideType.Sell ? price > currentPrice : true,
                 EnOrderType.Limit => side == EnSideType.Buy ? price < currentPrice : true,
                 EnOrderType.Stop => side == EnSideType.Buy ? price > currentPrice : true,
                 _ => true
@@ -389,13 +389,13 @@ namespace BriveTra.Utilities.Validators {
         public static bool IsPendingOrder(EnOrderType orderType) {
             // Market is excluded. StopLimit counts as pending here but is neither a limit nor a
             // stop type in the two checks below.
-            return orderType == EnOrderType.PendingSellStop ||
-                   orderType == EnOrderType.PendingSellLimit ||
+            return orderType == EnOrderType.SellStop ||
+                   orderType == EnOrderType.SellLimit ||
                    orderType == EnOrderType.Limit ||
                    orderType == EnOrderType.Stop ||
                    orderType == EnOrderType.StopLimit ||
-                   orderType == EnOrderType.PendingBuyLimit ||
-                   orderType == EnOrderType.PendingBuyStop;
+                   orderType == EnOrderType.BuyLimit ||
+                   orderType == EnOrderType.BuyStop;
         }
 
         /// <summary>
@@ -404,8 +404,8 @@ namespace BriveTra.Utilities.Validators {
         /// <param name="orderType">Order type to evaluate.</param>
         /// <returns><see langword="true"/> when order type is a limit type.</returns>
         public static bool IsLimitOrder(EnOrderType orderType) {
-            return orderType == EnOrderType.PendingBuyLimit ||
-                   orderType == EnOrderType.PendingSellLimit ||
+            return orderType == EnOrderType.BuyLimit ||
+                   orderType == EnOrderType.SellLimit ||
                    orderType == EnOrderType.Limit;
         }
 
@@ -415,8 +415,8 @@ namespace BriveTra.Utilities.Validators {
         /// <param name="orderType">Order type to evaluate.</param>
         /// <returns><see langword="true"/> when order type is a stop type.</returns>
         public static bool IsStopOrder(EnOrderType orderType) {
-            return orderType == EnOrderType.PendingBuyStop ||
-                   orderType == EnOrderType.PendingSellStop ||
+            return orderType == EnOrderType.BuyStop ||
+                   orderType == EnOrderType.SellStop ||
                    orderType == EnOrderType.Stop;
         }
     }

@@ -11,6 +11,11 @@ namespace BriveTra.Core.Models.ValueObject
         public TValue Value { get; }
         public StrongId(TValue value) => Value = value;
 
+        /// <summary>
+        /// An id is valid when it is not zero (zero is what an unset id holds).
+        /// </summary>
+        public bool IsValid => Value != TValue.Zero;
+
         public override string ToString() => Value.ToString();
     }
 }

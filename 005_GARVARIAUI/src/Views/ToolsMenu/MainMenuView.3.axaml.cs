@@ -116,6 +116,7 @@ public partial class MainMenuView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         nameScope.Register("MainMenu", mainMenu);
+        MainMenu = mainMenu;
 
         var leftPanel = new StackPanel
         {

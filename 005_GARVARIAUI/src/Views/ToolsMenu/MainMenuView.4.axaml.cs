@@ -107,18 +107,18 @@ namespace GARVARIA.UI.Views.ToolsMenu
                 Disabled("Statement")
             );
 
-            var langEn = ItemWithCheck("English", ChangeLanguage_Click, "en", t.CurrentLanguage == "en");
-            var langFr = ItemWithCheck("French", ChangeLanguage_Click, "fr", t.CurrentLanguage == "fr");
-            var langEs = ItemWithCheck("Spanish", ChangeLanguage_Click, "es", t.CurrentLanguage == "es");
-            var langAr = ItemWithCheck("Arabic", ChangeLanguage_Click, "ar", t.CurrentLanguage == "ar");
-            var langZh = ItemWithCheck("Chinese", ChangeLanguage_Click, "zh", t.CurrentLanguage == "zh");
-            var langPt = ItemWithCheck("Portuguese", ChangeLanguage_Click, "pt", t.CurrentLanguage == "pt");
-            var langRu = ItemWithCheck("Russian", ChangeLanguage_Click, "ru", t.CurrentLanguage == "ru");
-            var langHe = ItemWithCheck("Hebrew", ChangeLanguage_Click, "he", t.CurrentLanguage == "he");
-            var langHi = ItemWithCheck("Hindi", ChangeLanguage_Click, "hi", t.CurrentLanguage == "hi");
-            var langJa = ItemWithCheck("Japanese", ChangeLanguage_Click, "ja", t.CurrentLanguage == "ja");
-            var langUr = ItemWithCheck("Urdu", ChangeLanguage_Click, "ur", t.CurrentLanguage == "ur");
-            var langFa = ItemWithCheck("Persian", ChangeLanguage_Click, "fa", t.CurrentLanguage == "fa");
+            var langEn = ItemWithCheck("English", OnLanguageMenuItemClick, "en", t.CurrentLanguage == "en");
+            var langFr = ItemWithCheck("French", OnLanguageMenuItemClick, "fr", t.CurrentLanguage == "fr");
+            var langEs = ItemWithCheck("Spanish", OnLanguageMenuItemClick, "es", t.CurrentLanguage == "es");
+            var langAr = ItemWithCheck("Arabic", OnLanguageMenuItemClick, "ar", t.CurrentLanguage == "ar");
+            var langZh = ItemWithCheck("Chinese", OnLanguageMenuItemClick, "zh", t.CurrentLanguage == "zh");
+            var langPt = ItemWithCheck("Portuguese", OnLanguageMenuItemClick, "pt", t.CurrentLanguage == "pt");
+            var langRu = ItemWithCheck("Russian", OnLanguageMenuItemClick, "ru", t.CurrentLanguage == "ru");
+            var langHe = ItemWithCheck("Hebrew", OnLanguageMenuItemClick, "he", t.CurrentLanguage == "he");
+            var langHi = ItemWithCheck("Hindi", OnLanguageMenuItemClick, "hi", t.CurrentLanguage == "hi");
+            var langJa = ItemWithCheck("Japanese", OnLanguageMenuItemClick, "ja", t.CurrentLanguage == "ja");
+            var langUr = ItemWithCheck("Urdu", OnLanguageMenuItemClick, "ur", t.CurrentLanguage == "ur");
+            var langFa = ItemWithCheck("Persian", OnLanguageMenuItemClick, "fa", t.CurrentLanguage == "fa");
 
             // The current language is matched to its menu item here so a later change can uncheck
             // this one. A language code not in the list falls back to English, matching nothing

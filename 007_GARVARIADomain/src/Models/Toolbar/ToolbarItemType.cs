@@ -9,5 +9,6 @@ public enum ToolbarItemType
     Dropdown,
     Toggle,
     Separator,
-    Group
+    Group,
+    TimeframeButton
 }

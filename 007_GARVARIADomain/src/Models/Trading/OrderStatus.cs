@@ -28,5 +28,7 @@ public enum OrderStatus
     /// <summary>
     /// Zamietnutá
     /// </summary>
-    Rejected
+    Rejected,
+
+    Pending = New
 }

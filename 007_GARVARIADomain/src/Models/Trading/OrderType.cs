@@ -23,5 +23,8 @@ public enum OrderType
     /// <summary>
     /// Stop-Limit order - kombinácia stop a limit
     /// </summary>
-    StopLimit
+    StopLimit,
+
+    BuyLimit = Limit,
+    BuyStop = Stop
 }

@@ -1,5 +1,4 @@
 using System;
-using GARVARIA.Domain.Abstractions.Trading;
 
 namespace GARVARIA.Domain.Models.Trading;
 

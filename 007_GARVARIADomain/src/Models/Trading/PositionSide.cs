@@ -13,5 +13,8 @@ public enum PositionSide
     /// <summary>
     /// SHORT pozícia - predám a znížim cenu
     /// </summary>
-    Short
+    Short,
+
+    Buy = Long,
+    Sell = Short
 }

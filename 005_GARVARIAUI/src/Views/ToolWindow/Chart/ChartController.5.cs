@@ -20,7 +20,6 @@ using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Helpers;
 using GARVARIA.UI.StockModels;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models;
-using GARVARIA.UI.App;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.ViewModels.Chart;
 

@@ -1,0 +1,267 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Dock.Model.Avalonia.Controls;
+using Dock.Model.Core;
+using GARVARIA.Application.Services;
+using GARVARIA.Domain.Branding;
+using GARVARIA.UI.Controls;
+using GARVARIA.UI.Services;
+using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.Views.ToolWindow;
+using GARVARIA.UI.Views.ToolWindow.Chart;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace GARVARIA.UI.Views;
+
+/// <summary>
+/// The parts of the main view that the generated XAML code used to supply: the parameterless
+/// constructor, the tool-content factories of the dock layout, and the default-layout capture
+/// behind Reset Toolbar and Reset Interface.
+/// </summary>
+public partial class MainView
+{
+    /// <summary>
+    /// The chart area is never hidden, so its saved state always reads visible.
+    /// </summary>
+    private static readonly HashSet<string> AlwaysPinnedPanelIds = new() { "TradeWindow" };
+
+    private static string ConfigDirectory => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Brand.AppDataFolder, "Config");
+
+    private static string InitialLayoutPath => Path.Combine(ConfigDirectory, "initial-dock-layout.json");
+
+    private bool _symbolEventsSubscribed;
+
+    public MainView()
+    {
+        PopulateLayout(App.Services!, this);
+
+        // The default layout is captured before MainView_Loaded runs, so nothing that handler
+        // starts (restore of the saved panel state) can change it first.
+        Loaded += OnLoadedInitializeDockState;
+        Loaded += MainView_Loaded;
+
+        if (SHOW_WORKSPACE_LOADING_OVERLAY && Content is Grid rootGrid)
+        {
+            var overlay = new WorkspaceRestoreProgressOverlay();
+            Grid.SetRowSpan(overlay, rootGrid.RowDefinitions.Count);
+            rootGrid.Children.Add(overlay);
+        }
+
+        if (this.FindControl<AiChatPanel>("AiChatPanel") is { } aiPanel)
+            WireAiPanelColumnSizing(aiPanel);
+    }
+
+    private void OnLoadedInitializeDockState(object? sender, RoutedEventArgs e)
+    {
+        if (_dockState != null)
+            return;
+        InitializeDockState();
+    }
+
+    /// <summary>
+    /// The chart controller of the first chart window in the chart area, or null when none is open.
+    /// </summary>
+    public ChartController? GetChartController()
+    {
+        return this.GetVisualDescendants().OfType<ChartView>().FirstOrDefault()?.GetChartController();
+    }
+
+    /// <summary>
+    /// Hands the chart area's MDI host to the chart window service. The host exists only once the
+    /// dock has applied its templates, so the search is retried with a growing delay.
+    /// </summary>
+    private void InitializeMdiChartService(int retryCount)
+    {
+        var host = this.GetVisualDescendants().OfType<MdiHost>().FirstOrDefault();
+        if (host != null)
+        {
+            MdiChartService.Instance.Initialize(host);
+            return;
+        }
+
+        if (retryCount >= 10)
+            return;
+
+        Dispatcher.UIThread.Post(async () =>
+        {
+            await Task.Delay((retryCount + 1) * 100);
+            InitializeMdiChartService(retryCount + 1);
+        }, DispatcherPriority.Background);
+    }
+
+    /// <summary>
+    /// A double-click on a Market Watch symbol opens its chart in the chart area.
+    /// </summary>
+    private void SubscribeToSymbolEvents()
+    {
+        if (_symbolEventsSubscribed || DataContext is not MainViewModel vm)
+            return;
+
+        _symbolEventsSubscribed = true;
+        vm.SymbolsViewModel.OnSymbolDoubleClicked += (symbolName, symbolId) =>
+            Dispatcher.UIThread.Post(async () =>
+            {
+                try
+                {
+                    await MdiChartService.Instance.OpenChartAsync(symbolName, symbolId);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"[MainView] Opening chart for {symbolName} failed: {ex.Message}");
+                }
+            });
+    }
+
+    /// <summary>
+    /// Records where every dockable with an id sits in the layout as first built: its owner, its
+    /// index, the splitter just before it and its proportion. ResetDockLayout puts them back.
+    /// </summary>
+    private void CaptureDefaultDockLayout(IDockable layout)
+    {
+        if (_defaultDockLayoutCaptured)
+            return;
+
+        CaptureDockable(layout);
+        _defaultDockLayoutCaptured = true;
+    }
+
+    private void CaptureDockable(IDockable dockable)
+    {
+        if (!string.IsNullOrEmpty(dockable.Id) && dockable.Owner is IDock owner && owner.VisibleDockables != null)
+        {
+            var index = owner.VisibleDockables.IndexOf(dockable);
+            _defaultDockableCache[dockable.Id] = dockable;
+            _defaultDockOwnerCache[dockable.Id] = owner;
+            _defaultDockIndexCache[dockable.Id] = index;
+            _defaultDockProportionCache[dockable.Id] = dockable.Proportion;
+            if (index > 0 && owner.VisibleDockables[index - 1] is ProportionalDockSplitter splitter)
+                _defaultDockSplitterCache[dockable.Id] = splitter;
+        }
+
+        if (dockable is IDock dock && dock.VisibleDockables != null)
+        {
+            foreach (var child in dock.VisibleDockables.ToList())
+                CaptureDockable(child);
+        }
+    }
+
+    /// <summary>
+    /// Puts every panel back where the default layout had it, shown, with its default size, and
+    /// saves that state as the user's layout.
+    /// </summary>
+    public void ResetDockLayout()
+    {
+        var dockControl = GetDockControl();
+        if (dockControl?.Layout == null || !_defaultDockLayoutCaptured)
+            return;
+
+        HidingDockFactory.ClearSavedState();
+        _toolIndexCache.Clear();
+        _toolSplitterCache.Clear();
+        _toolOwnerCache.Clear();
+
+        // The capture walked the tree top-down, so a container is back in place before its
+        // children are put back into it.
+        foreach (var (id, dockable) in _defaultDockableCache)
+        {
+            var owner = _defaultDockOwnerCache[id];
+            if (owner.VisibleDockables == null)
+                continue;
+
+            if (dockable.Owner is IDock currentOwner && !ReferenceEquals(currentOwner, owner))
+                currentOwner.VisibleDockables?.Remove(dockable);
+
+            if (!owner.VisibleDockables.Contains(dockable))
+            {
+                var index = Math.Min(_defaultDockIndexCache[id], owner.VisibleDockables.Count);
+                owner.VisibleDockables.Insert(index, dockable);
+                dockable.Owner = owner;
+            }
+
+            if (_defaultDockSplitterCache.TryGetValue(id, out var splitter) && !owner.VisibleDockables.Contains(splitter))
+                owner.VisibleDockables.Insert(owner.VisibleDockables.IndexOf(dockable), splitter);
+
+            dockable.Proportion = _defaultDockProportionCache[id];
+        }
+
+        foreach (var dock in _defaultDockOwnerCache.Values.Distinct())
+        {
+            if (dock is ToolDock toolDock && toolDock.ActiveDockable == null)
+                ActivateToolDockChild(dockControl.Factory!, toolDock);
+        }
+
+        if (_defaultDockableCache.TryGetValue("Terminal", out var terminal))
+            dockControl.Factory?.SetActiveDockable(terminal);
+
+        CacheAllTools(dockControl.Layout);
+        SaveUserLayout();
+    }
+
+    /// <summary>
+    /// Erases the saved layout of the signed-in user (open charts, dock panels, toolbar) and puts
+    /// the interface back to its defaults. The shutdown save is suppressed afterwards, so the
+    /// layout that was on screen before the reset is not written back on exit.
+    /// </summary>
+    public async Task ResetInterfaceAsync()
+    {
+        App.SuppressShutdownPersistence = true;
+
+        var workspaceService = App.Services?.GetService<WorkspacePersistenceService>();
+        if (workspaceService != null)
+            await workspaceService.SaveWorkspaceAsync(new GARVARIA.Domain.DTOs.WorkspaceStateDto());
+
+        ResetDockLayout();
+
+        var toolbarVm = App.Services?.GetService<ToolbarConfigurationViewModel>();
+        if (toolbarVm != null)
+            await toolbarVm.ResetToDefaultAsync();
+    }
+
+    /// <summary>
+    /// The content factories of the dock tools. The dock builds a tool's content from its factory
+    /// when the tool is first shown; the factory gets no service provider, so the view models come
+    /// from the application's container.
+    /// </summary>
+    private static class XamlClosure_11
+    {
+        private static TemplateResult<Control> Result(Control control) => new(control, new NameScope());
+
+        /// <summary>Market Watch.</summary>
+        public static object Build_1(IServiceProvider? _) => Result(new SymbolsView());
+
+        /// <summary>Navigator.</summary>
+        public static object Build_2(IServiceProvider? _) => Result(new Navigator());
+
+        /// <summary>Chart area: the MDI host of the chart windows.</summary>
+        public static object Build_3(IServiceProvider? _) => Result(new MdiHost());
+
+        /// <summary>Terminal: the trade panel.</summary>
+        public static object Build_4(IServiceProvider? _) =>
+            Result(new TradePanel { DataContext = App.Services?.GetService<TradePanelViewModel>() });
+
+        /// <summary>History.</summary>
+        public static object Build_5(IServiceProvider? _) => Result(new HistoryViews());
+
+        /// <summary>Journal.</summary>
+        public static object Build_6(IServiceProvider? _) =>
+            Result(new JournalView { DataContext = App.Services?.GetService<JournalViewModel>() });
+
+        /// <summary>Alerts.</summary>
+        public static object Build_7(IServiceProvider? _) => Result(new AlertsView());
+
+        /// <summary>News.</summary>
+        public static object Build_8(IServiceProvider? _) => Result(new NewsView());
+
+        /// <summary>Mailbox.</summary>
+        public static object Build_9(IServiceProvider? _) => Result(new MailboxView());
+    }
+}

@@ -1,0 +1,205 @@
+using BriveTra.Core.Enums;
+using BriveTra.Core.Models.Account.Balance;
+using BriveTra.Core.Models.Trading.Orders;
+using GARVARIA.Application.Indicators;
+using GARVARIA.Application.Services;
+using GARVARIA.Domain.Interface;
+using GARVARIA.Infrastructure.Services;
+using Xunit;
+
+namespace Tests.GARVARIAInfrastructure;
+
+// The services are process-wide singletons, so these tests run one after another.
+[CollectionDefinition("GARVARIAInfrastructure", DisableParallelization = true)]
+public class GarvariaInfrastructureCollection
+{
+}
+
+[Collection("GARVARIAInfrastructure")]
+public class LoginTests
+{
+    [Fact]
+    public async Task Login_goes_to_the_configured_server_and_sets_the_session()
+    {
+        await using var server = await StandInSession.StartAsync();
+
+        // No licence API is configured: the companies list stays empty and the setting decides.
+        Assert.Empty(await new CompaniesApiService().FetchCompaniesAsync());
+        Assert.Equal(server.BaseUrl, AccountsManagerService.Instance.GetServerUrl("Stand-in"));
+
+        var response = await server.LoginAsync();
+
+        Assert.False(string.IsNullOrEmpty(response.Token));
+        Assert.True(AuthenticationService.Instance.IsAuthenticated);
+        Assert.Equal(response.Client!.Id, AuthenticationService.Instance.UserId);
+        Assert.Equal(server.BaseUrl, BriveTraClientService.Instance.CurrentBaseUrl);
+        Assert.True(RequestsApiService.HasAuthorizationToken());
+
+        await BriveTraClientService.Instance.LogoutAsync();
+        Assert.False(AuthenticationService.Instance.IsAuthenticated);
+        Assert.False(RequestsApiService.HasAuthorizationToken());
+    }
+
+    [Fact]
+    public async Task Saved_account_logs_in_again_by_itself()
+    {
+        await using var server = await StandInSession.StartAsync();
+        var response = await server.LoginAsync();
+        AccountsManagerService.Instance.AddOrUpdateAccount(response, "Stand-in", "1001", "Trader#1");
+        await BriveTraClientService.Instance.LogoutAsync();
+
+        Assert.True(await AccountsManagerService.Instance.AutoLoginAsync());
+
+        Assert.True(AuthenticationService.Instance.IsAuthenticated);
+        Assert.Equal(("1001", "Trader#1"), AuthenticationService.Instance.GetCredentials());
+        Assert.Equal(server.BaseUrl, BriveTraClientService.Instance.CurrentBaseUrl);
+    }
+
+    [Fact]
+    public async Task Wrong_password_is_refused()
+    {
+        await using var server = await StandInSession.StartAsync();
+
+        await Assert.ThrowsAnyAsync<Exception>(() => server.LoginAsync("1001", "wrong"));
+
+        Assert.False(AuthenticationService.Instance.IsAuthenticated);
+    }
+
+    [Fact]
+    public async Task Login_fails_when_the_server_is_down()
+    {
+        var server = await StandInSession.StartAsync();
+        var url = server.BaseUrl;
+        await server.DisposeAsync();
+
+        await BriveTraClientService.Instance.ReinitializeAsync(url);
+        await Assert.ThrowsAnyAsync<Exception>(() => BriveTraClientService.Instance.LoginAsync("1001", "Trader#1", url));
+
+        Assert.False(AuthenticationService.Instance.IsAuthenticated);
+    }
+}
+
+[Collection("GARVARIAInfrastructure")]
+public class ChartDataTests
+{
+    private static (ChartDataService Data, ChartingService Charting, IndicatorCacheService IndicatorCache, IndicatorService Indicators) CreateServices()
+    {
+        // Joined as the program's container joins them.
+        var candleCache = new CandleCacheService();
+        var indicatorCache = new IndicatorCacheService();
+        var indicators = new IndicatorService((IndicatorPersistenceService?)null);
+        IndicatorBootstrapper.RegisterAllIndicators(indicators);
+        var charting = new ChartingService(candleCache, indicatorCache, new RequestsApiService(), indicators);
+        return (new ChartDataService(candleCache, indicatorCache, indicators, charting), charting, indicatorCache, indicators);
+    }
+
+    private static async Task<BriveTra.Core.Models.ValueObject.SymbolId> EurUsdAsync()
+    {
+        var symbols = new SymbolCacheService();
+        await symbols.LoadSymbolsAsync();
+        return symbols.GetSymbolByName("EURUSD")!.Id;
+    }
+
+    [Fact]
+    public async Task Candles_come_from_the_server_then_from_the_cache()
+    {
+        await using var server = await StandInSession.StartAsync();
+        await server.LoginAsync();
+        var symbolId = await EurUsdAsync();
+        var (data, _, _, _) = CreateServices();
+
+        Assert.True(await data.LoadLastCandlesAsync(symbolId, "EURUSD", 1, 200, forceReload: true));
+        var first = data.GetChartData("EURUSD", 1);
+        Assert.Equal(200, first.Count);
+        Assert.True(first.Zip(first.Skip(1)).All(p => p.First.Time < p.Second.Time));
+
+        // With the server gone, the second load is served from the candle cache.
+        await server.App.StopAsync();
+        data.Clear();
+        Assert.True(await data.LoadLastCandlesAsync(symbolId, "EURUSD", 1, 200));
+        Assert.Equal(first.Last().Time, data.GetChartData("EURUSD", 1).Last().Time);
+    }
+
+    [Fact]
+    public async Task Indicator_values_are_calculated_then_served_from_the_indicator_cache()
+    {
+        await using var server = await StandInSession.StartAsync();
+        await server.LoginAsync();
+        var symbolId = await EurUsdAsync();
+        var (data, charting, indicatorCache, indicators) = CreateServices();
+        Assert.True(await data.LoadLastCandlesAsync(symbolId, "EURUSD", 2, 150, forceReload: true));
+        var candles = data.GetChartData("EURUSD", 2);
+
+        var rsi = indicators.CreateInstance("RSI");
+        var result = await charting.CalculateIndicatorAsync(symbolId, 2, rsi, candles);
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal(candles.Count, rsi.Values.Count);
+        Assert.All(rsi.Values.Where(v => v.Value.HasValue), v => Assert.InRange(v.Value!.Value, 0, 100));
+
+        var again = await charting.CalculateIndicatorAsync(symbolId, 2, indicators.CreateInstance("RSI"), candles);
+        Assert.Equal("Cache (Perfect Hit)", again.Source);
+        Assert.Equal(candles.Count, (await indicatorCache.LoadIndicatorValuesAsync(symbolId, 2, rsi)).Count);
+    }
+}
+
+[Collection("GARVARIAInfrastructure")]
+public class AccountEventTests
+{
+    [Fact]
+    public async Task Market_order_raises_an_account_summary_update()
+    {
+        await using var server = await StandInSession.StartAsync();
+        ManagerEventBus.Instance.StartAutoTracking();
+        await server.LoginAsync();
+        var client = BriveTraClientService.Instance.Client!;
+        var summary = new TaskCompletionSource<AccountSummary>(TaskCreationOptions.RunContinuationsAsynchronously);
+        EventHandler<AccountSummary> handler = (_, s) => summary.TrySetResult(s);
+        ManagerEventBus.Instance.AccountSummaryUpdated += handler;
+        try
+        {
+            var symbols = new SymbolCacheService();
+            await symbols.LoadSymbolsAsync();
+            var order = await client.Trading.OpenMarketOrderAsync(
+                new NewMarketOrderRequest(EnSideType.Buy, 0.1, symbols.GetSymbolByName("EURUSD")!.Id));
+            Assert.True(order.Success, order.Message);
+
+            var raised = await summary.Task.WaitAsync(TimeSpan.FromSeconds(15));
+            Assert.NotNull(raised);
+        }
+        finally
+        {
+            ManagerEventBus.Instance.AccountSummaryUpdated -= handler;
+        }
+    }
+}
+
+[Collection("GARVARIAInfrastructure")]
+public class ThemeTests
+{
+    [Fact]
+    public void Theme_choice_is_saved_and_read_back()
+    {
+        var theme = ThemeService.Instance;
+        var previous = theme.CurrentMode;
+        try
+        {
+            theme.SetMode(ThemeMode.Dark);
+            Assert.True(theme.IsDarkMode);
+            Assert.True(theme.LoadSavedTheme());
+            Assert.Equal(ThemeMode.Dark, theme.CurrentMode);
+
+            theme.SetMode(ThemeMode.Light);
+            Assert.False(theme.LoadSavedTheme());
+            Assert.Equal(ThemeMode.Light, theme.CurrentMode);
+
+            theme.SetMode(ThemeMode.Auto);
+            theme.LoadSavedTheme();
+            Assert.Equal(ThemeMode.Auto, theme.CurrentMode);
+        }
+        finally
+        {
+            theme.SetMode(previous);
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using BriveTra.Core.Enums;
+using BriveTra.Core.Models.Account.Authentication;
+using BriveTra.Core.Models.Trading.Orders;
+using BriveTra.Core.Models.ValueObject;
+using BriveTra.Infrastructure.Http;
+using BriveTra.Infrastructure.Http.Configuration;
+using BriveTra.Infrastructure.Session;
+using BriveTra.Trading.Calculations;
+using BriveTra.Trading.Orders.MarketOrders;
+using BriveTra.Trading.Positions;
+using BriveTra.Trading.Symbols;
+using Xunit;
+
+namespace Tests.BriveTraTrading;
+
+public class OrderFlowTests
+{
+    [Fact]
+    public async Task MarketOrder_OpensAPosition_ThatCanBeClosed()
+    {
+        var app = TradingServer.StandIn.Create("http://127.0.0.1:0");
+        await app.StartAsync();
+        try
+        {
+            using var api = new RestApiClient(new HttpConfig { BaseUrl = app.Urls.First() });
+            var login = await api.PostAsync<LoginRequest, LoginResponse>("/api/Login/Login",
+                new LoginRequest { Username = "1001", Password = "Trader#1", RememberMe = true });
+            api.SetAuthToken(login.Token);
+            var account = new AccountId(5001);
+            SessionContextManager.Instance.SetContext(login.Client!.Id, account);
+
+            var symbols = SymbolRepository.Instance;
+            var loaded = await new SymbolService(api, symbols).GetAllSymbolsAsync();
+            Assert.True(loaded.Success, loaded.Message);
+            var eurusd = symbols.GetByName("EURUSD");
+            Assert.NotNull(eurusd);
+
+            var positions = new PositionRepository();
+            var orders = new MarketOrderService(api, positions, symbols);
+            var opened = await orders.CreateNewOrderAsync(
+                new NewMarketOrderRequest(EnSideType.Buy, 0.1, eurusd.Id, "test") { AccountId = account });
+            Assert.True(opened.Success, opened.Message);
+
+            var calculator = new PositionCalculator(new ProfitCalculator(), new MarginCalculator(), symbols);
+            var positionService = new PositionService(api, positions, calculator, symbols);
+            var all = await positionService.GetAllPositionsFromApiAsync(account);
+            Assert.True(all.Success, all.Message);
+            var position = Assert.Single(all.Data!, p => p.SymbolId == eurusd.Id && p.Comment == "test");
+
+            var closed = await positionService.ClosePositionAsync(position.Id);
+            Assert.True(closed.Success, closed.Message);
+            Assert.Null(positions.Get(position.Id));
+
+            var again = await positionService.ClosePositionAsync(position.Id);
+            Assert.False(again.Success);
+        }
+        finally
+        {
+            await app.StopAsync();
+        }
+    }
+}
