@@ -12,7 +12,6 @@ using GARVARIA.Infrastructure.Journal;
 using GARVARIA.Infrastructure.Rendering;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Services;
-using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -90,7 +89,7 @@ public partial class App : Avalonia.Application
         services.AddSingleton<DrawingPersistenceService>();
 
         // Infrastructure services
-        services.AddSingleton(_ => RequestsApiService.Instance);
+        services.AddSingleton<RequestsApiService>();
         services.AddSingleton<CandleCacheService>();
         services.AddSingleton<IndicatorCacheService>();
         services.AddSingleton<SymbolCacheService>();
@@ -98,26 +97,30 @@ public partial class App : Avalonia.Application
         services.AddSingleton<ChartDataService>();
         services.AddSingleton<IIndicatorRenderer, ScottPlotIndicatorRenderer>();
 
-        // View models shared by the shell's views
-        services.AddSingleton<ChartViewModel>();
-        services.AddSingleton<ToolbarConfigurationViewModel>();
-        services.AddSingleton<SymbolsViewModel>();
-        services.AddSingleton<TradePanelViewModel>();
-        services.AddSingleton<DetailsViewModel>();
-        services.AddSingleton<TicksViewModel>();
-        services.AddSingleton<DataViewModel>();
-        services.AddSingleton<StatusBarViewModel>();
-        services.AddSingleton<JournalViewModel>();
-
-        // A new MainView for each main window, on the shared view models above
-        services.AddTransient<MainView>();
+        AddShellServices(services);
 
         return services.BuildServiceProvider();
     }
 
     /// <summary>
-    /// The start-up jobs nothing else starts: the journal's file log, journal bridge, account event tracking, back-office
-    /// sync, resource governor, icon pre-warm, saved theme, indicator registry, English-only input.
+    /// Registers the main view and the view models its views share (App.Shell.cs).
+    /// </summary>
+    static partial void AddShellServices(IServiceCollection services);
+
+    /// <summary>
+    /// Loads what the main window must show when it opens and builds its main view (App.Shell.cs).
+    /// </summary>
+    static partial void PrepareMainView(ref Task? loading, ref Control? mainView);
+
+    /// <summary>
+    /// Saves the main view's workspace: dock layout, charts, toolbar (App.Shell.cs).
+    /// </summary>
+    static partial void SaveShellWorkspace(Control? mainView, ref Task? saving);
+
+    /// <summary>
+    /// The start-up jobs nothing else starts: the journal's file log, journal bridge, account event
+    /// tracking, back-office sync, resource governor, icon pre-warm, saved theme, brand logo,
+    /// indicator registry, English-only input.
     /// </summary>
     private static void RunStartupInitializers()
     {
@@ -128,6 +131,7 @@ public partial class App : Avalonia.Application
         HardwareResourceGovernor.Instance.Start();
         StartupOptimizer.InitializeAsync();
         ThemeService.Instance.InitializeWithSavedTheme();
+        _ = BrandIconService.LoadAsync();
         IndicatorBootstrapper.RegisterAllIndicators(Services!.GetRequiredService<IndicatorService>());
         EnglishOnlyInputFilter.Install();
     }
@@ -163,9 +167,13 @@ public partial class App : Avalonia.Application
         if (!string.IsNullOrEmpty(clientId))
             CloseReasonRegistry.SetClientId(clientId);
 
-        await Services!.GetRequiredService<TradePanelViewModel>().LoadInitialDataAsync();
+        Task? loading = null;
+        Control? mainView = null;
+        PrepareMainView(ref loading, ref mainView);
+        if (loading != null)
+            await loading;
 
-        _mainWindow = new MainWindow(Services!.GetRequiredService<MainView>());
+        _mainWindow = new MainWindow(mainView);
         desktop.MainWindow = _mainWindow;
         _mainWindow.Show();
         desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
@@ -181,7 +189,7 @@ public partial class App : Avalonia.Application
             return;
 
         var closing = _mainWindow;
-        await SaveWorkspaceAsync(closing.MainView);
+        await SaveWorkspaceAsync(closing.Content as Control);
 
         // Saved once here; the window's own exit save then finds nothing restored to save.
         WorkspaceRestoreCompleted = false;
@@ -197,20 +205,17 @@ public partial class App : Avalonia.Application
     /// Saves the dock layout, the charts' workspace and the toolbar configuration, but only when
     /// the workspace had been restored and no interface reset is under way.
     /// </summary>
-    public static async Task SaveWorkspaceAsync(MainView mainView)
+    public static async Task SaveWorkspaceAsync(Control? mainView)
     {
         if (!WorkspaceRestoreCompleted || SuppressShutdownPersistence || Services == null)
             return;
 
         try
         {
-            mainView.SaveUserLayout();
-
-            var workspace = await WorkspaceTemplateCollector.Instance.CollectCurrentStateAsync("shutdown");
-            if (workspace.WorkspaceState != null)
-                await Services!.GetRequiredService<WorkspacePersistenceService>().SaveWorkspaceAsync(workspace.WorkspaceState);
-
-            await Services!.GetRequiredService<ToolbarConfigurationViewModel>().SaveConfigurationAsync();
+            Task? saving = null;
+            SaveShellWorkspace(mainView, ref saving);
+            if (saving != null)
+                await saving;
         }
         catch (Exception)
         {

@@ -206,8 +206,6 @@ public sealed class Broker
         foreach (DepartmentSettings d in settings.Departments) _departmentMail[d.Id] = new List<MailState>();
     }
 
-    public ServerSettings Settings => _settings;
-
     // ---------------------------------------------------------------- sessions and tokens
 
     public sealed record LoginResult(Session Session, string Token, string RefreshToken, string UserName);
@@ -222,7 +220,7 @@ public sealed class Broker
             {
                 throw new ApiError(401, "INVALID_CREDENTIALS", "Invalid user name or password.");
             }
-            bool byAccount = !string.Equals(client.UserName, userName, StringComparison.OrdinalIgnoreCase);
+            bool byAccount = !string.Equals(client.UserName, userName!.Trim(), StringComparison.OrdinalIgnoreCase);
             var session = new Session
             {
                 Id = _nextSession++, Client = client, LoginTime = DateTime.UtcNow, Ip = ip,

@@ -176,7 +176,7 @@ public static class StandIn
         {
             Broker.LoginResult r = broker.Login(b?.Username, b?.Password, c.Connection.RemoteIpAddress?.ToString() ?? "127.0.0.1",
                 c.Request.Headers.UserAgent.ToString());
-            var reply = SessionFields(broker, settings, r.Token, r.RefreshToken);
+            var reply = SessionFields(settings, r.Token, r.RefreshToken);
             reply["lastLoginTime"] = broker.TakeLastLogin(r.Session.Client);
             Dictionary<string, object?> client = ClientFields(broker, r.Session.Client, r.UserName);
             if (nested) reply["client"] = client;
@@ -195,7 +195,7 @@ public static class StandIn
         {
             var (token, refresh) = broker.Refresh(b?.RefreshToken);
             Session session = broker.Authenticate(token);
-            var reply = SessionFields(broker, settings, token, refresh);
+            var reply = SessionFields(settings, token, refresh);
             reply["client"] = ClientFields(broker, session.Client, session.Client.UserName);
             return Results.Json(reply);
         });
@@ -245,9 +245,8 @@ public static class StandIn
         });
     }
 
-    private static Dictionary<string, object?> SessionFields(Broker broker, ServerSettings settings, string token, string refreshToken)
+    private static Dictionary<string, object?> SessionFields(ServerSettings settings, string token, string refreshToken)
     {
-        List<object> news = broker.News(DateTime.UtcNow);
         return new Dictionary<string, object?>
         {
             ["token"] = token,

@@ -18,6 +18,11 @@ public sealed class EventStreams
     private sealed record Connection(Session Session, Channel<string> Outbox);
 
     private readonly ConcurrentDictionary<Guid, Connection> _connections = new();
+    private readonly ConcurrentDictionary<string, (Session Session, HubCallerContext Context)> _hubConnections = new();
+
+    public void AddHubConnection(Session session, HubCallerContext context) => _hubConnections[context.ConnectionId] = (session, context);
+
+    public void RemoveHubConnection(string connectionId) => _hubConnections.TryRemove(connectionId, out _);
 
     public async Task RunAsync(HttpContext context, Session session)
     {
@@ -82,7 +87,7 @@ public sealed class EventStreams
         }
     }
 
-    /// <summary>Tells the session's sockets that it was disconnected (event 46), then closes them.</summary>
+    /// <summary>Tells the session's sockets that it was disconnected (event 46), then closes them and its market-data connections.</summary>
     public void EndSession(Session session)
     {
         string frame = Json.Serialize(new { eventType = 46, eventOwner = session.Client.Id, subscriptionType = 2, value = session.Id });
@@ -90,6 +95,10 @@ public sealed class EventStreams
         {
             c.Outbox.Writer.TryWrite(frame);
             c.Outbox.Writer.TryComplete();
+        }
+        foreach (var hub in _hubConnections.Values.Where(h => h.Session == session))
+        {
+            hub.Context.Abort();
         }
     }
 }
@@ -99,9 +108,21 @@ public sealed class EventStreams
 /// server → client: ReceiveTick with one tick object per message. The token comes as access_token
 /// and is checked before the connection is accepted (see StandIn).
 /// </summary>
-public sealed class MarketDataHub(Market market) : Hub
+public sealed class MarketDataHub(Market market, EventStreams streams) : Hub
 {
     public static string Group(ulong symbolId) => "symbol:" + symbolId;
+
+    public override Task OnConnectedAsync()
+    {
+        streams.AddHubConnection((Session)Context.GetHttpContext()!.Items["session"]!, Context);
+        return base.OnConnectedAsync();
+    }
+
+    public override Task OnDisconnectedAsync(Exception? exception)
+    {
+        streams.RemoveHubConnection(Context.ConnectionId);
+        return base.OnDisconnectedAsync(exception);
+    }
 
     public async Task SubscribeToSymbols(ulong[] symbolIds)
     {

@@ -64,6 +64,65 @@ public class ClientTests
     }
 
     [Fact]
+    public async Task Positions_PartialCloseCloseByHedgeAndCloseAll()
+    {
+        await using var s = await StandInClient.StartAsync();
+        var trading = s.Client.Trading;
+        var accountId = s.Client.Session.AccountId!.Value;
+        async Task<TicketId> Open(EnSideType side, double amount)
+        {
+            var r = await trading.OpenMarketOrderAsync(new NewMarketOrderRequest(side, amount, EurUsd));
+            Assert.True(r.Success, r.Message);
+            return r.Data!.Id;
+        }
+
+        var buy = await Open(EnSideType.Buy, 1);
+        var partial = await trading.CloseMarketOrderAsync(new CloseMarketOrderRequest { PositionId = buy, Amount = 0.4 });
+        Assert.True(partial.Success, partial.Message);
+        // Well inside the 10 s poll: the pushed update must keep the rest of the position cached.
+        await StandInClient.WaitUntilAsync(() => trading.GetCachedPosition(buy)?.Amount == 0.6, "the partly closed amount", seconds: 5);
+
+        var sell = await Open(EnSideType.Sell, 0.6);
+        var hedged = await trading.CloseByHedge(new CloseMarketOrdersByHedgeRequest { Amount = 0.6, FirstPositionId = buy, SecondPositionId = sell });
+        Assert.True(hedged.Success, hedged.Message);
+        await StandInClient.WaitUntilAsync(() => !trading.GetCachedPositions().Any(), "the hedged pair to close");
+
+        await Open(EnSideType.Buy, 0.1);
+        await Open(EnSideType.Sell, 0.2);
+        var all = await trading.CloseAllMarketOrdersBatchAsync(accountId);
+        Assert.True(all.Success, all.Message);
+        var listed = await trading.GetAllPositionsAsync();
+        Assert.Empty(listed.Data!);
+    }
+
+    [Fact]
+    public async Task SltpAndPendingOrders_AreReadUpdatedAndDeleted()
+    {
+        await using var s = await StandInClient.StartAsync();
+        var trading = s.Client.Trading;
+        var opened = await trading.OpenMarketOrderAsync(new NewMarketOrderRequest(EnSideType.Buy, 0.5, EurUsd));
+        var positionId = opened.Data!.Id;
+        var price = opened.Data.OpenPrice!.Value;
+
+        var created = await trading.CreateSLTPOrderAsync(positionId, 0.5, Math.Round(price - 0.01, 5), Math.Round(price + 0.01, 5));
+        Assert.True(created.Success, created.Message);
+        await StandInClient.WaitUntilAsync(() => trading.GetSLTPOrderByPositionId(positionId) != null, "the cached SL/TP");
+        var sltpId = trading.GetSLTPOrderByPositionId(positionId)!.Id;
+        var updated = await trading.UpdateSLTPOrderAsync(sltpId, 0.5, Math.Round(price - 0.02, 5), Math.Round(price + 0.02, 5));
+        Assert.True(updated.Success, updated.Message);
+        Assert.Equal(Math.Round(price - 0.02, 5), (await trading.GetSLTPOrderAsync(sltpId)).Data!.StopLoss);
+        Assert.True((await trading.DeleteSLTPOrderAsync(sltpId)).Success);
+
+        var pending = await trading.CreatePendingOrderAsync(EurUsd, EnPendingType.SellLimit, 0.3, Math.Round(price + 0.02, 5));
+        var moved = await trading.UpdatePendingOrderAsync(pending.Data!.Id, Math.Round(price + 0.03, 5), 0.4);
+        Assert.True(moved.Success, moved.Message);
+        var listed = await trading.GetAllPendingOrdersAsync();
+        var order = Assert.Single(listed.Data!);
+        Assert.Equal(0.4, order.Amount);
+        Assert.Equal(Math.Round(price + 0.03, 5), order.Price);
+    }
+
+    [Fact]
     public async Task PendingOrder_IsCreatedListedAndDeleted()
     {
         await using var s = await StandInClient.StartAsync();
@@ -135,8 +194,7 @@ public class ClientTests
 
         Assert.NotNull(refreshed);
         Assert.NotEqual(before, refreshed);
-        // The reconnect's own disconnect also wakes the client's reconnect loop, which reconnects once more.
-        await StandInClient.WaitUntilAsync(() => client.IsConnected, "the events socket to be connected again");
+        Assert.True(client.IsConnected);
         Assert.NotNull(await client.GetServerTimeAsync());
 
         await client.LogoutAsync();

@@ -34,9 +34,9 @@ public sealed class StandInClient : IAsyncDisposable
     public string BaseUrl { get; }
     public BriveTra.Client.TradeClient.BriveTraClient Client { get; }
 
-    public static async Task<StandInClient> StartAsync(bool login = true)
+    public static async Task<StandInClient> StartAsync(bool login = true, string? settingsFile = null)
     {
-        var server = TradingServer.StandIn.Create("http://127.0.0.1:0");
+        var server = TradingServer.StandIn.Create("http://127.0.0.1:0", settingsFile);
         await server.StartAsync();
         var session = new StandInClient(server, server.Urls.First());
         if (login)

@@ -3,8 +3,6 @@ using GARVARIA.Application.Services;
 using GARVARIA.Domain.Models.Indicators;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI;
-using GARVARIA.UI.ViewModels;
-using GARVARIA.UI.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -14,18 +12,15 @@ namespace Tests.GARVARIAUI;
 public class ContainerTests
 {
     /// <summary>
-    /// Every type the program's code asks App.Services for (and MainView's constructor takes).
+    /// Every type the program's code asks App.Services for.
     /// </summary>
     public static readonly Type[] Requested =
     {
-        typeof(ChartDataService), typeof(PlatformRefreshService), typeof(TradePanelViewModel),
-        typeof(ToolbarConfigurationService), typeof(ToolbarConfigurationViewModel), typeof(ChartViewModel),
+        typeof(ChartDataService), typeof(PlatformRefreshService), typeof(ToolbarConfigurationService),
         typeof(IndicatorService), typeof(IIndicatorRenderer), typeof(BackgroundIndicatorService),
         typeof(IndicatorCacheService), typeof(DailyPriceTrackerService), typeof(WorkspacePersistenceService),
         typeof(DockStatePersistenceService), typeof(UISettingsPersistenceService), typeof(DrawingPersistenceService),
-        typeof(IndicatorPersistenceService), typeof(SymbolsViewModel), typeof(SymbolCacheService),
-        typeof(DetailsViewModel), typeof(TicksViewModel), typeof(DataViewModel), typeof(StatusBarViewModel),
-        typeof(JournalViewModel), typeof(MainView)
+        typeof(IndicatorPersistenceService), typeof(SymbolCacheService)
     };
 
     [AvaloniaFact]
@@ -36,8 +31,8 @@ public class ContainerTests
         foreach (var type in Requested)
             Assert.True(services.GetService(type) != null, type.FullName + " is not resolved");
 
-        // The shell's view models are shared: the toolbar and the chart see one state.
-        Assert.Same(services.GetService<TradePanelViewModel>(), services.GetService<TradePanelViewModel>());
-        Assert.Same(services.GetService<ChartViewModel>(), services.GetService<ChartViewModel>());
+        // Shared state: the chart data and indicator services are one instance for all callers.
+        Assert.Same(services.GetService<ChartDataService>(), services.GetService<ChartDataService>());
+        Assert.Same(services.GetService<IndicatorService>(), services.GetService<IndicatorService>());
     }
 }

@@ -37,23 +37,23 @@ public class StartTests : IAsyncLifetime
     [Fact]
     public async Task Login_form_opens_the_session_on_the_configured_server()
     {
-        var model = new LoginWindowModel { Login = "1001", Password = "Trader#1", Server = "Stand-in", RememberMe = false };
+        var model = new LoginWindowModel { Login = "5001", Password = "Trader#1", Server = "Stand-in", RememberMe = false };
         bool? completed = null;
         model.OnLoginCompleted += ok => completed = ok;
 
         await model.LoginCommand.ExecuteAsync(null);
 
-        Assert.True(completed);
         Assert.Empty(model.ErrorMessage);
+        Assert.True(completed);
         Assert.True(AuthenticationService.Instance.IsAuthenticated);
         Assert.Equal("Stand-in", AuthenticationService.Instance.SelectedServer);
-        Assert.Equal(("1001", "Trader#1"), AuthenticationService.Instance.GetCredentials());
+        Assert.Equal(("5001", "Trader#1"), AuthenticationService.Instance.GetCredentials());
     }
 
     [Fact]
     public async Task Wrong_password_shows_the_failure_and_keeps_the_form()
     {
-        var model = new LoginWindowModel { Login = "1001", Password = "wrong", Server = "Stand-in", RememberMe = false };
+        var model = new LoginWindowModel { Login = "5001", Password = "wrong", Server = "Stand-in", RememberMe = false };
         bool? completed = null;
         model.OnLoginCompleted += ok => completed = ok;
 

@@ -17,12 +17,12 @@ public class IndicatorTests
     }).ToList();
 
     /// <summary>
-    /// 80 candles of a rising wave with uneven ranges and volumes.
+    /// A rising wave with uneven ranges and volumes; the phase shifts it to another series.
     /// </summary>
-    private static List<OHLCData> Wave(int count = 80) => Enumerable.Range(0, count).Select(i =>
+    private static List<OHLCData> Wave(int count = 80, double phase = 0) => Enumerable.Range(0, count).Select(i =>
     {
-        var close = 100 + i * 0.1 + 5 * Math.Sin(i / 4.0);
-        var open = close - Math.Cos(i / 3.0);
+        var close = 100 + i * 0.1 + 5 * Math.Sin(i / 4.0 + phase);
+        var open = close - Math.Cos(i / 3.0 + phase);
         return new OHLCData
         {
             Time = Start.AddMinutes(i),
@@ -51,6 +51,11 @@ public class IndicatorTests
         }
     }
 
+    private static void AssertSame(List<(DateTime Time, double? Value)> expected, List<(DateTime Time, double? Value)> actual, string name) =>
+        Assert.True(expected.Count == actual.Count && expected.Zip(actual).All(p =>
+                p.First.Value is null ? p.Second.Value is null : p.Second.Value is { } v && Math.Abs(v - p.First.Value.Value) < 1e-9),
+            name);
+
     [Fact]
     public void Bootstrapper_registers_every_calculator_with_its_definition()
     {
@@ -59,8 +64,7 @@ public class IndicatorTests
 
         Assert.Equal(81, types.Count);
         Assert.All(types, t => Assert.NotNull(service.GetCalculator(t)));
-        Assert.Contains("MovingAverage", types);
-        Assert.Contains("RSI", types);
+        Assert.DoesNotContain("AccumulativeSwingIndex", types);
     }
 
     [Fact]
@@ -72,5 +76,114 @@ public class IndicatorTests
         service.CalculateIndicator(instance, Candles(1, 2, 3, 4, 6));
 
         AssertSeries(new double?[] { null, null, 2, 3, 13.0 / 3 }, instance.Values);
+    }
+
+    [Fact]
+    public void Rsi_matches_hand_figures()
+    {
+        var service = Registered();
+        var instance = service.CreateInstance("RSI", new Dictionary<string, object> { ["Length"] = 3 });
+
+        service.CalculateIndicator(instance, Candles(1, 2, 3, 2, 4, 5));
+
+        // Average gain/loss 2/3 and 1/3 over the first three changes, then Wilder smoothing.
+        AssertSeries(new double?[] { null, null, null, 100 - 100 / 3.0, 100 - 100 / 6.0, 100 - 100 / 8.25 }, instance.Series["RSI"]);
+    }
+
+    [Fact]
+    public void Macd_matches_hand_figures()
+    {
+        var service = Registered();
+        var instance = service.CreateInstance("MACD", new Dictionary<string, object>
+        {
+            ["FastLength"] = 2, ["SlowLength"] = 3, ["SignalLength"] = 2
+        });
+
+        service.CalculateIndicator(instance, Candles(1, 2, 4, 7, 11));
+
+        AssertSeries(new double?[] { null, null, 5 / 6.0, 19 / 18.0, 38 / 27.0 }, instance.Series["MACD"]);
+        AssertSeries(new double?[] { null, null, null, 17 / 18.0, 203 / 162.0 }, instance.Series["Signal"]);
+        AssertSeries(new double?[] { null, null, null, 1 / 9.0, 25 / 162.0 }, instance.Series["Histogram"]);
+    }
+
+    [Fact]
+    public void Bollinger_bands_match_hand_figures()
+    {
+        var service = Registered();
+        var instance = service.CreateInstance("BollingerBands", new Dictionary<string, object> { ["Length"] = 3, ["StdDev"] = 2.0 });
+
+        service.CalculateIndicator(instance, Candles(1, 2, 3, 4, 6));
+
+        var sd1 = Math.Sqrt(2 / 3.0);
+        var sd2 = Math.Sqrt(14 / 9.0);
+        AssertSeries(new double?[] { null, null, 2, 3, 13 / 3.0 }, instance.Series["Middle"]);
+        AssertSeries(new double?[] { null, null, 2 + 2 * sd1, 3 + 2 * sd1, 13 / 3.0 + 2 * sd2 }, instance.Series["Upper"]);
+        AssertSeries(new double?[] { null, null, 2 - 2 * sd1, 3 - 2 * sd1, 13 / 3.0 - 2 * sd2 }, instance.Series["Lower"]);
+    }
+
+    /// <summary>
+    /// Every calculator continued from the state of a run over the first candles gives the values
+    /// of a full run, with the state as kept in memory or as read back from the cache's JSON, and
+    /// also when the earlier run ended before the indicator's first value.
+    /// </summary>
+    [Theory]
+    [InlineData(70, false)]
+    [InlineData(70, true)]
+    [InlineData(10, true)]
+    public void Incremental_calculation_gives_the_full_values(int firstRun, bool stateFromJson)
+    {
+        var service = Registered();
+        var candles = Wave();
+
+        foreach (var definition in service.GetAllDefinitions())
+        {
+            var calculator = (IIndicatorCalculatorEnhanced)service.GetCalculator(definition.Type)!;
+            var full = service.CreateInstance(definition.Type);
+            var expected = calculator.CalculateIncremental(candles, full, null, out _);
+
+            var resumed = service.CreateInstance(definition.Type);
+            calculator.CalculateIncremental(candles.Take(firstRun).ToList(), resumed, null, out var state);
+            if (stateFromJson)
+                state.StateData = JsonSerializer.Deserialize<Dictionary<string, object?>>(JsonSerializer.Serialize(state.StateData))!;
+            var actual = calculator.CalculateIncremental(candles, resumed, state, out _);
+
+            AssertSame(expected, actual, definition.Type);
+            foreach (var (name, series) in full.Series)
+                AssertSame(series, resumed.Series[name], $"{definition.Type}.{name}");
+        }
+    }
+
+    [Fact]
+    public void Recalculating_an_instance_on_other_candles_starts_afresh()
+    {
+        var service = Registered();
+        var reused = service.CreateInstance("ADX");
+        service.CalculateIndicator(reused, Wave());
+
+        var other = Wave(phase: 1.5);
+        service.CalculateIndicator(reused, other);
+
+        var fresh = service.CreateInstance("ADX");
+        service.CalculateIndicator(fresh, other);
+        AssertSame(fresh.Values, reused.Values, "ADX");
+    }
+
+    [Fact]
+    public void Too_few_candles_and_periods_at_their_bounds()
+    {
+        var service = Registered();
+        var candles = Candles(1, 2, 3, 4);
+
+        var rsi = service.CreateInstance("RSI", new Dictionary<string, object> { ["Length"] = 4 });
+        service.CalculateIndicator(rsi, candles);
+        Assert.All(rsi.Series["RSI"], v => Assert.Null(v.Value));
+
+        var longer = service.CreateInstance("MovingAverage", new Dictionary<string, object> { ["Length"] = 5 });
+        service.CalculateIndicator(longer, candles);
+        Assert.All(longer.Values, v => Assert.Null(v.Value));
+
+        var whole = service.CreateInstance("MovingAverage", new Dictionary<string, object> { ["Length"] = 4 });
+        service.CalculateIndicator(whole, candles);
+        AssertSeries(new double?[] { null, null, null, 2.5 }, whole.Values);
     }
 }

@@ -45,13 +45,13 @@ public class LoginTests
     {
         await using var server = await StandInSession.StartAsync();
         var response = await server.LoginAsync();
-        AccountsManagerService.Instance.AddOrUpdateAccount(response, "Stand-in", "1001", "Trader#1");
+        AccountsManagerService.Instance.AddOrUpdateAccount(response, "Stand-in", "5001", "Trader#1");
         await BriveTraClientService.Instance.LogoutAsync();
 
         Assert.True(await AccountsManagerService.Instance.AutoLoginAsync());
 
         Assert.True(AuthenticationService.Instance.IsAuthenticated);
-        Assert.Equal(("1001", "Trader#1"), AuthenticationService.Instance.GetCredentials());
+        Assert.Equal(("5001", "Trader#1"), AuthenticationService.Instance.GetCredentials());
         Assert.Equal(server.BaseUrl, BriveTraClientService.Instance.CurrentBaseUrl);
     }
 
@@ -60,7 +60,7 @@ public class LoginTests
     {
         await using var server = await StandInSession.StartAsync();
 
-        await Assert.ThrowsAnyAsync<Exception>(() => server.LoginAsync("1001", "wrong"));
+        await Assert.ThrowsAnyAsync<Exception>(() => server.LoginAsync("5001", "wrong"));
 
         Assert.False(AuthenticationService.Instance.IsAuthenticated);
     }
@@ -73,7 +73,7 @@ public class LoginTests
         await server.DisposeAsync();
 
         await BriveTraClientService.Instance.ReinitializeAsync(url);
-        await Assert.ThrowsAnyAsync<Exception>(() => BriveTraClientService.Instance.LoginAsync("1001", "Trader#1", url));
+        await Assert.ThrowsAnyAsync<Exception>(() => BriveTraClientService.Instance.LoginAsync("5001", "Trader#1", url));
 
         Assert.False(AuthenticationService.Instance.IsAuthenticated);
     }
@@ -114,7 +114,7 @@ public class ChartDataTests
         Assert.True(first.Zip(first.Skip(1)).All(p => p.First.Time < p.Second.Time));
 
         // With the server gone, the second load is served from the candle cache.
-        await server.App.StopAsync();
+        await server.StopAsync();
         data.Clear();
         Assert.True(await data.LoadLastCandlesAsync(symbolId, "EURUSD", 1, 200));
         Assert.Equal(first.Last().Time, data.GetChartData("EURUSD", 1).Last().Time);

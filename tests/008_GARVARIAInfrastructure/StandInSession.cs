@@ -33,7 +33,7 @@ internal sealed class StandInSession : IAsyncDisposable
     /// Logs in the way the program does: a fresh client on the server the setting names, then the
     /// session state in AuthenticationService.
     /// </summary>
-    public async Task<LoginResponse> LoginAsync(string user = "1001", string password = "Trader#1")
+    public async Task<LoginResponse> LoginAsync(string user = "5001", string password = "Trader#1")
     {
         var url = AccountsManagerService.Instance.GetServerUrl("Stand-in");
         await BriveTraClientService.Instance.ReinitializeAsync(url);
@@ -46,7 +46,16 @@ internal sealed class StandInSession : IAsyncDisposable
     {
         try { await BriveTraClientService.Instance.LogoutAsync(); } catch { }
         AuthenticationService.Instance.Logout();
-        await App.StopAsync();
+        await StopAsync();
         await App.DisposeAsync();
+    }
+
+    /// <summary>
+    /// Stops the server without waiting for the client's open streams to close by themselves.
+    /// </summary>
+    public async Task StopAsync()
+    {
+        using var hurry = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        await App.StopAsync(hurry.Token);
     }
 }

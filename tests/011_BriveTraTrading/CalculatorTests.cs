@@ -43,8 +43,8 @@ public class CalculatorTests
         // 1% of 1.10000 x 100000 x 1 lot.
         Assert.Equal(1100, buy.UsedMargin);
 
-        var totals = calculator.CalculateAccountTotals(new[] { buy, new Position { ProfitLoss = -0.005, UsedMargin = 0.5 } });
-        Assert.Equal((492.99, 1100.5), totals);
+        var totals = calculator.CalculateAccountTotals(new[] { buy, new Position { ProfitLoss = -3.25, UsedMargin = 0.5 } });
+        Assert.Equal((489.75, 1100.5), totals);
     }
 
     [Fact]

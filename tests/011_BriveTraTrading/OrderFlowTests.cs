@@ -24,13 +24,13 @@ public class OrderFlowTests
         {
             using var api = new RestApiClient(new HttpConfig { BaseUrl = app.Urls.First() });
             var login = await api.PostAsync<LoginRequest, LoginResponse>("/api/Login/Login",
-                new LoginRequest { Username = "1001", Password = "Trader#1", RememberMe = true });
+                new LoginRequest { Username = "5001", Password = "Trader#1", RememberMe = true });
             api.SetAuthToken(login.Token);
             var account = new AccountId(5001);
             SessionContextManager.Instance.SetContext(login.Client!.Id, account);
 
             var symbols = SymbolRepository.Instance;
-            var loaded = await new SymbolService(api, symbols).GetAllSymbolsAsync();
+            var loaded = await new SymbolService(api, symbols).GetSymbolByNameAsync("EURUSD");
             Assert.True(loaded.Success, loaded.Message);
             var eurusd = symbols.GetByName("EURUSD");
             Assert.NotNull(eurusd);
@@ -46,6 +46,16 @@ public class OrderFlowTests
             var all = await positionService.GetAllPositionsFromApiAsync(account);
             Assert.True(all.Success, all.Message);
             var position = Assert.Single(all.Data!, p => p.SymbolId == eurusd.Id && p.Comment == "test");
+
+            var levels = await positionService.UpdatePositionSLTPAsync(position.Id, position.OpenPrice - 0.01, position.OpenPrice + 0.01);
+            Assert.True(levels.Success, levels.Message);
+            Assert.Equal(position.OpenPrice - 0.01, positions.Get(position.Id)!.StopLoss!.Value, 6);
+            Assert.Equal(position.OpenPrice + 0.01, positions.Get(position.Id)!.TakeProfit!.Value, 6);
+
+            // Closing part of it keeps the position with the rest.
+            var partial = await orders.CloseOrderAsync(new CloseMarketOrderRequest { AccountId = account, PositionId = position.Id, Amount = 0.04 });
+            Assert.True(partial.Success, partial.Message);
+            Assert.Equal(0.06, positions.Get(position.Id)!.Amount, 6);
 
             var closed = await positionService.ClosePositionAsync(position.Id);
             Assert.True(closed.Success, closed.Message);

@@ -14,8 +14,6 @@ using Avalonia.Media;
 
 public partial class ChartOptionsWindow : Window
 {
-    private static readonly (double O, double H, double L, double C)[] SampleCandles =
-        Enumerable.Range(0, 30).Select(i => (O: 1.1000 + i * 0.0003, H: 1.1000 + i * 0.0003 + 0.0005, L: 1.1000 + i * 0.0003 - 0.0005, C: 1.1000 + i * 0.0003 + 0.0001)).ToArray();
 
     private void RedrawPreview()
     {
@@ -46,8 +44,8 @@ public partial class ChartOptionsWindow : Window
         var n = candles.Length;
         var high = candles.Max(c => c.H);
         var low = candles.Min(c => c.L);
-        // Five percent headroom above and below, with a floor of 0.0005. Sample data: high 1.1092,
-        // low 1.0995, range 0.0097, 5% is 0.000485, so pad is 0.0005.
+        // Five percent headroom above and below, with a floor of 0.0005. Sample data: high 0.7215,
+        // low 0.7152, range 0.0063, 5% is 0.000315, so pad is 0.0005.
         var pad = Math.Max((high - low) * 0.05, 0.0005);
         var minPrice = low - pad;
         var maxPrice = high + pad;

@@ -38,7 +38,7 @@ namespace GARVARIA.UI.Chart
         };
 
         // ── Sample candlestick data for the preview ──
-        private static readonly (double Open, double High, double Low, double Close)[] SampleCandles =
+        private static readonly (double O, double H, double L, double C)[] SampleCandles =
         {
             (0.71580, 0.71620, 0.71550, 0.71600),
             (0.71600, 0.71630, 0.71560, 0.71570),
@@ -499,6 +499,14 @@ namespace GARVARIA.UI.Chart
         // ──────────────────────────────────────────────────────────────
         //  Sample Candlestick Preview
         // ──────────────────────────────────────────────────────────────
+
+        /// <summary>Vertical scale of the preview: plot height and the padded price range.</summary>
+        private struct PreviewParams
+        {
+            public double H;
+            public double MinPrice;
+            public double PriceRange;
+        }
 
         private static double PriceToY(double price, ref PreviewParams p)
         {

@@ -8,6 +8,14 @@ namespace GARVARIA.UI.Chart;
 
 public partial class ChartOptionsWindow : Window
 {
+    private Avalonia.Controls.Primitives.Popup? _activeColorPopup;
+
+    public ChartOptionsWindow()
+    {
+        InitializeComponent();
+        Loaded += OnWindowLoaded;
+    }
+
     private void OnWindowLoaded(object? sender, RoutedEventArgs e)
     {
         if (DataContext is ChartOptionsViewModel chartOptionsVM)
@@ -74,7 +82,16 @@ public partial class ChartOptionsWindow : Window
 
         if (Content is Control root)
         {
-            ApplyThemeToDescendants(root);
+            var brushes = new ThemeBrushes
+            {
+                SurfaceBrushA = surfaceBrushA,
+                SurfaceBrushC = surfaceBrushC,
+                BorderBrush = borderBrush,
+                PrimaryBrush = primaryBrush,
+                SecondaryBrush = secondaryBrush,
+                SubtleBrush = subtleBrush
+            };
+            ApplyThemeToControl(root, ref brushes);
         }
 
         foreach (var border2 in this.GetVisualDescendants().OfType<Border>())

@@ -26,73 +26,7 @@ namespace GARVARIA.UI.Chart;
 
 public partial class StockChart : Control
 {
-    private const long MinRenderIntervalTicks = 2000000L;
-    private const int RenderThrottleIntervalMs = 200;
-    private readonly List<PositionOverlayLine> _positionLines;
-    private readonly object _positionLinesLock;
-    private readonly List<TradeHistoryItem> _tradeHistoryItems;
-    private bool _isRendering;
-    private long _lastRenderTicks;
-    private bool _renderRequested;
-    private DispatcherTimer? _renderThrottleTimer;
-    private bool _showTradeHistory;
-    private readonly List<(string Type, int Period, double P1, double P2, double P3)> _indicatorConfigs;
-    private readonly ChartViewport _viewport;
-    private readonly List<DrawingObject> _drawingObjects;
     private readonly DrawingManager _drawingManager;
-    private readonly Dictionary<string, double[]> _indicatorData;
-    private readonly Dictionary<string, Color> _indicatorColors;
-    private IBrush? _backgroundBrush;
-    private IBrush? _gridBrush;
-    private IBrush? _bullishBrush;
-    private IBrush? _bearishBrush;
-    private IBrush? _bullishFillBrush;
-    private IBrush? _bearishFillBrush;
-    private IBrush? _wickBrush;
-    private IBrush? _scaleBrush;
-    private IBrush? _crosshairBrush;
-    private IPen? _gridPen;
-    private IPen? _wickPen;
-    private IPen? _bullishPen;
-    private IPen? _bearishPen;
-    private IPen? _crosshairPen;
-    private Point _lastMousePosition;
-    private bool _isPanning;
-    private bool _showCrosshair;
-    private bool _crosshairMeasureDragging;
-    private int _measureStartIndex;
-    private double _measureStartPrice;
-    private int _measureEndIndex;
-    private double _measureEndPrice;
-    private bool _showDarvasBoxes;
-    private IBrush? _darvasTopBrush;
-    private IBrush? _darvasBottomBrush;
-    private IBrush? _darvasFillBrush;
-    private IPen? _darvasTopPen;
-    private IPen? _darvasBottomPen;
-    private IPen? _darvasBorderPen;
-    private List<(int StartIdx, int TopIdx, double Top, double Bottom, bool InTrend)>? _darvasBoxCache;
-    private int _darvasCacheCandleCount;
-    private int _crosshairIndex;
-    private bool _isYAxisDragging;
-    private double _yAxisDragStartY;
-    private double _yAxisDragStartMinPrice;
-    private double _yAxisDragStartMaxPrice;
-    private double _autoScaleRange;
-    private const double MinYZoomFactor = 0.05;
-    private const double MaxYZoomFactor = 30.0;
-    private bool _preserveViewOnNextCandlesAssignment;
-    private bool _preserveViewForPrepend;
-    private int _preserveViewPrependShift;
-    private const int LoadMoreHistoryThreshold = 5;
-    private const int LoadMoreHistoryCooldownMs = 800;
-    private System.DateTime _lastLoadMoreHistoryRequest;
-    private bool _isXAxisDragging;
-    private double _xAxisDragStartX;
-    private int _xAxisDragStartStartIndex;
-    private int _xAxisDragStartEndIndex;
-    private const int MinVisibleCandles = 5;
-    private const int MaxVisibleCandles = 5000;
     private static string FormatDateTime(long timestamp)
     {
         // The millisecond Unix timestamp is shown in the machine's local time zone.
@@ -128,60 +62,6 @@ public partial class StockChart : Control
         {
         }
     }
-
-    private bool _isManualBarSpacing;
-    private bool _isAutoScrollEnabled;
-    private bool _isChartShiftEnabled;
-    private bool _isShiftMarkerDragging;
-    private double _shiftDragStartX;
-    private int _shiftDragStartBars;
-    private double _shiftMarkerDragX;
-    private int _shiftDragVisibleCount;
-    private const double ShiftMarkerSize = 7.0;
-    private const int MinShiftBars = 0;
-    private const int MaxShiftBars = 200;
-    private bool _isPositionLineDragging;
-    private PositionOverlayLine? _draggedPositionLine;
-    private double _draggedPositionLinePrice;
-    private double _draggedPositionLineOriginalPrice;
-    private const double PositionLineHitThresholdPx = 6.0;
-    private const double PositionLineDragThresholdPx = 3.0;
-    private Point _positionLineDragStartPoint;
-    private bool _positionLineDragActivated;
-    private PositionOverlayLine? _hoveredPositionLine;
-    private Point _hoveredPointerPos;
-    private bool _needsRender;
-    private Typeface _typeface;
-    private Typeface _manropeTypeface;
-    private double _effYScaleWidth;
-    private double _effXScaleHeight;
-    private double _effPriceFontSize;
-    private double _effTimeFontSize;
-    private double _effCrosshairFontSize;
-    private double _effShiftMargin;
-    private Size _effLastBounds;
-    private double _effLastMaxPrice;
-    private double _effLastMinPrice;
-
-    private IPen? _gridTickPen;
-    private IPen? _scaleSeparatorPen;
-    private IBrush? _yScaleBackgroundBrush;
-    private IBrush? _xScaleBackgroundBrush;
-    private IBrush? _priceLabelBrush;
-    private IBrush? _crosshairLabelBrush;
-    private IPen? _shiftDashedPen;
-    private IBrush? _shiftMarkerBrush;
-    private IBrush? _shiftMarkerActiveBrush;
-    private readonly Dictionary<uint, SolidColorBrush> _indicatorBrushCache;
-    private readonly Dictionary<IBrush, Pen> _indicatorPenCache;
-    private IBrush? _bidLineBrush;
-    private IPen? _bidLinePen;
-    private IBrush? _askLineBrush;
-    private IPen? _askLinePen;
-    private const double ShiftMarkerRightMargin = 70.0;
-    private const double ShiftMarkerDragRightMargin = 70.0;
-    private const double ShiftMarkerLeftOffset = 0.0;
-    private readonly System.Collections.Generic.Dictionary<string, IndicatorConfigSnapshot> _indicatorVisuals;
     private void OnChartSizeChanged(object? sender, Avalonia.Controls.SizeChangedEventArgs e)
     {
         // -1 and a default Size mark the cached axis metrics as stale, so they are measured again
@@ -233,50 +113,6 @@ public partial class StockChart : Control
         }
     }
     public event Action<string, string, List<GARVARIA.UI.Chart.Oscillators.OscillatorSeries>, List<GARVARIA.UI.Chart.Oscillators.OscillatorReferenceLine>, bool>? MultiSeriesOscillatorAdded;
-
-    private void ThrottledInvalidateVisual()
-    {
-        // Stopwatch timestamps are in Stopwatch.Frequency units, not TimeSpan ticks, so the
-        // 2,000,000 threshold is 200 ms only where the frequency is 10 MHz; where it differs the
-        // gap changes in proportion.
-        long now = System.Diagnostics.Stopwatch.GetTimestamp();
-        // A call after the gap has passed invalidates at once. A call inside the gap is deferred
-        // to a single timer tick, so a burst of calls produces at most one extra redraw.
-        if (now - _lastRenderTicks >= MinRenderIntervalTicks)
-        {
-            _lastRenderTicks = now;
-            _renderRequested = false;
-            InvalidateVisual();
-        }
-        else
-        {
-            _renderRequested = true;
-            if (_renderThrottleTimer == null)
-            {
-                // The timer is created lazily on first need and reused afterwards. It is a
-                // one-shot that stops itself on each tick and is restarted only by a later
-                // deferred request.
-                _renderThrottleTimer = new DispatcherTimer(Avalonia.Threading.DispatcherPriority.Render);
-                _renderThrottleTimer.Interval = System.TimeSpan.FromMilliseconds(16);
-                _renderThrottleTimer.Tick += (_, _) =>
-                {
-                    _renderThrottleTimer?.Stop();
-                    if (_renderRequested)
-                    {
-                        _renderRequested = false;
-                        // The timestamp is refreshed here as well, so an immediate call right
-                        // after a deferred redraw is itself deferred instead of doubling up.
-                        _lastRenderTicks = System.Diagnostics.Stopwatch.GetTimestamp();
-                        InvalidateVisual();
-                    }
-                };
-            }
-            // Restarting only when the timer is stopped keeps the pending tick at its first
-            // schedule; later requests do not push it further back.
-            if (!_renderThrottleTimer.IsEnabled)
-                _renderThrottleTimer.Start();
-        }
-    }
 
     private void OnChartDoubleTapped(object? sender, Avalonia.Input.TappedEventArgs e)
     {

@@ -8,7 +8,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using GARVARIA.UI.Chart.Drawing;
 using GARVARIA.UI.Chart.Models;
-using GARVARIA.UI.Chart.Rendering;
 
 namespace GARVARIA.UI.Chart
 {
@@ -419,7 +418,7 @@ namespace GARVARIA.UI.Chart
         }
 
         public static readonly StyledProperty<ChartTheme> ChartThemeProperty =
-            AvaloniaProperty.Register<StockChart, ChartTheme>(nameof(ChartTheme), ChartTheme.DukascopyClassic);
+            AvaloniaProperty.Register<StockChart, ChartTheme>(nameof(ChartTheme), ChartTheme.Classic);
 
         /// <summary>
         /// Gets or sets the chart color theme.
@@ -443,7 +442,7 @@ namespace GARVARIA.UI.Chart
         }
 
         public static readonly StyledProperty<PriceStyle> PriceStyleProperty =
-            AvaloniaProperty.Register<StockChart, PriceStyle>(nameof(PriceStyle), PriceStyle.Candlestick);
+            AvaloniaProperty.Register<StockChart, PriceStyle>(nameof(PriceStyle), PriceStyle.Standard);
 
         /// <summary>
         /// Gets or sets the primary price style.
@@ -455,7 +454,7 @@ namespace GARVARIA.UI.Chart
         }
 
         public static readonly StyledProperty<SeriesType> SeriesTypeProperty =
-            AvaloniaProperty.Register<StockChart, SeriesType>(nameof(SeriesType), SeriesType.StableInterval);
+            AvaloniaProperty.Register<StockChart, SeriesType>(nameof(SeriesType), SeriesType.Candle);
 
         /// <summary>
         /// Gets or sets the chart time interval type (Time/Stable/Tick).

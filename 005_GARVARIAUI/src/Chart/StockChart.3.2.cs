@@ -801,12 +801,6 @@ public partial class StockChart : Control
         return (_viewport.MinPrice, _viewport.MaxPrice);
     }
 
-    // Chart shift state — property needed by MainWindow for persistence
-    public int ChartShiftBars { get; private set; }
-
-    /// <summary>True when the user has explicitly dragged the shift marker to a non-zero position.</summary>
-    public bool ChartShiftManuallySet { get; private set; }
-
     /// <summary>
     /// Current pixels-per-candle (bar spacing).
     /// </summary>
@@ -1078,8 +1072,6 @@ public partial class StockChart : Control
         InvalidateVisual();
     }
 
-    public bool IsManualYScale { get; private set; } = false;
-
     public void SetFixedYRange(double? min, double? max)
     {
         if (min.HasValue && max.HasValue && max.Value > min.Value)
@@ -1134,6 +1126,4 @@ public partial class StockChart : Control
             Cursor = Cursor.Default;
         InvalidateVisual();
     }
-
-    public bool IsCrosshairMeasureMode { get; private set; } = false;
 }

@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GARVARIA.UI.Chart.Drawing;
 using GARVARIA.UI.Chart.Models;
-using GARVARIA.UI.Chart.Rendering;
 
 namespace GARVARIA.UI.Chart;
 

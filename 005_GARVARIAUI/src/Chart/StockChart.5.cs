@@ -7,9 +7,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Media.TextFormatting;
-using ScottPlot.Avalonia;
-using GARVARIA.Core.Enums;
-using GARVARIA.Core.Models;
 using GARVARIA.UI.Chart.Drawing;
 using GARVARIA.UI.Chart.Models;
 
@@ -335,7 +332,7 @@ namespace GARVARIA.UI.Chart
                     }
 
                     // Entry line right-click
-                    if (hitLine != null && hitLine.LineType == PositionOverlayLineType.Entry)
+                    if (hitLine != null && hitLine.LineType == PositionOverlayLineType.EntryPrice)
                     {
                         PositionLineRightClicked?.Invoke(this, new PositionLineRightClickedEventArgs
                         {
@@ -430,7 +427,7 @@ namespace GARVARIA.UI.Chart
                 var hitLine = HitTestPositionLine(position.Y, chartRect.Height);
                 // Entry lines can be pressed even when they are not draggable. Movement only
                 // starts after the 3 px threshold in OnPointerMoved.
-                if (hitLine != null && (hitLine.IsDraggable || hitLine.LineType == PositionOverlayLineType.Entry))
+                if (hitLine != null && (hitLine.IsDraggable || hitLine.LineType == PositionOverlayLineType.EntryPrice))
                 {
                     _draggedPositionLine = hitLine;
                     _draggedPositionLineOriginalPrice = hitLine.Price;
@@ -607,7 +604,7 @@ namespace GARVARIA.UI.Chart
             }
 
             // Handle drawing tool move (must be in chart rect)
-            if (chartRect.Contains(position) && _drawingManager.CurrentMode != DrawingMode.None)
+            if (chartRect.Contains(position) && _drawingManager.CurrentMode != ChartDrawingMode.None)
             {
                 double index = _viewport.XToIndex(position.X, chartRect.Width, theme.YScaleWidth);
                 double price = _viewport.YToPrice(position.Y, chartRect.Height);

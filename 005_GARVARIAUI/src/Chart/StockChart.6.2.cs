@@ -433,9 +433,6 @@ namespace GARVARIA.UI.Chart
             InvalidateVisual();
         }
 
-        public bool ShowPositionLines { get; private set; }
-        public bool ShowTickVolumes { get; private set; }
-
         public bool ShowTradeHistory => _showTradeHistory;
 
         public void SetTradeHistory(List<Models.TradeHistoryItem> items)

@@ -554,4 +554,8 @@ public partial class StockChart : Control
     }
 
     #endregion
+
+
+        public bool ShowPositionLines { get; private set; }
+        public bool ShowTickVolumes { get; private set; }
 }

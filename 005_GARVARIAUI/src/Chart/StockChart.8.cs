@@ -14,24 +14,6 @@ namespace GARVARIA.UI.Chart;
 /// </summary>
 public partial class StockChart : Control
 {
-    static StockChart()
-    {
-        // The properties are registered in the static constructor so they exist before any
-        // instance reads them.
-        CandlesProperty = AvaloniaProperty.Register<StockChart, ObservableCollection<Candle>>("Candles");
-        ChartThemeProperty = AvaloniaProperty.Register<StockChart, ChartTheme>("ChartTheme");
-        SymbolProperty = AvaloniaProperty.Register<StockChart, string>("Symbol", "EURUSD");
-        PriceStyleProperty = AvaloniaProperty.Register<StockChart, PriceStyle>("PriceStyle", Models.PriceStyle.Standard);
-        SeriesTypeProperty = AvaloniaProperty.Register<StockChart, SeriesType>("SeriesType", Models.SeriesType.Candle);
-        OhlcInfoTextProperty = AvaloniaProperty.Register<StockChart, string>("OhlcInfoText", "");
-        AskPriceProperty = AvaloniaProperty.Register<StockChart, double>("AskPrice", 0d);
-        IntervalProperty = AvaloniaProperty.Register<StockChart, string>("Interval", "1m");
-        ShowXAxisProperty = AvaloniaProperty.Register<StockChart, bool>("ShowXAxis", true);
-        ShowGridProperty = AvaloniaProperty.Register<StockChart, bool>("ShowGrid", true);
-        PriceDigitsProperty = AvaloniaProperty.Register<StockChart, int>("PriceDigits", 2);
-        IsWaitingUpdateProperty = AvaloniaProperty.Register<StockChart, bool>("IsWaitingUpdate", false);
-        IsNoAccessProperty = AvaloniaProperty.Register<StockChart, bool>("IsNoAccess", false);
-    }
 
     private IReadOnlyList<Candle> GetCandles()
     {

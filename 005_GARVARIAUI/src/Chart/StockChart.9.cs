@@ -2,13 +2,11 @@ using System.Collections.Concurrent;
 using Avalonia;
 using Avalonia.Input;
 using Avalonia.Media;
-using Uniprime.Infrastructure.AlertProcessor;
 using Avalonia.Threading;
 using BriveTra.Infrastructure;
 using GARVARIA.UI.Chart.Drawing;
 using GARVARIA.UI.Chart.Models;
 using GARVARIA.Domain.Models.Indicators;
-using GARVARIA.Application.Services.Indicators;
 using GARVARIA.Domain.Models;
 
 namespace GARVARIA.UI.Chart;

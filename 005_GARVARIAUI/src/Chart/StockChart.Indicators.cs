@@ -186,8 +186,8 @@ namespace GARVARIA.UI.Chart
                     switch (snap.Name)
                     {
                         // Period, Param and Param2 are doubles in the snapshot and are truncated
-                        // to int for most indicators. BB, Envelopes and ParabolicSAR take the raw
-                        // doubles.
+                        // to int for the periods. The deviations of BB and Envelopes and the
+                        // ParabolicSAR steps take the raw doubles.
                         case "SMA":    AddSMA((int)snap.Period); break;
                         case "EMA":    AddEMA((int)snap.Period); break;
                         case "WMA":    AddWMA((int)snap.Period); break;
@@ -197,8 +197,8 @@ namespace GARVARIA.UI.Chart
                         case "AMA":    AddAMA((int)snap.Period, (int)snap.Param, (int)snap.Param2); break;
                         case "VIDYA":  AddVIDYA((int)snap.Period, (int)snap.Param); break;
                         case "FrAMA":  AddFrAMA((int)snap.Period); break;
-                        case "BB":     AddBollingerBands(snap.Period, snap.Param); break;
-                        case "Envelopes":  AddEnvelopes(snap.Period, snap.Param); break;
+                        case "BB":     AddBollingerBands((int)snap.Period, snap.Param); break;
+                        case "Envelopes":  AddEnvelopes((int)snap.Period, snap.Param); break;
                         case "Ichimoku":   AddIchimoku((int)snap.Period, (int)snap.Param, (int)snap.Param2); break;
                         case "ParabolicSAR": AddParabolicSAR(snap.Param, snap.Param2); break;
                         case "RSI":    AddRSI((int)snap.Period); break;

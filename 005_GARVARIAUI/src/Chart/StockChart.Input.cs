@@ -970,4 +970,15 @@ public partial class StockChart
     }
 
     #endregion
+
+
+    // Chart shift state — property needed by MainWindow for persistence
+    public int ChartShiftBars { get; private set; }
+
+    /// <summary>True when the user has explicitly dragged the shift marker to a non-zero position.</summary>
+    public bool ChartShiftManuallySet { get; private set; }
+
+    public bool IsManualYScale { get; private set; } = false;
+
+    public bool IsCrosshairMeasureMode { get; private set; } = false;
 }

@@ -91,15 +91,12 @@ public partial class StockChart : Control
             if (hit != null)
             {
                 // Show drawing context menu with options: Remove, Lock/Unlock, HideAll, Delete
-                var items = BuildChartContextMenuItems(hit.Value.Item1, hit.Value.Item2);
+                var items = BuildChartContextMenuItems(hit);
                 if (items.Count > 0)
                 {
-                    // Populate XAML menu item headers from ViewModel
+                    // Put the items into the drawing menu and open it at the pointer
                     PopulateContextMenuHeaders(items);
-                    
-                    // XAML ContextMenu is already in the visual tree from InitializeComponent()
-                    // Just ensure it's open/visible instead of using the deprecated Show() method
-                    DrawingContextMenu.IsOpen = true;
+                    DrawingContextMenu.Open(this);
                 }
                 // Marked handled even when the menu has no items, so a drawing hit never falls
                 // through to another context menu. A miss leaves the event unhandled.
@@ -196,26 +193,6 @@ public partial class StockChart : Control
         return false;
     }
 
-    /// <summary>
-    /// Request a visual invalidation, throttled to avoid excessive redraws on rapid events.
-    /// Ticket 8FB80065: Throttles market data updates to prevent paint loops.
-    /// </summary>
-    private void ThrottledInvalidateVisual()
-    {
-        if (ShouldSkipInvalidate()) return;
-
-        long now = System.Diagnostics.Stopwatch.GetTimestamp();
-        // Stopwatch timestamps are monotonic, so the elapsed value never goes negative. Updating
-        // _lastRenderTicks only when a frame is requested means a dropped tick does not delay the
-        // next one.
-        long elapsed = now - _lastRenderTicks;
-        long minInterval = GetEffectiveMinRenderIntervalTicks();
-        // Ticks that arrive inside the interval are dropped, not queued. The last tick of a burst
-        // may therefore not be drawn until another update or a forced invalidation.
-        if (elapsed < minInterval) return;
-        _lastRenderTicks = now;
-        InvalidateVisual();
-    }
 
     /// <summary>
     /// Returns true when there are no candles or the viewport's right edge reaches the latest candle.

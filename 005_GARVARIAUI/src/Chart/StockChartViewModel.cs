@@ -34,6 +34,7 @@ public partial class StockChartViewModel : ObservableObject, IDisposable
     [ObservableProperty] private bool _isNoAccess;
     [ObservableProperty] private double _lastAsk;
     [ObservableProperty] private double _lastPrice;
+    private WeakReference<StockChart>? _chartRef;
     private ChartUserState _pendingUserState;
     private bool _skipSavedViewStateRestore;
     [ObservableProperty] private double _priceChange;

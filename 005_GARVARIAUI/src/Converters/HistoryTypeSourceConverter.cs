@@ -21,8 +21,8 @@ namespace GARVARIA.UI.Converters
             // Kinds not listed here, including any added later, show an empty label until mapped.
             return historyType switch
             {
-                EnHistoryType.CancelOrder or EnHistoryType.CloseOrder or EnHistoryType.CreateOrder or EnHistoryType.ModifyOrder => "Order",
-                EnHistoryType.CloseDeal or EnHistoryType.CreateDeal or EnHistoryType.ModifyDeal or EnHistoryType.PartialClose => "Deal",
+                EnHistoryType.BuyLimit or EnHistoryType.SellLimit or EnHistoryType.BuyStop or EnHistoryType.SellStop => "Order",
+                EnHistoryType.New or EnHistoryType.Close or EnHistoryType.SLTP or EnHistoryType.PartialClose => "Deal",
                 _ => string.Empty
             };
         }

@@ -61,7 +61,7 @@ public class ProfitColorConverter : MarkupExtension, IValueConverter
     {
         try
         {
-            var app = Application.Current;
+            var app = Avalonia.Application.Current;
             if (app is null) return null;
             if (app.Resources.TryGetResource(key, app.ActualThemeVariant, out var res))
                 return res as IBrush;

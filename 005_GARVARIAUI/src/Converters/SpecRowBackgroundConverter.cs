@@ -54,7 +54,7 @@ public sealed class SpecRowBackgroundConverter : IMultiValueConverter
 
     private static IBrush GetBrush(string key, IBrush fallback)
     {
-        var app = Application.Current;
+        var app = Avalonia.Application.Current;
         // With no running application, both lookups are skipped and the fallback is returned.
         var variant = app?.ActualThemeVariant ?? Avalonia.Styling.ThemeVariant.Default;
         // Prefer the live theme variant so a runtime theme switch is picked up

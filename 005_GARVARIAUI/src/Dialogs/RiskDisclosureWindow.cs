@@ -43,8 +43,8 @@ public class RiskDisclosureWindow : Window
         header[!TextBlock.ForegroundProperty] = header.GetResourceObservable("RegisterTitleTextBrush").ToBinding();
 
         var layout = new DockPanel { Margin = new Thickness(24) };
-        DockPanel.SetDock(header, Dock.Top);
-        DockPanel.SetDock(accept, Dock.Bottom);
+        DockPanel.SetDock(header, Avalonia.Controls.Dock.Top);
+        DockPanel.SetDock(accept, Avalonia.Controls.Dock.Bottom);
         header.Margin = new Thickness(0, 0, 0, 12);
         accept.Margin = new Thickness(0, 16, 0, 0);
         layout.Children.Add(header);

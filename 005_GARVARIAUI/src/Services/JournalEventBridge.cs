@@ -170,8 +170,8 @@ public static class JournalEventBridge
             try
             {
                 var msg = $"Connection failed: {args.ConnectionName} after {args.AttemptsMade} attempt(s)";
-                if (args.LastException != null)
-                    msg += " – " + args.LastException.Message;
+                if (args.LastError != null)
+                    msg += " – " + args.LastError.Message;
                 Journal.Add(JournalSource.Error, msg);
             }
             catch (Exception) { }

@@ -53,11 +53,6 @@ public sealed class LocalizationService
 
     public bool IsRightToLeft => SupportedLanguages.TryGetValue(CurrentLanguage, out var info) && info.isRightToLeft;
 
-    /// <summary>
-    /// Raised after the language has changed.
-    /// </summary>
-    public event Action<string>? LanguageChanged;
-
     public string this[string key] => Translate(key);
 
     public string Translate(string key) => TranslateInLanguage(CurrentLanguage, key);
@@ -81,7 +76,6 @@ public sealed class LocalizationService
 
         CurrentLanguage = languageCode;
         SaveLanguage(languageCode);
-        LanguageChanged?.Invoke(languageCode);
     }
 
     /// <summary>

@@ -17,7 +17,7 @@ namespace GARVARIA.UI.ViewModels;
 /// </summary>
 public class ConnectionStatusViewModel : ReactiveObject
 {
-    private ConnectionHealthStatus _healthStatus = ConnectionHealthStatus.Disconnected;
+    private ConnectionHealthStatus _healthStatus = ConnectionHealthStatus.Offline;
     private string _statusText = "Disconnected";
     private string _tooltipText = "Connection monitoring inactive";
     private IBrush? _statusColor = Brushes.Gray;
@@ -191,7 +191,7 @@ public class ConnectionStatusViewModel : ReactiveObject
                 break;
 
             // Unknown enum values fall here and show as Disconnected.
-            case ConnectionHealthStatus.Disconnected:
+            case ConnectionHealthStatus.Offline:
             default:
                 StatusText = "Disconnected";
                 StatusColor = Brushes.Gray;

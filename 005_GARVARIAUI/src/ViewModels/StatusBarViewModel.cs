@@ -26,7 +26,7 @@ public partial class StatusBarViewModel : ObservableObject
     {
         Connection = new ConnectionStatusViewModel();
         Connection.PropertyChanged += OnConnectionPropertyChanged;
-        StatusBarStateAccessor.IsDisconnected = Connection.HealthStatus == ConnectionHealthStatus.Disconnected;
+        StatusBarStateAccessor.IsDisconnected = Connection.HealthStatus == ConnectionHealthStatus.Offline;
 
         AuthenticationService.Instance.OnAuthenticationChanged += () => Dispatcher.UIThread.Post(RefreshAccount);
         ManagerEventBus.Instance.AccountSummaryUpdated += (_, summary) => Dispatcher.UIThread.Post(() => ApplySummary(summary));
@@ -38,7 +38,7 @@ public partial class StatusBarViewModel : ObservableObject
     private void OnConnectionPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(ConnectionStatusViewModel.HealthStatus))
-            StatusBarStateAccessor.IsDisconnected = Connection.HealthStatus == ConnectionHealthStatus.Disconnected;
+            StatusBarStateAccessor.IsDisconnected = Connection.HealthStatus == ConnectionHealthStatus.Offline;
     }
 
     private void RefreshAccount()
@@ -65,6 +65,6 @@ public partial class StatusBarViewModel : ObservableObject
             return;
 
         BalanceText = summary.Balance.ToString("N2", CultureInfo.InvariantCulture);
-        EquityText = (summary.Equity ?? summary.Balance + summary.FloatingProfitLoss).ToString("N2", CultureInfo.InvariantCulture);
+        EquityText = (summary.Equity ?? summary.Balance + (summary.FloatingProfitLoss ?? 0)).ToString("N2", CultureInfo.InvariantCulture);
     }
 }

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using GARVARIA.Application.Services;
 using GARVARIA.UI.Controls;
 using GARVARIA.UI.Services;
-using GARVARIA.UI.Views.MainHeader;
 using GARVARIA.UI.Views;
 using GARVARIA.UI.Views.ToolsMenu;
 using GARVARIA.UI.Views.ToolWindow;

@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Collections.ObjectModel;
-using Domain = GARVARIA.Domain.Models.Toolbar;
+using GARVARIA.Domain.Models.Toolbar;
 
 namespace GARVARIA.UI.ViewModels;
 
@@ -16,7 +16,7 @@ public class ToolbarGroupViewModel : ObservableObject
     /// Items are built in their Order and each one gets the group's click handler, making selection
     /// exclusive within the group.
     /// </summary>
-    public ToolbarGroupViewModel(Domain.ToolbarGroupModel model, ChartViewModel chartViewModel)
+    public ToolbarGroupViewModel(ToolbarGroupModel model, ChartViewModel chartViewModel)
     {
         Id = model.Id;
         Order = model.Order;
@@ -66,9 +66,9 @@ public class ToolbarGroupViewModel : ObservableObject
                 item.IsSelected = false;
     }
 
-    public Domain.ToolbarGroupModel ToModel()
+    public ToolbarGroupModel ToModel()
     {
-        return new Domain.ToolbarGroupModel
+        return new ToolbarGroupModel
         {
             Id = Id,
             Order = Order,

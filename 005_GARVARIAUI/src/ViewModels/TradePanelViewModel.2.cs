@@ -9,16 +9,11 @@ using System.Timers;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using BriveTra.Account;
-using BriveTra.Account.Api;
 using BriveTra.Account.Parameters;
-using BriveTra.Account.Queries;
 using BriveTra.Client.TradeClient;
 using BriveTra.Core.Enums;
-using BriveTra.Core.Events.Orders;
-using BriveTra.Core.Events.Positions;
 using BriveTra.Core.Models.Account.Balance;
 using BriveTra.Core.Models.Account.Parameters;
-using BriveTra.Core.Models.Instruments;
 using BriveTra.Core.Models.Market.Ticks;
 using BriveTra.Core.Models.Trading.Orders;
 using BriveTra.Core.Models.Trading.Positions;
@@ -28,8 +23,6 @@ using GARVARIA.Application.Journal;
 using GARVARIA.Domain.Journal;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Services;
-using GARVARIA.UI.Views.Popups;
-using GARVARIA.UI.Views.Popups.Position;
 
 namespace GARVARIA.UI.ViewModels
 {

@@ -4,25 +4,18 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Avalonia.Threading;
-using GARVARIA.UI.Models;
-using GARVARIA.Domain.Trading;
 using GARVARIA.Domain.DTOs;
 using GARVARIA.Domain.Journal;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.Application.Journal;
-using GARVARIA.Application.Solutions.Trading;
 using BriveTra.Client.TradeClient;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Trading.Orders;
 using BriveTra.Core.Models.Common.Responses;
 using BriveTra.Core.Models.ValueObject;
 using BriveTra.Infrastructure.Session;
-using BriveTra.Account.Session;
 using System.Net.Http.Json;
 using System.Net.Http;
-using GARVARIA.Domain.Accounts;
-using Scanner = GARVARIA.UI.Services.Scanning;
-using GARVARIA.Application.Common.Extensions;
 
 namespace GARVARIA.UI.ViewModels
 {

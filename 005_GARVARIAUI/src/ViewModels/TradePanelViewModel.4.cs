@@ -17,13 +17,8 @@ using GARVARIA.Application.Journal;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.Domain.Journal;
 using GARVARIA.UI.Services;
-using GARVARIA.UI.Services.FileParsing;
 using GARVARIA.UI.Services.Trading;
-using BriveTra.Client.MarketData;
-using BriveTra.Client.MarketData.Subscriptions;
-using BriveTra.Client.MarketData.Events;
 using BriveTra.Client.TradeClient;
-using BriveTra.Client.TradeClient.Connection;
 
 namespace GARVARIA.UI.ViewModels;
 

@@ -4,17 +4,12 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ScottPlot;
 using BriveTra.Core.Models.Market.Symbols;
-using GARVARIA.Application.Charts.ProEliteShared;
-using GARVARIA.Infrastructure.Services.Runtime;
-using BriveTra.Core.Models.Price;
 using GARVARIA.Domain.Journal;
-using BriveTra.Core.Models.Trading.Charts;
 using BriveTra.Core.Models.Trading.Orders;
 using BriveTra.Core.Models.Trading.Positions;
 using BriveTra.Core.Models.ValueObject;
 using GARVARIA.Application.Journal;
 using GARVARIA.Infrastructure.Services;
-using GARVARIA.Application.Services.Configuration;
 
 namespace GARVARIA.UI.ViewModels;
 

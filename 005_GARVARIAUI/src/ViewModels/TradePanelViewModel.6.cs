@@ -16,82 +16,10 @@ namespace GARVARIA.UI.ViewModels
     public partial class TradePanelViewModel
     {
         /// <summary>
-        /// Removes only the take-profit level of an open position and mirrors the result on the UI
-        /// thread. Returns quietly when the position is null, the operation is not allowed or no
-        /// client exists.
-        /// </summary>
-        private async Task ClearTakeProfitAsync(PositionViewModel position)
-        {
-            if (position == null)
-                return;
-
-            if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(position.SymbolId, TradeOperation.ClearTakeProfit, 0d, position.Symbol, true))
-                return;
-
-            try
-            {
-                var client = BriveTraClientService.Instance.Client;
-                if (client == null)
-                    return;
-
-                var ordersResponse = await client.Trading.GetAllSLTPOrdersAsync();
-                // Ids are matched by their string forms, so the ticket and the order id may have
-                // different numeric types. A null response or null data leaves sltpOrder null.
-                var sltpOrder = ordersResponse?.Data?.FirstOrDefault(o => o.Id.ToString() == position.Ticket.ToString());
-
-                if (sltpOrder != null)
-                {
-                    // A stop loss above zero means the order must survive, so it is updated with a
-                    // null take profit; otherwise the whole order is deleted, since nothing else
-                    // would remain on it.
-                    if (sltpOrder.StopLoss.HasValue && sltpOrder.StopLoss.Value > 0d)
-                    {
-                        // Keep the stop loss, drop only the take profit
-                        var updateResult = await client.Trading.UpdateSLTPOrderAsync(sltpOrder.Id, double.Parse(position.Volume), sltpOrder.StopLoss, null);
-                        if (updateResult?.Success == true)
-                        {
-                            Journal.Add(JournalSource.Trading, $"✅ Take Profit cleared for {position.Symbol} #{position.Ticket}");
-                            // Position properties are bound to the view, so they are set through
-                            // the dispatcher rather than from the continuation thread.
-                            await Dispatcher.UIThread.InvokeAsync(() => position.TakeProfit = null);
-                        }
-                        else
-                        {
-                            Journal.Add(JournalSource.Trading, $"❌ Failed to clear Take Profit for #{position.Ticket}: {updateResult?.Message}");
-                        }
-                    }
-                    else
-                    {
-                        var deleteResult = await client.Trading.DeleteSLTPOrderAsync(sltpOrder.Id);
-                        if (deleteResult?.Success == true)
-                        {
-                            Journal.Add(JournalSource.Trading, $"✅ Take Profit cleared for {position.Symbol} #{position.Ticket}");
-                            await Dispatcher.UIThread.InvokeAsync(() => position.TakeProfit = null);
-                        }
-                        else
-                        {
-                            Journal.Add(JournalSource.Trading, $"❌ Failed to clear Take Profit for #{position.Ticket}: {deleteResult?.Message}");
-                        }
-                    }
-                }
-                else
-                {
-                    // No server order for this ticket means there is no take profit to remove, so
-                    // only the display is cleared.
-                    await Dispatcher.UIThread.InvokeAsync(() => position.TakeProfit = null);
-                }
-            }
-            catch (Exception ex)
-            {
-                Journal.Add(JournalSource.Trading, "Error clearing Take Profit: " + ex.Message);
-            }
-        }
-
-        /// <summary>
         /// Closes every open position after one batch approval from the server; positions are
         /// closed only after that approval succeeds.
         /// </summary>
-        private async Task CloseAllPositionsAsync()
+        public async Task CloseAllPositionsAsync()
         {
             try
             {

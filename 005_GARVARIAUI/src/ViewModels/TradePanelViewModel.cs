@@ -9,7 +9,6 @@ using BriveTra.Client.TradeClient;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Account.Balance;
 using BriveTra.Core.Models.Common.Responses;
-using BriveTra.Core.Models.Market.ParameterUpdates;
 using BriveTra.Core.Models.Market.Ticks;
 using BriveTra.Core.Models.Trading.History;
 using BriveTra.Core.Models.Trading.Orders;

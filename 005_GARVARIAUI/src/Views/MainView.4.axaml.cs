@@ -229,27 +229,48 @@ public partial class MainView
     /// <summary>
     /// The content factories of the dock tools. The dock builds a tool's content from its factory
     /// when the tool is first shown; the factory gets no service provider, so the view models come
-    /// from the application's container.
+    /// from the application's container. The views of the other areas are made in their own files
+    /// (MainView.ToolContent.*.cs), so a view that is not in the build leaves its tool empty
+    /// instead of keeping the main view from building.
     /// </summary>
-    private static class XamlClosure_11
+    private static partial class XamlClosure_11
     {
-        private static TemplateResult<Control> Result(Control control) => new(control, new NameScope());
+        private static TemplateResult<Control> Result(Control? control) => new(control ?? new Panel(), new NameScope());
 
         /// <summary>Market Watch.</summary>
-        public static object Build_1(IServiceProvider? _) => Result(new SymbolsView());
+        public static object Build_1(IServiceProvider? _)
+        {
+            Control? content = null;
+            BuildMarketWatch(ref content);
+            return Result(content);
+        }
 
         /// <summary>Navigator.</summary>
         public static object Build_2(IServiceProvider? _) => Result(new Navigator());
 
         /// <summary>Chart area: the MDI host of the chart windows.</summary>
-        public static object Build_3(IServiceProvider? _) => Result(new MdiHost());
+        public static object Build_3(IServiceProvider? _)
+        {
+            Control? content = null;
+            BuildChartArea(ref content);
+            return Result(content);
+        }
 
         /// <summary>Terminal: the trade panel.</summary>
-        public static object Build_4(IServiceProvider? _) =>
-            Result(new TradePanel { DataContext = App.Services?.GetService<TradePanelViewModel>() });
+        public static object Build_4(IServiceProvider? _)
+        {
+            Control? content = null;
+            BuildTradePanel(ref content);
+            return Result(content);
+        }
 
         /// <summary>History.</summary>
-        public static object Build_5(IServiceProvider? _) => Result(new HistoryViews());
+        public static object Build_5(IServiceProvider? _)
+        {
+            Control? content = null;
+            BuildHistory(ref content);
+            return Result(content);
+        }
 
         /// <summary>Journal.</summary>
         public static object Build_6(IServiceProvider? _) =>
@@ -259,9 +280,20 @@ public partial class MainView
         public static object Build_7(IServiceProvider? _) => Result(new AlertsView());
 
         /// <summary>News.</summary>
-        public static object Build_8(IServiceProvider? _) => Result(new NewsView());
+        public static object Build_8(IServiceProvider? _)
+        {
+            Control? content = null;
+            BuildNews(ref content);
+            return Result(content);
+        }
 
         /// <summary>Mailbox.</summary>
         public static object Build_9(IServiceProvider? _) => Result(new MailboxView());
+
+        static partial void BuildMarketWatch(ref Control? content);
+        static partial void BuildChartArea(ref Control? content);
+        static partial void BuildTradePanel(ref Control? content);
+        static partial void BuildHistory(ref Control? content);
+        static partial void BuildNews(ref Control? content);
     }
 }

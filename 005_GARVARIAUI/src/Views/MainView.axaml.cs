@@ -8,15 +8,11 @@ using Dock.Model.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GARVARIA.Domain.Events;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Controls;
 using GARVARIA.UI.ViewModels;
-using GARVARIA.UI.Views.Dialogs;
 using GARVARIA.UI.Views.ToolsMenu;
 using GARVARIA.UI.Views.ToolWindow;
-using BriveTra.Client.Services.Charts;
-using BriveTra.Client.Services.Symbol;
 using DockControl = Dock.Avalonia.Controls.DockControl;
 
 namespace GARVARIA.UI.Views;

@@ -1,13 +1,11 @@
 using System;
 using Avalonia.Controls;
-using Avalonia.Input;
 using GARVARIA.Domain.Branding;
 
 namespace GARVARIA.UI.Views;
 
 /// <summary>
-/// The main window: hosts the shell's MainView, passes the menu's hot keys to it and saves the
-/// workspace when it closes.
+/// The main window: hosts the shell's main view and saves the workspace when it closes.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -19,39 +17,10 @@ public partial class MainWindow : Window
         Title = Brand.DisplayName;
     }
 
-    public MainWindow(MainView mainView) : this()
+    public MainWindow(Control? mainView) : this()
     {
-        MainView = mainView;
         Content = mainView;
-        KeyDown += OnMainWindowKeyDown;
         Closing += OnMainWindowClosing;
-    }
-
-    public MainView MainView { get; } = null!;
-
-    /// <summary>
-    /// The menu shows these gestures on its items; the window is where they are pressed.
-    /// </summary>
-    private void OnMainWindowKeyDown(object? sender, KeyEventArgs e)
-    {
-        switch (e.KeyModifiers, e.Key)
-        {
-            case (KeyModifiers.Control, Key.M):
-                MainView.ToggleDockToolFromHotKey("MarketWatchDock");
-                break;
-            case (KeyModifiers.Control, Key.N):
-                MainView.ToggleDockToolFromHotKey("NavigatorDock");
-                break;
-            case (KeyModifiers.Alt, Key.M):
-                MainView.ShowDockToolFromHotKey("Chats");
-                break;
-            case (KeyModifiers.Alt, Key.E):
-                MainView.ShowDockToolFromHotKey("HistoryTool");
-                break;
-            default:
-                return;
-        }
-        e.Handled = true;
     }
 
     /// <summary>
@@ -66,7 +35,7 @@ public partial class MainWindow : Window
         _workspaceSaved = true;
         try
         {
-            await App.SaveWorkspaceAsync(MainView);
+            await App.SaveWorkspaceAsync(Content as Control);
         }
         catch (Exception)
         {

@@ -237,6 +237,10 @@ public class AdxwCalculator : IIndicatorCalculatorEnhanced
         if (previousState == null || !previousState.CachedResults.ContainsKey("ADXW"))
             return false;
 
+        // A run that ended before its first full window left no averages to continue from.
+        if (previousState.CandleCount <= IndicatorStateValue.ToInt32(previousState.StateData["Period"]))
+            return false;
+
         int previousCount = previousState.CandleCount;
         if (ohlcData.Count < previousCount)
             return false; // Data was replaced/truncated

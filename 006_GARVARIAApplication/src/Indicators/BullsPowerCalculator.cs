@@ -157,6 +157,10 @@ namespace GARVARIA.Application.Indicators
             if (!previousState.StateData.ContainsKey("PrevEMA"))
                 return false;
 
+            // A run that ended before its first full window left no averages to continue from.
+            if (previousState.CandleCount <= IndicatorStateValue.ToInt32(previousState.StateData["Length"]))
+                return false;
+
             var previousCount = previousState.CandleCount;
             var currentCount = ohlcData.Count;
 

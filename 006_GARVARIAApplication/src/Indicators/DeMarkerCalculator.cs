@@ -149,6 +149,10 @@ public class DeMarkerCalculator : IIndicatorCalculatorEnhanced
             !((Dictionary<string, object>)previousState.StateData).ContainsKey("AvgDeMin"))
             return false;
 
+        // A run that ended before its first full window left no averages to continue from.
+        if (previousState.CandleCount <= IndicatorStateValue.ToInt32(previousState.StateData["Period"]))
+            return false;
+
         int previousCandleCount = previousState.CandleCount;
         int currentCandleCount = ohlcData.Count;
 

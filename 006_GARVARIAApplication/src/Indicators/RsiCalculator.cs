@@ -149,6 +149,10 @@ namespace GARVARIA.Application.Indicators
             if (!previousState.StateData.ContainsKey("AvgGain") || !previousState.StateData.ContainsKey("AvgLoss"))
                 return false;
 
+            // A run that ended before its first full window left no averages to continue from.
+            if (previousState.CandleCount <= IndicatorStateValue.ToInt32(previousState.StateData["Length"]))
+                return false;
+
             // Check if we have new candles
             var newCandleCount = ohlcData.Count;
             var previousCandleCount = previousState.CandleCount;

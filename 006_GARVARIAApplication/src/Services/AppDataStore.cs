@@ -16,7 +16,7 @@ internal static class AppDataStore
 
     /// <summary>
     /// The client last set on a per-client service; a new service starts with it, so services made
-    /// with new() read the signed-in client's files.
+    /// with new() read the signed-in client's files. Chart indicators and drawings go by it too.
     /// </summary>
     internal static string? CurrentClientId { get; set; }
 

@@ -3,13 +3,13 @@ using GARVARIA.Domain.DTOs;
 namespace GARVARIA.Application.Services;
 
 /// <summary>
-/// Saves and loads the drawings of one chart, keyed by the chart's composite id
-/// (Drawings/&lt;id&gt;.json).
+/// Saves and loads the drawings of one chart of the signed-in client, keyed by the chart's
+/// composite id (Clients/&lt;client&gt;/Drawings/&lt;id&gt;.json).
 /// </summary>
 public class DrawingPersistenceService
 {
     private static string FilePath(string compositeId) =>
-        Path.Combine(AppDataStore.Root, "Drawings", AppDataStore.SafeName(compositeId) + ".json");
+        Path.Combine(AppDataStore.ClientFolder(AppDataStore.CurrentClientId), "Drawings", AppDataStore.SafeName(compositeId) + ".json");
 
     public Task SaveDrawingsAsync(string compositeId, List<DrawingStateDto> drawings) =>
         AppDataStore.WriteAsync(FilePath(compositeId), drawings);

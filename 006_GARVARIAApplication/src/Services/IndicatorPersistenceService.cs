@@ -5,13 +5,14 @@ using GARVARIA.Domain.Models.Indicators;
 namespace GARVARIA.Application.Services;
 
 /// <summary>
-/// Saves and loads the indicators of one chart, keyed by the chart's composite id
-/// (Indicators/&lt;id&gt;.json). Only the settings are kept; values are calculated again after loading.
+/// Saves and loads the indicators of one chart of the signed-in client, keyed by the chart's
+/// composite id (Clients/&lt;client&gt;/Indicators/&lt;id&gt;.json). Only the settings are kept; values
+/// are calculated again after loading.
 /// </summary>
 public class IndicatorPersistenceService
 {
     private static string FilePath(string compositeId) =>
-        Path.Combine(AppDataStore.Root, "Indicators", AppDataStore.SafeName(compositeId) + ".json");
+        Path.Combine(AppDataStore.ClientFolder(AppDataStore.CurrentClientId), "Indicators", AppDataStore.SafeName(compositeId) + ".json");
 
     public Task SaveIndicatorsAsync(string compositeId, List<IndicatorInstance> instances) =>
         AppDataStore.WriteAsync(FilePath(compositeId), instances.Select(ToSnapshot).ToList());

@@ -87,13 +87,15 @@ public class IndicatorService
 
     /// <summary>
     /// Full calculation: the calculator's result becomes the instance's Values, and the calculator
-    /// fills its named Series. A type with no calculator leaves the instance as it is.
+    /// fills its named Series. The state of an earlier run is dropped first, since the candles may
+    /// be another symbol's or period's. A type with no calculator leaves the instance as it is.
     /// </summary>
     public void CalculateIndicator(IndicatorInstance instance, List<OHLCData> candles)
     {
         var calculator = GetCalculator(instance.Type);
         if (calculator == null) return;
 
+        instance.CalculationState = null;
         instance.Values = calculator.Calculate(candles, instance);
     }
 }

@@ -42,6 +42,7 @@ public class WorkspaceTemplateService
     /// </summary>
     public void LoadTemplateFromFile(string path)
     {
+        if (!File.Exists(path)) throw new FileNotFoundException("The template file does not exist.", path);
         var template = AppDataStore.Read<WorkspaceTemplate>(path)
                        ?? throw new InvalidDataException($"'{path}' holds no template.");
         var settings = template.Settings;

@@ -2,7 +2,6 @@ using System.IO;
 using System.Text;
 using System.Text.Json;
 using BriveTra.Core.Models.Account.Authentication;
-using BriveTra.Core.Models.Account.Device;
 using BriveTra.Core.Models.ValueObject;
 using GARVARIA.Domain.Branding;
 using GARVARIA.Domain.Models;

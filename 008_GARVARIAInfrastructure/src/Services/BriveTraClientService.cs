@@ -2,7 +2,6 @@ using GARVARIA.Application.Journal;
 using GARVARIA.Domain.Journal;
 using BriveTra.Client.TradeClient;
 using BriveTra.Client.Facades;
-using BriveTra.Core.Interfaces.Trading.Requests;
 using BriveTra.Core.Models.Account.Authentication;
 using BriveTra.Core.Models.ValueObject;
 using BriveTra.Core.Interfaces.Connections;

@@ -375,14 +375,14 @@ public class SymbolCacheService
 
             switch (e.EventType)
             {
-                case EnEventType.SymbolCreated:
-                case EnEventType.SymbolUpdated:
-                case EnEventType.SymbolParametersUpdated:
+                case EnEventType.NewSymbol:
+                case EnEventType.UpdateSymbol:
+                case EnEventType.UpdateClientSymbolParameters:
                     if (e.Symbol != null)
                         ApplySymbolUpdate(e.Symbol);
                     break;
 
-                case EnEventType.SymbolDeleted:
+                case EnEventType.DeleteSymbol:
                     // The event's SymbolId is preferred. The attached Symbol's ID is used only
                     // when no ID is supplied.
                     if (e.SymbolId.HasValue)

@@ -7,22 +7,21 @@ namespace BriveTra.Infrastructure.Logging;
 public sealed class FileLogger
 {
     private readonly LogManager _manager;
+    private readonly string _name;
 
     internal FileLogger(LogManager manager, string name)
     {
         _manager = manager;
-        Name = name;
+        _name = name;
     }
 
-    public string Name { get; }
+    public void Debug(string message) => _manager.Write(LogLevel.Debug, _name, message, null);
 
-    public void Debug(string message) => _manager.Write(LogLevel.Debug, Name, message, null);
-
-    public void Info(string message) => _manager.Write(LogLevel.Info, Name, message, null);
+    public void Info(string message) => _manager.Write(LogLevel.Info, _name, message, null);
 
     public void Warning(string message, Exception? exception = null) =>
-        _manager.Write(LogLevel.Warning, Name, message, exception);
+        _manager.Write(LogLevel.Warning, _name, message, exception);
 
     public void Error(string message, Exception? exception = null) =>
-        _manager.Write(LogLevel.Error, Name, message, exception);
+        _manager.Write(LogLevel.Error, _name, message, exception);
 }

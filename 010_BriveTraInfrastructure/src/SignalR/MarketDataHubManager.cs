@@ -121,9 +121,6 @@ public sealed class MarketDataHubManager
             await connection.StartAsync(cancellationToken).ConfigureAwait(false);
             SetState(EnConnectionState.Connected);
             _logger.Info($"Connected to {_hubUrl}.");
-
-            await SendSubscriptionsAsync(connection, cancellationToken).ConfigureAwait(false);
-            return true;
         }
         catch (Exception ex)
         {
@@ -136,6 +133,19 @@ public sealed class MarketDataHubManager
         {
             _connectionLock.Release();
         }
+
+        // The connection is up even when the hub refuses part of the kept subscriptions.
+        try
+        {
+            await SendSubscriptionsAsync(connection, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            _logger.Warning("Re-subscribing after connect failed.", ex);
+            RaiseError(ex);
+        }
+
+        return true;
     }
 
     public async Task StopAsync(CancellationToken cancellationToken = default)

@@ -100,7 +100,9 @@ namespace BriveTra.Trading.Calculations
         private static double RoundAwayFromZero(double value, int digits)
         {
             double power = DecimalScale.GetPowerOfTen(digits);
-            double scaled = value * power;
+            // Binary noise is dropped first (1.0999 x 10^5 gives 109990.00000000001), so a quote
+            // already on the symbol's precision is not pushed one point further.
+            double scaled = Math.Round(value * power, 6);
 
             // Ceiling for positive and Floor for negative values push the result away from zero,
             // so a quote never rounds inward.

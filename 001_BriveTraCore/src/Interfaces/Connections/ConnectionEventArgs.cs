@@ -11,6 +11,7 @@ namespace BriveTra.Core.Interfaces.Connections
         public string ConnectionName { get; init; } = string.Empty;
         public EnConnectionState PreviousState { get; init; }
         public EnConnectionState NewState { get; init; }
+        public string? Reason { get; init; }
         public DateTime Timestamp { get; init; } = DateTime.UtcNow;
     }
 

@@ -350,7 +350,8 @@ public class DrawingManager
                 // the click creates, so preview and result look the same.
                 new AdvancedTwoPointDrawing(_currentMode, (int)_startX, _startY, (int)_endX, _endY)
                 {
-                    LineColor = GetAdvancedColor(_currentMode)
+                    LineColor = GetAdvancedColor(_currentMode),
+                    CandlesProvider = CandlesProvider
                 }.Draw(ctx, vp, w, h);
                 break;
             }
@@ -749,7 +750,8 @@ public class DrawingManager
                 case ChartDrawingMode.TrendlineByAngle:
                     _drawings.Add(new AdvancedTwoPointDrawing(_currentMode, (int)_startX, _startY, (int)chartX, chartY)
                     {
-                        LineColor = GetAdvancedColor(_currentMode)
+                        LineColor = GetAdvancedColor(_currentMode),
+                        CandlesProvider = CandlesProvider
                     });
                     break;
             }

@@ -175,7 +175,7 @@ public class ChartViewport
     }
 
     /// <summary>K线索引 → X 坐标（柱体左边到右的间距中心）。</summary>
-    public double IndexToX(int index, double chartWidth, double yScaleWidth)
+    public double IndexToX(int index, double chartWidth, double yScaleWidth = 0)
     {
         // chartWidth and yScaleWidth are unused. With StartIndex=10 and spacing 10, index 12 maps
         // to x=25, the centre of its slot.

@@ -1,9 +1,16 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 
 namespace GARVARIA.UI.Views.ToolsMenu;
 
 public partial class ConfigurableToolbarView : UserControl
 {
+    // Drag state of the group being moved: its border, and the snapshot of it that follows the
+    // pointer on the overlay layer.
+    private Border? _draggedBorder;
+    private Image? _ghostImage;
+    private OverlayLayer? _ghostOverlay;
+
     /// <summary>
     /// Where a drop lands while rearranging the toolbar; None means no drop target, SameRow joins
     /// the row under the pointer, BelowGroup lands beneath a group.
@@ -24,7 +31,7 @@ public partial class ConfigurableToolbarView : UserControl
         {
             Width = 14,
             Height = 14,
-            [!ContentControl.IsVisibleProperty] = new Avalonia.Data.Binding("IconResourceKey") { Converter = ToolsMenuViewModel.StringNotNullOrEmptyConverter },
+            [!ContentControl.IsVisibleProperty] = new Avalonia.Data.Binding("IconResourceKey") { Converter = Avalonia.Data.Converters.StringConverters.IsNotNullOrEmpty },
             [!ContentControl.ContentProperty] = new Avalonia.Data.MultiBinding
             {
                 Converter = (Avalonia.Data.Converters.IMultiValueConverter)this.FindResource("IconWithColorConverter")!,

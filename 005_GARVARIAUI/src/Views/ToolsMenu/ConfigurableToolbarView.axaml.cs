@@ -8,7 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.VisualTree;
-using GARVARIA.UI.Static;
 using GARVARIA.UI.ViewModels;
 using System.Collections.ObjectModel;
 using System.Diagnostics;

@@ -15,13 +15,9 @@ using GARVARIA.Domain.Models;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Helpers;
 using GARVARIA.UI.Services;
-using GARVARIA.UI.Services.Menu;
-using GARVARIA.UI.Services.Menu.BuildMenu;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views.ToolWindow;
 using GARVARIA.UI.Views.ToolWindow.Chart;
-using Bramevo.Application.Interfaces;
-using Bramevo.Domain.Interface;
 
 namespace GARVARIA.UI.Views.ToolsMenu;
 

@@ -8,36 +8,22 @@ using ScottPlot;
 using ScottPlot.Avalonia;
 using Svg.Skia;            // ← SVG رندر
 using Svg.Model;
-using GARVARIA.Application.Constants;
 using GARVARIA.Application.Services;
 using GARVARIA.Domain;
 using GARVARIA.Domain.Branding;
 using GARVARIA.Domain.Interface;
-using GARVARIA.Domain.Models.Charting;
 using GARVARIA.Domain.Models.Toolbar;
-using GARVARIA.Domain.Navigation;
-using GARVARIA.Domain.Symbols;
-using GARVARIA.Domain.ToolWindow;
-using GARVARIA.Interfaces;
 using GARVARIA.Infrastructure.Services;
-using GARVARIA.Models;
 using GARVARIA.UI;
 using GARVARIA.UI.Services;
-using GARVARIA.UI.Services.MetaTrader;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views;
-using GARVARIA.UI.Views.TaskManager;
-using GARVARIA.UI.Views.Terminal;
-using GARVARIA.Views.History;
-using GARVARIA.Views.ToolsMenu;
 using System.Net.Http;
 using ContextMenu = Avalonia.Controls.ContextMenu;
 using MenuItem = Avalonia.Controls.MenuItem;
 using Separator = Avalonia.Controls.Separator;
 using Image = Avalonia.Controls.Image;
 using ToolTip = Avalonia.Controls.ToolTip;
-using Uniprime.Domain.Services;
-using GARVARIA.Infrastructure.Services.MetaTrader;
 
 namespace GARVARIA.UI.Views.ToolsMenu
 {

@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Interactivity;
 using GARVARIA.Domain;
+using GARVARIA.Domain.Branding;
 using GARVARIA.UI.Views;
 using Avalonia.Threading;
 using Avalonia.Media;
@@ -18,7 +19,6 @@ using GARVARIA.UI.ViewModels;
 using GARVARIA.Domain.Models.Toolbar;
 using Avalonia.VisualTree;
 using GARVARIA.Infrastructure.Services;
-using GARVARIA.UI.Views.Terminal;
 
 namespace GARVARIA.UI.Views.ToolsMenu;
 
@@ -30,12 +30,12 @@ public partial class MainMenuView : UserControl
         Sep(),
         Item("License & Risk Disclosure", RiskDisclaimerMenuItem_Click),
         Sep(),
-        SocialMenu("Instagram", AvaresHelper.Avares("Assets/SocialMedia/instagram.png"), Branding.BrandLinks.Instagram),
-        SocialMenu("Facebook", AvaresHelper.Avares("Assets/SocialMedia/facebook.png"), Branding.BrandLinks.Facebook),
-        SocialMenu("YouTube", AvaresHelper.Avares("Assets/SocialMedia/youtube.png"), Branding.BrandLinks.YouTube),
-        SocialMenu("LinkedIn", AvaresHelper.Avares("Assets/SocialMedia/linkedin.png"), Branding.BrandLinks.LinkedIn),
-        SocialMenu("X", AvaresHelper.Avares("Assets/SocialMedia/twitter.png"), Branding.BrandLinks.X),
-        SocialMenu("Telegram Channel", AvaresHelper.Avares("Assets/SocialMedia/telegram.png"), Branding.BrandLinks.Telegram),
+        SocialMenu("Instagram", AvaresHelper.Avares("Assets/SocialMedia/instagram.png"), BrandLinks.Instagram),
+        SocialMenu("Facebook", AvaresHelper.Avares("Assets/SocialMedia/facebook.png"), BrandLinks.Facebook),
+        SocialMenu("YouTube", AvaresHelper.Avares("Assets/SocialMedia/youtube.png"), BrandLinks.YouTube),
+        SocialMenu("LinkedIn", AvaresHelper.Avares("Assets/SocialMedia/linkedin.png"), BrandLinks.LinkedIn),
+        SocialMenu("X", AvaresHelper.Avares("Assets/SocialMedia/twitter.png"), BrandLinks.X),
+        SocialMenu("Telegram Channel", AvaresHelper.Avares("Assets/SocialMedia/telegram.png"), BrandLinks.Telegram),
         Item("Contact Sales", AvaresHelper.Avares("Assets/SocialMedia/sale.png"), Contact_sales_Click),
         Item("Help Page", AvaresHelper.Avares("Assets/SocialMedia/help.png"), HelpPage_Click),
         Item("Contact Us", AvaresHelper.Avares("Assets/SocialMedia/contact-us.png"), ContactUs_Click),
@@ -72,7 +72,7 @@ public partial class MainMenuView : UserControl
 
     // Single-link rows open the URL in the browser; multi-link rows are submenus.
     private static MenuItem? SocialMenu(string header, string iconPath,
-        IReadOnlyList<Branding.BrandSocialLink> links)
+        IReadOnlyList<BrandSocialLink> links)
     {
         static Image MakeIcon(Bitmap b) => new Image { Source = b, Width = 16, Height = 16 };
         // Returning null means no row at all for this platform; callers must skip nulls.

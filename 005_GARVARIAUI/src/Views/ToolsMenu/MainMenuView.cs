@@ -181,11 +181,11 @@ namespace GARVARIA.UI.Views.ToolsMenu
         }
 
         /// <summary>Plain leaf item, no icon, no gesture.</summary>
-        private static MenuItem Item(string header, EventHandler<RoutedEventArgs> onClick, string? tag = null)
+        private static MenuItem Item(string header, EventHandler<RoutedEventArgs> handler, string? tag = null)
         {
             var m = new MenuItem { Header = header };
             if (tag != null) m.Tag = tag;
-            m.Click += onClick;
+            m.Click += handler;
             return m;
         }
         private static MenuItem ItemWithCheck(string header, EventHandler<RoutedEventArgs> onClick, string? tag = null, bool isChecked = false)
@@ -237,7 +237,7 @@ namespace GARVARIA.UI.Views.ToolsMenu
         }
 
         /// <summary>Simple leaf item with a PNG icon.</summary>
-        private static MenuItem Item(string header, string iconPath, EventHandler<RoutedEventArgs> onClick, string? tag = null)
+        private static MenuItem Item(string header, string iconPath, EventHandler<RoutedEventArgs> handler, string? tag = null)
         {
             var m = new MenuItem
             {
@@ -245,7 +245,7 @@ namespace GARVARIA.UI.Views.ToolsMenu
                 Icon = new Image { Source = new Bitmap(AssetLoader.Open(new Uri(iconPath))), Width = 16, Height = 16 }
             };
             if (tag != null) m.Tag = tag;
-            m.Click += onClick;
+            m.Click += handler;
             return m;
         }
 

@@ -116,9 +116,6 @@ public sealed class UnifiedEventWebSocketHandler
             case EnWebSocketEventType.NewMail:
                 _mailHandler.Handle(MailEventType.New, value);
                 break;
-            case EnWebSocketEventType.DeleteMail:
-                _mailHandler.Handle(MailEventType.Delete, value);
-                break;
 
             case EnWebSocketEventType.NewSymbol:
                 _symbolHandler.Handle(SymbolEventType.New, value);

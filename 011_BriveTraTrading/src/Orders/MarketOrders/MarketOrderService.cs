@@ -158,8 +158,18 @@ namespace BriveTra.Trading.Orders.MarketOrders
                 // on an empty body would drop a position that might still be open.
                 if (result != null)
                 {
-                    // The server returned the closed order inline: apply it locally.
-                    _repository.Remove(request.PositionId);
+                    // The server returned the closed order inline: apply it locally, as
+                    // CloseByHedgeAsync does. A partial close keeps the position with the
+                    // remaining amount.
+                    if (result.RemainingAmount == 0)
+                    {
+                        _repository.Remove(request.PositionId);
+                    }
+                    else if (_repository.Get(request.PositionId) is { } partialPosition)
+                    {
+                        partialPosition.Amount = result.RemainingAmount;
+                        _repository.AddOrUpdate(partialPosition);
+                    }
 
                     _logger.Debug($"Closed market order position: {request?.PositionId}.");
 

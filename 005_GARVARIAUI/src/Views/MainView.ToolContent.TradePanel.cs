@@ -1,0 +1,18 @@
+using Avalonia.Controls;
+using GARVARIA.UI.Controls;
+using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.Views.ToolWindow;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace GARVARIA.UI.Views;
+
+public partial class MainView
+{
+    private static partial class XamlClosure_11
+    {
+        /// <summary>
+        /// Content of the Terminal tool (the trade panel).
+        /// </summary>
+        static partial void BuildTradePanel(ref Control? content) => content = new TradePanel { DataContext = App.Services?.GetService<TradePanelViewModel>() };
+    }
+}

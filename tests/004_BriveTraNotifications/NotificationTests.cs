@@ -1,0 +1,80 @@
+using BriveTra.Core.Enums;
+using BriveTra.Core.Models.Notifications;
+using BriveTra.Core.Models.Notifications.Alerts;
+using BriveTra.Core.Models.Notifications.Mails;
+using BriveTra.Core.Models.ValueObject;
+using Tests.BriveTraClient;
+using Xunit;
+
+namespace Tests.BriveTraNotifications;
+
+[Collection(StandInCollection.Name)]
+public class NotificationTests
+{
+    private static readonly SymbolId EurUsd = new(1);
+
+    [Fact]
+    public async Task Alert_IsCreatedPushedWhenHitUpdatedAndDeleted()
+    {
+        await using var s = await StandInClient.StartAsync();
+        var notifications = s.Client.Notifications;
+        var pushed = new List<Alert>();
+        s.Client.Session.EventHandler.AlertReceived += (_, alert) => { lock (pushed) pushed.Add(alert); };
+
+        var created = await notifications.CreateAlertAsync(new NewAlertRequest
+        {
+            SymbolId = EurUsd, Condition = EnAlertConditions.BidGreater, Type = EnAlertType.SoundAlertType, Value = 0.5
+        });
+        Assert.True(created.Success, created.Message);
+        var id = created.Data!.Id;
+        await StandInClient.WaitUntilAsync(() => { lock (pushed) return pushed.Any(a => a.Id == id && a.HitPrice > 0.5); }, "the hit alert");
+
+        var updated = await notifications.UpdateAlertsAsync(new UpdateAlertRequest
+        {
+            Id = id, SymbolId = EurUsd, Condition = EnAlertConditions.BidLess, Type = EnAlertType.SoundAlertType, Value = 0.5, Enabled = true
+        });
+        Assert.True(updated.Success, updated.Message);
+        Assert.Equal(EnAlertConditions.BidLess, updated.Data!.Condition);
+
+        var deleted = await notifications.DeleteAlertAsync(id);
+        Assert.True(deleted.Success, deleted.Message);
+        Assert.DoesNotContain(notifications.GetCachedAlerts(), a => a.Id == id);
+    }
+
+    [Fact]
+    public async Task Mail_IsListedReadSentPushedAndDeleted()
+    {
+        await using var s = await StandInClient.StartAsync();
+        var notifications = s.Client.Notifications;
+        var pushed = new List<Mail>();
+        s.Client.Session.EventHandler.MailReceived += (_, mail) => { lock (pushed) pushed.Add(mail); };
+
+        var inbox = await notifications.GetAllMailsAsync();
+        var welcome = Assert.Single(inbox.Data!, m => m.Subject == "Welcome");
+        var body = await notifications.GetMailAsync(welcome.Id);
+        Assert.Contains("5001", body.Data);
+
+        var sent = await notifications.SendNewMailAsync(new NewMailToUsernameRequest
+        {
+            ToUserType = (int)EnUsersType.Client, ToUsername = StandInClient.User, Subject = "Note to self", Content = "Hello"
+        });
+        Assert.True(sent.Success, sent.Message);
+        await StandInClient.WaitUntilAsync(() => { lock (pushed) return pushed.Any(m => m.Subject == "Note to self"); }, "the pushed mail");
+
+        var deleted = await notifications.DeleteMailAsync(welcome.Id);
+        Assert.True(deleted.Success, deleted.Message);
+        inbox = await notifications.GetAllMailsAsync();
+        Assert.DoesNotContain(inbox.Data!, m => m.Id == welcome.Id);
+    }
+
+    [Fact]
+    public async Task News_AreListed()
+    {
+        await using var s = await StandInClient.StartAsync();
+
+        var all = await s.Client.Notifications.GetAllNewsAsync();
+
+        Assert.True(all.Success, all.Message);
+        Assert.Contains(all.Data!, n => n.Title == "Gold edges higher on softer dollar");
+    }
+}
