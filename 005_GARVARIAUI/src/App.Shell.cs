@@ -1,6 +1,9 @@
+using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using GARVARIA.Application.Services;
+using GARVARIA.Domain.DTOs;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views;
@@ -45,13 +48,35 @@ public partial class App
             saving = SaveShellWorkspaceAsync(view);
     }
 
+    /// <summary>
+    /// Saves the dock layout (MainView.SaveUserLayout), the charts' tabs and windows as
+    /// WorkspaceTemplateCollector collects them, and the toolbar configuration.
+    /// </summary>
     private static async Task SaveShellWorkspaceAsync(MainView view)
     {
         view.SaveUserLayout();
 
-        var workspace = await WorkspaceTemplateCollector.Instance.CollectCurrentStateAsync("shutdown");
-        if (workspace.WorkspaceState != null)
-            await Services!.GetRequiredService<WorkspacePersistenceService>().SaveWorkspaceAsync(workspace.WorkspaceState);
+        var tabs = ChartTabService.Instance.GetAllTabs()
+            .Select((t, index) => new ChartTabStateDto
+            {
+                TabId = t.TabId,
+                SymbolName = t.SymbolName,
+                SymbolId = t.SymbolId,
+                Timeframe = t.Timeframe,
+                DisplayOrder = index,
+                CreatedAt = DateTime.UtcNow,
+                ModifiedAt = DateTime.UtcNow
+            })
+            .ToList();
+        var workspace = new WorkspaceStateDto
+        {
+            Tabs = tabs,
+            ActiveTabId = ChartTabService.Instance.GetActiveChartTab()?.TabId,
+            MdiWindows = MdiChartService.Instance.CollectWindowStates(),
+            ActiveMdiWindowId = MdiChartService.Instance.GetActiveMdiWindowId(),
+            DetachedWindows = MdiChartService.Instance.CollectDetachedWindowStates()
+        };
+        await Services!.GetRequiredService<WorkspacePersistenceService>().SaveWorkspaceAsync(workspace);
 
         await Services!.GetRequiredService<ToolbarConfigurationViewModel>().SaveConfigurationAsync();
     }

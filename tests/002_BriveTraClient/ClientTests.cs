@@ -91,6 +91,7 @@ public class ClientTests
         await Open(EnSideType.Sell, 0.2);
         var all = await trading.CloseAllMarketOrdersBatchAsync(accountId);
         Assert.True(all.Success, all.Message);
+        await StandInClient.WaitUntilAsync(() => !trading.GetCachedPositions().Any(), "the pushed closes");
         var listed = await trading.GetAllPositionsAsync();
         Assert.Empty(listed.Data!);
     }

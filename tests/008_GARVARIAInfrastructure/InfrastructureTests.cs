@@ -46,13 +46,21 @@ public class LoginTests
         await using var server = await StandInSession.StartAsync();
         var response = await server.LoginAsync();
         AccountsManagerService.Instance.AddOrUpdateAccount(response, "Stand-in", "5001", "Trader#1");
-        await BriveTraClientService.Instance.LogoutAsync();
+        try
+        {
+            await BriveTraClientService.Instance.LogoutAsync();
 
-        Assert.True(await AccountsManagerService.Instance.AutoLoginAsync());
+            Assert.True(await AccountsManagerService.Instance.AutoLoginAsync());
 
-        Assert.True(AuthenticationService.Instance.IsAuthenticated);
-        Assert.Equal(("5001", "Trader#1"), AuthenticationService.Instance.GetCredentials());
-        Assert.Equal(server.BaseUrl, BriveTraClientService.Instance.CurrentBaseUrl);
+            Assert.True(AuthenticationService.Instance.IsAuthenticated);
+            Assert.Equal(("5001", "Trader#1"), AuthenticationService.Instance.GetCredentials());
+            Assert.Equal(server.BaseUrl, BriveTraClientService.Instance.CurrentBaseUrl);
+        }
+        finally
+        {
+            // The saved list lives in the user's settings folder; the test leaves it as it was.
+            AccountsManagerService.Instance.RemoveAccount("5001", "Stand-in");
+        }
     }
 
     [Fact]

@@ -1,10 +1,5 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using Bramevo.Domain;
-using Bramevo.Domain.Entities;
-using BriveTra.Core.Interface.Services;
-using BriveTra.Core.Models.Utils;
-using BriveTra.Trading.Supports;
 using GARVARIA.UI.ViewModels;
 
 namespace GARVARIA.UI.Services;

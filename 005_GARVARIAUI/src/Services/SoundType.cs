@@ -1,6 +1,4 @@
 using Avalonia;
-using BriveTra.Core.NetworkMessages;
-using BriveTra.Trading.Models.PositionHistory;
 using GARVARIA.UI.ViewModels;
 
 namespace GARVARIA.UI.Services;

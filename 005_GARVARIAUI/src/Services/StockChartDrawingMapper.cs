@@ -146,7 +146,7 @@ public static class StockChartDrawingMapper
                 ExtendLeft  = dto.ExtendLeft  ?? false,
             },
 
-            "RayLine" => new RayLine(
+            "Ray" => new RayLine(
                 dto.StartIndex ?? 0, dto.StartPrice ?? 0,
                 dto.EndIndex   ?? 0, dto.EndPrice   ?? 0),
 
@@ -156,11 +156,11 @@ public static class StockChartDrawingMapper
 
             "ChartMarkerLine" => new ChartMarkerLine(dto.BarIndex ?? 0),
 
-            "RectangleDrawing" => new RectangleDrawing(
+            "Rectangle" => new RectangleDrawing(
                 dto.StartIndex ?? 0, dto.StartPrice ?? 0,
                 dto.EndIndex   ?? 0, dto.EndPrice   ?? 0),
 
-            "EllipseDrawing" => new EllipseDrawing(
+            "Ellipse" => new EllipseDrawing(
                 dto.StartIndex ?? 0, dto.StartPrice ?? 0,
                 dto.EndIndex   ?? 0, dto.EndPrice   ?? 0),
 

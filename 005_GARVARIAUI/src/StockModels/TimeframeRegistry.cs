@@ -14,10 +14,10 @@ namespace GARVARIA.UI.StockModels
     public static class TimeframeRegistry
     {
         /// <summary>
-        /// Returns the timeframe definitions sorted by duration.
+        /// Returns the timeframe definitions sorted by SortWeight.
         /// </summary>
-        public static IReadOnlyList<TimeframeManagerWindow.TimeframeInfo> AllOrderedByDuration =>
-            TimeframeManagerWindow.AllTimeframes.OrderBy(t => t.Period).ToList();
+        public static IReadOnlyList<TimeframeDefinition> AllOrderedByDuration =>
+            TimeframeManagerWindow.AllTimeframes.OrderBy(t => t.SortWeight).ToList();
 
         /// <summary>
         /// All Display Name labels for Toolbar buttons.
@@ -28,7 +28,7 @@ namespace GARVARIA.UI.StockModels
         /// <summary>
         /// Gets the TimeframeDefinition for the given integer Value.
         /// </summary>
-        public static TimeframeManagerWindow.TimeframeInfo? GetByPeriod(int period)
+        public static TimeframeDefinition? GetByPeriod(int period)
             => TimeframeManagerWindow.AllTimeframes.FirstOrDefault(t => t.Period == period);
 
         /// <summary>
@@ -44,10 +44,10 @@ namespace GARVARIA.UI.StockModels
             => GetByPeriod(period)?.Description ?? GetLabel(period);
 
         /// <summary>
-        /// Gets the duration in minutes of the timeframe (the period itself).
+        /// Gets the duration in minutes of the timeframe (sorting weight).
         /// </summary>
         public static int GetMinutes(int period)
-            => GetByPeriod(period)?.Period ?? 1;
+            => GetByPeriod(period)?.SortWeight ?? 1;
 
         /// <summary>
         /// Gets the market data interval string (e.g., "1m", "5m", "1h", "1d", "1w").
@@ -58,8 +58,8 @@ namespace GARVARIA.UI.StockModels
             // GetAction.
             var tf = GetByPeriod(period);
             if (tf == null) return "1m";
-            // Period is the duration in minutes.
-            int min = tf.Period;
+            // SortWeight is treated as the duration in minutes.
+            int min = tf.SortWeight;
             // Order matters: under 60 gives minutes, under 1440 whole hours (240 gives "4h", 90
             // truncates to "1h"), exact day, week and 30-day month get their own codes, any other
             // value is in minutes.
@@ -108,6 +108,6 @@ namespace GARVARIA.UI.StockModels
         /// Gets the original Value by timeframe duration in minutes.
         /// </summary>
         public static int GetPeriodFromMinutes(int minutes)
-            => TimeframeManagerWindow.AllTimeframes.FirstOrDefault(t => t.Period == minutes)?.Period ?? -1;
+            => TimeframeManagerWindow.AllTimeframes.FirstOrDefault(t => t.SortWeight == minutes)?.Period ?? -1;
     }
 }

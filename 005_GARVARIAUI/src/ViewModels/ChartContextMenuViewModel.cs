@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml.Styling;
@@ -21,7 +22,6 @@ using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Services;
 using Avalonia.Controls.Primitives;
 using Avalonia.Media;
-using BriveTra.Infrastructure.Models.Symbol;
 using Avalonia.Threading;
 
 namespace GARVARIA.UI.ViewModels
@@ -808,10 +808,9 @@ namespace GARVARIA.UI.ViewModels
                 return;
             }
 
-            // Stale ticks are checked here only; the order paths below pass false.
             if (await GARVARIA.UI.Services.MarketClosedGuard.IsBlockedAsync(
                     _currentSymbolId, _currentBidPrice, _currentAskPrice,
-                    "New Order", checkStaleTicks: true, symbolName: _currentSymbolName))
+                    "New Order", symbolNameHint: _currentSymbolName))
             {
                 return;
             }
@@ -924,7 +923,7 @@ namespace GARVARIA.UI.ViewModels
             // (stale ticks or stale trade time + zero spread) — avoids phantom fills.
             if (await GARVARIA.UI.Services.MarketClosedGuard.IsBlockedAsync(
                     _currentSymbolId, _currentBidPrice, _currentAskPrice,
-                    "BUY", checkStaleTicks: false, symbolName: _currentSymbolName))
+                    "BUY", symbolNameHint: _currentSymbolName))
             {
                 return;
             }
@@ -939,16 +938,16 @@ namespace GARVARIA.UI.ViewModels
             try
             {
                 var request = new BriveTra.Core.Models.Trading.Orders.NewMarketOrderRequest(
-                    sideType: BriveTra.Core.Enums.EnSideType.Buy,
-                    lotSize: _currentVolume,
+                    side: BriveTra.Core.Enums.EnSideType.Buy,
+                    amount: _currentVolume,
                     symbolId: _currentSymbolId,
-                    tag: "");
+                    comment: "");
 
                 var response = await client.Trading.OpenMarketOrderAsync(request);
 
                 // The volume sent is passed back so the response guard can restore it on
                 // rejection.
-                if (!GARVARIA.UI.Services.MarketOrderResponseGuard.IsAccepted(response, "Buy Market", out _, refreshPanel: true, enablePanel: true, revertVolume: _currentVolume))
+                if (!GARVARIA.UI.Services.MarketOrderResponseGuard.IsAccepted(response, "Buy Market", out _, volume: _currentVolume))
                 {
                     return;
                 }
@@ -991,7 +990,7 @@ namespace GARVARIA.UI.ViewModels
 
             if (await GARVARIA.UI.Services.MarketClosedGuard.IsBlockedAsync(
                     _currentSymbolId, _currentBidPrice, _currentAskPrice,
-                    "SELL", checkStaleTicks: false, symbolName: _currentSymbolName))
+                    "SELL", symbolNameHint: _currentSymbolName))
             {
                 return;
             }
@@ -1005,14 +1004,14 @@ namespace GARVARIA.UI.ViewModels
             try
             {
                 var request = new BriveTra.Core.Models.Trading.Orders.NewMarketOrderRequest(
-                    sideType: BriveTra.Core.Enums.EnSideType.Sell,
-                    lotSize: _currentVolume,
+                    side: BriveTra.Core.Enums.EnSideType.Sell,
+                    amount: _currentVolume,
                     symbolId: _currentSymbolId,
-                    tag: "");
+                    comment: "");
 
                 var response = await client.Trading.OpenMarketOrderAsync(request);
 
-                if (!GARVARIA.UI.Services.MarketOrderResponseGuard.IsAccepted(response, "Sell Market", out _, refreshPanel: true, enablePanel: true, revertVolume: _currentVolume))
+                if (!GARVARIA.UI.Services.MarketOrderResponseGuard.IsAccepted(response, "Sell Market", out _, volume: _currentVolume))
                 {
                     return;
                 }
@@ -1145,7 +1144,7 @@ namespace GARVARIA.UI.ViewModels
 
             if (await GARVARIA.UI.Services.MarketClosedGuard.IsBlockedAsync(
                     _currentSymbolId, _currentBidPrice, _currentAskPrice,
-                    orderName, checkStaleTicks: false, symbolName: _currentSymbolName))
+                    orderName, symbolNameHint: _currentSymbolName))
             {
                 return;
             }
@@ -1154,10 +1153,10 @@ namespace GARVARIA.UI.ViewModels
             {
                 var response = await client.Trading.CreatePendingOrderAsync(
                     symbolId: _currentSymbolId,
-                    pendingType: orderType,
-                    volume: volume,
+                    type: orderType,
+                    amount: volume,
                     price: price,
-                    tag: $"{orderName} from Chart Context Menu");
+                    comment: $"{orderName} from Chart Context Menu");
 
                 // Check if error is due to token expiration
                 if (!response.Success && response.Message != null)
@@ -1178,10 +1177,10 @@ namespace GARVARIA.UI.ViewModels
                                 // Retry order with new token
                                 response = await client.Trading.CreatePendingOrderAsync(
                                     symbolId: _currentSymbolId,
-                                    pendingType: orderType,
-                                    volume: volume,
+                                    type: orderType,
+                                    amount: volume,
                                     price: price,
-                                    tag: $"{orderName} from Chart Context Menu (Retried)");
+                                    comment: $"{orderName} from Chart Context Menu (Retried)");
                             }
                             else
                             {

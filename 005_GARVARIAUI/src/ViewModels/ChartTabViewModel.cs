@@ -27,4 +27,28 @@ public partial class ChartTabViewModel : ObservableObject
     }
 
     public string TabId { get; }
+
+    /// <summary>The indicators of this chart.</summary>
+    public IndicatorManagerViewModel IndicatorManager { get; } = new();
+
+    public event Action? OnZoomInRequested;
+    public event Action? OnZoomOutRequested;
+    public event Action? OnZoomResetRequested;
+    public event Action<double, double>? OnBidAskUpdated;
+    public event Action? OnTrendLineRequested;
+    public event Action? OnMouseRequested;
+    public event Action? OnArrowedLineRequested;
+    public event Action? OnHorizontalLineRequested;
+    public event Action? OnVerticalLineRequested;
+    public event Action? OnEditModeRequested;
+    public event Action? OnFibonacciRetracementRequested;
+    public event Action? OnFibonacciProjectionRequested;
+    public event Action? OnFibonacciChannelRequested;
+    public event Action? OnFibonacciFanRequested;
+    public event Action? OnFreeHandModeRequested;
+    public event Action? OnAddTextRequested;
+    public event Action? OnAddLabelRequested;
+    public event Action? OnRayRequested;
+    public event Action? OnClearDrawingsRequested;
+    public event Action<string, SymbolId, int, int>? OnLoadSymbolChartRequested;
 }

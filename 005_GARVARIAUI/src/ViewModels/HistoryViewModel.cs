@@ -470,7 +470,7 @@ namespace GARVARIA.UI.ViewModels
                             // type decides the direction.
                             totalDeposit += Math.Abs(amt);
                             break;
-                        case EnHistoryType.Withdraw:
+                        case EnHistoryType.Withdrawal:
                             totalWithdrawal += Math.Abs(amt);
                             break;
                         case EnHistoryType.CreditIn:
@@ -480,7 +480,7 @@ namespace GARVARIA.UI.ViewModels
                             // CreditOut lowers the credit total, so the total can go negative.
                             totalCredit -= Math.Abs(amt);
                             break;
-                        case EnHistoryType.Balance:
+                        case EnHistoryType.Adjustment:
                             if (amt >= 0)
                                 totalDeposit += amt;
                             else
@@ -668,7 +668,7 @@ namespace GARVARIA.UI.ViewModels
             }
 
             // 2. Derive Positions / Pairing OPEN and CLOSE records
-            var deals = merged.Where(w => w.Type == EnHistoryType.Deal).ToList();
+            var deals = merged.Where(w => w.Type == EnHistoryType.Close).ToList();
             // Keys cannot collide because merged was built from a dictionary keyed by Ticket. This
             // maps every ticket to its record, so a closing deal can find its opening record
             // through OpenTicket.
@@ -687,7 +687,7 @@ namespace GARVARIA.UI.ViewModels
             {
                 // Only deals without a comment are derived. The derived text is written into the
                 // shared record, so later cycles skip it once it is set.
-                if (item.Type != EnHistoryType.Deal || !string.IsNullOrWhiteSpace(item.Comment))
+                if (item.Type != EnHistoryType.Close || !string.IsNullOrWhiteSpace(item.Comment))
                     continue;
                 item.Comment = DeriveCloseComment(item, latestSltpByOpenTicket);
                 if (!string.IsNullOrWhiteSpace(item.Comment))
@@ -884,12 +884,12 @@ namespace GARVARIA.UI.ViewModels
 
                 // Excludes cash movements, Balance, Correction and SL/TP changes.
                 orders = raw
-                    .Where(w => w.Type != EnHistoryType.Correction
-                                && w.Type != EnHistoryType.Withdraw
+                    .Where(w => w.Type != EnHistoryType.Adjustment
+                                && w.Type != EnHistoryType.Withdrawal
                                 && w.Type != EnHistoryType.Deposit
                                 && w.Type != EnHistoryType.CreditIn
                                 && w.Type != EnHistoryType.CreditOut
-                                && w.Type != EnHistoryType.Balance
+                                && w.Type != EnHistoryType.Adjustment
                                 && w.Type != EnHistoryType.SLTP)
                     .Where(w => _seenOrdersTickets.Add(w.Ticket))
                     .OrderBy(x => x.DateTime)
@@ -904,7 +904,7 @@ namespace GARVARIA.UI.ViewModels
                 // Only Deposit, Withdraw, CreditIn and CreditOut appear here. Balance and
                 // Correction records are not listed.
                 transactions = raw
-                    .Where(w => w.Type == EnHistoryType.Withdraw
+                    .Where(w => w.Type == EnHistoryType.Withdrawal
                                 || w.Type == EnHistoryType.Deposit
                                 || w.Type == EnHistoryType.CreditIn
                                 || w.Type == EnHistoryType.CreditOut)

@@ -5,7 +5,6 @@ using BriveTra.Core.Models.Trading.Orders;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Services;
 using BriveTra.Infrastructure.Session;
-using GARVARIA.PluginSDK.Design;
 
 using System;
 using System.Collections.Generic;
@@ -90,7 +89,7 @@ namespace GARVARIA.UI.ViewModels
                 SymbolName = "EURUSD",
                 SymbolId = new BriveTra.Core.Models.ValueObject.SymbolId(1),
                 Side = BriveTra.Core.Enums.EnSideType.Buy,
-                Status = BriveTra.Core.Enums.EnPositionStatus.Opened,
+                Status = BriveTra.Core.Enums.EnPositionStatus.Open,
                 Amount = 0.10,
                 OpenPrice = 1.08450,
                 CurrentPrice = 1.08520,
@@ -238,7 +237,7 @@ namespace GARVARIA.UI.ViewModels
 
                 // The dialog is suppressed so the result shows in this window's banner instead of
                 // a separate popup.
-                if (await MarketClosedGuard.IsClosedAsync(_position.SymbolId, "SELL by Market", showDialog: false, symbolName: Symbol))
+                if (await MarketClosedGuard.IsClosedAsync(_position.SymbolId, "SELL by Market", showDialog: false, symbolNameHint: Symbol))
                 {
                     ShowError("Market Is Close");
                     return;
@@ -265,7 +264,7 @@ namespace GARVARIA.UI.ViewModels
                 var resp = await clientConn.Trading.OpenMarketOrderAsync(request);
                 // Rejection dialogs are off, so the message returned in msg is the only feedback
                 // and goes to the banner.
-                if (MarketOrderResponseGuard.IsAccepted(resp, "Sell", out var msg, showDialogOnRejection: false, showServiceUnavailableDialog: false, requestedVolume: Volume))
+                if (MarketOrderResponseGuard.IsAccepted(resp, "Sell", out var msg, showToast: false, volume: Volume))
                 {
                     // The trade panel refresh is requested before the success delay, because the
                     // window closes right after it.
@@ -298,7 +297,7 @@ namespace GARVARIA.UI.ViewModels
                     return;
                 }
 
-                if (await MarketClosedGuard.IsClosedAsync(_position.SymbolId, "BUY by Market", showDialog: false, symbolName: Symbol))
+                if (await MarketClosedGuard.IsClosedAsync(_position.SymbolId, "BUY by Market", showDialog: false, symbolNameHint: Symbol))
                 {
                     ShowError("Market Is Close");
                     return;
@@ -321,7 +320,7 @@ namespace GARVARIA.UI.ViewModels
                 };
 
                 var resp = await clientConn.Trading.OpenMarketOrderAsync(request);
-                if (MarketOrderResponseGuard.IsAccepted(resp, "Buy", out var msg, showDialogOnRejection: false, showServiceUnavailableDialog: false, requestedVolume: Volume))
+                if (MarketOrderResponseGuard.IsAccepted(resp, "Buy", out var msg, showToast: false, volume: Volume))
                 {
                     PositionLineService.Instance.RequestTradePanelRefresh();
                     await ShowSuccessAndCloseAsync($"Buy successful — {Volume:F2} {Symbol}");
@@ -369,7 +368,7 @@ namespace GARVARIA.UI.ViewModels
                     return;
                 }
 
-                if (await MarketClosedGuard.IsClosedAsync(_position.SymbolId, "Close Position", showDialog: false, symbolName: Symbol))
+                if (await MarketClosedGuard.IsClosedAsync(_position.SymbolId, "Close Position", showDialog: false, symbolNameHint: Symbol))
                 {
                     ShowError("Market Is Close");
                     return;

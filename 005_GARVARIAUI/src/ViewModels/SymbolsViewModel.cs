@@ -20,7 +20,6 @@ using GARVARIA.UI.Services;
 using BriveTra.Account.Parameters;
 using BriveTra.Client.TradeClient;
 using BriveTra.Core.Models.Account.Parameters;
-using BriveTra.Core.Models.Account.Trades;
 using BriveTra.Core.Models.Common;
 using BriveTra.Core.Models.Market.Symbols;
 using BriveTra.Core.Models.Market.Ticks;

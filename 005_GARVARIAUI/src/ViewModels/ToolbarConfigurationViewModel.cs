@@ -14,7 +14,7 @@ namespace GARVARIA.UI.ViewModels;
 /// Keeps the toolbar rows in step with the active chart: timeframe, chart type, mouse mode and
 /// drawing tool selection, plus load, save and reset of the layout.
 /// </summary>
-public class ToolbarConfigurationViewModel : ObservableObject
+public partial class ToolbarConfigurationViewModel : ObservableObject
 {
     private readonly ChartViewModel _chartViewModel;
     private readonly ToolbarConfigurationService _configService;
@@ -48,12 +48,7 @@ public class ToolbarConfigurationViewModel : ObservableObject
         _chartViewModel.OnDeselectToolbarItems += DeselectAllItems;
         MdiChartService.Instance.ActiveWindowChanged += OnActiveWindowChanged;
 
-        if (Avalonia.Application.Current is { } app &&
-            app.GetMainView<MainView>() is { } mainView &&
-            mainView.GetChartController() is { } chartController)
-        {
-            chartController.OnDrawingModeChanged += UpdateSelectionState;
-        }
+        SubscribeToChartController();
 
         // Not awaited; the rows fill in after the constructor returns, and any failure is
         // swallowed inside the load.
@@ -330,6 +325,12 @@ public class ToolbarConfigurationViewModel : ObservableObject
             _ => commandName
         };
     }
+
+    /// <summary>
+    /// Lets the drawing-mode changes of the chart controller move the toolbar's selection
+    /// (ToolbarConfigurationViewModel.ChartController.cs).
+    /// </summary>
+    partial void SubscribeToChartController();
 
     /// <summary>
     /// Items whose command maps to no DrawingMode count as None, so they light up when the chart

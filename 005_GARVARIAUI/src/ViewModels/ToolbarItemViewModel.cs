@@ -17,7 +17,7 @@ namespace GARVARIA.UI.ViewModels
     /// either to a dedicated handler (windows, browser, dialogs, refresh) or to a
     /// ChartToolbarAction sent through the bridge.
     /// </summary>
-    public class ToolbarItemViewModel : ObservableObject
+    public partial class ToolbarItemViewModel : ObservableObject
     {
         private readonly IChartToolbarBridge _bridge;
         private readonly ChartViewModel _chartViewModel;
@@ -941,22 +941,10 @@ namespace GARVARIA.UI.ViewModels
                         int refreshedCount = 0;
                         foreach (var window in windows)
                         {
-                            if (window.Content is GARVARIA.UI.Views.ToolWindow.ChartView cv)
+                            bool refreshedLegacy = false;
+                            RefreshLegacyChartView(window.Content, ref refreshedLegacy);
+                            if (refreshedLegacy)
                             {
-                                // Visual, measure and arrange are all invalidated, so the chart is
-                                // both repainted and laid out again after the grid change.
-                                cv.InvalidateVisual();
-                                cv.InvalidateMeasure();
-                                cv.InvalidateArrange();
-                                
-                                // Recalculate & Refresh live Indicators
-                                var controller = cv.GetChartController();
-                                if (controller != null)
-                                {
-                                    // Only ChartView hosts have a controller whose indicators are
-                                    // recalculated. StockChartView content is only invalidated.
-                                    controller.RefreshIndicators();
-                                }
                                 refreshedCount++;
                             }
                             else if (window.Content is GARVARIA.UI.Chart.StockChartView scv)
@@ -1556,6 +1544,12 @@ namespace GARVARIA.UI.ViewModels
         /// <summary>
         /// Creates a clean model for saving (without runtime properties)
         /// </summary>
+        /// <summary>
+        /// Redraws a chart window of the ChartView kind and recalculates its indicators
+        /// (ToolbarItemViewModel.ChartView.cs); sets <paramref name="refreshed"/> when it was one.
+        /// </summary>
+        partial void RefreshLegacyChartView(object? content, ref bool refreshed);
+
         public ToolbarItemModel ToModel()
         {
             // Children are converted recursively. Only the visible children kept at construction

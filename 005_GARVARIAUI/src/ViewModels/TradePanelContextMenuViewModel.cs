@@ -8,7 +8,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using BriveTra.Core.Models.ValueObject;
 using BriveTra.Client.TradeClient;
-using BriveTra.Client.TradeClient.DTOs;
 using BriveTra.Core.Models.Trading.Orders;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Services;
@@ -21,12 +20,8 @@ using Avalonia.Platform.Storage;
 using BriveTra.Core.Models.Trading.Positions;
 using BriveTra.Core.Models.Trading.Orders;
 using GARVARIA.UI.Services;
-using GARVARIA.UI.Views.TradingWindow;
-using GARVARIA.Application.MarketData.Trading.Orders.Models;
 using GARVARIA.Domain.Models;
 using Microsoft.Extensions.DependencyInjection;
-using GARVARIA.Application.Trading.Orders.Services;
-using GARVARIA.Application.Trading.Positions.Services;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 
@@ -1124,12 +1119,13 @@ namespace GARVARIA.UI.ViewModels
                             var askPrice = symbol.Ask > 0 ? (double)symbol.Ask : (double)order.Price;
                         
                             // Open the trade window for the order's symbol
-                            TradingWindowManager.Instance.ShowNewTradeWindow(
+                            if (TradingWindowManager.Instance.ShowNewTradeWindow(
                                 pendingOrder.Symbol,
                                 symbolId,
                                 bidPrice,
                                 askPrice
-                            );
+                            ) is GARVARIA.UI.Views.ToolWindow.NewTradeWindow window)
+                                window.ViewModel.LoadPendingOrder(order);
                         }
                     }
                 }
@@ -1179,7 +1175,7 @@ namespace GARVARIA.UI.ViewModels
                 // This awaits a lookup before hedging, so the market state is checked at the
                 // moment of the request rather than when the menu opened.
                 if (await MarketClosedGuard.IsClosedAsync(position.SymbolId, "Hedge Position",
-                        symbol: position.Symbol))
+                        symbolNameHint: position.Symbol))
                 {
                     return;
                 }

@@ -85,11 +85,11 @@ namespace GARVARIA.UI.ViewModels
                         }
                         sLTPOrderViewModel.PositionTicket = e.PositionId;
                         sLTPOrderViewModel.SetModifyTime();
-                        sLTPOrderViewModel.CreatedTime = e.CreateTime.ToString("dd.MM.yyyy HH:mm:ss");
+                        sLTPOrderViewModel.CreatedTime = e.DateTime.ToString("dd.MM.yyyy HH:mm:ss");
                     }
                     // Runs even when no row matched above, so an update for an unknown ticket
                     // still goes through UpdateOrCreateSLTPOrder.
-                    UpdateOrCreateSLTPOrder(e);
+                    SetStopLoss(e);
                     PositionViewModel positionViewModel = Positions.FirstOrDefault((PositionViewModel p) => p.Ticket == e.PositionId);
                     if (positionViewModel == null)
                         return;
@@ -111,29 +111,6 @@ namespace GARVARIA.UI.ViewModels
                         }
                         if (e.StopLoss.Value > 0)
                         {
-                            // The current price string is used when it parses. Otherwise, or when
-                            // it is "-", the open price is used.
-                            double val =
-                                positionViewModel.CurrentPrice != "-" &&
-                                double.TryParse(positionViewModel.CurrentPrice, out double num3)
-                                    ? num3
-                                    : positionViewModel.Price;
-                            int digits = positionViewModel.SymbolDigits;
-                            string currency = positionViewModel.ProfitCurrency;
-                            if (string.IsNullOrWhiteSpace(currency))
-                                currency = "USD";
-
-                            var context = new TradeRiskCalculationContext(
-                                positionViewModel.Symbol,
-                                positionViewModel.IsBuy,
-                                digits,
-                                currency,
-                                positionViewModel.Volume
-                            );
-                            double potentialLoss = RiskCalculator.CalculateLossAtPrice(e.StopLoss.Value, context);
-                            double riskMoney = positionViewModel.RiskMoney;
-                            string accountCurrency = POST.Account.AccountCurrency;
-
                             positionViewModel.SLStatus = BriveTra.Core.Enums.EnSLStatus.Modified;
                             positionViewModel.TrailingActive = false;
                             positionViewModel.UpdateProgressInfo();
@@ -260,7 +237,7 @@ namespace GARVARIA.UI.ViewModels
         {
             // System.Timers.Timer raises Elapsed on a thread-pool thread. Anything touching bound
             // state must be marshalled to the UI thread, as done below.
-            _uiUpdateTimer = new Timer(16.0);
+            _uiUpdateTimer = new System.Timers.Timer(16.0);
             _uiUpdateTimer.Elapsed += OnUIUpdateTimerElapsed;
             _uiUpdateTimer.AutoReset = true;
             _uiUpdateTimer.Start();
@@ -427,7 +404,7 @@ namespace GARVARIA.UI.ViewModels
                 // mode, point 50 and a margin level of 42, the account is in the zone.
                 bool inStopOutZone = general.MinimumLiquidationType switch
                 {
-                    EnMinimumLiquidationType.Balance => _equity > 0 && _equity <= liquidationPoint,
+                    EnMinimumLiquidationType.Equity => _equity > 0 && _equity <= liquidationPoint,
                     EnMinimumLiquidationType.MarginLevel => _marginLevel > 0 && _marginLevel <= liquidationPoint,
                     _ => false
                 };

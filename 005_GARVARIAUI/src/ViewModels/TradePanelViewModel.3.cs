@@ -313,7 +313,7 @@ namespace GARVARIA.UI.ViewModels
             // method returns without a journal entry of its own.
             if (!await GARVARIA.UI.Services.Trading.TradeRequestValidator.Instance.EnsureAllowedAsync(
                 position.SymbolId,
-                position.IsBuy ? GARVARIA.UI.Services.Trading.TradeOperation.Buy : GARVARIA.UI.Services.Trading.TradeOperation.Sell,
+                position.IsBuy ? GARVARIA.UI.Services.Trading.TradeOperation.OpenBuy : GARVARIA.UI.Services.Trading.TradeOperation.OpenSell,
                 __invVol,
                 position.Symbol))
             {
@@ -374,8 +374,8 @@ namespace GARVARIA.UI.ViewModels
             // The guard is given the operation opposite to the position's side. The order itself
             // is opened below on the position's own side.
             var __dblOp = position.IsBuy
-                ? GARVARIA.UI.Services.Trading.TradeOperation.Sell
-                : GARVARIA.UI.Services.Trading.TradeOperation.Buy;
+                ? GARVARIA.UI.Services.Trading.TradeOperation.OpenSell
+                : GARVARIA.UI.Services.Trading.TradeOperation.OpenBuy;
             // The result of the first parse is ignored. An unparseable volume reaches the guard as
             // 0 and is then rejected by the check below.
             if (!await GARVARIA.UI.Services.Trading.TradeRequestValidator.Instance.EnsureAllowedAsync(
@@ -413,7 +413,7 @@ namespace GARVARIA.UI.ViewModels
                 // The comment links the new order to the original.
                 var request = new NewMarketOrderRequest(
                     side: side,
-                    volumeLots: volume,
+                    amount: volume,
                     symbolId: position.SymbolId,
                     comment: $"Doubling {position.Ticket}")
                 {
@@ -425,8 +425,7 @@ namespace GARVARIA.UI.ViewModels
 
                 // FAIL-FAST: a false Success must NOT surface as a fake ✅ success.
                 if (GARVARIA.UI.Services.MarketOrderResponseGuard.IsAccepted(
-                        response, "Double Position", out var reason, requireTicket: true,
-                        requireVerified: true, requestedVolume: volume))
+                        response, "Double Position", out var reason, volume: volume))
                 {
                     // Data! relies on the guard having required a ticket, so Data is present on
                     // this branch.

@@ -42,13 +42,13 @@ public partial class TradePanelViewModel : ObservableObject
                 volume = 0;
             // The permission check uses the opposite side, because the hedge trades against the
             // position's own direction.
-            if (!await Services.Trading.TradeRequestValidator.Instance.EnsureAllowedAsync(position.SymbolId, position.IsBuy ? Services.Trading.TradeOperation.Sell : Services.Trading.TradeOperation.Buy, volume, position.Symbol))
+            if (!await Services.Trading.TradeRequestValidator.Instance.EnsureAllowedAsync(position.SymbolId, position.IsBuy ? Services.Trading.TradeOperation.OpenSell : Services.Trading.TradeOperation.OpenBuy, volume, position.Symbol))
                 return;
 
             var client = BriveTraClientService.Instance.Client;
             if (client == null)
             {
-                Journal.Journal.Add(JournalSource.UI, "Hedge Position aborted: client not initialized");
+                Journal.Add(JournalSource.UI, "Hedge Position aborted: client not initialized");
                 return;
             }
 
@@ -56,12 +56,12 @@ public partial class TradePanelViewModel : ObservableObject
             // or unparsed amount.
             if (!double.TryParse(position.Volume, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out volume) || volume <= 0)
             {
-                Journal.Journal.Add(JournalSource.UI, $"Hedge Position aborted: invalid volume '{position.Volume}'");
+                Journal.Add(JournalSource.UI, $"Hedge Position aborted: invalid volume '{position.Volume}'");
                 return;
             }
 
             var side = position.IsBuy ? EnSideType.Sell : EnSideType.Buy;
-            Journal.Journal.Add(JournalSource.UI, $"Hedge Position requested for {position.Symbol} {side} x{volume} (source #{position.Ticket})");
+            Journal.Add(JournalSource.UI, $"Hedge Position requested for {position.Symbol} {side} x{volume} (source #{position.Ticket})");
 
             var request = new NewMarketOrderRequest(
                 side,
@@ -76,9 +76,9 @@ public partial class TradePanelViewModel : ObservableObject
             string failure;
             // The response counts as accepted only with both a request id and an execution id and
             // the expected lot volume. Anything less is handled as a failure below.
-            if (MarketOrderResponseGuard.IsAccepted(response, "Hedge Position", out failure, requireRequestId: true, requireExecutionId: true, expectedVolumeLots: volume))
+            if (MarketOrderResponseGuard.IsAccepted(response, "Hedge Position", out failure, volume: volume))
             {
-                Journal.Journal.Add(JournalSource.UI, $"✅ Hedge Position succeeded for {position.Symbol} {side} x{volume}, Ticket={response.Data.Id}");
+                Journal.Add(JournalSource.UI, $"✅ Hedge Position succeeded for {position.Symbol} {side} x{volume}, Ticket={response.Data.Id}");
 
                 // Play position open sound
                 try { Services.SoundService.Instance.PlaySound(Services.SoundType.PositionOpen); } catch { }
@@ -90,7 +90,7 @@ public partial class TradePanelViewModel : ObservableObject
             }
 
             var failureMessage = failure;
-            Journal.Journal.Add(JournalSource.UI, $"❌ Hedge Position failed for {position.Symbol}: {failureMessage}");
+            Journal.Add(JournalSource.UI, $"❌ Hedge Position failed for {position.Symbol}: {failureMessage}");
 
             // Play error sound
             try { Services.SoundService.Instance.PlaySound(Services.SoundType.Error); } catch { }
@@ -101,7 +101,7 @@ public partial class TradePanelViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            Journal.Journal.Add(JournalSource.UI, $"Failed to hedge position: {ex.Message}");
+            Journal.Add(JournalSource.UI, $"Failed to hedge position: {ex.Message}");
             // The catch block journals the failure and rethrows, so callers still see both
             // validation failures and the throw above.
             throw;
@@ -120,13 +120,13 @@ public partial class TradePanelViewModel : ObservableObject
         {
             // Volume 0 is passed because the amount is only known after the opposite position is
             // chosen.
-            if (!await Services.Trading.TradeRequestValidator.Instance.EnsureAllowedAsync(position.SymbolId, Services.Trading.TradeOperation.CloseByHedge, 0, position.Symbol, isSameOppositePairOp: true))
+            if (!await Services.Trading.TradeRequestValidator.Instance.EnsureAllowedAsync(position.SymbolId, Services.Trading.TradeOperation.CloseByHedge, 0, position.Symbol))
                 return;
 
             var client = BriveTraClientService.Instance.Client;
             if (client == null)
             {
-                Journal.Journal.Add(JournalSource.UI, "Close By Hedge aborted: client not initialized");
+                Journal.Add(JournalSource.UI, "Close By Hedge aborted: client not initialized");
                 return;
             }
 
@@ -138,7 +138,7 @@ public partial class TradePanelViewModel : ObservableObject
 
             if (opposite == null)
             {
-                Journal.Journal.Add(JournalSource.UI, $"Close By Hedge skipped: no opposite position for {position.Symbol} #{position.Ticket}");
+                Journal.Add(JournalSource.UI, $"Close By Hedge skipped: no opposite position for {position.Symbol} #{position.Ticket}");
                 return;
             }
 
@@ -157,11 +157,11 @@ public partial class TradePanelViewModel : ObservableObject
             double amount = Math.Min(sourceVolume, oppositeVolume);
             if (amount <= 0)
             {
-                Journal.Journal.Add(JournalSource.UI, $"Close By Hedge aborted: invalid amount ({amount})");
+                Journal.Add(JournalSource.UI, $"Close By Hedge aborted: invalid amount ({amount})");
                 return;
             }
 
-            Journal.Journal.Add(JournalSource.UI, $"Close By Hedge: pairing #{position.Ticket} with #{opposite.Ticket} on {position.Symbol} ({amount})");
+            Journal.Add(JournalSource.UI, $"Close By Hedge: pairing #{position.Ticket} with #{opposite.Ticket} on {position.Symbol} ({amount})");
 
             var response = await client.Trading.CloseByHedge(new CloseMarketOrdersByHedgeRequest
             {
@@ -174,7 +174,7 @@ public partial class TradePanelViewModel : ObservableObject
             // rethrown.
             if (response?.Success == true)
             {
-                Journal.Journal.Add(JournalSource.UI, $"✅ Close By Hedge succeeded for #{position.Ticket} ⇄ #{opposite.Ticket}");
+                Journal.Add(JournalSource.UI, $"✅ Close By Hedge succeeded for #{position.Ticket} ⇄ #{opposite.Ticket}");
                 
                 // Play position close sound
                 try { Services.SoundService.Instance.PlaySound(Services.SoundType.PositionClose); } catch { }
@@ -184,7 +184,7 @@ public partial class TradePanelViewModel : ObservableObject
             }
 
             var failureMessage = response?.Message ?? "Unknown error";
-            Journal.Journal.Add(JournalSource.UI, $"❌ Close By Hedge failed: {failureMessage}");
+            Journal.Add(JournalSource.UI, $"❌ Close By Hedge failed: {failureMessage}");
 
             // Play error sound
             try { Services.SoundService.Instance.PlaySound(Services.SoundType.Error); } catch { }
@@ -193,7 +193,7 @@ public partial class TradePanelViewModel : ObservableObject
         {
             // Exceptions are swallowed after journaling, so callers of this method never see a
             // failure.
-            Journal.Journal.Add(JournalSource.UI, $"Failed to close by hedge: {ex.Message}");
+            Journal.Add(JournalSource.UI, $"Failed to close by hedge: {ex.Message}");
         }
     }
 
@@ -205,13 +205,13 @@ public partial class TradePanelViewModel : ObservableObject
     {
         try
         {
-            if (!await Services.Trading.TradeRequestValidator.Instance.EnsureAllowedAsync(symbolId, Services.Trading.TradeOperation.CloseByHedge, 0, isSameOppositePairOp: true))
+            if (!await Services.Trading.TradeRequestValidator.Instance.EnsureAllowedAsync(symbolId, Services.Trading.TradeOperation.CloseByHedge, 0))
                 return;
 
             var client = BriveTraClientService.Instance.Client;
             if (client == null)
             {
-                Journal.Journal.Add(JournalSource.UI, "Close All By Hedge aborted: client not initialized");
+                Journal.Add(JournalSource.UI, "Close All By Hedge aborted: client not initialized");
                 return;
             }
 
@@ -239,11 +239,11 @@ public partial class TradePanelViewModel : ObservableObject
             // is sent.
             if (buys.Count == 0 || sells.Count == 0)
             {
-                Journal.Journal.Add(JournalSource.UI, $"Close All By Hedge skipped on {symbolName}: no opposite-side positions");
+                Journal.Add(JournalSource.UI, $"Close All By Hedge skipped on {symbolName}: no opposite-side positions");
                 return;
             }
 
-            Journal.Journal.Add(JournalSource.UI, $"Close All By Hedge on {symbolName}: pairing {buys.Count} buy(s) with {sells.Count} sell(s)");
+            Journal.Add(JournalSource.UI, $"Close All By Hedge on {symbolName}: pairing {buys.Count} buy(s) with {sells.Count} sell(s)");
 
             int pairsExecuted = 0;
             int pairsFailed = 0;
@@ -302,7 +302,7 @@ public partial class TradePanelViewModel : ObservableObject
                 if (sells[si].Item2 <= 0) si++;
             }
 
-            Journal.Journal.Add(JournalSource.UI, $"✅ Close All By Hedge on {symbolName}: {pairsExecuted} pair(s) succeeded" + (pairsFailed > 0 ? $", {pairsFailed} failed" : ""));
+            Journal.Add(JournalSource.UI, $"✅ Close All By Hedge on {symbolName}: {pairsExecuted} pair(s) succeeded" + (pairsFailed > 0 ? $", {pairsFailed} failed" : ""));
 
             // Play sound based on result
             try
@@ -330,7 +330,7 @@ public partial class TradePanelViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            Journal.Journal.Add(JournalSource.UI, $"Failed to close all by hedge: {ex.Message}");
+            Journal.Add(JournalSource.UI, $"Failed to close all by hedge: {ex.Message}");
             // Errors from validation, client access or the journal step land here and are shown to
             // the user as a toast.
             Services.ToastService.Instance.ShowError($"Close All By Hedge failed: {ex.Message}", "Error");

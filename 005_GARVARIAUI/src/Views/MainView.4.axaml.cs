@@ -16,7 +16,6 @@ using GARVARIA.UI.Controls;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views.ToolWindow;
-using GARVARIA.UI.Views.ToolWindow.Chart;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace GARVARIA.UI.Views;
@@ -65,14 +64,6 @@ public partial class MainView
         if (_dockState != null)
             return;
         InitializeDockState();
-    }
-
-    /// <summary>
-    /// The chart controller of the first chart window in the chart area, or null when none is open.
-    /// </summary>
-    public ChartController? GetChartController()
-    {
-        return this.GetVisualDescendants().OfType<ChartView>().FirstOrDefault()?.GetChartController();
     }
 
     /// <summary>

@@ -18,9 +18,6 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GARVARIA.UI.MarkupExtensions;
-using GARVARIA.UI.Models;
-using BriveTra.Client.Models;
-using BriveTra.Client.Services;
 
 
 namespace GARVARIA.UI.Views

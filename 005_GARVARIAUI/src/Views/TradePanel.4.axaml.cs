@@ -7,7 +7,6 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
-using GARVARIA.Trading.ViewModels;
 using GARVARIA.UI.MarkupExtensions;
 
 namespace GARVARIA.UI.Views;
@@ -19,30 +18,10 @@ public partial class TradePanel : UserControl
 {
     private const string CellFontFamily = "Segoe UI, Arial, sans-serif";
 
-    public TradePanel() => InitializeComponent();
-
-    private void OnCellDoubleClick(object? sender, PointerPressedEventArgs e)
+    public TradePanel()
     {
-        // Only the second press of a double-click starts an edit; single presses pass through
-        // unhandled, so rows keep their normal click behaviour.
-        if (e.ClickCount != 2 || sender is not Control c) return;
-        // The view model is taken from the enclosing UserControl rather than the cell's own
-        // DataContext, which is the row item, not the panel view model.
-        var vm = c.FindAncestorOfType<UserControl>()?.DataContext as BriveTraPositionsPanelViewModel;
-        // The cell's Tag names the field to edit; a cell without a Tag passes an empty field name.
-        vm?.StartEdit(c.Tag?.ToString() ?? "");
-        // Marking the event handled stops the double-click from bubbling further once an edit has
-        // started.
-        e.Handled = true;
-    }
-
-    private void OnPendingOrderCellDoubleClick(object? sender, PointerPressedEventArgs e)
-    {
-        // Same rule as position cells: only the second press of a double-click starts an edit.
-        if (e.ClickCount != 2 || sender is not Control c) return;
-        var vm = c.FindAncestorOfType<UserControl>()?.DataContext as BriveTraPositionsPanelViewModel;
-        vm?.StartEditPendingOrder(c.Tag?.ToString() ?? "");
-        e.Handled = true;
+        BuildLayout();
+        InitializeComponent(loadXaml: false);
     }
 
     /// <summary>

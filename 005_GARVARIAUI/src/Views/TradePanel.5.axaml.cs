@@ -11,11 +11,8 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using GARVARIA.UI.MarkupExtensions;
-using GARVARIA.UI.Models;
 using GARVARIA.UI.ViewModels;
 using BriveTra.Client;
-using GARVARIA.UI.Theme;
-using GARVARIA.UI.Utils;
 
 namespace GARVARIA.UI.Views
 {

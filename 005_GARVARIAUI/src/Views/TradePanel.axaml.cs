@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using GARVARIA.Infrastructure.Services;
-using GARVARIA.UI.Builders;
 using GARVARIA.UI.ViewModels;
 using Avalonia;
 using Avalonia.Controls;
@@ -70,12 +69,11 @@ public partial class TradePanel : UserControl
         AttachSearchOverlayShortcuts();
 
         // Initialize drag functionality
-        _dragHelper = new DockPanelDragHelper(this, "Terminal", () => _viewModel?.SelectedCurrency ?? "EUR");
-       _dragHelper.CustomDragData = () => _viewModel?.CreateDragData();
+        _dragHelper = new DockPanelDragHelper(this, "BottomPane");
         _dragHelper.Attach();
 
         // Initialize resize functionality - propagates resize to the Star element (bottom dock pane)
-        _resizeHelper = new PanelEdgeResizeHelper(this, parentPanel: null, enableCornerResize: true);
+        _resizeHelper = new PanelEdgeResizeHelper(this, "BottomPane");
         _resizeHelper.Attach();
 
         // Find the trade content scroll viewer

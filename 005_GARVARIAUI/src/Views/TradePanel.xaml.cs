@@ -7,10 +7,8 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using GARVARIA.Application.Journal;
 using GARVARIA.Domain.Journal;
-using GARVARIA.UI.Infrastructure;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.ViewModels;
-using BriveTra.Core.Models.Entities;
 using BriveTra.Core.Models.ValueObject;
 
 namespace GARVARIA.UI.Views
@@ -218,7 +216,7 @@ namespace GARVARIA.UI.Views
                 {
                     var symbolId = symbolIdObj is BriveTra.Core.Models.ValueObject.SymbolId existingSymbolId
                         ? existingSymbolId
-                        : new BriveTra.Core.Models.ValueObject.SymbolId(Guid.Empty, symbol);
+                        : GARVARIA.Infrastructure.Services.BriveTraClientService.Instance.Client?.MarketData.GetCachedSymbols().FirstOrDefault(s => s.Name == symbol)?.Id ?? default;
                     TradingWindowManager.Instance.ShowMarketExecution(
                         symbolId: symbolId,
                         transactionTypeInt: transactionType,
@@ -231,7 +229,7 @@ namespace GARVARIA.UI.Views
             }
             catch (Exception ex)
             {
-                Journal.Add(JournalSource.UI, $"Error in OpenMarketExecutionForPendingOrder: {ex.Message}", ex.ToString());
+                Journal.Add(JournalSource.UI, $"Error in OpenMarketExecutionForPendingOrder: {ex.Message}");
             }
         }
 
@@ -250,9 +248,9 @@ namespace GARVARIA.UI.Views
 
                 TradingWindowManager.Instance.ShowNewOrder(
                     symbol: position.Symbol,
-                    price: position.CurrentPrice,
+                    price: double.TryParse(position.CurrentPrice, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var currentPrice) ? currentPrice : position.Price,
                     volume: position.Lots,
-                    mode: NewOrderWindow.NewOrderMode.Modify,
+                    mode: OrderMode.ModifyPosition,
                     position: position
                 );
             }

@@ -85,7 +85,7 @@ public class RequestsApiService
             // HttpClient refuses a new BaseAddress once it has sent a request, so the same address
             // is kept as is and another one gets a fresh client (see Reset).
             if (_httpClient.BaseAddress == apiBase) return;
-            if (_httpClient.BaseAddress != null) Reset();
+            Reset();
             _rootBaseUrl = normalized;
             _httpClient.BaseAddress = apiBase;
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using BriveTra.Client.Authorization;
 using BriveTra.Core;
 using BriveTra.Core.Models.ValueObject;
 

@@ -1,15 +1,8 @@
 using Avalonia.Controls;
-using Bramevo.Application.DTOs.Response.Client;
-using Bramevo.Domain.Enums.Trading;
-using GARVARIA.Core.Models.Client;
-using GARVARIA.Core.Models.Risk;
-using GARVARIA.Trading.Models.Requests;
 using GARVARIA.UI.Helpers;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views;
 using GARVARIA.UI.Views.ToolWindow;
-using GARVARIA.UI.Views.ToolWindow.Chart.Helpers;
-using GARVARIA.UtilitiesLibrary.Constant;
 
 namespace GARVARIA.UI.Services.Trading;
 

@@ -62,7 +62,7 @@ namespace GARVARIA.UI.Services.Trading
                     {
                         string symNameOff = symbolNameHint ?? (_symbols.Get(symbolId)?.Name ?? "symbol");
                         string opLabelOff = LabelFor(operation);
-                        PlayAlarm(BriveTra.Core.Models.Market.Symbols.EnTradabilityReason.TradingDisabled);
+                        PlayAlarm(BriveTra.Core.Models.Market.Symbols.EnTradabilityReason.TradeStatusClosed);
                         Notify("Platform Offline", $"You are not connected to the broker. {opLabelOff} for {symNameOff} cannot be sent.", opLabelOff, showDialog: false);
                         try { GARVARIA.Application.Journal.Journal.Add(GARVARIA.Domain.Journal.JournalSource.Trade, $"BLOCKED {opLabelOff} ({symNameOff}): platform is offline (kill switch / disconnected)."); } catch { }
                         return false;
@@ -75,7 +75,7 @@ namespace GARVARIA.UI.Services.Trading
                     var svc = GARVARIA.Infrastructure.Services.AuthenticationService.Instance;
                     if (!svc.IsTradingAllowed)
                     {
-                        PlayAlarm(BriveTra.Core.Models.Market.Symbols.EnTradabilityReason.TradingDisabled);
+                        PlayAlarm(BriveTra.Core.Models.Market.Symbols.EnTradabilityReason.TradeStatusClosed);
                         string symName = symbolNameHint ?? (_symbols.Get(symbolId)?.Name ?? "symbol");
                         string opLabel = LabelFor(operation);
                         Notify("Trade Disabled", "Trading is not allowed for this account (" + symName + ").", opLabel, showDialog: true);
@@ -93,8 +93,8 @@ namespace GARVARIA.UI.Services.Trading
                         {
                             string symName = symbolNameHint ?? (_symbols.Get(symbolId)?.Name ?? "symbol");
                             string opLabel = LabelFor(operation);
-                            PlayAlarm(BriveTra.Core.Models.Market.Symbols.EnTradabilityReason.TransientError);
-                            Notify(TitleFor(BriveTra.Core.Models.Market.Symbols.EnTradabilityReason.TransientError),
+                            PlayAlarm(BriveTra.Core.Models.Market.Symbols.EnTradabilityReason.EquityNonPositive);
+                            Notify(TitleFor(BriveTra.Core.Models.Market.Symbols.EnTradabilityReason.EquityNonPositive),
                                    $"{symName}: account equity is {equity:0.##}. Opening new positions is not allowed.",
                                    opLabel, showDialog);
                             try { GARVARIA.Application.Journal.Journal.Add(GARVARIA.Domain.Journal.JournalSource.Trade, $"BLOCKED {opLabel} ({symName}): equity={equity:0.##} (non-positive)."); } catch { }
@@ -161,16 +161,16 @@ namespace GARVARIA.UI.Services.Trading
 
         private static string TitleFor(EnTradabilityReason reason) => reason switch
         {
-            EnTradabilityReason.SessionClosedScheduled => "Market Is Closed",
-            EnTradabilityReason.TradingDisabled        => "Trading Disabled",
-            EnTradabilityReason.WrongSideForMode       => "Side Not Allowed",
-            EnTradabilityReason.CloseOnlyMode          => "Only Closing Allowed",
-            EnTradabilityReason.SymbolUnavailable      => "Symbol Not Available",
+            EnTradabilityReason.MarketClosed => "Market Is Closed",
+            EnTradabilityReason.TradeStatusClosed        => "Trading Disabled",
+            EnTradabilityReason.SideNotAllowedByTradeMode       => "Side Not Allowed",
+            EnTradabilityReason.TradeTypeJustClose          => "Only Closing Allowed",
+            EnTradabilityReason.SymbolNotFound      => "Symbol Not Available",
             EnTradabilityReason.VolumeBelowMinimum     => "Volume Below Minimum",
             EnTradabilityReason.VolumeAboveMaximum     => "Volume Above Maximum",
-            EnTradabilityReason.VolumeStepMismatch     => "Invalid Volume Step",
-            EnTradabilityReason.InvalidVolume          => "Invalid Volume",
-            EnTradabilityReason.TransientError         => "Insufficient Equity",
+            EnTradabilityReason.VolumeNotMultipleOfStep     => "Invalid Volume Step",
+            EnTradabilityReason.VolumeInvalid          => "Invalid Volume",
+            EnTradabilityReason.EquityNonPositive         => "Insufficient Equity",
             _ => "Trade Rejected"
         };
 
@@ -196,9 +196,9 @@ namespace GARVARIA.UI.Services.Trading
         {
             try
             {
-                var sound = reason == EnTradabilityReason.SessionClosedScheduled
-                    ? SoundType.ErrorMessage
-                    : SoundType.TradeAlert;
+                var sound = reason == EnTradabilityReason.MarketClosed
+                    ? SoundType.Error
+                    : SoundType.Alert;
                 SoundService.Instance.PlaySound(sound);
             }
             catch { }

@@ -26,24 +26,12 @@ using Avalonia.VisualTree;
 using Dock.Model.Avalonia.Controls;
 using Dock.Model.Core;
 using GARVARIA.Infrastructure.Services;
-using GARVARIA.Application.Services.Update;
 using GARVARIA.Domain.Models;
-using GARVARIA.PluginSDK;
 using GARVARIA.UI.Helpers;
-using GARVARIA.UI.Models;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views.ToolWindow;
-using BriveTra.Core.Enums.Client;
-using BriveTra.Core.Enums.Trading;
-using BriveTra.Core.Events;
-using BriveTra.Core.Models.Client;
 using BriveTra.Core.Models.Market.Symbols;
-using BriveTra.Core.Models.MQL;
-using BriveTra.Core.Network;
-using BriveTra.Core.Types;
 using BriveTra.Utilities;
-using EventCategory = BriveTra.Core.Enums.Logging.EventCategory;
-using EventSeverity = BriveTra.Core.Enums.Logging.EventSeverity;
 using BriveTraClient = BriveTra.Client;
 
 namespace GARVARIA.UI.Views.ToolWindow;
@@ -531,25 +519,6 @@ public partial class SymbolsView
 			stringBuilder.AppendLine();
 		}
 		return stringBuilder.ToString();
-	}
-
-	private async void OnSpecificationClicked(object? sender, RoutedEventArgs e)
-	{
-		if (!(_viewModel == null))
-		{
-			MarketSymbol currentSelectedSymbol = _viewModel.GetCurrentSelectedSymbol();
-			if (!(currentSelectedSymbol == null))
-			{
-				Symbol symbol = await _viewModel.GetSymbolByIdAsync(currentSelectedSymbol.SymbolId);
-				if (!(symbol == null))
-				{
-					WindowPinningHelper.ShowPinnedToMain(new SymbolSpecificationWindow
-					{
-						DataContext = new SymbolSpecificationViewModel(symbol)
-					});
-				}
-			}
-		}
 	}
 
 	private void RebuildOptionalColumns()

@@ -19,7 +19,6 @@ using GARVARIA.Domain.Models;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Controls;
-using BriveTra.Core.Helpers;
 
 namespace GARVARIA.UI.Views.ToolWindow;
 

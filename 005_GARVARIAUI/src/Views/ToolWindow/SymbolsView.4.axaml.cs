@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using GARVARIA.UI.ViewModels;
-using GARVARIA.UI.Views.Base;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.Domain.Models;
 using Dock.Model.Core;
@@ -203,8 +202,48 @@ public partial class SymbolsView : UserControl
         _savedSymbolNames = null;
     }
 
-    private void OnReportClicked(object? sender, RoutedEventArgs e)
+    /// <summary>
+    /// Saves a report of the Market Watch rows as they are at the click: an HTML table of the
+    /// quotes, with the time it was taken.
+    /// </summary>
+    private async void OnReportClicked(object? sender, RoutedEventArgs e)
     {
+        if (_viewModel == null) return;
+
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
+        var html = new System.Text.StringBuilder();
+        html.Append("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>Market Watch</title></head><body>");
+        html.Append("<h2>Market Watch</h2><p>").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", inv)).Append("</p>");
+        html.Append("<table border=\"1\" cellspacing=\"0\" cellpadding=\"3\"><tr><th>Symbol</th><th>Bid</th><th>Ask</th><th>Spread</th><th>High</th><th>Low</th><th>Daily Change</th><th>Time</th></tr>");
+        foreach (var s in _viewModel.Symbols.ToList())
+        {
+            var format = "F" + Math.Max(0, s.Digits);
+            html.Append("<tr><td>").Append(System.Net.WebUtility.HtmlEncode(s.Symbol ?? ""))
+                .Append("</td><td>").Append(s.Bid.ToString(format, inv))
+                .Append("</td><td>").Append(s.Ask.ToString(format, inv))
+                .Append("</td><td>").Append(System.Net.WebUtility.HtmlEncode(s.SpreadText ?? ""))
+                .Append("</td><td>").Append((s.High?.ToString(format, inv) ?? ""))
+                .Append("</td><td>").Append((s.Low?.ToString(format, inv) ?? ""))
+                .Append("</td><td>").Append(s.DailyChange.ToString("F2", inv)).Append('%')
+                .Append("</td><td>").Append(System.Net.WebUtility.HtmlEncode(s.TimeText ?? ""))
+                .Append("</td></tr>");
+        }
+        html.Append("</table></body></html>");
+
+        var topLevel = TopLevel.GetTopLevel(this);
+        if (topLevel?.StorageProvider == null) return;
+        var file = await topLevel.StorageProvider.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
+        {
+            Title = "Market Watch Report",
+            SuggestedFileName = $"market-watch-{DateTime.Now:yyyyMMdd-HHmmss}.html",
+            DefaultExtension = "html",
+            FileTypeChoices = new[] { new Avalonia.Platform.Storage.FilePickerFileType("HTML") { Patterns = new[] { "*.html" } } }
+        });
+        if (file == null) return;
+
+        await using var stream = await file.OpenWriteAsync();
+        await using var writer = new System.IO.StreamWriter(stream, new System.Text.UTF8Encoding(true));
+        await writer.WriteAsync(html.ToString());
     }
 
     private void OnViewSettingsClicked(object? sender, RoutedEventArgs e)
@@ -351,32 +390,6 @@ public partial class SymbolsView : UserControl
         WindowPinningHelper.ShowPinnedToMain(window);
     }
 
-    private void OnDepthOfMarketClicked(object? sender, RoutedEventArgs e)
-    {
-        if (_viewModel == null) return;
-        var symbol = _viewModel.GetCurrentSelectedSymbol();
-        // Depth of market needs a symbol with a non-empty name, so nothing opens without one.
-        if (symbol == null || string.IsNullOrEmpty(symbol.Symbol)) return;
-        var viewModel = new DepthOfMarketViewModel();
-        viewModel.Initialize(symbol);
-        var window = new DepthOfMarketWindow { DataContext = viewModel };
-        WindowPinningHelper.ShowPinnedToMain(window);
-    }
-
-    private async void OnSpecificationMenuClicked(object? sender, RoutedEventArgs e)
-    {
-        if (_viewModel == null) return;
-        var symbol = _viewModel.GetCurrentSelectedSymbol();
-        if (symbol == null) return;
-        // The full symbol record is fetched by id before the window opens; if the lookup returns
-        // null, no window is shown.
-        var uniSymbol = await _viewModel.GetSymbolByIdAsync(symbol.SymbolId);
-        if (uniSymbol == null) return;
-        var viewModel = new SymbolSpecificationViewModel(uniSymbol);
-        var window = new SymbolSpecificationWindow { DataContext = viewModel };
-        WindowPinningHelper.ShowPinnedToMain(window);
-    }
-
     private void OnPopupPricesClicked(object? sender, RoutedEventArgs e)
     {
         ShowPopupPricesWindow();
@@ -400,15 +413,6 @@ public partial class SymbolsView : UserControl
             return new List<MarketSymbol> { selectedSymbol };
 
         return _viewModel?.Symbols.ToList() ?? new List<MarketSymbol>();
-    }
-
-    private void OnSymbolsWindowClicked(object? sender, RoutedEventArgs e)
-    {
-        var selectedSymbol = SymbolsDataGrid?.SelectedItem as MarketSymbol
-                             ?? _viewModel?.GetCurrentSelectedSymbol();
-        // Opens even with nothing selected, in which case a null symbol name is passed.
-        var window = new SymbolsWindow(selectedSymbol?.Symbol);
-        window.Show();
     }
 
     private void OnColumnsShowAllClicked(object? sender, RoutedEventArgs e)

@@ -18,6 +18,8 @@ using System.Linq;
 using Avalonia.Controls.Shapes;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
+using Color = ScottPlot.Color;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow;
 
@@ -593,6 +595,24 @@ public partial class SymbolsView : UserControl
 
     private void OnTicksPrintClicked(object? sender, RoutedEventArgs e)
     {
+        if (TicksChartPlot == null) return;
+
+        // The chart goes to a temporary PNG that the system prints (Windows "print" verb) or opens
+        // in its default viewer, as the main menu's chart print does.
+        try
+        {
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(),
+                $"ticks-{_ticksCurrentSymbol ?? "chart"}-{DateTime.Now:yyyyMMdd-HHmmss}.png");
+            TicksChartPlot.Plot.SavePng(path, 1280, 720);
+
+            if (OperatingSystem.IsWindows())
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = path, Verb = "print", UseShellExecute = true });
+            else
+                System.Diagnostics.Process.Start(OperatingSystem.IsMacOS() ? "open" : "xdg-open", path);
+        }
+        catch (Exception)
+        {
+        }
     }
 
     private async void OnTicksSaveAsPictureClicked(object? sender, RoutedEventArgs e)

@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using Avalonia.Platform;
 using GARVARIA.Domain.Models;
 using GARVARIA.UI.ViewModels;
-using GARVARIA.UI.ViewModels.Dialogs;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.Application.Journal;
 using GARVARIA.Domain.Journal;
@@ -19,12 +18,10 @@ using GARVARIA.UI.Services;
 using Avalonia.Threading;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Common.Requests;
-using BriveTra.Core.Models.Common.Requests.Helpers;
 using BriveTra.Core.Models.Trading.Positions;
 using BriveTra.Core.Models.Trading.Orders;
 using System.Net.Http;
 using System.Text.Json;
-using Bramevo.Domain.Configurations;
 using ScottPlot;
 using ScottPlot.Avalonia;
 using AvaloniaRoutedEventArgs = Avalonia.Interactivity.RoutedEventArgs;
@@ -226,7 +223,7 @@ public partial class SymbolsView : UserControl
                 var response = await client.Trading.OpenMarketOrderAsync(request);
                 // The response guard runs first, and its rejections are only journaled here.
                 // Success is checked separately afterwards, for responses the guard accepted.
-                if (!UI.Services.MarketOrderResponseGuard.IsAccepted(response, sideName, out var orderReject, mt5Uni: true, isTradingSymbol: true, requestedVolume: volume))
+                if (!UI.Services.MarketOrderResponseGuard.IsAccepted(response, sideName, out var orderReject, volume: volume))
                 {
                     Application.Journal.Journal.Add(JournalSource.Trade, $"{sideName} rejected: Symbol={symbol.SymbolId}, Amount={volume}, Reason={orderReject}");
                     return;

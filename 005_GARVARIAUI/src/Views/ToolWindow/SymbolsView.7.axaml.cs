@@ -14,13 +14,11 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Uniprime.Infrastructure.DependencyInjection;
 using BriveTra.Core.Models;
-using BriveTra.Core.Services;
-using GARVARIA.UI.Collections;
 using GARVARIA.UI.Controls;
 using GARVARIA.UI.Helpers;
 using GARVARIA.UI.ViewModels;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace GARVARIA.UI.Views.ToolWindow;
 

@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using GARVARIA.Application.Services;
 using GARVARIA.Domain.Models.Toolbar;
 using GARVARIA.UI.ViewModels;
-using GARVARIA.UI.Views.ToolWindow.Chart;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace GARVARIA.UI.Views.ToolsMenu;
@@ -15,44 +14,8 @@ namespace GARVARIA.UI.Views.ToolsMenu;
 /// "Tool Customize" of the timeframes group: picks which chart periods get a button on the toolbar.
 /// OK rebuilds the group in the standard period order and marks the toolbar configuration changed.
 /// </summary>
-public class TimeframeManagerWindow : Window
+public partial class TimeframeManagerWindow : Window
 {
-    /// <summary>
-    /// A chart period the toolbar can offer: its item id, button text, tooltip, the command the
-    /// button sends, its length in minutes and the chart action that switches to it.
-    /// </summary>
-    public sealed record TimeframeInfo(string Id, string Title, string Description, string CommandName, int Period, ChartToolbarAction Action);
-
-    /// <summary>
-    /// Every period a chart supports, shortest first.
-    /// </summary>
-    public static IReadOnlyList<TimeframeInfo> AllTimeframes { get; } = new[]
-    {
-        new TimeframeInfo("oneMinute", "M1", "1 Minute", nameof(ChartToolbarAction.OneMinute), 1, ChartToolbarAction.OneMinute),
-        new TimeframeInfo("twoMinutes", "M2", "2 Minutes", nameof(ChartToolbarAction.TwoMinutes), 2, ChartToolbarAction.TwoMinutes),
-        new TimeframeInfo("threeMinutes", "M3", "3 Minutes", nameof(ChartToolbarAction.ThreeMinutes), 3, ChartToolbarAction.ThreeMinutes),
-        new TimeframeInfo("fourMinutes", "M4", "4 Minutes", nameof(ChartToolbarAction.FourMinutes), 4, ChartToolbarAction.FourMinutes),
-        new TimeframeInfo("fiveMinutes", "M5", "5 Minutes", nameof(ChartToolbarAction.FiveMinutes), 5, ChartToolbarAction.FiveMinutes),
-        new TimeframeInfo("sixMinutes", "M6", "6 Minutes", nameof(ChartToolbarAction.SixMinutes), 6, ChartToolbarAction.SixMinutes),
-        new TimeframeInfo("tenMinutes", "M10", "10 Minutes", nameof(ChartToolbarAction.TenMinutes), 10, ChartToolbarAction.TenMinutes),
-        new TimeframeInfo("twelveMinutes", "M12", "12 Minutes", nameof(ChartToolbarAction.TwelveMinutes), 12, ChartToolbarAction.TwelveMinutes),
-        new TimeframeInfo("fifteenMinutes", "M15", "15 Minutes", nameof(ChartToolbarAction.FifteenMinutes), 15, ChartToolbarAction.FifteenMinutes),
-        new TimeframeInfo("twentyMinutes", "M20", "20 Minutes", nameof(ChartToolbarAction.TwentyMinutes), 20, ChartToolbarAction.TwentyMinutes),
-        new TimeframeInfo("thirtyMinutes", "M30", "30 Minutes", nameof(ChartToolbarAction.ThirtyMinutes), 30, ChartToolbarAction.ThirtyMinutes),
-        new TimeframeInfo("oneHour", "H1", "1 Hour", nameof(ChartToolbarAction.OneHour), 60, ChartToolbarAction.OneHour),
-        new TimeframeInfo("twoHours", "H2", "2 Hours", nameof(ChartToolbarAction.TwoHours), 120, ChartToolbarAction.TwoHours),
-        new TimeframeInfo("threeHours", "H3", "3 Hours", nameof(ChartToolbarAction.ThreeHours), 180, ChartToolbarAction.ThreeHours),
-        new TimeframeInfo("fourHours", "H4", "4 Hours", nameof(ChartToolbarAction.FourHours), 240, ChartToolbarAction.FourHours),
-        new TimeframeInfo("sixHours", "H6", "6 Hours", nameof(ChartToolbarAction.SixHours), 360, ChartToolbarAction.SixHours),
-        new TimeframeInfo("eightHours", "H8", "8 Hours", nameof(ChartToolbarAction.EightHours), 480, ChartToolbarAction.EightHours),
-        new TimeframeInfo("twelveHours", "H12", "12 Hours", nameof(ChartToolbarAction.TwelveHours), 720, ChartToolbarAction.TwelveHours),
-        new TimeframeInfo("fifteenHours", "H15", "15 Hours", nameof(ChartToolbarAction.FifteenHours), 900, ChartToolbarAction.FifteenHours),
-        new TimeframeInfo("twentyHours", "H20", "20 Hours", nameof(ChartToolbarAction.TwentyHours), 1200, ChartToolbarAction.TwentyHours),
-        new TimeframeInfo("daily", "D1", "Daily", nameof(ChartToolbarAction.Daily), 1440, ChartToolbarAction.Daily),
-        new TimeframeInfo("weekly", "W1", "Weekly", nameof(ChartToolbarAction.Weekly), 10080, ChartToolbarAction.Weekly),
-        new TimeframeInfo("monthly", "MN", "Monthly", nameof(ChartToolbarAction.Monthly), 43200, ChartToolbarAction.Monthly)
-    };
-
     private readonly ToolbarGroupViewModel _group;
     private readonly ToolbarConfigurationViewModel _toolbar;
     private readonly ChartViewModel _chartViewModel;

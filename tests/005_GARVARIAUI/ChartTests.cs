@@ -1,0 +1,175 @@
+using System.Collections.ObjectModel;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using GARVARIA.Application.Indicators;
+using GARVARIA.Application.Services;
+using GARVARIA.UI.Chart;
+using GARVARIA.UI.Chart.Drawing;
+using GARVARIA.UI.Chart.Models;
+using GARVARIA.UI.Services;
+using Xunit;
+
+namespace Tests.GARVARIAUI;
+
+[Collection("GARVARIAUI")]
+public class ChartTests
+{
+    private static ObservableCollection<Candle> Candles(int count)
+    {
+        var list = new ObservableCollection<Candle>();
+        long t0 = new DateTimeOffset(2026, 12, 1, 0, 0, 0, TimeSpan.Zero).ToUnixTimeMilliseconds();
+        for (int i = 0; i < count; i++)
+        {
+            double mid = 1.1 + 0.01 * Math.Sin(i / 7.0) + i * 0.0001;
+            list.Add(new Candle(t0 + i * 60_000L, mid - 0.0005, mid + 0.002, mid - 0.002, mid + 0.0005, 100 + i));
+        }
+        return list;
+    }
+
+    private static StockChart ShownChart(int candles)
+    {
+        var chart = new StockChart { Candles = Candles(candles) };
+        var window = new Window { Width = 900, Height = 500, Content = chart };
+        window.Show();
+        return chart;
+    }
+
+    [AvaloniaFact]
+    public void Candles_map_to_pixels_and_back_and_zoom_steps_narrow_the_view()
+    {
+        var chart = ShownChart(300);
+        chart.SetVisibleXRange(200, 300);
+        Assert.Equal((200, 300), chart.GetVisibleXRange());
+
+        var (min, max) = chart.GetVisibleYRange();
+        double price = (min + max) / 2;
+        var pixel = chart.CoordinatesToPixel(new ChartCoordinates(250, price));
+        var back = chart.PixelToCoordinates(pixel);
+        Assert.Equal(250, back.X);
+        Assert.Equal(price, back.Y, 6);
+        Assert.True(pixel.X > 0 && pixel.X < chart.Bounds.Width);
+
+        chart.StepZoomIn();
+        var (s, e) = chart.GetVisibleXRange();
+        Assert.True(e - s < 100, $"zoom-in kept {e - s} candles");
+        chart.ResetZoomStep();
+        Assert.Equal(0, chart.ZoomInStep);
+    }
+
+    [AvaloniaFact]
+    public void Overlay_indicator_stays_on_the_chart_and_oscillator_opens_a_pane()
+    {
+        var chart = ShownChart(200);
+        var panes = new List<(string Name, double[] Values)>();
+        chart.OscillatorAdded += (name, values, _) => panes.Add((name, values));
+
+        chart.AddSMA(14);
+        Assert.Empty(panes);
+        chart.AddRSI(14);
+
+        var rsi = Assert.Single(panes);
+        Assert.StartsWith("RSI", rsi.Name);
+        Assert.Equal(200, rsi.Values.Length);
+        Assert.All(rsi.Values.Where(v => !double.IsNaN(v)), v => Assert.InRange(v, 0, 100));
+        Assert.Equal(new[] { "SMA", "RSI" }, chart.GetIndicatorSnapshot().Select(s => s.Name));
+
+        chart.RemoveIndicator("SMA");
+        Assert.Equal("RSI", Assert.Single(chart.GetIndicatorSnapshot()).Name);
+    }
+
+    [AvaloniaFact]
+    public void Registered_indicator_is_calculated_by_the_indicator_service()
+    {
+        var service = new IndicatorService(null);
+        IndicatorBootstrapper.RegisterAllIndicators(service);
+        var chart = ShownChart(200);
+
+        Assert.True(chart.AddRegisteredIndicator("Momentum", service));
+        var snap = Assert.Single(chart.GetIndicatorSnapshot());
+        Assert.True(StockChart.IsGenericIndicatorName(snap.Name));
+        Assert.False(chart.AddRegisteredIndicator("NoSuchIndicator", service));
+    }
+
+    [Fact]
+    public void Trend_line_is_drawn_by_two_clicks_hit_moved_and_deleted()
+    {
+        var vp = new ChartViewport { StartIndex = 0, EndIndex = 100, MinPrice = 1.0, MaxPrice = 2.0 };
+        vp.SetBarSpacingSilent(8);
+        double w = 800, h = 400;
+        var manager = new DrawingManager();
+        int completed = 0;
+        manager.DrawingCompleted += () => completed++;
+
+        manager.SetMode(ChartDrawingMode.TrendLine);
+        manager.OnPointerPressed(10, 1.2, vp, w, h);
+        manager.OnPointerPressed(50, 1.6, vp, w, h);
+        var line = Assert.IsType<TrendLine>(Assert.Single(manager.Drawings));
+        Assert.Equal(1, completed);
+        Assert.Equal(ChartDrawingMode.None, manager.CurrentMode);
+
+        // A click on the middle of the line selects it and drags it 5 bars right.
+        Assert.True(manager.OnPointerPressed(30, 1.4, vp, w, h));
+        Assert.Same(line, manager.SelectedDrawing);
+        manager.OnPointerMoved(35, 1.4);
+        manager.OnPointerReleased();
+        Assert.Equal((15, 55), (line.StartIndex, line.EndIndex));
+
+        // A click far from it selects nothing.
+        Assert.False(manager.OnPointerPressed(90, 1.9, vp, w, h));
+
+        manager.OnPointerPressed(35, 1.4, vp, w, h);
+        manager.RemoveSelected();
+        Assert.Empty(manager.Drawings);
+    }
+
+    [AvaloniaFact]
+    public async Task Drawings_survive_a_save_and_load()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "chart-drawings-" + Guid.NewGuid().ToString("N"));
+        StockChartDrawingPersistenceService.StorageDirectory = folder;
+        try
+        {
+            var chart = ShownChart(120);
+            chart.DrawingManager.AddDrawing(new TrendLine(10, 1.09, 60, 1.11) { ExtendRight = true });
+            chart.DrawingManager.AddDrawing(new FibonacciRetracements(20, 1.08, 80, 1.12));
+            await StockChartDrawingPersistenceService.SaveAsync("chart-a", chart);
+
+            var loaded = StockChartDrawingPersistenceService.Load("chart-a");
+            Assert.Equal(2, loaded.Count);
+            var trend = Assert.IsType<TrendLine>(loaded[0]);
+            Assert.Equal((10, 1.09, 60, 1.11, true), (trend.StartIndex, trend.StartPrice, trend.EndIndex, trend.EndPrice, trend.ExtendRight));
+            var fib = Assert.IsType<FibonacciRetracements>(loaded[1]);
+            Assert.Equal((20, 80), (fib.StartIndex, fib.EndIndex));
+            Assert.Equal(chart.Candles![20].Time, fib.AnchorTimesMs[0]);
+            Assert.Empty(StockChartDrawingPersistenceService.Load("chart-b"));
+        }
+        finally
+        {
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+    }
+
+    [AvaloniaFact]
+    public void Indicator_snapshot_rebuilds_the_same_indicators_on_another_chart()
+    {
+        var first = ShownChart(200);
+        first.AddEMA(21);
+        first.AddMACD(12, 26, 9);
+        first.SetIndicatorVisuals(new IndicatorConfigSnapshot("MACD", 0, 12, 26, 9) { MainColorHex = "#FF00FF00", Level1 = 0.001 });
+        var json = System.Text.Json.JsonSerializer.Serialize(first.GetIndicatorSnapshot());
+
+        var second = ShownChart(200);
+        var panes = new List<string>();
+        second.OscillatorAdded += (name, _, _) => panes.Add(name);
+        second.MultiSeriesOscillatorAdded += (name, _, _, _, _) => panes.Add(name);
+        second.ApplyIndicatorSnapshot(System.Text.Json.JsonSerializer.Deserialize<List<IndicatorConfigSnapshot>>(json));
+
+        var snaps = second.GetIndicatorSnapshot();
+        Assert.Equal(new[] { "EMA", "MACD" }, snaps.Select(s => s.Name));
+        Assert.Equal(21, snaps[0].Period);
+        Assert.Equal("#FF00FF00", snaps[1].MainColorHex);
+        Assert.Equal(0.001, snaps[1].Level1);
+        Assert.Contains(panes, p => p.StartsWith("MACD"));
+    }
+}

@@ -1,0 +1,161 @@
+using System.Diagnostics;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
+using BriveTra.Core.Models.ValueObject;
+using GARVARIA.Application.Services;
+using GARVARIA.Domain.Models;
+using GARVARIA.Infrastructure.Services;
+using GARVARIA.UI;
+using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.Views.ToolWindow;
+using Microsoft.Extensions.DependencyInjection;
+using Tests.GARVARIAInfrastructure;
+using Xunit;
+
+namespace Tests.GARVARIAUI;
+
+/// <summary>
+/// Market Watch against the stand-in: live quotes, the saved display list and the one-click
+/// trading card.
+/// </summary>
+[Collection("GARVARIAUI")]
+public class WatchTests
+{
+    /// <summary>The view model as the program's container builds it.</summary>
+    private static SymbolsViewModel NewViewModel()
+    {
+        var services = App.ConfigureServices();
+        return new SymbolsViewModel(
+            services.GetRequiredService<ChartDataService>(),
+            services.GetRequiredService<DailyPriceTrackerService>(),
+            services.GetRequiredService<SymbolCacheService>());
+    }
+
+    private static async Task<bool> WaitUntil(Func<bool> condition, int timeoutMs = 20000)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.ElapsedMilliseconds < timeoutMs)
+        {
+            if (condition()) return true;
+            await Task.Delay(50);
+        }
+        return condition();
+    }
+
+    private static MarketSymbol? Row(SymbolsViewModel vm, string name) => vm.Symbols.FirstOrDefault(s => s.Symbol == name);
+
+    /// <summary>A signed-in view model that has loaded its saved list and shows these symbols.</summary>
+    private static async Task<SymbolsViewModel> ShowingAsync(params string[] names)
+    {
+        var vm = NewViewModel();
+        Assert.True(await WaitUntil(() => vm.Symbols.Count > 0), "Market Watch stayed empty");
+        foreach (var name in names)
+            await vm.AddSymbolToDisplayListAsync(name);
+        foreach (var name in names)
+            Assert.True(await WaitUntil(() => Row(vm, name) is { Bid: > 0 }), name + " has no quote");
+        return vm;
+    }
+
+    [AvaloniaFact]
+    public async Task Ticks_from_the_hub_move_the_quote_with_the_spread_and_the_days_range()
+    {
+        await using var session = await StandInSession.StartAsync();
+        await session.LoginAsync();
+        var vm = await ShowingAsync("EURUSD");
+        try
+        {
+            var row = Row(vm, "EURUSD")!;
+            var firstBid = row.Bid;
+            Assert.True(await WaitUntil(() => row.Bid != firstBid), "no tick moved the bid");
+
+            // EURUSD: 5 digits, spread 12 points in the stand-in's settings.
+            Assert.Equal(12, Math.Round((row.Ask - row.Bid) * 1e5));
+            Assert.Equal(row.Ask - row.Bid, row.Spread, 10);
+            // The bid's own range covers every bid seen, the first one included.
+            Assert.True(row.BidHigh >= Math.Max(firstBid, row.Bid) && row.BidLow <= Math.Min(firstBid, row.Bid));
+            Assert.True(row.High >= row.Low && row.High > 0);
+        }
+        finally
+        {
+            vm.Dispose();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_hidden_symbol_stays_hidden_after_a_restart_until_shown_again()
+    {
+        await using var session = await StandInSession.StartAsync();
+        await session.LoginAsync();
+        var vm = await ShowingAsync("EURUSD", "GBPUSD");
+        var gbpusd = Row(vm, "GBPUSD")!.SymbolId;
+
+        await vm.RemoveSymbolFromDisplayListAsync(gbpusd);
+        Assert.Null(Row(vm, "GBPUSD"));
+        vm.Dispose();
+
+        // A new Market Watch for the same client reads the saved list.
+        var restarted = NewViewModel();
+        try
+        {
+            Assert.True(await WaitUntil(() => Row(restarted, "EURUSD") != null), "EURUSD did not come back");
+            await Task.Delay(1500);
+            Assert.Null(Row(restarted, "GBPUSD"));
+
+            await restarted.ShowAllSymbolsAsync();
+            Assert.True(await WaitUntil(() => Row(restarted, "GBPUSD") != null), "Show all did not bring GBPUSD back");
+        }
+        finally
+        {
+            restarted.Dispose();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Trading_card_buys_at_market_and_refuses_a_closed_market()
+    {
+        await using var session = await StandInSession.StartAsync();
+        await session.LoginAsync();
+        var vm = await ShowingAsync("EURUSD", "US30");
+        var window = new Window { Width = 400, Height = 800, Content = new SymbolsView { DataContext = vm } };
+        try
+        {
+            window.Show();
+            var view = (SymbolsView)window.Content!;
+            view.SetActiveTab("Trading");
+            Dispatcher.UIThread.RunJobs();
+
+            Button CardButton(string symbol, string caption) => view.GetLogicalDescendants().OfType<Button>()
+                .First(b => b.DataContext is MarketSymbol s && s.Symbol == symbol
+                            && b.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == caption));
+
+            var trading = BriveTraClientService.Instance.Client!.Trading;
+            async Task<List<BriveTra.Core.Models.Trading.Positions.Position>> PositionsAsync() =>
+                (await trading.GetAllPositionsAsync()).Data?.ToList() ?? new();
+
+            // US30 trades in a closed group: the card's guards keep the order from being sent.
+            CardButton("US30", "BUY").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Task.Delay(1500);
+            Assert.Empty(await PositionsAsync());
+
+            // EURUSD: one lot step (0.01) bought at the ask.
+            CardButton("EURUSD", "BUY").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var positions = await PositionsAsync();
+            for (var i = 0; i < 100 && positions.Count == 0; i++)
+            {
+                await Task.Delay(100);
+                positions = await PositionsAsync();
+            }
+            var position = Assert.Single(positions);
+            Assert.Equal("EURUSD", position.SymbolName);
+            Assert.Equal(0.01, position.Amount, 6);
+        }
+        finally
+        {
+            window.Close();
+            vm.Dispose();
+        }
+    }
+}
