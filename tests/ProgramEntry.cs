@@ -1,6 +1,10 @@
 using System.Reflection;
 using System.Runtime.CompilerServices;
 
+// The SDK keeps its session, repositories and hub in shared singletons, as the program does:
+// test classes run one after another so that no two logins share them at once.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests;
 
 // The test host is the entry assembly of a test run; the program's own code looks up its

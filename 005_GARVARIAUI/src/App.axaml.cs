@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
@@ -7,11 +8,14 @@ using Avalonia.Threading;
 using GARVARIA.Application.Indicators;
 using GARVARIA.Application.Journal;
 using GARVARIA.Application.Services;
+using GARVARIA.Domain.DTOs;
+using GARVARIA.Domain.Models;
 using GARVARIA.Domain.Models.Indicators;
 using GARVARIA.Infrastructure.Journal;
 using GARVARIA.Infrastructure.Rendering;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Services;
+using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -97,30 +101,27 @@ public partial class App : Avalonia.Application
         services.AddSingleton<ChartDataService>();
         services.AddSingleton<IIndicatorRenderer, ScottPlotIndicatorRenderer>();
 
-        AddShellServices(services);
+        // View models shared by the shell's views
+        services.AddSingleton<ChartViewModel>();
+        services.AddSingleton<ToolbarConfigurationViewModel>();
+        services.AddSingleton<SymbolsViewModel>();
+        services.AddSingleton<TradePanelViewModel>();
+        services.AddSingleton<DetailsViewModel>();
+        services.AddSingleton<TicksViewModel>();
+        services.AddSingleton<DataViewModel>();
+        services.AddSingleton<StatusBarViewModel>();
+        services.AddSingleton<JournalViewModel>();
+
+        // A new MainView for each main window, on the shared view models above
+        services.AddTransient<MainView>();
 
         return services.BuildServiceProvider();
     }
 
     /// <summary>
-    /// Registers the main view and the view models its views share (App.Shell.cs).
-    /// </summary>
-    static partial void AddShellServices(IServiceCollection services);
-
-    /// <summary>
-    /// Loads what the main window must show when it opens and builds its main view (App.Shell.cs).
-    /// </summary>
-    static partial void PrepareMainView(ref Task? loading, ref Control? mainView);
-
-    /// <summary>
-    /// Saves the main view's workspace: dock layout, charts, toolbar (App.Shell.cs).
-    /// </summary>
-    static partial void SaveShellWorkspace(Control? mainView, ref Task? saving);
-
-    /// <summary>
     /// The start-up jobs nothing else starts: the journal's file log, journal bridge, account event
-    /// tracking, back-office sync, resource governor, icon pre-warm, saved theme, brand logo,
-    /// indicator registry, English-only input.
+    /// tracking, back-office sync, resource governor, icon pre-warm, saved theme (also for the
+    /// symbols' price colours), brand logo, indicator registry, English-only input.
     /// </summary>
     private static void RunStartupInitializers()
     {
@@ -131,6 +132,7 @@ public partial class App : Avalonia.Application
         HardwareResourceGovernor.Instance.Start();
         StartupOptimizer.InitializeAsync();
         ThemeService.Instance.InitializeWithSavedTheme();
+        MarketSymbol.SetThemeService(ThemeService.Instance);
         _ = BrandIconService.LoadAsync();
         IndicatorBootstrapper.RegisterAllIndicators(Services!.GetRequiredService<IndicatorService>());
         EnglishOnlyInputFilter.Install();
@@ -159,7 +161,8 @@ public partial class App : Avalonia.Application
     }
 
     /// <summary>
-    /// Loads the trading panel's data before the main window is shown, so it opens filled.
+    /// Loads the trading panel's data before the main window is shown, so it opens filled, and
+    /// hosts a new MainView in it.
     /// </summary>
     private async Task ShowMainWindowAsync(IClassicDesktopStyleApplicationLifetime desktop)
     {
@@ -167,13 +170,9 @@ public partial class App : Avalonia.Application
         if (!string.IsNullOrEmpty(clientId))
             CloseReasonRegistry.SetClientId(clientId);
 
-        Task? loading = null;
-        Control? mainView = null;
-        PrepareMainView(ref loading, ref mainView);
-        if (loading != null)
-            await loading;
+        await Services!.GetRequiredService<TradePanelViewModel>().LoadInitialDataAsync();
 
-        _mainWindow = new MainWindow(mainView);
+        _mainWindow = new MainWindow(Services!.GetRequiredService<MainView>());
         desktop.MainWindow = _mainWindow;
         _mainWindow.Show();
         desktop.ShutdownMode = ShutdownMode.OnMainWindowClose;
@@ -189,7 +188,7 @@ public partial class App : Avalonia.Application
             return;
 
         var closing = _mainWindow;
-        await SaveWorkspaceAsync(closing.Content as Control);
+        await SaveWorkspaceAsync(closing.MainView);
 
         // Saved once here; the window's own exit save then finds nothing restored to save.
         WorkspaceRestoreCompleted = false;
@@ -202,20 +201,42 @@ public partial class App : Avalonia.Application
     }
 
     /// <summary>
-    /// Saves the dock layout, the charts' workspace and the toolbar configuration, but only when
-    /// the workspace had been restored and no interface reset is under way.
+    /// Saves the dock layout (MainView.SaveUserLayout), the charts' tabs and windows as
+    /// WorkspaceTemplateCollector collects them, and the toolbar configuration, but only when the
+    /// workspace had been restored and no interface reset is under way.
     /// </summary>
-    public static async Task SaveWorkspaceAsync(Control? mainView)
+    public static async Task SaveWorkspaceAsync(MainView mainView)
     {
         if (!WorkspaceRestoreCompleted || SuppressShutdownPersistence || Services == null)
             return;
 
         try
         {
-            Task? saving = null;
-            SaveShellWorkspace(mainView, ref saving);
-            if (saving != null)
-                await saving;
+            mainView.SaveUserLayout();
+
+            var tabs = ChartTabService.Instance.GetAllTabs()
+                .Select((t, index) => new ChartTabStateDto
+                {
+                    TabId = t.TabId,
+                    SymbolName = t.SymbolName,
+                    SymbolId = t.SymbolId,
+                    Timeframe = t.Timeframe,
+                    DisplayOrder = index,
+                    CreatedAt = DateTime.UtcNow,
+                    ModifiedAt = DateTime.UtcNow
+                })
+                .ToList();
+            var workspace = new WorkspaceStateDto
+            {
+                Tabs = tabs,
+                ActiveTabId = ChartTabService.Instance.GetActiveChartTab()?.TabId,
+                MdiWindows = MdiChartService.Instance.CollectWindowStates(),
+                ActiveMdiWindowId = MdiChartService.Instance.GetActiveMdiWindowId(),
+                DetachedWindows = MdiChartService.Instance.CollectDetachedWindowStates()
+            };
+            await Services.GetRequiredService<WorkspacePersistenceService>().SaveWorkspaceAsync(workspace);
+
+            await Services.GetRequiredService<ToolbarConfigurationViewModel>().SaveConfigurationAsync();
         }
         catch (Exception)
         {

@@ -15,6 +15,6 @@ public static class Program
         string settingsFile = args.FirstOrDefault(a => a.EndsWith(".json", StringComparison.OrdinalIgnoreCase))
                               ?? Path.Combine(AppContext.BaseDirectory, "appsettings.json");
         ServerSettings settings = ServerSettings.Load(settingsFile);
-        StandIn.Create(settings.Url, settingsFile).Run();
+        StandIn.Create(settings.Url, settingsFile, settings.TlsUrl).Run();
     }
 }

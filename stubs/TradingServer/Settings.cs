@@ -8,6 +8,14 @@ namespace TradingServer;
 public sealed class ServerSettings
 {
     public string Url { get; set; } = "http://127.0.0.1:5080";
+    /// <summary>
+    /// An extra https address on 127.0.0.1 for a client that insists on TLS (the program's AI proxy
+    /// setting takes https only); used by `dotnet run` (Program), empty = none. Its self-signed
+    /// certificate is made at start and written as PEM to TlsCertificateFile (default: the temp
+    /// folder's tradingserver-stand-in.pem), for the client's SSL_CERT_FILE.
+    /// </summary>
+    public string TlsUrl { get; set; } = "";
+    public string TlsCertificateFile { get; set; } = "";
     public string CompanyName { get; set; } = "Stand-in Broker";
     public string ServerGmtOffset { get; set; } = "00:00:00";
     public int TokenMinutes { get; set; } = 120;

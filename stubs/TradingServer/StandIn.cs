@@ -72,16 +72,28 @@ public static class StandIn
     };
 
     /// <summary>Builds the app (not started) listening on <paramref name="url"/>, which must be on 127.0.0.1.</summary>
-    public static WebApplication Create(string url, string? settingsFile = null)
+    public static WebApplication Create(string url, string? settingsFile = null, string? tlsUrl = null)
     {
-        var uri = new Uri(url);
-        if (!IPAddress.TryParse(uri.Host, out IPAddress? ip) || !IPAddress.IsLoopback(ip))
+        foreach (string address in new[] { url, tlsUrl }.Where(a => !string.IsNullOrWhiteSpace(a)))
         {
-            throw new ArgumentException("The stand-in listens on 127.0.0.1 only.", nameof(url));
+            var uri = new Uri(address!);
+            if (!IPAddress.TryParse(uri.Host, out IPAddress? ip) || !IPAddress.IsLoopback(ip))
+            {
+                throw new ArgumentException("The stand-in listens on 127.0.0.1 only.", nameof(url));
+            }
         }
         ServerSettings settings = ServerSettings.Load(settingsFile);
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
-        builder.WebHost.UseUrls(url);
+        if (string.IsNullOrWhiteSpace(tlsUrl))
+        {
+            builder.WebHost.UseUrls(url);
+        }
+        else
+        {
+            var certificate = SelfSignedCertificate(settings.TlsCertificateFile);
+            builder.WebHost.UseUrls(url, tlsUrl);
+            builder.WebHost.ConfigureKestrel(k => k.ConfigureHttpsDefaults(o => o.ServerCertificate = certificate));
+        }
         builder.Logging.AddFilter("Microsoft", LogLevel.Warning);
         builder.Services.ConfigureHttpJsonOptions(o => Json.Configure(o.SerializerOptions));
         builder.Services.AddSignalR().AddJsonProtocol(o => Json.Configure(o.PayloadSerializerOptions));
@@ -496,6 +508,26 @@ public static class StandIn
                 ? Results.Json(news[(int)id - 1])
                 : Results.Json(new { code = "NEWS_NOT_FOUND", message = $"News {id} was not found." }, statusCode: 404);
         });
+    }
+
+    /// <summary>
+    /// A certificate for 127.0.0.1/localhost made now (no dev certificate needed); its PEM is written
+    /// so that a client can trust it (SSL_CERT_FILE).
+    /// </summary>
+    private static System.Security.Cryptography.X509Certificates.X509Certificate2 SelfSignedCertificate(string pemFile)
+    {
+        using RSA key = RSA.Create(2048);
+        var request = new System.Security.Cryptography.X509Certificates.CertificateRequest(
+            "CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var names = new System.Security.Cryptography.X509Certificates.SubjectAlternativeNameBuilder();
+        names.AddIpAddress(IPAddress.Loopback);
+        names.AddDnsName("localhost");
+        request.CertificateExtensions.Add(names.Build());
+        using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        File.WriteAllText(string.IsNullOrWhiteSpace(pemFile) ? Path.Combine(Path.GetTempPath(), "tradingserver-stand-in.pem") : pemFile,
+            created.ExportCertificatePem());
+        return System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(
+            created.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx), null);
     }
 
     // ---------------------------------------------------------------- other outside servers the program reaches

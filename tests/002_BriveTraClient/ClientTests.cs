@@ -165,7 +165,7 @@ public class ClientTests
         TradingFacade.OnTradeRejected += OnRejected;
         try
         {
-            var closedSymbol = s.Client.MarketData.GetCachedSymbolByName("US30")!;
+            var closedSymbol = s.Client.MarketData.GetCachedSymbols().Single(x => x.Name == "US30");
             var refused = await s.Client.Trading.OpenMarketOrderAsync(new NewMarketOrderRequest(EnSideType.Buy, 1, closedSymbol.Id));
             Assert.False(refused.Success);
 

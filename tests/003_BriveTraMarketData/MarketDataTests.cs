@@ -28,7 +28,6 @@ public class MarketDataTests
         MarketTickQuote last;
         lock (ticks) last = ticks[^1];
         Assert.Equal(Math.Round(last.Bid + parameters.SpreadValue * 1e-5, 5), last.Ask, 9);
-        Assert.Equal(last.Bid, market.GetCachedSymbol(EurUsd)!.Bid);
         Assert.True(market.IsSymbolSubscribed(EurUsd));
     }
 

@@ -5,9 +5,12 @@ using Avalonia.Headless.XUnit;
 using GARVARIA.Application.Indicators;
 using GARVARIA.Application.Services;
 using GARVARIA.UI.Chart;
+using BriveTra.Core.Models.ValueObject;
 using GARVARIA.UI.Chart.Drawing;
+using GARVARIA.UI.Controls;
 using GARVARIA.UI.Chart.Models;
 using GARVARIA.UI.Services;
+using GARVARIA.UI.Views.ToolWindow.Chart;
 using Xunit;
 
 namespace Tests.GARVARIAUI;
@@ -171,5 +174,94 @@ public class ChartTests
         Assert.Equal("#FF00FF00", snaps[1].MainColorHex);
         Assert.Equal(0.001, snaps[1].Level1);
         Assert.Contains(panes, p => p.StartsWith("MACD"));
+    }
+
+    [AvaloniaFact]
+    public void Toolbar_actions_reach_the_active_chart_view()
+    {
+        var view = new StockChartView("toolbar-test", "EURUSD", default, 1);
+        new Window { Width = 900, Height = 600, Content = view }.Show();
+        view.ViewModel.LoadCandles(Candles(200).Select(c => new GARVARIA.Domain.Models.OHLCData
+        {
+            Time = DateTimeOffset.FromUnixTimeMilliseconds(c.Time).UtcDateTime, Open = c.Open, High = c.High, Low = c.Low, Close = c.Close, Volume = c.Volume
+        }).ToList());
+        var bridge = ChartToolbarBridge.Instance;
+        bridge.RegisterActiveChart(view);
+
+        bridge.SendToolbarAction(ChartToolbarAction.HeikinAshiChart);
+        Assert.Equal(PriceStyle.HeikinAshi, view.StockChart.PriceStyle);
+        bridge.SendToolbarAction(ChartToolbarAction.AddRelativeStrengthIndex);
+        Assert.Equal("RSI", Assert.Single(view.StockChart.GetIndicatorSnapshot()).Name);
+        Assert.Equal(1, view.OscillatorPaneManager!.Count);
+        bridge.SendToolbarAction(ChartToolbarAction.TrendLine);
+        Assert.Equal(ChartDrawingMode.TrendLine, view.StockChart.DrawingManager.CurrentMode);
+
+        // Another chart registered as active: this one no longer reacts.
+        bridge.RegisterActiveChart(new object());
+        bridge.SendToolbarAction(ChartToolbarAction.LineChart);
+        Assert.Equal(SeriesType.Candle, view.StockChart.SeriesType);
+        view.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task Chart_windows_are_saved_and_restored_with_their_ids_and_places()
+    {
+        var host = new MdiHost();
+        new Window { Width = 1200, Height = 800, Content = host }.Show();
+        var service = MdiChartService.Instance;
+        service.Initialize(host);
+        foreach (var open in service.GetMdiWindows()) open.Close();
+
+        var a = (await service.OpenChartAsync("EURUSD", new SymbolId(1), 5, "restore-a"))!;
+        a.SetBounds(new Rect(10, 20, 500, 300));
+        var b = (await service.OpenChartAsync("GBPUSD", new SymbolId(2), 7, "restore-b"))!;
+        var states = service.CollectWindowStates();
+        a.Close();
+        b.Close();
+        Assert.Empty(service.GetMdiWindows());
+
+        int steps = 0;
+        EventHandler<WorkspaceRestoreProgressEventArgs> progress = (_, _) => steps++;
+        WorkspaceRestoreManager.Instance.RestoreProgressChanged += progress;
+        await service.RestoreMdiWindowsAsync(states);
+        WorkspaceRestoreManager.Instance.RestoreProgressChanged -= progress;
+
+        Assert.Equal(2, steps);
+        var restored = service.FindWindowByChartId("restore-a")!;
+        Assert.Equal(("EURUSD", 5), (restored.SymbolName, restored.Timeframe));
+        Assert.Equal(new Rect(10, 20, 500, 300), restored.NormalBounds);
+        Assert.Equal("restore-a", Assert.IsType<StockChartView>(restored.Content).ChartId);
+        Assert.Equal("restore-b", service.GetActiveMdiWindowId());
+        foreach (var open in service.GetMdiWindows()) open.Close();
+    }
+
+    [AvaloniaFact]
+    public void Chart_options_read_from_the_chart_apply_back_and_reset()
+    {
+        var chart = ShownChart(150);
+        var chartVm = new StockChartViewModel("EURUSD", "1m");
+        var options = new ChartOptionsViewModel();
+        options.LoadFromChart(chart, chartVm);
+        Assert.True(options.IsCandlesticks);
+
+        options.IsCandlesticks = false; // the radio group switches the other types off
+        options.IsLineChart = true;
+        options.ShowGrid = false;
+        options.BackgroundColor = Avalonia.Media.Color.Parse("#102030");
+        options.ScaleFix = true;
+        options.FixedMinimum = 1.0;
+        options.FixedMaximum = 1.3;
+        options.ApplyToChart(chart, chartVm);
+
+        Assert.Equal(SeriesType.Line, chart.SeriesType);
+        Assert.False(chart.ShowGrid);
+        Assert.Equal(Avalonia.Media.Color.Parse("#102030"), chart.ChartTheme!.BackgroundColor);
+        Assert.Same(chart.ChartTheme, chartVm.Theme);
+        Assert.Equal((1.0, 1.3), chart.GetVisibleYRange());
+
+        options.ResetToDefaults();
+        Assert.True(options.IsCandlesticks);
+        Assert.False(options.IsLineChart);
+        chartVm.Dispose();
     }
 }

@@ -1,9 +1,13 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Trading.Orders;
 using BriveTra.Core.Models.ValueObject;
 using GARVARIA.Domain.Branding;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Chart;
+using GARVARIA.UI.Controls;
+using GARVARIA.UI.Services;
 using GARVARIA.UI.ViewModels;
 using Microsoft.AspNetCore.Builder;
 using Xunit;
@@ -30,6 +34,34 @@ public class ChartTradingTests : IAsyncLifetime
         AuthenticationService.Instance.Logout();
         await _server.StopAsync();
         await _server.DisposeAsync();
+    }
+
+    private static async Task WaitUntilAsync(Func<bool> condition, string what)
+    {
+        for (int i = 0; i < 200 && !condition(); i++)
+            await Task.Delay(50);
+        Assert.True(condition(), "timed out waiting for " + what);
+    }
+
+    [AvaloniaFact]
+    public async Task Opened_chart_shows_server_candles_and_follows_ticks()
+    {
+        var host = new MdiHost();
+        new Window { Width = 1000, Height = 700, Content = host }.Show();
+        MdiChartService.Instance.Initialize(host);
+
+        var window = await MdiChartService.Instance.OpenChartAsync("EURUSD", EurUsd);
+        var view = Assert.IsType<StockChartView>(window!.Content);
+        Assert.Same(window, MdiChartService.Instance.GetActiveWindow());
+        await WaitUntilAsync(() => view.StockChart.Candles!.Count > 0, "candles from the server");
+
+        double bid = view.StockChart.Candles![^1].Close + 0.0003;
+        ChartViewModelRegistry.Instance.DispatchTick("EURUSD", bid, bid + 0.0002, 5, DateTime.UtcNow);
+        await WaitUntilAsync(() => view.StockChart.Candles![^1].Close == bid, "the tick on the last candle");
+        Assert.Equal(bid + 0.0002, view.StockChart.AskPrice);
+
+        window.Close();
+        Assert.False(ChartViewModelRegistry.Instance.HasRegisteredCharts("EURUSD"));
     }
 
     [Fact]
@@ -60,5 +92,16 @@ public class ChartTradingTests : IAsyncLifetime
         Assert.Equal(entry - 0.0080, order.StopLoss!.Value, 5);
 
         Assert.True(await PositionLineTrading.CloseAsync(ticket.Value));
+
+        // A pending order's price line dragged lower moves the order there.
+        var pending = await trading.CreatePendingOrderAsync(EurUsd, EnPendingType.BuyLimit, 1, entry - 0.0100);
+        Assert.True(pending.Success, pending.Message);
+        Assert.True(await PositionLineTrading.ApplyPendingDragAsync(new PositionLineDragCompletedEventArgs
+        {
+            Ticket = pending.Data!.Id.Value, LineType = PositionOverlayLineType.EntryPrice, IsBuy = true, IsPendingOrder = true,
+            OriginalPrice = entry - 0.0100, NewPrice = entry - 0.0150
+        }, pending.Data));
+        var moved = Assert.Single((await trading.GetAllPendingOrdersAsync()).Data!, o => o.Id == pending.Data.Id);
+        Assert.Equal(entry - 0.0150, moved.Price, 5);
     }
 }

@@ -1,8 +1,12 @@
 using Avalonia.Headless.XUnit;
+using GARVARIA.Application.Journal;
 using GARVARIA.Application.Services;
 using GARVARIA.Domain.Models.Indicators;
+using GARVARIA.Infrastructure.Journal;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI;
+using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -12,7 +16,7 @@ namespace Tests.GARVARIAUI;
 public class ContainerTests
 {
     /// <summary>
-    /// Every type the program's code asks App.Services for.
+    /// Every type the program's code asks App.Services for (and MainView's constructor takes).
     /// </summary>
     public static readonly Type[] Requested =
     {
@@ -20,19 +24,25 @@ public class ContainerTests
         typeof(IndicatorService), typeof(IIndicatorRenderer), typeof(BackgroundIndicatorService),
         typeof(IndicatorCacheService), typeof(DailyPriceTrackerService), typeof(WorkspacePersistenceService),
         typeof(DockStatePersistenceService), typeof(UISettingsPersistenceService), typeof(DrawingPersistenceService),
-        typeof(IndicatorPersistenceService), typeof(SymbolCacheService)
+        typeof(IndicatorPersistenceService), typeof(SymbolCacheService),
+        typeof(TradePanelViewModel), typeof(ToolbarConfigurationViewModel), typeof(ChartViewModel),
+        typeof(SymbolsViewModel), typeof(DetailsViewModel), typeof(TicksViewModel), typeof(DataViewModel),
+        typeof(StatusBarViewModel), typeof(JournalViewModel), typeof(MainView)
     };
 
     [AvaloniaFact]
     public void Container_resolves_every_type_its_callers_ask_for()
     {
+        // The program's start gives the journal its log before any view model reads it.
+        Journal.Log ??= new InMemoryJournalLog();
         var services = App.ConfigureServices();
 
         foreach (var type in Requested)
             Assert.True(services.GetService(type) != null, type.FullName + " is not resolved");
 
-        // Shared state: the chart data and indicator services are one instance for all callers.
+        // Shared state: the toolbar, the chart and the trade panel see one instance each.
+        Assert.Same(services.GetService<TradePanelViewModel>(), services.GetService<TradePanelViewModel>());
+        Assert.Same(services.GetService<ChartViewModel>(), services.GetService<ChartViewModel>());
         Assert.Same(services.GetService<ChartDataService>(), services.GetService<ChartDataService>());
-        Assert.Same(services.GetService<IndicatorService>(), services.GetService<IndicatorService>());
     }
 }

@@ -51,6 +51,26 @@ public class StartTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Remembered_account_logs_in_by_itself_on_the_next_start()
+    {
+        var first = new LoginWindowModel { Login = "5001", Password = "Trader#1", Server = "Stand-in", RememberMe = true };
+        await first.LoginCommand.ExecuteAsync(null);
+        await BriveTraClientService.Instance.LogoutAsync();
+        Assert.False(AuthenticationService.Instance.IsAuthenticated);
+
+        var next = new LoginWindowModel();
+        bool? completed = null;
+        next.OnLoginCompleted += ok => completed = ok;
+
+        await next.LoadSavedCredentialsAsync();
+
+        Assert.True(completed);
+        Assert.Equal("5001", next.Login);
+        Assert.Equal("Stand-in", next.Server);
+        Assert.True(AuthenticationService.Instance.IsAuthenticated);
+    }
+
+    [Fact]
     public async Task Wrong_password_shows_the_failure_and_keeps_the_form()
     {
         var model = new LoginWindowModel { Login = "5001", Password = "wrong", Server = "Stand-in", RememberMe = false };

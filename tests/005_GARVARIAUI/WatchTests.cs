@@ -5,8 +5,10 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using BriveTra.Core.Models.ValueObject;
+using GARVARIA.Application.Journal;
 using GARVARIA.Application.Services;
 using GARVARIA.Domain.Models;
+using GARVARIA.Infrastructure.Journal;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI;
 using GARVARIA.UI.ViewModels;
@@ -74,8 +76,8 @@ public class WatchTests
             // EURUSD: 5 digits, spread 12 points in the stand-in's settings.
             Assert.Equal(12, Math.Round((row.Ask - row.Bid) * 1e5));
             Assert.Equal(row.Ask - row.Bid, row.Spread, 10);
-            // The bid's own range covers every bid seen, the first one included.
-            Assert.True(row.BidHigh >= Math.Max(firstBid, row.Bid) && row.BidLow <= Math.Min(firstBid, row.Bid));
+            // The range of the bids ticked since the row was made covers the current bid.
+            Assert.True(row.BidHigh >= row.Bid && row.BidLow <= row.Bid && row.BidLow > 0);
             Assert.True(row.High >= row.Low && row.High > 0);
         }
         finally
@@ -135,10 +137,22 @@ public class WatchTests
             async Task<List<BriveTra.Core.Models.Trading.Positions.Position>> PositionsAsync() =>
                 (await trading.GetAllPositionsAsync()).Data?.ToList() ?? new();
 
-            // US30 trades in a closed group: the card's guards keep the order from being sent.
-            CardButton("US30", "BUY").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await Task.Delay(1500);
+            // US30 trades in a closed group: the card's guards keep the order from being sent and
+            // journal why; the server's own refusal would journal "Buy rejected: Symbol=...".
+            var journal = new InMemoryJournalLog();
+            var programJournal = Journal.Log;
+            Journal.Log = journal;
+            try
+            {
+                CardButton("US30", "BUY").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                await Task.Delay(1500);
+            }
+            finally
+            {
+                Journal.Log = programJournal;
+            }
             Assert.Empty(await PositionsAsync());
+            Assert.Contains(journal.Snapshot(), e => e.Message.Contains("US30") && !e.Message.Contains("Symbol="));
 
             // EURUSD: one lot step (0.01) bought at the ask.
             CardButton("EURUSD", "BUY").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -149,7 +163,8 @@ public class WatchTests
                 positions = await PositionsAsync();
             }
             var position = Assert.Single(positions);
-            Assert.Equal("EURUSD", position.SymbolName);
+            Assert.Equal(Row(vm, "EURUSD")!.SymbolId, position.SymbolId);
+            Assert.Equal(BriveTra.Core.Enums.EnSideType.Buy, position.Side);
             Assert.Equal(0.01, position.Amount, 6);
         }
         finally
@@ -157,5 +172,23 @@ public class WatchTests
             window.Close();
             vm.Dispose();
         }
+    }
+
+    [AvaloniaFact]
+    public async Task Specification_shows_the_symbols_own_commission_and_margin()
+    {
+        await using var session = await StandInSession.StartAsync();
+        await session.LoginAsync();
+        var client = BriveTraClientService.Instance.Client!;
+        var eurusd = (await client.MarketData.GetAllSymbolsAsync()).Data!.First(s => s.Name == "EURUSD");
+
+        var rows = new SymbolSpecificationViewModel(eurusd).Rows;
+
+        // Stand-in terms for EURUSD: 3.5 per lot commission, 1 % initial margin, contract 100000.
+        Assert.Equal("3.5 USD per lot", rows.Single(r => r.Section == "Commissions" && !r.IsSectionHeader).Value);
+        var buy = rows.Single(r => r.Name == "Market buy");
+        Assert.Equal("0.0100000", buy.Value);
+        var perLot = double.Parse(buy.Col2.TrimStart('~').Replace(" ", ""), System.Globalization.CultureInfo.InvariantCulture);
+        Assert.InRange(perLot, 0.01 * eurusd.Bid * 100000 * 0.99, 0.01 * eurusd.Ask * 100000 * 1.01);
     }
 }

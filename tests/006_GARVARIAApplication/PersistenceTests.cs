@@ -117,7 +117,7 @@ public class PersistenceTests
         Assert.Equal(new[] { "EURUSD", "XAUUSD" }, reloaded.Symbols.Select(s => s.SymbolName));
     }
 
-    [Fact]
+    [Avalonia.Headless.XUnit.AvaloniaFact] // the default layout is the program's avares asset
     public async Task Toolbar_reset_returns_to_the_default_configuration()
     {
         var service = new ToolbarConfigurationService();
@@ -129,7 +129,7 @@ public class PersistenceTests
         Assert.Equal("indicators", (await service.GetConfigurationAsync()).Rows.Single().Groups.Single().Id);
 
         await service.ResetToDefaultAsync("toolbar-config.json");
-        Assert.Empty((await service.GetConfigurationAsync()).Rows);
+        Assert.Equal(new[] { "row1", "row2" }, (await service.GetConfigurationAsync()).Rows.Select(r => r.Id));
     }
 
     [Fact]

@@ -185,7 +185,8 @@ public class AccountEventTests
 [Collection("GARVARIAInfrastructure")]
 public class ThemeTests
 {
-    [Fact]
+    // The theme is applied to the running Application, on its UI thread.
+    [Avalonia.Headless.XUnit.AvaloniaFact]
     public void Theme_choice_is_saved_and_read_back()
     {
         var theme = ThemeService.Instance;

@@ -66,6 +66,8 @@ public class OrderFlowTests
         }
         finally
         {
+            // A later login serves a non-empty shared repository as it stands: leave it empty.
+            SymbolRepository.Instance.Clear();
             await app.StopAsync();
         }
     }

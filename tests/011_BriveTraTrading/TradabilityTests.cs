@@ -7,9 +7,14 @@ using Xunit;
 
 namespace Tests.BriveTraTrading;
 
-public class TradabilityTests
+public class TradabilityTests : IDisposable
 {
-    private static Symbol Add(ulong id, Action<Symbol>? change = null)
+    private readonly List<SymbolId> _added = new();
+
+    // The repository is the process-wide one a later login fills from the server: leave it as found.
+    public void Dispose() => _added.ForEach(id => SymbolRepository.Instance.Remove(id));
+
+    private Symbol Add(ulong id, Action<Symbol>? change = null)
     {
         var symbol = new Symbol
         {
@@ -19,6 +24,7 @@ public class TradabilityTests
         };
         change?.Invoke(symbol);
         SymbolRepository.Instance.AddOrUpdate(symbol);
+        _added.Add(symbol.Id);
         return symbol;
     }
 

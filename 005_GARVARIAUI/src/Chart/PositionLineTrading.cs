@@ -55,6 +55,55 @@ public static class PositionLineTrading
         return lines;
     }
 
+    /// <summary>Price, SL and TP lines of the pending orders of the given symbol (all draggable).</summary>
+    public static List<PositionOverlayLine> BuildPendingLines(IEnumerable<PendingOrder>? orders, string symbolName, SymbolId symbolId)
+    {
+        var lines = new List<PositionOverlayLine>();
+        if (orders == null)
+            return lines;
+        foreach (var o in orders)
+        {
+            if (!(symbolId.IsValid && o.SymbolId == symbolId) && !string.Equals(o.SymbolName, symbolName, StringComparison.OrdinalIgnoreCase))
+                continue;
+            ulong ticket = o.Id.Value;
+            bool isBuy = o.Type is BriveTra.Core.Enums.EnPendingType.BuyLimit or BriveTra.Core.Enums.EnPendingType.BuyStop;
+            lines.Add(new PositionOverlayLine
+            {
+                Ticket = ticket, Price = o.Price, LineType = PositionOverlayLineType.EntryPrice, IsBuy = isBuy, IsPendingOrder = true,
+                IsDraggable = true, ColorHex = isBuy ? BuyColor : SellColor, Label = $"#{ticket} {o.Type} {o.Amount:0.00}"
+            });
+            if (o.StopLoss is > 0)
+                lines.Add(new PositionOverlayLine
+                {
+                    Ticket = ticket, Price = o.StopLoss.Value, LineType = PositionOverlayLineType.StopLoss, IsBuy = isBuy, IsPendingOrder = true,
+                    IsDraggable = true, ColorHex = StopLossColor, Label = $"SL #{ticket}"
+                });
+            if (o.TakeProfit is > 0)
+                lines.Add(new PositionOverlayLine
+                {
+                    Ticket = ticket, Price = o.TakeProfit.Value, LineType = PositionOverlayLineType.TakeProfit, IsBuy = isBuy, IsPendingOrder = true,
+                    IsDraggable = true, ColorHex = TakeProfitColor, Label = $"TP #{ticket}"
+                });
+        }
+        return lines;
+    }
+
+    /// <summary>
+    /// A dragged pending-order line moves the order: its price (entry line) or its SL/TP.
+    /// </summary>
+    public static async Task<bool> ApplyPendingDragAsync(PositionLineDragCompletedEventArgs e, PendingOrder order)
+    {
+        var client = BriveTraClientService.Instance.Client;
+        if (client == null || e.NewPrice <= 0)
+            return false;
+        double price = e.LineType == PositionOverlayLineType.EntryPrice ? e.NewPrice : order.Price;
+        double? sl = e.LineType == PositionOverlayLineType.StopLoss ? e.NewPrice : order.StopLoss;
+        double? tp = e.LineType == PositionOverlayLineType.TakeProfit ? e.NewPrice : order.TakeProfit;
+        var response = await client.Trading.UpdatePendingOrderAsync(order.Id, price, order.Amount, sl, tp, order.Comment ?? string.Empty);
+        PositionLineService.Instance.RequestTradePanelRefresh();
+        return response?.Success == true;
+    }
+
     /// <summary>
     /// Stop loss and take profit after a drag: the dragged line (or the line created from the
     /// entry line) takes the new price, the other keeps its current value.

@@ -23,7 +23,7 @@ namespace GARVARIA.UI.Chart;
 /// from the tick registry. While it is the active chart it carries out the chart toolbar's and
 /// menus' actions (chart type, zoom, drawing tools, indicators, scrolling).
 /// </summary>
-public class StockChartView : UserControl, IDisposable
+public partial class StockChartView : UserControl, IDisposable
 {
     private const int InitialCandleCount = 500;
 
@@ -51,9 +51,18 @@ public class StockChartView : UserControl, IDisposable
         StockChart.Bind(StockChart.ChartThemeProperty, new Binding(nameof(StockChartViewModel.Theme)));
         StockChart.IndicatorService = App.Services?.GetService<GARVARIA.Application.Services.IndicatorService>();
 
-        var root = new Grid { RowDefinitions = new RowDefinitions("*,Auto") };
-        root.Children.Add(StockChart);
-        Grid.SetRow(_oscillatorContainer, 1);
+        var toolbar = new ChartToolbar();
+        toolbar.ScreenshotClicked += async (_, _) => await SaveScreenshotAsync();
+        toolbar.SettingsClicked += (_, _) => OpenChartOptions();
+
+        var root = new Grid { RowDefinitions = new RowDefinitions("Auto,*,Auto") };
+        root.Children.Add(toolbar);
+        // The chart sits at the origin of its own panel, so a picture of it (RenderTargetBitmap,
+        // which keeps a visual's offset in its parent) starts at its top left corner.
+        var chartPanel = new Panel { Children = { StockChart } };
+        Grid.SetRow(chartPanel, 1);
+        root.Children.Add(chartPanel);
+        Grid.SetRow(_oscillatorContainer, 2);
         root.Children.Add(_oscillatorContainer);
         Content = root;
 
@@ -61,7 +70,7 @@ public class StockChartView : UserControl, IDisposable
         NameScope.SetNameScope(this, names);
         names.Register("MainChart", StockChart);
 
-        OscillatorPaneManager = new StockChartOscillatorPaneManager(_oscillatorContainer, root.RowDefinitions[0], root.RowDefinitions[1]);
+        OscillatorPaneManager = new StockChartOscillatorPaneManager(_oscillatorContainer, root.RowDefinitions[1], root.RowDefinitions[2]);
         WireOscillators();
 
         IntegrationService = new ChartIntegrationService(StockChart, ViewModel);
@@ -77,13 +86,23 @@ public class StockChartView : UserControl, IDisposable
         StockChart.PositionLineDragCompleted += OnPositionLineDragCompleted;
         StockChart.PositionLineDoubleClicked += OnPositionLineDoubleClicked;
         PositionLineService.Instance.PositionsUpdated += OnPositionsUpdated;
-        OnPositionsUpdated();
+        PositionLineService.Instance.PendingOrdersUpdated += OnPendingOrdersUpdated;
+        OnPendingOrdersUpdated();
+
+        StockChart.ContextRequested += OnChartMenuRequested;
+        // A finished drawing ends the toolbars' drawing mode (unless keep-drawing is on).
+        StockChart.DrawingManager.DrawingCompleted += () => _bridge.NotifyChartState(ChartState.DrawingCompleted);
 
         _bridge.OnToolbarAction += OnToolbarAction;
         MdiChartService.Instance.ActiveWindowChanged += OnActiveWindowChanged;
         SizeChanged += (_, e) => OscillatorPaneManager.SetAvailableHeight(e.NewSize.Height * 0.6);
+        // A chart detached into its own window becomes the active chart when that window is.
+        AttachedToVisualTree += (_, _) =>
+        {
+            if (TopLevel.GetTopLevel(this) is Window window && ReferenceEquals(window.Content, this))
+                window.Activated += (_, _) => ViewModel.IsActiveChart = true;
+        };
 
-        StockChartIndicatorPersistence.Attach(this, chartId);
         _ = LoadAsync(symbolId, period);
     }
 
@@ -126,12 +145,18 @@ public class StockChartView : UserControl, IDisposable
         }
     }
 
-    /// <summary>The saved drawings are put back once, on the first candles (their anchors need them).</summary>
+    /// <summary>
+    /// The saved indicators and drawings are put back once, on the first candles: indicators are
+    /// calculated on them and drawings are anchored to them.
+    /// </summary>
     private void OnCandlesLoaded()
     {
         if (_drawingsLoaded)
             return;
         _drawingsLoaded = true;
+        StockChartIndicatorPersistence.Attach(this, ChartId);
+        StockChart.AlertLineDragCompleted += OnAlertLineDragCompleted;
+        RefreshAlertLines();
         var manager = StockChart.DrawingManager;
         manager.IsLoadingFromPersistence = true;
         foreach (var drawing in StockChartDrawingPersistenceService.Load(ChartId))
@@ -146,6 +171,7 @@ public class StockChartView : UserControl, IDisposable
             if (StockChart.DrawingManager.SelectedDrawing != null)
                 _drawingAutoSaver?.RequestSave();
         }, Avalonia.Interactivity.RoutingStrategies.Bubble, handledEventsToo: true);
+        StockChart.DrawingContextMenu.Closed += (_, _) => _drawingAutoSaver?.RequestSave();
         StockChart.AddHandler(KeyUpEvent, (_, e) =>
         {
             if (e.Key is Avalonia.Input.Key.Delete or Avalonia.Input.Key.Back)
@@ -163,14 +189,44 @@ public class StockChartView : UserControl, IDisposable
             Dispatcher.UIThread.Post(OnPositionsUpdated);
             return;
         }
-        StockChart.SetPositionLines(PositionLineTrading.BuildLines(PositionLineService.Instance.Positions, ViewModel.Symbol, ViewModel.SymbolId));
+        var lines = PositionLineTrading.BuildLines(PositionLineService.Instance.Positions, ViewModel.Symbol, ViewModel.SymbolId);
+        lines.AddRange(PositionLineTrading.BuildPendingLines(_pendingOrders, ViewModel.Symbol, ViewModel.SymbolId));
+        StockChart.SetPositionLines(lines);
+    }
+
+    private List<BriveTra.Core.Models.Trading.Orders.PendingOrder> _pendingOrders = new();
+
+    /// <summary>The account's pending orders are read again when they change, then drawn with the positions.</summary>
+    private async void OnPendingOrdersUpdated()
+    {
+        try
+        {
+            var client = BriveTraClientService.Instance.Client;
+            if (client != null)
+            {
+                var response = await client.Trading.GetAllPendingOrdersAsync();
+                if (response?.Success == true && response.Data != null)
+                    _pendingOrders = response.Data.ToList();
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine($"[StockChartView] Reading pending orders failed: {ex.Message}");
+        }
+        OnPositionsUpdated();
     }
 
     private async void OnPositionLineDragCompleted(object? sender, PositionLineDragCompletedEventArgs e)
     {
         try
         {
-            if (!await PositionLineTrading.ApplyDragAsync(e))
+            var order = e.IsPendingOrder ? _pendingOrders.FirstOrDefault(o => o.Id.Value == e.Ticket) : null;
+            bool applied = order != null
+                ? await PositionLineTrading.ApplyPendingDragAsync(e, order)
+                : await PositionLineTrading.ApplyDragAsync(e);
+            if (order != null && applied)
+                OnPendingOrdersUpdated();
+            else if (!applied)
                 OnPositionsUpdated();
         }
         catch (Exception ex)
@@ -197,9 +253,15 @@ public class StockChartView : UserControl, IDisposable
     {
         var panes = OscillatorPaneManager!;
         StockChart.OscillatorAdded += (name, values, color) =>
+        {
             _paneIds[name] = panes.AddOrUpdateOscillator(PaneId(name), name, values, color);
+            SyncPanesToChart();
+        };
         StockChart.MultiSeriesOscillatorAdded += (name, parameters, series, levels, zeroLine) =>
+        {
             _paneIds[name] = panes.AddOrUpdateFullOscillator(PaneId(name), name, parameters, series, levels, zeroLine);
+            SyncPanesToChart();
+        };
         StockChart.OscillatorRemoved += name =>
         {
             if (name == "ALL")
@@ -222,6 +284,13 @@ public class StockChartView : UserControl, IDisposable
             StockChart.RemoveOscillatorInstanceByPaneName(name);
         };
         StockChart.ViewportChanged += (start, end, _, _) => panes.SynchronizeXAxis(start, end);
+    }
+
+    /// <summary>A new pane shows the same candles as the chart above it.</summary>
+    private void SyncPanesToChart()
+    {
+        var (start, end) = StockChart.GetVisibleXRange();
+        OscillatorPaneManager?.SynchronizeXAxis(start, end);
     }
 
     private Guid PaneId(string name) => _paneIds.TryGetValue(name, out var id) ? id : Guid.NewGuid();
@@ -300,6 +369,12 @@ public class StockChartView : UserControl, IDisposable
             case ChartToolbarAction.ShiftLeft:
                 chart.ScrollToEnd(); return true;
             case ChartToolbarAction.DarvasBoxes: chart.ToggleDarvasBoxes(); return true;
+            case ChartToolbarAction.NewPosition:
+                TradingWindowManager.Instance.ShowNewTradeWindow(ViewModel.Symbol, ViewModel.SymbolId, ViewModel.LastPrice, ViewModel.LastAsk);
+                return false;
+            case ChartToolbarAction.NewOrder:
+                TradingWindowManager.Instance.ShowPendingOrderWindow(ViewModel.Symbol, ViewModel.SymbolId, ViewModel.LastPrice, ViewModel.LastAsk);
+                return false;
             case ChartToolbarAction.Refresh:
                 _ = ViewModel.ForceReloadCurrentIntervalAsync(); return true;
         }
@@ -423,6 +498,7 @@ public class StockChartView : UserControl, IDisposable
         _disposed = true;
         _bridge.OnToolbarAction -= OnToolbarAction;
         PositionLineService.Instance.PositionsUpdated -= OnPositionsUpdated;
+        PositionLineService.Instance.PendingOrdersUpdated -= OnPendingOrdersUpdated;
         MdiChartService.Instance.ActiveWindowChanged -= OnActiveWindowChanged;
         IntegrationService?.Dispose();
         ViewModel.Dispose();

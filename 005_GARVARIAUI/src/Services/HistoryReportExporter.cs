@@ -1618,7 +1618,7 @@ namespace GARVARIA.UI.Services
                 else if (pnl < 0)  s.GrossLoss   += pnl;
                 // Every side other than SELL counts as long here, while longWon below counts only
                 // BUY.
-                if (p.Side == EnSideType.SELL) s.ShortTrades++; else s.LongTrades++;
+                if (p.Side == EnSideType.Sell) s.ShortTrades++; else s.LongTrades++;
             }
 
             s.TotalTrades   = items.Count;
@@ -1631,8 +1631,8 @@ namespace GARVARIA.UI.Services
             // The win rate is the share of trades with P/L above zero, the same figure as
             // ProfitTradesPct.
             s.WinRatePct      = s.ProfitTradesPct;
-            var shortWon = items.Count(t => t.Side == EnSideType.SELL && t.ProfitLoss > 0);
-            var longWon  = items.Count(t => t.Side == EnSideType.BUY  && t.ProfitLoss > 0);
+            var shortWon = items.Count(t => t.Side == EnSideType.Sell && t.ProfitLoss > 0);
+            var longWon  = items.Count(t => t.Side == EnSideType.Buy  && t.ProfitLoss > 0);
             s.ShortWonPct = s.ShortTrades > 0 ? 100.0 * shortWon / s.ShortTrades : 0;
             s.LongWonPct  = s.LongTrades  > 0 ? 100.0 * longWon  / s.LongTrades  : 0;
             // GrossLoss is negative, hence Abs. Example: +300 gross profit and -150 gross loss →

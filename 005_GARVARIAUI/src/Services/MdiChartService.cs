@@ -28,6 +28,8 @@ public sealed partial class MdiChartService
     private readonly List<Window> _externalWindows = new();
     private readonly Dictionary<MdiWindow, Rect> _boundsBeforeTile = new();
     private readonly TaskCompletionSource _menuSubscriptionReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly TaskCompletionSource _hostReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private const int HostWaitMs = 10000;
     private MdiHost? _host;
     private MdiWindow? _activeWindow;
     private int _displayOrder;
@@ -45,6 +47,7 @@ public sealed partial class MdiChartService
         if (ReferenceEquals(_host, host))
             return;
         _host = host;
+        _hostReady.TrySetResult();
         host.SizeChanged += (_, _) =>
         {
             if (IsTiled && _multiChartMode)
@@ -72,6 +75,9 @@ public sealed partial class MdiChartService
             return null;
         if (!Dispatcher.UIThread.CheckAccess())
             return await Dispatcher.UIThread.InvokeAsync(() => OpenChartAsync(symbolName, symbolId, timeframe, chartId));
+        // A workspace restore can start before the chart area is in the tree; it waits for it.
+        if (_host == null)
+            await Task.WhenAny(_hostReady.Task, Task.Delay(HostWaitMs));
         if (_host == null)
             return null;
 

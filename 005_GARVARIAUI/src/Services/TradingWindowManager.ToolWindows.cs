@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.ViewModels.ToolWindow;
 using GARVARIA.UI.Views;
 using GARVARIA.UI.Views.ToolWindow;
 
@@ -9,8 +11,21 @@ namespace GARVARIA.UI.Services;
 /// </summary>
 public sealed partial class TradingWindowManager
 {
-    static partial void CreateCalculatorWindow(ref Window? window) => window = new CalculatorWindow();
+    static partial void CreateCalculatorWindow(ref Window? window) =>
+        window = new CalculatorWindow { DataContext = new CalculatorViewModel() };
+
     static partial void CreateUserSearchWindow(ref Window? window) => window = new UserSearchWindow();
     static partial void CreateTemplateManagerWindow(ref Window? window) => window = new TemplateManagerWindow();
     static partial void CreateTaskManagerWindow(ref Window? window) => window = new TaskManagerWindow();
+
+    /// <summary>
+    /// The account window of the toolbar's Account button: this client's sessions (terminate one
+    /// or all others) and the password change.
+    /// </summary>
+    static partial void CreateUserProfileWindow(ref Window? window)
+    {
+        var viewModel = new DevicesViewModel();
+        window = new DevicesWindow { DataContext = viewModel };
+        _ = viewModel.LoadAsync();
+    }
 }

@@ -54,7 +54,8 @@ public partial class RegisterWindowModel : ViewModelBase
     public static IReadOnlyList<ulong> DemoDeposits { get; } = new ulong[] { 1000, 5000, 10000, 50000, 100000 };
 
     [ObservableProperty] private int _currentStep;
-    [ObservableProperty] private string _serverSearchText = Brand.DefaultServer;
+    // The server of the current (or last) session is offered first.
+    [ObservableProperty] private string _serverSearchText = AuthenticationService.Instance.LastKnownServer ?? Brand.DefaultServer;
     [ObservableProperty] private CompanySearchResult? _selectedCompany;
     [ObservableProperty] private bool _isDemoAccount = true;
     [ObservableProperty] private bool _isConnectExisting;

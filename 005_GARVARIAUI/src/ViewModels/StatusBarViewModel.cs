@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Globalization;
 using Avalonia.Threading;
 using BriveTra.Core.Interfaces.Connections;
-using BriveTra.Core.Models.Account.Balance;
 using CommunityToolkit.Mvvm.ComponentModel;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Services.Trading;
@@ -12,7 +11,7 @@ namespace GARVARIA.UI.ViewModels;
 /// <summary>
 /// State shown in the main window's status bar: the connection health (through
 /// ConnectionStatusViewModel), the server and account of the signed-in user, and the account's
-/// balance and equity as the event bus reports them. The disconnected state is published through
+/// balance and equity as the trade panel keeps them up to date. The disconnected state is published through
 /// StatusBarStateAccessor, which the trade request validator reads.
 /// </summary>
 public partial class StatusBarViewModel : ObservableObject
@@ -22,14 +21,17 @@ public partial class StatusBarViewModel : ObservableObject
     [ObservableProperty] private string _balanceText = string.Empty;
     [ObservableProperty] private string _equityText = string.Empty;
 
-    public StatusBarViewModel()
+    private readonly TradePanelViewModel _tradePanel;
+
+    public StatusBarViewModel(TradePanelViewModel tradePanel)
     {
+        _tradePanel = tradePanel;
         Connection = new ConnectionStatusViewModel();
         Connection.PropertyChanged += OnConnectionPropertyChanged;
         StatusBarStateAccessor.IsDisconnected = Connection.HealthStatus == ConnectionHealthStatus.Offline;
 
         AuthenticationService.Instance.OnAuthenticationChanged += () => Dispatcher.UIThread.Post(RefreshAccount);
-        ManagerEventBus.Instance.AccountSummaryUpdated += (_, summary) => Dispatcher.UIThread.Post(() => ApplySummary(summary));
+        _tradePanel.PropertyChanged += OnTradePanelPropertyChanged;
         RefreshAccount();
     }
 
@@ -57,14 +59,20 @@ public partial class StatusBarViewModel : ObservableObject
         AccountText = string.IsNullOrEmpty(auth.FullName)
             ? auth.UserName ?? string.Empty
             : $"{auth.UserName} ({auth.FullName})";
+        ShowMoney();
     }
 
-    private void ApplySummary(AccountSummary? summary)
+    private void OnTradePanelPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (summary == null)
-            return;
+        if (e.PropertyName is nameof(TradePanelViewModel.Balance) or nameof(TradePanelViewModel.Equity))
+            Dispatcher.UIThread.Post(ShowMoney);
+    }
 
-        BalanceText = summary.Balance.ToString("N2", CultureInfo.InvariantCulture);
-        EquityText = (summary.Equity ?? summary.Balance + (summary.FloatingProfitLoss ?? 0)).ToString("N2", CultureInfo.InvariantCulture);
+    private void ShowMoney()
+    {
+        if (!AuthenticationService.Instance.IsAuthenticated)
+            return;
+        BalanceText = _tradePanel.Balance.ToString("N2", CultureInfo.InvariantCulture);
+        EquityText = _tradePanel.Equity.ToString("N2", CultureInfo.InvariantCulture);
     }
 }

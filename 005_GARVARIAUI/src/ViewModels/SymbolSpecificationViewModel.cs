@@ -71,8 +71,9 @@ namespace GARVARIA.UI.ViewModels
 
             // swaps
             AddRow("Swap type", "In points", SpecIconKind.Enum);
-            AddRow("Swap long", "-49.38", SpecIconKind.Fraction);
-            AddRow("Swap short", "38.37", SpecIconKind.Fraction);
+            // The client's terms for the symbol carry no swap, so both sides show zero.
+            AddRow("Swap long", "0", SpecIconKind.Fraction);
+            AddRow("Swap short", "0", SpecIconKind.Fraction);
 
             // =========================
             // SECTION: Swap rates
@@ -88,7 +89,9 @@ namespace GARVARIA.UI.ViewModels
             // SECTION: Commissions
             // =========================
             AddSection("Commissions", "Instant by deal volume, in deals");
-            AddRow("0 - 1000", "4.5 USD per lot", SpecIconKind.Fraction, "Commissions");
+            var terms = SymbolParametersCache.Instance.Get(s.Id);
+            AddRow(vol.Min.ToString("0.########", Cult) + " - " + vol.Max.ToString("0.########", Cult),
+                MapCommission(terms, InferProfitCurrency(s)), SpecIconKind.Fraction, "Commissions");
 
             // =========================
             // SECTION: Sessions
@@ -111,8 +114,13 @@ namespace GARVARIA.UI.ViewModels
             // =========================
             AddSection("Margin rates: notional value");
             AddColumnHeader4("", "Initial", "usd / lot", "Maintenance", "usd / lot");
-            AddMarginRow("Market buy", "0.0100000", "~4 739.34", "0.0100000", "~4 739.34");
-            AddMarginRow("Market sell", "0.0100000", "~4 739.01", "0.0115000", "~5 449.86");
+            // Rates and amounts per lot from the client's margin terms at the live price: the ask
+            // for a buy, the bid for a sell.
+            var (bid, ask, _) = MarketWatchPriceLookup.GetPrices(s.Name, s.Id, s.Bid, s.Ask, s.Digits);
+            AddMarginRow("Market buy", FormatRate(terms, terms?.InitialMargin), FormatPerLot(terms, terms?.InitialMargin, ask, s.ContractSize),
+                FormatRate(terms, terms?.MaintenanceMargin), FormatPerLot(terms, terms?.MaintenanceMargin, ask, s.ContractSize));
+            AddMarginRow("Market sell", FormatRate(terms, terms?.InitialMargin), FormatPerLot(terms, terms?.InitialMargin, bid, s.ContractSize),
+                FormatRate(terms, terms?.MaintenanceMargin), FormatPerLot(terms, terms?.MaintenanceMargin, bid, s.ContractSize));
 
         }
 
@@ -212,6 +220,40 @@ namespace GARVARIA.UI.ViewModels
                 : v.ToString("G", Cult);
         }
 
+        private static string MapCommission(BriveTra.Core.Models.Account.Parameters.SymbolParameters? terms, string currency)
+        {
+            var value = (terms?.CloseCommissionValue ?? 0).ToString("0.########", Cult);
+            return terms?.CloseCommissionType switch
+            {
+                BriveTra.Core.Enums.EnCommissionType.PercentOfTurnover => value + " % of turnover",
+                BriveTra.Core.Enums.EnCommissionType.PerLot => value + " " + currency + " per lot",
+                BriveTra.Core.Enums.EnCommissionType.PerTrade => value + " " + currency + " per deal",
+                _ => "None"
+            };
+        }
+
+        /// <summary>
+        /// A percentage margin shows as its rate (1 % gives 0.0100000); a fixed one as the amount.
+        /// </summary>
+        private static string FormatRate(BriveTra.Core.Models.Account.Parameters.SymbolParameters? terms, double? margin)
+        {
+            if (terms == null || margin == null) return "0";
+            return terms.InitialMarginType == BriveTra.Core.Enums.EnInitialMarginType.Percentage
+                ? (margin.Value / 100.0).ToString("0.0000000", Cult)
+                : margin.Value.ToString("0.########", Cult);
+        }
+
+        private static string FormatPerLot(BriveTra.Core.Models.Account.Parameters.SymbolParameters? terms, double? margin, double price, double contractSize)
+        {
+            if (terms == null || margin == null) return "0";
+            var perLot = terms.InitialMarginType == BriveTra.Core.Enums.EnInitialMarginType.Percentage
+                ? margin.Value / 100.0 * price * contractSize
+                : margin.Value;
+            var spaced = (NumberFormatInfo)Cult.NumberFormat.Clone();
+            spaced.NumberGroupSeparator = " ";
+            return "~" + perLot.ToString("#,0.00", spaced);
+        }
+
         private static string MapSector(Symbol s)
         {
             // Checks run in order and the first match wins: gold and silver names give "Basic
@@ -257,8 +299,8 @@ namespace GARVARIA.UI.ViewModels
                 : p.SpreadType switch
                 {
                     BriveTra.Core.Enums.EnSpreadType.Fixed => p.SpreadValue.ToString(Cult),
-                    BriveTra.Core.Enums.EnSpreadType.Source_Plus => $"source+ ({p.SpreadValue})",
-                    BriveTra.Core.Enums.EnSpreadType.Source_Minus => $"source- ({p.SpreadValue})",
+                    BriveTra.Core.Enums.EnSpreadType.SourcePlus => $"source+ ({p.SpreadValue})",
+                    BriveTra.Core.Enums.EnSpreadType.SourceMinus => $"source- ({p.SpreadValue})",
                     _ => p.SpreadValue.ToString(Cult)
                 };
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using System.Windows.Input;
 using Microsoft.Extensions.DependencyInjection;
 using GARVARIA.Domain.Models.Toolbar;
@@ -1078,7 +1079,10 @@ namespace GARVARIA.UI.ViewModels
                 {
                     try
                     {
-                        var dialog = new GARVARIA.UI.Views.ComposeEmailWindow("Check Account");
+                        Avalonia.Controls.Window? dialog = null;
+                        CreateComposeEmailWindow(ref dialog, "Check Account");
+                        if (dialog == null)
+                            return;
                         var owner = (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow;
                         // Without a main window, the dialog is shown through the pinning helper
                         // instead of with an owner.
@@ -1545,6 +1549,11 @@ namespace GARVARIA.UI.ViewModels
         /// Creates a clean model for saving (without runtime properties)
         /// </summary>
         /// <summary>
+        /// Makes the e-mail compose window with its subject (ToolbarItemViewModel.Mail.cs).
+        /// </summary>
+        partial void CreateComposeEmailWindow(ref Avalonia.Controls.Window? window, string subject);
+
+        /// <summary>
         /// Redraws a chart window of the ChartView kind and recalculates its indicators
         /// (ToolbarItemViewModel.ChartView.cs); sets <paramref name="refreshed"/> when it was one.
         /// </summary>
@@ -1568,6 +1577,7 @@ namespace GARVARIA.UI.ViewModels
                 CommandName = CommandName,
                 IsEnabled = IsEnabled,
                 IsVisible = IsVisible,
+                Selectable = IsSelectable,
                 IsSelected = IsSelected,
                 Order = Order,
                 Children = Children?.Select(c => c.ToModel()).ToList()

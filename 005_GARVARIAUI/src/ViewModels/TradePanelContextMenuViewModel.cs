@@ -1236,8 +1236,17 @@ namespace GARVARIA.UI.ViewModels
                     return;
                 }
                 
-                if (item is PositionViewModel && points != -1)
+                if (item is PositionViewModel position && points != -1)
                 {
+                    // 0 is the "Custom..." entry: the distance is asked for first.
+                    if (points == 0)
+                        _ = PromptTrailingPointsAsync(position);
+                    else
+                        _tradePanelViewModel?.SetTrailingStop(position, points);
+                }
+                else if (item is PositionViewModel none)
+                {
+                    _tradePanelViewModel?.SetTrailingStop(none, 0);
                 }
             }
             catch (Exception)
@@ -1258,12 +1267,81 @@ namespace GARVARIA.UI.ViewModels
                 
                 if (item is PositionViewModel position)
                 {
+                    PrintOrder(position);
                 }
             }
             catch (Exception)
             {
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Asks for a trailing distance in points (the Trailing Stop menu's "Custom...") and arms it.
+        /// </summary>
+        private async Task PromptTrailingPointsAsync(PositionViewModel position)
+        {
+            var owner = (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
+            var input = new NumericUpDown { Minimum = 1, Maximum = 100000, Increment = 5, Value = position.TrailingPoints > 0 ? position.TrailingPoints : 15, FormatString = "0", Width = 140 };
+            var ok = new Button { Content = "OK", IsDefault = true, Margin = new Thickness(8, 0, 0, 0) };
+            var dialog = new Window
+            {
+                Title = $"Trailing Stop - {position.Symbol} #{position.Ticket}",
+                SizeToContent = SizeToContent.WidthAndHeight,
+                CanResize = false,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Content = new StackPanel
+                {
+                    Margin = new Thickness(12),
+                    Spacing = 8,
+                    Children =
+                    {
+                        new TextBlock { Text = "Distance in points:" },
+                        new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Children = { input, ok } }
+                    }
+                }
+            };
+            int? chosen = null;
+            ok.Click += (_, _) => { chosen = (int)(input.Value ?? 0); dialog.Close(); };
+            if (owner != null)
+                await dialog.ShowDialog(owner);
+            else
+            {
+                var closed = new TaskCompletionSource();
+                dialog.Closed += (_, _) => closed.TrySetResult();
+                dialog.Show();
+                await closed.Task;
+            }
+            if (chosen is > 0)
+                _tradePanelViewModel?.SetTrailingStop(position, chosen.Value);
+        }
+
+        /// <summary>
+        /// Writes the position as a printable order ticket (HTML) and opens it in the browser, whose
+        /// print dialog prints it.
+        /// </summary>
+        private static void PrintOrder(PositionViewModel position)
+        {
+            static string H(string? text) => System.Net.WebUtility.HtmlEncode(text ?? string.Empty);
+            var rows = new (string, string)[]
+            {
+                ("Ticket", position.Ticket.ToString()), ("Time", position.Time), ("Symbol", position.Symbol), ("Type", position.Type),
+                ("Volume", position.Volume), ("Open price", position.OpenPrice), ("Current price", position.CurrentPrice),
+                ("Stop Loss", position.StopLossDisplay), ("Take Profit", position.TakeProfitDisplay), ("Commission", position.Commission),
+                ("Swap", position.Interest), ("Profit", position.Profit), ("Comment", position.Comment)
+            };
+            var html = new System.Text.StringBuilder();
+            html.Append("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>Order #").Append(H(position.Ticket.ToString()))
+                .Append("</title><style>body{font-family:sans-serif}td{padding:4px 12px;border-bottom:1px solid #ddd}</style></head>")
+                .Append("<body onload=\"window.print()\"><h2>").Append(H(GARVARIA.Domain.Branding.Brand.DisplayName)).Append(" - Order #")
+                .Append(H(position.Ticket.ToString())).Append("</h2><table>");
+            foreach (var (name, value) in rows)
+                html.Append("<tr><td>").Append(H(name)).Append("</td><td>").Append(H(value)).Append("</td></tr>");
+            html.Append("</table><p>Printed ").Append(H(DateTime.Now.ToString("yyyy.MM.dd HH:mm:ss"))).Append("</p></body></html>");
+
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), $"order-{position.Ticket}.html");
+            System.IO.File.WriteAllText(path, html.ToString());
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
         }
 
         /// <summary>

@@ -113,7 +113,7 @@ public partial class TradePanelViewModel
     /// <summary>Raised with a column name and whether it is shown (panel menu → Columns).</summary>
     public event Action<string, bool>? ColumnVisibilityChanged;
 
-    internal void RaiseColumnVisibilityChanged(string column, bool visible) => ColumnVisibilityChanged?.Invoke(column, visible);
+    public void RaiseColumnVisibilityChanged(string column, bool visible) => ColumnVisibilityChanged?.Invoke(column, visible);
 
     public RelayCommand ToggleSearchCommand { get; }
     public RelayCommand TogglePinCommand { get; }

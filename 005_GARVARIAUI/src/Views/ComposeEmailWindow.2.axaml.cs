@@ -15,11 +15,9 @@ namespace GARVARIA.UI.Views;
 
 public partial class ComposeEmailWindow : Window
 {
-    /// <summary>
-    /// Builds the whole tree in code instead of loading markup, so every named control has to be
-    /// registered in the name scope by hand.
-    /// </summary>
-    public ComposeEmailWindow() => InitializeComponent();
+    private TextBox? BodyTextBox;
+    private TextBlock? CharCountLabel;
+
 
     /// <summary>
     /// The six children go into grid rows 0 to 5 in this order. Each builder sets its own Grid.Row,
@@ -65,6 +63,8 @@ public partial class ComposeEmailWindow : Window
 
         NameScope.SetNameScope(this, nameScope);
         nameScope.Complete();
+        BodyTextBox = nameScope.Find<TextBox>("BodyTextBox");
+        CharCountLabel = nameScope.Find<TextBlock>("CharCountLabel");
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ public partial class CustomSymbolWindow : Window
                 }
                 
                 // Close button
-                var buttons = header.FindDescendantsOfType<Button>().ToList();
+                var buttons = header.GetVisualDescendants().OfType<Button>().ToList();
                 // The third header button is taken as the close button; with fewer than three, no
                 // handler is attached here.
                 if (buttons.Count >= 3)

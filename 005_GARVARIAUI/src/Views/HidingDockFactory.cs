@@ -355,7 +355,11 @@ namespace GARVARIA.UI.Views
             {
                 // Registry indices can be stale once siblings have gone. With 2 entries left, a
                 // remembered index of 5 becomes 2, which appends at the end.
-                index = Math.Min(indexFromRegistry, owner.VisibleDockables.Count);
+                // A splitter that left with the dockable comes back in front of it, so it counts
+                // toward the room the remembered index may take.
+                int room = owner.VisibleDockables.Count
+                           + (splitter != null && !owner.VisibleDockables.Contains(splitter) ? 1 : 0);
+                index = Math.Min(indexFromRegistry, room);
             }
             else
             {

@@ -17,11 +17,14 @@ public partial class MainWindow : Window
         Title = Brand.DisplayName;
     }
 
-    public MainWindow(Control? mainView) : this()
+    public MainWindow(MainView mainView) : this()
     {
+        MainView = mainView;
         Content = mainView;
         Closing += OnMainWindowClosing;
     }
+
+    public MainView MainView { get; } = null!;
 
     /// <summary>
     /// The close waits once for the workspace save, then goes ahead.
@@ -35,7 +38,7 @@ public partial class MainWindow : Window
         _workspaceSaved = true;
         try
         {
-            await App.SaveWorkspaceAsync(Content as Control);
+            await App.SaveWorkspaceAsync(MainView);
         }
         catch (Exception)
         {

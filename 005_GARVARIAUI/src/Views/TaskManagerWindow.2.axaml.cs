@@ -524,9 +524,9 @@ public partial class TaskManagerWindow : Window
                     sw.WriteLine($"Handles: {_currentProcess.HandleCount}");
                     sw.WriteLine();
                     sw.WriteLine("--- CPU ---");
-                    sw.WriteLine($"Processor: {WindowsRegistryService.Instance.GetProcessorName()}");
+                    sw.WriteLine($"Processor: {_cachedProcessorName ?? GetProcessorName()}");
                     sw.WriteLine($"Logical Cores: {Environment.ProcessorCount}");
-                    sw.WriteLine($"Architecture: {WindowsRegistryService.Instance.GetArchitecture()}");
+                    sw.WriteLine($"Architecture: {System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture}");
                     sw.WriteLine();
                     sw.WriteLine("--- GPU ---");
                     var gi = GetGpuInfo();

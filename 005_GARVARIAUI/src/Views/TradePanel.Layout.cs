@@ -145,7 +145,9 @@ public partial class TradePanel
         TradeContentScrollViewer = new ScrollViewer
         {
             Name = "TradeContentScrollViewer",
-            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+            // Width follows the panel, so the grids' star columns share it (OnColumnVisibilityChanged
+            // keeps the star weights when columns are toggled).
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             Content = new StackPanel { Children = { PositionsDataGrid, footerBorder, PendingOrdersDataGrid } }
         };

@@ -9,10 +9,6 @@ namespace GARVARIA.UI.Windows
     /// </summary>
     public partial class DockBackEventArgs : EventArgs
     {
-        /// <summary>
-        /// The content argument is not stored by this constructor; only Title and ChartId are kept
-        /// as properties.
-        /// </summary>
         public DockBackEventArgs(Control content, string title, string chartId)
         {
             Content = content;
@@ -20,6 +16,7 @@ namespace GARVARIA.UI.Windows
             ChartId = chartId;
         }
 
+        public Control Content { get; }
         public string Title { get; }
         public string ChartId { get; }
     }

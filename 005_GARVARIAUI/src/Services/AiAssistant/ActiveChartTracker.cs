@@ -8,7 +8,7 @@ using GARVARIA.UI.ViewModels;
 
 namespace GARVARIA.UI.Services.AiAssistant
 {
-    public sealed class ActiveChartTracker
+    public sealed partial class ActiveChartTracker
     {
         private static readonly Lazy<ActiveChartTracker> _lazy = new(() => new ActiveChartTracker());
         public static ActiveChartTracker Instance => _lazy.Value;
@@ -43,10 +43,10 @@ namespace GARVARIA.UI.Services.AiAssistant
                 var info = MdiChartService.Instance.GetActiveChartSymbolInfo();
                 string sym;
                 int tf;
-                if (info.HasValue && !string.IsNullOrEmpty(info.Value.Symbol))
+                if (info.HasValue && !string.IsNullOrEmpty(info.Value.SymbolName))
                 {
-                    sym = info.Value.Symbol;
-                    tf = info.Value.TimeframePeriod;
+                    sym = info.Value.SymbolName;
+                    tf = info.Value.Timeframe;
                 }
                 else
                 {
@@ -80,12 +80,9 @@ namespace GARVARIA.UI.Services.AiAssistant
                 var win = MdiChartService.Instance.GetActiveWindow();
                 if (win == null) return;
 
-                if (win.Content is ChartView cv && cv.DataContext is ChartTabViewModel legacy)
-                {
-                    _legacyVm = legacy;
-                    legacy.PropertyChanged += OnLegacyPropertyChanged;
-                }
-                else if (win.Content is StockChartView sv && sv.DataContext is StockChartViewModel modern)
+                bool hookedLegacy = false;
+                HookLegacyVm(win.Content, ref hookedLegacy);
+                if (!hookedLegacy && win.Content is StockChartView sv && sv.DataContext is StockChartViewModel modern)
                 {
                     _stockVm = modern;
                     modern.OnTimeframeChanged += OnStockTimeframeChanged;
@@ -94,6 +91,11 @@ namespace GARVARIA.UI.Services.AiAssistant
             }
             catch (Exception) { }
         }
+
+        /// <summary>
+        /// The legacy ChartView's tab view model (ActiveChartTracker.ChartView.cs, built with the legacy chart).
+        /// </summary>
+        partial void HookLegacyVm(object? content, ref bool hooked);
 
         private void UnhookCurrentVm()
         {

@@ -35,6 +35,11 @@ namespace GARVARIA.UI.Services.AiAssistant
     }
 
     /// <summary>
+    /// One bar of the chart as the AI prompt lists it (time in UTC).
+    /// </summary>
+    public sealed record ChartAiCandle(DateTime TimeUtc, double Open, double High, double Low, double Close, double Volume);
+
+    /// <summary>
     /// Describes one indicator. The prompt shows ShortName, Parameters and RecentValues. Name is
     /// not used there.
     /// </summary>

@@ -1,5 +1,6 @@
 using System.Linq;
 using Microsoft.Extensions.DependencyInjection;
+using BriveTra.Core.Models.ValueObject;
 using GARVARIA.Domain.Models;
 using GARVARIA.Infrastructure.Services;
 
@@ -36,7 +37,7 @@ public static class ChartAiSnapshotProvider
             int timeframeMinutes = 0;
             try
             {
-                (string symbolName, _, int timeframe)? mdi = MdiChartService.Instance.GetActiveChartSymbolInfo();
+                (string symbolName, SymbolId symbolId, int timeframe)? mdi = MdiChartService.Instance.GetActiveChartSymbolInfo();
                 if (mdi is { } m && !string.IsNullOrEmpty(m.symbolName))
                 {
                     symbol = m.symbolName;
@@ -72,9 +73,14 @@ public static class ChartAiSnapshotProvider
                 timeframeMinutes = 1;
             }
 
+            // The chart sources give the program's period number (1 = M1 .. 5 = H1 ..); the data
+            // service is keyed by it, the snapshot carries minutes.
+            int period = timeframeMinutes;
+            timeframeMinutes = GARVARIA.UI.StockModels.TimeframeRegistry.GetMinutes(period);
+
             // Read the data service directly rather than the chart's display copy.
             System.Collections.Generic.List<OHLCData>? rawCandles =
-                App.Services?.GetService<ChartDataService>()?.GetChartData(symbol, timeframeMinutes);
+                App.Services?.GetService<ChartDataService>()?.GetChartData(symbol, period);
             // An empty series is treated like no chart, so the model never receives a snapshot
             // with zero candles.
             if (rawCandles is null || rawCandles.Count == 0)

@@ -44,7 +44,7 @@ internal sealed class OpenAiChatProvider : IAiChatProvider
         {
             messages.Add(new OpenAiMessage
             {
-                Role = t.Role == AiChatTurnRole.User ? "user" : "assistant",
+                Role = t.Role == AiChatRole.User ? "user" : "assistant",
                 Content = t.Text ?? string.Empty,
             });
         }

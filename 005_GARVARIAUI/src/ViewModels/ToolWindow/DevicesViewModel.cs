@@ -8,7 +8,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
 using GARVARIA.Domain.DTOs;
-using GARVARIA.UI.Services;
+using GARVARIA.Infrastructure.Services;
 
 namespace GARVARIA.UI.ViewModels.ToolWindow;
 
@@ -43,21 +43,14 @@ public partial class DevicesViewModel : ObservableObject
         IsLoading = true; ErrorMessage = "";
         try
         {
-            using var http = new HttpClient();
-            http.BaseAddress = new Uri(Constants.AccountBaseUri);
-            http.Timeout = TimeSpan.FromSeconds(15);
-            var response = await http.GetAsync("devices/active");
-            // On a non-success status the existing lists are left as they were, since the clear
-            // happens only after a successful response.
-            if (!response.IsSuccessStatusCode)
+            // The session list of this client from the server, the current device marked.
+            if (BriveTraClientService.Instance.Client is not { IsAuthenticated: true })
             {
-                ErrorMessage = $"Failed to load sessions. ({(int)response.StatusCode})";
+                ErrorMessage = "Failed to load sessions. (not logged in)";
                 return;
             }
-
-            var sessions = await response.Content.ReadFromJsonAsync<DeviceSessionDto[]>();
-            // Both lists are rebuilt from scratch on each load; a null JSON body leaves them
-            // empty.
+            var sessions = await DeviceSessionService.Instance.GetActiveSessionsAsync();
+            // Both lists are rebuilt from scratch on each load.
             Sessions.Clear(); OtherSessions.Clear();
 
             if (sessions != null)
@@ -73,9 +66,9 @@ public partial class DevicesViewModel : ObservableObject
             HasOtherSessions = OtherSessions.Count > 0;
 
             // Calculate session duration
-            if (CurrentDevice != null && DateTime.TryParse(CurrentDevice.LastLoginTime, out var loginTime))
+            if (CurrentDevice != null && CurrentDevice.LoginTime != default)
             {
-                var duration = DateTime.Now - loginTime;
+                var duration = DateTime.UtcNow - CurrentDevice.LoginTime.ToUniversalTime();
                 // Example: 2 days 5 hours 30 minutes gives "2d 5h"; 3 hours 7 minutes gives "3h
                 // 7m"; under one minute gives "Just now".
                 SessionDuration = duration.TotalMinutes < 1 ? "Just now"
@@ -84,13 +77,13 @@ public partial class DevicesViewModel : ObservableObject
                     : $"{(int)duration.TotalDays}d {(int)(duration.TotalHours % 24)}h";
             }
 
-            // The status strings depend only on the session-wide IsSubmitted value, where 1 means
+            // The status strings depend only on whether the session is signed in, where 1 means
             // active and anything else is shown as pending.
             if (CurrentDevice != null)
             {
-                CurrentDeviceIsSubmitted = UserSession.IsSubmitted;
-                CurrentDeviceStatus = UserSession.IsSubmitted == 1 ? "✅ Active" : "⏳ Pending (not logged in)";
-                CurrentDeviceStatusColor = UserSession.IsSubmitted == 1 ? "#16A34A" : "#D97706";
+                CurrentDeviceIsSubmitted = BriveTraClientService.Instance.Client?.IsAuthenticated == true ? 1 : 0;
+                CurrentDeviceStatus = CurrentDeviceIsSubmitted == 1 ? "✅ Active" : "⏳ Pending (not logged in)";
+                CurrentDeviceStatusColor = CurrentDeviceIsSubmitted == 1 ? "#16A34A" : "#D97706";
             }
         }
         catch (Exception ex)
@@ -118,29 +111,18 @@ public partial class DevicesViewModel : ObservableObject
         IsSubmittingPassword = true;
         try
         {
-            using var http = new HttpClient();
-            http.BaseAddress = new Uri(Constants.AccountBaseUri);
-            http.Timeout = TimeSpan.FromSeconds(15);
-            var response = await http.PostAsJsonAsync("password/change", new
-            {
-                userCode = UserSession.UserCode, oldPassword = OldPassword, newPassword = NewPassword
-            });
-            // The body is read before checking the status so that a failure message from the
-            // server can be shown.
-            var body = await response.Content.ReadFromJsonAsync<Dictionary<string, string>>();
+            var client = BriveTraClientService.Instance.Client;
+            if (client == null) { ChangePasswordError = "Not logged in"; return false; }
 
-            if (response.IsSuccessStatusCode && body != null)
+            // A refusal comes back as an exception carrying the server's message.
+            if (await client.Account.ChangePasswordAsync(OldPassword, NewPassword))
             {
-                UserSession.Password = NewPassword;
-                // Tokens absent from the response keep their previous values instead of being
-                // cleared.
-                UserSession.AccessToken = body.GetValueOrDefault("accessToken") ?? UserSession.AccessToken;
-                UserSession.RefreshToken = body.GetValueOrDefault("refreshToken") ?? UserSession.RefreshToken;
                 ShowChangePassword = false;
+                OldPassword = NewPassword = ConfirmPassword = "";
                 return true;
             }
 
-            ChangePasswordError = body?.GetValueOrDefault("message") ?? "Failed to change password";
+            ChangePasswordError = "Failed to change password";
             return false;
         }
         catch (Exception ex) { ChangePasswordError = $"Error: {ex.Message}"; return false; }
@@ -148,25 +130,15 @@ public partial class DevicesViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Reuses the password change endpoint with the stored password as both old and new value; on
-    /// success the session list is reloaded to reflect the result.
+    /// Disconnects every session of this client but the current one; on success the session list
+    /// is reloaded to reflect the result.
     /// </summary>
     public async Task<bool> TerminateOtherSessionsAsync()
     {
         IsSubmittingPassword = true;
         try
         {
-            using var http = new HttpClient();
-            http.BaseAddress = new Uri(Constants.AccountBaseUri);
-            http.Timeout = TimeSpan.FromSeconds(15);
-            var response = await http.PostAsJsonAsync("password/change", new
-            {
-                userCode = UserSession.UserCode,
-                oldPassword = UserSession.Password,
-                newPassword = UserSession.Password
-            });
-
-            if (response.IsSuccessStatusCode)
+            if (await DeviceSessionService.Instance.TerminateAllOtherSessionsAsync())
             {
                 await LoadAsync();
                 return true;
@@ -179,5 +151,23 @@ public partial class DevicesViewModel : ObservableObject
         }
         catch (Exception ex) { ChangePasswordError = $"Error: {ex.Message}"; ShowChangePassword = true; return false; }
         finally { IsSubmittingPassword = false; }
+    }
+
+    /// <summary>
+    /// Disconnects one session of this client (a terminate button of the other sessions' list).
+    /// </summary>
+    public async Task<bool> TerminateSessionAsync(string sessionId)
+    {
+        try
+        {
+            if (!await DeviceSessionService.Instance.TerminateSessionAsync(sessionId))
+            {
+                ErrorMessage = "Failed to terminate the session.";
+                return false;
+            }
+            await LoadAsync();
+            return true;
+        }
+        catch (Exception ex) { ErrorMessage = $"Error: {ex.Message}"; return false; }
     }
 }

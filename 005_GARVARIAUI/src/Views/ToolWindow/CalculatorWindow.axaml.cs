@@ -39,7 +39,7 @@ namespace GARVARIA.UI.Views.ToolWindow
             ExtendClientAreaToDecorationsHint = true;
             ExtendClientAreaChromeHints = ExtendClientAreaChromeHints.NoChrome;
             Classes.Add("CalcWin");
-            Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Bramevo/Assets/avalonia-logo.ico")));
+            Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://GARVARIA.UI/Assets/avalonia-logo.ico")));
 
             AddStyles();
             Content = BuildContent();

@@ -63,7 +63,7 @@ public partial class DevicesWindow : Window
         ExtendClientAreaToDecorationsHint = true;
         ExtendClientAreaChromeHints = ExtendClientAreaChromeHints.NoChrome;
         Classes.Add("DevicesWindow");
-        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Bramevo/Assets/avalonia-logo.ico")));
+        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://GARVARIA.UI/Assets/avalonia-logo.ico")));
 
         AddStyles();
         Content = BuildContent();

@@ -25,12 +25,12 @@ public class Navigator : UserControl
         _accountsNode = new TreeViewItem { Header = "Accounts", Tag = "Accounts", IsExpanded = true };
         var tree = new TreeView { Name = "NavigatorTreeView", Items = { _accountsNode } };
 
-        _chatSupportTab = new TabItem { Header = "Chat Support", Content = BuildChatSupport() };
-        _telegramTab = new TabItem { Header = "Telegram", Content = BuildTelegram() };
+        _chatSupportTab = new TabItem { Header = "Chat Support", FontSize = 12, Content = BuildChatSupport() };
+        _telegramTab = new TabItem { Header = "Telegram", FontSize = 12, Content = BuildTelegram() };
         _tabs = new TabControl
         {
             TabStripPlacement = Avalonia.Controls.Dock.Bottom,
-            Items = { new TabItem { Header = "Common", Content = tree }, _chatSupportTab, _telegramTab }
+            Items = { new TabItem { Header = "Common", FontSize = 12, Content = tree }, _chatSupportTab, _telegramTab }
         };
         Content = _tabs;
 

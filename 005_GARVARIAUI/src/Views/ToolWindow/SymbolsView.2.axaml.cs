@@ -521,6 +521,25 @@ public partial class SymbolsView
 		return stringBuilder.ToString();
 	}
 
+	private async void OnSpecificationClicked(object? sender, RoutedEventArgs e)
+	{
+		if (!(_viewModel == null))
+		{
+			MarketSymbol currentSelectedSymbol = _viewModel.GetCurrentSelectedSymbol();
+			if (!(currentSelectedSymbol == null))
+			{
+				Symbol symbol = await _viewModel.GetSymbolByIdAsync(currentSelectedSymbol.SymbolId);
+				if (!(symbol == null))
+				{
+					WindowPinningHelper.ShowPinnedToMain(new SymbolSpecificationWindow
+					{
+						DataContext = new SymbolSpecificationViewModel(symbol)
+					});
+				}
+			}
+		}
+	}
+
 	private void RebuildOptionalColumns()
 	{
 		if (_viewModel == null || SymbolsDataGrid == null)

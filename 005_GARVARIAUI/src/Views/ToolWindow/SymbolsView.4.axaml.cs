@@ -390,6 +390,32 @@ public partial class SymbolsView : UserControl
         WindowPinningHelper.ShowPinnedToMain(window);
     }
 
+    private void OnDepthOfMarketClicked(object? sender, RoutedEventArgs e)
+    {
+        if (_viewModel == null) return;
+        var symbol = _viewModel.GetCurrentSelectedSymbol();
+        // Depth of market needs a symbol with a non-empty name, so nothing opens without one.
+        if (symbol == null || string.IsNullOrEmpty(symbol.Symbol)) return;
+        var viewModel = new DepthOfMarketViewModel();
+        viewModel.Initialize(symbol);
+        var window = new DepthOfMarketWindow { DataContext = viewModel };
+        WindowPinningHelper.ShowPinnedToMain(window);
+    }
+
+    private async void OnSpecificationMenuClicked(object? sender, RoutedEventArgs e)
+    {
+        if (_viewModel == null) return;
+        var symbol = _viewModel.GetCurrentSelectedSymbol();
+        if (symbol == null) return;
+        // The full symbol record is fetched by id before the window opens; if the lookup returns
+        // null, no window is shown.
+        var uniSymbol = await _viewModel.GetSymbolByIdAsync(symbol.SymbolId);
+        if (uniSymbol == null) return;
+        var viewModel = new SymbolSpecificationViewModel(uniSymbol);
+        var window = new SymbolSpecificationWindow { DataContext = viewModel };
+        WindowPinningHelper.ShowPinnedToMain(window);
+    }
+
     private void OnPopupPricesClicked(object? sender, RoutedEventArgs e)
     {
         ShowPopupPricesWindow();
@@ -413,6 +439,15 @@ public partial class SymbolsView : UserControl
             return new List<MarketSymbol> { selectedSymbol };
 
         return _viewModel?.Symbols.ToList() ?? new List<MarketSymbol>();
+    }
+
+    private void OnSymbolsWindowClicked(object? sender, RoutedEventArgs e)
+    {
+        var selectedSymbol = SymbolsDataGrid?.SelectedItem as MarketSymbol
+                             ?? _viewModel?.GetCurrentSelectedSymbol();
+        // Opens even with nothing selected, in which case a null symbol name is passed.
+        var window = new SymbolsWindow(selectedSymbol?.Symbol);
+        window.Show();
     }
 
     private void OnColumnsShowAllClicked(object? sender, RoutedEventArgs e)

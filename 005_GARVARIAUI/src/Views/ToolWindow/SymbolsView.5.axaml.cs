@@ -522,6 +522,10 @@ public partial class SymbolsView : UserControl
 
     private void OnTicksPriceHistoryClicked(object? sender, RoutedEventArgs e)
     {
+        // The price history of the tick chart's symbol: the Symbols dialog opened on it, where its
+        // bars and ticks are requested for a date range.
+        var window = new SymbolsWindow(_ticksCurrentSymbol ?? _viewModel?.CurrentSelectedSymbol?.Symbol);
+        window.Show();
     }
 
     private void OnTicksNewPositionClicked(object? sender, RoutedEventArgs e)

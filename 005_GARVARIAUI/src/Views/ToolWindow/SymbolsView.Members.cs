@@ -28,6 +28,8 @@ public partial class SymbolsView : UserControl
     private TextBlock? _ticksBidLabelText;
     private TextBlock? _ticksAskLabelText;
     private bool _columnChangesSubscribed;
+    private bool _detailsSelectionSubscribed;
+    private MarketSymbol? _detailsSymbol;
 
     public SymbolsView()
     {
@@ -46,17 +48,72 @@ public partial class SymbolsView : UserControl
 
     private void OnDetailsViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
+        void Update()
+        {
+            if (_detailsViewModel != null && DetailsPanel is { IsVisible: true })
+                UpdateDetailsPanel();
+        }
+
         if (Dispatcher.UIThread.CheckAccess())
-            RefreshDetailsPanel();
+            Update();
         else
-            Dispatcher.UIThread.Post(RefreshDetailsPanel);
+            Dispatcher.UIThread.Post(Update);
     }
 
+    /// <summary>
+    /// The details panel shows the symbol selected in Market Watch (else the first row) through
+    /// DetailsViewModel, which follows that row's quotes while the panel is open.
+    /// </summary>
     private void RefreshDetailsPanel()
     {
         if (_detailsViewModel == null || DetailsPanel == null || !DetailsPanel.IsVisible)
             return;
+
+        if (_viewModel != null && !_detailsSelectionSubscribed)
+        {
+            _viewModel.PropertyChanged += (_, args) =>
+            {
+                if (args.PropertyName == nameof(SymbolsViewModel.CurrentSelectedSymbol))
+                    Dispatcher.UIThread.Post(RefreshDetailsPanel);
+            };
+            _detailsSelectionSubscribed = true;
+        }
+
+        var symbol = _viewModel?.CurrentSelectedSymbol ?? _viewModel?.Symbols.FirstOrDefault();
+        if (!ReferenceEquals(symbol, _detailsSymbol))
+        {
+            if (_detailsSymbol != null)
+                _detailsSymbol.PropertyChanged -= OnDetailsSymbolPropertyChanged;
+            _detailsSymbol = symbol;
+            if (_detailsSymbol != null)
+                _detailsSymbol.PropertyChanged += OnDetailsSymbolPropertyChanged;
+        }
+
+        CopyDetailsSymbol();
         UpdateDetailsPanel();
+    }
+
+    private void OnDetailsSymbolPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (DetailsPanel is { IsVisible: true })
+            Dispatcher.UIThread.Post(CopyDetailsSymbol);
+    }
+
+    private void CopyDetailsSymbol()
+    {
+        var s = _detailsSymbol;
+        var d = _detailsViewModel;
+        if (s == null || d == null)
+            return;
+
+        d.SymbolHeaderText = s.Symbol ?? string.Empty;
+        d.BidPrice = s.Bid;
+        d.BidHigh = s.BidHigh;
+        d.BidLow = s.BidLow;
+        d.AskPrice = s.Ask;
+        d.AskHigh = s.AskHigh;
+        d.AskLow = s.AskLow;
+        d.DailyChangePercent = s.DailyChange;
     }
 
     #region Column settings

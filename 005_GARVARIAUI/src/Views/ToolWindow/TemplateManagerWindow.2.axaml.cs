@@ -19,6 +19,13 @@ public partial class TemplateManagerWindow : Window
     /// Builds the whole visual tree in code and registers the named controls so lookups by name
     /// work as they would for a loaded markup file.
     /// </summary>
+    private Button SaveTemplateButton = null!;
+    private Button LoadTemplateButton = null!;
+    private Button ExportTemplateButton = null!;
+    private ListBox TemplatesListBox = null!;
+    private Control EmptyState = null!;
+    private TextBlock StatusText = null!;
+
     private void InitializeComponent()
     {
         var nameScope = new NameScope();
@@ -36,7 +43,7 @@ public partial class TemplateManagerWindow : Window
         ExtendClientAreaToDecorationsHint = true;
         ExtendClientAreaChromeHints = ExtendClientAreaChromeHints.NoChrome;
         Classes.Add("TplWin");
-        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Uniprime/Assets/avalonia-logo.ico")));
+        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://GARVARIA.UI/Assets/avalonia-logo.ico")));
 
         AddStyles();
 
@@ -270,6 +277,12 @@ public partial class TemplateManagerWindow : Window
         nameScope.Register("TemplatesListBox", templatesList);
         nameScope.Register("EmptyState", emptyState);
         nameScope.Register("StatusText", statusText);
+        SaveTemplateButton = saveButton;
+        LoadTemplateButton = loadButton;
+        ExportTemplateButton = exportButton;
+        TemplatesListBox = templatesList;
+        EmptyState = emptyState;
+        StatusText = statusText;
         NameScope.SetNameScope(this, nameScope);
         nameScope.Complete();
     }

@@ -17,8 +17,8 @@ public partial class TemplateManagerWindow : Window
     /// </summary>
     private async Task<bool> ConfirmMessageAsync(string message, string icon = "🏰", string title = "Confirm")
     {
-        var yesBtn = CreateGlassButton("Yes, Restore", isPrimary: true);
-        var noBtn = CreateGlassButton("Cancel");
+        var yesBtn = CreateGlassButton("Yes, Restore", primary: true);
+        var noBtn = CreateGlassButton("Cancel", primary: false);
 
         var btnRow = new StackPanel
         {
@@ -78,8 +78,8 @@ public partial class TemplateManagerWindow : Window
             CaretBrush = new SolidColorBrush(Color.Parse("#222"))
         };
 
-        var saveBtn = CreateGlassButton("Save", isPrimary: true);
-        var cancelBtn = CreateGlassButton("Cancel");
+        var saveBtn = CreateGlassButton("Save", primary: true);
+        var cancelBtn = CreateGlassButton("Cancel", primary: false);
 
         var btnRow = new StackPanel
         {
@@ -120,7 +120,7 @@ public partial class TemplateManagerWindow : Window
     /// </summary>
     private async Task ShowInfoAsync(string message, string icon = "🏰", string title = "Info")
     {
-        var okBtn = CreateGlassButton("OK", isPrimary: true);
+        var okBtn = CreateGlassButton("OK", primary: true);
 
         var content = new StackPanel { Margin = new Avalonia.Thickness(20, 16), Spacing = 10 };
         content.Children.Add(new TextBlock

@@ -11,13 +11,13 @@ public partial class TemplateManagerWindow : global::Avalonia.Controls.Window
 {
     // Item template for the saved template list.
     private static readonly IDataTemplate TemplateItemTemplate =
-        new FuncDataTemplate<object>((_, _) => BuildTemplateItemCard());
+        new FuncDataTemplate<object>((_, _) => BuildTemplateItem());
 
     /// <summary>
     /// Builds one card per list item; every data binding is relative to the item's DataContext, so
-    /// the item must expose Name, FileSizeDisplay, ModifiedAt and FilePath.
+    /// the item must expose Name, FileSizeDisplay, SavedAt and Path (TemplateFileInfo).
     /// </summary>
-    private static Control BuildTemplateItemCard()
+    private static Control BuildTemplateItem()
     {
         var card = new Border();
         card.Classes.Add("TplItemCard");
@@ -123,7 +123,7 @@ public partial class TemplateManagerWindow : global::Avalonia.Controls.Window
         modifiedText.Bind(TextBlock.ForegroundProperty, modifiedText.GetResourceObservable("ToolGlassMutedTextBrush"));
         // The format applies only when ModifiedAt is a DateTime or similar; for example, 2 March
         // 2024 at 14:05 renders as "• 2024-03-02 14:05".
-        modifiedText.Bind(TextBlock.TextProperty, new Binding("ModifiedAt") { StringFormat = "• {0:yyyy-MM-dd HH:mm}" });
+        modifiedText.Bind(TextBlock.TextProperty, new Binding("SavedAt") { StringFormat = "• {0:yyyy-MM-dd HH:mm}" });
         infoRow.Children.Add(modifiedText);
 
         // U+FE0F asks for the emoji presentation of the wastebasket glyph instead of the plain
@@ -137,7 +137,7 @@ public partial class TemplateManagerWindow : global::Avalonia.Controls.Window
         deleteButton.Classes.Add("TplDelBtn");
         // The delete handler reads the file path from Tag rather than the DataContext, so this
         // binding is what ties a click to the right file.
-        deleteButton.Bind(Control.TagProperty, new Binding("FilePath"));
+        deleteButton.Bind(Control.TagProperty, new Binding("Path"));
         ToolTip.SetTip(deleteButton, "Delete this template");
         grid.Children.Add(deleteButton);
 

@@ -10,7 +10,7 @@ using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Layout;
 using Avalonia.Platform.Storage;
-using Uniprime.Presentation.Services;
+using GARVARIA.UI.Services;
 using GARVARIA.Application.Services;
 
 namespace GARVARIA.UI.Views.ToolWindow;
@@ -230,7 +230,7 @@ public partial class TemplateManagerWindow : Window
 
                 StatusText.Text = $"✅ Template exported successfully!";
                 // The toast text says the list was refreshed, but the list is not reloaded here.
-                ToastQueueManager.Show("GARVARIA VE: Template list refreshed", NotificationType.Information);
+                ToastService.Instance.ShowInfo("GARVARIA VE: Template list refreshed", "Templates");
             }
             else
             {
@@ -302,7 +302,9 @@ public partial class TemplateManagerWindow : Window
         var dialog = new Window
         {
             Width = width,
-            Height = height,
+            // The content (title, fields, buttons) decides the height; the given height is the least.
+            MinHeight = height,
+            SizeToContent = SizeToContent.Height,
             CanResize = false,
             WindowStartupLocation = WindowStartupLocation.CenterOwner,
             SystemDecorations = SystemDecorations.BorderOnly,
@@ -579,8 +581,8 @@ public partial class TemplateManagerWindow : Window
             }
         };
 
-        // The size is fixed at 340 by 160 and CanResize is false. Long messages will not make the
-        // dialog grow.
+        // The width is fixed at 340 and CanResize is false; the height grows from 160 to fit the
+        // content.
         var dialog = CreateGlassDialog(icon, title, 340, 160, content);
 
         // The result is set from the button handlers, and a fallback null is set after ShowDialog
@@ -590,10 +592,11 @@ public partial class TemplateManagerWindow : Window
 
         okButton.Click += (_, _) =>
         {
-            dialog.Close();
             // Whitespace-only input is reported as null, so callers see one value for both
-            // "cancelled" and "nothing typed". The text is returned untrimmed.
+            // "cancelled" and "nothing typed". The text is returned untrimmed. The result is set
+            // before Close, whose ShowDialog continuation sets the fallback null.
             tcs.TrySetResult(string.IsNullOrWhiteSpace(textBox.Text) ? null : textBox.Text);
+            dialog.Close();
         };
 
         cancelButton.Click += (_, _) =>
@@ -655,8 +658,8 @@ public partial class TemplateManagerWindow : Window
 
         okButton.Click += (_, _) =>
         {
-            dialog.Close();
             tcs.TrySetResult(true);
+            dialog.Close();
         };
 
         cancelButton.Click += (_, _) =>

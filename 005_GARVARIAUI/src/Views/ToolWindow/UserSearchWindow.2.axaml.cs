@@ -81,7 +81,7 @@ public partial class UserSearchWindow : Window
         window.Classes.Add("UsrSearchWin");
         // The icon is loaded from an embedded avares resource. If that asset is missing,
         // AssetLoader.Open throws while the window is being built.
-        window.Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Uniprime/Assets/avalonia-logo.ico")));
+        window.Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://GARVARIA.UI/Assets/avalonia-logo.ico")));
 
         // This style also makes the window background transparent. The two transparent settings
         // work together: a theme style on Window cannot paint an opaque background behind the

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Input;
-using Avalonia.Markup.Xaml;
 using GARVARIA.UI.ViewModels;
 
 namespace GARVARIA.UI.Views.ToolWindow;
@@ -33,7 +32,7 @@ public partial class UserSearchWindow : Window
 
     private void InitializeComponent()
     {
-        AvaloniaXamlLoader.Load(this);
+        Populate_UserSearchWindow_Root(null!, this);
     }
 
     private void OnTitleBarPointerPressed(object sender, PointerPressedEventArgs e)

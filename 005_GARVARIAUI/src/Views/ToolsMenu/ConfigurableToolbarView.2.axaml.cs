@@ -252,7 +252,10 @@ public partial class ConfigurableToolbarView : UserControl
             Text = checkPrefix + title,
             Margin = new Avalonia.Thickness(8, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center,
-            FontWeight = FontWeight.Medium
+            FontWeight = FontWeight.Medium,
+            // The theme gives menu items their own foreground; the menu's dark text is set here so
+            // it shows on the menu's white background in the dark theme too.
+            Foreground = new SolidColorBrush(Color.Parse("#1A1D26"))
         };
         Grid.SetColumn(titleText, 1);
         grid.Children.Add(titleText);

@@ -131,7 +131,7 @@ namespace GARVARIA.UI.Views.ToolsMenu
             {
                 // The check mark is a text glyph set as the item's icon, in addition to the item's
                 // own checked state.
-                _selectedLanguageItem.Icon = new TextBlock { Text = "✓", FontWeight = FontWeight.Bold };
+                _selectedLanguageItem.Icon = new TextBlock { Text = "✓", FontWeight = Avalonia.Media.FontWeight.Bold };
             }
 
             // The order here differs from creation order: Persian comes right after Arabic rather

@@ -332,7 +332,7 @@ public partial class MainMenuView : UserControl
         {
             // Only the classic desktop lifetime exposes MainWindow. Other lifetimes drop through
             // to the modeless Show.
-            if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop && desktop.MainWindow != null)
+            if (Avalonia.Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop && desktop.MainWindow != null)
                 await dialog.ShowDialog(desktop.MainWindow);
             else
                 dialog.Show();

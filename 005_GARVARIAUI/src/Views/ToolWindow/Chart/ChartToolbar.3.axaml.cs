@@ -1,11 +1,8 @@
 using Avalonia;
-using Bramevo.UI.Views.ToolWindow.Chart.Bridge;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using System;
-using Bramevo.Chart.Localization;
-using Bramevo.Infrastructure.Services;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart;
 

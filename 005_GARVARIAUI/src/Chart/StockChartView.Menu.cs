@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform.Storage;
+using GARVARIA.UI.StockModels;
+using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.Views.ToolWindow.Chart;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace GARVARIA.UI.Chart;
+
+/// <summary>
+/// The chart's context menu (ChartContextMenuViewModel): trading at the clicked price, timeframes,
+/// chart types, zoom, templates, properties, screenshot.
+/// </summary>
+public partial class StockChartView
+{
+    private const double DefaultMenuVolume = 0.01;
+    private ChartContextMenuViewModel? _menuViewModel;
+    private readonly ContextMenu _chartMenu = new();
+
+    /// <summary>A right click on the chart (not on a drawing or a trading line) opens the menu at the pointer.</summary>
+    private void OnChartMenuRequested(object? sender, ContextRequestedEventArgs e)
+    {
+        if (e.Handled || !e.TryGetPosition(StockChart, out var position))
+            return;
+        if (_menuViewModel == null)
+        {
+            var dataService = App.Services?.GetService<GARVARIA.Infrastructure.Services.ChartDataService>();
+            var chartViewModel = App.Services?.GetService<ChartViewModel>()
+                                 ?? (dataService != null ? new ChartViewModel(dataService) : null);
+            if (chartViewModel == null)
+                return;
+            _menuViewModel = new ChartContextMenuViewModel(chartViewModel)
+            {
+                OnMenuCommandRequested = OnMenuCommand,
+                OnMenuItemRequested = OnMenuItem,
+                OnScreenshotRequested = SaveScreenshotAsync
+            };
+        }
+        var vm = ViewModel;
+        _menuViewModel.RefreshMenuItems(DefaultMenuVolume, vm.CurrentPeriod, false, vm.LastAsk, vm.SymbolId,
+            vm.LastPrice, vm.Symbol, StockChart.PixelToCoordinates(position).Y, null, vm.SymbolDigits);
+        _chartMenu.ItemsSource = BuildItems(_menuViewModel.MenuItems);
+        _chartMenu.PlacementTarget = StockChart;
+        _chartMenu.Placement = Avalonia.Controls.PlacementMode.Pointer;
+        _chartMenu.Open(StockChart);
+        e.Handled = true;
+    }
+
+    private List<Control> BuildItems(IEnumerable<ChartMenuItemViewModel> items)
+    {
+        var controls = new List<Control>();
+        foreach (var item in items)
+        {
+            if (item.IsSeparator)
+            {
+                controls.Add(new Separator());
+                continue;
+            }
+            var menuItem = new MenuItem
+            {
+                // Shortcut holds either a key or the price the entry trades at; both are shown as text.
+                Header = string.IsNullOrEmpty(item.Shortcut) ? item.Title : $"{item.Title}    {item.Shortcut}",
+                IsEnabled = item.IsEnabled,
+                ToggleType = item.IsCheckable ? MenuItemToggleType.CheckBox : MenuItemToggleType.None,
+                IsChecked = item.IsChecked
+            };
+            if (item.HasChildren && item.Children.Count > 0)
+            {
+                menuItem.ItemsSource = BuildItems(item.Children);
+            }
+            else
+            {
+                menuItem.Click += (_, _) =>
+                {
+                    item.ItemCommand?.Execute(null);
+                    _menuViewModel?.OnMenuItemRequested?.Invoke(item);
+                };
+            }
+            controls.Add(menuItem);
+        }
+        return controls;
+    }
+
+    /// <summary>The menu entries ChartContextMenuViewModel hands to its host.</summary>
+    private void OnMenuCommand(string command)
+    {
+        switch (command)
+        {
+            case "Properties":
+                OpenChartOptions();
+                break;
+            case "Grid":
+                StockChart.ShowGrid = !StockChart.ShowGrid;
+                break;
+        }
+    }
+
+    /// <summary>Entries the menu view model leaves to the chart it belongs to.</summary>
+    private void OnMenuItem(ChartMenuItemViewModel item)
+    {
+        var command = item.CommandName ?? string.Empty;
+        if (command.StartsWith("Timeframe_", StringComparison.Ordinal) &&
+            int.TryParse(command["Timeframe_".Length..], out var period))
+        {
+            _bridge.RegisterActiveChart(this);
+            _bridge.SendToolbarAction(TimeframeRegistry.GetAction(period));
+            return;
+        }
+        switch (command)
+        {
+            case "ZoomIn": StockChart.StepZoomIn(); break;
+            case "ZoomOut": StockChart.StepZoomOut(); break;
+            case "TradeLevels": StockChart.ToggleTradeLevels(); break;
+            case "TickVolumes": StockChart.ToggleTickVolumes(); break;
+            case "Volumes": StockChart.AddVolume(); break;
+            case "DeleteIndicatorsWindow": StockChart.ClearOscillators(); break;
+            case "IndicatorList":
+                if (TopLevel.GetTopLevel(this) is Window owner)
+                    new IndicatorListWindow(StockChart).ShowDialog(owner);
+                break;
+            case "Template_Dark": ViewModel.SetDarkTheme(); StockChart.ChartTheme = ViewModel.Theme; break;
+            case "Template_Light": ViewModel.SetLightTheme(); StockChart.ChartTheme = ViewModel.Theme; break;
+            case "Template_Default": ViewModel.Theme = Models.ChartTheme.Classic; StockChart.ChartTheme = ViewModel.Theme; break;
+        }
+        StockChart.InvalidateVisual();
+    }
+
+    /// <summary>Opens the chart's Properties window; OK applies the options to this chart.</summary>
+    private void OpenChartOptions()
+    {
+        var options = new ChartOptionsViewModel();
+        options.LoadFromChart(StockChart, ViewModel);
+        var window = new ChartOptionsWindow { DataContext = options };
+        window.Closed += (_, _) =>
+        {
+            if (options.DialogResult)
+                options.ApplyToChart(StockChart, ViewModel);
+        };
+        if (TopLevel.GetTopLevel(this) is Window owner)
+            window.ShowDialog(owner);
+        else
+            window.Show();
+    }
+
+    /// <summary>Saves the chart as a PNG picture where the user picks.</summary>
+    private async Task SaveScreenshotAsync()
+    {
+        var top = TopLevel.GetTopLevel(this);
+        if (top == null)
+            return;
+        var file = await top.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = "Save chart as picture",
+            SuggestedFileName = $"{ViewModel.Symbol}_{TimeframeRegistry.GetLabel(ViewModel.CurrentPeriod)}.png",
+            DefaultExtension = "png",
+            FileTypeChoices = new[] { new FilePickerFileType("PNG image") { Patterns = new[] { "*.png" } } }
+        });
+        if (file == null)
+            return;
+        await using var stream = await file.OpenWriteAsync();
+        RenderPicture().Save(stream);
+    }
+
+    /// <summary>The chart as it is on screen, as a bitmap.</summary>
+    public RenderTargetBitmap RenderPicture()
+    {
+        var size = new PixelSize(Math.Max(1, (int)StockChart.Bounds.Width), Math.Max(1, (int)StockChart.Bounds.Height));
+        var bitmap = new RenderTargetBitmap(size);
+        bitmap.Render(StockChart);
+        return bitmap;
+    }
+}

@@ -1,0 +1,168 @@
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using GARVARIA.Application.Services;
+using GARVARIA.Domain.Interface;
+using GARVARIA.Infrastructure.Services;
+using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.Views;
+using GARVARIA.UI.Views.ToolsMenu;
+using Xunit;
+
+namespace Tests.GARVARIAUI;
+
+/// <summary>
+/// The main window shell: the toolbar layout, the dock panels and the main menu, each through the
+/// program's own views and services. Files go under a temporary application-data folder.
+/// </summary>
+[Collection("GARVARIAUI")]
+public class ShellTests
+{
+    static ShellTests()
+    {
+        var current = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        if (current == null || !current.StartsWith(Path.GetTempPath(), StringComparison.Ordinal))
+        {
+            var root = Path.Combine(Path.GetTempPath(), "garvaria-shell-tests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
+        }
+    }
+
+    /// <summary>
+    /// The view model loads its rows itself when made; this waits for them.
+    /// </summary>
+    private static async Task<ToolbarConfigurationViewModel> NewToolbarAsync(ToolbarConfigurationService service)
+    {
+        var toolbar = new ToolbarConfigurationViewModel(service, new ChartViewModel(new ChartDataService()));
+        for (var i = 0; i < 100 && toolbar.Rows.Count == 0; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        return toolbar;
+    }
+
+    private static List<string> GroupOrder(ToolbarConfigurationViewModel toolbar) =>
+        toolbar.Rows.SelectMany(r => r.Groups).Select(g => g.Id).ToList();
+
+    [AvaloniaFact]
+    public async Task Toolbar_layout_is_saved_loaded_back_and_reset_to_the_default()
+    {
+        var service = new ToolbarConfigurationService();
+        await service.ResetToDefaultAsync("toolbar-config.json");
+        var toolbar = await NewToolbarAsync(service);
+        var defaultOrder = GroupOrder(toolbar);
+        Assert.Contains("timeframes", defaultOrder);
+
+        // A group dragged to the end of its row (the toolbar view renumbers the groups as it drops),
+        // and a button hidden in the customize window.
+        var row = toolbar.Rows[0];
+        row.Groups.Move(0, row.Groups.Count - 1);
+        for (var i = 0; i < row.Groups.Count; i++)
+            row.Groups[i].Order = i;
+        row.Groups[0].Items[0].IsVisible = false;
+        await toolbar.SaveConfigurationAsync();
+
+        var reloaded = await NewToolbarAsync(service);
+        Assert.Equal(GroupOrder(toolbar), GroupOrder(reloaded));
+        Assert.False(reloaded.Rows[0].Groups[0].Items[0].IsVisible);
+        // Timeframe buttons stay selectable toggles after the round trip.
+        var timeframes = reloaded.Rows.SelectMany(r => r.Groups).Single(g => g.Id == "timeframes");
+        Assert.All(timeframes.Items, i => Assert.True(i.IsTimeframeToggleVisible));
+
+        await reloaded.ResetToDefaultAsync();
+        Assert.Equal(defaultOrder, GroupOrder(reloaded));
+        Assert.True(reloaded.Rows[0].Groups[0].Items[0].IsVisible);
+    }
+
+    private static async Task<(Window Window, MainView View)> ShowMainViewAsync()
+    {
+        var view = new MainView();
+        var window = new Window { Width = 1400, Height = 900, Content = view };
+        window.Show();
+        // Layout, the dock's templates and the menu build (it waits 150 ms) run on the dispatcher.
+        for (var i = 0; i < 10; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        return (window, view);
+    }
+
+    [AvaloniaFact]
+    public async Task Hidden_panel_stays_hidden_after_its_state_is_saved_and_restored()
+    {
+        new DockStatePersistenceService().SetClientId("shell-test-" + Guid.NewGuid().ToString("N"));
+        var (window, view) = await ShowMainViewAsync();
+        Assert.True(view.IsToolVisible("NavigatorDock"));
+
+        view.ToggleDockToolFromHotKey("NavigatorDock");
+        Assert.False(view.IsToolVisible("NavigatorDock"));
+        await new DockStatePersistenceService().SaveAsync(view.CollectDockPanelState());
+        window.Close();
+
+        var (second, restored) = await ShowMainViewAsync();
+        Assert.True(restored.IsToolVisible("Navigator"));
+        await restored.RestoreDockPanelStateAsync();
+        Assert.False(restored.IsToolVisible("Navigator"));
+        Assert.True(restored.IsToolVisible("MarketWatch"));
+
+        // Reset puts the hidden panel back where the default layout has it.
+        restored.ResetDockLayout();
+        Assert.True(restored.IsToolVisible("Navigator"));
+        second.Close();
+    }
+
+    private static MenuItem FindItem(MainMenuView menu, Func<MenuItem, bool> match) =>
+        menu.GetLogicalDescendantsOfMenu().First(match);
+
+    [AvaloniaFact]
+    public async Task Menu_items_run_their_own_handlers()
+    {
+        var (window, view) = await ShowMainViewAsync();
+        var menu = view.GetVisualDescendants().OfType<MainMenuView>().Single();
+
+        // View → Navigator toggles the panel through the main view, twice back to shown.
+        var navigator = FindItem(menu, m => Equals(m.Tag, "NavigatorDock"));
+        navigator.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.False(view.IsToolVisible("NavigatorDock"));
+        navigator.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.True(view.IsToolVisible("NavigatorDock"));
+
+        // View → Dark / Light → Light switches the theme service.
+        FindItem(menu, m => Equals(m.Tag, "Light")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal(ThemeMode.Light, ThemeService.Instance.CurrentMode);
+        FindItem(menu, m => Equals(m.Tag, "Dark")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal(ThemeMode.Dark, ThemeService.Instance.CurrentMode);
+
+        // The gesture the Navigator item shows (Ctrl+N) runs the same handler.
+        window.KeyPressQwerty(PhysicalKey.N, RawInputModifiers.Control);
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(view.IsToolVisible("NavigatorDock"));
+        window.Close();
+    }
+}
+
+internal static class MenuTreeExtensions
+{
+    /// <summary>
+    /// Every item of the menu bar, submenus included, whether open or not.
+    /// </summary>
+    public static IEnumerable<MenuItem> GetLogicalDescendantsOfMenu(this MainMenuView menu)
+    {
+        var bar = menu.FindControl<Menu>("MainMenu")!;
+        var stack = new Stack<MenuItem>(bar.Items.OfType<MenuItem>());
+        while (stack.Count > 0)
+        {
+            var item = stack.Pop();
+            yield return item;
+            foreach (var child in item.Items.OfType<MenuItem>())
+                stack.Push(child);
+        }
+    }
+}

@@ -1,0 +1,408 @@
+using System.Diagnostics;
+using System.Reflection;
+using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
+using BriveTra.Core.Enums;
+using BriveTra.Core.Models.Market.Ticks;
+using BriveTra.Core.Models.Trading.History;
+using BriveTra.Core.Models.Trading.Positions;
+using BriveTra.Core.Models.ValueObject;
+using GARVARIA.Infrastructure.Services;
+using GARVARIA.UI.Services;
+using GARVARIA.UI.ViewModels;
+using Tests.GARVARIAInfrastructure;
+using Xunit;
+
+namespace Tests.GARVARIAUI;
+
+/// <summary>
+/// The trade panel and the order window against the stand-in, through their view models as the
+/// program joins them (login 5001 / Trader#1), then the rules they rest on.
+/// </summary>
+[Collection("GARVARIAUI")]
+public class TradeTests
+{
+    /// <summary>Every server round trip of these tests ends within this, or the test fails.</summary>
+    private static readonly TimeSpan Limit = TimeSpan.FromSeconds(30);
+
+    private static Task Bounded(Task task) => task.WaitAsync(Limit);
+
+    private static async Task<bool> WaitUntil(Func<bool> condition, int timeoutMs = 15000)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.ElapsedMilliseconds < timeoutMs)
+        {
+            if (condition()) return true;
+            await Task.Delay(50);
+        }
+        return condition();
+    }
+
+    private static SymbolId Eurusd => BriveTraClientService.Instance.Client!.MarketData.GetCachedSymbols().First(s => s.Name == "EURUSD").Id;
+
+    /// <summary>An order window on EURUSD with live prices.</summary>
+    private static async Task<NewTradeWindowViewModel> OrderWindowAsync(string symbol = "EURUSD")
+    {
+        var id = BriveTraClientService.Instance.Client!.MarketData.GetCachedSymbols().First(s => s.Name == symbol).Id;
+        var vm = new NewTradeWindowViewModel { SymbolName = symbol, SymbolId = id };
+        Assert.True(await WaitUntil(() => vm.BidPrice > 0 && vm.AskPrice > vm.BidPrice), "no live price in the order window");
+        return vm;
+    }
+
+    private static async Task<TradePanelViewModel> PanelAsync()
+    {
+        var panel = new TradePanelViewModel();
+        Assert.True(await panel.InitializeAsync().WaitAsync(Limit));
+        return panel;
+    }
+
+    [AvaloniaFact]
+    public async Task Market_buy_with_sl_tp_shows_in_the_panel_with_moving_profit_then_is_modified_partly_closed_and_closed()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var panel = await PanelAsync().WaitAsync(Limit);
+        var order = await OrderWindowAsync().WaitAsync(Limit);
+
+        double ask = order.AskPrice;
+        order.Volume = 0.2;
+        order.StopLoss = Math.Round(ask - 0.0100, 5);
+        order.TakeProfit = Math.Round(ask + 0.0100, 5);
+        Assert.True(await order.OnBuyButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
+
+        PositionViewModel? row = null;
+        Assert.True(await WaitUntil(() => (row = panel.Positions.FirstOrDefault()) != null), "the position did not reach the panel");
+        Assert.True(row!.IsBuy);
+        Assert.Equal("0.20", row.Volume);
+        Assert.True(await WaitUntil(() => row.HasStopLoss && row.HasTakeProfit), "SL/TP did not reach the row");
+        var firstProfit = row.Profit;
+        Assert.True(await WaitUntil(() => row.Profit != firstProfit), "profit did not move with the ticks");
+        Assert.True(await WaitUntil(() => panel.Balance > 0 && panel.Equity > 0), "footer not filled");
+        // Equity = balance + floating profit, less the position's open commission (0.7 for 0.2 lots here).
+        Assert.InRange(panel.Equity - (panel.Balance + panel.Profit), -1.0, 0.0);
+
+        // Modify the stop loss from the order window opened on the row.
+        var modify = await OrderWindowAsync().WaitAsync(Limit);
+        modify.OrderMode = OrderMode.ModifyPosition;
+        modify.LoadPosition(row);
+        modify.StopLoss = Math.Round(ask - 0.0050, 5);
+        Assert.True(modify.HasSLTPChanged);
+        Assert.True(await modify.OnModifyButtonClickRequest(), modify.StatusMessage);
+        Assert.True(await WaitUntil(() => Math.Abs((row.StopLossValue ?? 0) - modify.StopLoss) < 1e-9), "new SL not shown");
+
+        // Partial close 0.05, then close the rest from the row.
+        modify.Volume = 0.05;
+        Assert.True(await modify.OnCloseButtonClickRequest(), modify.StatusMessage);
+        Assert.True(await WaitUntil(() => row.Volume == "0.15"), "partial close not shown");
+        await Bounded(panel.DeletePositionAsync(row));
+        Assert.True(await WaitUntil(() => panel.Positions.Count == 0), "closed position stayed in the panel");
+        panel.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task Trade_panel_view_shows_the_position_rows_and_its_menu()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var panel = await PanelAsync().WaitAsync(Limit);
+        var order = await OrderWindowAsync().WaitAsync(Limit);
+        order.Volume = 0.1;
+        Assert.True(await order.OnBuyButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
+        Assert.True(await WaitUntil(() => panel.Positions.Count == 1), "position not listed");
+
+        var view = new GARVARIA.UI.Views.TradePanel { DataContext = panel };
+        var window = new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 400 };
+        window.Show();
+        var grid = view.GetLogicalDescendants().OfType<Avalonia.Controls.DataGrid>().First();
+        Assert.Same(panel.Positions, grid.ItemsSource);
+        Assert.Equal(15, grid.Columns.Count);
+        Assert.NotEmpty(grid.ContextMenu!.Items);
+        window.Close();
+        await panel.CloseAllPositionsAsync().WaitAsync(Limit);
+        panel.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task Order_window_opens_on_a_symbol_with_live_prices_and_its_picker_tree()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var window = (GARVARIA.UI.Views.ToolWindow.NewTradeWindow)TradingWindowManager.Instance.ShowNewTradeWindow("EURUSD", Eurusd, 0, 0)!;
+        Assert.True(await WaitUntil(() => window.ViewModel.BidPrice > 0 && window.ViewModel.AskPrice > window.ViewModel.BidPrice), "no live prices");
+        Assert.True(await WaitUntil(() => NewTradeWindowViewModel.SharedSymbolTree.Count > 0), "symbol tree empty");
+        Assert.Contains(NewTradeWindowViewModel.SharedSymbolTree, f => f.Name == "Forex" && f.Children.Any(c => c.Name == "EURUSD"));
+        Assert.Contains(NewTradeWindowViewModel.SharedSymbolTree.SelectMany(f => f.Children), c => c.Name == "US30" && !c.IsTradeAllowed);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Pending_buy_limit_is_placed_listed_and_deleted_from_the_panel()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var panel = await PanelAsync().WaitAsync(Limit);
+        var order = await OrderWindowAsync().WaitAsync(Limit);
+
+        order.OrderMode = OrderMode.PendingOrder;
+        order.PendingOrderType = PendingOrderType.BuyLimit;
+        order.PendingPrice = Math.Round(order.BidPrice - 0.0200, 5);
+        order.Volume = 0.1;
+        Assert.True(await order.OnPlaceButtonClickRequest(), order.StatusMessage);
+
+        PendingOrderViewModel? pending = null;
+        Assert.True(await WaitUntil(() => (pending = panel.PendingOrders.FirstOrDefault()) != null), "pending order not listed");
+        Assert.Equal("Buy Limit", pending!.Type);
+        Assert.Equal(order.PendingPrice.ToString("F5"), pending.Price);
+
+        await panel.DeletePendingOrderCommand.ExecuteAsync(pending);
+        Assert.True(await WaitUntil(() => panel.PendingOrders.Count == 0), "deleted order stayed listed");
+        var left = await BriveTraClientService.Instance.Client!.Trading.GetAllPendingOrdersAsync();
+        Assert.Empty(left.Data ?? Enumerable.Empty<BriveTra.Core.Models.Trading.Orders.PendingOrder>());
+        panel.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task Zero_and_out_of_range_volumes_are_refused_with_the_trading_layers_message()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var order = await OrderWindowAsync().WaitAsync(Limit);
+
+        order.Volume = 0;
+        Assert.Equal("Buy rejected: volume must be a positive number.", order.VolumeWarning);
+        Assert.False(await order.OnBuyButtonClickRequest());
+
+        order.Volume = 100000;
+        Assert.Equal("Buy rejected: volume exceeds the symbol's maximum.", order.VolumeWarning);
+        Assert.False(await order.OnBuyButtonClickRequest());
+
+        var positions = await BriveTraClientService.Instance.Client!.Trading.GetAllPositionsAsync();
+        Assert.Empty(positions.Data ?? Enumerable.Empty<Position>());
+    }
+
+    [AvaloniaFact]
+    public async Task Close_losing_keeps_winners_and_close_all_empties_the_panel()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var panel = await PanelAsync().WaitAsync(Limit);
+        var order = await OrderWindowAsync().WaitAsync(Limit);
+        order.Volume = 0.1;
+        Assert.True(await order.OnBuyButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
+        Assert.True(await order.OnSellButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
+        Assert.True(await WaitUntil(() => panel.Positions.Count == 2 && panel.Positions.All(p => p.ProfitValue != 0)), "positions not listed with profit");
+
+        // Right after opening both sides, each has lost its half of the spread.
+        await panel.CloseLosingPositionsAsync().WaitAsync(Limit);
+        Assert.True(await WaitUntil(() => panel.Positions.Count == 0), "losing positions stayed open");
+
+        Assert.True(await order.OnBuyButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
+        Assert.True(await order.OnBuyButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
+        Assert.True(await WaitUntil(() => panel.Positions.Count == 2), "new positions not listed");
+        await panel.CloseAllPositionsAsync().WaitAsync(Limit);
+        Assert.True(await WaitUntil(() => panel.Positions.Count == 0), "close all left positions");
+        var open = await BriveTraClientService.Instance.Client!.Trading.GetAllPositionsAsync();
+        Assert.Empty(open.Data ?? Enumerable.Empty<Position>());
+        panel.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task Hedge_and_double_open_the_matching_orders_and_close_by_hedge_nets_them()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var panel = await PanelAsync().WaitAsync(Limit);
+        var order = await OrderWindowAsync().WaitAsync(Limit);
+        order.Volume = 0.1;
+        Assert.True(await order.OnBuyButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
+        Assert.True(await WaitUntil(() => panel.Positions.Count == 1), "position not listed");
+        var buy = panel.Positions[0];
+
+        await panel.DoublePositionAsync(buy).WaitAsync(Limit);
+        Assert.True(await WaitUntil(() => panel.Positions.Count(p => p.IsBuy) == 2), "double did not open a second buy");
+        await panel.HedgePositionAsync(buy).WaitAsync(Limit);
+        Assert.True(await WaitUntil(() => panel.Positions.Any(p => !p.IsBuy && p.Volume == "0.10")), "hedge did not open the sell");
+
+        await panel.CloseByHedgeAsync(buy).WaitAsync(Limit);
+        Assert.True(await WaitUntil(() => panel.Positions.Count == 1 && panel.Positions[0].IsBuy), "close by hedge did not net one pair");
+        panel.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task History_lists_the_closed_deal_and_its_position()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var panel = await PanelAsync().WaitAsync(Limit);
+        var order = await OrderWindowAsync().WaitAsync(Limit);
+        order.Volume = 0.1;
+        Assert.True(await order.OnBuyButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
+        Assert.True(await WaitUntil(() => panel.Positions.Count == 1), "position not listed");
+        await Bounded(panel.DeletePositionAsync(panel.Positions[0]));
+
+        var history = panel.HistoryViewModel;
+        await history.ActivateAsync().WaitAsync(Limit);
+        Assert.True(await WaitUntil(() => history.PositionsItems.Count == 1), "history has no closed position");
+        Assert.Contains(history.DealsItems, d => d.Type == EnHistoryType.Close);
+        Assert.Contains(history.TransactionsItems, d => d.Type == EnHistoryType.Deposit);
+        panel.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task Mail_is_refused_without_subject_or_body_then_sent_pushed_read_and_deleted()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        ManagerEventBus.Instance.StartAutoTracking(); // as the program's start does
+        await session.LoginAsync().WaitAsync(Limit);
+        var mailbox = new MailboxViewModel();
+        await mailbox.LoadAsync();
+        int before = mailbox.Mails.Count;
+
+        var compose = new ComposeEmailViewModel { Subject = "  ", Body = "text" };
+        Assert.False(await compose.SendEmailAsync());
+        Assert.Equal("Please enter a subject.", compose.ErrorMessage);
+        compose.Subject = "Check Account";
+        compose.Body = "";
+        Assert.False(await compose.SendEmailAsync());
+        Assert.Equal("Please enter a message.", compose.ErrorMessage);
+
+        // To the Support department, then to this account's own user name (pushed back to us).
+        compose.Body = "Please check my account.";
+        Assert.True(await compose.SendEmailAsync(), compose.ErrorMessage);
+        var toSelf = new ComposeEmailViewModel { ToUsername = "5001", Subject = "Note to self", Body = "Hello" };
+        Assert.True(await toSelf.SendEmailAsync(), toSelf.ErrorMessage);
+
+        BriveTra.Core.Models.Notifications.Mails.Mail? pushed = null;
+        Assert.True(await WaitUntil(() => (pushed = mailbox.Mails.FirstOrDefault(m => m.Subject == "Note to self")) != null), "the pushed mail was not listed");
+        Assert.Equal("Hello", await mailbox.ReadAsync(pushed!));
+        Assert.False(pushed!.Unread);
+        Assert.True(await mailbox.DeleteAsync(pushed));
+        await mailbox.LoadAsync();
+        Assert.DoesNotContain(mailbox.Mails, m => m.Id == pushed.Id);
+        Assert.True(mailbox.Mails.Count >= before);
+    }
+
+    [AvaloniaFact]
+    public async Task Alert_is_created_edited_fires_with_sound_and_is_deleted()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        ManagerEventBus.Instance.StartAutoTracking(); // as the program's start does
+        await session.LoginAsync().WaitAsync(Limit);
+        var order = await OrderWindowAsync().WaitAsync(Limit);
+        var alerts = new AlertsViewModel();
+        await alerts.LoadAsync();
+
+        var alert = await alerts.CreateAsync(order.SymbolId, EnAlertConditions.BidGreater, order.BidPrice + 1);
+        Assert.NotNull(alert);
+        Assert.True(await alerts.UpdateAsync(alert!, EnAlertConditions.BidGreater, order.BidPrice - 0.5, enabled: true));
+        Assert.True(await WaitUntil(() => alerts.LastFired?.Id == alert!.Id), "the alert did not fire");
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs(); // the list's update is posted to the UI thread before the hit is announced
+        Assert.Equal(SoundType.Alert, SoundService.Instance.LastRequested?.Type);
+        Assert.False(alerts.Alerts.First(a => a.Id == alert!.Id).Enabled);
+
+        Assert.True(await alerts.DeleteAsync(alert!));
+        await alerts.LoadAsync();
+        Assert.DoesNotContain(alerts.Alerts, a => a.Id == alert!.Id);
+    }
+
+    [AvaloniaFact]
+    public async Task News_lists_the_brokers_items()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var news = new GARVARIA.UI.Views.NewsView();
+        await news.LoadAsync();
+        Assert.NotEmpty(news.Items);
+        Assert.All(news.Items, n => Assert.False(string.IsNullOrEmpty(n.Title)));
+    }
+
+    // ── Rules ────────────────────────────────────────────────────────
+
+    private static T Call<T>(object? target, Type type, string name, params object?[] args)
+        => (T)type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance)!.Invoke(target, args)!;
+
+    [Fact]
+    public void Close_reason_is_the_registry_entry_else_the_nearer_level_within_five_hundredths_percent()
+    {
+        var none = new Dictionary<ulong, AccountHistory>();
+        AccountHistory Close(double price, double? tp, double? sl, double pl, ulong ticket) => new()
+        {
+            Type = EnHistoryType.Close, Ticket = ticket, OpenTicket = ticket + 1000, ClosePrice = price, TakeProfit = tp, StopLoss = sl, ProfitLoss = pl
+        };
+
+        Assert.Equal("Take Profit — closed with profit", Call<string?>(null, typeof(HistoryViewModel), "DeriveCloseComment", Close(1.10050, 1.1, 1.0, 5, 9_000_001), none));
+        Assert.Equal("Stop Loss — closed with loss", Call<string?>(null, typeof(HistoryViewModel), "DeriveCloseComment", Close(1.00040, 1.1, 1.0, -5, 9_000_002), none));
+        Assert.Null(Call<string?>(null, typeof(HistoryViewModel), "DeriveCloseComment", Close(1.05, 1.1, 1.0, 1, 9_000_003), none));
+
+        // A level missing on the deal comes from the latest SL/TP change of its position.
+        var sltp = new Dictionary<ulong, AccountHistory> { [9_001_004] = new() { Type = EnHistoryType.SLTP, TakeProfit = 1.2 } };
+        Assert.Equal("Take Profit — closed with profit", Call<string?>(null, typeof(HistoryViewModel), "DeriveCloseComment", Close(1.2, null, null, 3, 9_000_004), sltp));
+
+        CloseReasonRegistry.Record(9_001_005, "StopOut %42.00 (Limit %50)");
+        Assert.Equal("StopOut %42.00 (Limit %50)", Call<string?>(null, typeof(HistoryViewModel), "DeriveCloseComment", Close(1.10050, 1.1, 1.0, 5, 9_000_005), none));
+    }
+
+    [AvaloniaFact]
+    public async Task Tick_crossing_take_profit_closes_the_position_with_the_hit_recorded()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var panel = await PanelAsync().WaitAsync(Limit);
+        var order = await OrderWindowAsync().WaitAsync(Limit);
+        order.Volume = 0.1;
+        Assert.True(await order.OnBuyButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
+        PositionViewModel? row = null;
+        Assert.True(await WaitUntil(() => (row = panel.Positions.FirstOrDefault()) != null), "position not listed");
+
+        // A level the market has not reached does nothing; once both bid and ask pass it, the
+        // panel itself closes the position.
+        row!.TakeProfitValue = order.AskPrice + 0.5;
+        var tick = new MarketTickQuote { SymbolId = row.SymbolId, Bid = order.BidPrice, Ask = order.AskPrice };
+        Call<object?>(panel, typeof(TradePanelViewModel), "OnMarketTickReceivedForLimitTrigger", null, tick);
+        Assert.Single(panel.Positions);
+
+        row.TakeProfitValue = order.BidPrice - 0.001;
+        Call<object?>(panel, typeof(TradePanelViewModel), "OnMarketTickReceivedForLimitTrigger", null, tick);
+        Assert.True(await WaitUntil(() => panel.Positions.Count == 0), "TP hit did not close the row");
+        Assert.True(CloseReasonRegistry.TryGet(row.Ticket.Value, out var reason));
+        Assert.StartsWith("Take Profit hit at", reason);
+        var clock = Stopwatch.StartNew();
+        while ((await BriveTraClientService.Instance.Client!.Trading.GetAllPositionsAsync().WaitAsync(Limit)).Data?.Any() == true && clock.ElapsedMilliseconds < 10000)
+            await Task.Delay(100);
+        Assert.Empty((await BriveTraClientService.Instance.Client!.Trading.GetAllPositionsAsync().WaitAsync(Limit)).Data ?? []);
+        panel.Dispose();
+    }
+
+    [Fact]
+    public void Trailing_stop_follows_only_a_position_in_profit_by_more_than_the_distance_and_never_backwards()
+    {
+        // Buy opened at 1.1000, 20 points = 0.0002.
+        Assert.Null(TradePanelViewModel.TrailingStopFor(true, 1.1000, null, 1.10015, 1.10027, 0.0002));
+        Assert.Equal(1.1003, TradePanelViewModel.TrailingStopFor(true, 1.1000, null, 1.1005, 1.10062, 0.0002)!.Value, 9);
+        Assert.Null(TradePanelViewModel.TrailingStopFor(true, 1.1000, 1.1004, 1.1005, 1.10062, 0.0002));
+        // Sell opened at 1.1000: the stop follows the ask downwards.
+        Assert.Equal(1.0997, TradePanelViewModel.TrailingStopFor(false, 1.1000, 1.1010, 1.09938, 1.0995, 0.0002)!.Value, 9);
+        Assert.Null(TradePanelViewModel.TrailingStopFor(false, 1.1000, 1.0996, 1.09938, 1.0995, 0.0002));
+    }
+
+    [AvaloniaFact]
+    public async Task Margin_level_below_the_margin_call_point_raises_the_flag()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var panel = await PanelAsync().WaitAsync(Limit);
+        Assert.True(await WaitUntil(() => BriveTra.Account.Parameters.ParametersCache.Instance.GetGeneralParameters() != null), "no general parameters");
+
+        // Stand-in: margin call at 100 %, stop-out at 50 % (margin level), auto-liquidation off.
+        panel.MarginLevel = 85;
+        Call<object?>(panel, typeof(TradePanelViewModel), "EvaluateMarginRisk");
+        Assert.True(panel.IsMarginCallWarning);
+        panel.MarginLevel = 250;
+        Call<object?>(panel, typeof(TradePanelViewModel), "EvaluateMarginRisk");
+        Assert.False(panel.IsMarginCallWarning);
+        panel.MarginLevel = 0;
+        Call<object?>(panel, typeof(TradePanelViewModel), "EvaluateMarginRisk");
+        Assert.False(panel.IsMarginCallWarning);
+        panel.Dispose();
+    }
+}
