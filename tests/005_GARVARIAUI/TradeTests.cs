@@ -405,4 +405,28 @@ public class TradeTests
         Assert.False(panel.IsMarginCallWarning);
         panel.Dispose();
     }
+
+    [AvaloniaFact]
+    public async Task History_report_is_built_as_xlsx_and_html_with_the_closed_position()
+    {
+        await using var session = await StandInSession.StartAsync();
+        await session.LoginAsync();
+        var panel = await PanelAsync();
+        var order = await OrderWindowAsync();
+        order.Volume = 0.1;
+        Assert.True(await order.OnBuyButtonClickRequest(), order.StatusMessage);
+        Assert.True(await WaitUntil(() => panel.Positions.Count == 1), "position not listed");
+        await panel.DeletePositionAsync(panel.Positions[0]);
+        var history = panel.HistoryViewModel;
+        await history.ActivateAsync();
+        Assert.True(await WaitUntil(() => history.PositionsItems.Count == 1), "history has no closed position");
+
+        var xlsx = await HistoryReportExporter.BuildXlsxAsync(HistoryReportSection.Positions, history);
+        using var book = new ClosedXML.Excel.XLWorkbook(new MemoryStream(xlsx));
+        Assert.Contains(book.Worksheets.First().CellsUsed(), c => c.GetString() == "EURUSD");
+        var html = await HistoryReportExporter.BuildHtmlAsync(HistoryReportSection.Positions, history);
+        Assert.Contains("EURUSD", html);
+        Assert.StartsWith("5001.", HistoryReportExporter.SuggestFileName(HistoryReportSection.Positions));
+        panel.Dispose();
+    }
 }
