@@ -24,6 +24,8 @@ public class WorkspaceTemplateCollector
     /// </summary>
     private static WorkspaceTemplateCollector? _instance;
     private static readonly object _lock = new();
+    private static readonly BriveTra.Infrastructure.Logging.FileLogger TerminalLogger =
+        BriveTra.Infrastructure.Logging.LogManager.Instance.GetLogger(nameof(WorkspaceTemplateCollector));
 
     public static WorkspaceTemplateCollector Instance
     {

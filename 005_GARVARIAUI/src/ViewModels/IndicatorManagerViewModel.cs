@@ -26,6 +26,9 @@ public partial class IndicatorItemViewModel : ObservableObject
 
     [ObservableProperty]
     private bool _isVisible;
+
+    /// <summary>Tells bindings that every property may have changed (after a recalculation).</summary>
+    public void RefreshProperties() => OnPropertyChanged(string.Empty);
 }
 
 /// <summary>

@@ -24,15 +24,18 @@ namespace GARVARIA.UI.ViewModels
         private IndicatorStyleDefinition _definition = null!;
         public IndicatorStyleDefinition Definition { get => _definition; set => SetProperty(ref _definition, value); }
 
+        // Editor kind of the style's type (Color and MultipleChoice are choices like Enum).
+        private string? Kind => _definition == null ? null : GARVARIA.UI.Converters.IndicatorInputTypeConverter.KindOf(_definition.Type);
+
         public double? NumericValue
         {
             get 
             { 
                 try 
                 { 
-                    // Only Integer and Float kinds expose a number, so bindings for other kinds
-                    // read null.
-                    if (_definition?.Type != IndicatorInputType.Integer && _definition?.Type != IndicatorInputType.Float) return null; 
+                    // Only number kinds (whole or decimal) expose a number, so bindings for other
+                    // kinds read null.
+                    if (Kind != "Integer" && Kind != "Decimal") return null; 
                     return _currentValue == null ? null : System.Convert.ToDouble(_currentValue); 
                 } 
                 catch 
@@ -75,12 +78,12 @@ namespace GARVARIA.UI.ViewModels
         {
             get 
             { 
-                if (_definition?.Type != IndicatorInputType.Enum) return null; 
+                if (Kind != "Enum") return null; 
                 return _currentValue?.ToString(); 
             }
             set 
             { 
-                if (_definition?.Type == IndicatorInputType.Enum && value != null) 
+                if (Kind == "Enum" && value != null) 
                     CurrentValue = value; 
             }
         }
@@ -108,13 +111,13 @@ namespace GARVARIA.UI.ViewModels
         {
             Title = "Moving Average Settings";
             
-            InputControls.Add(IndicatorInputViewModel.Mock("Length", IndicatorInputType.Integer, 14));
-            InputControls.Add(IndicatorInputViewModel.Mock("Source", IndicatorInputType.Source, "Close", new List<string> { "Open", "High", "Low", "Close", "HL2", "HLC3", "OHLC4" }));
+            Inputs.Add(IndicatorInputViewModel.Mock("Length", IndicatorInputType.Integer, 14));
+            Inputs.Add(IndicatorInputViewModel.Mock("Source", IndicatorInputType.Source, "Close", new List<string> { "Open", "High", "Low", "Close", "HL2", "HLC3", "OHLC4" }));
             
-            StyleControls.Add(IndicatorStyleViewModel.Mock("Line Color", IndicatorInputType.Enum, "Blue", new List<string> { "Blue", "Red", "Green", "Yellow", "White", "Orange", "Purple", "Cyan", "Magenta", "Black" }));
-            StyleControls.Add(IndicatorStyleViewModel.Mock("Line Style", IndicatorInputType.Enum, "Solid", new List<string> { "Solid", "Dashed", "Dotted", "DashDot" }));
-            StyleControls.Add(IndicatorStyleViewModel.Mock("Line Width", IndicatorInputType.Integer, 2));
-            StyleControls.Add(IndicatorStyleViewModel.Mock("Visible", IndicatorInputType.Boolean, true));
+            Styles.Add(IndicatorStyleViewModel.Mock("Line Color", IndicatorInputType.Enum, "Blue", new List<string> { "Blue", "Red", "Green", "Yellow", "White", "Orange", "Purple", "Cyan", "Magenta", "Black" }));
+            Styles.Add(IndicatorStyleViewModel.Mock("Line Style", IndicatorInputType.Enum, "Solid", new List<string> { "Solid", "Dashed", "Dotted", "DashDot" }));
+            Styles.Add(IndicatorStyleViewModel.Mock("Line Width", IndicatorInputType.Integer, 2));
+            Styles.Add(IndicatorStyleViewModel.Mock("Visible", IndicatorInputType.Boolean, true));
         }
     }
 }

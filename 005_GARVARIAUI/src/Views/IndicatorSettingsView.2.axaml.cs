@@ -7,15 +7,12 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using GARVARIA.UI.Converters;
-using GARVARIA.UI.Models;
 using GARVARIA.UI.ViewModels;
 
 namespace GARVARIA.UI.Views;
 
 public partial class IndicatorSettingsView : Window
 {
-    public IndicatorSettingsView() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>
     /// Builds one row whose bindings resolve against the row's DataContext, expected to expose
     /// Definition, NumericValue, BoolValue and SelectedOption. All three editors share one cell and

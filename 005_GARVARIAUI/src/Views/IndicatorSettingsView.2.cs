@@ -12,15 +12,15 @@ public partial class IndicatorSettingsView : Window {
     private partial class XamlClosure_10 {
         /// <summary>
         /// Builds one parameter row: label in the auto-width column, all five inputs stacked in the
-        /// same cell of the star column. Only the input whose kind matches Indicator.Type is
-        /// visible, so every input shares the one Value binding without overlapping on screen.
+        /// same cell of the star column. Only the input whose kind matches Definition.Type is
+        /// visible, so the inputs share one cell (each bound to the value of its kind) without overlapping.
         /// </summary>
         public static object Build_1(IServiceProvider serviceProvider) {
             INameScope nameScope = serviceProvider?.GetService(typeof(INameScope)) as INameScope;
 
-            // Each input's visibility comes from the converter comparing Indicator.Type with the
+            // Each input's visibility comes from the converter comparing Definition.Type with the
             // given kind name, so these strings must match the names the converter checks.
-            Binding InputTypeIs(string inputType) => new Binding("Indicator.Type") {
+            Binding InputTypeIs(string inputType) => new Binding("Definition.Type") {
                 Converter = IndicatorInputTypeConverter.Instance,
                 ConverterParameter = inputType
             };
@@ -36,7 +36,7 @@ public partial class IndicatorSettingsView : Window {
             TextBlock label = new TextBlock();
             grid.Children.Add(label);
             Grid.SetColumn(label, 0);
-            label.Bind(TextBlock.TextProperty, new Binding("Indicator.Content"));
+            label.Bind(TextBlock.TextProperty, new Binding("Definition.DisplayName"));
             label.Classes.Add("FieldLabel");
             label.VerticalAlignment = VerticalAlignment.Center;
             label.Margin = new Thickness(0.0, 0.0, 0.0, 0.0);
@@ -53,14 +53,14 @@ public partial class IndicatorSettingsView : Window {
             integerInput.Name = "IntegerInput";
             nameScope?.Register("IntegerInput", integerInput);
             integerInput.Bind(Visual.IsVisibleProperty, InputTypeIs("Integer"));
-            integerInput.Bind(NumericUpDown.ValueProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
-            // When Indicator.MinValue cannot be resolved the fallback string "0" goes through the
+            integerInput.Bind(NumericUpDown.ValueProperty, new Binding("NumericValue") { Mode = BindingMode.TwoWay });
+            // When Definition.MinValue cannot be resolved the fallback string "0" goes through the
             // binding instead, giving a default range of 0 to 999999.
-            integerInput.Bind(NumericUpDown.MinimumProperty, new Binding("Indicator.MinValue") {
+            integerInput.Bind(NumericUpDown.MinimumProperty, new Binding("Definition.MinValue") {
                 Converter = ObjectToDoubleConverter.Instance,
                 FallbackValue = "0"
             });
-            integerInput.Bind(NumericUpDown.MaximumProperty, new Binding("Indicator.MaxValue") {
+            integerInput.Bind(NumericUpDown.MaximumProperty, new Binding("Definition.MaxValue") {
                 Converter = ObjectToDoubleConverter.Instance,
                 FallbackValue = "999999"
             });
@@ -78,12 +78,12 @@ public partial class IndicatorSettingsView : Window {
             decimalInput.Name = "DecimalInput";
             nameScope?.Register("DecimalInput", decimalInput);
             decimalInput.Bind(Visual.IsVisibleProperty, InputTypeIs("Decimal"));
-            decimalInput.Bind(NumericUpDown.ValueProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
-            decimalInput.Bind(NumericUpDown.MinimumProperty, new Binding("Indicator.MinValue") {
+            decimalInput.Bind(NumericUpDown.ValueProperty, new Binding("NumericValue") { Mode = BindingMode.TwoWay });
+            decimalInput.Bind(NumericUpDown.MinimumProperty, new Binding("Definition.MinValue") {
                 Converter = ObjectToDoubleConverter.Instance,
                 FallbackValue = "0"
             });
-            decimalInput.Bind(NumericUpDown.MaximumProperty, new Binding("Indicator.MaxValue") {
+            decimalInput.Bind(NumericUpDown.MaximumProperty, new Binding("Definition.MaxValue") {
                 Converter = ObjectToDoubleConverter.Instance,
                 FallbackValue = "999999"
             });
@@ -98,7 +98,7 @@ public partial class IndicatorSettingsView : Window {
             booleanInput.Name = "BooleanInput";
             nameScope?.Register("BooleanInput", booleanInput);
             booleanInput.Bind(Visual.IsVisibleProperty, InputTypeIs("Boolean"));
-            booleanInput.Bind(ToggleButton.IsCheckedProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
+            booleanInput.Bind(ToggleButton.IsCheckedProperty, new Binding("BooleanValue") { Mode = BindingMode.TwoWay });
             booleanInput.VerticalAlignment = VerticalAlignment.Center;
 
             ComboBox enumInput = new ComboBox();
@@ -106,8 +106,8 @@ public partial class IndicatorSettingsView : Window {
             enumInput.Name = "EnumInput";
             nameScope?.Register("EnumInput", enumInput);
             enumInput.Bind(Visual.IsVisibleProperty, InputTypeIs("Enum"));
-            enumInput.Bind(ItemsControl.ItemsSourceProperty, new Binding("Indicator.EnumValues"));
-            enumInput.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
+            enumInput.Bind(ItemsControl.ItemsSourceProperty, new Binding("Definition.EnumValues"));
+            enumInput.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("StringValue") { Mode = BindingMode.TwoWay });
             enumInput.Classes.Add("Input");
 
             ComboBox priceSourceInput = new ComboBox();
@@ -117,8 +117,8 @@ public partial class IndicatorSettingsView : Window {
             priceSourceInput.Bind(Visual.IsVisibleProperty, InputTypeIs("PriceSource"));
             // Price sources read their options from the same EnumValues list as the enum input;
             // they differ only in which Type value shows them.
-            priceSourceInput.Bind(ItemsControl.ItemsSourceProperty, new Binding("Indicator.EnumValues"));
-            priceSourceInput.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
+            priceSourceInput.Bind(ItemsControl.ItemsSourceProperty, new Binding("Definition.EnumValues"));
+            priceSourceInput.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("StringValue") { Mode = BindingMode.TwoWay });
             priceSourceInput.Classes.Add("Input");
 
             return grid;

@@ -6,7 +6,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using GARVARIA.UI.Converters;
 using GARVARIA.UI.ViewModels;
-using GARVARIA.UI.Views.Controls;
 
 namespace GARVARIA.UI.Views;
 
@@ -15,11 +14,6 @@ namespace GARVARIA.UI.Views;
 /// </summary>
 public partial class IndicatorSettingsView : Window
 {
-    public IndicatorSettingsView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the card used to edit a single indicator line.
     /// </summary>

@@ -22,7 +22,7 @@ public partial class IndicatorSettingsView : Window
     /// </summary>
     private void InitializeComponent()
     {
-        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://Uniprime/Assets/avalonia-logo.ico")));
+        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://GARVARIA.UI/Assets/avalonia-logo.ico")));
         this[!TitleProperty] = new Binding("Title");
         Width = 500;
         Height = 600;
@@ -379,4 +379,13 @@ public partial class IndicatorSettingsView : Window
         saveButton[!Button.CommandProperty] = new Binding("SaveCommand");
         dialogButtons.Children.Add(saveButton);
     }
+
+    /// <summary>One input row; the row's DataContext is an IndicatorInputViewModel.</summary>
+    private static Control BuildInputItemTemplate() => (Control)XamlClosure_10.Build_1(null!);
+
+    /// <summary>Style rows have the same shape as input rows (definition, value of each kind).</summary>
+    private static Control BuildStyleItemTemplate() => (Control)XamlClosure_10.Build_1(null!);
+
+    /// <summary>One level card; the row's DataContext is an IndicatorLevelViewModel.</summary>
+    private static Control BuildLevelItemTemplate() => BuildIndicatorLineTemplate();
 }

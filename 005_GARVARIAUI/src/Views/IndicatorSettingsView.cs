@@ -6,11 +6,11 @@ namespace GARVARIA.UI.Views
     public partial class IndicatorSettingsView : Window
     {
         /// <summary>
-        /// Code-behind for the indicator settings window; its layout is defined in XAML.
+        /// Code-behind for the indicator settings window; its layout is built in code.
         /// </summary>
         public IndicatorSettingsView()
         {
-            // Loads the XAML layout; named controls are null until this runs.
+            // Builds the layout; named controls are null until this runs.
             InitializeComponent();
         }
     }

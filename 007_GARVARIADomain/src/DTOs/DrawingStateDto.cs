@@ -30,9 +30,9 @@ namespace GARVARIA.Domain.DTOs
         public bool ExtendLeft { get; set; }
         public bool ExtendRight { get; set; }
 
-        public double ArrowHeadSize { get; set; } = 15.0;
-        public double ArrowHeadAngle { get; set; } = 30.0;
-        public bool FillArrowHead { get; set; } = true;
+        public double? ArrowHeadSize { get; set; }
+        public double? ArrowHeadAngle { get; set; }
+        public bool? FillArrowHead { get; set; }
     }
 
     /// <summary>

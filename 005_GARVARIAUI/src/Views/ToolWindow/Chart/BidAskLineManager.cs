@@ -21,6 +21,9 @@ public partial class BidAskLineManager
     private const double PRICE_CHANGE_THRESHOLD = 0.000001;
 
     private readonly AvaPlot _avaPlot;
+    private readonly Canvas _priceLabelCanvas;
+    private Border? _bidLabelBorder;
+    private Border? _askLabelBorder;
     private readonly Func<double, string> _formatPrice;
 
     private HorizontalLine? _bidLine;

@@ -1,6 +1,5 @@
 using GARVARIA.UI.ViewModels;
 using BriveTra.Core.Models.ValueObject;
-using BriveTra.Utilities.Logging;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart;
 
@@ -51,7 +50,7 @@ public class ChartActionDispatcher
         // LoadSymbolChartPayload and sent together with the action.
         viewModel.OnLoadSymbolChartRequested += (symbolName, symbolId, period, candleCount) =>
         {
-            var payload = new LoadSymbolChartPayload(symbolName, symbolId, period, candleCount);
+            var payload = new LoadSymbolChartPayload { SymbolName = symbolName, SymbolId = symbolId, Period = period };
             _bridge.SendToolbarAction(ChartToolbarAction.LoadSymbolChart, payload);
         };
     }

@@ -1,4 +1,6 @@
 using ScottPlot;
+using Color = ScottPlot.Color;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart;
 

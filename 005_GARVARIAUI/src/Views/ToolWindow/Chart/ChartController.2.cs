@@ -9,9 +9,6 @@ using GARVARIA.Domain.Models.Indicators;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views.ToolWindow.Chart.Handlers;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models;
-using GARVARIA.UI.Views.ToolWindow.Chart.Utilities;
-using GARVARIA.Domain.Interfaces;
-using GARVARIA.UI.Configuration.Services;
 using BriveTra.Client;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart

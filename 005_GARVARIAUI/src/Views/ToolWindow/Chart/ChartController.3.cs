@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using GARVARIA.Infrastructure.Services;
-using GARVARIA.Infrastructure.Persistence;
 using GARVARIA.Domain.Models;
 using GARVARIA.Domain.Models.Indicators;
 using GARVARIA.Infrastructure.Rendering;
@@ -68,19 +67,19 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                 case ChartToolbarAction.ZoomIn:
                     _zoomHandler.ZoomIn(_avaPlot!);
                     // Save to database (fire and forget)
-                    _ = Task.Run(async () => await SaveTimeframeStateAsync(CurrentPeriod, null, null, null, null));
+                    _ = Task.Run(async () => await CacheTimeframeToDiskWithIdAsync(null, CurrentPeriod));
                     break;
 
                 case ChartToolbarAction.ZoomOut:
                     _zoomHandler.ZoomOut(_avaPlot!);
                     // Save to database (fire and forget)
-                    _ = Task.Run(async () => await SaveTimeframeStateAsync(CurrentPeriod, null, null, null, null));
+                    _ = Task.Run(async () => await CacheTimeframeToDiskWithIdAsync(null, CurrentPeriod));
                     break;
 
                 case ChartToolbarAction.ZoomReset:
                     _zoomHandler.ZoomReset(_avaPlot!, _currentChartData);
                     // Save to database (fire and forget)
-                    _ = Task.Run(async () => await SaveTimeframeStateAsync(CurrentPeriod, null, null, null, null));
+                    _ = Task.Run(async () => await CacheTimeframeToDiskWithIdAsync(null, CurrentPeriod));
                     break;
 
                 case ChartToolbarAction.Mouse:
@@ -1050,10 +1049,10 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                     try
                     {
                         // Query last 10 candles from database (includes newly added candle #10)
-                        var dataService = ServiceLocator.GetRequiredService<Data.IDataService>();
+                        var dataService = (CandleCacheService)App.Services!.GetService(typeof(CandleCacheService))!;
                         // Only the last 10 candles are requested. Any gap larger than that is
                         // expected to be covered by the SDK fetch below.
-                        var recentCandles = await dataService.GetRecentCandlesAsync(symbol, symbolId, (int)CurrentPeriod, 10);
+                        var recentCandles = await dataService.LoadLastCandlesAsync(symbolId, (int)CurrentPeriod, 10);
                         
                         // Check if we got the newly added candle from database
                         if (_currentChartData != null && _currentChartData.Count > 0)
@@ -1066,7 +1065,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                             {
                                 dbRecentCandles = dbRecentCandles.OrderBy(c => c.Time).ToList();
                                 System.Diagnostics.Debug.WriteLine($"[Refresh] ⚡ Found {dbRecentCandles.Count} NEW candle(s) in database (including newly added candles) for {symbol}");
-                                System.Diagnostics.Debug.WriteLine($"[Refresh] First DB candle: {dbRecentCandles.First().DateTime}, Last DB candle: {dbRecentCandles.Last().DateTime}");
+                                System.Diagnostics.Debug.WriteLine($"[Refresh] First DB candle: {dbRecentCandles.First().Time}, Last DB candle: {dbRecentCandles.Last().Time}");
                             }
                             else
                             {
@@ -1093,7 +1092,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                         // appears at most once in the merged list. The database copy wins over the
                         // SDK copy. For example, database {t5} and SDK {t3, t4, t5} merge to {t3,
                         // t4, t5}, with t5 taken from the database.
-                        var allTimestamps = new HashSet<long>();
+                        var allTimestamps = new HashSet<DateTime>();
                         
                         // Add database candles first (prioritize newly added candles)
                         foreach (var dbCandle in dbRecentCandles)

@@ -4,19 +4,13 @@ using Avalonia.Threading;
 using ScottPlot;
 using ScottPlot.Avalonia;
 using GARVARIA.Application.Services;
-using GARVARIA.Application.Services.Chart;
-using GARVARIA.Core.Maths.Geometry;
 using GARVARIA.Domain.DTOs;
 using GARVARIA.Domain.Models;
-using GARVARIA.Domain.Models.Drawings.Trendline;
 using GARVARIA.Domain.Models.Indicators;
-using GARVARIA.Infrastructure.Database.Repositories;
 using GARVARIA.Infrastructure.Rendering;
 using GARVARIA.Infrastructure.Services;
-using Bramevo.Domain.Interfaces.Repositories;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.ViewModels;
-using GARVARIA.UI.ViewModels.Indicators.Items;
 using GARVARIA.UI.Views.ToolWindow.Chart.Handlers;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models;
 using BriveTra.Core.Models.ValueObject;
@@ -481,19 +475,18 @@ public partial class ChartController
     }
 
 
-    private async Task HandleLoadSymbolChart(LoadSymbolChartPayload? payload)
+    private async Task HandleLoadSymbolChart(LoadSymbolChartPayload payload)
     {
-        if (payload == null || string.IsNullOrEmpty(payload.Symbol))
+        if (string.IsNullOrEmpty(payload.SymbolName))
             return;
         if (_chartDataService == null || _avaPlot == null)
             return;
 
         try
         {
-            CurrentSymbol = payload.Symbol;
+            CurrentSymbol = payload.SymbolName;
             CurrentSymbolId = payload.SymbolId;
-            CurrentPeriod = payload.Timeframe;
-            CurrentTabId = payload.TabId;
+            CurrentPeriod = payload.Period;
 
             var candlesNeeded = ChartTimeframeUtilities.GetRecommendedCandleCount(CurrentPeriod);
 
@@ -1113,8 +1106,8 @@ public partial class ChartController
 
             var savedInstances = _indicatorPersistenceService.LoadIndicators(timeframeCompositeId);
 
-            // Cached values are used only when their length equals the current bar count; a
-            // mismatch leaves the indicator to be calculated again.
+            // An indicator whose cached values cover the current bar count gets those values
+            // (calculated again on the same candles); a mismatch leaves it to the next update.
             var savedValuesByInstance = new Dictionary<Guid, List<decimal?[]>>();
             if (_indicatorCacheService != null && CurrentSymbolId.IsValid && _currentChartData != null &&
                 _currentChartData.Count > 0)
@@ -1149,7 +1142,7 @@ public partial class ChartController
 
                 foreach (var instance in savedInstances)
                 {
-                    var definition = _indicatorService?.GetDefinition(instance.IndicatorId);
+                    var definition = _indicatorService?.GetDefinition(instance.Type);
                     if (definition != null)
                     {
                         if (savedValuesByInstance.TryGetValue(instance.Id, out var savedValues) &&
@@ -1157,15 +1150,13 @@ public partial class ChartController
                         {
                             if (savedValues.Count == _currentChartData.Count)
                             {
-                                instance.CachedValues = savedValues;
-                                instance.LastCalculatedBarCount = _currentChartData.Count;
-                                instance.LastCalculatedTime = _currentChartData.Last().Time;
+                                _indicatorService!.CalculateIndicator(instance, _currentChartData);
                             }
                         }
 
                         _indicatorManager.AddIndicator(instance, definition);
 
-                        if (!instance.IsMainChart && _oscillatorPaneManager != null)
+                        if (!definition.IsOverlay && _oscillatorPaneManager != null)
                             _oscillatorPaneManager.AddOrUpdateOscillator(instance, definition);
                     }
                 }

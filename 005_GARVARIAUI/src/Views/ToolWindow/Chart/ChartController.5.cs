@@ -9,19 +9,15 @@ using System.Threading;
 using System.Threading.Tasks;
 using BriveTra.Core.Models.ValueObject;
 using GARVARIA.Application.Services;
-using GARVARIA.Domain.Enums;
 using GARVARIA.Domain.Models;
 using GARVARIA.Domain.Models.Indicators;
 using GARVARIA.Domain.Models.Trading;
-using GARVARIA.Infrastructure.Graphics.DrawingTools;
-using GARVARIA.Infrastructure.Persistence.Timeframe;
 using GARVARIA.Infrastructure.Rendering;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Helpers;
 using GARVARIA.UI.StockModels;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models;
 using GARVARIA.UI.ViewModels;
-using GARVARIA.UI.ViewModels.Chart;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart
 {
@@ -167,7 +163,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
             if (!string.IsNullOrEmpty(CurrentTabId))
             {
                 // Waits at most 2000 ms for the timeframe state save so closing cannot hang on it.
-                _ = SaveTimeframeStateAsync(CurrentPeriod, null, null, null, null).Wait(2000);
+                _ = CacheTimeframeToDiskWithIdAsync(null, CurrentPeriod).Wait(2000);
             }
         }
         catch (Exception)
@@ -418,7 +414,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
 public struct LoadSymbolChartPayload
 {
     public string SymbolName { get; set; }
-    public int SymbolId { get; set; }
+    public SymbolId SymbolId { get; set; }
     public string SymbolLabel { get; set; }
     public int Period { get; set; }
     public bool RestoreTimeframeState { get; set; }

@@ -16,17 +16,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
-using GARVARIA.UI.Services.Chart;
-using GARVARIA.UI.Views.ToolWindow.Chart.Analysis;
-using GARVARIA.UI.Services.Chart.Caching;
-using GARVARIA.UI.Services.Chart.Rendering;
-using GARVARIA.UI.Views.ToolWindow.Chart.Rendering;
-using GARVARIA.UI.Views.ToolWindow.Chart.Rendering.Handlers;
-using GARVARIA.UI.Views.ToolWindow.Chart.Rendering.Handlers.BuiltIn;
 using BriveTra.Core.Models;
-using BriveTra.Core.Utilities;
-using BriveTra.Infrastructure.BackgroundServices;
-using BriveTra.Infrastructure.BackgroundServices.Defaults;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart
 {
@@ -99,8 +89,22 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
             {
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    _chartUI.SetupPlotForCurrentTimeframe();
+                    SetupPlotForCurrentTimeframe();
                 });
+            }
+
+            // When the data service holds no candles for the symbol and timeframe yet, they are
+            // loaded and drawn; the saved drawings, indicators and view are restored after that.
+            if (_currentChartData == null && _chartDataService != null && _avaPlot != null
+                && await _chartDataService.LoadLastCandlesAsync(CurrentSymbolId, payload.SymbolName, CurrentPeriod,
+                    ChartTimeframeUtilities.GetRecommendedCandleCount(CurrentPeriod)))
+            {
+                await Dispatcher.UIThread.InvokeAsync(() => SetupPlotForCurrentTimeframe());
+                OnSymbolLoaded?.Invoke(payload.SymbolName);
+            }
+            if (payload.RestoreTimeframeState)
+            {
+                _ = RestoreTimeframeStateAsyncSafely(payload.SymbolName, CurrentPeriod);
             }
 
             // Set current symbol to trigger event subscription
@@ -195,7 +199,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                 {
                     // Placeholders are excluded, so only real candles reach the chart; up to 500
                     // are requested.
-                    bool didLoad = await _chartDataService.LoadLastCandlesAsync(symbolId, symbolName, newPeriod, quantity: 500, includePlaceholders: false);
+                    bool didLoad = await _chartDataService.LoadLastCandlesAsync(symbolId, symbolName, newPeriod, candleCount: 500);
                     if (didLoad)
                     {
                         _currentChartData = _chartDataService.GetChartData(symbolName, newPeriod);
@@ -311,7 +315,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                 // live data may already belong to another timeframe.
                 var chartDataForConversion = capturedChartData ?? _currentChartData;
                 var drawingStates = drawings
-                    .Select(drawing => CreateDrawingStateDto(drawing, chartDataForConversion))
+                    .Select(drawing => DrawingMapper.ToDto(drawing, chartDataForConversion))
                     .ToList();
                 await _persistenceService.SaveDrawingsAsync(compositeId, drawingStates);
 
@@ -357,6 +361,108 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
             {
                 System.Diagnostics.Debug.WriteLine($"[Chart] CacheTimeframeToDiskWithIdAsync error: {ex.Message}");
             }
+        }
+
+        #endregion
+
+        #region Timeframe Plot Setup
+
+        /// <summary>
+        /// Rebuilds the price series for the current symbol and period from the candles the data
+        /// service holds for them (none yet before a load), as the current chart type, and shows
+        /// the last 100 bars. Drawings stay on the plot; runs on the UI thread.
+        /// </summary>
+        private void SetupPlotForCurrentTimeframe()
+        {
+            if (_avaPlot == null) return;
+
+            var data = string.IsNullOrEmpty(CurrentSymbol) || _chartDataService == null
+                ? new List<OHLCData>()
+                : _chartDataService.GetChartData(CurrentSymbol, CurrentPeriod);
+            _currentChartData = data.Count > 0 ? data : null;
+
+            lock (_avaPlot.Plot.Sync)
+            {
+                foreach (var plottable in _chartPlottables)
+                {
+                    _avaPlot.Plot.Remove(plottable);
+                }
+                _chartPlottables.Clear();
+                _candlestickPlot = null;
+                _currentChartPlot = null;
+                ChartTypeRenderer.RemoveOrphanedChartPlots(_avaPlot.Plot, _avaPlot.Plot.Axes.Right);
+
+                if (data.Count > 0)
+                {
+                    var result = ChartTypeRenderer.CreateChart(_avaPlot.Plot, _currentChartType, data, CurrentPeriod);
+                    _candlestickPlot = result.CandlestickPlot;
+                    _currentChartPlot = result.MainPlot;
+                    _chartPlottables = new List<IPlottable>(result.AllPlottables);
+                    _lastCandleTime = data[^1].Time;
+
+                    int visibleBars = Math.Min(100, data.Count);
+                    _avaPlot.Plot.Axes.SetLimitsX(data.Count - visibleBars, data.Count - 1, _avaPlot.Plot.Axes.Bottom);
+                    _avaPlot.Plot.Axes.AutoScaleY(_avaPlot.Plot.Axes.Right);
+                }
+            }
+
+            _avaPlot.Refresh();
+        }
+
+        /// <summary>
+        /// Pairs saved indicator instances with their definitions and calculates them on the
+        /// current candles (runs off the UI thread). Instances without a definition, or whose
+        /// calculation throws, are left out.
+        /// </summary>
+        private List<(IndicatorInstance Instance, IndicatorDefinition Definition)> ProcessLoadedIndicators(
+            List<IndicatorInstance> instances,
+            Dictionary<string, IndicatorDefinition> definitions)
+        {
+            var processed = new List<(IndicatorInstance, IndicatorDefinition)>();
+            var chartData = _currentChartData;
+            foreach (var instance in instances)
+            {
+                if (!definitions.TryGetValue(instance.Type, out var definition)) continue;
+                try
+                {
+                    if (chartData != null && chartData.Count > 0)
+                    {
+                        _indicatorService?.CalculateIndicator(instance, chartData);
+                    }
+                    processed.Add((instance, definition));
+                }
+                catch (Exception ex)
+                {
+                    System.Diagnostics.Debug.WriteLine($"[Chart] Indicator {instance.Type} failed to calculate: {ex.Message}");
+                }
+            }
+            return processed;
+        }
+
+        /// <summary>
+        /// Adds processed indicators to the manager, gives non-overlay ones an oscillator pane and
+        /// renders them on the main plot (UI thread).
+        /// </summary>
+        private void ApplyLoadedIndicators(List<(IndicatorInstance Instance, IndicatorDefinition Definition)> processed)
+        {
+            if (_avaPlot == null || _indicatorManager == null || _indicatorRenderer == null) return;
+
+            foreach (var (instance, definition) in processed)
+            {
+                if (!definition.IsOverlay && _oscillatorPaneManager != null)
+                {
+                    _oscillatorPaneManager.AddOrUpdateOscillator(instance, definition);
+                }
+
+                _indicatorManager.AddIndicator(instance, definition);
+
+                lock (_avaPlot.Plot.Sync)
+                {
+                    _indicatorRenderer.Render(instance, definition, _avaPlot.Plot);
+                }
+            }
+
+            _renderCoalescer?.RequestUpdate();
         }
 
         #endregion

@@ -10,7 +10,14 @@ using BriveTra.Core.Models.ValueObject;
 
 public partial class ChartController
 {
+    // Tick grid mode and the symbols (SymbolId hash codes) requested in it; only then does
+    // TryRequestExtendedTfHistory ask for M1-aggregated higher timeframes.
+    private bool _tickGridMode;
+    private readonly HashSet<int> _tickGridRequested = new();
+
     #region M1 Data Updates
+
+    private bool IsSameSymbol(SymbolId symbolId) => CurrentSymbolId == symbolId;
 
     /// <summary>
     /// M1 grafik verilerini günceller (SymbolId ile).
@@ -181,7 +188,7 @@ public partial class ChartController
                     // Posted rather than called directly, so listeners run after this callback
                     // finishes.
                     Dispatcher.UIThread.Post(() =>
-                        _bridge.NotifyChartState(ChartState.IndicatorsUpdated, new ChartStateArgs<bool>(true)));
+                        _bridge.NotifyChartState(ChartState.IndicatorsUpdated, true));
                 }
 
                 if (IsAutoScrollEnabled)
@@ -242,7 +249,7 @@ public partial class ChartController
     /// </summary>
     private void TryRequestExtendedTfHistory(SymbolId symbolId, string nameForLog, int period)
     {
-        if (nameForLog.IsTerminalMarket())
+        if (string.IsNullOrEmpty(nameForLog))
         {
             return;
         }

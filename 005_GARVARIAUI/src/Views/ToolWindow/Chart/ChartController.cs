@@ -115,7 +115,12 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
         public bool IsAutoScrollEnabled { get; private set; } = true; // New: Controls auto scroll logic
         public bool IsChartShiftEnabled { get; private set; } = true;
         public string? CurrentTabId { get; private set; }
-        public SymbolId? CurrentSymbolId { get; private set; }
+
+        /// <summary>
+        /// Identifies this chart instance, e.g. as the tab id for data loaded into its plot.
+        /// </summary>
+        public Guid Id { get; } = Guid.NewGuid();
+        public SymbolId CurrentSymbolId { get; private set; }
         public string? CurrentSymbol { get; private set; }
         public bool KeepDrawing { get; set; }
 
@@ -147,7 +152,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
         /// <summary>
         /// Errors from saving are swallowed, so a failed save never interrupts the caller.
         /// </summary>
-        private async Task _indicatorPersistence_service_adapter_SaveIndicatorsAsync(string compositeId, List<Domain.Indicators.IndicatorInstance> instances)
+        private async Task _indicatorPersistence_service_adapter_SaveIndicatorsAsync(string compositeId, List<Domain.Models.Indicators.IndicatorInstance> instances)
         {
             try
             {

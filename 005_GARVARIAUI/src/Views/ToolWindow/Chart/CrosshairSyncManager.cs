@@ -6,7 +6,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using GARVARIA.Infrastructure.Services;
-using GARVARIA.UI.Services.Chart;
+using Color = ScottPlot.Color;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart
 {

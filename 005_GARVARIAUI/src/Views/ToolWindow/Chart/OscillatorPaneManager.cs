@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Threading;
 using GARVARIA.Domain.Models.Indicators;
-using GARVARIA.UI.Controls.Chart;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart;
 
@@ -18,6 +17,7 @@ public partial class OscillatorPaneManager
 {
     private readonly ChartSynchronizationManager _chartSyncManager;
     private readonly ChartView _chartView;
+    private readonly Grid _container;
     private readonly object _collectionLock = new();
     private readonly CrosshairSyncManager? _crosshairSyncManager;
     private readonly Avalonia.Controls.RowDefinition? _mainChartRow;
@@ -281,6 +281,11 @@ public partial class OscillatorPaneManager
     }
 
     /// <summary>
+    /// Removes all oscillator panes (as ClearAll)
+    /// </summary>
+    public void Clear() => ClearAll();
+
+    /// <summary>
     /// Applies theme to all oscillator panes
     /// </summary>
     public void ApplyTheme()
@@ -334,7 +339,7 @@ public partial class OscillatorPaneManager
 
     private void ShowSettings(IndicatorInstance instance, IndicatorDefinition definition)
     {
-        _chartView.GetChartController().GetIndicatorManager()?.RequestSettings(instance, definition);
+        _chartView.GetChartController().GetIndicatorManager()?.RequestSettings(instance.Id);
     }
 
     private void MaximizePane(Guid instanceId)

@@ -5,6 +5,8 @@ using GARVARIA.UI.Views.ToolWindow.Chart.Models;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings;
 using Polygon = ScottPlot.Plottables.Polygon;
 using Scatter = ScottPlot.Plottables.Scatter;
+using Color = ScottPlot.Color;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers;
 
@@ -145,7 +147,7 @@ public class ArrowedLineHandler(
         lock (avaPlot.Plot.Sync)
         {
             // Draw the line
-            var line = avaPlot.Plot.Add.Scatter([startX, endX], [startY, endY]);
+            var line = avaPlot.Plot.Add.Scatter((double[])[startX, endX], [startY, endY]);
             line.Color = Colors.Gray;
             line.LineWidth = 2;
             line.LineStyle.Pattern = LinePattern.Dotted;
@@ -160,7 +162,7 @@ public class ArrowedLineHandler(
                 _previewParts.Add(arrowHead);
 
             // Show points
-            var startMarker = avaPlot.Plot.Add.Scatter([endX], [endY]);
+            var startMarker = avaPlot.Plot.Add.Scatter((double[])[endX], [endY]);
             startMarker.Color = Colors.Gray;
             startMarker.MarkerSize = 8;
             startMarker.MarkerShape = MarkerShape.OpenCircle;

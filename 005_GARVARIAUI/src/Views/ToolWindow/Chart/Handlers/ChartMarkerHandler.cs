@@ -3,6 +3,7 @@ using ScottPlot.Avalonia;
 using ScottPlot.Plottables;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings;
+using Color = ScottPlot.Color;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers;
 

@@ -5,6 +5,7 @@ using GARVARIA.UI.Views.ToolWindow.Chart.Models;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings;
 using Polygon = ScottPlot.Plottables.Polygon;
 using Scatter = ScottPlot.Plottables.Scatter;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers;
 
@@ -146,7 +147,7 @@ public class FibonacciChannelHandler(
         lock (avaPlot.Plot.Sync)
         {
             var plot = avaPlot.Plot;
-            var line = plot.Add.Scatter([startX, endX], [startY, endY]);
+            var line = plot.Add.Scatter((double[])[startX, endX], [startY, endY]);
             line.Color = Colors.Gray.WithAlpha(0.5);
             line.LineWidth = 1;
             line.LineStyle.Pattern = LinePattern.Dotted;
@@ -155,7 +156,7 @@ public class FibonacciChannelHandler(
             _previewParts.Add(line);
 
             // Show points
-            var startMarker = plot.Add.Scatter([startX], [startY]);
+            var startMarker = plot.Add.Scatter((double[])[startX], [startY]);
             startMarker.Color = Colors.Gray;
             startMarker.MarkerSize = 8;
             startMarker.MarkerShape = MarkerShape.FilledCircle;
@@ -163,7 +164,7 @@ public class FibonacciChannelHandler(
             startMarker.Axes.YAxis = plot.Axes.Right;
             _previewParts.Add(startMarker);
 
-            var endMarker = plot.Add.Scatter([endX], [endY]);
+            var endMarker = plot.Add.Scatter((double[])[endX], [endY]);
             endMarker.Color = Colors.Gray;
             endMarker.MarkerSize = 8;
             endMarker.MarkerShape = MarkerShape.OpenCircle;
@@ -218,7 +219,7 @@ public class FibonacciChannelHandler(
                 var lineB = slope * visibleAxis.Right + intercept;
 
                 var fibLine = plot.Add.Scatter(
-                    [visibleAxis.Left, visibleAxis.Right],
+                    (double[])[visibleAxis.Left, visibleAxis.Right],
                     [lineA, lineB]
                 );
 
@@ -241,7 +242,7 @@ public class FibonacciChannelHandler(
             }
 
             // Draw control points
-            var pointA = plot.Add.Scatter([pointAx], [pointAy]);
+            var pointA = plot.Add.Scatter((double[])[pointAx], [pointAy]);
             pointA.Color = Colors.Gray;
             pointA.MarkerSize = 8;
             pointA.MarkerShape = MarkerShape.FilledCircle;
@@ -249,7 +250,7 @@ public class FibonacciChannelHandler(
             pointA.Axes.YAxis = plot.Axes.Right;
             _previewParts.Add(pointA);
 
-            var pointB = plot.Add.Scatter([pointBx], [pointBy]);
+            var pointB = plot.Add.Scatter((double[])[pointBx], [pointBy]);
             pointB.Color = Colors.Gray;
             pointB.MarkerSize = 8;
             pointB.MarkerShape = MarkerShape.FilledSquare;
@@ -257,7 +258,7 @@ public class FibonacciChannelHandler(
             pointB.Axes.YAxis = plot.Axes.Right;
             _previewParts.Add(pointB);
 
-            var pointC = plot.Add.Scatter([pointCx], [pointCy]);
+            var pointC = plot.Add.Scatter((double[])[pointCx], [pointCy]);
             pointC.Color = Colors.Gray;
             pointC.MarkerSize = 8;
             pointC.MarkerShape = MarkerShape.OpenCircle;

@@ -3,6 +3,7 @@ using ScottPlot.Avalonia;
 using ScottPlot.Plottables;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
 {
@@ -184,7 +185,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
                 _previewParts.Add(guideLine);
 
                 // Add markers for start and end points
-                var startMarker = plt.Add.Scatter([startX], [startY]);
+                var startMarker = plt.Add.Scatter((double[])[startX], [startY]);
                 startMarker.Color = Colors.Gray;
                 startMarker.MarkerSize = 8;
                 startMarker.MarkerShape = MarkerShape.FilledCircle;
@@ -192,7 +193,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
                 startMarker.Axes.YAxis = plt.Axes.Right;
                 _previewParts.Add(startMarker);
 
-                var endMarker = plt.Add.Scatter([endX], [endY]);
+                var endMarker = plt.Add.Scatter((double[])[endX], [endY]);
                 endMarker.Color = Colors.Gray;
                 endMarker.MarkerSize = 8;
                 endMarker.MarkerShape = MarkerShape.OpenCircle;
@@ -270,7 +271,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
                 }
 
                 // Add markers for all three points
-                var pointAMarker = plt.Add.Scatter([pointAx], [pointAy]);
+                var pointAMarker = plt.Add.Scatter((double[])[pointAx], [pointAy]);
                 pointAMarker.Color = Colors.Gray;
                 pointAMarker.MarkerSize = 8;
                 pointAMarker.MarkerShape = MarkerShape.FilledCircle;
@@ -278,7 +279,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
                 pointAMarker.Axes.YAxis = plt.Axes.Right;
                 _previewParts.Add(pointAMarker);
 
-                var pointBMarker = plt.Add.Scatter([pointBx], [pointBy]);
+                var pointBMarker = plt.Add.Scatter((double[])[pointBx], [pointBy]);
                 pointBMarker.Color = Colors.Gray;
                 pointBMarker.MarkerSize = 8;
                 pointBMarker.MarkerShape = MarkerShape.FilledSquare;
@@ -286,7 +287,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
                 pointBMarker.Axes.YAxis = plt.Axes.Right;
                 _previewParts.Add(pointBMarker);
 
-                var pointCMarker = plt.Add.Scatter([pointCx], [pointCy]);
+                var pointCMarker = plt.Add.Scatter((double[])[pointCx], [pointCy]);
                 pointCMarker.Color = Colors.Gray;
                 pointCMarker.MarkerSize = 8;
                 pointCMarker.MarkerShape = MarkerShape.OpenCircle;

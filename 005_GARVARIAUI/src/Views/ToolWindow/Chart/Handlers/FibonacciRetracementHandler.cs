@@ -3,6 +3,7 @@ using ScottPlot.Avalonia;
 using ScottPlot.Plottables;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
 {
@@ -179,7 +180,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
                     text.LabelAlignment = Alignment.MiddleLeft;
                     _previewParts.Add(text);
                 }
-                var startPoint = plt.Add.Scatter([startX], [startY]);
+                var startPoint = plt.Add.Scatter((double[])[startX], [startY]);
                 startPoint.Color = Colors.Gray;
                 startPoint.MarkerSize = 8;
                 startPoint.MarkerShape = MarkerShape.FilledCircle;
@@ -187,7 +188,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
                 startPoint.Axes.YAxis = plt.Axes.Right;
                 _previewParts.Add(startPoint);
 
-                var endPoint = plt.Add.Scatter([endX], [endY]);
+                var endPoint = plt.Add.Scatter((double[])[endX], [endY]);
                 endPoint.Color = Colors.Gray;
                 endPoint.MarkerSize = 8;
                 endPoint.MarkerShape = MarkerShape.OpenCircle;

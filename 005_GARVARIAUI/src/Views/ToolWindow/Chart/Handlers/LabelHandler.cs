@@ -6,6 +6,7 @@ using ScottPlot.Plottables;
 using GARVARIA.UI.Helpers;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers;
 

@@ -4,6 +4,7 @@ using ScottPlot.Avalonia;
 using ScottPlot.Plottables;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers;
 

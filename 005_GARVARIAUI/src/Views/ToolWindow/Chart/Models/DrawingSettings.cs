@@ -1,6 +1,8 @@
 using ScottPlot;
 using System;
 using System.Collections.Generic;
+using Color = ScottPlot.Color;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Models;
 

@@ -1,5 +1,6 @@
 using ScottPlot;
 using ScottPlot.Plottables;
+using Color = ScottPlot.Color;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Models;
 

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using ScottPlot;
 using ScottPlot.Avalonia;
 using ScottPlot.Plottables;
+using Color = ScottPlot.Color;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using ScottPlot;
 using ScottPlot.Avalonia;
 using GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using ScottPlot;
 using ScottPlot.Avalonia;
 using ScottPlot.Plottables;
-using GARVARIA.UI.Models.Drawings;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings;
 

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using ScottPlot;
 using ScottPlot.Avalonia;
 using ScottPlot.Plottables;
-using GARVARIA.UI.Models.Drawings;
+using Color = ScottPlot.Color;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings;
 
@@ -18,6 +19,24 @@ public class LabelDrawing : SelectableDrawingObject
     private ScottPlot.Coordinates _position;
     private bool _showBackground;
     private string _text;
+
+    public LabelDrawing(ScottPlot.Coordinates position, string text, int fontSize) : base("Label", new TextDrawingSettings
+    {
+        Name = "Label",
+        Position = position,
+        Text = text,
+        FontSize = fontSize
+    })
+    {
+        var settings = (TextDrawingSettings)DrawingSettings;
+        _position = position;
+        _text = text;
+        _fontSize = fontSize;
+        _showBackground = settings.ShowBackground;
+        _backgroundColor = settings.BackgroundColor;
+        StartPoint = position;
+        EndPoint = position;
+    }
 
     public override Dictionary<ControlPointType, Coordinates> GetControlPoints()
     {
@@ -109,7 +128,7 @@ public class LabelDrawing : SelectableDrawingObject
         _controlPointMarkers = new List<Scatter>();
 
         var position = avaPlot.Plot.Add.Scatter(
-            [_position.X],
+            (double[])[_position.X],
             [_position.Y]
         );
 

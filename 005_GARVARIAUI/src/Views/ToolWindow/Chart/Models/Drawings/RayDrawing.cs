@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using ScottPlot;
 using ScottPlot.Avalonia;
-using GARVARIA.UI.Models.Drawings;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings;
 

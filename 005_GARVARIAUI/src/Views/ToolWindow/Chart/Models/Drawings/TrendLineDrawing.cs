@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using ScottPlot;
 using ScottPlot.Avalonia;
-using GARVARIA.UI.Models.Drawings;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings;
 

@@ -2,6 +2,7 @@ using ScottPlot;
 using ScottPlot.Avalonia;
 using ScottPlot.Plottables;
 using SP = ScottPlot.Plottables;
+using Colors = ScottPlot.Colors;
 
 namespace GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings;
 
@@ -162,7 +163,7 @@ public class VerticalLineDrawing : SelectableDrawingObject
         _controlPointMarkers = [];
 
         // Add start point marker
-        var startMarker = avaPlot.Plot.Add.Scatter([_topPoint.X], [_topPoint.Y]);
+        var startMarker = avaPlot.Plot.Add.Scatter((double[])[_topPoint.X], [_topPoint.Y]);
         startMarker.Color = Colors.Cyan;
         startMarker.MarkerSize = 12;
         startMarker.MarkerShape = MarkerShape.FilledCircle;
@@ -170,7 +171,7 @@ public class VerticalLineDrawing : SelectableDrawingObject
         _controlPointMarkers.Add(startMarker);
 
         // Add end point marker
-        var endMarker = avaPlot.Plot.Add.Scatter([_bottomPoint.X], [_bottomPoint.Y]);
+        var endMarker = avaPlot.Plot.Add.Scatter((double[])[_bottomPoint.X], [_bottomPoint.Y]);
         endMarker.Color = Colors.Cyan;
         endMarker.MarkerSize = 12;
         endMarker.MarkerShape = MarkerShape.FilledCircle;
