@@ -121,7 +121,8 @@ public partial class App : Avalonia.Application
     /// <summary>
     /// The start-up jobs nothing else starts: the journal's file log, journal bridge, account event
     /// tracking, back-office sync, resource governor, icon pre-warm, saved theme (also for the
-    /// symbols' price colours), brand logo, indicator registry, English-only input.
+    /// symbols' price colours), brand logo, indicator registry, the symbol cache (loaded at each
+    /// login), English-only input.
     /// </summary>
     private static void RunStartupInitializers()
     {
@@ -135,6 +136,8 @@ public partial class App : Avalonia.Application
         MarketSymbol.SetThemeService(ThemeService.Instance);
         _ = BrandIconService.LoadAsync();
         IndicatorBootstrapper.RegisterAllIndicators(Services!.GetRequiredService<IndicatorService>());
+        var symbolCache = Services.GetRequiredService<SymbolCacheService>();
+        AuthenticationService.Instance.OnLoginSucceeded += _ => symbolCache.InitializeAsync();
         EnglishOnlyInputFilter.Install();
     }
 
