@@ -106,6 +106,8 @@ public partial class App : Avalonia.Application
         services.AddSingleton<ToolbarConfigurationViewModel>();
         services.AddSingleton<SymbolsViewModel>();
         services.AddSingleton<TradePanelViewModel>();
+        services.AddSingleton<AlertsViewModel>();
+        services.AddSingleton<MailboxViewModel>();
         services.AddSingleton<DetailsViewModel>();
         services.AddSingleton<TicksViewModel>();
         services.AddSingleton<DataViewModel>();
@@ -122,7 +124,8 @@ public partial class App : Avalonia.Application
     /// The start-up jobs nothing else starts: the journal's file log, journal bridge, account event
     /// tracking, back-office sync, resource governor, icon pre-warm, saved theme (also for the
     /// symbols' price colours), brand logo, indicator registry, the symbol cache (loaded at each
-    /// login), English-only input.
+    /// login), the alerts and mailbox models (they announce what the server pushes), English-only
+    /// input.
     /// </summary>
     private static void RunStartupInitializers()
     {
@@ -137,7 +140,15 @@ public partial class App : Avalonia.Application
         _ = BrandIconService.LoadAsync();
         IndicatorBootstrapper.RegisterAllIndicators(Services!.GetRequiredService<IndicatorService>());
         var symbolCache = Services.GetRequiredService<SymbolCacheService>();
-        AuthenticationService.Instance.OnLoginSucceeded += _ => symbolCache.InitializeAsync();
+        AuthenticationService.Instance.OnLoginSucceeded += login =>
+        {
+            if (symbolCache.IsLoaded)
+                _ = symbolCache.RefreshSymbolsAsync();
+            else
+                symbolCache.InitializeAsync();
+        };
+        Services.GetRequiredService<AlertsViewModel>();
+        Services.GetRequiredService<MailboxViewModel>();
         EnglishOnlyInputFilter.Install();
     }
 

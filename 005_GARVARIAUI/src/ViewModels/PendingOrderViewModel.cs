@@ -51,6 +51,9 @@ namespace GARVARIA.UI.ViewModels
         public string TypeColor => IsBuy ? "#1E88E5" : "#E53935";
         public string Time => TimeFormatService.Format(CreatedAt);
 
+        /// <summary>Re-reads the time in the current format.</summary>
+        public void RefreshTime() => OnPropertyChanged(nameof(Time));
+
         /// <summary>Copies the order's amount, prices and comment onto the row.</summary>
         public void Update(PendingOrder order)
         {

@@ -124,8 +124,8 @@ namespace GARVARIA.UI.ViewModels
         }
 
         /// <summary>
-        /// Refreshes the values derived from the SL/TP levels and the prices (cell backgrounds,
-        /// clear buttons, change and market value).
+        /// Refreshes the values derived from the SL/TP levels, the prices and the time format (cell
+        /// backgrounds, clear buttons, change, market value and time).
         /// </summary>
         public void UpdateProgressInfo()
         {
@@ -136,6 +136,7 @@ namespace GARVARIA.UI.ViewModels
             OnPropertyChanged(nameof(ChangePercent));
             OnPropertyChanged(nameof(ChangePercentColor));
             OnPropertyChanged(nameof(MarketValue));
+            OnPropertyChanged(nameof(Time));
         }
 
         partial void OnStopLossValueChanged(double? value) => UpdateProgressInfo();

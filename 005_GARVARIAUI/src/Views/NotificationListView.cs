@@ -8,26 +8,29 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Layout;
 using Avalonia.Threading;
-using BriveTra.Client.TradeClient;
 using BriveTra.Core.Models.Notifications.Alerts;
 using BriveTra.Core.Models.Notifications.Mails;
 using GARVARIA.Infrastructure.Services;
+using GARVARIA.UI.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GARVARIA.UI.Views;
 
 /// <summary>
 /// A terminal tool that lists what the trading server holds for the signed-in account, one text row
-/// per record, read when the tool is shown, on login and on Refresh.
+/// per record, read when the tool is shown, on login and on Refresh; the rows are its view model's,
+/// which also takes in what the server pushes.
 /// </summary>
 public abstract class NotificationListView<T> : UserControl
 {
-    private readonly ObservableCollection<T> _rows = new();
+    private readonly ObservableCollection<T> _rows;
     private readonly TextBlock _status = new() { FontSize = 11, Opacity = 0.7, VerticalAlignment = VerticalAlignment.Center };
 
-    protected NotificationListView()
+    protected NotificationListView(ObservableCollection<T> rows)
     {
+        _rows = rows;
         var refresh = new Button { Content = "Refresh", Padding = new Thickness(8, 2), FontSize = 11 };
-        refresh.Click += async (_, _) => await LoadAsync();
+        refresh.Click += async (_, _) => await RefreshAsync();
 
         var list = new ListBox
         {
@@ -39,18 +42,18 @@ public abstract class NotificationListView<T> : UserControl
         DockPanel.SetDock(bar, Avalonia.Controls.Dock.Top);
         Content = new DockPanel { Children = { bar, list } };
 
-        AttachedToVisualTree += async (_, _) => await LoadAsync();
-        AuthenticationService.Instance.OnLoginSucceeded += _ => Dispatcher.UIThread.Post(async () => await LoadAsync());
+        AttachedToVisualTree += async (_, _) => await RefreshAsync();
+        AuthenticationService.Instance.OnLoginSucceeded += _ => Dispatcher.UIThread.Post(async () => await RefreshAsync());
     }
 
-    protected abstract Task<(bool Success, IEnumerable<T>? Rows, string? Message)> FetchAsync(BriveTraClient client);
+    /// <summary>Reads the rows from the server; returns the view model's status line.</summary>
+    protected abstract Task<string?> LoadAsync();
 
     protected abstract string Describe(T row);
 
-    private async Task LoadAsync()
+    private async Task RefreshAsync()
     {
-        var client = BriveTraClientService.Instance.Client;
-        if (client == null || !AuthenticationService.Instance.IsAuthenticated)
+        if (BriveTraClientService.Instance.Client == null || !AuthenticationService.Instance.IsAuthenticated)
         {
             _status.Text = "Not connected";
             return;
@@ -58,17 +61,7 @@ public abstract class NotificationListView<T> : UserControl
 
         try
         {
-            var (success, rows, message) = await FetchAsync(client);
-            if (!success)
-            {
-                _status.Text = message ?? "Request failed";
-                return;
-            }
-
-            _rows.Clear();
-            foreach (var row in rows ?? Enumerable.Empty<T>())
-                _rows.Add(row);
-            _status.Text = $"{_rows.Count} item(s)";
+            _status.Text = await LoadAsync();
         }
         catch (Exception ex)
         {
@@ -82,10 +75,16 @@ public abstract class NotificationListView<T> : UserControl
 /// </summary>
 public class AlertsView : NotificationListView<Alert>
 {
-    protected override async Task<(bool, IEnumerable<Alert>?, string?)> FetchAsync(BriveTraClient client)
+    private readonly AlertsViewModel _model;
+
+    public AlertsView() : this(App.Services!.GetRequiredService<AlertsViewModel>()) { }
+
+    private AlertsView(AlertsViewModel model) : base(model.Alerts) => _model = model;
+
+    protected override async Task<string?> LoadAsync()
     {
-        var response = await client.Notifications.GetAllAlertsAsync();
-        return (response.Success, response.Data, response.Message);
+        await _model.LoadAsync();
+        return _model.Status;
     }
 
     protected override string Describe(Alert alert) =>
@@ -98,10 +97,16 @@ public class AlertsView : NotificationListView<Alert>
 /// </summary>
 public class MailboxView : NotificationListView<Mail>
 {
-    protected override async Task<(bool, IEnumerable<Mail>?, string?)> FetchAsync(BriveTraClient client)
+    private readonly MailboxViewModel _model;
+
+    public MailboxView() : this(App.Services!.GetRequiredService<MailboxViewModel>()) { }
+
+    private MailboxView(MailboxViewModel model) : base(model.Mails) => _model = model;
+
+    protected override async Task<string?> LoadAsync()
     {
-        var response = await client.Notifications.GetAllMailsAsync();
-        return (response.Success, response.Data?.OrderByDescending(m => m.DateTime), response.Message);
+        await _model.LoadAsync();
+        return _model.Status;
     }
 
     protected override string Describe(Mail mail) =>

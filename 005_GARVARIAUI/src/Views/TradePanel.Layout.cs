@@ -94,6 +94,8 @@ public partial class TradePanel
         AddColumn(PositionsDataGrid, "Profit", _ => BuildProfitCell());
         PositionsDataGrid.SelectionChanged += OnPositionsSelectionChanged;
         PositionsDataGrid.AddHandler(PointerPressedEvent, PositionsDataGrid_PointerPressed, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        PositionsDataGrid.AddHandler(PointerMovedEvent, DataGrid_PointerMovedForDrag, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        PositionsDataGrid.AddHandler(PointerReleasedEvent, DataGrid_PointerReleasedForDrag, Avalonia.Interactivity.RoutingStrategies.Tunnel);
         PositionsDataGrid.TemplateApplied += OnPositionsTemplateApplied;
         PositionsDataGrid.LayoutUpdated += SyncColumnWidths;
 
@@ -141,6 +143,8 @@ public partial class TradePanel
         AddColumn(PendingOrdersDataGrid, string.Empty, CreatePendingActionCellTemplate());
         PendingOrdersDataGrid.SelectionChanged += OnPendingOrdersSelectionChanged;
         PendingOrdersDataGrid.AddHandler(PointerPressedEvent, PendingOrdersDataGrid_PointerPressed, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        PendingOrdersDataGrid.AddHandler(PointerMovedEvent, DataGrid_PointerMovedForDrag, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        PendingOrdersDataGrid.AddHandler(PointerReleasedEvent, DataGrid_PointerReleasedForDrag, Avalonia.Interactivity.RoutingStrategies.Tunnel);
 
         TradeContentScrollViewer = new ScrollViewer
         {
@@ -190,6 +194,14 @@ public partial class TradePanel
 
         _contextMenuViewModel = new TradePanelContextMenuViewModel(_viewModel);
         _contextMenuViewModel.ColumnVisibilityChanged += _viewModel.RaiseColumnVisibilityChanged;
+        // Rows re-read the time format (milliseconds on or off) when the menu switches it.
+        _contextMenuViewModel.TimeFormatChanged += () =>
+        {
+            foreach (var position in _viewModel.Positions)
+                position.UpdateProgressInfo();
+            foreach (var order in _viewModel.PendingOrders)
+                order.RefreshTime();
+        };
         _positionsContextMenu = PositionsContextMenu;
         _pendingOrdersContextMenu = PendingOrdersContextMenu;
         foreach (var menu in new[] { PositionsContextMenu, PendingOrdersContextMenu })

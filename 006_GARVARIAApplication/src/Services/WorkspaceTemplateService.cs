@@ -21,7 +21,7 @@ public class WorkspaceTemplateService
         if (!Directory.Exists(TemplatesFolder)) return new List<TemplateFileInfo>();
         return new DirectoryInfo(TemplatesFolder).GetFiles("*.json")
             .OrderByDescending(f => f.LastWriteTimeUtc)
-            .Select(f => new TemplateFileInfo(Path.GetFileNameWithoutExtension(f.Name), f.FullName, f.LastWriteTimeUtc))
+            .Select(f => new TemplateFileInfo(Path.GetFileNameWithoutExtension(f.Name), f.FullName, f.LastWriteTimeUtc, $"{f.Length / 1024.0:0.#} KB"))
             .ToList();
     }
 
@@ -80,7 +80,7 @@ public class WorkspaceTemplateService
     }
 }
 
-public sealed record TemplateFileInfo(string Name, string Path, DateTime SavedAt);
+public sealed record TemplateFileInfo(string Name, string Path, DateTime SavedAt, string FileSizeDisplay);
 
 public class WorkspaceTemplate
 {
