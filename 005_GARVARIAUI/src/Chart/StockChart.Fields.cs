@@ -239,6 +239,8 @@ public partial class StockChart
         _typeface = new Typeface(FontFamily.Default);
         _manropeTypeface = new Typeface(FontFamily.Default, FontStyle.Normal, FontWeight.SemiBold);
 
+        // Trade levels start shown, as the context menu's checked "Trade Levels" and the chart options say.
+        ShowPositionLines = true;
         Focusable = true;
         ClipToBounds = true;
         ContextRequested += OnChartContextRequested;

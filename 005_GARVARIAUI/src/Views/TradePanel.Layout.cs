@@ -94,8 +94,8 @@ public partial class TradePanel
         AddColumn(PositionsDataGrid, "Profit", _ => BuildProfitCell());
         PositionsDataGrid.SelectionChanged += OnPositionsSelectionChanged;
         PositionsDataGrid.AddHandler(PointerPressedEvent, PositionsDataGrid_PointerPressed, Avalonia.Interactivity.RoutingStrategies.Tunnel);
-        PositionsDataGrid.AddHandler(PointerMovedEvent, DataGrid_PointerMovedForDrag, Avalonia.Interactivity.RoutingStrategies.Tunnel);
-        PositionsDataGrid.AddHandler(PointerReleasedEvent, DataGrid_PointerReleasedForDrag, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        PositionsDataGrid.AddHandler(PointerMovedEvent, DataGrid_PointerMovedForDrag, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble, true);
+        PositionsDataGrid.AddHandler(PointerReleasedEvent, DataGrid_PointerReleasedForDrag, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble, true);
         PositionsDataGrid.TemplateApplied += OnPositionsTemplateApplied;
         PositionsDataGrid.LayoutUpdated += SyncColumnWidths;
 
@@ -143,8 +143,8 @@ public partial class TradePanel
         AddColumn(PendingOrdersDataGrid, string.Empty, CreatePendingActionCellTemplate());
         PendingOrdersDataGrid.SelectionChanged += OnPendingOrdersSelectionChanged;
         PendingOrdersDataGrid.AddHandler(PointerPressedEvent, PendingOrdersDataGrid_PointerPressed, Avalonia.Interactivity.RoutingStrategies.Tunnel);
-        PendingOrdersDataGrid.AddHandler(PointerMovedEvent, DataGrid_PointerMovedForDrag, Avalonia.Interactivity.RoutingStrategies.Tunnel);
-        PendingOrdersDataGrid.AddHandler(PointerReleasedEvent, DataGrid_PointerReleasedForDrag, Avalonia.Interactivity.RoutingStrategies.Tunnel);
+        PendingOrdersDataGrid.AddHandler(PointerMovedEvent, DataGrid_PointerMovedForDrag, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble, true);
+        PendingOrdersDataGrid.AddHandler(PointerReleasedEvent, DataGrid_PointerReleasedForDrag, Avalonia.Interactivity.RoutingStrategies.Direct | Avalonia.Interactivity.RoutingStrategies.Bubble, true);
 
         TradeContentScrollViewer = new ScrollViewer
         {
