@@ -92,6 +92,12 @@ public partial class StockChartView : UserControl, IDisposable
         StockChart.ContextRequested += OnChartMenuRequested;
         // A finished drawing ends the toolbars' drawing mode (unless keep-drawing is on).
         StockChart.DrawingManager.DrawingCompleted += () => _bridge.NotifyChartState(ChartState.DrawingCompleted);
+        // A finished measurement ends crosshair mode: the toolbars' Cross button goes off, Cursor on.
+        StockChart.CrosshairMeasureDeactivated += () =>
+        {
+            _bridge.NotifyChartState(ChartState.ModeChanged, new { Action = "MouseCrossHair", Enabled = false });
+            _bridge.NotifyChartState(ChartState.ModeChanged, new { Action = "MouseCursor", Enabled = true });
+        };
 
         _bridge.OnToolbarAction += OnToolbarAction;
         MdiChartService.Instance.ActiveWindowChanged += OnActiveWindowChanged;
