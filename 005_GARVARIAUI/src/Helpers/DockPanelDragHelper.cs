@@ -263,6 +263,8 @@ public class DockPanelDragHelper
 
     private void OnPointerReleased(object? sender, PointerReleasedEventArgs e)
     {
+        bool dragged = _phase is DragPhase.DraggingDocked or DragPhase.FloatTransition
+            or DragPhase.DraggingFloating;
         // Release capture if we hold it
         if (_phase == DragPhase.DraggingFloating)
         {
@@ -275,7 +277,10 @@ public class DockPanelDragHelper
         // Runs for every release, including a plain click that never passed the threshold, so the
         // Pending phase never outlives the button press.
         ResetToIdle();
-        e.Handled = true;
+        // Only the release that ends a drag is consumed; a plain click's release still reaches the
+        // panel's buttons and context menu.
+        if (dragged)
+            e.Handled = true;
     }
 
     #endregion

@@ -113,6 +113,7 @@ public partial class NewTradeWindowViewModel : ObservableObject
         SymbolName = value.Symbol;
         SymbolId = value.SymbolId;
         if (value.Digits > 0) PriceDigits = value.Digits;
+        if (_pendingOrder == null) PendingPrice = 0;
         if (value.Bid > 0 && value.Ask > 0) UpdatePrices(value.Bid, value.Ask);
     }
 

@@ -175,6 +175,8 @@ public partial class TradePanel
             Children = { TitleBarBorder, new Panel { Children = { TradeContentScrollViewer, NewsViewControl } } }
         };
 
+        EnsureLastVisibleColumnHasStarSizing(PositionsDataGrid);
+        EnsureLastVisibleColumnHasStarSizing(PendingOrdersDataGrid);
         Loaded += OnLoaded;
         Unloaded += OnUnloaded;
         DataContextChanged += (_, _) => AttachViewModel();
