@@ -300,6 +300,10 @@ public partial class StockChart : Control
     public override void Render(DrawingContext context)
     {
         base.Render(context);
+        // The label providers are shared by all charts: each chart points them at its own candles
+        // and digits before drawing.
+        DrawingManager.PriceLabelProvider = GetYAxisString;
+        DrawingManager.TimeLabelProvider = GetXAxisString;
         var bounds = Bounds;
         if (bounds.Width < 10 || bounds.Height < 10)
             return;

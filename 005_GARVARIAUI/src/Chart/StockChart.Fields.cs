@@ -239,8 +239,13 @@ public partial class StockChart
         _typeface = new Typeface(FontFamily.Default);
         _manropeTypeface = new Typeface(FontFamily.Default, FontStyle.Normal, FontWeight.SemiBold);
 
-        // Trade levels start shown, as the context menu's checked "Trade Levels" and the chart options say.
+        // Trade levels start shown, as the context menu's checked "Trade Levels" and the chart
+        // options say.
         ShowPositionLines = true;
+        // Auto scroll and chart shift start on, as the context menu's checked items and the options'
+        // Reset say.
+        _isAutoScrollEnabled = true;
+        _isChartShiftEnabled = true;
         Focusable = true;
         ClipToBounds = true;
         ContextRequested += OnChartContextRequested;

@@ -363,14 +363,16 @@ public partial class StockChartView : UserControl, IDisposable
             case ChartToolbarAction.Crosshair:
                 chart.SetCrosshairMeasureMode(!chart.IsCrosshairMeasureMode); return true;
             case ChartToolbarAction.ClearDrawings:
-                chart.ClearDrawingObjects(); _drawingAutoSaver?.RequestSave(); return true;
+                chart.RemoveAllDrawings(); _drawingAutoSaver?.RequestSave(); return true;
             case ChartToolbarAction.RemoveReadings:
-                chart.DrawingManager.RemoveLast(); _drawingAutoSaver?.RequestSave(); return true;
+                chart.RemoveAllDrawings(); _drawingAutoSaver?.RequestSave(); return true;
             case ChartToolbarAction.AutoScroll:
+            case ChartToolbarAction.StickyCandle:
                 chart.IsAutoScrollEnabled = !chart.IsAutoScrollEnabled;
                 if (chart.IsAutoScrollEnabled) chart.ScrollToEnd();
                 return true;
             case ChartToolbarAction.ChartShift:
+            case ChartToolbarAction.StickyTick:
                 chart.IsChartShiftEnabled = !chart.IsChartShiftEnabled; chart.ScrollToEnd(); return true;
             case ChartToolbarAction.ShiftLeft:
                 chart.ScrollToEnd(); return true;

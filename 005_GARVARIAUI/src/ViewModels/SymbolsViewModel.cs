@@ -679,6 +679,7 @@ public partial class SymbolsViewModel : ObservableObject
                 if (completed == _apiSymbolsLoadingTask && _allApiSymbols.Count > 0)
                 {
                     await AddDefaultSymbolsAsync();
+                    RebuildVisibleIds();
                 }
             }
 
@@ -888,7 +889,13 @@ public partial class SymbolsViewModel : ObservableObject
             foreach (var symbol in symbols)
             {
                 // Skipping rows that already exist keeps this safe to call again after a reset.
-                if (!displayListIds.Contains(symbol.Id) || _byId.ContainsKey(symbol.Id)) continue;
+                if (!displayListIds.Contains(symbol.Id)) continue;
+                // A row the first ticks already made gets the instrument's terms and daily change.
+                if (_byId.TryGetValue(symbol.Id, out var existing))
+                {
+                    EnrichMarketSymbolFromApi(existing, symbol);
+                    continue;
+                }
 
                 var symbolName = symbol.Name;
                 var marketSymbol = new MarketSymbol

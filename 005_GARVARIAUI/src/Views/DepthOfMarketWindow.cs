@@ -19,8 +19,12 @@ public class DepthOfMarketWindow : Window
         CanResize = false;
         this.Bind(TitleProperty, new Binding("Title"));
 
-        TextBlock Cell(string path, IBrush? brush = null, double size = 13) =>
-            new TextBlock { [!TextBlock.TextProperty] = new Binding(path), Foreground = brush, FontSize = size, HorizontalAlignment = HorizontalAlignment.Right };
+        TextBlock Cell(string path, IBrush? brush = null, double size = 13)
+        {
+            var cell = new TextBlock { [!TextBlock.TextProperty] = new Binding(path), FontSize = size, HorizontalAlignment = HorizontalAlignment.Right };
+            if (brush != null) cell.Foreground = brush;
+            return cell;
+        }
 
         var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto"), Margin = new Thickness(12) };
         void Row(int row, string label, Control value)
