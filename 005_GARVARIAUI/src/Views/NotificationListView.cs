@@ -7,6 +7,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Layout;
+using Avalonia.Media;
 using Avalonia.Threading;
 using BriveTra.Core.Models.Notifications.Alerts;
 using BriveTra.Core.Models.Notifications.Mails;
@@ -38,9 +39,16 @@ public abstract class NotificationListView<T> : UserControl
             ItemTemplate = new FuncDataTemplate<T>((row, _) => new TextBlock { Text = row == null ? string.Empty : Describe(row), FontSize = 11 })
         };
 
+        list.DoubleTapped += async (_, _) =>
+        {
+            if (list.SelectedItem is T row)
+                await OpenAsync(row);
+        };
+
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(4), Children = { refresh, _status } };
         DockPanel.SetDock(bar, Avalonia.Controls.Dock.Top);
-        Content = new DockPanel { Children = { bar, list } };
+        DockPanel.SetDock(Detail, Avalonia.Controls.Dock.Bottom);
+        Content = new DockPanel { Children = { bar, Detail, list } };
 
         AttachedToVisualTree += async (_, _) => await RefreshAsync();
         AuthenticationService.Instance.OnLoginSucceeded += _ => Dispatcher.UIThread.Post(async () => await RefreshAsync());
@@ -50,6 +58,12 @@ public abstract class NotificationListView<T> : UserControl
     protected abstract Task<string?> LoadAsync();
 
     protected abstract string Describe(T row);
+
+    /// <summary>Under the list: what a double-clicked row opens (a mail's text).</summary>
+    protected TextBlock Detail { get; } = new() { FontSize = 11, Margin = new Thickness(4), TextWrapping = TextWrapping.Wrap };
+
+    /// <summary>A double-clicked row; rows that open nothing leave it.</summary>
+    protected virtual Task OpenAsync(T row) => Task.CompletedTask;
 
     private async Task RefreshAsync()
     {
@@ -88,8 +102,12 @@ public class AlertsView : NotificationListView<Alert>
     }
 
     protected override string Describe(Alert alert) =>
-        $"#{alert.Id}  {alert.SymbolId}  {alert.Condition} {alert.Value}  {alert.Type}  {(alert.Enabled ? "enabled" : "disabled")}"
+        $"#{alert.Id}  {SymbolName(alert)}  {alert.Condition} {alert.Value}  {alert.Type}  {(alert.Enabled ? "enabled" : "disabled")}"
         + (alert.HitDateTime is { } hit ? $"  hit {hit:yyyy.MM.dd HH:mm:ss} at {alert.HitPrice}" : string.Empty);
+
+    private static string? SymbolName(Alert alert) => alert.SymbolId is { } id
+        ? BriveTraClientService.Instance.Client?.MarketData.GetCachedSymbol(id)?.Name ?? id.ToString()
+        : null;
 }
 
 /// <summary>
@@ -108,6 +126,8 @@ public class MailboxView : NotificationListView<Mail>
         await _model.LoadAsync();
         return _model.Status;
     }
+
+    protected override async Task OpenAsync(Mail mail) => Detail.Text = await _model.ReadAsync(mail) ?? _model.Status;
 
     protected override string Describe(Mail mail) =>
         $"{mail.DateTime:yyyy.MM.dd HH:mm}  {(mail.Unread ? "● " : string.Empty)}{mail.SenderName}  {mail.Subject}";
