@@ -228,26 +228,7 @@ public partial class App : Avalonia.Application
         {
             mainView.SaveUserLayout();
 
-            var tabs = ChartTabService.Instance.GetAllTabs()
-                .Select((t, index) => new ChartTabStateDto
-                {
-                    TabId = t.TabId,
-                    SymbolName = t.SymbolName,
-                    SymbolId = t.SymbolId,
-                    Timeframe = t.Timeframe,
-                    DisplayOrder = index,
-                    CreatedAt = DateTime.UtcNow,
-                    ModifiedAt = DateTime.UtcNow
-                })
-                .ToList();
-            var workspace = new WorkspaceStateDto
-            {
-                Tabs = tabs,
-                ActiveTabId = ChartTabService.Instance.GetActiveChartTab()?.TabId,
-                MdiWindows = MdiChartService.Instance.CollectWindowStates(),
-                ActiveMdiWindowId = MdiChartService.Instance.GetActiveMdiWindowId(),
-                DetachedWindows = MdiChartService.Instance.CollectDetachedWindowStates()
-            };
+            var workspace = WorkspaceTemplateCollector.CollectCurrentWorkspace();
             await Services.GetRequiredService<WorkspacePersistenceService>().SaveWorkspaceAsync(workspace);
 
             await Services.GetRequiredService<ToolbarConfigurationViewModel>().SaveConfigurationAsync();

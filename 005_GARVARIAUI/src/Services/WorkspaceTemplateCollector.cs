@@ -96,40 +96,49 @@ public class WorkspaceTemplateCollector
         // always carries a workspace section.
         try
         {
-            // Collect tabs
-            var tabs = ChartTabService.Instance.GetAllTabs()
-                .Select((t, index) => new ChartTabStateDto
-                {
-                    TabId = t.TabId,
-                    SymbolName = t.SymbolName,
-                    SymbolId = t.SymbolId,
-                    Timeframe = t.Timeframe,
-                    DisplayOrder = index,
-                    CreatedAt = DateTime.UtcNow,
-                    ModifiedAt = DateTime.UtcNow
-                })
-                .ToList();
-
-            // Collect MDI windows
-            var mdiWindows = MdiChartService.Instance.CollectWindowStates();
-
-            // Collect detached windows
-            var detachedWindows = MdiChartService.Instance.CollectDetachedWindowStates();
-
-            return new WorkspaceStateDto
-            {
-                Tabs = tabs,
-                ActiveTabId = ChartTabService.Instance.GetActiveChartTab()?.TabId,
-                MdiWindows = mdiWindows,
-                ActiveMdiWindowId = MdiChartService.Instance.GetActiveMdiWindowId(),
-                DetachedWindows = detachedWindows
-            };
+            return CollectCurrentWorkspace();
         }
         catch (Exception ex)
         {
             TerminalLogger.Debug($"Failed to collect workspace state: {ex.Message}");
             return new WorkspaceStateDto();
         }
+    }
+
+    /// <summary>
+    /// The chart tabs and the MDI and detached chart windows as they stand (also the workspace the
+    /// program saves on exit).
+    /// </summary>
+    internal static WorkspaceStateDto CollectCurrentWorkspace()
+    {
+        // Collect tabs
+        var tabs = ChartTabService.Instance.GetAllTabs()
+            .Select((t, index) => new ChartTabStateDto
+            {
+                TabId = t.TabId,
+                SymbolName = t.SymbolName,
+                SymbolId = t.SymbolId,
+                Timeframe = t.Timeframe,
+                DisplayOrder = index,
+                CreatedAt = DateTime.UtcNow,
+                ModifiedAt = DateTime.UtcNow
+            })
+            .ToList();
+
+        // Collect MDI windows
+        var mdiWindows = MdiChartService.Instance.CollectWindowStates();
+
+        // Collect detached windows
+        var detachedWindows = MdiChartService.Instance.CollectDetachedWindowStates();
+
+        return new WorkspaceStateDto
+        {
+            Tabs = tabs,
+            ActiveTabId = ChartTabService.Instance.GetActiveChartTab()?.TabId,
+            MdiWindows = mdiWindows,
+            ActiveMdiWindowId = MdiChartService.Instance.GetActiveMdiWindowId(),
+            DetachedWindows = detachedWindows
+        };
     }
 
     /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Avalonia.Threading;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Notifications;
 using BriveTra.Core.Models.Notifications.Alerts;
@@ -12,6 +11,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using GARVARIA.Application.Journal;
 using GARVARIA.Domain.Journal;
 using GARVARIA.Infrastructure.Services;
+using GARVARIA.UI.Helpers;
 using GARVARIA.UI.Services;
 
 namespace GARVARIA.UI.ViewModels;
@@ -48,7 +48,7 @@ public partial class AlertsViewModel : ObservableObject
             Status = response?.Message ?? "Alerts not loaded";
             return;
         }
-        await OnUi(() =>
+        await UiThread.RunAsync(() =>
         {
             Alerts.Clear();
             foreach (var alert in response.Data ?? Enumerable.Empty<Alert>())
@@ -75,7 +75,7 @@ public partial class AlertsViewModel : ObservableObject
             Status = response?.Message ?? "Alert not created";
             return null;
         }
-        await OnUi(() => Upsert(response.Data));
+        await UiThread.RunAsync(() => Upsert(response.Data));
         return response.Data;
     }
 
@@ -99,7 +99,7 @@ public partial class AlertsViewModel : ObservableObject
             Status = response?.Message ?? "Alert not changed";
             return false;
         }
-        await OnUi(() => Upsert(response.Data));
+        await UiThread.RunAsync(() => Upsert(response.Data));
         return true;
     }
 
@@ -114,7 +114,7 @@ public partial class AlertsViewModel : ObservableObject
             Status = response?.Message ?? "Alert not deleted";
             return false;
         }
-        await OnUi(() =>
+        await UiThread.RunAsync(() =>
         {
             var row = Alerts.FirstOrDefault(a => a.Id == alert.Id);
             if (row != null) Alerts.Remove(row);
@@ -129,33 +129,25 @@ public partial class AlertsViewModel : ObservableObject
         else Alerts.Add(alert);
     }
 
+    /// <summary>The alert's symbol by name (its id when not cached); "Account" for an account alert.</summary>
+    public static string SymbolName(Alert alert) => alert.SymbolId is { } id
+        ? BriveTraClientService.Instance.Client?.MarketData.GetCachedSymbol(id)?.Name ?? id.ToString()
+        : "Account";
+
     private void OnAlertReceived(object? sender, Alert alert)
     {
         if (alert == null)
             return;
         // Each hit is announced once (the server sends the hit alert, disabled, with its hit time).
         bool fired = alert.HitDateTime != null && !alert.Enabled && _announced.Add((alert.Id, alert.HitDateTime.Value));
-        _ = OnUi(() => Upsert(alert));
+        _ = UiThread.RunAsync(() => Upsert(alert));
         if (!fired)
             return;
 
         LastFired = alert;
-        string symbol = alert.SymbolId is { } id
-            ? BriveTraClientService.Instance.Client?.MarketData.GetCachedSymbol(id)?.Name ?? id.ToString()
-            : "Account";
-        string text = $"{symbol}: {alert.Condition} {alert.Value} (hit at {alert.HitPrice})";
+        string text = $"{SymbolName(alert)}: {alert.Condition} {alert.Value} (hit at {alert.HitPrice})";
         Journal.Add(JournalSource.Alert, $"🔔 Alert #{alert.Id} {text}");
         try { SoundService.Instance.PlaySound(SoundType.Alert); } catch { }
         ToastService.Instance.ShowWarning(text, "Alert");
-    }
-
-    private static Task OnUi(Action action)
-    {
-        if (Avalonia.Application.Current == null || Dispatcher.UIThread.CheckAccess())
-        {
-            action();
-            return Task.CompletedTask;
-        }
-        return Dispatcher.UIThread.InvokeAsync(action).GetTask();
     }
 }

@@ -2,12 +2,12 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Avalonia.Threading;
 using BriveTra.Core.Models.Notifications.Mails;
 using CommunityToolkit.Mvvm.ComponentModel;
 using GARVARIA.Application.Journal;
 using GARVARIA.Domain.Journal;
 using GARVARIA.Infrastructure.Services;
+using GARVARIA.UI.Helpers;
 using GARVARIA.UI.Services;
 
 namespace GARVARIA.UI.ViewModels;
@@ -42,7 +42,7 @@ public partial class MailboxViewModel : ObservableObject
             Status = response?.Message ?? "Mails not loaded";
             return;
         }
-        await OnUi(() =>
+        await UiThread.RunAsync(() =>
         {
             Mails.Clear();
             foreach (var mail in (response.Data ?? Enumerable.Empty<Mail>()).OrderByDescending(m => m.DateTime))
@@ -64,7 +64,7 @@ public partial class MailboxViewModel : ObservableObject
             Status = response?.Message ?? "Mail not read";
             return null;
         }
-        await OnUi(() =>
+        await UiThread.RunAsync(() =>
         {
             mail.Unread = false;
             SelectedMail = mail;
@@ -85,7 +85,7 @@ public partial class MailboxViewModel : ObservableObject
             Status = response?.Message ?? "Mail not deleted";
             return false;
         }
-        await OnUi(() =>
+        await UiThread.RunAsync(() =>
         {
             Mails.Remove(mail);
             if (ReferenceEquals(SelectedMail, mail))
@@ -102,7 +102,7 @@ public partial class MailboxViewModel : ObservableObject
     {
         if (mail == null)
             return;
-        _ = OnUi(() =>
+        _ = UiThread.RunAsync(() =>
         {
             if (Mails.All(m => m.Id != mail.Id))
                 Mails.Insert(0, mail);
@@ -111,15 +111,5 @@ public partial class MailboxViewModel : ObservableObject
         Journal.Add(JournalSource.System, $"New mail from {mail.SenderName}: {mail.Subject}");
         try { SoundService.Instance.PlaySound(SoundType.Notification); } catch { }
         ToastService.Instance.ShowInfo(mail.Subject, $"New mail from {mail.SenderName}");
-    }
-
-    private static Task OnUi(Action action)
-    {
-        if (Avalonia.Application.Current == null || Dispatcher.UIThread.CheckAccess())
-        {
-            action();
-            return Task.CompletedTask;
-        }
-        return Dispatcher.UIThread.InvokeAsync(action).GetTask();
     }
 }

@@ -102,12 +102,8 @@ public class AlertsView : NotificationListView<Alert>
     }
 
     protected override string Describe(Alert alert) =>
-        $"#{alert.Id}  {SymbolName(alert)}  {alert.Condition} {alert.Value}  {alert.Type}  {(alert.Enabled ? "enabled" : "disabled")}"
+        $"#{alert.Id}  {AlertsViewModel.SymbolName(alert)}  {alert.Condition} {alert.Value}  {alert.Type}  {(alert.Enabled ? "enabled" : "disabled")}"
         + (alert.HitDateTime is { } hit ? $"  hit {hit:yyyy.MM.dd HH:mm:ss} at {alert.HitPrice}" : string.Empty);
-
-    private static string? SymbolName(Alert alert) => alert.SymbolId is { } id
-        ? BriveTraClientService.Instance.Client?.MarketData.GetCachedSymbol(id)?.Name ?? id.ToString()
-        : null;
 }
 
 /// <summary>
