@@ -56,6 +56,14 @@ public class TradeTests
         return panel;
     }
 
+    /// <summary>Buys 0.1 lot through the order window and waits for the panel to list it.</summary>
+    private static async Task BuyAsync(NewTradeWindowViewModel order, TradePanelViewModel panel)
+    {
+        order.Volume = 0.1;
+        Assert.True(await order.OnBuyButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
+        Assert.True(await WaitUntil(() => panel.Positions.Count == 1), "position not listed");
+    }
+
     [AvaloniaFact]
     public async Task Market_buy_with_sl_tp_shows_in_the_panel_with_moving_profit_then_is_modified_partly_closed_and_closed()
     {
@@ -106,9 +114,7 @@ public class TradeTests
         await session.LoginAsync().WaitAsync(Limit);
         var panel = await PanelAsync().WaitAsync(Limit);
         var order = await OrderWindowAsync().WaitAsync(Limit);
-        order.Volume = 0.1;
-        Assert.True(await order.OnBuyButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
-        Assert.True(await WaitUntil(() => panel.Positions.Count == 1), "position not listed");
+        await BuyAsync(order, panel);
 
         var view = new GARVARIA.UI.Views.TradePanel { DataContext = panel };
         var window = new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 400 };
@@ -213,9 +219,7 @@ public class TradeTests
         await session.LoginAsync().WaitAsync(Limit);
         var panel = await PanelAsync().WaitAsync(Limit);
         var order = await OrderWindowAsync().WaitAsync(Limit);
-        order.Volume = 0.1;
-        Assert.True(await order.OnBuyButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
-        Assert.True(await WaitUntil(() => panel.Positions.Count == 1), "position not listed");
+        await BuyAsync(order, panel);
         var buy = panel.Positions[0];
 
         await panel.DoublePositionAsync(buy).WaitAsync(Limit);
@@ -235,9 +239,7 @@ public class TradeTests
         await session.LoginAsync().WaitAsync(Limit);
         var panel = await PanelAsync().WaitAsync(Limit);
         var order = await OrderWindowAsync().WaitAsync(Limit);
-        order.Volume = 0.1;
-        Assert.True(await order.OnBuyButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
-        Assert.True(await WaitUntil(() => panel.Positions.Count == 1), "position not listed");
+        await BuyAsync(order, panel);
         await Bounded(panel.DeletePositionAsync(panel.Positions[0]));
 
         var history = panel.HistoryViewModel;
@@ -413,9 +415,7 @@ public class TradeTests
         await session.LoginAsync();
         var panel = await PanelAsync();
         var order = await OrderWindowAsync();
-        order.Volume = 0.1;
-        Assert.True(await order.OnBuyButtonClickRequest(), order.StatusMessage);
-        Assert.True(await WaitUntil(() => panel.Positions.Count == 1), "position not listed");
+        await BuyAsync(order, panel);
         await panel.DeletePositionAsync(panel.Positions[0]);
         var history = panel.HistoryViewModel;
         await history.ActivateAsync();
