@@ -86,8 +86,8 @@ public class TradeTests
         var firstProfit = row.Profit;
         Assert.True(await WaitUntil(() => row.Profit != firstProfit), "profit did not move with the ticks");
         Assert.True(await WaitUntil(() => panel.Balance > 0 && panel.Equity > 0), "footer not filled");
-        // Equity = balance + floating profit, less the position's open commission (0.7 for 0.2 lots here).
-        Assert.InRange(panel.Equity - (panel.Balance + panel.Profit), -1.0, 0.0);
+        // Equity = balance + floating profit: the balance has already paid the open commission (0.7 here).
+        Assert.Equal(panel.Balance + panel.Profit, panel.Equity, 3);
 
         // Modify the stop loss from the order window opened on the row.
         var modify = await OrderWindowAsync().WaitAsync(Limit);
@@ -123,19 +123,28 @@ public class TradeTests
         Assert.Same(panel.Positions, grid.ItemsSource);
         Assert.Equal(15, grid.Columns.Count);
         Assert.NotEmpty(grid.ContextMenu!.Items);
+        // A click in a submenu acts once, as the clicked item; its parent does nothing.
+        grid.ContextMenu.Open(grid);
+        var columns = grid.ContextMenu.Items.OfType<Avalonia.Controls.MenuItem>().Last(m => m.ItemCount > 0);
+        columns.IsSubMenuOpen = true;
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        columns.Items.OfType<Avalonia.Controls.MenuItem>().First().RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.MenuItem.ClickEvent));
+        Assert.Equal("Symbol", ToastService.Instance.Last?.Message);
         window.Close();
         await panel.CloseAllPositionsAsync().WaitAsync(Limit);
         panel.Dispose();
     }
 
     [AvaloniaFact]
-    public async Task Order_window_opens_on_a_symbol_with_live_prices_and_its_picker_tree()
+    public async Task Order_window_opens_on_its_symbol_with_live_prices_and_its_picker_tree()
     {
         await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
         await session.LoginAsync().WaitAsync(Limit);
-        var window = (GARVARIA.UI.Views.ToolWindow.NewTradeWindow)TradingWindowManager.Instance.ShowNewTradeWindow("EURUSD", Eurusd, 0, 0)!;
+        var btc = BriveTraClientService.Instance.Client!.MarketData.GetCachedSymbols().First(s => s.Name == "BTCUSD").Id;
+        var window = (GARVARIA.UI.Views.ToolWindow.NewTradeWindow)TradingWindowManager.Instance.ShowNewTradeWindow("BTCUSD", btc, 0, 0)!;
         Assert.True(await WaitUntil(() => window.ViewModel.BidPrice > 0 && window.ViewModel.AskPrice > window.ViewModel.BidPrice), "no live prices");
         Assert.True(await WaitUntil(() => NewTradeWindowViewModel.SharedSymbolTree.Count > 0), "symbol tree empty");
+        Assert.Equal("New Order - BTCUSD", window.Title);
         Assert.Contains(NewTradeWindowViewModel.SharedSymbolTree, f => f.Name == "Forex" && f.Children.Any(c => c.Name == "EURUSD"));
         Assert.Contains(NewTradeWindowViewModel.SharedSymbolTree.SelectMany(f => f.Children), c => c.Name == "US30" && !c.IsTradeAllowed);
         window.Close();
@@ -168,7 +177,7 @@ public class TradeTests
     }
 
     [AvaloniaFact]
-    public async Task Zero_and_out_of_range_volumes_are_refused_with_the_trading_layers_message()
+    public async Task Zero_and_out_of_range_volumes_and_a_wrong_side_stop_loss_are_refused_with_the_trading_layers_message()
     {
         await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
         await session.LoginAsync().WaitAsync(Limit);
@@ -181,6 +190,13 @@ public class TradeTests
         order.Volume = 100000;
         Assert.Equal("Buy rejected: volume exceeds the symbol's maximum.", order.VolumeWarning);
         Assert.False(await order.OnBuyButtonClickRequest());
+        Assert.False(await order.OnSellButtonClickRequest());
+        Assert.Equal("Sell rejected: volume exceeds the symbol's maximum.", order.VolumeWarning);
+
+        order.Volume = 0.1;
+        order.StopLoss = Math.Round(order.AskPrice + 0.0100, 5);
+        Assert.False(await order.OnBuyButtonClickRequest());
+        Assert.StartsWith("Stop loss", order.StatusMessage);
 
         var positions = await BriveTraClientService.Instance.Client!.Trading.GetAllPositionsAsync();
         Assert.Empty(positions.Data ?? Enumerable.Empty<Position>());
@@ -205,7 +221,12 @@ public class TradeTests
         Assert.True(await order.OnBuyButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
         Assert.True(await order.OnBuyButtonClickRequest().WaitAsync(Limit), order.StatusMessage);
         Assert.True(await WaitUntil(() => panel.Positions.Count == 2), "new positions not listed");
-        await panel.CloseAllPositionsAsync().WaitAsync(Limit);
+        var journal = new GARVARIA.Infrastructure.Journal.InMemoryJournalLog();
+        var programJournal = GARVARIA.Application.Journal.Journal.Log;
+        GARVARIA.Application.Journal.Journal.Log = journal;
+        try { await panel.CloseAllPositionsAsync().WaitAsync(Limit); }
+        finally { GARVARIA.Application.Journal.Journal.Log = programJournal; }
+        Assert.Contains(journal.Snapshot(), e => e.Message.Contains("Close All complete: 2/2 closed") && !e.Message.Contains("failed"));
         Assert.True(await WaitUntil(() => panel.Positions.Count == 0), "close all left positions");
         var open = await BriveTraClientService.Instance.Client!.Trading.GetAllPositionsAsync();
         Assert.Empty(open.Data ?? Enumerable.Empty<Position>());
@@ -222,10 +243,16 @@ public class TradeTests
         await BuyAsync(order, panel);
         var buy = panel.Positions[0];
 
+        // On a buy-only symbol, Double sends a buy: the trade gate is asked about that side.
+        var symbol = BriveTra.Trading.Symbols.SymbolRepository.Instance.Get(buy.SymbolId);
+        var mode = symbol.TradeMode;
+        symbol.TradeMode = EnTradeMode.BuyOnlyMode;
         await panel.DoublePositionAsync(buy).WaitAsync(Limit);
+        symbol.TradeMode = mode;
         Assert.True(await WaitUntil(() => panel.Positions.Count(p => p.IsBuy) == 2), "double did not open a second buy");
         await panel.HedgePositionAsync(buy).WaitAsync(Limit);
         Assert.True(await WaitUntil(() => panel.Positions.Any(p => !p.IsBuy && p.Volume == "0.10")), "hedge did not open the sell");
+        Assert.All(BriveTraClientService.Instance.Client!.Trading.GetCachedPositions(), p => Assert.Equal("EURUSD", p.SymbolName));
 
         await panel.CloseByHedgeAsync(buy).WaitAsync(Limit);
         Assert.True(await WaitUntil(() => panel.Positions.Count == 1 && panel.Positions[0].IsBuy), "close by hedge did not net one pair");
@@ -233,20 +260,27 @@ public class TradeTests
     }
 
     [AvaloniaFact]
-    public async Task History_lists_the_closed_deal_and_its_position()
+    public async Task History_lists_the_closed_deals_and_their_positions_and_sums_to_the_balance()
     {
         await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
         await session.LoginAsync().WaitAsync(Limit);
         var panel = await PanelAsync().WaitAsync(Limit);
         var order = await OrderWindowAsync().WaitAsync(Limit);
         await BuyAsync(order, panel);
+        var modify = await OrderWindowAsync().WaitAsync(Limit);
+        modify.LoadPosition(panel.Positions[0]);
+        modify.Volume = 0.05;
+        Assert.True(await modify.OnCloseButtonClickRequest(), modify.StatusMessage);
+        Assert.True(await WaitUntil(() => panel.Positions.Count == 1 && panel.Positions[0].Volume == "0.05"), "partial close not shown");
         await Bounded(panel.DeletePositionAsync(panel.Positions[0]));
 
         var history = panel.HistoryViewModel;
         await history.ActivateAsync().WaitAsync(Limit);
-        Assert.True(await WaitUntil(() => history.PositionsItems.Count == 1), "history has no closed position");
+        Assert.True(await WaitUntil(() => history.PositionsItems.Count == 2), "history has not both closes");
         Assert.Contains(history.DealsItems, d => d.Type == EnHistoryType.Close);
         Assert.Contains(history.TransactionsItems, d => d.Type == EnHistoryType.Deposit);
+        // Each close carries its share of the open commission: the summary is the account's balance.
+        Assert.True(await WaitUntil(() => Math.Abs(history.SummaryBalance - panel.Balance) < 0.005), $"summary {history.SummaryBalance} vs balance {panel.Balance}");
         panel.Dispose();
     }
 

@@ -157,7 +157,7 @@ public class TradingFacade
                 Side = orderData.Side,
                 Status = Core.Enums.EnPositionStatus.Open,
                 SymbolDigits = 0, // Will be populated by stream or symbol lookup
-                SymbolName = string.Empty,
+                SymbolName = BriveTra.Trading.Symbols.SymbolRepository.Instance.Get(request.SymbolId)?.Name ?? string.Empty,
                 UsedMargin = 0
             };
 
@@ -538,6 +538,11 @@ public class TradingFacade
     public Task<ApiResponse<IEnumerable<Core.Models.Trading.Positions.Position>>> GetAllPositionsAsync(
         CancellationToken cancellationToken = default) =>
         _positionService.GetAllPositionsAsync(_accountId, cancellationToken);
+
+    /// <summary>The account's open positions as the server holds them now (the cache is passed by).</summary>
+    public Task<ApiResponse<IEnumerable<Core.Models.Trading.Positions.Position>>> GetAllPositionsFromApiAsync(
+        CancellationToken cancellationToken = default) =>
+        _positionService.GetAllPositionsFromApiAsync(_accountId, cancellationToken);
 
     public Task<ApiResponse<Core.Models.Trading.Positions.Position>> GetPositionAsync(
         TicketId positionId,

@@ -1609,7 +1609,7 @@ namespace GARVARIA.UI.Services
             {
                 var pnl = p.ProfitLoss;
                 wins.Add(pnl);
-                s.NetProfit      += pnl;
+                s.NetProfit      += pnl - p.Commission + p.Interest;
                 s.TotalCommission += p.Commission;
                 s.TotalSwap       += p.Interest;
                 // Zero-P/L trades count toward NetProfit and TotalTrades but toward neither gross
@@ -1671,7 +1671,7 @@ namespace GARVARIA.UI.Services
             s.EquityCurve.Add((items[0].OpenTime, equity));
             foreach (var p in items)
             {
-                equity += p.ProfitLoss;
+                equity += p.ProfitLoss - p.Commission + p.Interest;
                 if (equity > peakEquity) peakEquity = equity;
                 // Drawdown is measured on closed-trade balance, from the highest balance so far.
                 // Example: a peak of 10,000 then 8,500 → 1,500 and 15 %. The percentage belongs to

@@ -495,9 +495,9 @@ namespace GARVARIA.UI.ViewModels
                 SummaryProfitGross = totalProfit - totalCommission - totalInterest;
                 SummaryDeposit = totalDeposit;
                 SummaryWithdrawal = totalWithdrawal;
-                // Example: deposits 1000, withdrawals 200, profit 150 gives 950. Credit is not
-                // included.
-                SummaryBalance = (totalDeposit - totalWithdrawal) + totalProfit; // Net Account Equity
+                // Example: deposits 1000, withdrawals 200, profit 150, commission 10 gives 940.
+                // Credit is not included.
+                SummaryBalance = (totalDeposit - totalWithdrawal) + totalProfit - totalCommission + totalSwap; // Net Account Equity
                 SummaryCredit = totalCredit;
                 SummaryCommission = totalCommission;
                 SummarySwap = totalSwap;
@@ -707,8 +707,9 @@ namespace GARVARIA.UI.ViewModels
                     // by the server — only the OPEN record carries them. Fix the commission display here.
                     var openComm = opening.Commission ?? rec.PositionOpenCommission ?? 0.0;
                     
-                    // Commission is the opening fee plus the closing fee
-                    position.Commission = openComm + (rec.Commission ?? 0.0);
+                    // Commission is this close's share of the opening fee plus the closing fee,
+                    // so the partial closes of one position add up to what was charged.
+                    position.Commission = openComm * rec.Amount / opening.Amount + (rec.Commission ?? 0.0);
                     
                     // Only missing levels are filled. Values already on the pairing are never
                     // overwritten.

@@ -9,6 +9,7 @@ using BriveTra.Core.Models.Market.Ticks;
 using BriveTra.Core.Models.Trading.Orders;
 using BriveTra.Core.Models.ValueObject;
 using BriveTra.Infrastructure.Session;
+using BriveTra.Utilities.Validators;
 using CommunityToolkit.Mvvm.ComponentModel;
 using GARVARIA.Application.Journal;
 using GARVARIA.Domain.Journal;
@@ -147,14 +148,14 @@ public partial class NewTradeWindowViewModel : ObservableObject
     /// Checks the volume against the symbol's rule (positive, min, max, step) and shows the
     /// trading layer's message for the first rule broken; clears the warning when it passes.
     /// </summary>
-    public void RevalidateVolume()
+    public void RevalidateVolume(EnSideType side = EnSideType.Buy)
     {
         if (!SymbolId.IsValid)
         {
             VolumeWarning = Volume > 0 ? null : TradabilityGuardMessage(BriveTra.Core.Models.Market.Symbols.EnTradabilityReason.VolumeInvalid);
             return;
         }
-        VolumeWarning = SymbolTradingRules.TryValidate(SymbolId, Volume, EnSideType.Buy, out var reason) ? null : reason;
+        VolumeWarning = SymbolTradingRules.TryValidate(SymbolId, Volume, side, out var reason) ? null : reason;
     }
 
     private static string TradabilityGuardMessage(BriveTra.Core.Models.Market.Symbols.EnTradabilityReason reason)
@@ -221,8 +222,11 @@ public partial class NewTradeWindowViewModel : ObservableObject
             return Fail("Choose a symbol first.");
 
         var operation = side == EnSideType.Buy ? TradeOperation.OpenBuy : TradeOperation.OpenSell;
+        RevalidateVolume(side);
         if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(SymbolId, operation, Volume, SymbolName))
             return Fail(VolumeWarning ?? "Order blocked.");
+        if (!TryValidateSLTP(side == EnSideType.Buy ? AskPrice : BidPrice, side, out var sltpError))
+            return Fail(sltpError);
 
         IsBusy = true;
         try
@@ -267,6 +271,8 @@ public partial class NewTradeWindowViewModel : ObservableObject
         var operation = _pendingOrder != null ? TradeOperation.ModifyPending : isBuy ? TradeOperation.CreatePendingBuy : TradeOperation.CreatePendingSell;
         if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(SymbolId, operation, Volume, SymbolName))
             return Fail(VolumeWarning ?? "Order blocked.");
+        if (!TryValidateSLTP(PendingPrice, isBuy ? EnSideType.Buy : EnSideType.Sell, out var sltpError))
+            return Fail(sltpError);
 
         IsBusy = true;
         try
@@ -376,6 +382,23 @@ public partial class NewTradeWindowViewModel : ObservableObject
     {
         TakeProfit = 0;
         return Task.CompletedTask;
+    }
+
+    /// <summary>Checks that a given SL/TP lies on its side of the order's price (012 OrderValidator).</summary>
+    private bool TryValidateSLTP(double openPrice, EnSideType side, out string error)
+    {
+        try
+        {
+            if (StopLoss > 0) OrderValidator.ValidateStopLoss(StopLoss, openPrice, side);
+            if (TakeProfit > 0) OrderValidator.ValidateTakeProfit(TakeProfit, openPrice, side);
+            error = string.Empty;
+            return true;
+        }
+        catch (BriveTra.Core.Exceptions.OrderException ex)
+        {
+            error = ex.Message;
+            return false;
+        }
     }
 
     private bool Fail(string message)

@@ -343,7 +343,9 @@ namespace GARVARIA.UI.ViewModels
                     }
                 }
 
-                var accountBalance = client.Account.GetAccountBalance(totalProfit, totalCommission, totalSwap, 0);
+                // The balance has already paid the open commissions, and each row's P/L holds its
+                // swap and close commission: equity is balance + the rows' P/L.
+                var accountBalance = client.Account.GetAccountBalance(totalProfit, 0, 0, 0);
                 if (accountBalance == null)
                 {
                     ResetFooterValues();

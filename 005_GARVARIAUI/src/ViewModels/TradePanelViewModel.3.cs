@@ -305,7 +305,7 @@ namespace GARVARIA.UI.ViewModels
         {
             try
             {
-                // pre-trade guard — BUY side credits Long budget, SELL credits Short
+                // pre-trade guard — asked about the side the reversal opens, the opposite of the position's
             if (!double.TryParse(position.Volume, System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.InvariantCulture, out var __invVol))
                 __invVol = 0;
@@ -313,7 +313,7 @@ namespace GARVARIA.UI.ViewModels
             // method returns without a journal entry of its own.
             if (!await GARVARIA.UI.Services.Trading.TradeRequestValidator.Instance.EnsureAllowedAsync(
                 position.SymbolId,
-                position.IsBuy ? GARVARIA.UI.Services.Trading.TradeOperation.OpenBuy : GARVARIA.UI.Services.Trading.TradeOperation.OpenSell,
+                position.IsBuy ? GARVARIA.UI.Services.Trading.TradeOperation.OpenSell : GARVARIA.UI.Services.Trading.TradeOperation.OpenBuy,
                 __invVol,
                 position.Symbol))
             {
@@ -368,14 +368,13 @@ namespace GARVARIA.UI.ViewModels
         {
             try
             {
-                // pre-trade guard — credits the budget of the side opposite to the position
+                // pre-trade guard — asked about the position's own side, the side of the order sent
             double.TryParse(position.Volume, System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.InvariantCulture, out var __dblVol);
-            // The guard is given the operation opposite to the position's side. The order itself
-            // is opened below on the position's own side.
+            // The guard is given the position's own side, the side the order below is opened on.
             var __dblOp = position.IsBuy
-                ? GARVARIA.UI.Services.Trading.TradeOperation.OpenSell
-                : GARVARIA.UI.Services.Trading.TradeOperation.OpenBuy;
+                ? GARVARIA.UI.Services.Trading.TradeOperation.OpenBuy
+                : GARVARIA.UI.Services.Trading.TradeOperation.OpenSell;
             // The result of the first parse is ignored. An unparseable volume reaches the guard as
             // 0 and is then rejected by the check below.
             if (!await GARVARIA.UI.Services.Trading.TradeRequestValidator.Instance.EnsureAllowedAsync(

@@ -16,8 +16,8 @@ namespace GARVARIA.UI.ViewModels
     public partial class TradePanelViewModel
     {
         /// <summary>
-        /// Closes every open position after one batch approval from the server; positions are
-        /// closed only after that approval succeeds.
+        /// Closes every open position with one batch request to the server, then reports which of
+        /// them the server no longer holds.
         /// </summary>
         public async Task CloseAllPositionsAsync()
         {
@@ -38,7 +38,7 @@ namespace GARVARIA.UI.ViewModels
 
                 var accountId = SessionContextManager.Instance.AccountId;
                 int count = positions.Count;
-                Journal.Add(JournalSource.Trading, $"Close All: requesting server approval for {count} positions");
+                Journal.Add(JournalSource.Trading, $"Close All: sending the batch close of {count} positions");
 
                 var approvalWatch = Stopwatch.StartNew();
                 bool approved = false;
@@ -67,18 +67,13 @@ namespace GARVARIA.UI.ViewModels
                     return;
                 }
 
-                Journal.Add(JournalSource.Trading, $"✅ Server approved Close All for {count} positions in {approvalWatch.Elapsed.TotalMilliseconds:F3}ms — closing now");
+                Journal.Add(JournalSource.Trading, $"✅ Server accepted Close All for {count} positions in {approvalWatch.Elapsed.TotalMilliseconds:F3}ms");
 
                 var closeWatch = Stopwatch.StartNew();
-                // All closes start at once and run concurrently; the elapsed time measures the
-                // whole batch, not each position.
-                var tasks = new List<Task<bool>>(positions.Count);
-                foreach (var position in positions)
-                {
-                    tasks.Add(CloseSinglePositionAsync(client, position));
-                }
-
-                bool[] results = await Task.WhenAll(tasks);
+                // The batch has closed them on the server: a position is closed when the server no
+                // longer lists it.
+                var stillOpen = (await client.Trading.GetAllPositionsFromApiAsync())?.Data?.Select(p => p.Id).ToHashSet() ?? new();
+                bool[] results = positions.Select(p => !stillOpen.Contains(p.Ticket)).ToArray();
                 closeWatch.Stop();
 
                 int closed = results.Count(r => r);

@@ -876,8 +876,9 @@ public partial class TradePanel : UserControl
                             : null)
                 });
         }
-        else
+        else if (!viewModel.HasChildren)
         {
+            // A submenu parent gets no handler: its children's clicks bubble up through it.
             menuItem.Click += (s, e) => ExecuteMenuCommand(viewModel);
         }
 

@@ -44,6 +44,8 @@ namespace GARVARIA.UI.Views.ToolWindow
             {
                 _symbolName = symbolName;
                 _symbolId = symbolId;
+                ViewModel.SymbolName = symbolName;
+                ViewModel.SymbolId = symbolId;
 
                 var (resolvedBid, resolvedAsk, resolvedDigits) = GARVARIA.UI.Services.MarketWatchPriceLookup.GetPrices(symbolName, symbolId, bidPrice, askPrice);
                 ViewModel.PriceDigits = resolvedDigits;
