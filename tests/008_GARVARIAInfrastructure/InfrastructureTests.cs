@@ -129,6 +129,26 @@ public class ChartDataTests
     }
 
     [Fact]
+    public async Task Refreshed_candles_reach_only_their_own_symbol()
+    {
+        await using var server = await StandInSession.StartAsync();
+        await server.LoginAsync();
+        var symbols = new SymbolCacheService();
+        await symbols.LoadSymbolsAsync();
+        var (data, charting, _, _) = CreateServices();
+        var gbp = symbols.GetSymbolByName("GBPUSD")!.Id;
+        Assert.True(await data.LoadLastCandlesAsync(symbols.GetSymbolByName("EURUSD")!.Id, "EURUSD", 1, 50, forceReload: true));
+        Assert.True(await data.LoadLastCandlesAsync(gbp, "GBPUSD", 1, 50, forceReload: true));
+        var notified = new List<string>();
+        data.CandlesRefreshed += (_, name, _) => notified.Add(name);
+
+        await charting.DeltaSyncLatestAsync(gbp, 1);
+
+        Assert.Equal("GBPUSD", Assert.Single(notified));
+        Assert.True(data.GetChartData("EURUSD", 1).Max(c => c.Close) < data.GetChartData("GBPUSD", 1).Min(c => c.Close));
+    }
+
+    [Fact]
     public async Task Indicator_values_are_calculated_then_served_from_the_indicator_cache()
     {
         await using var server = await StandInSession.StartAsync();

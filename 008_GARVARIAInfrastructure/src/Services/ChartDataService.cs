@@ -19,6 +19,7 @@ public class ChartDataService {
     private readonly CandleCacheService _candleCache;
     private readonly RequestsApiService _apiService = new();
     private readonly ConcurrentDictionary<string, List<OHLCData>> _chartDataCache = new();
+    private readonly ConcurrentDictionary<SymbolId, string> _symbolNames = new();
     private readonly IndicatorCacheService _indicatorCache;
     private readonly ChartingService _chartingService;
 
@@ -41,16 +42,14 @@ public class ChartDataService {
         try {
             if (latest == null || latest.Count == 0) return;
 
-            // Reconstruir el nombre de símbolo a partir de las claves que ya tenemos en caché.
-            // Como la clave es "{symbolName}_{period}", basta con extraer el sufijo del periodo.
+            // The refreshed symbol's name comes from its loads; the key is "{symbolName}_{period}".
+            if (!_symbolNames.TryGetValue(symbolId, out var refreshedName)) return;
             var suffix = $"_{period}";
             var keysToNotify = new System.Collections.Generic.List<string>();
 
             foreach (var key in _chartDataCache.Keys) {
-                // Only keys ending in "_{period}" are touched, so every cached symbol on this
-                // timeframe receives the same refreshed candles; the cache holds no symbol id to
-                // narrow the match.
-                if (!key.EndsWith(suffix, StringComparison.Ordinal)) continue;
+                // Only the refreshed symbol's key on this timeframe receives its candles.
+                if (key != GetCacheKey(refreshedName, period)) continue;
                 if (!_chartDataCache.TryGetValue(key, out var cachedList)) continue;
 
                 // The merge mutates the cached list in place while holding that list as the lock.
@@ -124,6 +123,7 @@ public class ChartDataService {
     {
         try
         {
+            _symbolNames[symbolId] = symbolName;
             // Si forceReload es true, limpiar los caches del símbolo antes de cargar
             if (forceReload)
             {
