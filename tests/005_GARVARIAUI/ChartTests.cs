@@ -203,6 +203,26 @@ public class ChartTests
         view.Dispose();
     }
 
+    private static List<GARVARIA.Domain.Models.OHLCData> History(int count) => Candles(count).Select(c => new GARVARIA.Domain.Models.OHLCData
+    {
+        Time = DateTimeOffset.FromUnixTimeMilliseconds(c.Time).UtcDateTime, Open = c.Open, High = c.High, Low = c.Low, Close = c.Close, Volume = c.Volume
+    }).ToList();
+
+    [AvaloniaFact]
+    public void History_candles_keep_their_volume_and_ticks_add_to_it()
+    {
+        var vm = new StockChartViewModel("EURUSD", "1m");
+        vm.LoadCandles(History(50));
+        Assert.Equal(149, vm.Candles[^1].Volume);
+
+        var last = DateTimeOffset.FromUnixTimeMilliseconds(vm.Candles[^1].Time).UtcDateTime;
+        vm.ApplyRealTick(vm.Candles[^1].Close, vm.Candles[^1].Close + 0.0002, 5, last.AddSeconds(10));
+        Assert.Equal(150, vm.Candles[^1].Volume);
+        vm.ApplyRealTick(vm.Candles[^1].Close, vm.Candles[^1].Close + 0.0002, 5, last.AddSeconds(70));
+        Assert.Equal((51, 1.0), (vm.Candles.Count, vm.Candles[^1].Volume));
+        vm.Dispose();
+    }
+
     [AvaloniaFact]
     public async Task Chart_windows_are_saved_and_restored_with_their_ids_and_places()
     {

@@ -717,7 +717,7 @@ public partial class StockChartViewModel : ObservableObject, IDisposable
             sanitized.Add(new Candle(
                 new DateTimeOffset(src.Time).ToUnixTimeMilliseconds(),
                 dtOpen, dtHigh, dtLow, dtClose,
-                0));
+                src.Volume));
         }
 
         if (sanitized.Count <= 1)
@@ -932,7 +932,7 @@ public partial class StockChartViewModel : ObservableObject, IDisposable
                     Math.Max(open, _currentPrice),
                     Math.Min(open, _currentPrice),
                     _currentPrice,
-                    0);
+                    1);
 
                 isNewCandle = true;
             }
@@ -944,7 +944,8 @@ public partial class StockChartViewModel : ObservableObject, IDisposable
             {
                 High = Math.Max(_currentCandle.High, _currentPrice),
                 Low = Math.Min(_currentCandle.Low, _currentPrice),
-                Close = _currentPrice
+                Close = _currentPrice,
+                Volume = _currentCandle.Volume + 1
             };
         }
 
