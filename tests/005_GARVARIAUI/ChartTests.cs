@@ -177,6 +177,21 @@ public class ChartTests
     }
 
     [AvaloniaFact]
+    public void Overlay_colour_chosen_is_kept_on_rebuild_and_on_new_candles()
+    {
+        var chart = ShownChart(200);
+        chart.AddSMA(30);
+        chart.SetIndicatorVisuals(chart.GetIndicatorSnapshot()[0] with { MainColorHex = "#FFFF00FF" });
+        chart.ApplyIndicatorSnapshot(chart.GetIndicatorSnapshot().ToList());
+        var colors = (Dictionary<string, Avalonia.Media.Color>)typeof(StockChart)
+            .GetField("_indicatorColors", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(chart)!;
+        Assert.Equal(Avalonia.Media.Colors.Magenta, colors["SMA_30"]);
+
+        chart.Candles!.Add(chart.Candles[^1] with { Time = chart.Candles[^1].Time + 60_000 });
+        Assert.Equal(Avalonia.Media.Colors.Magenta, colors["SMA_30"]);
+    }
+
+    [AvaloniaFact]
     public void Toolbar_actions_reach_the_active_chart_view()
     {
         var view = new StockChartView("toolbar-test", "EURUSD", default, 1);

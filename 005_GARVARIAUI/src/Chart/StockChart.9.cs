@@ -52,4 +52,8 @@ public partial class StockChart : global::Avalonia.Controls.Control
         }
         return config;
     }
+
+    /// <summary>The main colour saved for an indicator (its properties dialog), or null for its default.</summary>
+    private Color? VisualColor(string name) =>
+        _indicatorVisuals.TryGetValue(name, out var v) && Color.TryParse(v.MainColorHex, out var color) ? color : null;
 }

@@ -601,7 +601,7 @@ public partial class StockChart : Avalonia.Controls.Control
         return result;
     }
 
-    public void AddBollingerBands(int period = 20, double stdDev = 2.0)
+    public void AddBollingerBands(int period = 20, double stdDev = 2.0, Color? color = null)
     {
         if (Candles.Count < period)
             return;
@@ -617,9 +617,9 @@ public partial class StockChart : Avalonia.Controls.Control
         _indicatorData["BB_Upper"] = bands.Upper;
         _indicatorData["BB_Middle"] = bands.Middle;
         _indicatorData["BB_Lower"] = bands.Lower;
-        _indicatorColors["BB_Upper"] = Colors.LightBlue;
-        _indicatorColors["BB_Middle"] = Colors.White;
-        _indicatorColors["BB_Lower"] = Colors.LightBlue;
+        _indicatorColors["BB_Upper"] = color ?? Colors.LightBlue;
+        _indicatorColors["BB_Middle"] = color ?? Colors.White;
+        _indicatorColors["BB_Lower"] = color ?? Colors.LightBlue;
         InvalidateVisual();
     }
 

@@ -188,19 +188,19 @@ namespace GARVARIA.UI.Chart
                         // Period, Param and Param2 are doubles in the snapshot and are truncated
                         // to int for the periods. The deviations of BB and Envelopes and the
                         // ParabolicSAR steps take the raw doubles.
-                        case "SMA":    AddSMA((int)snap.Period); break;
-                        case "EMA":    AddEMA((int)snap.Period); break;
-                        case "WMA":    AddWMA((int)snap.Period); break;
-                        case "DEMA":   AddDEMA((int)snap.Period); break;
-                        case "TEMA":   AddTEMA((int)snap.Period); break;
+                        case "SMA":    AddSMA((int)snap.Period, VisualColor(snap.Name)); break;
+                        case "EMA":    AddEMA((int)snap.Period, VisualColor(snap.Name)); break;
+                        case "WMA":    AddWMA((int)snap.Period, VisualColor(snap.Name)); break;
+                        case "DEMA":   AddDEMA((int)snap.Period, VisualColor(snap.Name)); break;
+                        case "TEMA":   AddTEMA((int)snap.Period, VisualColor(snap.Name)); break;
                         case "TRIX":   AddTRIX((int)snap.Period); break;
-                        case "AMA":    AddAMA((int)snap.Period, (int)snap.Param, (int)snap.Param2); break;
-                        case "VIDYA":  AddVIDYA((int)snap.Period, (int)snap.Param); break;
-                        case "FrAMA":  AddFrAMA((int)snap.Period); break;
-                        case "BB":     AddBollingerBands((int)snap.Period, snap.Param); break;
-                        case "Envelopes":  AddEnvelopes((int)snap.Period, snap.Param); break;
+                        case "AMA":    AddAMA((int)snap.Period, (int)snap.Param, (int)snap.Param2, VisualColor(snap.Name)); break;
+                        case "VIDYA":  AddVIDYA((int)snap.Period, (int)snap.Param, VisualColor(snap.Name)); break;
+                        case "FrAMA":  AddFrAMA((int)snap.Period, VisualColor(snap.Name)); break;
+                        case "BB":     AddBollingerBands((int)snap.Period, snap.Param, VisualColor(snap.Name)); break;
+                        case "Envelopes":  AddEnvelopes((int)snap.Period, snap.Param, VisualColor(snap.Name)); break;
                         case "Ichimoku":   AddIchimoku((int)snap.Period, (int)snap.Param, (int)snap.Param2); break;
-                        case "ParabolicSAR": AddParabolicSAR(snap.Param, snap.Param2); break;
+                        case "ParabolicSAR": AddParabolicSAR(snap.Param, snap.Param2, VisualColor(snap.Name)); break;
                         case "RSI":    AddRSI((int)snap.Period); break;
                         // MACD and OsMA keep their three periods in Param..Param3 and leave Period
                         // at 0, matching what AddMACD records.
@@ -221,7 +221,7 @@ namespace GARVARIA.UI.Chart
                         case "AO":     AddAwesomeOscillator(); break;
                         case "AC":     AddAcceleratorOscillator(); break;
                         case "ForceIndex": AddForceIndex((int)snap.Period); break;
-                        case "Volume": AddVolume(); break;
+                        case "Volume": AddVolume(VisualColor(snap.Name)); break;
                         case "GatorOscillator": AddGatorOscillator(); break;
                         case "Alligator": AddAlligator(); break;
                         case "Fractals": AddFractals(); break;

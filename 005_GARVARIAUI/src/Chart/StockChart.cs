@@ -613,31 +613,31 @@ public partial class StockChart : Control
                 switch (name)
                 {
                     case "SMA":
-                        AddSMA(period);
+                        AddSMA(period, VisualColor(name));
                         break;
 
                     case "EMA":
-                        AddEMA(period);
+                        AddEMA(period, VisualColor(name));
                         break;
 
                     case "TEMA":
-                        AddTEMA(period);
+                        AddTEMA(period, VisualColor(name));
                         break;
 
                     case "DEMA":
-                        AddDEMA(period);
+                        AddDEMA(period, VisualColor(name));
                         break;
 
                     case "WMA":
-                        AddWMA(period);
+                        AddWMA(period, VisualColor(name));
                         break;
 
                     case "AMA":
-                        AddAMA(period, (int)param1, (int)param2);
+                        AddAMA(period, (int)param1, (int)param2, VisualColor(name));
                         break;
 
                     case "VIDYA":
-                        AddVIDYA(period, (int)param1);
+                        AddVIDYA(period, (int)param1, VisualColor(name));
                         break;
 
                     case "Alligator":
@@ -645,15 +645,15 @@ public partial class StockChart : Control
                         break;
 
                     case "Volume":
-                        AddVolume();
+                        AddVolume(VisualColor(name));
                         break;
 
                     case "BB":
-                        AddBollingerBands(period, param1);
+                        AddBollingerBands(period, param1, VisualColor(name));
                         break;
 
                     case "Envelopes":
-                        AddEnvelopes(period, param1);
+                        AddEnvelopes(period, param1, VisualColor(name));
                         break;
 
                     case "RSI":
@@ -691,11 +691,11 @@ public partial class StockChart : Control
                         break;
 
                     case "ParabolicSAR":
-                        AddParabolicSAR(param1, param2);
+                        AddParabolicSAR(param1, param2, VisualColor(name));
                         break;
 
                     case "FrAMA":
-                        AddFrAMA(period);
+                        AddFrAMA(period, VisualColor(name));
                         break;
 
                     case "Momentum":
