@@ -192,6 +192,18 @@ public class ChartTests
     }
 
     [AvaloniaFact]
+    public void Chart_shift_turned_off_stays_off_on_redraw()
+    {
+        var chart = ShownChart(300);
+        chart.IsChartShiftEnabled = false;
+        chart.InvalidateVisual();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Assert.Equal(0, chart.ChartShiftBars);
+        Assert.Equal(300, chart.GetVisibleXRange().Item2);
+    }
+
+    [AvaloniaFact]
     public void Toolbar_actions_reach_the_active_chart_view()
     {
         var view = new StockChartView("toolbar-test", "EURUSD", default, 1);

@@ -352,7 +352,7 @@ public partial class StockChart : Control
                     }
 
                     // Dynamic Shift computation
-                    if (!_isShiftMarkerDragging && !ChartShiftManuallySet && barSpacing > 0 && !_isManualBarSpacing)
+                    if (_isChartShiftEnabled && !_isShiftMarkerDragging && !ChartShiftManuallySet && barSpacing > 0 && !_isManualBarSpacing)
                     {
                         // The number of bars needed to leave about shiftMargin pixels of empty
                         // space right of the last candle. For example, a 70 px margin at 8 px per
