@@ -177,6 +177,33 @@ public class ChartTests
     }
 
     [AvaloniaFact]
+    public void Overlay_colour_chosen_is_kept_on_rebuild_and_on_new_candles()
+    {
+        var chart = ShownChart(200);
+        chart.AddSMA(30);
+        chart.SetIndicatorVisuals(chart.GetIndicatorSnapshot()[0] with { MainColorHex = "#FFFF00FF" });
+        chart.ApplyIndicatorSnapshot(chart.GetIndicatorSnapshot().ToList());
+        var colors = (Dictionary<string, Avalonia.Media.Color>)typeof(StockChart)
+            .GetField("_indicatorColors", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(chart)!;
+        Assert.Equal(Avalonia.Media.Colors.Magenta, colors["SMA_30"]);
+
+        chart.Candles!.Add(chart.Candles[^1] with { Time = chart.Candles[^1].Time + 60_000 });
+        Assert.Equal(Avalonia.Media.Colors.Magenta, colors["SMA_30"]);
+    }
+
+    [AvaloniaFact]
+    public void Chart_shift_turned_off_stays_off_on_redraw()
+    {
+        var chart = ShownChart(300);
+        chart.IsChartShiftEnabled = false;
+        chart.InvalidateVisual();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Assert.Equal(0, chart.ChartShiftBars);
+        Assert.Equal(300, chart.GetVisibleXRange().Item2);
+    }
+
+    [AvaloniaFact]
     public void Toolbar_actions_reach_the_active_chart_view()
     {
         var view = new StockChartView("toolbar-test", "EURUSD", default, 1);
@@ -201,6 +228,26 @@ public class ChartTests
         bridge.SendToolbarAction(ChartToolbarAction.LineChart);
         Assert.Equal(SeriesType.Candle, view.StockChart.SeriesType);
         view.Dispose();
+    }
+
+    private static List<GARVARIA.Domain.Models.OHLCData> History(int count) => Candles(count).Select(c => new GARVARIA.Domain.Models.OHLCData
+    {
+        Time = DateTimeOffset.FromUnixTimeMilliseconds(c.Time).UtcDateTime, Open = c.Open, High = c.High, Low = c.Low, Close = c.Close, Volume = c.Volume
+    }).ToList();
+
+    [AvaloniaFact]
+    public void History_candles_keep_their_volume_and_ticks_add_to_it()
+    {
+        var vm = new StockChartViewModel("EURUSD", "1m");
+        vm.LoadCandles(History(50));
+        Assert.Equal(149, vm.Candles[^1].Volume);
+
+        var last = DateTimeOffset.FromUnixTimeMilliseconds(vm.Candles[^1].Time).UtcDateTime;
+        vm.ApplyRealTick(vm.Candles[^1].Close, vm.Candles[^1].Close + 0.0002, 5, last.AddSeconds(10));
+        Assert.Equal(150, vm.Candles[^1].Volume);
+        vm.ApplyRealTick(vm.Candles[^1].Close, vm.Candles[^1].Close + 0.0002, 5, last.AddSeconds(70));
+        Assert.Equal((51, 1.0), (vm.Candles.Count, vm.Candles[^1].Volume));
+        vm.Dispose();
     }
 
     [AvaloniaFact]
