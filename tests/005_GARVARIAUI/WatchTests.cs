@@ -1,8 +1,11 @@
 using System.Diagnostics;
+using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Headless;
 using Avalonia.LogicalTree;
+using Avalonia.VisualTree;
 using Avalonia.Threading;
 using BriveTra.Core.Models.ValueObject;
 using GARVARIA.Application.Journal;
@@ -12,6 +15,7 @@ using GARVARIA.Infrastructure.Journal;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI;
 using GARVARIA.UI.ViewModels;
+using GARVARIA.UI.Views;
 using GARVARIA.UI.Views.ToolWindow;
 using Microsoft.Extensions.DependencyInjection;
 using Tests.GARVARIAInfrastructure;
@@ -190,5 +194,210 @@ public class WatchTests
         Assert.Equal("0.0100000", buy.Value);
         var perLot = double.Parse(buy.Col2.TrimStart('~').Replace(" ", ""), System.Globalization.CultureInfo.InvariantCulture);
         Assert.InRange(perLot, 0.01 * eurusd.Bid * 100000 * 0.99, 0.01 * eurusd.Ask * 100000 * 1.01);
+    }
+
+    private static T Field<T>(object target, string name) =>
+        (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(target)!;
+
+    private static MenuItem MenuItemOf(SymbolsView view, string handler) =>
+        view.FindControl<DataGrid>("SymbolsDataGrid")!.ContextMenu!.Items.OfType<MenuItem>().First(m =>
+            (m.Header as string ?? (m.Header as TextBlock)?.Text) == handler);
+
+    [AvaloniaFact]
+    public void Export_writes_prices_with_the_symbols_digits_the_spread_in_points_and_the_daily_change()
+    {
+        var eurusd = new MarketSymbol();
+        eurusd.SetValuesWithoutNotification("EURUSD", default, 1.10000, 1.10012, 1.101, 1.099, 5, 100000);
+        eurusd.DailyChange = 0.25;
+
+        var csv = (string)typeof(SymbolsView).GetMethod("BuildCsv", BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, new object[] { new[] { eurusd } })!;
+
+        Assert.Contains("EURUSD;1.10000;1.10012;12;+0.25%;", csv);
+    }
+
+    [AvaloniaFact]
+    public async Task New_Entry_Order_opens_the_pending_order_window_for_the_symbol()
+    {
+        await using var session = await StandInSession.StartAsync();
+        await session.LoginAsync();
+        var vm = await ShowingAsync("EURUSD");
+        var view = new SymbolsView { DataContext = vm };
+        var window = new Window { Content = view };
+        var opened = new List<NewTradeWindow>();
+        using var handler = Control.LoadedEvent.AddClassHandler<NewTradeWindow>((w, _) => opened.Add(w));
+        try
+        {
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            vm.CurrentSelectedSymbol = Row(vm, "EURUSD");
+            MenuItemOf(view, "New Entry Order").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Dispatcher.UIThread.RunJobs();
+
+            var order = Assert.Single(opened);
+            Assert.Equal(OrderMode.PendingOrder, order.ViewModel.OrderMode);
+            Assert.Equal("EURUSD", order.ViewModel.SymbolName);
+            order.Close();
+        }
+        finally
+        {
+            window.Close();
+            vm.Dispose();
+        }
+    }
+    [AvaloniaFact]
+    public async Task Show_Hide_Symbols_clicked_twice_brings_back_every_listed_symbol()
+    {
+        await using var session = await StandInSession.StartAsync();
+        await session.LoginAsync();
+        var names = new[] { "EURUSD", "GBPUSD", "USDJPY", "XAUUSD", "BTCUSD", "US30" };
+        var vm = await ShowingAsync(names);
+        var view = new SymbolsView { DataContext = vm };
+        var window = new Window { Content = view };
+        try
+        {
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            var toggle = MenuItemOf(view, "Show/Hide Symbols");
+            toggle.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Assert.True(await WaitUntil(() => toggle.IsChecked), "all symbols were not shown");
+            toggle.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Assert.True(await WaitUntil(() => !toggle.IsChecked), "the list was not put back");
+
+            Assert.All(names, n => Assert.NotNull(Row(vm, n)));
+        }
+        finally
+        {
+            window.Close();
+            vm.Dispose();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Trading_card_shows_the_spread_in_points_and_the_swaps()
+    {
+        await using var session = await StandInSession.StartAsync();
+        await session.LoginAsync();
+        var vm = await ShowingAsync("EURUSD");
+        var window = new Window { Width = 400, Height = 800, Content = new SymbolsView { DataContext = vm } };
+        try
+        {
+            window.Show();
+            var view = (SymbolsView)window.Content!;
+            view.SetActiveTab("Trading");
+            Dispatcher.UIThread.RunJobs();
+
+            var texts = view.GetLogicalDescendants().OfType<TextBlock>()
+                .Where(t => t.DataContext is MarketSymbol { Symbol: "EURUSD" }).Select(t => t.Text).ToList();
+            // EURUSD: spread 12 points in the stand-in's settings, shown on the badge and the info
+            // strip; the client's terms carry no swap, as the specification shows.
+            Assert.Equal(2, texts.Count(t => t == "12"));
+            Assert.Contains("0/0", texts);
+        }
+        finally
+        {
+            window.Close();
+            vm.Dispose();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Details_show_the_days_high_and_low_the_ticks_carry()
+    {
+        await using var session = await StandInSession.StartAsync();
+        await session.LoginAsync();
+        var vm = await ShowingAsync("EURUSD");
+        // The Details tab takes its view model from the MainViewModel above it, as in the main view.
+        var main = new MainViewModel(null!, vm, new DetailsViewModel(), null!, null!, null!, null!, null!, null!, null!);
+        var view = new SymbolsView();
+        var window = new Window { Width = 400, Height = 800, Content = new Border { DataContext = main, Child = view } };
+        try
+        {
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            var row = Row(vm, "EURUSD")!;
+            vm.CurrentSelectedSymbol = row;
+            view.SetActiveTab("MarketWatch");
+            Dispatcher.UIThread.RunJobs();
+
+            var details = Field<DetailsViewModel>(view, "_detailsViewModel");
+            // The stand-in's day began before this login, so its high lies above the bids seen since.
+            Assert.True(await WaitUntil(() => { Dispatcher.UIThread.RunJobs(); return details.BidHigh == row.High && row.High > row.BidHigh; }),
+                $"bid high {details.BidHigh}, day's high {row.High}");
+            Assert.Equal(row.Low!.Value, details.BidLow);
+            Assert.Equal(row.High!.Value + row.Spread, details.AskHigh, 10);
+        }
+        finally
+        {
+            window.Close();
+            vm.Dispose();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Ticks_tab_ask_line_crosshairs_and_grids_follow_their_buttons()
+    {
+        await using var session = await StandInSession.StartAsync();
+        await session.LoginAsync();
+        var vm = await ShowingAsync("EURUSD");
+        var window = new Window { Width = 400, Height = 800, Content = new SymbolsView { DataContext = vm } };
+        try
+        {
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            var view = (SymbolsView)window.Content!;
+            vm.CurrentSelectedSymbol = Row(vm, "EURUSD");
+            view.SetActiveTab("Ticks");
+            Dispatcher.UIThread.RunJobs();
+            Assert.True(await WaitUntil(() => { Dispatcher.UIThread.RunJobs(); return Field<ScottPlot.Plottables.Scatter?>(view, "_ticksAskScatter") != null; }),
+                "no tick reached the chart");
+
+            foreach (var caption in new[] { "Ask Line", "Grids" })
+                view.GetLogicalDescendants().OfType<Button>().First(b => Equals(b.Content, caption))
+                    .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            // Crosshairs start off: a mouse move over the chart draws none.
+            var plot = view.FindControl<ScottPlot.Avalonia.AvaPlot>("TicksChartPlot")!;
+            window.MouseMove(Avalonia.VisualExtensions.TranslatePoint(plot, new Avalonia.Point(50, 50), window)!.Value);
+
+            // The next ticks redraw the chart with the ask line and the ladder as they were set.
+            var firstScatter = Field<ScottPlot.Plottables.Scatter>(view, "_ticksAskScatter");
+            Assert.True(await WaitUntil(() => { Dispatcher.UIThread.RunJobs(); return !ReferenceEquals(firstScatter, Field<ScottPlot.Plottables.Scatter>(view, "_ticksAskScatter")); }),
+                "no tick redrew the chart");
+            Assert.False(Field<ScottPlot.Plottables.Scatter>(view, "_ticksAskScatter").IsVisible);
+            Assert.All(Field<List<ScottPlot.Plottables.HorizontalLine>>(view, "_ticksLadderLines"), l => Assert.False(l.IsVisible));
+            Assert.False(Field<ScottPlot.Plottables.VerticalLine>(view, "_ticksVCross").IsVisible);
+        }
+        finally
+        {
+            window.Close();
+            vm.Dispose();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Maximize_lets_Market_Watch_fill_the_main_window_and_Restore_puts_it_back()
+    {
+        var view = new MainView();
+        var window = new Window { Width = 1400, Height = 900, Content = view };
+        window.Show();
+        for (var i = 0; i < 10; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        var watch = view.GetVisualDescendants().OfType<SymbolsView>().Single();
+        var before = watch.Bounds;
+        var maximize = watch.FindControl<DataGrid>("SymbolsDataGrid")!.ContextMenu!.Items.OfType<MenuItem>().First(m => m.Header is TextBlock);
+
+        maximize.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        Assert.True(watch.Bounds.Width > 1000 && watch.Bounds.Height > 600, $"maximized to {watch.Bounds}");
+
+        maximize.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+        Assert.Equal(before.Size, watch.Bounds.Size);
+        window.Close();
     }
 }

@@ -489,14 +489,13 @@ public partial class SymbolsView
 
 	private static string BuildCsv(IEnumerable<MarketSymbol> symbols)
 	{
-		// "0.#" keeps at most one decimal, so 1.23456 becomes "1.2". The invariant culture always
-		// uses '.', so the output does not depend on the OS culture.
-		string Format(double v) => v.ToString("0.#", CultureInfo.InvariantCulture);
+		// Prices, spread (in points) and daily change are written as the grid shows them, with the
+		// symbol's digits and the invariant culture's '.', whatever the OS culture.
+		static string Format(MarketSymbol s, bool bid) => bid ? s.BidText : s.AskText;
 
-		static string FormatSpread(MarketSymbol s)
-			=> Math.Round((s.Ask - s.Bid) * 1.0).ToString(CultureInfo.InvariantCulture);
+		static string FormatSpread(MarketSymbol s) => s.SpreadText;
 
-		static string GetDailyChangeText(MarketSymbol s) => "";
+		static string GetDailyChangeText(MarketSymbol s) => s.DailyChangeText;
 
 		StringBuilder stringBuilder = new StringBuilder();
 		// The header ends with ';' just as every row does, so each line has the same number of
@@ -505,8 +504,8 @@ public partial class SymbolsView
 		foreach (MarketSymbol symbol in symbols)
 		{
 			string symbolText = symbol.Symbol ?? "";
-			string bidText = Format(symbol.Bid);
-			string askText = Format(symbol.Ask);
+			string bidText = Format(symbol, true);
+			string askText = Format(symbol, false);
 			string spreadText = FormatSpread(symbol);
 			string dailyChangeText = GetDailyChangeText(symbol);
 			stringBuilder

@@ -659,7 +659,7 @@ public partial class SymbolsView : UserControl
         var selectedSymbol = _viewModel.GetCurrentSelectedSymbol();
         if (selectedSymbol != null && !string.IsNullOrEmpty(selectedSymbol.Symbol))
         {
-            _ = TradingWindowManager.Instance.ShowNewTradeWindow(
+            _ = TradingWindowManager.Instance.ShowPendingOrderWindow(
                 selectedSymbol.Symbol,
                 selectedSymbol.SymbolId,
                 selectedSymbol.Bid,
@@ -668,7 +668,7 @@ public partial class SymbolsView : UserControl
             return;
         }
         
-        _ = TradingWindowManager.Instance.ShowNewTradeWindow();
+        _ = TradingWindowManager.Instance.ShowPendingOrderWindow();
     }
 
     private void OnChartClicked(object? sender, RoutedEventArgs e)
@@ -698,11 +698,11 @@ public partial class SymbolsView : UserControl
         }
         else
         {
-            // Keep only the first five symbols that were listed before all symbols were shown
+            // Bring back every symbol that was listed before all symbols were shown
             var allNames = _savedSymbolNames != null && _savedSymbolNames.Count > 0
                 ? _savedSymbolNames
                 : _viewModel.Symbols.Select(s => s.Symbol ?? "").Where(n => !string.IsNullOrEmpty(n)).ToList();
-            var keep = allNames.Take(5).ToList();
+            var keep = allNames.ToList();
             // The list is cleared before the kept names are added back one by one, in their
             // original order.
             await _viewModel.HideAllSymbolsAsync(false);

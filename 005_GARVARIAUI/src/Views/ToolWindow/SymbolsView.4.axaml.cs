@@ -286,6 +286,7 @@ public partial class SymbolsView : UserControl
                 RestoreMarketWatchFromMaximized();
             else
                 MaximizeMarketWatchInDock(mainLayout, marketWatchDock);
+            ApplyDockProportions(dockControl);
 
             // Set after the toggle so the label always names the action the next click will
             // perform.
@@ -294,6 +295,24 @@ public partial class SymbolsView : UserControl
         }
         catch (Exception)
         {
+        }
+    }
+
+    /// <summary>
+    /// The dock's panels hold their own copy of each dockable's proportion (which they normalize
+    /// and so no longer follow the model), so the proportions set on the model are handed to
+    /// them here and the panels laid out again.
+    /// </summary>
+    private static void ApplyDockProportions(Control dockControl)
+    {
+        foreach (var panel in dockControl.GetVisualDescendants().OfType<Dock.Controls.ProportionalStackPanel.ProportionalStackPanel>())
+        {
+            foreach (var child in panel.Children)
+            {
+                if (child.DataContext is IDockable dockable && !double.IsNaN(dockable.Proportion))
+                    child.SetCurrentValue(Dock.Controls.ProportionalStackPanel.ProportionalStackPanel.ProportionProperty, dockable.Proportion);
+            }
+            panel.InvalidateMeasure();
         }
     }
 

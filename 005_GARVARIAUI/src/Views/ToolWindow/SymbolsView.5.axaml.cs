@@ -153,6 +153,7 @@ public partial class SymbolsView : UserControl
             _ticksAskScatter.LineWidth = 1f;
             _ticksAskScatter.MarkerSize = 0f;
             _ticksAskScatter.LinePattern = LinePattern.Solid;
+            _ticksAskScatter.IsVisible = _ticksShowAskLine;
 
             // Rolling 5-minute X axis window
             var now = times[^1];
@@ -253,6 +254,7 @@ public partial class SymbolsView : UserControl
             line.Color = ladderColor;
             line.LineWidth = 0.5f;
             line.LinePattern = LinePattern.Dotted;
+            line.IsVisible = _ticksShowGrids;
             _ticksLadderLines.Add(line);
         }
 
@@ -349,7 +351,7 @@ public partial class SymbolsView : UserControl
 
     private void UpdateTicksCrosshair(ScottPlot.Plot plt, double x, double y)
     {
-        if (_ticksVCross == null || _ticksHCross == null || _ticksXTracker == null || _ticksYTracker == null) return;
+        if (_ticksVCross == null || _ticksHCross == null || _ticksXTracker == null || _ticksYTracker == null || !_ticksShowCrosshairs) return;
 
         _ticksVCross.X = x;
         _ticksHCross.Y = y;
@@ -471,7 +473,7 @@ public partial class SymbolsView : UserControl
 
             Canvas.SetLeft(_ticksAskLabelBorder, rightEdge);
             Canvas.SetTop(_ticksAskLabelBorder, askPixel.Y - 6.5);
-            _ticksAskLabelBorder.IsVisible = true;
+            _ticksAskLabelBorder.IsVisible = _ticksShowAskLine;
         }
         catch { }
     }

@@ -154,8 +154,8 @@ public partial class SymbolsView : UserControl
         sell.Margin = new Thickness(0, 0, 3, 0);
 
         var spreadText = CreateCardText(9, FontWeight.Medium, "SymbolDialogTextBrush");
-        // The badge shows Spread as bound, with no formatting applied here.
-        spreadText.Bind(TextBlock.TextProperty, new Binding("Spread"));
+        // The badge shows the spread in points, as the grid's Spread column does.
+        spreadText.Bind(TextBlock.TextProperty, new Binding("SpreadText"));
         spreadText.VerticalAlignment = VerticalAlignment.Center;
         spreadText.HorizontalAlignment = HorizontalAlignment.Center;
 
@@ -380,7 +380,7 @@ public partial class SymbolsView : UserControl
         spreadLabel.Text = "Spread: ";
 
         var spreadValue = CreateCardText(9, FontWeight.SemiBold, "SymbolDialogTextBrush");
-        spreadValue.Bind(TextBlock.TextProperty, new Binding("Spread"));
+        spreadValue.Bind(TextBlock.TextProperty, new Binding("SpreadText"));
 
         var spreadPanel = new StackPanel
         {
@@ -406,8 +406,9 @@ public partial class SymbolsView : UserControl
         swapLabel.Text = "Swap: ";
 
         var swapValue = CreateCardText(9, FontWeight.SemiBold, "SymbolDialogTextBrush");
-        // Swap is shown as the placeholder "--/--" and is not bound to any data here.
-        swapValue.Text = "--/--";
+        // Swap long/short as the specification shows them: the client's terms for the symbol
+        // carry no swap, so both sides are zero.
+        swapValue.Text = "0/0";
 
         var swapPanel = new StackPanel
         {

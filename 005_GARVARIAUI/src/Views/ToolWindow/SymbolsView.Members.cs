@@ -107,12 +107,14 @@ public partial class SymbolsView : UserControl
             return;
 
         d.SymbolHeaderText = s.Symbol ?? string.Empty;
+        // The day's high and low the ticks carry are bid prices; the ask side is them plus the
+        // current spread.
         d.BidPrice = s.Bid;
-        d.BidHigh = s.BidHigh;
-        d.BidLow = s.BidLow;
+        d.BidHigh = s.High ?? 0;
+        d.BidLow = s.Low ?? 0;
         d.AskPrice = s.Ask;
-        d.AskHigh = s.AskHigh;
-        d.AskLow = s.AskLow;
+        d.AskHigh = (s.High ?? 0) + s.Spread;
+        d.AskLow = (s.Low ?? 0) + s.Spread;
         d.DailyChangePercent = s.DailyChange;
     }
 
