@@ -114,6 +114,26 @@ public class ToolsWindowTests
 }
 
 [Collection("GARVARIAUI")]
+public class ToolsSpecificationTests
+{
+    [AvaloniaFact]
+    public void Specification_gives_tick_size_with_the_symbols_digits_and_its_tick_value()
+    {
+        var eurusd = new BriveTra.Core.Models.Market.Symbols.Symbol { Id = new SymbolId(901), Name = "EURUSD", Digits = 5, TickSize = 0.00001, ContractSize = 100000 };
+        var rows = new SymbolSpecificationViewModel(eurusd).Rows;
+        Assert.Equal("0.00001", rows.Single(r => r.Name == "Tick size").Value);
+        Assert.Equal("1", rows.Single(r => r.Name == "Tick value").Value);
+    }
+
+    [Fact]
+    public void Update_feed_setting_points_at_the_stand_ins_feed_by_default()
+    {
+        var meta = typeof(GARVARIA.UI.App).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().ToDictionary(a => a.Key, a => a.Value);
+        Assert.Equal(meta["Branding.ApiBaseUrl"] + "/updates/manifest.json", meta["Branding.UpdateFeedUrl"]);
+    }
+}
+
+[Collection("GARVARIAUI")]
 public class ToolsServerTests : IAsyncLifetime
 {
     private WebApplication _server = null!;
@@ -179,6 +199,46 @@ public class ToolsServerTests : IAsyncLifetime
         finally
         {
             AiTokenVault.Save(hadToken);
+            try { await BriveTraClientService.Instance.LogoutAsync(); } catch { }
+            AuthenticationService.Instance.Logout();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Custom_symbol_needs_a_name_then_is_listed_and_kept()
+    {
+        Brand.SetRuntimeOverride("ApiBaseUrl", _baseUrl);
+        await LoginWindowModel.LoginToServerAsync("5001", "Trader#1", "Stand-in", false);
+        var name = "CUST" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
+        try
+        {
+            var symbols = new SymbolsWindowViewModel();
+            await symbols.InitializationTask;
+
+            var dialog = new GARVARIA.UI.Views.CustomSymbolWindow();
+            var form = (CustomSymbolWindowViewModel)dialog.DataContext!;
+            dialog.Show();
+            Dispatcher.UIThread.RunJobs();
+            var ok = dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "OK");
+            ok.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.True(dialog.IsVisible);
+            Assert.Equal("Enter the symbol's Short Name.", dialog.FindControl<TextBlock>("ErrorText")!.Text);
+
+            form.ShortName = name;
+            form.Digits = "3";
+            form.TickSize = "0.001";
+            ok.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.False(dialog.IsVisible);
+            Assert.True(symbols.SelectSymbolByName(name));
+            Assert.Equal("0.001", symbols.SpecificationRows.Single(r => r.Name == "Tick size").Value);
+
+            // a new dialog, as after a restart, lists it from the saved settings
+            var again = new SymbolsWindowViewModel();
+            await again.InitializationTask;
+            Assert.True(again.SelectSymbolByName(name));
+        }
+        finally
+        {
             try { await BriveTraClientService.Instance.LogoutAsync(); } catch { }
             AuthenticationService.Instance.Logout();
         }

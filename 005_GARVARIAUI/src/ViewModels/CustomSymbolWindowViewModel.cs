@@ -2,6 +2,7 @@ using System.IO;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 
 namespace GARVARIA.UI.ViewModels;
 
@@ -122,6 +123,70 @@ public class CustomSymbolWindowViewModel : ObservableObject
     /// Kept apart from ShortName so an edit can refer to an existing symbol by its previous name.
     /// </summary>
     public string ModifiedSymbol { get; set; } = "";
+
+    /// <summary>The custom symbols made so far, kept under the program's Config folder.</summary>
+    private static string StorePath => System.IO.Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        GARVARIA.Domain.Branding.Brand.AppDataFolder, "Config", "custom-symbols.json");
+
+    public static List<CustomSymbol> LoadSaved()
+    {
+        try
+        {
+            return File.Exists(StorePath) ? JsonSerializer.Deserialize<List<CustomSymbol>>(File.ReadAllText(StorePath)) ?? new() : new();
+        }
+        catch (Exception)
+        {
+            return new();
+        }
+    }
+
+    /// <summary>
+    /// The symbol made from the form, saved (replacing one of the same name) and announced by
+    /// CustomSymbolCreatedMessage; null when the form has no short name.
+    /// </summary>
+    public CustomSymbol? Create()
+    {
+        if (string.IsNullOrWhiteSpace(ShortName))
+            return null;
+
+        var symbol = ToCustomSymbol();
+        var saved = LoadSaved();
+        saved.RemoveAll(s => string.Equals(s.Symbol, symbol.Symbol, StringComparison.OrdinalIgnoreCase));
+        saved.Add(symbol);
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(StorePath)!);
+        File.WriteAllText(StorePath, JsonSerializer.Serialize(saved, new JsonSerializerOptions { WriteIndented = true }));
+        WeakReferenceMessenger.Default.Send(new CustomSymbolCreatedMessage(symbol));
+        return symbol;
+    }
+
+    private CustomSymbol ToCustomSymbol()
+    {
+        static decimal Number(string text) =>
+            decimal.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : 0;
+
+        return new CustomSymbol
+        {
+            Symbol = ShortName.Trim(), Description = FullName, Path = Path,
+            CalcMode = CalcMode, TradeMode = TradeMode, ChartMode = ChartMode, Color = BackgroundColor,
+            CurrencyBase = Currency, CurrencyMargin = Currency, CurrencyProfit = Profit,
+            Digits = (int)Number(Digits), Point = Number(TickSize), TickSize = Number(TickSize), TickValue = Number(TickValue),
+            Execution = Execution, GtcMode = GTCMode, Filling = Filling, Expiration = Expiration,
+            VolumeMin = Number(MinVolume), VolumeMax = Number(MaxVolume), VolumeStep = Number(VolumeStep), VolumeLimit = Number(VolumeLimit),
+            MarginInitial = Number(InitialMargin), MarginMaintenance = Number(MaintenanceMargin),
+            CalcHedgedMargin = Number(CalcHedgedMargin), MarginHedged = Number(HedgedMargin),
+            MarginLong = Number(MarketBuyInitial), MarginShort = Number(MarketSellInitial), MarginLimit = Number(BuyLimitInitial),
+            MarginStop = Number(BuyStopInitial), MarginStopLimit = Number(BuyStopLimitInitial),
+            SwapType = SwapType, SwapLong = Number(SwapLong), SwapShort = Number(SwapShort),
+            SwapSunday = SwapSunday, SwapMonday = SwapMonday, SwapTuesday = SwapTuesday, SwapWednesday = SwapWednesday,
+            SwapThursday = SwapThursday, SwapFriday = SwapFriday, SwapSaturday = SwapSaturday,
+            SundayQuotes = SundayQuotes, SundayTrade = SundayTrade, MondayQuotes = MondayQuotes, MondayTrade = MondayTrade,
+            TuesdayQuotes = TuesdayQuotes, TuesdayTrade = TuesdayTrade, WednesdayQuotes = WednesdayQuotes, WednesdayTrade = WednesdayTrade,
+            ThursdayQuotes = ThursdayQuotes, ThursdayTrade = ThursdayTrade, FridayQuotes = FridayQuotes, FridayTrade = FridayTrade,
+            SaturdayQuotes = SaturdayQuotes, SaturdayTrade = SaturdayTrade,
+            Enabled = true, Visible = true
+        };
+    }
 }
 
 /// <summary>

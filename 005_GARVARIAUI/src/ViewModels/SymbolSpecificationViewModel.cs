@@ -49,10 +49,10 @@ namespace GARVARIA.UI.ViewModels
             AddRow("Margin currency", InferMarginCurrency(s), SpecIconKind.Text);
             AddRow("Profit currency", InferProfitCurrency(s), SpecIconKind.Text);
             AddRow("Calculation", MapCalculation(s), SpecIconKind.Enum);
-            // "F2" always shows exactly two decimals, so a tick size finer than 0.01 is rounded in
-            // this row.
-            AddRow("Tick size", s.TickSize.ToString("F2", Cult), SpecIconKind.Fraction);
-            AddRow("Tick value", "0", SpecIconKind.Fraction);
+            // The tick size with the symbol's digits, so 0.00001 shows in full for a 5-digit symbol;
+            // the tick value is one tick of one lot (tick size times contract size), as Market Watch gives it.
+            AddRow("Tick size", s.TickSize.ToString("F" + s.Digits, Cult), SpecIconKind.Fraction);
+            AddRow("Tick value", FormatNumber(Math.Round(s.TickSize * s.ContractSize, 8)), SpecIconKind.Fraction);
             AddRow("Chart mode", "By bid price", SpecIconKind.Enum);
             AddRow("Trade", MapTrade(s), SpecIconKind.Enum);
             AddRow("Execution", MapExecution(s), SpecIconKind.Enum);

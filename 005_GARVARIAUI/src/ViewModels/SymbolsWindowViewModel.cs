@@ -6,6 +6,7 @@ using BriveTra.Core.Models.Market.Ticks;
 using BriveTra.Core.Models.ValueObject;
 using Candle = BriveTra.Core.Models.Market.Candles.Candle;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Messaging;
 using GARVARIA.Infrastructure.Services;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -35,7 +36,12 @@ public partial class SymbolsWindowViewModel : ObservableObject
         _ticksFromDate = new DateTimeOffset(today);
         _ticksToDate = new DateTimeOffset(today.AddDays(1));
         InitializationTask = LoadAsync();
+        WeakReferenceMessenger.Default.Register<SymbolsWindowViewModel, CustomSymbolCreatedMessage>(
+            this, (vm, message) => vm.AddCustomSymbol(message.Symbol));
     }
+
+    /// <summary>The group node that lists the custom symbols (CustomSymbolWindow), after the server's groups.</summary>
+    private const ulong CustomGroupId = ulong.MaxValue;
 
     public Task InitializationTask { get; }
 
@@ -91,6 +97,35 @@ public partial class SymbolsWindowViewModel : ObservableObject
         }
         Categories.Clear();
         Categories.Add(root);
+        foreach (var custom in CustomSymbolWindowViewModel.LoadSaved())
+            AddCustomSymbol(custom);
+    }
+
+    /// <summary>
+    /// Lists a custom symbol under the Custom group (replacing one of the same name), with the
+    /// digits, tick size and volumes of its form.
+    /// </summary>
+    private void AddCustomSymbol(CustomSymbol custom)
+    {
+        if (Categories.Count == 0)
+            return;
+        if (Categories[0].Children.All(c => c.GroupId != CustomGroupId))
+            Categories[0].Children.Add(new SymbolCategoryItem("Custom", CustomGroupId));
+
+        _allSymbols.RemoveAll(s => s.ParentId?.Value == CustomGroupId && string.Equals(s.Name, custom.Symbol, StringComparison.OrdinalIgnoreCase));
+        _allSymbols.Add(new Symbol
+        {
+            Id = new SymbolId(_allSymbols.Where(s => s.ParentId?.Value == CustomGroupId).Select(s => s.Id.Value).DefaultIfEmpty(CustomGroupId).Min() - 1),
+            ParentId = new SymbolId(CustomGroupId),
+            Name = custom.Symbol,
+            Description = custom.Description,
+            Digits = custom.Digits,
+            TickSize = (double)custom.TickSize,
+            MinVolume = (double)custom.VolumeMin,
+            MaxVolume = (double)custom.VolumeMax,
+            VolumeStep = (double)custom.VolumeStep
+        });
+        RefreshSymbols();
     }
 
     partial void OnSelectedCategoryChanged(SymbolCategoryItem? value) => RefreshSymbols();

@@ -5,8 +5,15 @@ namespace GARVARIA.UI.Views;
 
 public partial class CustomSymbolWindow : Window
 {
-    // The form's view model keeps what was typed; the dialog itself only answers OK or Cancel.
-    private void OnOkClicked(object? sender, RoutedEventArgs e) => Close(true);
+    // OK makes the symbol from the form (saved and announced by the view model); without a short
+    // name the dialog says so and stays open.
+    private void OnOkClicked(object? sender, RoutedEventArgs e)
+    {
+        if ((DataContext as GARVARIA.UI.ViewModels.CustomSymbolWindowViewModel)?.Create() != null)
+            Close(true);
+        else if (this.FindControl<TextBlock>("ErrorText") is { } error)
+            error.Text = "Enter the symbol's Short Name.";
+    }
 
     private void OnCancelClicked(object? sender, RoutedEventArgs e) => Close(false);
 }

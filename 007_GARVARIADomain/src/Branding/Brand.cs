@@ -124,7 +124,7 @@ public static class Brand
     }
 
     public static string DownloadBaseUrl => GetRuntime("DownloadBaseUrl") ?? string.Empty;
-    public static string UpdateFeedUrl => GetRuntime("UpdateFeedUrl") ?? string.Empty;
+    public static string UpdateFeedUrl => GetRuntime("UpdateFeedUrl") ?? Get("Branding.UpdateFeedUrl", string.Empty);
     public static string InstallPlatformUrl => GetRuntime("InstallPlatformUrl") ?? string.Empty;
 
     /// <summary>

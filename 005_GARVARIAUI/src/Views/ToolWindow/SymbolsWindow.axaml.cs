@@ -155,12 +155,14 @@ public partial class SymbolsWindow : Window
     }
     
     /// <summary>
-    /// The dialog result is ignored; the list is not refreshed from this handler.
+    /// The symbol made on OK is listed by the view model (CustomSymbolCreatedMessage) and then
+    /// selected here.
     /// </summary>
     private async void OnCreateCustomSymbolClicked(object? sender, RoutedEventArgs e)
     {
         var customSymbolWindow = new CustomSymbolWindow();
-        await customSymbolWindow.ShowDialog<bool?>(this);
+        if (await customSymbolWindow.ShowDialog<bool?>(this) == true && customSymbolWindow.DataContext is CustomSymbolWindowViewModel form)
+            _viewModel?.SelectSymbolByName(form.ShortName.Trim());
     }
   
     private void OnOkClicked(object? sender, RoutedEventArgs e)
