@@ -244,6 +244,37 @@ public class ToolsServerTests : IAsyncLifetime
         }
     }
 
+    [AvaloniaFact]
+    public async Task Template_of_the_open_charts_brings_a_closed_chart_back_on_load()
+    {
+        Brand.SetRuntimeOverride("ApiBaseUrl", _baseUrl);
+        await LoginWindowModel.LoginToServerAsync("5001", "Trader#1", "Stand-in", false);
+        string? path = null;
+        try
+        {
+            var host = new MdiHost();
+            new Window { Width = 1000, Height = 700, Content = host }.Show();
+            MdiChartService.Instance.Initialize(host);
+            var chart = (await MdiChartService.Instance.OpenChartAsync("EURUSD", new SymbolId(1), 5, null))!;
+
+            var manager = new TemplateManagerWindow();
+            path = manager.SaveTemplate("tools-test-" + Guid.NewGuid().ToString("N")[..8]);
+            chart.Close();
+            Assert.Null(MdiChartService.Instance.FindWindowByChartId(chart.ChartId));
+
+            await manager.LoadTemplateAsync(path);
+            var back = MdiChartService.Instance.FindWindowByChartId(chart.ChartId);
+            Assert.Equal(("EURUSD", 5), (back!.SymbolName, back.Timeframe));
+            back.Close();
+        }
+        finally
+        {
+            if (path != null) File.Delete(path);
+            try { await BriveTraClientService.Instance.LogoutAsync(); } catch { }
+            AuthenticationService.Instance.Logout();
+        }
+    }
+
     /// <summary>A second sign-in of client 1001 on the stand-in: its token.</summary>
     private async Task<string> OtherSessionTokenAsync(HttpClient http)
     {

@@ -6,7 +6,7 @@ namespace GARVARIA.Application.Services;
 /// <summary>
 /// Named templates of the saved workspace (Templates/&lt;name&gt;.json): the signed-in client's chart
 /// windows, dock layout and main window settings, and the toolbar. Loading a template makes its
-/// parts the saved state.
+/// parts the saved state and returns it, for the program to bring its charts up.
 /// </summary>
 public class WorkspaceTemplateService
 {
@@ -26,12 +26,14 @@ public class WorkspaceTemplateService
     }
 
     /// <summary>
-    /// A template of the same name is replaced. Returns the file written.
+    /// A template of the same name is replaced. The workspace given (the charts as they are now)
+    /// is stored; without one, the saved workspace. Returns the file written.
     /// </summary>
-    public string SaveCurrentAsTemplate(string name)
+    public string SaveCurrentAsTemplate(string name, WorkspaceStateDto? workspace = null)
     {
         var template = LoadCurrentSettings();
         template.Name = name;
+        if (workspace != null) template.Settings.WorkspaceState = workspace;
         var path = Path.Combine(TemplatesFolder, AppDataStore.SafeName(name.Trim()) + ".json");
         AppDataStore.Write(path, template);
         return path;
@@ -40,7 +42,7 @@ public class WorkspaceTemplateService
     /// <summary>
     /// Throws when the file is missing or holds no template.
     /// </summary>
-    public void LoadTemplateFromFile(string path)
+    public WorkspaceTemplate LoadTemplateFromFile(string path)
     {
         if (!File.Exists(path)) throw new FileNotFoundException("The template file does not exist.", path);
         var template = AppDataStore.Read<WorkspaceTemplate>(path)
@@ -50,6 +52,7 @@ public class WorkspaceTemplateService
         if (settings.DockPanelState != null) AppDataStore.Write(ClientFile("dock-state.json"), settings.DockPanelState);
         if (settings.MainWindowSettings != null) AppDataStore.Write(ClientFile("main-window.json"), settings.MainWindowSettings);
         if (settings.ToolbarConfiguration != null) AppDataStore.Write(ToolbarFile, settings.ToolbarConfiguration);
+        return template;
     }
 
     /// <summary>

@@ -96,7 +96,7 @@ public partial class TemplateManagerWindow : Window
 
             // The name goes to the service as typed, untrimmed. The returned path is not used
             // here.
-            var filePath = _templateService.SaveCurrentAsTemplate(templateName);
+            var filePath = SaveTemplate(templateName);
             StatusText.Text = $"✅ '{templateName}' saved successfully!";
             // Refresh before the success dialog, so the list already shows the new entry while the
             // user reads the message.
@@ -148,7 +148,7 @@ public partial class TemplateManagerWindow : Window
 
             // Load only runs after explicit confirmation. If it throws, the window stays open and
             // the error is shown.
-            _templateService.LoadTemplateFromFile(selectedTemplate.Path);
+            await LoadTemplateAsync(selectedTemplate.Path);
             StatusText.Text = $"✅ '{selectedTemplate.Name}' loaded successfully!";
 
             // Show success and close
@@ -168,6 +168,23 @@ public partial class TemplateManagerWindow : Window
                 "Error",
                 $"Failed to load template:\n{ex.Message}");
         }
+    }
+
+    /// <summary>A template of the workspace as it is now (its chart windows), under the given name.</summary>
+    public string SaveTemplate(string name) =>
+        _templateService.SaveCurrentAsTemplate(name, WorkspaceTemplateCollector.CollectCurrentWorkspace());
+
+    /// <summary>
+    /// Makes the template the saved state and brings its charts up in the running window, the way
+    /// the program restores its workspace at start (charts already open stay as they are).
+    /// </summary>
+    public async Task LoadTemplateAsync(string path)
+    {
+        var workspace = _templateService.LoadTemplateFromFile(path).Settings.WorkspaceState;
+        if (workspace == null)
+            return;
+        await MdiChartService.Instance.RestoreMdiWindowsAsync(workspace.MdiWindows);
+        await MdiChartService.Instance.RestoreDetachedWindowsAsync(workspace.DetachedWindows);
     }
 
     private async void OnExportTemplateClicked(object? sender, RoutedEventArgs e)
