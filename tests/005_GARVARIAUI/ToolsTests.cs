@@ -117,6 +117,25 @@ public class ToolsWindowTests
 public class ToolsSpecificationTests
 {
     [AvaloniaFact]
+    public void Sound_settings_turn_sounds_off_and_keep_it_for_the_next_start()
+    {
+        var window = (SoundSettingsWindow)TradingWindowManager.Instance.ShowSoundSettingsWindow()!;
+        var enabled = window.GetLogicalDescendants().OfType<CheckBox>().Single();
+        try
+        {
+            enabled.IsChecked = false;
+            Assert.False(SoundService.Instance.IsEnabled);
+            var nextStart = (SoundService)Activator.CreateInstance(typeof(SoundService), nonPublic: true)!;
+            Assert.False(nextStart.IsEnabled);
+        }
+        finally
+        {
+            enabled.IsChecked = true;
+            window.Close();
+        }
+    }
+
+    [AvaloniaFact]
     public void Specification_gives_tick_size_with_the_symbols_digits_and_its_tick_value()
     {
         var eurusd = new BriveTra.Core.Models.Market.Symbols.Symbol { Id = new SymbolId(901), Name = "EURUSD", Digits = 5, TickSize = 0.00001, ContractSize = 100000 };
@@ -270,6 +289,35 @@ public class ToolsServerTests : IAsyncLifetime
         finally
         {
             if (path != null) File.Delete(path);
+            try { await BriveTraClientService.Instance.LogoutAsync(); } catch { }
+            AuthenticationService.Instance.Logout();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Forex_calculator_gives_margin_profit_and_pip_value_of_the_symbol()
+    {
+        Brand.SetRuntimeOverride("ApiBaseUrl", _baseUrl);
+        await LoginWindowModel.LoginToServerAsync("5001", "Trader#1", "Stand-in", false);
+        try
+        {
+            var window = (ForexCalculatorWindow)TradingWindowManager.Instance.ShowForexCalculatorWindow()!;
+            var vm = (ForexCalculatorViewModel)window.DataContext!;
+            vm.SymbolName = "EURUSD";
+            vm.Volume = "";
+            vm.Calculate();
+            Assert.Equal("Enter a volume above zero.", vm.Message);
+
+            // stand-in terms for EURUSD: contract 100000, 1 % initial margin, 3.5 commission per lot
+            vm.Volume = "1";
+            vm.OpenPrice = "1.10000";
+            vm.ClosePrice = "1.10100";
+            vm.Calculate();
+            Assert.Equal(("1100.00", "96.50", "1.00", ""), (vm.Margin, vm.Profit, vm.PipValue, vm.Message));
+            window.Close();
+        }
+        finally
+        {
             try { await BriveTraClientService.Instance.LogoutAsync(); } catch { }
             AuthenticationService.Instance.Logout();
         }

@@ -22,8 +22,40 @@ public sealed class SoundService
     {
     }
 
-    /// <summary>Turns all sounds on or off.</summary>
-    public bool IsEnabled { get; set; } = true;
+    private bool _isEnabled = ReadSavedEnabled();
+
+    /// <summary>Turns all sounds on or off; kept across a restart in the Config folder (sound.txt).</summary>
+    public bool IsEnabled
+    {
+        get => _isEnabled;
+        set
+        {
+            _isEnabled = value;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);
+                File.WriteAllText(SettingsPath, value ? "on" : "off");
+            }
+            catch (Exception)
+            {
+            }
+        }
+    }
+
+    private static string SettingsPath => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), GARVARIA.Domain.Branding.Brand.AppDataFolder, "Config", "sound.txt");
+
+    private static bool ReadSavedEnabled()
+    {
+        try
+        {
+            return !File.Exists(SettingsPath) || File.ReadAllText(SettingsPath).Trim() != "off";
+        }
+        catch (Exception)
+        {
+            return true;
+        }
+    }
 
     /// <summary>The last sound asked for (played or not), with its time.</summary>
     public (SoundType Type, DateTime Utc)? LastRequested { get; private set; }

@@ -14,6 +14,11 @@ public sealed partial class TradingWindowManager
     static partial void CreateCalculatorWindow(ref Window? window) =>
         window = new CalculatorWindow { DataContext = new CalculatorViewModel() };
 
+    static partial void CreateForexCalculatorWindow(ref Window? window) =>
+        window = new ForexCalculatorWindow { DataContext = new ForexCalculatorViewModel() };
+
+    static partial void CreateSoundSettingsWindow(ref Window? window) => window = new SoundSettingsWindow();
+
     static partial void CreateUserSearchWindow(ref Window? window) => window = new UserSearchWindow();
     static partial void CreateTemplateManagerWindow(ref Window? window) => window = new TemplateManagerWindow();
     static partial void CreateTaskManagerWindow(ref Window? window) => window = new TaskManagerWindow();

@@ -51,11 +51,11 @@ public sealed partial class TradingWindowManager
         Show(window);
     }
 
-    public void ShowForexCalculatorWindow()
+    public Window? ShowForexCalculatorWindow()
     {
         Window? window = null;
         CreateForexCalculatorWindow(ref window);
-        Show(window);
+        return Show(window);
     }
 
     public void ShowCalculatorWindow()
@@ -72,11 +72,11 @@ public sealed partial class TradingWindowManager
         Show(window);
     }
 
-    public void ShowSoundSettingsWindow()
+    public Window? ShowSoundSettingsWindow()
     {
         Window? window = null;
         CreateSoundSettingsWindow(ref window);
-        Show(window);
+        return Show(window);
     }
 
     public void ShowTemplateManagerWindow()
