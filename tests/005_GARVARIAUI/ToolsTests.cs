@@ -114,6 +114,45 @@ public class ToolsWindowTests
 }
 
 [Collection("GARVARIAUI")]
+public class ToolsSpecificationTests
+{
+    [AvaloniaFact]
+    public void Sound_settings_turn_sounds_off_and_keep_it_for_the_next_start()
+    {
+        var window = (SoundSettingsWindow)TradingWindowManager.Instance.ShowSoundSettingsWindow()!;
+        var enabled = window.GetLogicalDescendants().OfType<CheckBox>().Single();
+        try
+        {
+            enabled.IsChecked = false;
+            Assert.False(SoundService.Instance.IsEnabled);
+            var nextStart = (SoundService)Activator.CreateInstance(typeof(SoundService), nonPublic: true)!;
+            Assert.False(nextStart.IsEnabled);
+        }
+        finally
+        {
+            enabled.IsChecked = true;
+            window.Close();
+        }
+    }
+
+    [AvaloniaFact]
+    public void Specification_gives_tick_size_with_the_symbols_digits_and_its_tick_value()
+    {
+        var eurusd = new BriveTra.Core.Models.Market.Symbols.Symbol { Id = new SymbolId(901), Name = "EURUSD", Digits = 5, TickSize = 0.00001, ContractSize = 100000 };
+        var rows = new SymbolSpecificationViewModel(eurusd).Rows;
+        Assert.Equal("0.00001", rows.Single(r => r.Name == "Tick size").Value);
+        Assert.Equal("1", rows.Single(r => r.Name == "Tick value").Value);
+    }
+
+    [Fact]
+    public void Update_feed_setting_points_at_the_stand_ins_feed_by_default()
+    {
+        var meta = typeof(GARVARIA.UI.App).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().ToDictionary(a => a.Key, a => a.Value);
+        Assert.Equal(meta["Branding.ApiBaseUrl"] + "/updates/manifest.json", meta["Branding.UpdateFeedUrl"]);
+    }
+}
+
+[Collection("GARVARIAUI")]
 public class ToolsServerTests : IAsyncLifetime
 {
     private WebApplication _server = null!;
@@ -179,6 +218,106 @@ public class ToolsServerTests : IAsyncLifetime
         finally
         {
             AiTokenVault.Save(hadToken);
+            try { await BriveTraClientService.Instance.LogoutAsync(); } catch { }
+            AuthenticationService.Instance.Logout();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Custom_symbol_needs_a_name_then_is_listed_and_kept()
+    {
+        Brand.SetRuntimeOverride("ApiBaseUrl", _baseUrl);
+        await LoginWindowModel.LoginToServerAsync("5001", "Trader#1", "Stand-in", false);
+        var name = "CUST" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
+        try
+        {
+            var symbols = new SymbolsWindowViewModel();
+            await symbols.InitializationTask;
+
+            var dialog = new GARVARIA.UI.Views.CustomSymbolWindow();
+            var form = (CustomSymbolWindowViewModel)dialog.DataContext!;
+            dialog.Show();
+            Dispatcher.UIThread.RunJobs();
+            var ok = dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Content as string == "OK");
+            ok.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.True(dialog.IsVisible);
+            Assert.Equal("Enter the symbol's Short Name.", dialog.FindControl<TextBlock>("ErrorText")!.Text);
+
+            form.ShortName = name;
+            form.Digits = "3";
+            form.TickSize = "0.001";
+            ok.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.False(dialog.IsVisible);
+            Assert.True(symbols.SelectSymbolByName(name));
+            Assert.Equal("0.001", symbols.SpecificationRows.Single(r => r.Name == "Tick size").Value);
+
+            // a new dialog, as after a restart, lists it from the saved settings
+            var again = new SymbolsWindowViewModel();
+            await again.InitializationTask;
+            Assert.True(again.SelectSymbolByName(name));
+        }
+        finally
+        {
+            try { await BriveTraClientService.Instance.LogoutAsync(); } catch { }
+            AuthenticationService.Instance.Logout();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Template_of_the_open_charts_brings_a_closed_chart_back_on_load()
+    {
+        Brand.SetRuntimeOverride("ApiBaseUrl", _baseUrl);
+        await LoginWindowModel.LoginToServerAsync("5001", "Trader#1", "Stand-in", false);
+        string? path = null;
+        try
+        {
+            var host = new MdiHost();
+            new Window { Width = 1000, Height = 700, Content = host }.Show();
+            MdiChartService.Instance.Initialize(host);
+            var chart = (await MdiChartService.Instance.OpenChartAsync("EURUSD", new SymbolId(1), 5, null))!;
+
+            var manager = new TemplateManagerWindow();
+            path = manager.SaveTemplate("tools-test-" + Guid.NewGuid().ToString("N")[..8]);
+            chart.Close();
+            Assert.Null(MdiChartService.Instance.FindWindowByChartId(chart.ChartId));
+
+            await manager.LoadTemplateAsync(path);
+            var back = MdiChartService.Instance.FindWindowByChartId(chart.ChartId);
+            Assert.Equal(("EURUSD", 5), (back!.SymbolName, back.Timeframe));
+            back.Close();
+        }
+        finally
+        {
+            if (path != null) File.Delete(path);
+            try { await BriveTraClientService.Instance.LogoutAsync(); } catch { }
+            AuthenticationService.Instance.Logout();
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Forex_calculator_gives_margin_profit_and_pip_value_of_the_symbol()
+    {
+        Brand.SetRuntimeOverride("ApiBaseUrl", _baseUrl);
+        await LoginWindowModel.LoginToServerAsync("5001", "Trader#1", "Stand-in", false);
+        try
+        {
+            var window = (ForexCalculatorWindow)TradingWindowManager.Instance.ShowForexCalculatorWindow()!;
+            var vm = (ForexCalculatorViewModel)window.DataContext!;
+            vm.SymbolName = "EURUSD";
+            vm.Volume = "";
+            vm.Calculate();
+            Assert.Equal("Enter a volume above zero.", vm.Message);
+
+            // stand-in terms for EURUSD: contract 100000, 1 % initial margin, 3.5 commission per lot
+            vm.Volume = "1";
+            vm.OpenPrice = "1.10000";
+            vm.ClosePrice = "1.10100";
+            vm.Calculate();
+            Assert.Equal(("1100.00", "96.50", "1.00", ""), (vm.Margin, vm.Profit, vm.PipValue, vm.Message));
+            window.Close();
+        }
+        finally
+        {
             try { await BriveTraClientService.Instance.LogoutAsync(); } catch { }
             AuthenticationService.Instance.Logout();
         }
