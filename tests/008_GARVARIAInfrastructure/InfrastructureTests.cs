@@ -3,7 +3,9 @@ using BriveTra.Core.Models.Account.Balance;
 using BriveTra.Core.Models.Trading.Orders;
 using GARVARIA.Application.Indicators;
 using GARVARIA.Application.Services;
+using GARVARIA.Domain.Branding;
 using GARVARIA.Domain.Interface;
+using GARVARIA.Infrastructure.Journal;
 using GARVARIA.Infrastructure.Services;
 using Xunit;
 
@@ -209,6 +211,28 @@ public class ThemeTests
         finally
         {
             theme.SetMode(previous);
+        }
+    }
+}
+
+[Collection("GARVARIAInfrastructure")]
+public class SettingsFolderTests
+{
+    [Fact]
+    public void First_start_writes_into_the_user_folder_it_creates_not_the_working_folder()
+    {
+        var previous = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        var root = Path.Combine(Path.GetTempPath(), "garvaria-first-start", Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
+        try
+        {
+            new FileBasedJournalLog();
+
+            Assert.True(Directory.Exists(Path.Combine(root, Brand.AppDataFolder, "Journal")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", previous);
         }
     }
 }

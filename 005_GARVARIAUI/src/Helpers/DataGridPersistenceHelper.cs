@@ -20,7 +20,7 @@ public class DataGridPersistenceHelper
         _gridName = gridName ?? throw new ArgumentNullException(nameof(gridName));
         // One folder holds every grid's file, so each grid name must be unique and usable as a
         // file name.
-        _settingsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        _settingsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                                      Brand.AppDataFolder, "GridSettings");
 
         // Ensure directory exists

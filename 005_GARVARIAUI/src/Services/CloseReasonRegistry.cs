@@ -80,7 +80,7 @@ public static class CloseReasonRegistry
     }
 
     private static string BaseDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Brand.AppDataFolder);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), Brand.AppDataFolder);
 
     private static string FilePath =>
         Path.Combine(BaseDirectory, string.IsNullOrEmpty(_clientId) ? "close-reasons.json" : $"close-reasons.{_clientId}.json");

@@ -113,7 +113,7 @@ public sealed class LocalizationService
     }
 
     private static string SettingsPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Brand.AppDataFolder, "Config", "language.txt");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), Brand.AppDataFolder, "Config", "language.txt");
 
     private static string? ReadSavedLanguage()
     {

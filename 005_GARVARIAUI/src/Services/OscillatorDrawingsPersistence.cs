@@ -22,7 +22,7 @@ namespace GARVARIA.UI.Services;
 /// Writes are atomic via the .tmp + Move pattern.
 /// </remarks>
 public static class OscillatorDrawingsPersistence {
-    private static string StorageDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+    private static string StorageDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                                                            Brand.AppDataFolder, "OscillatorDrawings");
 
     private static string PathFor(string chartId) {

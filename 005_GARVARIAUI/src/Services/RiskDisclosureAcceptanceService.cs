@@ -20,7 +20,7 @@ public sealed class RiskDisclosureAcceptanceService
     private RiskDisclosureAcceptanceService()
     {
         _filePath = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
             Brand.AppDataFolder,
             "risk-disclosure-accepted.json");
         _accepted = Load(_filePath);

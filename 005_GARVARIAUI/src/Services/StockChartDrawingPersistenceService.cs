@@ -21,7 +21,7 @@ public static class StockChartDrawingPersistenceService
 
     /// <summary>Folder the files go to; settable so tests can point it elsewhere.</summary>
     public static string StorageDirectory { get; set; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         Brand.AppDataFolder, "ChartDrawings");
 
     private static string PathFor(string chartId)

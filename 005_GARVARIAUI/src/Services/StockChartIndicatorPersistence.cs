@@ -30,7 +30,7 @@ public static class StockChartIndicatorPersistence
     };
 
     private static string SnapshotDirectory => System.IO.Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         Brand.AppDataFolder, "ChartIndicators");
 
     private static string SnapshotPathFor(string chartId) =>

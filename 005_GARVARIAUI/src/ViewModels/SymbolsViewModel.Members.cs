@@ -33,6 +33,6 @@ public partial class SymbolsViewModel
     }
 
     public static string GetMarketWatchStateFilePath() => System.IO.Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         GARVARIA.Domain.Branding.Brand.AppDataFolder, "Config", "market-watch-state.json");
 }

@@ -33,7 +33,7 @@ public partial class MainView
     private static readonly HashSet<string> AlwaysPinnedPanelIds = new() { "TradeWindow" };
 
     private static string ConfigDirectory => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Brand.AppDataFolder, "Config");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), Brand.AppDataFolder, "Config");
 
     private static string InitialLayoutPath => Path.Combine(ConfigDirectory, "initial-dock-layout.json");
 

@@ -18,7 +18,7 @@ public sealed class IndicatorPluginManager : IDisposable
     public IndicatorPluginManager(string? pluginDirectory)
     {
         _pluginDirectory = pluginDirectory ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Brand.AppDataFolder, "Plugins", "Indicators");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), Brand.AppDataFolder, "Plugins", "Indicators");
     }
 
     public void LoadAllPlugins(IndicatorService indicatorService)

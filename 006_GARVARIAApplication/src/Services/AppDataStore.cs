@@ -12,7 +12,7 @@ internal static class AppDataStore
     internal static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     internal static string Root =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Brand.AppDataFolder);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), Brand.AppDataFolder);
 
     /// <summary>
     /// The client last set on a per-client service; a new service starts with it, so services made

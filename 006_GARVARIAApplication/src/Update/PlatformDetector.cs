@@ -93,7 +93,7 @@ public static class PlatformDetector
         string baseCacheDir;
 
         if (OperatingSystem.IsWindows())
-            baseCacheDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            baseCacheDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
         else if (OperatingSystem.IsMacOS())
             baseCacheDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Caches");
         else if (OperatingSystem.IsLinux())

@@ -28,7 +28,7 @@ namespace GARVARIA.Infrastructure.Journal
 
         public FileBasedJournalLog()
         {
-            var appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            var appDataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
             _baseLogPath = Path.Combine(appDataPath, Brand.AppDataFolder, "Journal");
             Directory.CreateDirectory(_baseLogPath);
 

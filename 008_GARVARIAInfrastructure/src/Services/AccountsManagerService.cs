@@ -212,7 +212,7 @@ namespace GARVARIA.Infrastructure.Services
             try
             {
                 var filePath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                     Brand.AppDataFolder,
                     ACCOUNTS_FILE);
 
@@ -238,7 +238,7 @@ namespace GARVARIA.Infrastructure.Services
             try
             {
                 var oldFilePath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                     Brand.AppDataFolder,
                     ACCOUNTS_FILE);
 
@@ -287,7 +287,7 @@ namespace GARVARIA.Infrastructure.Services
             try
             {
                 var folderPath = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                     Brand.AppDataFolder);
                 
                 Directory.CreateDirectory(folderPath);

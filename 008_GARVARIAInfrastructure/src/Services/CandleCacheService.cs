@@ -85,7 +85,7 @@ namespace GARVARIA.Infrastructure.Services
 
         public CandleCacheService()
         {
-            var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
             _cacheDirectory = Path.Combine(appData, Brand.AppDataFolder, "CandleCache");
             Directory.CreateDirectory(_cacheDirectory);
 

@@ -210,7 +210,7 @@ public class CompaniesRepository
     {
         try
         {
-            var appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), GARVARIA.Domain.Branding.Brand.AppDataFolder);
+            var appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), GARVARIA.Domain.Branding.Brand.AppDataFolder);
             Directory.CreateDirectory(appDataPath);
             var cachePath = Path.Combine(appDataPath, CACHE_FILE);
 
@@ -235,7 +235,7 @@ public class CompaniesRepository
         try
         {
             var cachePath = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                 GARVARIA.Domain.Branding.Brand.AppDataFolder,
                 CACHE_FILE);
 
@@ -271,7 +271,7 @@ public class CompaniesRepository
         try
         {
             var cachePath = Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                 GARVARIA.Domain.Branding.Brand.AppDataFolder,
                 CACHE_FILE);
 

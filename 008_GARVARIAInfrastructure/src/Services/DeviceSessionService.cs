@@ -632,7 +632,7 @@ public class DeviceSessionService
         {
             // Store device ID in app data folder for persistence
             var appDataPath = System.IO.Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                 GARVARIA.Domain.Branding.Brand.AppDataFolder);
 
             System.IO.Directory.CreateDirectory(appDataPath);

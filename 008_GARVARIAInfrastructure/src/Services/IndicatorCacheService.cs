@@ -16,7 +16,7 @@ public class IndicatorCacheService
 
     public IndicatorCacheService()
     {
-        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         _cacheDirectory = Path.Combine(appData, Brand.AppDataFolder, "IndicatorCache");
         Directory.CreateDirectory(_cacheDirectory);
     }

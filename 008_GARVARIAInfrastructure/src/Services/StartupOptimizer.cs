@@ -49,7 +49,7 @@ public static class StartupOptimizer
 
         try
         {
-            var configPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Brand.AppDataFolder, "Config", "toolbar-config.json");
+            var configPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), Brand.AppDataFolder, "Config", "toolbar-config.json");
 
             if (!File.Exists(configPath))
             {

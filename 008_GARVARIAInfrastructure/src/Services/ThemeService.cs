@@ -372,7 +372,7 @@ public class ThemeService : IThemeService
     }
 
     private static readonly string SettingsFolder = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         Brand.AppDataFolder);
 
     private static readonly string SettingsFilePath = Path.Combine(

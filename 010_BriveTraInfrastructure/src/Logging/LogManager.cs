@@ -26,7 +26,7 @@ public sealed class LogManager
     #region Constructor
     private LogManager()
     {
-        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         if (string.IsNullOrEmpty(appData))
             appData = AppContext.BaseDirectory;
 

@@ -30,7 +30,7 @@ public sealed class ChartUserStateService
 
     /// <summary>File the states are kept in; settable so tests can point it elsewhere.</summary>
     public string FilePath { get; set; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         Brand.AppDataFolder, "ChartUserState.json");
 
     public ChartUserState? Get(string symbol)

@@ -331,7 +331,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                 }
 
                 string cacheFolder = Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                    Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                     Brand.AppDataFolder,
                     TIMEFRAME_CACHE_FOLDER);
                 Directory.CreateDirectory(cacheFolder);

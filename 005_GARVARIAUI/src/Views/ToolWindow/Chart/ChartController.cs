@@ -297,7 +297,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                 // folder>/timeframe_cache/<compositeId>.meta.json.
                 string metaPath = Path.Combine(
                                 Path.Combine(
-                                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
                                 Domain.Branding.Brand.AppDataFolder,
                                 TIMEFRAME_CACHE_FOLDER),
                                 compositeId + ".meta.json");
