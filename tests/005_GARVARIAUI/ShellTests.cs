@@ -11,6 +11,8 @@ using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views;
 using GARVARIA.UI.Views.ToolsMenu;
+using GARVARIA.UI;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Tests.GARVARIAUI;
@@ -80,9 +82,9 @@ public class ShellTests
         Assert.True(reloaded.Rows[0].Groups[0].Items[0].IsVisible);
     }
 
-    private static async Task<(Window Window, MainView View)> ShowMainViewAsync()
+    private static async Task<(Window Window, MainView View)> ShowMainViewAsync(MainView? view = null)
     {
-        var view = new MainView();
+        view ??= new MainView();
         var window = new Window { Width = 1400, Height = 900, Content = view };
         window.Show();
         // Layout, the dock's templates and the menu build (it waits 150 ms) run on the dispatcher.
@@ -144,6 +146,36 @@ public class ShellTests
         window.KeyPressQwerty(PhysicalKey.N, RawInputModifiers.Control);
         Dispatcher.UIThread.RunJobs();
         Assert.False(view.IsToolVisible("NavigatorDock"));
+        window.Close();
+    }
+    [AvaloniaFact]
+    public async Task Customize_toolbar_OK_keeps_the_chart_timeframe_and_the_groups_hidden_from_the_menu()
+    {
+        // The program's main view, with its toolbar bound to the toolbar view model.
+        GARVARIA.Application.Journal.Journal.Log ??= new GARVARIA.Infrastructure.Journal.InMemoryJournalLog();
+        var (window, view) = await ShowMainViewAsync(App.Services!.GetRequiredService<MainView>());
+        var menu = view.GetVisualDescendants().OfType<MainMenuView>().Single();
+        var toolbar = App.Services!.GetRequiredService<ToolbarConfigurationViewModel>();
+        var m15 = TimeframeManagerWindow.AllTimeframes.Single(t => t.Id == "fifteenMinutes").Period;
+        toolbar.SetTimeframe(m15);
+
+        // View → Toolbars → Zoom hides the group, then Tools → Customize toolbar → OK.
+        FindItem(menu, m => Equals(m.Tag, "zoom")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        var customize = new ToolbarCustomizeWindow(toolbar);
+        customize.Show();
+        customize.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "OK"))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        for (var i = 0; i < 20 && customize.IsVisible; i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+
+        var groups = toolbar.Rows.SelectMany(r => r.Groups).ToList();
+        Assert.False(groups.Single(g => g.Id == "zoom").IsGroupVisible);
+        Assert.Equal(m15, toolbar.CurrentTimeframe);
+        Assert.Equal("fifteenMinutes", groups.Single(g => g.Id == "timeframes").Items.Single(i => i.IsSelected).Id);
+        FindItem(menu, m => Equals(m.Tag, "zoom")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         window.Close();
     }
 }

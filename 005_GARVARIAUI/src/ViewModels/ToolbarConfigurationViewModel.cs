@@ -128,8 +128,8 @@ public partial class ToolbarConfigurationViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Forces the one-minute item on every load, whatever the active chart shows, and pushes that
-    /// choice to the chart.
+    /// Highlights the active chart's timeframe (the current one when no chart is open) on every
+    /// load and leaves the chart alone.
     /// </summary>
     private void SetupTimeframeLogic()
     {
@@ -139,13 +139,16 @@ public partial class ToolbarConfigurationViewModel : ObservableObject
         if (timeframeGroup == null)
             return;
 
-        var defaultItem = timeframeGroup.Items.FirstOrDefault(i => i.Id == "oneMinute");
+        var timeframe = MdiChartService.Instance.GetActiveChartTab()?.Timeframe ?? CurrentTimeframe;
+        var defaultItem = _reverseTimeframeMapping.TryGetValue(timeframe, out var timeframeId)
+            ? timeframeGroup.Items.FirstOrDefault(i => i.Id == timeframeId)
+            : null;
         if (defaultItem != null)
         {
             foreach (var item in timeframeGroup.Items)
                 item.IsSelected = false;
             defaultItem.IsSelected = true;
-            OnTimeframeItemClicked(defaultItem);
+            CurrentTimeframe = timeframe;
         }
     }
 

@@ -469,9 +469,11 @@ public partial class MainMenuView : UserControl
 
                     if (groupPanels.Count > 0)
                     {
+                        // Through the group's view model, which the toolbar's customize window
+                        // reads and puts back after it reloads the toolbar.
                         foreach (var groupPanel in groupPanels)
                         {
-                            groupPanel.IsVisible = isVisible;
+                            ((ToolbarGroupViewModel)groupPanel.DataContext!).IsGroupVisible = isVisible;
                         }
                     }
                 }
