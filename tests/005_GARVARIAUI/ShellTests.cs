@@ -149,6 +149,40 @@ public class ShellTests
         window.Close();
     }
     [AvaloniaFact]
+    public async Task Window_menu_stands_before_Help_and_its_items_open_their_panels()
+    {
+        var (window, view) = await ShowMainViewAsync();
+        var bar = view.GetVisualDescendants().OfType<MainMenuView>().Single()
+            .FindControl<Menu>("MainMenu")!.Items.OfType<MenuItem>().ToList();
+        var windowMenu = bar[^2];
+        Assert.Equal("Window", windowMenu.Header);
+
+        view.ToggleDockToolFromHotKey("AlertsTool");
+        Assert.False(view.IsToolVisible("AlertsTool"));
+        windowMenu.Items.OfType<MenuItem>().Single(m => Equals(m.Tag, "AlertsTool"))
+            .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.True(view.IsToolVisible("AlertsTool"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Terminal_panel_items_hide_and_show_the_history_tab_with_its_check_mark()
+    {
+        var (window, view) = await ShowMainViewAsync();
+        var history = FindItem(view.GetVisualDescendants().OfType<MainMenuView>().Single(), m => Equals(m.Tag, "History"));
+
+        history.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.False(view.IsToolVisible("HistoryTool"));
+        Assert.IsNotType<StackPanel>(history.Icon);
+
+        history.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.True(view.IsToolVisible("HistoryTool"));
+        // The check mark stands beside the icon again.
+        Assert.IsType<StackPanel>(history.Icon);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Customize_toolbar_OK_keeps_the_chart_timeframe_and_the_groups_hidden_from_the_menu()
     {
         // The program's main view, with its toolbar bound to the toolbar view model.

@@ -347,8 +347,6 @@ namespace GARVARIA.UI.Views.ToolsMenu
                 Disabled("Global Variables")
             );
 
-            // The Window menu is built but never added to MainMenu below, so it does not appear in
-            // the bar.
             var window = Top(t["Window"],
                 ItemSvg(t["Mailbox"], AvaresHelper.Avares("Assets/Icons/mail.svg"), OnShowTool_Click, "MailboxTool"),
                 ItemSvg(t["Alerts"], AvaresHelper.Avares("Assets/Icons/alert.svg"), OnShowTool_Click, "AlertsTool"),
@@ -383,13 +381,14 @@ namespace GARVARIA.UI.Views.ToolsMenu
 
             // اضافه به نوار منو
             MainMenu.Items.Add(file);
-            // Items are added in display order: File, View, Insert, Charts, Tools, Trade, Help.
-            // Changing the order of these calls reorders the bar.
+            // Items are added in display order: File, View, Insert, Charts, Tools, Trade, Window,
+            // Help. Changing the order of these calls reorders the bar.
             MainMenu.Items.Add(view);
             MainMenu.Items.Add(identify);
             MainMenu.Items.Add(charts);
             MainMenu.Items.Add(tools);
             MainMenu.Items.Add(trade);
+            MainMenu.Items.Add(window);
             MainMenu.Items.Add(_helpMenuItem);
         }
     }

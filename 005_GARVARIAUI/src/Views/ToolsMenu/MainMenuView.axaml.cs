@@ -360,20 +360,26 @@ public partial class MainMenuView : UserControl
                 .OfType<TradePanel>()
                 .FirstOrDefault();
 
-            if (tradePanel == null)
+            // History, Journal, Alerts and Mailbox are dock tabs of their own beside the terminal
+            // (HistoryTool, ...), not buttons of the trade panel: the main view shows or hides them.
+            var dockTool = tabName is "History" or "Journal" or "Alerts" or "Mailbox" ? tabName + "Tool" : null;
+            if (tradePanel == null && dockTool == null)
                 return;
 
             // Find tab buttons by the clicked label text
-            var tabButtons = tradePanel.GetVisualDescendants()
+            var tabButtons = dockTool != null ? new List<Button>() : tradePanel!.GetVisualDescendants()
                 .OfType<Button>()
                 .Where(b => b.Classes.Contains("TabButton") && IsTabButtonForLabel(b, tabName))
                 .ToList();
 
             // No matching tab means nothing is toggled and the menu icon is left unchanged.
-            if (tabButtons.Count == 0)
+            if (tabButtons.Count == 0 && dockTool == null)
             {
                 return;
             }
+
+            if (dockTool != null)
+                FindMainViewInTree()?.ToggleDockToolFromHotKey(dockTool);
 
             // Toggle visibility: if hidden, show; if visible, hide
             foreach (var tabButton in tabButtons)
@@ -405,7 +411,7 @@ public partial class MainMenuView : UserControl
             }
 
             // Update the menu icon — checkmark beside the SVG when visible, plain SVG when hidden
-            var isVisible = tabButtons.First().IsVisible;
+            var isVisible = dockTool != null ? FindMainViewInTree()?.IsToolVisible(dockTool) == true : tabButtons.First().IsVisible;
 
             if (menuItem.Tag is string tabLabel)
             {
@@ -458,7 +464,7 @@ public partial class MainMenuView : UserControl
             }
 
             // Switch to the Trade tab when the toggled tab is now hidden
-            if (!tabButtons.First().IsVisible)
+            if (dockTool == null && !isVisible)
             {
                 // A hidden tab may still be the selected one, so the panel is sent back to Trade;
                 // this runs on every hide, including when Trade itself is the hidden tab.
