@@ -62,9 +62,9 @@ public class IndicatorTests
         var service = Registered();
         var types = service.GetAllDefinitions().Select(d => d.Type).ToList();
 
-        Assert.Equal(81, types.Count);
+        Assert.Equal(82, types.Count);
         Assert.All(types, t => Assert.NotNull(service.GetCalculator(t)));
-        Assert.DoesNotContain("AccumulativeSwingIndex", types);
+        Assert.Contains("AccumulativeSwingIndex", types);
     }
 
     [Fact]
@@ -119,6 +119,33 @@ public class IndicatorTests
         AssertSeries(new double?[] { null, null, 2, 3, 13 / 3.0 }, instance.Series["Middle"]);
         AssertSeries(new double?[] { null, null, 2 + 2 * sd1, 3 + 2 * sd1, 13 / 3.0 + 2 * sd2 }, instance.Series["Upper"]);
         AssertSeries(new double?[] { null, null, 2 - 2 * sd1, 3 - 2 * sd1, 13 / 3.0 - 2 * sd2 }, instance.Series["Lower"]);
+    }
+
+    [Fact]
+    public void Welles_wilder_smoothing_matches_hand_figures()
+    {
+        var service = Registered();
+        var instance = service.CreateInstance("WellesWilderSmoothing", new Dictionary<string, object> { ["Periods"] = 2 });
+
+        service.CalculateIndicator(instance, Candles(1, 2, 4));
+
+        AssertSeries(new double?[] { null, 1.5, 2.75 }, instance.Series["WWS"]);
+    }
+
+    [Fact]
+    public void Swing_index_is_wilders_and_the_accumulative_one_sums_it()
+    {
+        var service = Registered();
+        var inputs = new Dictionary<string, object> { ["LimitMoveValue"] = 1.0 };
+        var si = service.CreateInstance("SwingIndex", inputs);
+        var asi = service.CreateInstance("AccumulativeSwingIndex", inputs);
+
+        service.CalculateIndicator(si, Candles(10, 11, 10.5));
+        service.CalculateIndicator(asi, Candles(10, 11, 10.5));
+
+        // 50 · (C−Cp + ½(C−O) + ¼(Cp−Op)) / R · K / L: R = 2 − 0 + 0, K = 2, then R = 2 + 0, K = 1.5.
+        AssertSeries(new double?[] { null, 50, -18.75 }, si.Series["SI"]);
+        AssertSeries(new double?[] { null, 50, 31.25 }, asi.Series["ASI"]);
     }
 
     /// <summary>

@@ -43,29 +43,28 @@ public class SwingIndexCalculator : IIndicatorCalculatorEnhanced
             double lcRange = Math.Abs(current.Low - previous.Close);
             double hlRange = Math.Abs(current.High - current.Low);
 
-            // True range is the largest of the three distances. It scales the denominator of the
-            // index.
-            double tr = Math.Max(hcRange, Math.Max(lcRange, hlRange));
+            // K is the larger of the high's and the low's distance from the previous close.
+            double k = Math.Max(hcRange, lcRange);
 
             double r;
 
             // Select the correct range value for R calculation
             if (hcRange >= lcRange && hcRange >= hlRange)
             {
-                r = Math.Abs(previous.Close - previous.Open);
+                r = hcRange - 0.5 * lcRange + 0.25 * Math.Abs(previous.Close - previous.Open);
             }
             else if (lcRange >= hcRange && lcRange >= hlRange)
             {
-                r = Math.Abs(previous.Close - previous.Open);
+                r = lcRange - 0.5 * hcRange + 0.25 * Math.Abs(previous.Close - previous.Open);
             }
             else
             {
-                r = 0.5 * Math.Abs(current.High - current.Low) + 0.25 * Math.Abs(previous.Close - previous.Open);
+                r = hlRange + 0.25 * Math.Abs(previous.Close - previous.Open);
             }
 
-            // A zero true range only happens when the candle and the previous close are all one
-            // price.
-            if (tr == 0 || limitMoveValue == 0)
+            // A zero R only happens when the candle, the previous open and the previous close are
+            // all one price.
+            if (r == 0 || limitMoveValue == 0)
             {
                 results.Add((current.Time, 0));
             }
@@ -74,7 +73,7 @@ public class SwingIndexCalculator : IIndicatorCalculatorEnhanced
                 // Worked example: closes 10 then 11, with the current open 10.5 and the previous
                 // open 10, give a numerator of 1+0.25+0.125 = 1.375.
                 double si = 50.0 * 
-                    (current.Close - previous.Close + 0.5 * (current.Close - current.Open) + 0.25 * (previous.Close - previous.Open)) / (limitMoveValue * tr) * r;
+                    (current.Close - previous.Close + 0.5 * (current.Close - current.Open) + 0.25 * (previous.Close - previous.Open)) / r * k / limitMoveValue;
 
                 results.Add((current.Time, si));
             }

@@ -28,7 +28,7 @@ public class WellesWilderSmoothingCalculator : IIndicatorCalculatorEnhanced
 
     /// <summary>
     /// Calculate WWS indicator values incrementally
-    /// WWS is calculated as: wws = wws - wws/n + observation
+    /// WWS is calculated as: wws = wws - wws/n + observation/n
     /// where wws is initialized with the first observation's value
     /// No lookback required - each value depends only on the previous value
     /// </summary>
@@ -67,11 +67,8 @@ public class WellesWilderSmoothingCalculator : IIndicatorCalculatorEnhanced
             }
             else
             {
-                // WWS formula: wws = wws - wws/n + observation
-                wws = wws.Value - (wws.Value / period) + sourceData[i];
-                // This recurrence adds the raw observation without dividing by n, so it settles
-                // near n times the input. Example: n=14, constant close 100 converges toward 1400,
-                // not 100.
+                // WWS formula: wws = wws - wws/n + observation/n
+                wws = wws.Value - (wws.Value / period) + sourceData[i] / period;
                 results.Add((ohlcData[i].Time, i >= period - 1 ? wws : null));
             }
         }
