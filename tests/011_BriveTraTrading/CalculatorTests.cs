@@ -57,8 +57,8 @@ public class CalculatorTests
         // Quoted in JPY, converted to the account currency through USDJPY at 150.
         Assert.Equal(1000, profit.CalculateProfitLoss(EnSideType.Buy, 150.0, 151.5, 1, 100000, 0, 0,
             EnCalculationType.Direct, EnReferenceSymbolCalculationType.Division, 150, 150.02));
-        // Indirect symbols move on the reciprocal of the price.
-        Assert.Equal(Math.Round(100000 * (1 / 1.25 - 1 / 1.20), 2), profit.CalculateProfitLoss(EnSideType.Buy, 1.20, 1.25, 1, 100000, 0, 0,
+        // Indirect symbols move on the reciprocal of the price; a Buy still gains as the price rises.
+        Assert.Equal(Math.Round(100000 * (1 / 1.20 - 1 / 1.25), 2), profit.CalculateProfitLoss(EnSideType.Buy, 1.20, 1.25, 1, 100000, 0, 0,
             EnCalculationType.Indirect, EnReferenceSymbolCalculationType.Multiplication, 1, 1));
         Assert.Equal(0, profit.CalculateProfitLoss(EnSideType.Buy, 0, 1.1, 1, 100000, 0, 0,
             EnCalculationType.Direct, EnReferenceSymbolCalculationType.Multiplication, 1, 1));

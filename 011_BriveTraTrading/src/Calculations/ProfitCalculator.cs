@@ -42,8 +42,8 @@ namespace BriveTra.Trading.Calculations
                 EnCalculationType.Direct => side == EnSideType.Buy ? closePrice - openPrice : openPrice - closePrice,
 
                 EnCalculationType.Indirect => side == EnSideType.Buy
-                    ? (1.0 / closePrice) - (1.0 / openPrice)
-                    : (1.0 / openPrice) - (1.0 / closePrice),
+                    ? (1.0 / openPrice) - (1.0 / closePrice)
+                    : (1.0 / closePrice) - (1.0 / openPrice),
 
                 _ => throw new ArgumentOutOfRangeException(nameof(calculationType), "Invalid calculation type.")
             };
