@@ -157,6 +157,19 @@ public class ClientTests
     }
 
     [Fact]
+    public async Task LoginToAnotherClient_LoadsItsSymbolParameters()
+    {
+        await using var s = await StandInClient.StartAsync();
+        // The stand-in gives every client one table: mark the first client's copy to tell them apart.
+        s.Client.Account.GetCachedSymbolParameters(EurUsd)!.SpreadValue = 999;
+
+        await s.Client.LogoutAsync();
+        await s.Client.LoginAsync("5003", "Trader#2").WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.NotEqual(999, s.Client.Account.GetCachedSymbolParameters(EurUsd)!.SpreadValue);
+    }
+
+    [Fact]
     public async Task TradeGate_RefusesClosedSymbolAndTooLittleFreeMargin_BeforeSending()
     {
         await using var s = await StandInClient.StartAsync();

@@ -196,7 +196,7 @@ public class AccountFacade
     /// <returns>The general parameters</returns>
     public Task<GeneralParameters?> GetGeneralParametersAsync(CancellationToken cancellationToken = default)
     {
-        // Passes false, the same flag value that GetSymbolParametersAsync passes.
+        // Passes false, so a cached value is returned without asking the server.
         return _generalParamsService.LoadGeneralParametersAsync(false, cancellationToken);
     }
 
@@ -207,9 +207,9 @@ public class AccountFacade
     /// <returns>The symbol parameters</returns>
     public Task<List<SymbolParameters>?> GetSymbolParametersAsync(CancellationToken cancellationToken = default)
     {
-        // Passes false, whereas RefreshSymbolParametersAsync passes true. This flag is the only
-        // difference between the two methods.
-        return _symbolParamsService.LoadSymbolParametersAsync(false, cancellationToken);
+        // Passes true, as RefreshSymbolParametersAsync does: each login loads the parameters of the
+        // client logged in, not those cached for an earlier one.
+        return _symbolParamsService.LoadSymbolParametersAsync(true, cancellationToken);
     }
 
     /// <summary>
@@ -219,8 +219,7 @@ public class AccountFacade
     /// <returns>The symbol parameters</returns>
     public Task<List<SymbolParameters>?> RefreshSymbolParametersAsync(CancellationToken cancellationToken = default)
     {
-        // Passes true to LoadSymbolParametersAsync, unlike GetSymbolParametersAsync, which passes
-        // false.
+        // Passes true to LoadSymbolParametersAsync, so the server is asked again.
         return _symbolParamsService.LoadSymbolParametersAsync(true, cancellationToken);
     }
 
