@@ -2,6 +2,7 @@ using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Market.Candles;
 using BriveTra.Core.Models.Market.Ticks;
 using BriveTra.Core.Models.ValueObject;
+using BriveTra.Trading.Calculations;
 using Tests.BriveTraClient;
 using Xunit;
 
@@ -29,6 +30,35 @@ public class MarketDataTests
         lock (ticks) last = ticks[^1];
         Assert.Equal(Math.Round(last.Bid + parameters.SpreadValue * 1e-5, 5), last.Ask, 9);
         Assert.True(market.IsSymbolSubscribed(EurUsd));
+    }
+
+    [Fact]
+    public async Task SourcePlusSpread_IsAddedOnceToTheAskASellClosesAt()
+    {
+        await using var s = await StandInClient.StartAsync();
+        var market = s.Client.MarketData;
+        // The stand-in gives every symbol a Fixed spread.
+        var parameters = s.Client.Account.GetCachedSymbolParameters(EurUsd)!;
+        parameters.SpreadType = EnSpreadType.SourcePlus;
+        var asks = new List<(double Tick, double Close)>();
+        market.TickReceived += (_, tick) =>
+        {
+            if (tick.SymbolId != EurUsd) return;
+            // The ask PositionCalculator closes a Sell at, from the symbol's prices.
+            var symbol = market.GetCachedSymbol(EurUsd)!;
+            var close = new ProfitCalculator().CalculateAskWithSpread(parameters.SpreadType, parameters.SpreadValue, symbol.Digits, symbol.Bid, symbol.Ask);
+            lock (asks) asks.Add((tick.Ask, close));
+        };
+        try
+        {
+            market.SubscribeToSymbol(EurUsd);
+            await StandInClient.WaitUntilAsync(() => { lock (asks) return asks.Count >= 2; }, "EURUSD ticks");
+            lock (asks) Assert.Equal(asks[^1].Tick, asks[^1].Close, 9);
+        }
+        finally
+        {
+            parameters.SpreadType = EnSpreadType.Fixed;
+        }
     }
 
     [Fact]

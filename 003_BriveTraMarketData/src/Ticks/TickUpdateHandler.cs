@@ -111,7 +111,7 @@ namespace BriveTra.MarketData.Ticks
 
             // Update symbol prices
             symbol.Bid = Convert.ToDouble(tick.Bid);
-            symbol.Ask = Convert.ToDouble(tick.Ask);
+            // Ask stays the broker Ask the market-data facade stored: the tick's Ask carries the spread.
             // A missing High or Low is written as 0, replacing the symbol's previous value.
             symbol.High = Convert.ToDouble(tick.High ?? 0);
             symbol.Low = Convert.ToDouble(tick.Low ?? 0);
