@@ -57,6 +57,17 @@ public class OrderFlowTests
             Assert.True(partial.Success, partial.Message);
             Assert.Equal(0.06, positions.Get(position.Id)!.Amount, 6);
 
+            // Close By Hedge closes the smaller position of the pair and takes its amount off the other.
+            var sell = await orders.CreateNewOrderAsync(new NewMarketOrderRequest(EnSideType.Sell, 0.02, eurusd.Id) { AccountId = account });
+            await positionService.GetAllPositionsFromApiAsync(account);
+            var hedged = await orders.CloseByHedgeAsync(new CloseMarketOrdersByHedgeRequest
+            {
+                AccountId = account, Amount = 0.02, FirstPositionId = position.Id, SecondPositionId = sell.Data!.Id
+            });
+            Assert.True(hedged.Success, hedged.Message);
+            Assert.Null(positions.Get(sell.Data.Id));
+            Assert.Equal(0.04, positions.Get(position.Id)!.Amount, 6);
+
             var closed = await positionService.ClosePositionAsync(position.Id);
             Assert.True(closed.Success, closed.Message);
             Assert.Null(positions.Get(position.Id));

@@ -253,13 +253,13 @@ namespace BriveTra.Trading.Orders.MarketOrders
                         // value, even a tiny one, is kept as a partial close.
                         if (closeOrder.RemainingAmount == 0)
                         {
-                            _repository.Remove(closeOrder.Id);
+                            _repository.Remove(closeOrder.PositionId ?? closeOrder.Id);
                         }
                         else
                         {
                             // Partially closed server-side: apply the reduced amount
                             // instead of removing the position outright.
-                            var partialPosition = _repository.Get(closeOrder.Id);
+                            var partialPosition = _repository.Get(closeOrder.PositionId ?? closeOrder.Id);
                             // A partially closed position that is not loaded locally is skipped,
                             // because there is nothing to update.
                             if (partialPosition != null)
