@@ -76,5 +76,10 @@ public class NotificationTests
 
         Assert.True(all.Success, all.Message);
         Assert.Contains(all.Data!, n => n.Title == "Gold edges higher on softer dollar");
+
+        // Refresh asks the server again instead of serving the list it holds.
+        foreach (var n in all.Data!) n.Title = "held";
+        var again = await s.Client.Notifications.GetAllNewsAsync();
+        Assert.Contains(again.Data!, n => n.Title == "Gold edges higher on softer dollar");
     }
 }

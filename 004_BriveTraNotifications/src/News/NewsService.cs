@@ -8,8 +8,8 @@ using BriveTra.Infrastructure.Logging;
 namespace BriveTra.Notifications.News
 {
     /// <summary>
-    /// Serves news from the repository first and only calls the server when the cache has nothing
-    /// for the request.
+    /// Fetches the news list from the server on each request; a single item is served from the
+    /// repository first and only fetched when the cache has nothing for it.
     /// </summary>
     public sealed class NewsService : INewsService
     {
@@ -32,21 +32,8 @@ namespace BriveTra.Notifications.News
             try
             {
                 _logger.Debug("Fetching all news.");
-                var cached = _repository.GetAll();
-                // Any cached item at all counts as a full list, so once one item is cached (for
-                // example by GetNewsByIdAsync) items missing from the cache are never fetched here
-                // until the repository is cleared.
-                if (cached.Any())
-                {
-                    _logger.Debug("Returned cached news.");
-                    return new ApiResponse<IEnumerable<Core.Models.Notifications.News.News>>
-                    {
-                        Success = true,
-                        Data = cached
-                    };
-                }
-                // Reached only when the cache is empty; every fetched item is stored so later
-                // calls hit the cache.
+                // The list is always fetched (Refresh, a new login); every fetched item is stored
+                // so GetNewsByIdAsync finds it in the cache.
                 var news = await _apiClient.GetAsync<IEnumerable<Core.Models.Notifications.News.News>>(
                     "/api/News/All", cancellationToken);
 
