@@ -82,6 +82,7 @@ public class TradeTests
         Assert.True(await WaitUntil(() => (row = panel.Positions.FirstOrDefault()) != null), "the position did not reach the panel");
         Assert.True(row!.IsBuy);
         Assert.Equal("0.20", row.Volume);
+        Assert.Equal((0.2 * 100000 * double.Parse(row.CurrentPrice, System.Globalization.CultureInfo.InvariantCulture)).ToString("F2"), row.MarketValue);
         Assert.True(await WaitUntil(() => row.HasStopLoss && row.HasTakeProfit), "SL/TP did not reach the row");
         var firstProfit = row.Profit;
         Assert.True(await WaitUntil(() => row.Profit != firstProfit), "profit did not move with the ticks");
@@ -98,12 +99,24 @@ public class TradeTests
         Assert.True(await modify.OnModifyButtonClickRequest(), modify.StatusMessage);
         Assert.True(await WaitUntil(() => Math.Abs((row.StopLossValue ?? 0) - modify.StopLoss) < 1e-9), "new SL not shown");
 
-        // Partial close 0.05, then close the rest from the row.
+        // Removing the TP clears it on the row; removing the SL too leaves "-" in both cells.
+        modify.TakeProfit = 0;
+        Assert.True(await modify.OnModifyButtonClickRequest(), modify.StatusMessage);
+        Assert.True(await WaitUntil(() => !row.HasTakeProfit && row.TakeProfitDisplay == "-"), "removed TP kept on the row");
+        modify.StopLoss = 0;
+        Assert.True(await modify.OnModifyButtonClickRequest(), modify.StatusMessage);
+        Assert.True(await WaitUntil(() => !row.HasStopLoss && row.StopLossDisplay == "-" && row.TakeProfitDisplay == "-"), "removed SL/TP not shown as -");
+
+        // Partial close 0.05, then the rest with the Close button of the position's window, its SL edited.
         modify.Volume = 0.05;
         Assert.True(await modify.OnCloseButtonClickRequest(), modify.StatusMessage);
         Assert.True(await WaitUntil(() => row.Volume == "0.15"), "partial close not shown");
-        await Bounded(panel.DeletePositionAsync(row));
+        var window = (GARVARIA.UI.Views.ToolWindow.NewTradeWindow)TradingWindowManager.Instance.ShowModifyPositionWindow(row)!;
+        window.ViewModel.StopLoss = Math.Round(ask - 0.0070, 5);
+        window.GetLogicalDescendants().OfType<Avalonia.Controls.Button>().First(b => Equals(b.Content, "Close"))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
         Assert.True(await WaitUntil(() => panel.Positions.Count == 0), "closed position stayed in the panel");
+        window.Close();
         panel.Dispose();
     }
 
@@ -118,7 +131,23 @@ public class TradeTests
 
         var view = new GARVARIA.UI.Views.TradePanel { DataContext = panel };
         var window = new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 400 };
-        window.Show();
+        // The footer's money reads as the status bar's under the program's number culture ("." for both separators, Program.ApplyDotNumberFormat).
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        var dot = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        dot.NumberFormat.NumberGroupSeparator = ".";
+        System.Globalization.CultureInfo.CurrentCulture = dot;
+        try
+        {
+            window.Show();
+            Assert.True(await WaitUntil(() => panel.Balance >= 1000), "no balance");
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            var footer = view.GetLogicalDescendants().OfType<Avalonia.Controls.TextBlock>().First(t => t.Text?.StartsWith("Balance:") == true);
+            Assert.Contains("Balance: " + panel.Balance.ToString("N2", System.Globalization.CultureInfo.InvariantCulture) + " ", footer.Text);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
         var grid = view.GetLogicalDescendants().OfType<Avalonia.Controls.DataGrid>().First();
         Assert.Same(panel.Positions, grid.ItemsSource);
         Assert.Equal(15, grid.Columns.Count);

@@ -113,13 +113,14 @@ namespace GARVARIA.UI.ViewModels
 
         public string ChangePercentColor => ParseNumber(CurrentPrice) >= Price ? ColorProfit : ColorLoss;
 
-        /// <summary>Volume times the current price (the open price until a quote arrives).</summary>
+        /// <summary>Volume times the symbol's contract size times the current price (the open price until a quote arrives).</summary>
         public string MarketValue
         {
             get
             {
                 double current = ParseNumber(CurrentPrice);
-                return (Lots * (current > 0 ? current : Price)).ToString("F2");
+                double contractSize = BriveTra.Trading.Symbols.SymbolRepository.Instance.Get(SymbolId)?.ContractSize ?? 1;
+                return (Lots * contractSize * (current > 0 ? current : Price)).ToString("F2");
             }
         }
 

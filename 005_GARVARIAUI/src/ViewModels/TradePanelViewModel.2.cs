@@ -94,11 +94,11 @@ namespace GARVARIA.UI.ViewModels
                     if (positionViewModel == null)
                         return;
 
-                    // HasSLTP comes only from this event. A null level clears nothing, and a value
-                    // of 0 still counts as "has" because only HasValue is tested.
-                    positionViewModel.HasSLTP = e.StopLoss.HasValue || e.TakeProfit.HasValue;
+                    // HasSLTP comes only from this event. A missing or zero level was cleared by
+                    // SetStopLoss above and counts as none.
+                    positionViewModel.HasSLTP = e.StopLoss is > 0 || e.TakeProfit is > 0;
 
-                    if (e.StopLoss.HasValue)
+                    if (e.StopLoss is > 0)
                     {
                         positionViewModel.StopLossDisplay = e.StopLoss.Value.ToString($"F{positionViewModel.SymbolDigits}");
                         positionViewModel.StopLossValue = e.StopLoss.Value;
@@ -116,7 +116,7 @@ namespace GARVARIA.UI.ViewModels
                             positionViewModel.UpdateProgressInfo();
                         }
                     }
-                    if (e.TakeProfit.HasValue)
+                    if (e.TakeProfit is > 0)
                     {
                         positionViewModel.TakeProfitDisplay = e.TakeProfit.Value.ToString($"F{positionViewModel.SymbolDigits}");
                         positionViewModel.TakeProfitValue = e.TakeProfit.Value;
@@ -159,8 +159,8 @@ namespace GARVARIA.UI.ViewModels
                         existing.ProfitValue = latestPosition.ProfitLoss;
                         existing.ProfitColor = latestPosition.ProfitLoss >= 0 ? ColorProfit : ColorLoss;
 
-                        // A missing or non-positive SL/TP from the feed leaves the existing level
-                        // in place. Levels are cleared only by the SL/TP delete event.
+                        // A missing or non-positive SL/TP from the feed is a removed level: it is
+                        // cleared ("-"), as the row's own clear buttons do.
                         if (latestPosition.StopLoss.HasValue)
                         {
                             if (latestPosition.StopLoss.Value > 0)
@@ -169,6 +169,12 @@ namespace GARVARIA.UI.ViewModels
                                 existing.StopLossValue = (double?)latestPosition.StopLoss.Value;
                                 existing.StopLossDisplay = latestPosition.StopLoss.Value.ToString($"F{existing.SymbolDigits}");
                             }
+                        }
+                        if (latestPosition.StopLoss is not > 0 && existing.StopLossValue is > 0)
+                        {
+                            existing.StopLoss = 0.0;
+                            existing.StopLossValue = 0.0;
+                            existing.StopLossDisplay = "-";
                         }
 
                         if (latestPosition.TakeProfit.HasValue)
@@ -179,6 +185,12 @@ namespace GARVARIA.UI.ViewModels
                                 existing.TakeProfitValue = (double?)latestPosition.TakeProfit.Value;
                                 existing.TakeProfitDisplay = latestPosition.TakeProfit.Value.ToString($"F{existing.SymbolDigits}");
                             }
+                        }
+                        if (latestPosition.TakeProfit is not > 0 && existing.TakeProfitValue is > 0)
+                        {
+                            existing.TakeProfit = 0.0;
+                            existing.TakeProfitValue = 0.0;
+                            existing.TakeProfitDisplay = "-";
                         }
                     }
                     else
@@ -221,10 +233,10 @@ namespace GARVARIA.UI.ViewModels
                         // limit trigger reads as "no level", since it requires a value above 0.
                         positionViewModel.StopLoss = 0.0;
                         positionViewModel.StopLossValue = 0.0;
-                        positionViewModel.StopLossDisplay = "0";
+                        positionViewModel.StopLossDisplay = "-";
                         positionViewModel.TakeProfit = 0.0;
                         positionViewModel.TakeProfitValue = 0.0;
-                        positionViewModel.TakeProfitDisplay = "0";
+                        positionViewModel.TakeProfitDisplay = "-";
                     }
                 });
             }

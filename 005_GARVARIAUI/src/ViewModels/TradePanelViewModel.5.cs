@@ -49,9 +49,8 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
         PositionViewModel pos = Positions.FirstOrDefault(p => p.Ticket == sltp.PositionId);
         if (pos is not null)
         {
-            // A missing or non-positive level is treated as "not set". The position keeps its
-            // current stop-loss instead of being cleared, so clearing is left to
-            // ClearStopLossAsync.
+            // A missing or non-positive level is "not set": the position's level is cleared
+            // ("-"), as the row's own clear buttons do.
             if (sltp.StopLoss.HasValue && sltp.StopLoss.Value > 0)
             {
                 pos.StopLoss = sltp.StopLoss.Value;
@@ -62,12 +61,24 @@ public partial class TradePanelViewModel : ObservableObject, IDisposable
                 int slDigits = BriveTraClientService.Instance.Client?.MarketData.GetCachedSymbol(pos.SymbolId)?.Digits ?? pos.SymbolDigits;
                 pos.StopLossDisplay = sltp.StopLoss.Value.ToString($"F{slDigits}");
             }
+            else
+            {
+                pos.StopLoss = 0;
+                pos.StopLossValue = 0;
+                pos.StopLossDisplay = "-";
+            }
             if (sltp.TakeProfit.HasValue && sltp.TakeProfit.Value > 0)
             {
                 pos.TakeProfit = sltp.TakeProfit.Value;
                 pos.TakeProfitValue = (double)sltp.TakeProfit.Value;
                 int tpDigits = BriveTraClientService.Instance.Client?.MarketData.GetCachedSymbol(pos.SymbolId)?.Digits ?? pos.SymbolDigits;
                 pos.TakeProfitDisplay = sltp.TakeProfit.Value.ToString($"F{tpDigits}");
+            }
+            else
+            {
+                pos.TakeProfit = 0;
+                pos.TakeProfitValue = 0;
+                pos.TakeProfitDisplay = "-";
             }
         }
     }

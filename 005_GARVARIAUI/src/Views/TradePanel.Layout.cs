@@ -106,7 +106,8 @@ public partial class TradePanel
             Converter = new FuncMultiValueConverter<object?, string>(v =>
             {
                 var a = System.Linq.Enumerable.ToArray(v);
-                return $"Balance: {a[0]:N2}   Credit: {a[1]:N2}   Equity: {a[2]:N2}   Margin: {a[3]:N2}   Free Margin: {a[4]:N2}   Margin Level: {a[5]:N2}%";
+                // Money reads as the status bar's ("10,000.00"), whatever the program's number culture.
+                return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"Balance: {a[0]:N2}   Credit: {a[1]:N2}   Equity: {a[2]:N2}   Margin: {a[3]:N2}   Free Margin: {a[4]:N2}   Margin Level: {a[5]:N2}%");
             }),
             Bindings =
             {
@@ -116,7 +117,7 @@ public partial class TradePanel
             }
         });
         var profitText = new TextBlock { FontSize = 11, FontWeight = FontWeight.Bold, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right };
-        profitText.Bind(TextBlock.TextProperty, new Binding(nameof(TradePanelViewModel.Profit)) { StringFormat = "{0:N2}" });
+        profitText.Bind(TextBlock.TextProperty, new Binding(nameof(TradePanelViewModel.Profit)) { StringFormat = "{0:N2}", ConverterCulture = System.Globalization.CultureInfo.InvariantCulture });
         profitText.Bind(TextBlock.ForegroundProperty, new Binding(nameof(TradePanelViewModel.TotalProfitColor)));
         var marginCall = new TextBlock { Text = "⚠ Margin Call", Foreground = Brushes.OrangeRed, FontWeight = FontWeight.Bold, FontSize = 11, Margin = new Thickness(12, 0), VerticalAlignment = VerticalAlignment.Center };
         marginCall.Bind(IsVisibleProperty, new Binding(nameof(TradePanelViewModel.IsMarginCallWarning)));

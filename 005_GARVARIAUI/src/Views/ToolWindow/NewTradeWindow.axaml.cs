@@ -336,14 +336,7 @@ namespace GARVARIA.UI.Views.ToolWindow
         private async void OnCloseButtonClick(object? sender, RoutedEventArgs e)
         {
             await CommitPendingInputAsync(sender);
-            // If the stop loss or take profit was edited, the Close button sends a modify instead
-            // of closing. Only an unchanged position is actually closed.
-            if (ViewModel.HasSLTPChanged)
-            {
-                await ViewModel.OnModifyButtonClickRequest();
-                return;
-            }
-
+            // Close closes, whether or not SL/TP was edited; the window's Modify button sends those.
             await ViewModel.OnCloseButtonClickRequest();
         }
 
