@@ -2,6 +2,8 @@ using System.Collections.ObjectModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Headless;
+using Avalonia.VisualTree;
 using GARVARIA.Application.Indicators;
 using GARVARIA.Application.Services;
 using GARVARIA.UI.Chart;
@@ -248,6 +250,64 @@ public class ChartTests
         vm.ApplyRealTick(vm.Candles[^1].Close, vm.Candles[^1].Close + 0.0002, 5, last.AddSeconds(70));
         Assert.Equal((51, 1.0), (vm.Candles.Count, vm.Candles[^1].Volume));
         vm.Dispose();
+    }
+
+    [AvaloniaFact]
+    public void Chart_menu_shows_the_chart_state_and_its_items_reach_the_chart()
+    {
+        var view = new StockChartView("menu-test", "EURUSD", default, 1);
+        var window = new Window { Width = 900, Height = 600, Content = view };
+        window.Show();
+        view.ViewModel.LoadCandles(History(200));
+        ChartToolbarBridge.Instance.RegisterActiveChart(view);
+        view.StockChart.ShowGrid = false;
+        view.StockChart.DrawingManager.AddDrawing(new TrendLine(10, 1.09, 60, 1.11));
+
+        MenuItem Item(string title)
+        {
+            window.MouseDown(new Point(300, 200), Avalonia.Input.MouseButton.Right);
+            window.MouseUp(new Point(300, 200), Avalonia.Input.MouseButton.Right);
+            var menu = (ContextMenu)typeof(StockChartView).GetField("_chartMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view)!;
+            menu.Close();
+            return ((IEnumerable<Control>)menu.ItemsSource!).OfType<MenuItem>().First(m => ((string)m.Header!).StartsWith(title));
+        }
+
+        Assert.Equal((false, true, false), (Item("Grid").IsChecked, Item("Chart Shift").IsChecked, Item("Volumes").IsChecked));
+        Item("Chart Shift").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        Item("Volumes").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Equal((false, true), (Item("Chart Shift").IsChecked, Item("Volumes").IsChecked));
+        Assert.False(view.StockChart.IsChartShiftEnabled);
+
+        Item("Object List").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        var objects = Assert.Single(window.OwnedWindows.OfType<ObjectListWindow>());
+        objects.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "Delete")).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.Empty(view.StockChart.DrawingManager.Drawings);
+        objects.Close();
+        view.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task File_menu_pictures_take_the_active_chart()
+    {
+        var view = new GARVARIA.UI.Views.MainView();
+        var window = new Window { Width = 1400, Height = 900, Content = view };
+        window.Show();
+        for (var i = 0; i < 10; i++)
+        {
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            await Task.Delay(50);
+        }
+        var service = MdiChartService.Instance;
+        foreach (var open in service.GetMdiWindows()) open.Close();
+        await service.OpenChartAsync("EURUSD", new SymbolId(1), 1, "picture-a");
+        var active = (await service.OpenChartAsync("GBPUSD", new SymbolId(2), 1, "picture-b"))!;
+
+        var menu = view.GetVisualDescendants().OfType<GARVARIA.UI.Views.ToolsMenu.MainMenuView>().Single();
+        var chart = typeof(GARVARIA.UI.Views.ToolsMenu.MainMenuView)
+            .GetMethod("TryGetActiveStockChart", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(menu, null);
+        Assert.Same(((StockChartView)active.Content!).StockChart, chart);
+        foreach (var open in service.GetMdiWindows()) open.Close();
+        window.Close();
     }
 
     [AvaloniaFact]

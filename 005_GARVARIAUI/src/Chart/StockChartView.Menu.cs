@@ -45,6 +45,19 @@ public partial class StockChartView
         var vm = ViewModel;
         _menuViewModel.RefreshMenuItems(DefaultMenuVolume, vm.CurrentPeriod, false, vm.LastAsk, vm.SymbolId,
             vm.LastPrice, vm.Symbol, StockChart.PixelToCoordinates(position).Y, null, vm.SymbolDigits);
+        // The check marks show this chart's state as the menu opens.
+        var hasVolumes = StockChart.GetIndicatorSnapshot().Any(snap => snap.Name == "Volume");
+        foreach (var (command, state) in new[]
+                 {
+                     ("Grid", StockChart.ShowGrid), ("StickyCandle", StockChart.IsAutoScrollEnabled),
+                     ("StickyTick", StockChart.IsChartShiftEnabled), ("Volumes", hasVolumes),
+                     ("TickVolumes", StockChart.ShowTickVolumes), ("TradeLevels", StockChart.ShowPositionLines),
+                     ("TradeHistory", StockChart.ShowTradeHistory), ("QuickTradePanel", false)
+                 })
+        {
+            if (_menuViewModel.MenuItems.FirstOrDefault(m => m.CommandName == command) is { } menuItem)
+                menuItem.IsChecked = state;
+        }
         _chartMenu.ItemsSource = BuildItems(_menuViewModel.MenuItems);
         _chartMenu.PlacementTarget = StockChart;
         _chartMenu.Placement = Avalonia.Controls.PlacementMode.Pointer;
@@ -98,7 +111,45 @@ public partial class StockChartView
             case "Grid":
                 StockChart.ShowGrid = !StockChart.ShowGrid;
                 break;
+            case "PrintChart":
+                Views.ToolsMenu.MainMenuView.PrintChart(StockChart);
+                break;
+            case "SaveAsDefaultTemplate":
+                new GARVARIA.Application.Services.WorkspaceTemplateService().SaveCurrentAsTemplate("Default");
+                break;
         }
+    }
+
+    /// <summary>
+    /// Trade History on: the closed trades of this chart's symbol from the account history are
+    /// marked on the chart; off: the marks are cleared.
+    /// </summary>
+    private async Task ToggleTradeHistoryAsync()
+    {
+        if (StockChart.ShowTradeHistory)
+        {
+            StockChart.ClearTradeHistory();
+            return;
+        }
+        var client = GARVARIA.Infrastructure.Services.BriveTraClientService.Instance.Client;
+        if (client == null || StockChart.Candles is not { Count: > 0 } candles)
+            return;
+        var from = DateTimeOffset.FromUnixTimeMilliseconds(candles[0].Time).UtcDateTime;
+        var history = await client.Account.GetAccountHistory(from, DateTime.UtcNow.AddMinutes(1));
+        StockChart.SetTradeHistory(history
+            .Where(h => h.Type == BriveTra.Core.Enums.EnHistoryType.Close && string.Equals(h.SymbolName, ViewModel.Symbol, StringComparison.OrdinalIgnoreCase))
+            .Select(h => new Models.TradeHistoryItem
+            {
+                OpenCandleIndex = Math.Max(0, StockChart.FindCandleIndexByTime(h.OpenTime ?? h.DateTime)),
+                CloseCandleIndex = Math.Max(0, StockChart.FindCandleIndexByTime(h.DateTime)),
+                OpenPrice = h.OpenPrice ?? 0,
+                ClosePrice = h.ClosePrice ?? 0,
+                IsBuy = h.Side == BriveTra.Core.Enums.EnSideType.Buy,
+                SymbolName = ViewModel.Symbol,
+                Amount = h.Amount,
+                ProfitLoss = h.ProfitLoss ?? 0,
+                PositionTicket = new BriveTra.Core.Models.ValueObject.TicketId(h.OpenTicket ?? h.Ticket)
+            }).ToList());
     }
 
     /// <summary>Entries the menu view model leaves to the chart it belongs to.</summary>
@@ -118,7 +169,16 @@ public partial class StockChartView
             case "ZoomOut": StockChart.StepZoomOut(); break;
             case "TradeLevels": StockChart.ToggleTradeLevels(); break;
             case "TickVolumes": StockChart.ToggleTickVolumes(); break;
-            case "Volumes": StockChart.AddVolume(); break;
+            case "Volumes":
+                if (StockChart.GetIndicatorSnapshot().Any(snap => snap.Name == "Volume")) StockChart.RemoveIndicator("Volume");
+                else StockChart.AddVolume();
+                break;
+            case "TradeHistory": _ = ToggleTradeHistoryAsync(); break;
+            case "QuickTradePanel": Views.ToolsMenu.MainMenuView.ShowOneClickTrading(ViewModel.Symbol); break;
+            case "ObjectList":
+                if (TopLevel.GetTopLevel(this) is Window objectsOwner)
+                    new ObjectListWindow(StockChart, () => _drawingAutoSaver?.RequestSave()).ShowDialog(objectsOwner);
+                break;
             case "DeleteIndicatorsWindow": StockChart.ClearOscillators(); break;
             case "IndicatorList":
                 if (TopLevel.GetTopLevel(this) is Window owner)

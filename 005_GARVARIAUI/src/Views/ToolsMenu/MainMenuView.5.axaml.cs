@@ -150,10 +150,13 @@ public partial class MainMenuView
     // ── Chart export ─────────────────────────────────────────────────
 
     /// <summary>
-    /// The chart that is shown in the chart area (the main chart of the first visible chart window).
+    /// The chart the program holds as active (the active chart window's main chart); with none,
+    /// the first visible chart.
     /// </summary>
     private Control? TryGetActiveStockChart()
     {
+        if (MdiChartService.Instance.GetActiveWindow()?.Content is StockChartView active)
+            return active.StockChart;
         var topLevel = TopLevel.GetTopLevel(this);
         return topLevel?.GetVisualDescendants().OfType<StockChart>()
             .FirstOrDefault(c => c.Name == "MainChart" && c.IsEffectivelyVisible)
@@ -185,6 +188,40 @@ public partial class MainMenuView
         {
             return string.Empty;
         }
+    }
+
+    /// <summary>The main window's menu, for the charts' own menus.</summary>
+    private static MainMenuView? MainWindowMenu() =>
+        (Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow?
+            .GetVisualDescendants().OfType<MainMenuView>().FirstOrDefault();
+
+    /// <summary>A chart menu's Print Chart: the chart goes the way File → Print sends the active one.</summary>
+    public static void PrintChart(StockChart chart)
+    {
+        var menu = MainWindowMenu();
+        var tempPath = ExportChartToTempPng(chart);
+        if (menu == null || string.IsNullOrWhiteSpace(tempPath)) return;
+        menu._lastPrintTempPath = tempPath;
+        menu.PrintFileCrossPlatform(tempPath);
+    }
+
+    /// <summary>
+    /// A chart menu's One Click Trading: Market Watch's Trading tab (one-click trading cards),
+    /// scrolled to the chart's symbol.
+    /// </summary>
+    public static void ShowOneClickTrading(string symbol)
+    {
+        var menu = MainWindowMenu();
+        if (menu == null) return;
+        menu.ShowToolRequested?.Invoke(menu, "MarketWatchDock");
+        Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+        {
+            var symbolsView = TopLevel.GetTopLevel(menu)?.GetVisualDescendants().OfType<Views.ToolWindow.SymbolsView>().FirstOrDefault();
+            symbolsView?.SetActiveTab("Trading");
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => symbolsView?.GetVisualDescendants().OfType<Control>()
+                .FirstOrDefault(c => c.DataContext is GARVARIA.Domain.Models.MarketSymbol m && m.Symbol == symbol && c is Avalonia.Controls.Presenters.ContentPresenter)
+                ?.BringIntoView(), Avalonia.Threading.DispatcherPriority.Loaded);
+        }, Avalonia.Threading.DispatcherPriority.Loaded);
     }
 
     private async Task ShowPrintPreviewWindowAsync(string imagePath)
