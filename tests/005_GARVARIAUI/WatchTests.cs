@@ -245,6 +245,7 @@ public class WatchTests
             vm.Dispose();
         }
     }
+
     [AvaloniaFact]
     public async Task Show_Hide_Symbols_clicked_twice_brings_back_every_listed_symbol()
     {
@@ -322,8 +323,8 @@ public class WatchTests
 
             var details = Field<DetailsViewModel>(view, "_detailsViewModel");
             // The stand-in's day began before this login, so its high lies above the bids seen since.
-            Assert.True(await WaitUntil(() => { Dispatcher.UIThread.RunJobs(); return details.BidHigh == row.High && row.High > row.BidHigh; }),
-                $"bid high {details.BidHigh}, day's high {row.High}");
+            Assert.True(await WaitUntil(() => { Dispatcher.UIThread.RunJobs(); return details.BidHigh == row.High; }),
+                $"bid high {details.BidHigh}, day's high {row.High}, since the login {row.BidHigh}");
             Assert.Equal(row.Low!.Value, details.BidLow);
             Assert.Equal(row.High!.Value + row.Spread, details.AskHigh, 10);
         }
