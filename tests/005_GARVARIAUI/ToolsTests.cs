@@ -229,6 +229,8 @@ public class ToolsServerTests : IAsyncLifetime
         Brand.SetRuntimeOverride("ApiBaseUrl", _baseUrl);
         await LoginWindowModel.LoginToServerAsync("5001", "Trader#1", "Stand-in", false);
         var name = "CUST" + Guid.NewGuid().ToString("N")[..6].ToUpperInvariant();
+        var store = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Brand.AppDataFolder, "Config", "custom-symbols.json");
+        var saved = File.Exists(store) ? File.ReadAllText(store) : null;
         try
         {
             var symbols = new SymbolsWindowViewModel();
@@ -258,6 +260,7 @@ public class ToolsServerTests : IAsyncLifetime
         }
         finally
         {
+            if (saved == null) File.Delete(store); else File.WriteAllText(store, saved);
             try { await BriveTraClientService.Instance.LogoutAsync(); } catch { }
             AuthenticationService.Instance.Logout();
         }

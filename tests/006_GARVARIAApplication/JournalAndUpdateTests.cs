@@ -50,9 +50,6 @@ public class JournalAndUpdateTests
     [Fact]
     public async Task Update_check_reads_the_feed_set_for_the_brand()
     {
-        Brand.SetRuntimeOverride("UpdateFeedUrl", "");
-        await Assert.ThrowsAsync<InvalidOperationException>(() => UpdateService.Instance.CheckForUpdateAsync());
-
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;

@@ -73,9 +73,8 @@ namespace GARVARIA.UI.Views.ToolWindow
             AddRow(results, 0, "Margin", BoundResult("Margin"));
             AddRow(results, 1, "Profit", BoundResult("Profit"));
             AddRow(results, 2, "Pip value", BoundResult("PipValue"));
-            var message = BoundResult("Message");
-            message.Foreground = Brushes.IndianRed;
-            message.TextWrapping = TextWrapping.Wrap;
+            var message = new TextBlock { FontFamily = new FontFamily(ManropeFont), FontSize = 12, Foreground = Brushes.IndianRed, TextWrapping = TextWrapping.Wrap };
+            message.Bind(TextBlock.TextProperty, new Binding("Message"));
             Grid.SetRow(message, 3);
             Grid.SetColumnSpan(message, 2);
             results.Children.Add(message);
