@@ -1,3 +1,6 @@
+using BriveTra.Core.Enums;
+using BriveTra.Core.Models.Trading.Orders;
+using BriveTra.Core.Models.ValueObject;
 using GARVARIA.Domain.Branding;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI;
@@ -83,6 +86,22 @@ public class StartTests : IAsyncLifetime
         Assert.NotEmpty(model.ErrorMessage);
         Assert.False(AuthenticationService.Instance.IsAuthenticated);
         Assert.False(model.IsBusy);
+    }
+
+    [Fact]
+    public async Task Failed_account_switch_leaves_the_running_session_whole()
+    {
+        await LoginWindowModel.LoginToServerAsync("5001", "Trader#1", "Stand-in", false);
+
+        // File → Login to trade Account with 5003 and a wrong password.
+        var wizard = new RegisterWindowModel { ServerSearchText = "Stand-in", Login = "5003", Password = "wrong", RememberMe = false };
+        await wizard.LoginToAccountAsync();
+
+        Assert.NotEmpty(wizard.ErrorMessage);
+        Assert.Equal(("5001", "Trader#1"), AuthenticationService.Instance.GetCredentials());
+        var order = await BriveTraClientService.Instance.Client!.Trading.OpenMarketOrderAsync(
+            new NewMarketOrderRequest(EnSideType.Buy, 0.1, new SymbolId(4)));
+        Assert.True(order.Success, order.Message);
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
+using BriveTra.Core.Models.Account.Authentication;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GARVARIA.Domain.Branding;
@@ -116,6 +117,13 @@ public partial class LoginWindowModel : ViewModelBase
     {
         var url = AccountsManagerService.Instance.GetServerUrl(server);
         var clientService = BriveTraClientService.Instance;
+        var authentication = AuthenticationService.Instance;
+        // The session running now: replacing the client below ends it, so a failed login logs it
+        // in again.
+        var (runningLogin, runningPassword) = clientService.IsConnectedAndAuthenticated
+            ? authentication.GetCredentials()
+            : default;
+        var runningServer = authentication.SelectedServer;
 
         // LoginAsync keeps an existing client's address, so a client built for another server, or
         // one still holding a session, is replaced by a fresh one.
@@ -126,9 +134,29 @@ public partial class LoginWindowModel : ViewModelBase
             await clientService.ReinitializeAsync(url);
         }
 
-        var response = await clientService.LoginAsync(login, password, url);
+        LoginResponse response;
+        try
+        {
+            response = await clientService.LoginAsync(login, password, url);
+        }
+        catch when (runningLogin != null && runningPassword != null && runningServer != null)
+        {
+            // An automated re-login: the panels keep their data and the layout stays as it is.
+            authentication.IsReLogging = true;
+            try
+            {
+                await LoginToServerAsync(runningLogin, runningPassword, runningServer, false);
+            }
+            catch
+            {
+            }
+            finally
+            {
+                authentication.IsReLogging = false;
+            }
+            throw;
+        }
 
-        var authentication = AuthenticationService.Instance;
         authentication.Login(response, server);
         authentication.SetCredentials(login, password);
 
