@@ -163,6 +163,7 @@ public class ToolsServerTests : IAsyncLifetime
             var snapshot = ChartAiSnapshotProvider.TryCapture();
             Assert.Equal("XAUUSD", snapshot!.SymbolName);
             Assert.Equal("M1", snapshot.TimeframeLabel);
+            Assert.Equal(2, snapshot.Digits);
             Assert.InRange(snapshot.Candles.Count, 1, 200);
 
             AiTokenVault.Save("test-token");

@@ -102,13 +102,13 @@ public static class ChartAiSnapshotProvider
                 candles.Add(new ChartAiCandle(timeUtc, c.Open, c.High, c.Low, c.Close, Volume: 0));
             }
 
-            // Digits is fixed at 5 for every symbol.
+            // Digits are the chart symbol's (USDJPY 3, XAUUSD 2); 5 while the symbol isn't cached.
             return new ChartAiSnapshot
             {
                 SymbolName = symbol,
                 TimeframeMinutes = timeframeMinutes,
                 TimeframeLabel = FormatTimeframe(timeframeMinutes),
-                Digits = 5,
+                Digits = BriveTraClientService.Instance.Client?.MarketData.GetCachedSymbolByName(symbol)?.Digits ?? 5,
                 Candles = candles,
                 Indicators = Array.Empty<ChartAiIndicator>(),
                 FundamentalContext = string.IsNullOrWhiteSpace(fundamentalContext) ? null : fundamentalContext,
