@@ -1,7 +1,10 @@
 using System.Collections.ObjectModel;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Media;
 using GARVARIA.Application.Indicators;
 using GARVARIA.Application.Services;
 using GARVARIA.UI.Chart;
@@ -79,6 +82,29 @@ public class ChartTests
 
         chart.RemoveIndicator("SMA");
         Assert.Equal("RSI", Assert.Single(chart.GetIndicatorSnapshot()).Name);
+    }
+
+    [AvaloniaFact]
+    public void Crosshair_measurement_counts_points_in_the_symbols_digits()
+    {
+        var chart = ShownChart(200);
+        chart.PriceDigits = 3;
+        chart.SetCrosshairMeasureMode(true);
+        var (min, max) = chart.GetVisibleYRange();
+        var from = chart.CoordinatesToPixel(new ChartCoordinates(150, min + (max - min) * 0.3));
+        var to = chart.CoordinatesToPixel(new ChartCoordinates(180, min + (max - min) * 0.7));
+        var window = (Window)chart.Parent!;
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(to);
+
+        var drawing = new DrawingGroup();
+        using (var context = drawing.Open())
+            chart.Render(context);
+        static IEnumerable<string> Texts(Drawing d) => d is DrawingGroup g ? g.Children.SelectMany(Texts)
+            : d is GlyphRunDrawing { GlyphRun: { } run } ? new[] { new string(run.Characters.Span) } : Array.Empty<string>();
+
+        var priceMove = Math.Abs(chart.PixelToCoordinates(to).Y - chart.PixelToCoordinates(from).Y);
+        Assert.Contains($"Points {(int)Math.Round(priceMove * 1000)} ", string.Concat(Texts(drawing)));
     }
 
     [AvaloniaFact]

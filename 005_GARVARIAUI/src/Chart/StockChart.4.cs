@@ -657,9 +657,9 @@ public partial class StockChart : Avalonia.Controls.Control
         // Measurement info
         var barsCount = Math.Abs(_measureEndIndex - _measureStartIndex);
         var priceDiff = _measureEndPrice - _measureStartPrice;
-        // Points scale the absolute price change by 100000, so a move of 0.00123 gives 123 points
-        // and a move of 1.5 gives 150000.
-        var points = (int)Math.Round(Math.Abs(priceDiff) * 100000);
+        // Points scale the absolute price change by the symbol's digits, so a move of 0.00123 on
+        // EURUSD (5) gives 123 points and a move of 0.150 on USDJPY (3) gives 150.
+        var points = (int)Math.Round(Math.Abs(priceDiff) * Math.Pow(10, PriceDigits));
         // A start price of exactly zero yields 0 percent instead of dividing by zero. Starting at
         // 1.2000 and ending at 1.2120 gives 1.0 percent; the label shows only its absolute value.
         var percent = _measureStartPrice != 0 ? priceDiff / _measureStartPrice * 100 : 0;
