@@ -108,6 +108,22 @@ public class ChartTests
     }
 
     [AvaloniaFact]
+    public void Stochastic_gator_and_adx_send_all_their_lines_to_their_panes()
+    {
+        var chart = ShownChart(200);
+        var panes = new Dictionary<string, string[]>();
+        chart.MultiSeriesOscillatorAdded += (name, _, series, _, _) => panes[name] = series.Select(x => x.Name).ToArray();
+
+        chart.AddStochastic(14, 3);
+        chart.AddGatorOscillator();
+        chart.AddADX(14);
+
+        Assert.Equal(new[] { "%K", "%D" }, panes["Stochastic (14,3)"]);
+        Assert.Equal(new[] { "Upper", "Lower" }, panes["Gator"]);
+        Assert.Equal(new[] { "ADX", "+DI", "-DI" }, panes["ADX (14)"]);
+    }
+
+    [AvaloniaFact]
     public void Registered_indicator_is_calculated_by_the_indicator_service()
     {
         var service = new IndicatorService(null);

@@ -312,14 +312,17 @@ public partial class StockChart : Control
         var gatorData = Indicators.GatorOscillatorIndicator.Calculate(Candles);
         var upperColorValue = upperColor ?? Colors.Green;
         var lowerColorValue = lowerColor ?? Colors.Red;
-        // Both halves are stored for the main chart, but only Upper is handed to the oscillator
-        // panel.
+        // Both halves are stored and handed to the oscillator panel.
         _indicatorData["Gator_Upper"] = gatorData.Upper;
         _indicatorData["Gator_Lower"] = gatorData.Lower;
         _indicatorColors["Gator_Upper"] = upperColorValue;
         _indicatorColors["Gator_Lower"] = lowerColorValue;
-        // The panel receives the upper series alone, under the label "Gator", in the upper color.
-        OscillatorAdded?.Invoke("Gator", gatorData.Upper, upperColorValue);
+        // The panel receives both halves under the label "Gator": Upper above zero, Lower below.
+        MultiSeriesOscillatorAdded?.Invoke("Gator", string.Empty, new List<Oscillators.OscillatorSeries>
+        {
+            new Oscillators.OscillatorSeries { Name = "Upper", Values = gatorData.Upper, RenderMode = Oscillators.OscillatorRenderMode.Histogram, HistogramPositiveColor = upperColorValue, HistogramNegativeColor = upperColorValue, LineThickness = 0 },
+            new Oscillators.OscillatorSeries { Name = "Lower", Values = gatorData.Lower, RenderMode = Oscillators.OscillatorRenderMode.Histogram, HistogramPositiveColor = lowerColorValue, HistogramNegativeColor = lowerColorValue, LineThickness = 0 }
+        }, null, true);
         InvalidateVisual();
     }
 

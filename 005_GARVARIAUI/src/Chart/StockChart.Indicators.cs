@@ -417,8 +417,7 @@ namespace GARVARIA.UI.Chart
             var rd = dColor ?? Avalonia.Media.Colors.Orange;
             var recalcKey = $"STOCH|{kPeriod}|{dPeriod}";
             var ord = NextOscillatorOrdinal(recalcKey, CountConfigs("STOCH"));
-            // Only %K is sent with OscillatorAdded. %D is stored under its own key in
-            // _indicatorData.
+            // %K and %D are sent together, one pane with both lines.
             var secName = AppendOscillatorOrdinal($"Stochastic ({kPeriod},{dPeriod})", ord);
             // The keys use kPeriod only. Two Stochastics with the same kPeriod and a different
             // dPeriod are told apart only by the ordinal.
@@ -429,7 +428,11 @@ namespace GARVARIA.UI.Chart
             _indicatorData[dk] = stoch.PercentD;
             _indicatorColors[dk] = rd;
 
-            OscillatorAdded?.Invoke(secName, stoch.PercentK, rk);
+            MultiSeriesOscillatorAdded?.Invoke(secName, string.Empty, new System.Collections.Generic.List<OscillatorSeries>
+            {
+                new OscillatorSeries { Name = "%K", Values = stoch.PercentK, LineColor = rk, RenderMode = OscillatorRenderMode.Line, LineThickness = 1 },
+                new OscillatorSeries { Name = "%D", Values = stoch.PercentD, LineColor = rd, RenderMode = OscillatorRenderMode.Line, LineThickness = 1 }
+            }, null, false);
 
             InvalidateVisual();
         }
@@ -537,15 +540,19 @@ namespace GARVARIA.UI.Chart
             var resolvedPlus = plusColor ?? Avalonia.Media.Colors.Green;
             var resolvedMinus = minusColor ?? Avalonia.Media.Colors.Red;
 
-            // Three series are stored, but only the ADX line is passed to OscillatorAdded. +DI and
-            // -DI are only in _indicatorData.
+            // The ADX, +DI and -DI lines are stored and sent together, one pane with all three.
             _indicatorData[$"ADX_{period}"] = adxResult.ADX;
             _indicatorColors[$"ADX_{period}"] = resolvedAdx;
             _indicatorData[$"ADX_Plus_{period}"] = adxResult.PlusDI;
             _indicatorColors[$"ADX_Plus_{period}"] = resolvedPlus;
             _indicatorData[$"ADX_Minus_{period}"] = adxResult.MinusDI;
             _indicatorColors[$"ADX_Minus_{period}"] = resolvedMinus;
-            OscillatorAdded?.Invoke($"ADX ({period})", adxResult.ADX, resolvedAdx);
+            MultiSeriesOscillatorAdded?.Invoke($"ADX ({period})", string.Empty, new System.Collections.Generic.List<OscillatorSeries>
+            {
+                new OscillatorSeries { Name = "ADX", Values = adxResult.ADX, LineColor = resolvedAdx, RenderMode = OscillatorRenderMode.Line, LineThickness = 1 },
+                new OscillatorSeries { Name = "+DI", Values = adxResult.PlusDI, LineColor = resolvedPlus, RenderMode = OscillatorRenderMode.Line, LineThickness = 1 },
+                new OscillatorSeries { Name = "-DI", Values = adxResult.MinusDI, LineColor = resolvedMinus, RenderMode = OscillatorRenderMode.Line, LineThickness = 1 }
+            }, null, false);
 
             InvalidateVisual();
         }
