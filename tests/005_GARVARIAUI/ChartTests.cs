@@ -1,8 +1,10 @@
 using System.Collections.ObjectModel;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Headless.XUnit;
 using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Media;
 using Avalonia.VisualTree;
 using GARVARIA.Application.Indicators;
 using GARVARIA.Application.Services;
@@ -81,6 +83,45 @@ public class ChartTests
 
         chart.RemoveIndicator("SMA");
         Assert.Equal("RSI", Assert.Single(chart.GetIndicatorSnapshot()).Name);
+    }
+
+    [AvaloniaFact]
+    public void Crosshair_measurement_counts_points_in_the_symbols_digits()
+    {
+        var chart = ShownChart(200);
+        chart.PriceDigits = 3;
+        chart.SetCrosshairMeasureMode(true);
+        var (min, max) = chart.GetVisibleYRange();
+        var from = chart.CoordinatesToPixel(new ChartCoordinates(150, min + (max - min) * 0.3));
+        var to = chart.CoordinatesToPixel(new ChartCoordinates(180, min + (max - min) * 0.7));
+        var window = (Window)chart.Parent!;
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(to);
+
+        var drawing = new DrawingGroup();
+        using (var context = drawing.Open())
+            chart.Render(context);
+        static IEnumerable<string> Texts(Drawing d) => d is DrawingGroup g ? g.Children.SelectMany(Texts)
+            : d is GlyphRunDrawing { GlyphRun: { } run } ? new[] { new string(run.Characters.Span) } : Array.Empty<string>();
+
+        var priceMove = Math.Abs(chart.PixelToCoordinates(to).Y - chart.PixelToCoordinates(from).Y);
+        Assert.Contains($"Points {(int)Math.Round(priceMove * 1000)} ", string.Concat(Texts(drawing)));
+    }
+
+    [AvaloniaFact]
+    public void Stochastic_gator_and_adx_send_all_their_lines_to_their_panes()
+    {
+        var chart = ShownChart(200);
+        var panes = new Dictionary<string, string[]>();
+        chart.MultiSeriesOscillatorAdded += (name, _, series, _, _) => panes[name] = series.Select(x => x.Name).ToArray();
+
+        chart.AddStochastic(14, 3);
+        chart.AddGatorOscillator();
+        chart.AddADX(14);
+
+        Assert.Equal(new[] { "%K", "%D" }, panes["Stochastic (14,3)"]);
+        Assert.Equal(new[] { "Upper", "Lower" }, panes["Gator"]);
+        Assert.Equal(new[] { "ADX", "+DI", "-DI" }, panes["ADX (14)"]);
     }
 
     [AvaloniaFact]
