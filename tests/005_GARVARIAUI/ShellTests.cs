@@ -11,6 +11,7 @@ using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views;
 using GARVARIA.UI.Views.ToolsMenu;
+using GARVARIA.UI.Views.ToolWindow;
 using Xunit;
 
 namespace Tests.GARVARIAUI;
@@ -144,6 +145,24 @@ public class ShellTests
         window.KeyPressQwerty(PhysicalKey.N, RawInputModifiers.Control);
         Dispatcher.UIThread.RunJobs();
         Assert.False(view.IsToolVisible("NavigatorDock"));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Market_Watch_Maximize_fills_the_main_window_and_Restore_puts_it_back()
+    {
+        var (window, view) = await ShowMainViewAsync();
+        var watch = view.GetVisualDescendants().OfType<SymbolsView>().Single();
+        var before = watch.Bounds;
+        var maximize = watch.FindControl<DataGrid>("SymbolsDataGrid")!.ContextMenu!.Items.OfType<MenuItem>().First(m => m.Header is TextBlock);
+
+        maximize.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        window.UpdateLayout();
+        Assert.True(watch.Bounds.Width > 1000 && watch.Bounds.Height > 600, $"maximized to {watch.Bounds}");
+
+        maximize.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        window.UpdateLayout();
+        Assert.Equal(before.Size, watch.Bounds.Size);
         window.Close();
     }
 }

@@ -5,7 +5,6 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Headless;
 using Avalonia.LogicalTree;
-using Avalonia.VisualTree;
 using Avalonia.Threading;
 using BriveTra.Core.Models.ValueObject;
 using GARVARIA.Application.Journal;
@@ -15,7 +14,6 @@ using GARVARIA.Infrastructure.Journal;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI;
 using GARVARIA.UI.ViewModels;
-using GARVARIA.UI.Views;
 using GARVARIA.UI.Views.ToolWindow;
 using Microsoft.Extensions.DependencyInjection;
 using Tests.GARVARIAInfrastructure;
@@ -373,32 +371,5 @@ public class WatchTests
             window.Close();
             vm.Dispose();
         }
-    }
-
-    [AvaloniaFact]
-    public async Task Maximize_lets_Market_Watch_fill_the_main_window_and_Restore_puts_it_back()
-    {
-        var view = new MainView();
-        var window = new Window { Width = 1400, Height = 900, Content = view };
-        window.Show();
-        for (var i = 0; i < 10; i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-        var watch = view.GetVisualDescendants().OfType<SymbolsView>().Single();
-        var before = watch.Bounds;
-        var maximize = watch.FindControl<DataGrid>("SymbolsDataGrid")!.ContextMenu!.Items.OfType<MenuItem>().First(m => m.Header is TextBlock);
-
-        maximize.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-        window.UpdateLayout();
-        Assert.True(watch.Bounds.Width > 1000 && watch.Bounds.Height > 600, $"maximized to {watch.Bounds}");
-
-        maximize.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        Dispatcher.UIThread.RunJobs();
-        window.UpdateLayout();
-        Assert.Equal(before.Size, watch.Bounds.Size);
-        window.Close();
     }
 }
