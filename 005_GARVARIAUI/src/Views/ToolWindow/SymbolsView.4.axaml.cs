@@ -299,9 +299,9 @@ public partial class SymbolsView : UserControl
     }
 
     /// <summary>
-    /// The dock's panels hold their own copy of each dockable's proportion (which they normalize
-    /// and so no longer follow the model), so the proportions set on the model are handed to
-    /// them here and the panels laid out again.
+    /// The dock's panels write their proportions back to the dockables but don't take up a
+    /// proportion set on a dockable, so the ones set above are handed to them here and the
+    /// panels laid out again.
     /// </summary>
     private static void ApplyDockProportions(Control dockControl)
     {
