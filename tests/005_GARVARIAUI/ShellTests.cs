@@ -13,6 +13,7 @@ using GARVARIA.UI.Views;
 using GARVARIA.UI.Views.ToolsMenu;
 using GARVARIA.UI;
 using Microsoft.Extensions.DependencyInjection;
+using GARVARIA.UI.Views.ToolWindow;
 using Xunit;
 
 namespace Tests.GARVARIAUI;
@@ -148,6 +149,7 @@ public class ShellTests
         Assert.False(view.IsToolVisible("NavigatorDock"));
         window.Close();
     }
+
     [AvaloniaFact]
     public async Task Window_menu_stands_before_Help_and_its_items_open_their_panels()
     {
@@ -210,6 +212,24 @@ public class ShellTests
         Assert.Equal(m15, toolbar.CurrentTimeframe);
         Assert.Equal("fifteenMinutes", groups.Single(g => g.Id == "timeframes").Items.Single(i => i.IsSelected).Id);
         FindItem(menu, m => Equals(m.Tag, "zoom")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Market_Watch_Maximize_fills_the_main_window_and_Restore_puts_it_back()
+    {
+        var (window, view) = await ShowMainViewAsync();
+        var watch = view.GetVisualDescendants().OfType<SymbolsView>().Single();
+        var before = watch.Bounds;
+        var maximize = watch.FindControl<DataGrid>("SymbolsDataGrid")!.ContextMenu!.Items.OfType<MenuItem>().First(m => m.Header is TextBlock);
+
+        maximize.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        window.UpdateLayout();
+        Assert.True(watch.Bounds.Width > 1000 && watch.Bounds.Height > 600, $"maximized to {watch.Bounds}");
+
+        maximize.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        window.UpdateLayout();
+        Assert.Equal(before.Size, watch.Bounds.Size);
         window.Close();
     }
 }
