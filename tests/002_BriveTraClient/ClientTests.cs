@@ -202,4 +202,22 @@ public class ClientTests
         Assert.False(client.IsAuthenticated);
         Assert.Null(client.Account.GetCurrentAccessToken());
     }
+
+    [Fact]
+    public async Task Reconnect_AfterTheServerRestarted_LogsInAgainAndOrdersGoThrough()
+    {
+        await using var s = await StandInClient.StartAsync();
+        var client = s.Client;
+        // Stopped without waiting for the open sockets to finish.
+        await s.Server.StopAsync(new CancellationTokenSource(TimeSpan.FromSeconds(1)).Token);
+        await StandInClient.WaitUntilAsync(() => !client.IsConnected, "the events socket to drop");
+
+        // The server started again knows no session from before it stopped.
+        await using var restarted = TradingServer.StandIn.Create(s.BaseUrl);
+        await restarted.StartAsync();
+
+        await StandInClient.WaitUntilAsync(() => client.IsConnected, "the reconnect", 30);
+        var order = await client.Trading.OpenMarketOrderAsync(new NewMarketOrderRequest(EnSideType.Buy, 0.1, EurUsd));
+        Assert.True(order.Success, order.Message);
+    }
 }

@@ -76,6 +76,8 @@ namespace BriveTra.Client.TradeClient
         private bool _disposed;
         private bool _isLoggingOut;
         private bool _pendingDataSync;
+        // The credentials of the running session, for a reconnect that finds it unknown to the server.
+        private (string Username, string Password)? _credentials;
         private CancellationTokenSource _reconnectCts;
         private Task _reconnectTask;
         private CancellationTokenSource _tradingPollingCts;
@@ -641,6 +643,7 @@ namespace BriveTra.Client.TradeClient
                 // Set HTTP client token
                 _restApiClient.SetAuthToken(loginResponse.Token);
                 Account.SetCurrentProfile(loginResponse.Client);
+                _credentials = (username, password);
 
                 // An account id of 0 means none was chosen. This happens when the profile user
                 // name is not a number; the first accessible account is then used, and 0 stays if
@@ -761,6 +764,7 @@ namespace BriveTra.Client.TradeClient
 
                 // Clear HTTP client token
                 _restApiClient.ClearAuthToken();
+                _credentials = null;
 
                 // Clear account balance data
                 Account.ClearAccountBalance();
@@ -823,10 +827,18 @@ namespace BriveTra.Client.TradeClient
                 await DisconnectWebSocketsAsync(cancellationToken);
 
                 // Forces a new token even if the current one has not expired, since the old token
-                // may be why the socket dropped.
+                // may be why the socket dropped. A server that no longer knows the session (it was
+                // restarted) refuses the refresh: the session's credentials log in again, and while
+                // the server is still down that login fails and the loop tries again.
                 if (!await _authService.RefreshTokenAsync(cancellationToken, forceRefresh: true))
                 {
-                    throw new InvalidOperationException("Token refresh failed");
+                    if (_credentials is not { } credentials)
+                        throw new InvalidOperationException("Token refresh failed");
+
+                    var relogin = await _authService.LoginAsync(credentials.Username, credentials.Password, true, cancellationToken);
+                    if (string.IsNullOrEmpty(relogin?.Token))
+                        throw new InvalidOperationException("Token refresh failed");
+                    await HandleTokenRefreshedAsync(relogin.Token);
                 }
 
                 var currentToken = _authService.GetCurrentAccessToken();
@@ -853,6 +865,8 @@ namespace BriveTra.Client.TradeClient
                     }
 
                     Session.Connected();
+                    // The market-data hub takes the new token and opens again if it had closed.
+                    await InitializeSignalRAsync(currentToken, cancellationToken);
                     _logger.Info("Reconnected successfully");
                     return;
                 }
