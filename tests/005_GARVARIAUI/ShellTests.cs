@@ -8,6 +8,7 @@ using Avalonia.VisualTree;
 using GARVARIA.Application.Services;
 using GARVARIA.Domain.Interface;
 using GARVARIA.Infrastructure.Services;
+using GARVARIA.UI.Services;
 using GARVARIA.UI.ViewModels;
 using GARVARIA.UI.Views;
 using GARVARIA.UI.Views.ToolsMenu;
@@ -192,6 +193,10 @@ public class ShellTests
         var toolbar = App.Services!.GetRequiredService<ToolbarConfigurationViewModel>();
         var m15 = TimeframeManagerWindow.AllTimeframes.Single(t => t.Id == "fifteenMinutes").Period;
         toolbar.SetTimeframe(m15);
+        // The toolbar shows the active chart's timeframe (M15 when no chart is open) and sends none to it.
+        var expected = MdiChartService.Instance.GetActiveChartTab()?.Timeframe ?? m15;
+        int? sent = null;
+        toolbar.OnTimeframeChanged += timeframe => sent = timeframe;
 
         // View → Toolbars → Zoom hides the group, then Tools → Customize toolbar → OK.
         FindItem(menu, m => Equals(m.Tag, "zoom")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
@@ -207,8 +212,8 @@ public class ShellTests
 
         var groups = toolbar.Rows.SelectMany(r => r.Groups).ToList();
         Assert.False(groups.Single(g => g.Id == "zoom").IsGroupVisible);
-        Assert.Equal(m15, toolbar.CurrentTimeframe);
-        Assert.Equal("fifteenMinutes", groups.Single(g => g.Id == "timeframes").Items.Single(i => i.IsSelected).Id);
+        Assert.Null(sent);
+        Assert.Equal(expected, toolbar.CurrentTimeframe);
         FindItem(menu, m => Equals(m.Tag, "zoom")).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         window.Close();
     }
