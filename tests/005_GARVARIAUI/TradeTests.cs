@@ -371,6 +371,71 @@ public class TradeTests
     }
 
     [AvaloniaFact]
+    public async Task Alerts_list_keeps_its_count_and_modifies_and_deletes_a_row_and_the_mailbox_deletes_a_mail()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        ManagerEventBus.Instance.StartAutoTracking(); // as the program's start does
+        await session.LoginAsync().WaitAsync(Limit);
+        var alerts = GARVARIA.UI.App.Services!.GetService(typeof(AlertsViewModel)) as AlertsViewModel;
+        var mails = GARVARIA.UI.App.Services!.GetService(typeof(MailboxViewModel)) as MailboxViewModel;
+        var alertsView = new GARVARIA.UI.Views.AlertsView();
+        var mailboxView = new GARVARIA.UI.Views.MailboxView();
+        var window = new Avalonia.Controls.Window { Width = 1000, Height = 700, Content = new Avalonia.Controls.StackPanel { Children = { new GARVARIA.UI.Views.ToolsMenu.MainMenuView(), alertsView, mailboxView } } };
+        window.Show();
+        await mails!.LoadAsync();
+
+        // Right-click menu item of a list, on its row; the dialog it opens over the window.
+        static async Task<Avalonia.Controls.Window> ActAsync(Avalonia.Controls.Control view, object row, string action, Avalonia.Controls.Window owner)
+        {
+            var list = view.GetLogicalDescendants().OfType<Avalonia.Controls.ListBox>().First();
+            list.SelectedItem = row;
+            list.ContextMenu!.Items.OfType<Avalonia.Controls.MenuItem>().First(m => Equals(m.Header, action))
+                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.MenuItem.ClickEvent));
+            Assert.True(await WaitUntil(() => owner.OwnedWindows.Count == 1), "no dialog for " + action);
+            return owner.OwnedWindows[0];
+        }
+        static void Click(Avalonia.Controls.Window dialog, string button) =>
+            dialog.GetLogicalDescendants().OfType<Avalonia.Controls.Button>().First(b => Equals(b.Content, button))
+                .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
+
+        // An alert made elsewhere (as the chart's dialog does) is listed and counted at once.
+        var bid = BriveTraClientService.Instance.Client!.MarketData.GetCachedSymbol(Eurusd)!.Bid;
+        await BriveTraClientService.Instance.Client!.Notifications.CreateAlertAsync(new BriveTra.Core.Models.Notifications.Alerts.NewAlertRequest
+        {
+            AccountId = BriveTra.Infrastructure.Session.SessionContextManager.Instance.AccountId, SymbolId = Eurusd,
+            Condition = EnAlertConditions.BidGreater, Type = EnAlertType.SoundAlertType, Value = Math.Round(bid + 1, 5)
+        });
+        BriveTra.Core.Models.Notifications.Alerts.Alert? alert = null;
+        Assert.True(await WaitUntil(() => (alert = alerts!.Alerts.FirstOrDefault(a => a.SymbolId == Eurusd)) != null), "the new alert was not listed");
+        Assert.True(await WaitUntil(() => alertsView.GetLogicalDescendants().OfType<Avalonia.Controls.TextBlock>().Any(t => t.Text == $"{alerts!.Alerts.Count} alert(s)")), "the count did not follow");
+
+        // Modify: the alert dialog, filled in, sends the new price.
+        var dialog = await ActAsync(alertsView, alert!, "Modify", window);
+        var model = (CreateAlertDialogViewModel)dialog.DataContext!;
+        Assert.Equal(alert!.Value, model.Price);
+        model.Price = Math.Round(bid + 2, 5);
+        Assert.Contains(dialog.GetLogicalDescendants().OfType<Avalonia.Controls.Button>(), b => Equals(b.Content, "Modify") && b.Command == model.CreateCommand);
+        var pushed = new TaskCompletionSource();
+        EventHandler<BriveTra.Core.Models.Notifications.Alerts.Alert> onPush = (_, a) => { if (a.Id == alert.Id && Math.Abs(a.Value - model.Price) < 1e-9) pushed.TrySetResult(); };
+        ManagerEventBus.Instance.AlertReceived += onPush;
+        await model.CreateCommand.ExecuteAsync(null);
+        await pushed.Task.WaitAsync(Limit); // the server's push of the change, applied before the delete below
+        ManagerEventBus.Instance.AlertReceived -= onPush;
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Contains(alerts!.Alerts, a => a.Id == alert.Id && Math.Abs(a.Value - model.Price) < 1e-9);
+
+        // Delete asks first, then deletes.
+        Click(await ActAsync(alertsView, alerts!.Alerts.First(a => a.Id == alert.Id), "Delete", window), "Confirm");
+        Assert.True(await WaitUntil(() => alerts.Alerts.All(a => a.Id != alert.Id)), "the alert was not deleted");
+        Assert.Empty((await BriveTraClientService.Instance.Client!.Notifications.GetAllAlertsAsync()).Data!.Where(a => a.Id == alert.Id));
+
+        var mail = mails.Mails.First();
+        Click(await ActAsync(mailboxView, mail, "Delete", window), "Confirm");
+        Assert.True(await WaitUntil(() => mails.Mails.All(m => m.Id != mail.Id)), "the mail was not deleted");
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task News_lists_the_brokers_items()
     {
         await using var session = await StandInSession.StartAsync().WaitAsync(Limit);

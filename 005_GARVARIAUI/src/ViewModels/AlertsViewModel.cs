@@ -30,6 +30,8 @@ public partial class AlertsViewModel : ObservableObject
     public AlertsViewModel()
     {
         ManagerEventBus.Instance.AlertReceived += OnAlertReceived;
+        // The count follows the list, whatever changed it (a load, a create, a pushed alert, a delete).
+        Alerts.CollectionChanged += (_, _) => Status = $"{Alerts.Count} alert(s)";
     }
 
     public ObservableCollection<Alert> Alerts { get; } = new();

@@ -38,6 +38,24 @@ public partial class CreateAlertDialogViewModel : ObservableObject
         }
     }
 
+    /// <summary>The dialog filled in from an existing alert; Modify sends the change through the Alerts pane's model.</summary>
+    public CreateAlertDialogViewModel(Avalonia.Controls.Window dialog, Alert alert, AlertsViewModel alerts)
+    {
+        _dialog = dialog;
+        _alert = alert;
+        _alerts = alerts;
+        SymbolName = AlertsViewModel.SymbolName(alert);
+        SymbolId = alert.SymbolId ?? default;
+        Condition = alert.Condition;
+        Price = alert.Value;
+    }
+
+    private readonly Alert? _alert;
+    private readonly AlertsViewModel? _alerts;
+
+    /// <summary>The dialog's action: Create for a new alert, Modify for an existing one.</summary>
+    public string ActionText => _alert == null ? "Create" : "Modify";
+
     public SymbolId SymbolId { get; }
 
     public IReadOnlyList<EnAlertConditions> Conditions { get; } = new[]
@@ -52,6 +70,15 @@ public partial class CreateAlertDialogViewModel : ObservableObject
         if (client == null || !SymbolId.IsValid || Price <= 0)
         {
             ErrorMessage = "Choose a symbol and a price above 0.";
+            return;
+        }
+        if (_alert != null && _alerts != null)
+        {
+            // A modified alert is armed again at its new condition and price.
+            if (await _alerts.UpdateAsync(_alert, Condition, Price, enabled: true))
+                _dialog.Close(true);
+            else
+                ErrorMessage = _alerts.Status ?? "The alert was refused.";
             return;
         }
         var response = await client.Notifications.CreateAlertAsync(new NewAlertRequest

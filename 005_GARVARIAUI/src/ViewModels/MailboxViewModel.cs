@@ -25,6 +25,8 @@ public partial class MailboxViewModel : ObservableObject
     public MailboxViewModel()
     {
         ManagerEventBus.Instance.MailReceived += OnMailReceived;
+        // The count follows the list (a load, a pushed mail, a delete).
+        Mails.CollectionChanged += (_, _) => Status = $"{Mails.Count} mail(s)";
     }
 
     public ObservableCollection<Mail> Mails { get; } = new();

@@ -9,6 +9,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using BriveTra.Core.Models.Notifications.Alerts;
 using BriveTra.Core.Models.Notifications.Mails;
 using GARVARIA.Infrastructure.Services;
@@ -25,6 +26,7 @@ namespace GARVARIA.UI.Views;
 public abstract class NotificationListView<T> : UserControl
 {
     private readonly ObservableCollection<T> _rows;
+    private readonly ListBox _list;
     private readonly TextBlock _status = new() { FontSize = 11, Opacity = 0.7, VerticalAlignment = VerticalAlignment.Center };
 
     protected NotificationListView(ObservableCollection<T> rows)
@@ -38,6 +40,8 @@ public abstract class NotificationListView<T> : UserControl
             ItemsSource = _rows,
             ItemTemplate = new FuncDataTemplate<T>((row, _) => new TextBlock { Text = row == null ? string.Empty : Describe(row), FontSize = 11 })
         };
+
+        _list = list;
 
         list.DoubleTapped += async (_, _) =>
         {
@@ -64,6 +68,33 @@ public abstract class NotificationListView<T> : UserControl
 
     /// <summary>A double-clicked row; rows that open nothing leave it.</summary>
     protected virtual Task OpenAsync(T row) => Task.CompletedTask;
+
+    /// <summary>Adds an item to the list's right-click menu that acts on the selected row.</summary>
+    protected void AddRowAction(string header, Func<T, Task> act)
+    {
+        var item = new MenuItem { Header = header };
+        item.Click += async (_, _) =>
+        {
+            if (_list.SelectedItem is T row)
+                await act(row);
+        };
+        (_list.ContextMenu ??= new ContextMenu()).Items.Add(item);
+    }
+
+    /// <summary>The status line (the view model's, e.g. its count, as it changes).</summary>
+    protected void ShowStatus(string? text) => Dispatcher.UIThread.Post(() => _status.Text = text);
+
+    /// <summary>The window the list's dialogs belong to: the main window, else the one holding the list.</summary>
+    protected Window? OwnerWindow =>
+        (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow
+        ?? TopLevel.GetTopLevel(this) as Window;
+
+    /// <summary>Asks with the program's confirm dialog (the main menu's Cancel / Confirm).</summary>
+    protected async Task<bool> ConfirmAsync(string title, string message)
+    {
+        var menu = OwnerWindow?.GetVisualDescendants().OfType<GARVARIA.UI.Views.ToolsMenu.MainMenuView>().FirstOrDefault();
+        return menu != null && await menu.ShowConfirmationDialog(title, message);
+    }
 
     private async Task RefreshAsync()
     {
@@ -93,7 +124,30 @@ public class AlertsView : NotificationListView<Alert>
 
     public AlertsView() : this(App.Services!.GetRequiredService<AlertsViewModel>()) { }
 
-    private AlertsView(AlertsViewModel model) : base(model.Alerts) => _model = model;
+    private AlertsView(AlertsViewModel model) : base(model.Alerts)
+    {
+        _model = model;
+        model.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(AlertsViewModel.Status))
+                ShowStatus(model.Status);
+        };
+        AddRowAction("Modify", ModifyAsync);
+        AddRowAction("Delete", async alert =>
+        {
+            if (await ConfirmAsync("Delete Alert", $"Delete alert #{alert.Id} ({AlertsViewModel.SymbolName(alert)} {alert.Condition} {alert.Value})?"))
+                await _model.DeleteAsync(alert);
+        });
+    }
+
+    /// <summary>The alert dialog the chart opens for a new alert, filled in from this one.</summary>
+    private async Task ModifyAsync(Alert alert)
+    {
+        var dialog = new CreateAlertDialog { Title = "Modify Alert" };
+        dialog.DataContext = new CreateAlertDialogViewModel(dialog, alert, _model);
+        if (OwnerWindow is { } owner)
+            await dialog.ShowDialog(owner);
+    }
 
     protected override async Task<string?> LoadAsync()
     {
@@ -115,7 +169,20 @@ public class MailboxView : NotificationListView<Mail>
 
     public MailboxView() : this(App.Services!.GetRequiredService<MailboxViewModel>()) { }
 
-    private MailboxView(MailboxViewModel model) : base(model.Mails) => _model = model;
+    private MailboxView(MailboxViewModel model) : base(model.Mails)
+    {
+        _model = model;
+        model.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MailboxViewModel.Status))
+                ShowStatus(model.Status);
+        };
+        AddRowAction("Delete", async mail =>
+        {
+            if (await ConfirmAsync("Delete Mail", $"Delete the mail \"{mail.Subject}\" from {mail.SenderName}?"))
+                await _model.DeleteAsync(mail);
+        });
+    }
 
     protected override async Task<string?> LoadAsync()
     {

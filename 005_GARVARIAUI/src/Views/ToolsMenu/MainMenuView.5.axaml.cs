@@ -89,7 +89,7 @@ public partial class MainMenuView
     private Task ShowMessageDialog(string title, string message) =>
         ShowConfirmAsync("#0969DA", "#DDF4FF", "#0969DA", title, "i", message, false, string.Empty, "OK");
 
-    private Task<bool> ShowConfirmationDialog(string title, string message) =>
+    internal Task<bool> ShowConfirmationDialog(string title, string message) =>
         ShowConfirmAsync("#CF222E", "#FFEBE9", "#CF222E", title, "!", message, true, "Cancel", "Confirm");
 
     private Window? FindParentWindow() =>
