@@ -71,7 +71,7 @@ public class SwingIndexCalculator : IIndicatorCalculatorEnhanced
             else
             {
                 // Worked example: closes 10 then 11, with the current open 10.5 and the previous
-                // open 10, give a numerator of 1+0.25+0.125 = 1.375.
+                // open 10, give a numerator of 1+0.25+0 = 1.25.
                 double si = 50.0 * 
                     (current.Close - previous.Close + 0.5 * (current.Close - current.Open) + 0.25 * (previous.Close - previous.Open)) / r * k / limitMoveValue;
 
