@@ -519,7 +519,8 @@ public partial class SymbolsView : UserControl
 
     private async void New_Order(object? sender, RoutedEventArgs e)
     {
-        TradingWindowManager.Instance.ShowNewTradeWindow();
+        // The order window opens on the right-clicked (selected) symbol, as Trade does.
+        OnTradeSymbolClicked(sender, e);
     }
 
     private void Popup_Prices(object? sender, RoutedEventArgs e)
