@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Trading.Orders;
@@ -6,6 +8,7 @@ using BriveTra.Core.Models.ValueObject;
 using GARVARIA.Domain.Branding;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Chart;
+using GARVARIA.UI.Chart.Models;
 using GARVARIA.UI.Controls;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.ViewModels;
@@ -62,6 +65,39 @@ public class ChartTradingTests : IAsyncLifetime
 
         window.Close();
         Assert.False(ChartViewModelRegistry.Instance.HasRegisteredCharts("EURUSD"));
+    }
+
+    [AvaloniaFact]
+    public async Task Right_click_on_a_position_line_closes_it_through_the_trade_panel()
+    {
+        var host = new MdiHost();
+        var window = new Window { Width = 1000, Height = 700, Content = host };
+        window.Show();
+        MdiChartService.Instance.Initialize(host);
+        var view = Assert.IsType<StockChartView>((await MdiChartService.Instance.OpenChartAsync("EURUSD", EurUsd))!.Content);
+        await WaitUntilAsync(() => view.StockChart.Candles!.Count > 0, "candles from the server");
+
+        var trading = BriveTraClientService.Instance.Client!.Trading;
+        var opened = await trading.OpenMarketOrderAsync(new NewMarketOrderRequest(EnSideType.Buy, 1, EurUsd));
+        var ticket = opened.Data!.Id;
+        var panel = GARVARIA.UI.App.Services!.GetService(typeof(TradePanelViewModel)) as TradePanelViewModel;
+        await panel!.LoadInitialDataAsync();
+        await WaitUntilAsync(() => panel.Positions.Any(p => p.Ticket == ticket), "the position in the trade panel");
+        PositionLineService.Instance.Positions = panel.Positions;
+        PositionLineService.Instance.NotifyPositionsUpdated();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+        var (start, end) = view.StockChart.GetVisibleXRange();
+        var at = view.StockChart.TranslatePoint(view.StockChart.CoordinatesToPixel(new ChartCoordinates((start + end) / 2, opened.Data.OpenPrice!.Value)), window)!.Value;
+        window.MouseDown(at, Avalonia.Input.MouseButton.Right);
+        window.MouseUp(at, Avalonia.Input.MouseButton.Right);
+        var menu = (ContextMenu)typeof(StockChartView).GetField("_positionMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view)!;
+        var close = ((IEnumerable<Control>)menu.ItemsSource!).OfType<MenuItem>().First();
+        Assert.Equal($"Close Position #{ticket.Value}", close.Header);
+        close.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        await WaitUntilAsync(() => !panel.Positions.Any(p => p.Ticket == ticket), "the position closed");
+        menu.Close();
+        MdiChartService.Instance.GetActiveWindow()!.Close();
     }
 
     [Fact]

@@ -100,6 +100,42 @@ public partial class StockChartView
         return controls;
     }
 
+    private readonly ContextMenu _positionMenu = new();
+    private TradePanelContextMenuViewModel? _tradePanelMenu;
+
+    /// <summary>
+    /// A right click on a position's or pending order's line: the trade panel's own Close and
+    /// Modify for that ticket.
+    /// </summary>
+    private void OnPositionLineRightClicked(object? sender, PositionLineRightClickedEventArgs e)
+    {
+        var tradePanel = App.Services?.GetService<TradePanelViewModel>();
+        if (tradePanel == null)
+            return;
+        var items = new List<Control>();
+        if (!e.IsPendingOrder && tradePanel.Positions.FirstOrDefault(p => p.Ticket.Value == e.Ticket) is { } position)
+        {
+            var close = new MenuItem { Header = $"Close Position #{e.Ticket}" };
+            close.Click += async (_, _) => await tradePanel.DeletePositionAsync(position);
+            var modify = new MenuItem { Header = "Modify Position" };
+            modify.Click += (_, _) => GARVARIA.UI.Services.TradingWindowManager.Instance.ShowModifyPositionWindow(position);
+            items.Add(close);
+            items.Add(modify);
+        }
+        else if (e.IsPendingOrder && tradePanel.PendingOrders.FirstOrDefault(o => o.Ticket.Value == e.Ticket) is { } order)
+        {
+            var modify = new MenuItem { Header = $"Modify or Delete Order #{e.Ticket}" };
+            modify.Click += (_, _) => (_tradePanelMenu ??= new TradePanelContextMenuViewModel(tradePanel)).ExecuteCommand("ModifyOrDelete", order);
+            items.Add(modify);
+        }
+        if (items.Count == 0)
+            return;
+        _positionMenu.ItemsSource = items;
+        _positionMenu.PlacementTarget = StockChart;
+        _positionMenu.Placement = Avalonia.Controls.PlacementMode.Pointer;
+        _positionMenu.Open(StockChart);
+    }
+
     /// <summary>The menu entries ChartContextMenuViewModel hands to its host.</summary>
     private void OnMenuCommand(string command)
     {

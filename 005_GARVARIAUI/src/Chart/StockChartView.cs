@@ -85,6 +85,7 @@ public partial class StockChartView : UserControl, IDisposable
 
         StockChart.PositionLineDragCompleted += OnPositionLineDragCompleted;
         StockChart.PositionLineDoubleClicked += OnPositionLineDoubleClicked;
+        StockChart.PositionLineRightClicked += OnPositionLineRightClicked;
         PositionLineService.Instance.PositionsUpdated += OnPositionsUpdated;
         PositionLineService.Instance.PendingOrdersUpdated += OnPendingOrdersUpdated;
         OnPendingOrdersUpdated();
