@@ -11,6 +11,7 @@ using BriveTra.Core.Models.ValueObject;
 using GARVARIA.UI.Chart.Drawing;
 using GARVARIA.UI.Controls;
 using GARVARIA.UI.Chart.Models;
+using GARVARIA.UI.Chart.Services;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.Views.ToolWindow.Chart;
 using Xunit;
@@ -340,6 +341,31 @@ public class ChartTests
         Assert.Equal("restore-a", Assert.IsType<StockChartView>(restored.Content).ChartId);
         Assert.Equal("restore-b", service.GetActiveMdiWindowId());
         foreach (var open in service.GetMdiWindows()) open.Close();
+    }
+
+    [AvaloniaFact]
+    public void Chart_options_chosen_are_kept_and_the_chart_opens_with_them()
+    {
+        ChartUserStateService.Instance.FilePath = Path.Combine(Path.GetTempPath(), "chart-options-" + Guid.NewGuid().ToString("N") + ".json");
+        var first = new StockChartView("options-a", "AUDUSD", default, 1);
+        var window = new Window { Width = 900, Height = 600, Content = first };
+        window.Show();
+        first.ViewModel.LoadCandles(History(100));
+
+        typeof(StockChartView).GetMethod("OpenChartOptions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(first, null);
+        var dialog = Assert.Single(window.OwnedWindows.OfType<ChartOptionsWindow>());
+        var options = (ChartOptionsViewModel)dialog.DataContext!;
+        options.BackgroundColor = Avalonia.Media.Color.Parse("#FF102030");
+        options.DialogResult = true;
+        dialog.Close();
+        first.Dispose();
+
+        var second = new StockChartView("options-b", "AUDUSD", default, 1);
+        window.Content = second;
+        second.ViewModel.LoadCandles(History(100));
+        Assert.Equal(Avalonia.Media.Color.Parse("#FF102030"), second.StockChart.ChartTheme!.BackgroundColor);
+        second.Dispose();
+        window.Close();
     }
 
     [AvaloniaFact]

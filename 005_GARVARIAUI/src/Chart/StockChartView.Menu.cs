@@ -235,8 +235,13 @@ public partial class StockChartView
         var window = new ChartOptionsWindow { DataContext = options };
         window.Closed += (_, _) =>
         {
-            if (options.DialogResult)
-                options.ApplyToChart(StockChart, ViewModel);
+            if (!options.DialogResult)
+                return;
+            options.ApplyToChart(StockChart, ViewModel);
+            // Kept in the chart's saved state, so the chart opens with them again.
+            var saved = Services.ChartUserStateService.Instance.Get(ViewModel.Symbol) ?? StockChart.CaptureUserState() ?? new Services.ChartUserState();
+            saved.Options = options.ToState();
+            Services.ChartUserStateService.Instance.SaveDebounced(ViewModel.Symbol, saved);
         };
         if (TopLevel.GetTopLevel(this) is Window owner)
             window.ShowDialog(owner);

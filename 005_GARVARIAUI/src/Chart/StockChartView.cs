@@ -161,6 +161,13 @@ public partial class StockChartView : UserControl, IDisposable
         if (_drawingsLoaded)
             return;
         _drawingsLoaded = true;
+        if (Services.ChartUserStateService.Instance.Get(ViewModel.Symbol)?.Options is { } savedOptions)
+        {
+            var options = new ChartOptionsViewModel();
+            options.LoadFromChart(StockChart, ViewModel);
+            options.MergeFromState(savedOptions);
+            options.ApplyToChart(StockChart, ViewModel);
+        }
         StockChartIndicatorPersistence.Attach(this, ChartId);
         StockChart.AlertLineDragCompleted += OnAlertLineDragCompleted;
         RefreshAlertLines();

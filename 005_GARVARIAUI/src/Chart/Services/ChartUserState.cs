@@ -2,7 +2,8 @@ namespace GARVARIA.UI.Chart.Services;
 
 /// <summary>
 /// What the user made of a chart's view: where it is scrolled to (anchored to a candle's time),
-/// how many candles are shown, chart shift, auto-scroll, a manual price range and the zoom step.
+/// how many candles are shown, chart shift, auto-scroll, a manual price range, the zoom step and
+/// the Chart Options chosen for it.
 /// </summary>
 public sealed class ChartUserState
 {
@@ -17,4 +18,5 @@ public sealed class ChartUserState
     public double BarSpacing { get; set; }
     public int ZoomInStep { get; set; }
     public int ZoomBaselineVisible { get; set; }
+    public GARVARIA.UI.Services.ChartOptionsState? Options { get; set; }
 }

@@ -51,6 +51,9 @@ public sealed class ChartUserStateService
         lock (_lock)
         {
             EnsureLoaded();
+            // A view saved without options keeps the Chart Options saved before it.
+            if (state.Options == null && _states.TryGetValue(symbol, out var previous))
+                state.Options = previous.Options;
             _states[symbol] = state;
         }
         _saveTimer.Change(SaveDebounceMs, Timeout.Infinite);
