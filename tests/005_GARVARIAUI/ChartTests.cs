@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Headless;
 using Avalonia.VisualTree;
+using Avalonia.LogicalTree;
 using GARVARIA.Application.Indicators;
 using GARVARIA.Application.Services;
 using GARVARIA.UI.Chart;
@@ -366,6 +367,18 @@ public class ChartTests
         Assert.Equal(Avalonia.Media.Color.Parse("#FF102030"), second.StockChart.ChartTheme!.BackgroundColor);
         second.Dispose();
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Chart_options_swatches_show_their_colours()
+    {
+        var options = new ChartOptionsViewModel { BackgroundColor = Avalonia.Media.Color.Parse("#FF102030") };
+        var dialog = new ChartOptionsWindow { DataContext = options };
+        dialog.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var swatch = dialog.GetLogicalDescendants().OfType<Border>().Single(b => Equals(b.Tag, "BackgroundColor"));
+        Assert.Equal(options.BackgroundColor, Assert.IsAssignableFrom<Avalonia.Media.ISolidColorBrush>(swatch.Background).Color);
+        dialog.Close();
     }
 
     [AvaloniaFact]

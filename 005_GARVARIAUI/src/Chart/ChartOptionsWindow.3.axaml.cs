@@ -404,8 +404,8 @@ namespace GARVARIA.UI.Chart
         private struct ThemeBrushes
         {
             /// <summary>
-            /// SurfaceBrushA styles CoCard borders and SurfaceBrushC styles CoSection borders. Both
-            /// share BorderBrush for their outlines.
+            /// SurfaceBrushA styles CoCard borders and buttons; CoSection borders (the colour
+            /// swatches) take only BorderBrush, which CoCard borders share for their outlines.
             /// </summary>
             public IBrush? SurfaceBrushA;
             public IBrush? SurfaceBrushC;
@@ -438,7 +438,7 @@ namespace GARVARIA.UI.Chart
                 }
                 else if (classes.Contains("CoSection"))
                 {
-                    border.Background = brushes.SurfaceBrushC;
+                    // CoSection borders are the colour swatches: they keep the colour they show.
                     border.BorderBrush = brushes.BorderBrush;
                 }
             }
@@ -463,6 +463,12 @@ namespace GARVARIA.UI.Chart
 
             if (ctl is RadioButton radioButton)
                 radioButton.Foreground = brushes.PrimaryBrush;
+
+            if (ctl is Button button)
+            {
+                button.Foreground = brushes.PrimaryBrush;
+                button.Background = brushes.SurfaceBrushA;
+            }
 
             if (ctl is TabItem tabItem)
                 tabItem.Foreground = brushes.SubtleBrush;

@@ -96,8 +96,9 @@ public partial class ChartOptionsWindow : Window
 
         foreach (var border2 in this.GetVisualDescendants().OfType<Border>())
         {
-            // Borders whose parent is the window itself are skipped and keep their background.
-            if (border2.Parent == this) continue;
+            // Borders whose parent is the window itself, and the colour swatches, are skipped and
+            // keep their background.
+            if (border2.Parent == this || border2.Classes.Contains("CoSection")) continue;
             if (border2.Background is not SolidColorBrush brush) continue;
             // Only fairly opaque white fills are repainted: alpha above 0x60 and RGB exactly
             // 255,255,255. Borders already given fieldBrush no longer match once the palette turns
