@@ -100,6 +100,37 @@ public class ChartTradingTests : IAsyncLifetime
         MdiChartService.Instance.GetActiveWindow()!.Close();
     }
 
+    [AvaloniaFact]
+    public async Task Alert_created_while_the_chart_is_open_shows_and_its_line_moves_to_a_rounded_price()
+    {
+        ManagerEventBus.Instance.StartAutoTracking(); // as the program's start does
+        var host = new MdiHost();
+        new Window { Width = 1000, Height = 700, Content = host }.Show();
+        MdiChartService.Instance.Initialize(host);
+        var view = Assert.IsType<StockChartView>((await MdiChartService.Instance.OpenChartAsync("EURUSD", EurUsd))!.Content);
+        await WaitUntilAsync(() => view.StockChart.Candles!.Count > 0, "candles from the server");
+        await Task.Delay(300);
+
+        var notifications = BriveTraClientService.Instance.Client!.Notifications;
+        var alert = (await notifications.CreateAlertAsync(new BriveTra.Core.Models.Notifications.Alerts.NewAlertRequest
+        {
+            AccountId = BriveTra.Infrastructure.Session.SessionContextManager.Instance.AccountId, SymbolId = EurUsd,
+            Condition = EnAlertConditions.BidGreater, Type = EnAlertType.SoundAlertType, Value = 1.5
+        })).Data!;
+        await WaitUntilAsync(() => view.StockChart.DrawingManager.Drawings.OfType<GARVARIA.UI.Chart.Drawing.AlertLine>().Any(l => l.AlertId == alert.Id), "the new alert's line");
+
+        typeof(StockChartView).GetMethod("OnAlertLineDragCompleted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(view, new object[] { alert.Id, 1.0856886926829268 });
+        double saved = 0;
+        for (int i = 0; i < 100 && saved != 1.08569; i++)
+        {
+            await Task.Delay(50);
+            saved = (await notifications.GetAllAlertsAsync()).Data!.Single(a => a.Id == alert.Id).Value;
+        }
+        Assert.Equal(1.08569, saved);
+        MdiChartService.Instance.GetActiveWindow()!.Close();
+    }
+
     [Fact]
     public async Task Dragging_position_lines_sets_the_stops_on_the_server()
     {

@@ -50,6 +50,13 @@ public partial class StockChartView
         }
     }
 
+    /// <summary>An alert of this symbol created or changed while the chart is open is drawn again.</summary>
+    private void OnAlertReceived(object? sender, Alert alert)
+    {
+        if (alert?.SymbolId is { } id && id == ViewModel.SymbolId)
+            RefreshAlertLines();
+    }
+
     private async void OnAlertLineDragCompleted(ulong alertId, double newPrice)
     {
         try
@@ -61,7 +68,7 @@ public partial class StockChartView
             await client.Notifications.UpdateAlertsAsync(new UpdateAlertRequest
             {
                 Id = alert.Id, AccountId = alert.AccountId, SymbolId = alert.SymbolId,
-                Condition = alert.Condition, Type = alert.Type, Value = newPrice, Enabled = alert.Enabled
+                Condition = alert.Condition, Type = alert.Type, Value = Math.Round(newPrice, ViewModel.SymbolDigits), Enabled = alert.Enabled
             });
         }
         catch (Exception ex)

@@ -170,6 +170,7 @@ public partial class StockChartView : UserControl, IDisposable
         }
         StockChartIndicatorPersistence.Attach(this, ChartId);
         StockChart.AlertLineDragCompleted += OnAlertLineDragCompleted;
+        ManagerEventBus.Instance.AlertReceived += OnAlertReceived;
         RefreshAlertLines();
         var manager = StockChart.DrawingManager;
         manager.IsLoadingFromPersistence = true;
@@ -516,6 +517,7 @@ public partial class StockChartView : UserControl, IDisposable
         PositionLineService.Instance.PositionsUpdated -= OnPositionsUpdated;
         PositionLineService.Instance.PendingOrdersUpdated -= OnPendingOrdersUpdated;
         MdiChartService.Instance.ActiveWindowChanged -= OnActiveWindowChanged;
+        ManagerEventBus.Instance.AlertReceived -= OnAlertReceived;
         IntegrationService?.Dispose();
         ViewModel.Dispose();
     }
