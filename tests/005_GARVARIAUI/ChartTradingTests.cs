@@ -101,6 +101,32 @@ public class ChartTradingTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
+    public async Task Trade_history_item_marks_the_symbols_closed_trades()
+    {
+        var trading = BriveTraClientService.Instance.Client!.Trading;
+        var opened = await trading.OpenMarketOrderAsync(new NewMarketOrderRequest(EnSideType.Sell, 1, EurUsd));
+        Assert.True(await PositionLineTrading.CloseAsync(opened.Data!.Id.Value));
+        var host = new MdiHost();
+        var window = new Window { Width = 1000, Height = 700, Content = host };
+        window.Show();
+        MdiChartService.Instance.Initialize(host);
+        var view = Assert.IsType<StockChartView>((await MdiChartService.Instance.OpenChartAsync("EURUSD", EurUsd))!.Content);
+        await WaitUntilAsync(() => view.StockChart.Candles!.Count > 0, "candles from the server");
+
+        var at = view.StockChart.TranslatePoint(new Point(200, 100), window)!.Value;
+        window.MouseDown(at, Avalonia.Input.MouseButton.Right);
+        window.MouseUp(at, Avalonia.Input.MouseButton.Right);
+        var menu = (ContextMenu)typeof(StockChartView).GetField("_chartMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view)!;
+        menu.Close();
+        ((IEnumerable<Control>)menu.ItemsSource!).OfType<MenuItem>().First(m => Equals(m.Header, "Trade History"))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        var items = (List<TradeHistoryItem>)typeof(StockChart).GetField("_tradeHistoryItems", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view.StockChart)!;
+        await WaitUntilAsync(() => items.Any(i => i.PositionTicket == opened.Data.Id && !i.IsBuy), "the closed trade's marks");
+        Assert.True(view.StockChart.ShowTradeHistory);
+        MdiChartService.Instance.GetActiveWindow()!.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Alert_created_while_the_chart_is_open_shows_and_its_line_moves_to_a_rounded_price()
     {
         ManagerEventBus.Instance.StartAutoTracking(); // as the program's start does
