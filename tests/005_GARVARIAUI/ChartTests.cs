@@ -6,6 +6,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.VisualTree;
+using Avalonia.LogicalTree;
 using GARVARIA.Application.Indicators;
 using GARVARIA.Application.Services;
 using GARVARIA.UI.Chart;
@@ -13,6 +14,7 @@ using BriveTra.Core.Models.ValueObject;
 using GARVARIA.UI.Chart.Drawing;
 using GARVARIA.UI.Controls;
 using GARVARIA.UI.Chart.Models;
+using GARVARIA.UI.Chart.Services;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.Views.ToolWindow.Chart;
 using Xunit;
@@ -381,6 +383,43 @@ public class ChartTests
         Assert.Equal("restore-a", Assert.IsType<StockChartView>(restored.Content).ChartId);
         Assert.Equal("restore-b", service.GetActiveMdiWindowId());
         foreach (var open in service.GetMdiWindows()) open.Close();
+    }
+
+    [AvaloniaFact]
+    public void Chart_options_chosen_are_kept_and_the_chart_opens_with_them()
+    {
+        ChartUserStateService.Instance.FilePath = Path.Combine(Path.GetTempPath(), "chart-options-" + Guid.NewGuid().ToString("N") + ".json");
+        var first = new StockChartView("options-a", "AUDUSD", default, 1);
+        var window = new Window { Width = 900, Height = 600, Content = first };
+        window.Show();
+        first.ViewModel.LoadCandles(History(100));
+
+        typeof(StockChartView).GetMethod("OpenChartOptions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(first, null);
+        var dialog = Assert.Single(window.OwnedWindows.OfType<ChartOptionsWindow>());
+        var options = (ChartOptionsViewModel)dialog.DataContext!;
+        options.BackgroundColor = Avalonia.Media.Color.Parse("#FF102030");
+        options.DialogResult = true;
+        dialog.Close();
+        first.Dispose();
+
+        var second = new StockChartView("options-b", "AUDUSD", default, 1);
+        window.Content = second;
+        second.ViewModel.LoadCandles(History(100));
+        Assert.Equal(Avalonia.Media.Color.Parse("#FF102030"), second.StockChart.ChartTheme!.BackgroundColor);
+        second.Dispose();
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void Chart_options_swatches_show_their_colours()
+    {
+        var options = new ChartOptionsViewModel { BackgroundColor = Avalonia.Media.Color.Parse("#FF102030") };
+        var dialog = new ChartOptionsWindow { DataContext = options };
+        dialog.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var swatch = dialog.GetLogicalDescendants().OfType<Border>().Single(b => Equals(b.Tag, "BackgroundColor"));
+        Assert.Equal(options.BackgroundColor, Assert.IsAssignableFrom<Avalonia.Media.ISolidColorBrush>(swatch.Background).Color);
+        dialog.Close();
     }
 
     [AvaloniaFact]

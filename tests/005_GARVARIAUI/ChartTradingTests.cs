@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Trading.Orders;
@@ -6,6 +8,7 @@ using BriveTra.Core.Models.ValueObject;
 using GARVARIA.Domain.Branding;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Chart;
+using GARVARIA.UI.Chart.Models;
 using GARVARIA.UI.Controls;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.ViewModels;
@@ -62,6 +65,96 @@ public class ChartTradingTests : IAsyncLifetime
 
         window.Close();
         Assert.False(ChartViewModelRegistry.Instance.HasRegisteredCharts("EURUSD"));
+    }
+
+    [AvaloniaFact]
+    public async Task Right_click_on_a_position_line_closes_it_through_the_trade_panel()
+    {
+        var host = new MdiHost();
+        var window = new Window { Width = 1000, Height = 700, Content = host };
+        window.Show();
+        MdiChartService.Instance.Initialize(host);
+        var view = Assert.IsType<StockChartView>((await MdiChartService.Instance.OpenChartAsync("EURUSD", EurUsd))!.Content);
+        await WaitUntilAsync(() => view.StockChart.Candles!.Count > 0, "candles from the server");
+
+        var trading = BriveTraClientService.Instance.Client!.Trading;
+        var opened = await trading.OpenMarketOrderAsync(new NewMarketOrderRequest(EnSideType.Buy, 1, EurUsd));
+        var ticket = opened.Data!.Id;
+        var panel = GARVARIA.UI.App.Services!.GetService(typeof(TradePanelViewModel)) as TradePanelViewModel;
+        await panel!.LoadInitialDataAsync();
+        await WaitUntilAsync(() => panel.Positions.Any(p => p.Ticket == ticket), "the position in the trade panel");
+        PositionLineService.Instance.Positions = panel.Positions;
+        PositionLineService.Instance.NotifyPositionsUpdated();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+        var (start, end) = view.StockChart.GetVisibleXRange();
+        var at = view.StockChart.TranslatePoint(view.StockChart.CoordinatesToPixel(new ChartCoordinates((start + end) / 2, opened.Data.OpenPrice!.Value)), window)!.Value;
+        window.MouseDown(at, Avalonia.Input.MouseButton.Right);
+        window.MouseUp(at, Avalonia.Input.MouseButton.Right);
+        var menu = (ContextMenu)typeof(StockChartView).GetField("_positionMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view)!;
+        var close = ((IEnumerable<Control>)menu.ItemsSource!).OfType<MenuItem>().First();
+        Assert.Equal($"Close Position #{ticket.Value}", close.Header);
+        close.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        await WaitUntilAsync(() => !panel.Positions.Any(p => p.Ticket == ticket), "the position closed");
+        menu.Close();
+        MdiChartService.Instance.GetActiveWindow()!.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Trade_history_item_marks_the_symbols_closed_trades()
+    {
+        var trading = BriveTraClientService.Instance.Client!.Trading;
+        var opened = await trading.OpenMarketOrderAsync(new NewMarketOrderRequest(EnSideType.Sell, 1, EurUsd));
+        Assert.True(await PositionLineTrading.CloseAsync(opened.Data!.Id.Value));
+        var host = new MdiHost();
+        var window = new Window { Width = 1000, Height = 700, Content = host };
+        window.Show();
+        MdiChartService.Instance.Initialize(host);
+        var view = Assert.IsType<StockChartView>((await MdiChartService.Instance.OpenChartAsync("EURUSD", EurUsd))!.Content);
+        await WaitUntilAsync(() => view.StockChart.Candles!.Count > 0, "candles from the server");
+
+        var at = view.StockChart.TranslatePoint(new Point(200, 100), window)!.Value;
+        window.MouseDown(at, Avalonia.Input.MouseButton.Right);
+        window.MouseUp(at, Avalonia.Input.MouseButton.Right);
+        var menu = (ContextMenu)typeof(StockChartView).GetField("_chartMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view)!;
+        menu.Close();
+        ((IEnumerable<Control>)menu.ItemsSource!).OfType<MenuItem>().First(m => Equals(m.Header, "Trade History"))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        var items = (List<TradeHistoryItem>)typeof(StockChart).GetField("_tradeHistoryItems", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view.StockChart)!;
+        await WaitUntilAsync(() => items.Any(i => i.PositionTicket == opened.Data.Id && !i.IsBuy), "the closed trade's marks");
+        Assert.True(view.StockChart.ShowTradeHistory);
+        MdiChartService.Instance.GetActiveWindow()!.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Alert_created_while_the_chart_is_open_shows_and_its_line_moves_to_a_rounded_price()
+    {
+        ManagerEventBus.Instance.StartAutoTracking(); // as the program's start does
+        var host = new MdiHost();
+        new Window { Width = 1000, Height = 700, Content = host }.Show();
+        MdiChartService.Instance.Initialize(host);
+        var view = Assert.IsType<StockChartView>((await MdiChartService.Instance.OpenChartAsync("EURUSD", EurUsd))!.Content);
+        await WaitUntilAsync(() => view.StockChart.Candles!.Count > 0, "candles from the server");
+        await Task.Delay(300);
+
+        var notifications = BriveTraClientService.Instance.Client!.Notifications;
+        var alert = (await notifications.CreateAlertAsync(new BriveTra.Core.Models.Notifications.Alerts.NewAlertRequest
+        {
+            AccountId = BriveTra.Infrastructure.Session.SessionContextManager.Instance.AccountId, SymbolId = EurUsd,
+            Condition = EnAlertConditions.BidGreater, Type = EnAlertType.SoundAlertType, Value = 1.5
+        })).Data!;
+        await WaitUntilAsync(() => view.StockChart.DrawingManager.Drawings.OfType<GARVARIA.UI.Chart.Drawing.AlertLine>().Any(l => l.AlertId == alert.Id), "the new alert's line");
+
+        typeof(StockChartView).GetMethod("OnAlertLineDragCompleted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(view, new object[] { alert.Id, 1.0856886926829268 });
+        double saved = 0;
+        for (int i = 0; i < 100 && saved != 1.08569; i++)
+        {
+            await Task.Delay(50);
+            saved = (await notifications.GetAllAlertsAsync()).Data!.Single(a => a.Id == alert.Id).Value;
+        }
+        Assert.Equal(1.08569, saved);
+        MdiChartService.Instance.GetActiveWindow()!.Close();
     }
 
     [Fact]

@@ -85,6 +85,7 @@ public partial class StockChartView : UserControl, IDisposable
 
         StockChart.PositionLineDragCompleted += OnPositionLineDragCompleted;
         StockChart.PositionLineDoubleClicked += OnPositionLineDoubleClicked;
+        StockChart.PositionLineRightClicked += OnPositionLineRightClicked;
         PositionLineService.Instance.PositionsUpdated += OnPositionsUpdated;
         PositionLineService.Instance.PendingOrdersUpdated += OnPendingOrdersUpdated;
         OnPendingOrdersUpdated();
@@ -160,8 +161,16 @@ public partial class StockChartView : UserControl, IDisposable
         if (_drawingsLoaded)
             return;
         _drawingsLoaded = true;
+        if (Services.ChartUserStateService.Instance.Get(ViewModel.Symbol)?.Options is { } savedOptions)
+        {
+            var options = new ChartOptionsViewModel();
+            options.LoadFromChart(StockChart, ViewModel);
+            options.MergeFromState(savedOptions);
+            options.ApplyToChart(StockChart, ViewModel);
+        }
         StockChartIndicatorPersistence.Attach(this, ChartId);
         StockChart.AlertLineDragCompleted += OnAlertLineDragCompleted;
+        ManagerEventBus.Instance.AlertReceived += OnAlertReceived;
         RefreshAlertLines();
         var manager = StockChart.DrawingManager;
         manager.IsLoadingFromPersistence = true;
@@ -508,6 +517,7 @@ public partial class StockChartView : UserControl, IDisposable
         PositionLineService.Instance.PositionsUpdated -= OnPositionsUpdated;
         PositionLineService.Instance.PendingOrdersUpdated -= OnPendingOrdersUpdated;
         MdiChartService.Instance.ActiveWindowChanged -= OnActiveWindowChanged;
+        ManagerEventBus.Instance.AlertReceived -= OnAlertReceived;
         IntegrationService?.Dispose();
         ViewModel.Dispose();
     }
