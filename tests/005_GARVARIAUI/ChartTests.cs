@@ -263,6 +263,7 @@ public class ChartTests
         view.ViewModel.LoadCandles(History(200));
         ChartToolbarBridge.Instance.RegisterActiveChart(view);
         view.StockChart.ShowGrid = false;
+        view.StockChart.IsChartShiftEnabled = true;
         view.StockChart.DrawingManager.AddDrawing(new TrendLine(10, 1.09, 60, 1.11));
 
         MenuItem Item(string title)
