@@ -63,6 +63,27 @@ public class WatchTests
         return vm;
     }
 
+    /// <summary>A check run on a signed-in Market Watch view showing these symbols, in a window of its own.</summary>
+    private static async Task InWatchWindowAsync(string[] names, Func<SymbolsViewModel, SymbolsView, Task> check)
+    {
+        await using var session = await StandInSession.StartAsync();
+        await session.LoginAsync();
+        var vm = await ShowingAsync(names);
+        var view = new SymbolsView { DataContext = vm };
+        var window = new Window { Width = 400, Height = 800, Content = view };
+        try
+        {
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            await check(vm, view);
+        }
+        finally
+        {
+            window.Close();
+            vm.Dispose();
+        }
+    }
+
     [AvaloniaFact]
     public async Task Ticks_from_the_hub_move_the_quote_with_the_spread_and_the_days_range()
     {
@@ -118,16 +139,9 @@ public class WatchTests
     }
 
     [AvaloniaFact]
-    public async Task Trading_card_buys_at_market_and_refuses_a_closed_market()
-    {
-        await using var session = await StandInSession.StartAsync();
-        await session.LoginAsync();
-        var vm = await ShowingAsync("EURUSD", "US30");
-        var window = new Window { Width = 400, Height = 800, Content = new SymbolsView { DataContext = vm } };
-        try
+    public Task Trading_card_buys_at_market_and_refuses_a_closed_market() =>
+        InWatchWindowAsync(new[] { "EURUSD", "US30" }, async (vm, view) =>
         {
-            window.Show();
-            var view = (SymbolsView)window.Content!;
             view.SetActiveTab("Trading");
             Dispatcher.UIThread.RunJobs();
 
@@ -168,13 +182,7 @@ public class WatchTests
             Assert.Equal(Row(vm, "EURUSD")!.SymbolId, position.SymbolId);
             Assert.Equal(BriveTra.Core.Enums.EnSideType.Buy, position.Side);
             Assert.Equal(0.01, position.Amount, 6);
-        }
-        finally
-        {
-            window.Close();
-            vm.Dispose();
-        }
-    }
+        });
 
     [AvaloniaFact]
     public async Task Specification_shows_the_symbols_own_commission_and_margin()
@@ -215,19 +223,11 @@ public class WatchTests
     }
 
     [AvaloniaFact]
-    public async Task New_Entry_Order_opens_the_pending_order_window_for_the_symbol()
-    {
-        await using var session = await StandInSession.StartAsync();
-        await session.LoginAsync();
-        var vm = await ShowingAsync("EURUSD");
-        var view = new SymbolsView { DataContext = vm };
-        var window = new Window { Content = view };
-        var opened = new List<NewTradeWindow>();
-        using var handler = Control.LoadedEvent.AddClassHandler<NewTradeWindow>((w, _) => opened.Add(w));
-        try
+    public Task New_Entry_Order_opens_the_pending_order_window_for_the_symbol() =>
+        InWatchWindowAsync(new[] { "EURUSD" }, async (vm, view) =>
         {
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
+            var opened = new List<NewTradeWindow>();
+            using var handler = Control.LoadedEvent.AddClassHandler<NewTradeWindow>((w, _) => opened.Add(w));
             vm.CurrentSelectedSymbol = Row(vm, "EURUSD");
             MenuItemOf(view, "New Entry Order").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             Dispatcher.UIThread.RunJobs();
@@ -236,27 +236,14 @@ public class WatchTests
             Assert.Equal(OrderMode.PendingOrder, order.ViewModel.OrderMode);
             Assert.Equal("EURUSD", order.ViewModel.SymbolName);
             order.Close();
-        }
-        finally
-        {
-            window.Close();
-            vm.Dispose();
-        }
-    }
+        });
 
     [AvaloniaFact]
-    public async Task Show_Hide_Symbols_clicked_twice_brings_back_every_listed_symbol()
+    public Task Show_Hide_Symbols_clicked_twice_brings_back_every_listed_symbol()
     {
-        await using var session = await StandInSession.StartAsync();
-        await session.LoginAsync();
         var names = new[] { "EURUSD", "GBPUSD", "USDJPY", "XAUUSD", "BTCUSD", "US30" };
-        var vm = await ShowingAsync(names);
-        var view = new SymbolsView { DataContext = vm };
-        var window = new Window { Content = view };
-        try
+        return InWatchWindowAsync(names, async (vm, view) =>
         {
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
             var toggle = MenuItemOf(view, "Show/Hide Symbols");
             toggle.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             Assert.True(await WaitUntil(() => toggle.IsChecked), "all symbols were not shown");
@@ -264,25 +251,13 @@ public class WatchTests
             Assert.True(await WaitUntil(() => !toggle.IsChecked), "the list was not put back");
 
             Assert.All(names, n => Assert.NotNull(Row(vm, n)));
-        }
-        finally
-        {
-            window.Close();
-            vm.Dispose();
-        }
+        });
     }
 
     [AvaloniaFact]
-    public async Task Trading_card_shows_the_spread_in_points_and_the_swaps()
-    {
-        await using var session = await StandInSession.StartAsync();
-        await session.LoginAsync();
-        var vm = await ShowingAsync("EURUSD");
-        var window = new Window { Width = 400, Height = 800, Content = new SymbolsView { DataContext = vm } };
-        try
+    public Task Trading_card_shows_the_spread_in_points_and_the_swaps() =>
+        InWatchWindowAsync(new[] { "EURUSD" }, async (vm, view) =>
         {
-            window.Show();
-            var view = (SymbolsView)window.Content!;
             view.SetActiveTab("Trading");
             Dispatcher.UIThread.RunJobs();
 
@@ -292,13 +267,7 @@ public class WatchTests
             // strip; the client's terms carry no swap, as the specification shows.
             Assert.Equal(2, texts.Count(t => t == "12"));
             Assert.Contains("0/0", texts);
-        }
-        finally
-        {
-            window.Close();
-            vm.Dispose();
-        }
-    }
+        });
 
     [AvaloniaFact]
     public async Task Details_show_the_days_high_and_low_the_ticks_carry()
@@ -334,17 +303,9 @@ public class WatchTests
     }
 
     [AvaloniaFact]
-    public async Task Ticks_tab_ask_line_crosshairs_and_grids_follow_their_buttons()
-    {
-        await using var session = await StandInSession.StartAsync();
-        await session.LoginAsync();
-        var vm = await ShowingAsync("EURUSD");
-        var window = new Window { Width = 400, Height = 800, Content = new SymbolsView { DataContext = vm } };
-        try
+    public Task Ticks_tab_ask_line_crosshairs_and_grids_follow_their_buttons() =>
+        InWatchWindowAsync(new[] { "EURUSD" }, async (vm, view) =>
         {
-            window.Show();
-            Dispatcher.UIThread.RunJobs();
-            var view = (SymbolsView)window.Content!;
             vm.CurrentSelectedSymbol = Row(vm, "EURUSD");
             view.SetActiveTab("Ticks");
             Dispatcher.UIThread.RunJobs();
@@ -356,6 +317,7 @@ public class WatchTests
                     .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             // Crosshairs start off: a mouse move over the chart draws none.
             var plot = view.FindControl<ScottPlot.Avalonia.AvaPlot>("TicksChartPlot")!;
+            var window = TopLevel.GetTopLevel(view)!;
             window.MouseMove(Avalonia.VisualExtensions.TranslatePoint(plot, new Avalonia.Point(50, 50), window)!.Value);
 
             // The next ticks redraw the chart with the ask line and the ladder as they were set.
@@ -365,11 +327,5 @@ public class WatchTests
             Assert.False(Field<ScottPlot.Plottables.Scatter>(view, "_ticksAskScatter").IsVisible);
             Assert.All(Field<List<ScottPlot.Plottables.HorizontalLine>>(view, "_ticksLadderLines"), l => Assert.False(l.IsVisible));
             Assert.False(Field<ScottPlot.Plottables.VerticalLine>(view, "_ticksVCross").IsVisible);
-        }
-        finally
-        {
-            window.Close();
-            vm.Dispose();
-        }
-    }
+        });
 }
