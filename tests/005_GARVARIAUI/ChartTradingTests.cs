@@ -13,6 +13,7 @@ using GARVARIA.UI.Controls;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.ViewModels;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Tests.GARVARIAUI;
@@ -127,9 +128,10 @@ public class ChartTradingTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
-    public async Task Alert_created_while_the_chart_is_open_shows_and_its_line_moves_to_a_rounded_price()
+    public async Task Alert_created_while_the_chart_is_open_shows_its_line_moves_to_a_rounded_price_and_leaves_when_deleted()
     {
-        ManagerEventBus.Instance.StartAutoTracking(); // as the program's start does
+        ManagerEventBus.Instance.StartAutoTracking(); // as the program's start does, with the Alerts list
+        var alertsList = GARVARIA.UI.App.Services!.GetRequiredService<AlertsViewModel>();
         var host = new MdiHost();
         new Window { Width = 1000, Height = 700, Content = host }.Show();
         MdiChartService.Instance.Initialize(host);
@@ -154,6 +156,11 @@ public class ChartTradingTests : IAsyncLifetime
             saved = (await notifications.GetAllAlertsAsync()).Data!.Single(a => a.Id == alert.Id).Value;
         }
         Assert.Equal(1.08569, saved);
+
+        // Deleted from the Alerts list, the alert leaves the chart.
+        await WaitUntilAsync(() => alertsList.Alerts.Any(a => a.Id == alert.Id), "the alert in the Alerts list");
+        Assert.True(await alertsList.DeleteAsync(alertsList.Alerts.First(a => a.Id == alert.Id)));
+        await WaitUntilAsync(() => view.StockChart.DrawingManager.Drawings.OfType<GARVARIA.UI.Chart.Drawing.AlertLine>().All(l => l.AlertId != alert.Id), "the deleted alert's line gone");
         MdiChartService.Instance.GetActiveWindow()!.Close();
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Linq;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -54,6 +55,13 @@ public partial class StockChartView
     private void OnAlertReceived(object? sender, Alert alert)
     {
         if (alert?.SymbolId is { } id && id == ViewModel.SymbolId)
+            RefreshAlertLines();
+    }
+
+    /// <summary>An alert of this symbol deleted from the Alerts list leaves the chart.</summary>
+    private void OnAlertsListChanged(object? sender, NotifyCollectionChangedEventArgs e)
+    {
+        if (e.Action == NotifyCollectionChangedAction.Remove && e.OldItems!.OfType<Alert>().Any(a => a.SymbolId == ViewModel.SymbolId))
             RefreshAlertLines();
     }
 

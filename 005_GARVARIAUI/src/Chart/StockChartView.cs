@@ -171,6 +171,8 @@ public partial class StockChartView : UserControl, IDisposable
         StockChartIndicatorPersistence.Attach(this, ChartId);
         StockChart.AlertLineDragCompleted += OnAlertLineDragCompleted;
         ManagerEventBus.Instance.AlertReceived += OnAlertReceived;
+        if (App.Services?.GetService<ViewModels.AlertsViewModel>() is { } alertsList)
+            alertsList.Alerts.CollectionChanged += OnAlertsListChanged;
         RefreshAlertLines();
         var manager = StockChart.DrawingManager;
         manager.IsLoadingFromPersistence = true;
@@ -518,6 +520,8 @@ public partial class StockChartView : UserControl, IDisposable
         PositionLineService.Instance.PendingOrdersUpdated -= OnPendingOrdersUpdated;
         MdiChartService.Instance.ActiveWindowChanged -= OnActiveWindowChanged;
         ManagerEventBus.Instance.AlertReceived -= OnAlertReceived;
+        if (App.Services?.GetService<ViewModels.AlertsViewModel>() is { } alertsList)
+            alertsList.Alerts.CollectionChanged -= OnAlertsListChanged;
         IntegrationService?.Dispose();
         ViewModel.Dispose();
     }
