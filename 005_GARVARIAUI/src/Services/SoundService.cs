@@ -43,7 +43,7 @@ public sealed class SoundService
     }
 
     private static string SettingsPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), GARVARIA.Domain.Branding.Brand.AppDataFolder, "Config", "sound.txt");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), GARVARIA.Domain.Branding.Brand.AppDataFolder, "Config", "sound.txt");
 
     private static bool ReadSavedEnabled()
     {

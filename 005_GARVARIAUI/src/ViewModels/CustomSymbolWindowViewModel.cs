@@ -126,7 +126,7 @@ public class CustomSymbolWindowViewModel : ObservableObject
 
     /// <summary>The custom symbols made so far, kept under the program's Config folder.</summary>
     private static string StorePath => System.IO.Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         GARVARIA.Domain.Branding.Brand.AppDataFolder, "Config", "custom-symbols.json");
 
     public static List<CustomSymbol> LoadSaved()
