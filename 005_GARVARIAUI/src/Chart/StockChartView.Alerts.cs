@@ -51,17 +51,14 @@ public partial class StockChartView
         }
     }
 
-    /// <summary>An alert of this symbol created or changed while the chart is open is drawn again.</summary>
-    private void OnAlertReceived(object? sender, Alert alert)
-    {
-        if (alert?.SymbolId is { } id && id == ViewModel.SymbolId)
-            RefreshAlertLines();
-    }
-
-    /// <summary>An alert of this symbol deleted from the Alerts list leaves the chart.</summary>
+    /// <summary>
+    /// An alert of this symbol added, changed or deleted in the program's Alerts list (which pushed
+    /// alerts and the program's own creates and deletes reach) is drawn again or taken off.
+    /// </summary>
     private void OnAlertsListChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
-        if (e.Action == NotifyCollectionChangedAction.Remove && e.OldItems!.OfType<Alert>().Any(a => a.SymbolId == ViewModel.SymbolId))
+        var touched = (e.NewItems?.OfType<Alert>() ?? Enumerable.Empty<Alert>()).Concat(e.OldItems?.OfType<Alert>() ?? Enumerable.Empty<Alert>());
+        if (e.Action == NotifyCollectionChangedAction.Reset || touched.Any(a => a.SymbolId == ViewModel.SymbolId))
             RefreshAlertLines();
     }
 

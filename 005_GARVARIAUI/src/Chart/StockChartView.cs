@@ -170,7 +170,6 @@ public partial class StockChartView : UserControl, IDisposable
         }
         StockChartIndicatorPersistence.Attach(this, ChartId);
         StockChart.AlertLineDragCompleted += OnAlertLineDragCompleted;
-        ManagerEventBus.Instance.AlertReceived += OnAlertReceived;
         if (App.Services?.GetService<ViewModels.AlertsViewModel>() is { } alertsList)
             alertsList.Alerts.CollectionChanged += OnAlertsListChanged;
         RefreshAlertLines();
@@ -519,7 +518,6 @@ public partial class StockChartView : UserControl, IDisposable
         PositionLineService.Instance.PositionsUpdated -= OnPositionsUpdated;
         PositionLineService.Instance.PendingOrdersUpdated -= OnPendingOrdersUpdated;
         MdiChartService.Instance.ActiveWindowChanged -= OnActiveWindowChanged;
-        ManagerEventBus.Instance.AlertReceived -= OnAlertReceived;
         if (App.Services?.GetService<ViewModels.AlertsViewModel>() is { } alertsList)
             alertsList.Alerts.CollectionChanged -= OnAlertsListChanged;
         IntegrationService?.Dispose();
