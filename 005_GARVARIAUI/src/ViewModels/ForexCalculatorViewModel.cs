@@ -1,6 +1,8 @@
 using System.Globalization;
 using BriveTra.Core.Enums;
+using BriveTra.Core.Models.Trading.Positions;
 using BriveTra.Trading.Calculations;
+using BriveTra.Trading.Positions;
 using BriveTra.Trading.Symbols;
 using BriveTra.Utilities.Helpers;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -11,8 +13,8 @@ namespace GARVARIA.UI.ViewModels;
 /// <summary>
 /// The Forex Calculator behind ForexCalculatorWindow: for a symbol, side, volume, open and close
 /// price, the margin (MarginCalculator), the profit (ProfitCalculator) and the value of one pip
-/// (MathHelper.CalculatePipValue), from the symbol's data and the client's terms for it, taken the
-/// way the trade panel's PositionCalculator takes them.
+/// (MathHelper.CalculatePipValue), from the symbol's data and the client's terms for it; the margin
+/// through the trade panel's PositionCalculator, the profit's prices taken the way it takes them.
 /// </summary>
 public partial class ForexCalculatorViewModel : ObservableObject
 {
@@ -94,20 +96,15 @@ public partial class ForexCalculatorViewModel : ObservableObject
         PipValue = Math.Abs(profitCalculator.CalculateProfitLoss(side, open, side == EnSideType.Buy ? open + pip : open - pip, volume, symbol.ContractSize, 0, 0,
             symbol.CalculationType, symbol.ReferenceSymbolCalculationType, referenceBid, referenceAsk)).ToString("F2", Cult);
 
-        // Margin: the reference prices are 0 without a reference symbol (no conversion).
+        // Margin: the trade panel's own calculation for a position of this side, volume and open price.
         if (terms == null)
         {
             Message = "No margin terms for this symbol.";
             return;
         }
-        double marginBid = 0, marginAsk = 0;
-        if (reference != null)
-        {
-            marginBid = reference.Bid;
-            marginAsk = referenceTerms == null ? reference.Ask
-                : profitCalculator.CalculateAskWithSpread(referenceTerms.SpreadType, referenceTerms.SpreadValue, reference.Digits, reference.Bid, reference.Ask);
-        }
-        Margin = new MarginCalculator().CalculateMargin(side, volume, terms.InitialMarginType, terms.InitialMarginReferenceSymbolCalculationType,
-            terms.InitialMargin, open, symbol.ContractSize, marginAsk, marginBid).ToString("F2", Cult);
+        var position = new Position { Side = side, Amount = volume, OpenPrice = open };
+        new PositionCalculator(profitCalculator, new MarginCalculator(), SymbolRepository.Instance)
+            .CalculatePositionMargin(position, symbol, terms, reference, referenceTerms);
+        Margin = position.UsedMargin.ToString("F2", Cult);
     }
 }
