@@ -46,11 +46,10 @@ public partial class StockChartView
         _menuViewModel.RefreshMenuItems(DefaultMenuVolume, vm.CurrentPeriod, false, vm.LastAsk, vm.SymbolId,
             vm.LastPrice, vm.Symbol, StockChart.PixelToCoordinates(position).Y, null, vm.SymbolDigits);
         // The check marks show this chart's state as the menu opens.
-        var hasVolumes = StockChart.GetIndicatorSnapshot().Any(snap => snap.Name == "Volume");
         foreach (var (command, state) in new[]
                  {
                      ("Grid", StockChart.ShowGrid), ("StickyCandle", StockChart.IsAutoScrollEnabled),
-                     ("StickyTick", StockChart.IsChartShiftEnabled), ("Volumes", hasVolumes),
+                     ("StickyTick", StockChart.IsChartShiftEnabled), ("Volumes", HasVolumes),
                      ("TickVolumes", StockChart.ShowTickVolumes), ("TradeLevels", StockChart.ShowPositionLines),
                      ("TradeHistory", StockChart.ShowTradeHistory), ("QuickTradePanel", false)
                  })
@@ -99,6 +98,9 @@ public partial class StockChartView
         }
         return controls;
     }
+
+    /// <summary>Whether the chart shows its Volumes pane.</summary>
+    private bool HasVolumes => StockChart.GetIndicatorSnapshot().Any(snap => snap.Name == "Volume");
 
     private readonly ContextMenu _positionMenu = new();
     private TradePanelContextMenuViewModel? _tradePanelMenu;
@@ -206,7 +208,7 @@ public partial class StockChartView
             case "TradeLevels": StockChart.ToggleTradeLevels(); break;
             case "TickVolumes": StockChart.ToggleTickVolumes(); break;
             case "Volumes":
-                if (StockChart.GetIndicatorSnapshot().Any(snap => snap.Name == "Volume")) StockChart.RemoveIndicator("Volume");
+                if (HasVolumes) StockChart.RemoveIndicator("Volume");
                 else StockChart.AddVolume();
                 break;
             case "TradeHistory": _ = ToggleTradeHistoryAsync(); break;
