@@ -26,6 +26,21 @@ public class DomainTests
     }
 
     [Fact]
+    public void Market_watch_row_daily_change_follows_each_new_bid_against_the_open()
+    {
+        var symbol = new MarketSymbol { OpenPrice = 1.1 };
+        var raised = new List<string>();
+        symbol.PropertyChanged += (_, e) => raised.Add(e.PropertyName!);
+
+        symbol.BeginUpdate();
+        symbol.SetBidFast(1.111);
+        symbol.EndUpdate();
+
+        Assert.Equal(1.0, symbol.DailyChange, 9);
+        Assert.Contains("DailyChangeText", raised);
+    }
+
+    [Fact]
     public void Brand_runtime_override_wins_until_it_is_cleared()
     {
         var embedded = Brand.Copyright;

@@ -263,10 +263,9 @@ public partial class SymbolsViewModel : ObservableObject
         ms.LastTickReceivedUtc = DateTime.UtcNow;
         ms.TimeColor = ActiveTimeColor;
 
-        // Daily change is the bid against the open, in percent. Example: open 1.1000 and bid
-        // 1.1110 give +1.0%. It is skipped when open or bid is zero or less.
-        if (apiSymbol.Open > 0 && apiSymbol.Bid > 0)
-            ms.DailyChange = (apiSymbol.Bid - apiSymbol.Open) / apiSymbol.Open * 100.0;
+        // Daily change is the bid against the open; each later bid moves it (SetBidFast).
+        if (MarketSymbol.DailyChangeOf(apiSymbol.Bid, apiSymbol.Open) is { } dailyChange)
+            ms.DailyChange = dailyChange;
 
         // A failed parameter lookup leaves the margin fields unchanged; it does not abort the
         // enrichment.

@@ -244,6 +244,13 @@ public class MarketSymbol : INotifyPropertyChanged
     public string DailyChangeText => DailyChange >= 0 ? $"+{DailyChange:F2}%" : $"{DailyChange:F2}%";
     public string DailyChangeColor => DailyChange >= 0 ? "#00AA00" : "#DD0000";
 
+    /// <summary>
+    /// Daily change is the bid against the open, in percent. Example: open 1.1000 and bid 1.1110
+    /// give +1.0%. There is none when open or bid is zero or less.
+    /// </summary>
+    public static double? DailyChangeOf(double bid, double open) =>
+        open > 0 && bid > 0 ? (bid - open) / open * 100.0 : null;
+
     public string Source
     {
         get { return _source; }
@@ -926,6 +933,12 @@ public class MarketSymbol : INotifyPropertyChanged
         _bid = value;
         // Spread is Ask minus Bid, so it must be marked whenever either side moves.
         _dirtyFlags |= DirtyBid | DirtySpread;
+        // The daily change follows the bid against the open.
+        if (DailyChangeOf(value, _openPrice) is { } dailyChange)
+        {
+            _dailyChange = dailyChange;
+            _dirtyFlags |= DirtyDailyChange;
+        }
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
