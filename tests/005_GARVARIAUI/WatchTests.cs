@@ -70,7 +70,9 @@ public class WatchTests
         await session.LoginAsync();
         var vm = await ShowingAsync(names);
         var view = new SymbolsView { DataContext = vm };
-        var window = new Window { Width = 400, Height = 800, Content = view };
+        // The Details tab takes its view model from the MainViewModel above the view, as in the main view.
+        var main = new MainViewModel(null!, vm, new DetailsViewModel(), null!, null!, null!, null!, null!, null!, null!);
+        var window = new Window { Width = 400, Height = 800, Content = new Border { DataContext = main, Child = view } };
         try
         {
             window.Show();
@@ -301,6 +303,19 @@ public class WatchTests
             vm.Dispose();
         }
     }
+
+    [AvaloniaFact]
+    public Task Details_show_prices_with_the_symbols_digits() =>
+        InWatchWindowAsync(new[] { "USDJPY" }, (vm, view) =>
+        {
+            vm.CurrentSelectedSymbol = Row(vm, "USDJPY");
+            view.SetActiveTab("MarketWatch");
+            Dispatcher.UIThread.RunJobs();
+
+            // USDJPY: 3 digits in the stand-in's settings.
+            Assert.Matches(@"^\d+\.\d{3}$", view.FindControl<TextBlock>("DetailsBidValue")!.Text);
+            return Task.CompletedTask;
+        });
 
     [AvaloniaFact]
     public Task Ticks_tab_ask_line_crosshairs_and_grids_follow_their_buttons() =>

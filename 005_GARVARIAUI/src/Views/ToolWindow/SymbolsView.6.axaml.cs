@@ -17,6 +17,7 @@ using GARVARIA.Domain.Journal;
 using GARVARIA.UI.Services;
 using Avalonia.Threading;
 using BriveTra.Core.Enums;
+using BriveTra.Utilities.Helpers;
 using BriveTra.Core.Models.Common.Requests;
 using BriveTra.Core.Models.Trading.Positions;
 using BriveTra.Core.Models.Trading.Orders;
@@ -312,20 +313,21 @@ public partial class SymbolsView : UserControl
             DetailsQuoteFlagImage.IsVisible = _detailsViewModel.HasFlagImages;
         }
         
-        // Prices use invariant culture with five decimals, so the separator is always a dot.
+        // Prices show the digits of the symbol the panel follows, as the Ticks tab does.
+        var digits = _detailsSymbol?.Digits ?? 5;
         if (DetailsBidValue != null)
-            DetailsBidValue.Text = _detailsViewModel.BidPrice.ToString("F5", System.Globalization.CultureInfo.InvariantCulture);
+            DetailsBidValue.Text = ConversionHelper.FormatPrice(_detailsViewModel.BidPrice, digits);
         if (DetailsBidHighValue != null)
-            DetailsBidHighValue.Text = _detailsViewModel.BidHigh.ToString("F5", System.Globalization.CultureInfo.InvariantCulture);
+            DetailsBidHighValue.Text = ConversionHelper.FormatPrice(_detailsViewModel.BidHigh, digits);
         if (DetailsBidLowValue != null)
-            DetailsBidLowValue.Text = _detailsViewModel.BidLow.ToString("F5", System.Globalization.CultureInfo.InvariantCulture);
+            DetailsBidLowValue.Text = ConversionHelper.FormatPrice(_detailsViewModel.BidLow, digits);
         
         if (DetailsAskValue != null)
-            DetailsAskValue.Text = _detailsViewModel.AskPrice.ToString("F5", System.Globalization.CultureInfo.InvariantCulture);
+            DetailsAskValue.Text = ConversionHelper.FormatPrice(_detailsViewModel.AskPrice, digits);
         if (DetailsAskHighValue != null)
-            DetailsAskHighValue.Text = _detailsViewModel.AskHigh.ToString("F5", System.Globalization.CultureInfo.InvariantCulture);
+            DetailsAskHighValue.Text = ConversionHelper.FormatPrice(_detailsViewModel.AskHigh, digits);
         if (DetailsAskLowValue != null)
-            DetailsAskLowValue.Text = _detailsViewModel.AskLow.ToString("F5", System.Globalization.CultureInfo.InvariantCulture);
+            DetailsAskLowValue.Text = ConversionHelper.FormatPrice(_detailsViewModel.AskLow, digits);
         
         if (DetailsDailyChangeValue != null)
             DetailsDailyChangeValue.Text = $"% {_detailsViewModel.DailyChangePercent.ToString("F2", System.Globalization.CultureInfo.InvariantCulture)}";
