@@ -38,6 +38,10 @@ public class DomainTests
 
         Assert.Equal(1.0, symbol.DailyChange, 9);
         Assert.Contains("DailyChangeText", raised);
+
+        // A row off screen takes its prices silently, and its daily change too.
+        symbol.UpdatePriceSilent(1.122, 1.1222, null, null, DateTime.UtcNow);
+        Assert.Equal(2.0, symbol.DailyChange, 9);
     }
 
     [Fact]

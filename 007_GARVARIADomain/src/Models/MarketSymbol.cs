@@ -1110,6 +1110,9 @@ public class MarketSymbol : INotifyPropertyChanged
 
         _lastTickReceivedUtc = lastTickUtc;
 
+        // Off-screen rows keep their daily change current too, for Export and the report.
+        if (DailyChangeOf(bid, _openPrice) is { } dailyChange) _dailyChange = dailyChange;
+
         // BidHigh/BidLow/AskHigh/AskLow 갱신(기존 Set* 경로와 동일 규칙 유지)
         if (_bidHigh == 0 || bid > _bidHigh) _bidHigh = bid;
         // Zero means not yet seeded. A first bid of 1.1050 becomes both BidHigh and BidLow, and a
