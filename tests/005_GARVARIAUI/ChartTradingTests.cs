@@ -204,4 +204,31 @@ public class ChartTradingTests : IAsyncLifetime
         var moved = Assert.Single((await trading.GetAllPendingOrdersAsync()).Data!, o => o.Id == pending.Data.Id);
         Assert.Equal(entry - 0.0150, moved.Price, 5);
     }
+
+    [AvaloniaFact]
+    public async Task Close_all_takes_the_closed_positions_lines_off_the_chart()
+    {
+        var host = new MdiHost();
+        new Window { Width = 1000, Height = 700, Content = host }.Show();
+        MdiChartService.Instance.Initialize(host);
+        var view = Assert.IsType<StockChartView>((await MdiChartService.Instance.OpenChartAsync("EURUSD", EurUsd))!.Content);
+        await WaitUntilAsync(() => view.StockChart.Candles!.Count > 0, "candles from the server");
+        var trading = BriveTraClientService.Instance.Client!.Trading;
+        await trading.OpenMarketOrderAsync(new NewMarketOrderRequest(EnSideType.Buy, 1, EurUsd));
+        await trading.OpenMarketOrderAsync(new NewMarketOrderRequest(EnSideType.Buy, 1, EurUsd));
+        var panel = GARVARIA.UI.App.Services!.GetService(typeof(TradePanelViewModel)) as TradePanelViewModel;
+        await panel!.LoadInitialDataAsync();
+        await WaitUntilAsync(() => panel.Positions.Count == 2, "both positions in the trade panel");
+        PositionLineService.Instance.Positions = panel.Positions;
+        PositionLineService.Instance.NotifyPositionsUpdated();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var lines = (List<PositionOverlayLine>)typeof(StockChart).GetField("_positionLines", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view.StockChart)!;
+        Assert.NotEmpty(lines);
+
+        await panel.CloseAllPositionsAsync();
+        await WaitUntilAsync(() => panel.Positions.Count == 0, "the rows gone");
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Empty(lines);
+        MdiChartService.Instance.GetActiveWindow()!.Close();
+    }
 }

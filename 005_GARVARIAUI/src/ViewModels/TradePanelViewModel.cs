@@ -62,6 +62,7 @@ namespace GARVARIA.UI.ViewModels
                 Dispatcher.UIThread.Post(() =>
                 {
                     Positions.Clear();
+                    PositionLineService.Instance.ForcePositionsUpdatedImmediate();
                     PendingOrders.Clear();
                     SLTPOrders.Clear();
                     ResetFooterValues();
@@ -317,6 +318,7 @@ namespace GARVARIA.UI.ViewModels
                         await Dispatcher.UIThread.InvokeAsync(() =>
                         {
                             Positions.Clear();
+                            PositionLineService.Instance.ForcePositionsUpdatedImmediate();
                         });
                     }
                 }
