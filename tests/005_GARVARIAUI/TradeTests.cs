@@ -557,4 +557,31 @@ public class TradeTests
         Assert.StartsWith("5001.", HistoryReportExporter.SuggestFileName(HistoryReportSection.Positions));
         panel.Dispose();
     }
+
+    [AvaloniaFact]
+    public void Column_hidden_through_the_menu_stays_hidden_when_the_dock_builds_the_trade_panel_again()
+    {
+        var panel = new TradePanelViewModel();
+        var window = new Avalonia.Controls.Window { Content = new GARVARIA.UI.Views.TradePanel { DataContext = panel }, Width = 1200, Height = 400 };
+        window.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs(); // Loaded: the view follows the menu's column choices
+        static (Avalonia.Controls.DataGrid, Avalonia.Controls.MenuItem) GridAndSwapItem(Avalonia.Controls.Window w)
+        {
+            var grid = ((Avalonia.Controls.Control)w.Content!).GetLogicalDescendants().OfType<Avalonia.Controls.DataGrid>().First();
+            var columns = grid.ContextMenu!.Items.OfType<Avalonia.Controls.MenuItem>().Last(m => m.ItemCount > 0);
+            Assert.Equal("Swap", grid.Columns[12].Header);
+            return (grid, columns.Items.OfType<Avalonia.Controls.MenuItem>().ElementAt(12));
+        }
+        var (grid, swap) = GridAndSwapItem(window);
+        swap.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.MenuItem.ClickEvent));
+        Assert.False(grid.Columns[12].IsVisible);
+
+        // History shown, then Trade again: the dock builds the panel's view anew.
+        window.Content = new GARVARIA.UI.Views.TradePanel { DataContext = panel };
+        (grid, swap) = GridAndSwapItem(window);
+        Assert.False(grid.Columns[12].IsVisible);
+        Assert.False(swap.IsChecked);
+        window.Close();
+        panel.Dispose();
+    }
 }

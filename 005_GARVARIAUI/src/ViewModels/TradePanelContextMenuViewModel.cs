@@ -69,6 +69,12 @@ namespace GARVARIA.UI.ViewModels
 
             InitializeColumnVisibility();
             MenuItems = CreateMenuStructure();
+            // A column choice made in an earlier menu (before the terminal's tabs rebuilt the view) stands.
+            foreach (var (column, visible) in _tradePanelViewModel?.ColumnVisibility ?? new())
+            {
+                _columnVisibility[column] = visible;
+                MenuItems.First(m => m.Title == "Columns").Children.First(m => m.CommandName == $"ToggleColumn_{column}").IsChecked = visible;
+            }
         }
 
         /// <summary>

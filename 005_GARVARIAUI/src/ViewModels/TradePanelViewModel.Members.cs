@@ -113,7 +113,14 @@ public partial class TradePanelViewModel
     /// <summary>Raised with a column name and whether it is shown (panel menu → Columns).</summary>
     public event Action<string, bool>? ColumnVisibilityChanged;
 
-    public void RaiseColumnVisibilityChanged(string column, bool visible) => ColumnVisibilityChanged?.Invoke(column, visible);
+    /// <summary>The columns shown or hidden through that menu this session; a rebuilt panel view and menu take them.</summary>
+    public Dictionary<string, bool> ColumnVisibility { get; } = new();
+
+    public void RaiseColumnVisibilityChanged(string column, bool visible)
+    {
+        ColumnVisibility[column] = visible;
+        ColumnVisibilityChanged?.Invoke(column, visible);
+    }
 
     public RelayCommand ToggleSearchCommand { get; }
     public RelayCommand TogglePinCommand { get; }

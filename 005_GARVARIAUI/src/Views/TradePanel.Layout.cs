@@ -215,6 +215,9 @@ public partial class TradePanel
         }
         _contextMenusBuilt = false;
         BuildContextMenus();
+        // The dock builds this view again when its tab is shown: the columns chosen this session stay.
+        foreach (var (column, visible) in _viewModel.ColumnVisibility)
+            OnColumnVisibilityChanged(column, visible);
     }
 
     private static DataGrid CreateGrid(string name, string itemsPath, ContextMenu menu)
