@@ -142,13 +142,10 @@ namespace GARVARIA.UI.ViewModels
                 var latestPositionsDict = validLatestPositions.ToDictionary(p => p.Id);
 
                 // Удаляем позиции, которых больше нет в новом списке
-                var gone = Positions.Where(p => !latestPositionsDict.ContainsKey(p.Ticket)).ToList();
-                foreach (var posToRemove in gone)
+                foreach (var posToRemove in Positions.Where(p => !latestPositionsDict.ContainsKey(p.Ticket)).ToList())
                 {
                     Positions.Remove(posToRemove);
                 }
-                if (gone.Count > 0)
-                    PositionLineService.Instance.ForcePositionsUpdatedImmediate();
 
                 foreach (var latestPosition in validLatestPositions)
                 {
@@ -756,7 +753,6 @@ namespace GARVARIA.UI.ViewModels
                         if (Positions.Any())
                         {
                             Positions.Clear();
-                            PositionLineService.Instance.ForcePositionsUpdatedImmediate();
                             RequestFooterUpdate();
                         }
                     });
@@ -770,13 +766,10 @@ namespace GARVARIA.UI.ViewModels
                 await Dispatcher.UIThread.InvokeAsync(delegate
                 {
                     // Удаляем позиции, которых больше нет
-                    var gone = Positions.Where(p => !latestPositions.Any(lp => lp.Id == p.Ticket)).ToList();
-                    foreach (var posToRemove in gone)
+                    foreach (var posToRemove in Positions.Where(p => !latestPositions.Any(lp => lp.Id == p.Ticket)).ToList())
                     {
                         Positions.Remove(posToRemove);
                     }
-                    if (gone.Count > 0)
-                        PositionLineService.Instance.ForcePositionsUpdatedImmediate();
 
                     // Обновляем или добавляем позиции
                 foreach (var latestPosition in latestPositions)

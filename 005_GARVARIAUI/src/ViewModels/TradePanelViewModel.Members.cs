@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
@@ -71,7 +72,13 @@ public partial class TradePanelViewModel
     {
         HistoryViewModel = new HistoryViewModel { Parent = this };
         PositionLineService.Instance.Positions = Positions;
-        Positions.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasPositions));
+        Positions.CollectionChanged += (_, e) =>
+        {
+            OnPropertyChanged(nameof(HasPositions));
+            // Lines of positions that are gone leave the charts when their rows go, by any path.
+            if (e.Action is NotifyCollectionChangedAction.Remove or NotifyCollectionChangedAction.Reset)
+                PositionLineService.Instance.ForcePositionsUpdatedImmediate();
+        };
 
         ToggleSearchCommand = new RelayCommand(() => IsSearchVisible = !IsSearchVisible);
         TogglePinCommand = new RelayCommand(() => IsPinned = !IsPinned);

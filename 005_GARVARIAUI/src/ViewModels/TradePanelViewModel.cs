@@ -62,7 +62,6 @@ namespace GARVARIA.UI.ViewModels
                 Dispatcher.UIThread.Post(() =>
                 {
                     Positions.Clear();
-                    PositionLineService.Instance.ForcePositionsUpdatedImmediate();
                     PendingOrders.Clear();
                     SLTPOrders.Clear();
                     ResetFooterValues();
@@ -318,7 +317,6 @@ namespace GARVARIA.UI.ViewModels
                         await Dispatcher.UIThread.InvokeAsync(() =>
                         {
                             Positions.Clear();
-                            PositionLineService.Instance.ForcePositionsUpdatedImmediate();
                         });
                     }
                 }
