@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
@@ -71,7 +72,13 @@ public partial class TradePanelViewModel
     {
         HistoryViewModel = new HistoryViewModel { Parent = this };
         PositionLineService.Instance.Positions = Positions;
-        Positions.CollectionChanged += (_, _) => OnPropertyChanged(nameof(HasPositions));
+        Positions.CollectionChanged += (_, e) =>
+        {
+            OnPropertyChanged(nameof(HasPositions));
+            // Lines of positions that are gone leave the charts when their rows go, by any path.
+            if (e.Action is NotifyCollectionChangedAction.Remove or NotifyCollectionChangedAction.Reset)
+                PositionLineService.Instance.ForcePositionsUpdatedImmediate();
+        };
 
         ToggleSearchCommand = new RelayCommand(() => IsSearchVisible = !IsSearchVisible);
         TogglePinCommand = new RelayCommand(() => IsPinned = !IsPinned);
@@ -113,7 +120,14 @@ public partial class TradePanelViewModel
     /// <summary>Raised with a column name and whether it is shown (panel menu → Columns).</summary>
     public event Action<string, bool>? ColumnVisibilityChanged;
 
-    public void RaiseColumnVisibilityChanged(string column, bool visible) => ColumnVisibilityChanged?.Invoke(column, visible);
+    /// <summary>The columns shown or hidden through that menu this session; a rebuilt panel view and menu take them.</summary>
+    public Dictionary<string, bool> ColumnVisibility { get; } = new();
+
+    public void RaiseColumnVisibilityChanged(string column, bool visible)
+    {
+        ColumnVisibility[column] = visible;
+        ColumnVisibilityChanged?.Invoke(column, visible);
+    }
 
     public RelayCommand ToggleSearchCommand { get; }
     public RelayCommand TogglePinCommand { get; }
