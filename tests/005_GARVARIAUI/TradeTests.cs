@@ -557,4 +557,54 @@ public class TradeTests
         Assert.StartsWith("5001.", HistoryReportExporter.SuggestFileName(HistoryReportSection.Positions));
         panel.Dispose();
     }
+
+    /// <summary>The History view shown in a 1200x600 window on the panel's HistoryViewModel, once its summary is read.</summary>
+    private static async Task<GARVARIA.UI.Views.HistoryViews> HistoryViewAsync(HistoryViewModel history)
+    {
+        await history.ActivateAsync().WaitAsync(Limit);
+        Assert.True(await WaitUntil(() => history.SummaryBalance >= 1000), "no summary balance");
+        var view = new GARVARIA.UI.Views.HistoryViews { DataContext = history };
+        new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 600 }.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        return view;
+    }
+
+    [AvaloniaFact]
+    public async Task History_view_gives_the_shown_grid_the_height_below_its_buttons()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var panel = await PanelAsync().WaitAsync(Limit);
+        var view = await HistoryViewAsync(panel.HistoryViewModel);
+        var shown = view.GetLogicalDescendants().OfType<Avalonia.Controls.DataGrid>().Single(g => g.IsVisible);
+        Assert.True(shown.Bounds.Height > view.Bounds.Height * 0.8, $"grid {shown.Bounds.Height} of view {view.Bounds.Height}");
+        ((Avalonia.Controls.Window)view.Parent!).Close();
+        panel.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task History_summary_shows_money_as_the_footer_does()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var panel = await PanelAsync().WaitAsync(Limit);
+        // The program's number culture: "." for both separators (Program.ApplyDotNumberFormat).
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        var dot = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        dot.NumberFormat.NumberGroupSeparator = ".";
+        System.Globalization.CultureInfo.CurrentCulture = dot;
+        try
+        {
+            var view = await HistoryViewAsync(panel.HistoryViewModel);
+            var summary = view.GetLogicalDescendants().OfType<Avalonia.Controls.TextBlock>().First(t => t.Text?.StartsWith("Profit:") == true);
+            Assert.EndsWith("Balance: " + panel.HistoryViewModel.SummaryBalance.ToString("N2", System.Globalization.CultureInfo.InvariantCulture), summary.Text);
+            ((Avalonia.Controls.Window)view.Parent!).Close();
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+        panel.Dispose();
+    }
+
 }
