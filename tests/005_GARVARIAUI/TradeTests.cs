@@ -607,4 +607,19 @@ public class TradeTests
         panel.Dispose();
     }
 
+    [AvaloniaFact]
+    public async Task Order_window_price_fields_show_the_symbols_digits_and_step_by_its_tick()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var xau = BriveTraClientService.Instance.Client!.MarketData.GetCachedSymbols().First(s => s.Name == "XAUUSD").Id;
+        var window = (GARVARIA.UI.Views.ToolWindow.NewTradeWindow)TradingWindowManager.Instance.ShowNewTradeWindow("XAUUSD", xau, 0, 0)!;
+        Assert.True(await WaitUntil(() => window.ViewModel.PendingPrice > 0), "no pending price");
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var prices = window.GetLogicalDescendants().OfType<Avalonia.Controls.NumericUpDown>().Where(f => (string?)f.Tag != "Volume").ToList();
+        Assert.Equal(3, prices.Count);
+        Assert.All(prices, f => Assert.Equal(0.01m, f.Increment));
+        Assert.Matches(@"^\d+\.\d\d$", prices[0].Text);
+        window.Close();
+    }
 }

@@ -47,7 +47,7 @@ namespace GARVARIA.UI.Views.ToolWindow
                 ViewModel.SymbolName = symbolName;
                 ViewModel.SymbolId = symbolId;
 
-                var (resolvedBid, resolvedAsk, resolvedDigits) = GARVARIA.UI.Services.MarketWatchPriceLookup.GetPrices(symbolName, symbolId, bidPrice, askPrice);
+                var (resolvedBid, resolvedAsk, resolvedDigits) = GARVARIA.UI.Services.MarketWatchPriceLookup.GetPrices(symbolName, symbolId, bidPrice, askPrice, ViewModel.PriceDigits);
                 ViewModel.PriceDigits = resolvedDigits;
                 ViewModel.BidPrice = resolvedBid;
                 ViewModel.AskPrice = resolvedAsk;
