@@ -169,6 +169,22 @@ public class ShellTests
     }
 
     [AvaloniaFact]
+    public async Task Window_menu_Tick_Chart_opens_the_Market_Watch_ticks_tab()
+    {
+        var (window, view) = await ShowMainViewAsync();
+        var windowMenu = view.GetVisualDescendants().OfType<MainMenuView>().Single()
+            .FindControl<Menu>("MainMenu")!.Items.OfType<MenuItem>().ToList()[^2];
+
+        windowMenu.Items.OfType<MenuItem>().Single(m => Equals(m.Tag, "Ticks"))
+            .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+
+        var watch = view.GetVisualDescendants().OfType<SymbolsView>().Single();
+        Assert.True(watch.FindControl<Control>("TicksPanel")!.IsVisible);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Terminal_panel_items_hide_and_show_the_history_tab_with_its_check_mark()
     {
         var (window, view) = await ShowMainViewAsync();

@@ -355,7 +355,7 @@ namespace GARVARIA.UI.Views.ToolsMenu
                 ItemSvg(t["Navigator"], AvaresHelper.Avares("Assets/Icons/navigator_tree.svg"), OnShowTool_Click, "Navigator"),
                 ItemSvg(t["TradePanel"], AvaresHelper.Avares("Assets/Icons/trade_panel.svg"), OnShowTool_Click, "Trade"),
                 Sep(),
-                ItemSvg(t["TickChart"], AvaresHelper.Avares("Assets/Icons/tick_chart.svg"), OnShowTool_Click, "Ticks"),
+                ItemSvg(t["TickChart"], AvaresHelper.Avares("Assets/Icons/tick_chart.svg"), ShowTickChart_Click, "Ticks"),
                 ItemSvg(t["News"], AvaresHelper.Avares("Assets/Icons/news.svg"), OnShowTool_Click, "News"),
                 ItemSvg(t["DataWindow"], AvaresHelper.Avares("Assets/Icons/data_window.svg"), OnShowTool_Click, "DataWindow")
             );
