@@ -98,16 +98,27 @@ public class ShellTests
         return (window, view);
     }
 
+    /// <summary>
+    /// The program's dock-state service (the one the main view restores from), on a client of its
+    /// own, so no earlier test's saved layout is read back.
+    /// </summary>
+    private static DockStatePersistenceService NewDockStateClient()
+    {
+        var dockState = App.Services!.GetRequiredService<DockStatePersistenceService>();
+        dockState.SetClientId("shell-test-" + Guid.NewGuid().ToString("N"));
+        return dockState;
+    }
+
     [AvaloniaFact]
     public async Task Hidden_panel_stays_hidden_after_its_state_is_saved_and_restored()
     {
-        new DockStatePersistenceService().SetClientId("shell-test-" + Guid.NewGuid().ToString("N"));
+        var dockState = NewDockStateClient();
         var (window, view) = await ShowMainViewAsync();
         Assert.True(view.IsToolVisible("NavigatorDock"));
 
         view.ToggleDockToolFromHotKey("NavigatorDock");
         Assert.False(view.IsToolVisible("NavigatorDock"));
-        await new DockStatePersistenceService().SaveAsync(view.CollectDockPanelState());
+        await dockState.SaveAsync(view.CollectDockPanelState());
         window.Close();
 
         var (second, restored) = await ShowMainViewAsync();
@@ -199,6 +210,27 @@ public class ShellTests
         // The check mark stands beside the icon again.
         Assert.IsType<StackPanel>(history.Icon);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Terminal_panel_check_marks_show_the_tabs_restored_hidden()
+    {
+        var dockState = NewDockStateClient();
+        var (window, view) = await ShowMainViewAsync();
+        view.ToggleDockToolFromHotKey("HistoryTool");
+        await dockState.SaveAsync(view.CollectDockPanelState());
+        window.Close();
+
+        // The restart restores the dock after the menu is built.
+        var (second, restored) = await ShowMainViewAsync();
+        await restored.RestoreDockPanelStateAsync();
+        var menu = restored.GetVisualDescendants().OfType<MainMenuView>().Single();
+        var history = FindItem(menu, m => Equals(m.Tag, "History"));
+        ((MenuItem)history.Parent!).RaiseEvent(new RoutedEventArgs(MenuItem.SubmenuOpenedEvent));
+
+        Assert.IsNotType<StackPanel>(history.Icon);
+        Assert.IsType<StackPanel>(FindItem(menu, m => Equals(m.Tag, "Journal")).Icon);
+        second.Close();
     }
 
     [AvaloniaFact]

@@ -204,7 +204,9 @@ namespace GARVARIA.UI.Views.ToolsMenu
             var printPreview = ItemSvgWithGesture(t["PrintPreview"], AvaresHelper.Avares("Assets/Icons/print_preview.svg"), PrintPreview_Click, new KeyGesture(Key.D, KeyModifiers.Control));
             var navigatorItem = ItemSvgWithGesture(t["Navigator"], AvaresHelper.Avares("Assets/Icons/navigator_tree.svg"), OnToggleTool_Click, new KeyGesture(Key.N, KeyModifiers.Control), "NavigatorDock");
             // Every terminal tab starts checked; each tag is the tab id ToggleTerminalTab_Click
-            // acts on. "All" goes through a separate handler rather than a checked item.
+            // acts on. "All" goes through a separate handler rather than a checked item. The dock
+            // tabs' check marks are read again each time the submenu opens, since the saved dock
+            // state is restored after the menu is built.
             var terminalPanel = TopSvg(t["TerminalPanel"], AvaresHelper.Avares("Assets/Icons/toolbox.svg"),
                 ItemSvgWithCheckAndTag("Trade", AvaresHelper.Avares("Assets/Icons/trade.svg"), ToggleTerminalTab_Click, true, "Trade"),
                 ItemSvgWithCheckAndTag("History", AvaresHelper.Avares("Assets/Icons/reports.svg"), ToggleTerminalTab_Click, true, "History"),
@@ -221,6 +223,12 @@ namespace GARVARIA.UI.Views.ToolsMenu
                 Sep(),
                 ItemSvg("All", AvaresHelper.Avares("Assets/Icons/toolbox.svg"), ToggleAllTerminalTabs_Click, "All")
             );
+            terminalPanel.SubmenuOpened += (_, _) =>
+            {
+                foreach (var item in terminalPanel.Items.OfType<MenuItem>())
+                    if (item.Tag is "History" or "Journal" or "Alerts" or "Mailbox")
+                        ShowTerminalTabCheck(item, (string)item.Tag, FindMainViewInTree()?.IsToolVisible((string)item.Tag) == true);
+            };
 
             var chats = ItemSvgWithGesture(t["Chats"], AvaresHelper.Avares("Assets/Icons/chats.svg"), OnShowTool_Click, new KeyGesture(Key.M, KeyModifiers.Alt), "Chats");
 

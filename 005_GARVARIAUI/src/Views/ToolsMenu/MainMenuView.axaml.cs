@@ -413,55 +413,7 @@ public partial class MainMenuView : UserControl
             // Update the menu icon — checkmark beside the SVG when visible, plain SVG when hidden
             var isVisible = dockTool != null ? FindMainViewInTree()?.IsToolVisible(dockTool) == true : tabButtons.First().IsVisible;
 
-            if (menuItem.Tag is string tabLabel)
-            {
-                var currentIcon = menuItem.Icon as StackPanel;
-                var currentTag = currentIcon?.Children.OfType<ContentControl>().FirstOrDefault()?.Tag?.ToString();
-
-                var svgKeys = new Dictionary<string, string>
-                {
-                    { "Trade", "trade" },
-                    { "History", "reports" },
-                    { "Journal", "reports" },
-                    { "Alerts", "alert" },
-                    { "Mailbox", "mail" },
-                    { "FixedTrade", "fixed_trade" },
-                    { "NetTrade", "net_trade" },
-                    { "Calendar", "calendar" },
-                    { "Exposure", "exposure" },
-                    { "Articles", "articles" },
-                    { "UniStore", "unistore" }
-                };
-
-                // Tabs without an entry in this map keep their current icon even though their
-                // visibility changed.
-                if (svgKeys.TryGetValue(tabName, out var svgKey))
-                {
-                    if (isVisible)
-                    {
-                        // Bold checkmark next to the SVG icon
-                        var checkmarkPanel = new StackPanel
-                        {
-                            Orientation = Orientation.Horizontal,
-                            Spacing = 2
-                        };
-                        checkmarkPanel.Children.Add(new TextBlock
-                        {
-                            Text = "\u2713",
-                            FontSize = 11,
-                            FontWeight = FontWeight.Bold,
-                            VerticalAlignment = VerticalAlignment.Center
-                        });
-                        checkmarkPanel.Children.Add(SvgIconProvider.CreateIcon(svgKey, 18, 18));
-                        menuItem.Icon = checkmarkPanel;
-                    }
-                    else
-                    {
-                        // Plain SVG icon (no checkmark)
-                        menuItem.Icon = SvgIconProvider.CreateIcon(svgKey, 18, 18);
-                    }
-                }
-            }
+            ShowTerminalTabCheck(menuItem, tabName, isVisible);
 
             // Switch to the Trade tab when the toggled tab is now hidden
             if (dockTool == null && !isVisible)
@@ -474,6 +426,63 @@ public partial class MainMenuView : UserControl
         }
         catch
         {
+        }
+    }
+
+    /// <summary>
+    /// The Terminal Panel item's icon: its check mark beside the SVG when the tab is shown, the
+    /// plain SVG when hidden.
+    /// </summary>
+    private static void ShowTerminalTabCheck(MenuItem menuItem, string tabName, bool isVisible)
+    {
+        if (menuItem.Tag is string tabLabel)
+        {
+            var currentIcon = menuItem.Icon as StackPanel;
+            var currentTag = currentIcon?.Children.OfType<ContentControl>().FirstOrDefault()?.Tag?.ToString();
+
+            var svgKeys = new Dictionary<string, string>
+            {
+                { "Trade", "trade" },
+                { "History", "reports" },
+                { "Journal", "reports" },
+                { "Alerts", "alert" },
+                { "Mailbox", "mail" },
+                { "FixedTrade", "fixed_trade" },
+                { "NetTrade", "net_trade" },
+                { "Calendar", "calendar" },
+                { "Exposure", "exposure" },
+                { "Articles", "articles" },
+                { "UniStore", "unistore" }
+            };
+
+            // Tabs without an entry in this map keep their current icon even though their
+            // visibility changed.
+            if (svgKeys.TryGetValue(tabName, out var svgKey))
+            {
+                if (isVisible)
+                {
+                    // Bold checkmark next to the SVG icon
+                    var checkmarkPanel = new StackPanel
+                    {
+                        Orientation = Orientation.Horizontal,
+                        Spacing = 2
+                    };
+                    checkmarkPanel.Children.Add(new TextBlock
+                    {
+                        Text = "\u2713",
+                        FontSize = 11,
+                        FontWeight = FontWeight.Bold,
+                        VerticalAlignment = VerticalAlignment.Center
+                    });
+                    checkmarkPanel.Children.Add(SvgIconProvider.CreateIcon(svgKey, 18, 18));
+                    menuItem.Icon = checkmarkPanel;
+                }
+                else
+                {
+                    // Plain SVG icon (no checkmark)
+                    menuItem.Icon = SvgIconProvider.CreateIcon(svgKey, 18, 18);
+                }
+            }
         }
     }
 
