@@ -5,6 +5,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using BriveTra.Core.Models.ValueObject;
 using GARVARIA.Application.Services;
 using GARVARIA.Domain.Interface;
 using GARVARIA.Infrastructure.Services;
@@ -231,6 +232,22 @@ public class ShellTests
         Assert.IsNotType<StackPanel>(history.Icon);
         Assert.IsType<StackPanel>(FindItem(menu, m => Equals(m.Tag, "Journal")).Icon);
         second.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Reset_interface_closes_the_open_charts_and_puts_the_default_theme_back()
+    {
+        var (window, view) = await ShowMainViewAsync();
+        ThemeService.Instance.SetMode(ThemeMode.Dark);
+        await MdiChartService.Instance.OpenChartAsync("EURUSD", new SymbolId(1));
+        Assert.NotEmpty(MdiChartService.Instance.GetMdiWindows());
+
+        await view.ResetInterfaceAsync();
+
+        Assert.Empty(MdiChartService.Instance.GetMdiWindows());
+        Assert.Equal(ThemeMode.Light, ThemeService.Instance.CurrentMode);
+        App.SuppressShutdownPersistence = false;
+        window.Close();
     }
 
     [AvaloniaFact]

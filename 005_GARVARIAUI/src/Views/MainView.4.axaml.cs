@@ -12,6 +12,8 @@ using Dock.Model.Avalonia.Controls;
 using Dock.Model.Core;
 using GARVARIA.Application.Services;
 using GARVARIA.Domain.Branding;
+using GARVARIA.Domain.Interface;
+using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Controls;
 using GARVARIA.UI.Services;
 using GARVARIA.UI.ViewModels;
@@ -199,7 +201,8 @@ public partial class MainView
 
     /// <summary>
     /// Erases the saved layout of the signed-in user (open charts, dock panels, toolbar) and puts
-    /// the interface back to its defaults. The shutdown save is suppressed afterwards, so the
+    /// the interface back to its defaults: the open chart windows close and the theme goes back
+    /// to Light, the theme of a first start. The shutdown save is suppressed afterwards, so the
     /// layout that was on screen before the reset is not written back on exit.
     /// </summary>
     public async Task ResetInterfaceAsync()
@@ -209,6 +212,11 @@ public partial class MainView
         var workspaceService = App.Services?.GetService<WorkspacePersistenceService>();
         if (workspaceService != null)
             await workspaceService.SaveWorkspaceAsync(new GARVARIA.Domain.DTOs.WorkspaceStateDto());
+        foreach (var chart in MdiChartService.Instance.GetAllMdiWindows())
+            chart.Close();
+        foreach (var detached in MdiChartService.Instance.GetExternalWindows())
+            detached.Close();
+        ThemeService.Instance.SetMode(ThemeMode.Light);
 
         ResetDockLayout();
 

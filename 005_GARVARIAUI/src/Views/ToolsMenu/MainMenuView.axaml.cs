@@ -285,6 +285,8 @@ public partial class MainMenuView : UserControl
             }
 
             await mainView.ResetInterfaceAsync();
+            // The menu is built again, so its Dark / Light check mark shows the theme just reset.
+            await BuildMenuFromCodeAsync();
             await ShowMessageDialog("Success", "Interface has been reset to the default layout.");
         }
         catch (Exception ex)
