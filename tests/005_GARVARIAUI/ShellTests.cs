@@ -5,7 +5,9 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Avalonia.LogicalTree;
 using BriveTra.Core.Models.ValueObject;
+using GARVARIA.Domain.Branding;
 using GARVARIA.Application.Services;
 using GARVARIA.Domain.Interface;
 using GARVARIA.Infrastructure.Services;
@@ -248,6 +250,31 @@ public class ShellTests
         Assert.Equal(ThemeMode.Light, ThemeService.Instance.CurrentMode);
         App.SuppressShutdownPersistence = false;
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Navigator_names_the_server_node_when_the_login_left_the_server_empty()
+    {
+        var server = TradingServer.StandIn.Create("http://127.0.0.1:0");
+        await server.StartAsync();
+        Brand.SetRuntimeOverride("ApiBaseUrl", server.Urls.First());
+        try
+        {
+            await new LoginWindowModel { Login = "5001", Password = "Trader#1", Server = "", RememberMe = false }
+                .LoginCommand.ExecuteAsync(null);
+            Assert.True(AuthenticationService.Instance.IsAuthenticated);
+
+            var node = new Navigator().GetLogicalDescendants().OfType<TreeViewItem>()
+                .Single(i => i.Tag is string tag && tag.StartsWith("Server:"));
+            Assert.Equal("Server", node.Header);
+        }
+        finally
+        {
+            await BriveTraClientService.Instance.LogoutAsync();
+            AuthenticationService.Instance.Logout();
+            await server.StopAsync();
+            await server.DisposeAsync();
+        }
     }
 
     [AvaloniaFact]

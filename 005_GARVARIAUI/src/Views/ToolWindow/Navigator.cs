@@ -51,7 +51,7 @@ public class Navigator : UserControl
 
         var server = new TreeViewItem
         {
-            Header = auth.SelectedServer ?? "Server",
+            Header = string.IsNullOrEmpty(auth.SelectedServer) ? "Server" : auth.SelectedServer,
             Tag = "Server:" + auth.SelectedServer,
             IsExpanded = true
         };
