@@ -111,7 +111,7 @@ public class StartTests : IAsyncLifetime
         {
             ServerSearchText = "Stand-in",
             IsDemoAccount = true,
-            FirstName = "Dana",
+            FirstName = "Dana Weber",
             Email = "dana@example.com",
             Address = "1 Main Street",
             SelectedPhoneCountry = PhoneCountry.All.First(c => c.IsoCode == "DE"),
@@ -126,6 +126,7 @@ public class StartTests : IAsyncLifetime
 
         Assert.Empty(model.ErrorMessage);
         Assert.Equal(3, model.CurrentStep);
+        Assert.Equal("Dana Weber", model.AccountName);
         Assert.NotEmpty(model.Login);
         Assert.Contains(model.Password, model.GetAllCredentialsText());
 

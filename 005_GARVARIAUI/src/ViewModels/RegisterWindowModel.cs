@@ -190,7 +190,7 @@ public partial class RegisterWindowModel : ViewModelBase
             Login = created.UserName;
             Password = created.Password;
             InvestorPassword = created.InvestorPassword;
-            AccountName = created.FirstName;
+            AccountName = request.Name;
             CurrentStep = 3;
         }
         catch (Exception ex)
