@@ -5,6 +5,9 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using Avalonia.LogicalTree;
+using BriveTra.Core.Models.ValueObject;
+using GARVARIA.Domain.Branding;
 using GARVARIA.Application.Services;
 using GARVARIA.Domain.Interface;
 using GARVARIA.Infrastructure.Services;
@@ -98,16 +101,27 @@ public class ShellTests
         return (window, view);
     }
 
+    /// <summary>
+    /// The program's dock-state service (the one the main view restores from), on a client of its
+    /// own, so no earlier test's saved layout is read back.
+    /// </summary>
+    private static DockStatePersistenceService NewDockStateClient()
+    {
+        var dockState = App.Services!.GetRequiredService<DockStatePersistenceService>();
+        dockState.SetClientId("shell-test-" + Guid.NewGuid().ToString("N"));
+        return dockState;
+    }
+
     [AvaloniaFact]
     public async Task Hidden_panel_stays_hidden_after_its_state_is_saved_and_restored()
     {
-        new DockStatePersistenceService().SetClientId("shell-test-" + Guid.NewGuid().ToString("N"));
+        var dockState = NewDockStateClient();
         var (window, view) = await ShowMainViewAsync();
         Assert.True(view.IsToolVisible("NavigatorDock"));
 
         view.ToggleDockToolFromHotKey("NavigatorDock");
         Assert.False(view.IsToolVisible("NavigatorDock"));
-        await new DockStatePersistenceService().SaveAsync(view.CollectDockPanelState());
+        await dockState.SaveAsync(view.CollectDockPanelState());
         window.Close();
 
         var (second, restored) = await ShowMainViewAsync();
@@ -169,6 +183,22 @@ public class ShellTests
     }
 
     [AvaloniaFact]
+    public async Task Window_menu_Tick_Chart_opens_the_Market_Watch_ticks_tab()
+    {
+        var (window, view) = await ShowMainViewAsync();
+        var windowMenu = view.GetVisualDescendants().OfType<MainMenuView>().Single()
+            .FindControl<Menu>("MainMenu")!.Items.OfType<MenuItem>().ToList()[^2];
+
+        windowMenu.Items.OfType<MenuItem>().Single(m => Equals(m.Tag, "Ticks"))
+            .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+
+        var watch = view.GetVisualDescendants().OfType<SymbolsView>().Single();
+        Assert.True(watch.FindControl<Control>("TicksPanel")!.IsVisible);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Terminal_panel_items_hide_and_show_the_history_tab_with_its_check_mark()
     {
         var (window, view) = await ShowMainViewAsync();
@@ -183,6 +213,68 @@ public class ShellTests
         // The check mark stands beside the icon again.
         Assert.IsType<StackPanel>(history.Icon);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Terminal_panel_check_marks_show_the_tabs_restored_hidden()
+    {
+        var dockState = NewDockStateClient();
+        var (window, view) = await ShowMainViewAsync();
+        view.ToggleDockToolFromHotKey("HistoryTool");
+        await dockState.SaveAsync(view.CollectDockPanelState());
+        window.Close();
+
+        // The restart restores the dock after the menu is built.
+        var (second, restored) = await ShowMainViewAsync();
+        await restored.RestoreDockPanelStateAsync();
+        var menu = restored.GetVisualDescendants().OfType<MainMenuView>().Single();
+        var history = FindItem(menu, m => Equals(m.Tag, "History"));
+        ((MenuItem)history.Parent!).RaiseEvent(new RoutedEventArgs(MenuItem.SubmenuOpenedEvent));
+
+        Assert.IsNotType<StackPanel>(history.Icon);
+        Assert.IsType<StackPanel>(FindItem(menu, m => Equals(m.Tag, "Journal")).Icon);
+        second.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Reset_interface_closes_the_open_charts_and_puts_the_default_theme_back()
+    {
+        var (window, view) = await ShowMainViewAsync();
+        ThemeService.Instance.SetMode(ThemeMode.Dark);
+        await MdiChartService.Instance.OpenChartAsync("EURUSD", new SymbolId(1));
+        Assert.NotEmpty(MdiChartService.Instance.GetMdiWindows());
+
+        await view.ResetInterfaceAsync();
+
+        Assert.Empty(MdiChartService.Instance.GetMdiWindows());
+        Assert.Equal(ThemeMode.Light, ThemeService.Instance.CurrentMode);
+        App.SuppressShutdownPersistence = false;
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Navigator_names_the_server_node_when_the_login_left_the_server_empty()
+    {
+        var server = TradingServer.StandIn.Create("http://127.0.0.1:0");
+        await server.StartAsync();
+        Brand.SetRuntimeOverride("ApiBaseUrl", server.Urls.First());
+        try
+        {
+            await new LoginWindowModel { Login = "5001", Password = "Trader#1", Server = "", RememberMe = false }
+                .LoginCommand.ExecuteAsync(null);
+            Assert.True(AuthenticationService.Instance.IsAuthenticated);
+
+            var node = new Navigator().GetLogicalDescendants().OfType<TreeViewItem>()
+                .Single(i => i.Tag is string tag && tag.StartsWith("Server:"));
+            Assert.Equal("Server", node.Header);
+        }
+        finally
+        {
+            await BriveTraClientService.Instance.LogoutAsync();
+            AuthenticationService.Instance.Logout();
+            await server.StopAsync();
+            await server.DisposeAsync();
+        }
     }
 
     [AvaloniaFact]
