@@ -331,6 +331,41 @@ public class ChartTests
     }
 
     [AvaloniaFact]
+    public async Task Chart_menu_default_template_brings_the_chart_back_on_load()
+    {
+        var host = new MdiHost();
+        var window = new Window { Width = 1200, Height = 800, Content = host };
+        window.Show();
+        var service = MdiChartService.Instance;
+        service.Initialize(host);
+        var id = "default-template-" + Guid.NewGuid().ToString("N")[..8];
+        var chart = (await service.OpenChartAsync("EURUSD", new SymbolId(1), 5, id))!;
+        var view = (StockChartView)chart.Content!;
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var at = view.StockChart.TranslatePoint(new Point(200, 150), window)!.Value;
+        window.MouseDown(at, MouseButton.Right);
+        window.MouseUp(at, MouseButton.Right);
+        var menu = (ContextMenu)typeof(StockChartView).GetField("_chartMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view)!;
+        menu.Close();
+        ((IEnumerable<Control>)menu.ItemsSource!).OfType<MenuItem>().First(m => Equals(m.Header, "Save as Default Template"))
+            .RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
+        chart.Close();
+
+        var path = new WorkspaceTemplateService().GetSavedTemplates().Single(t => t.Name == "Default").Path;
+        try
+        {
+            await new GARVARIA.UI.Views.ToolWindow.TemplateManagerWindow().LoadTemplateAsync(path);
+            var back = service.FindWindowByChartId(id);
+            Assert.Equal(("EURUSD", 5), (back!.SymbolName, back.Timeframe));
+            back.Close();
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task File_menu_pictures_take_the_active_chart()
     {
         var view = new GARVARIA.UI.Views.MainView();

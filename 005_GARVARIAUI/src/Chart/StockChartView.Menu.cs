@@ -153,7 +153,7 @@ public partial class StockChartView
                 Views.ToolsMenu.MainMenuView.PrintChart(StockChart);
                 break;
             case "SaveAsDefaultTemplate":
-                new GARVARIA.Application.Services.WorkspaceTemplateService().SaveCurrentAsTemplate("Default");
+                new GARVARIA.Application.Services.WorkspaceTemplateService().SaveCurrentAsTemplate("Default", GARVARIA.UI.Services.WorkspaceTemplateCollector.CollectCurrentWorkspace());
                 break;
         }
     }
