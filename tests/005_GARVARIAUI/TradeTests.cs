@@ -416,13 +416,13 @@ public class TradeTests
         model.Price = Math.Round(bid + 2, 5);
         Assert.Contains(dialog.GetLogicalDescendants().OfType<Avalonia.Controls.Button>(), b => Equals(b.Content, "Modify") && b.Command == model.CreateCommand);
         var pushed = new TaskCompletionSource();
-        EventHandler<BriveTra.Core.Models.Notifications.Alerts.Alert> onPush = (_, a) => { if (a.Id == alert.Id && Math.Abs(a.Value - model.Price) < 1e-9) pushed.TrySetResult(); };
+        EventHandler<BriveTra.Core.Models.Notifications.Alerts.Alert> onPush = (_, a) => { if (a.Id == alert.Id && Math.Abs(a.Value - model.Price!.Value) < 1e-9) pushed.TrySetResult(); };
         ManagerEventBus.Instance.AlertReceived += onPush;
         await model.CreateCommand.ExecuteAsync(null);
         await pushed.Task.WaitAsync(Limit); // the server's push of the change, applied before the delete below
         ManagerEventBus.Instance.AlertReceived -= onPush;
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-        Assert.Contains(alerts!.Alerts, a => a.Id == alert.Id && Math.Abs(a.Value - model.Price) < 1e-9);
+        Assert.Contains(alerts!.Alerts, a => a.Id == alert.Id && Math.Abs(a.Value - model.Price!.Value) < 1e-9);
 
         // Delete asks first, then deletes.
         Click(await ActAsync(alertsView, alerts!.Alerts.First(a => a.Id == alert.Id), "Delete", window), "Confirm");
@@ -433,6 +433,28 @@ public class TradeTests
         Click(await ActAsync(mailboxView, mail, "Delete", window), "Confirm");
         Assert.True(await WaitUntil(() => mails.Mails.All(m => m.Id != mail.Id)), "the mail was not deleted");
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Alert_dialog_with_the_price_emptied_gives_its_own_message_and_adds_no_alert()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var host = new GARVARIA.UI.Controls.MdiHost();
+        new Avalonia.Controls.Window { Width = 1000, Height = 700, Content = host }.Show();
+        MdiChartService.Instance.Initialize(host);
+        var chart = (await MdiChartService.Instance.OpenChartAsync("EURUSD", Eurusd))!;
+        var dialog = new GARVARIA.UI.Views.CreateAlertDialog();
+        var model = new CreateAlertDialogViewModel(dialog);
+        dialog.DataContext = model;
+        dialog.Show();
+
+        dialog.GetLogicalDescendants().OfType<Avalonia.Controls.NumericUpDown>().Single().Value = null;
+        await model.CreateCommand.ExecuteAsync(null);
+        Assert.Equal("Choose a symbol and a price above 0.", model.ErrorMessage);
+        Assert.Empty((await BriveTraClientService.Instance.Client!.Notifications.GetAllAlertsAsync()).Data!);
+        dialog.Close();
+        chart.Close();
     }
 
     [AvaloniaFact]

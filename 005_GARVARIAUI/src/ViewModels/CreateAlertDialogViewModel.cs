@@ -21,7 +21,7 @@ public partial class CreateAlertDialogViewModel : ObservableObject
 
     [ObservableProperty] private string _symbolName = string.Empty;
     [ObservableProperty] private EnAlertConditions _condition = EnAlertConditions.BidGreater;
-    [ObservableProperty] private double _price;
+    [ObservableProperty] private double? _price;
     [ObservableProperty] private string _errorMessage = string.Empty;
 
     public CreateAlertDialogViewModel(Avalonia.Controls.Window dialog)
@@ -67,7 +67,7 @@ public partial class CreateAlertDialogViewModel : ObservableObject
     private async Task CreateAsync()
     {
         var client = BriveTraClientService.Instance.Client;
-        if (client == null || !SymbolId.IsValid || Price <= 0)
+        if (client == null || !SymbolId.IsValid || Price is not > 0)
         {
             ErrorMessage = "Choose a symbol and a price above 0.";
             return;
@@ -75,7 +75,7 @@ public partial class CreateAlertDialogViewModel : ObservableObject
         if (_alert != null && _alerts != null)
         {
             // A modified alert is armed again at its new condition and price.
-            if (await _alerts.UpdateAsync(_alert, Condition, Price, enabled: true))
+            if (await _alerts.UpdateAsync(_alert, Condition, Price.Value, enabled: true))
                 _dialog.Close(true);
             else
                 ErrorMessage = _alerts.Status ?? "The alert was refused.";
@@ -87,7 +87,7 @@ public partial class CreateAlertDialogViewModel : ObservableObject
             SymbolId = SymbolId,
             Condition = Condition,
             Type = EnAlertType.SoundAlertType,
-            Value = Price
+            Value = Price.Value
         });
         if (response?.Success == true)
             _dialog.Close(true);
