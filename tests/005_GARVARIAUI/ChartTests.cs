@@ -357,7 +357,9 @@ public class ChartTests
             await new GARVARIA.UI.Views.ToolWindow.TemplateManagerWindow().LoadTemplateAsync(path);
             var back = service.FindWindowByChartId(id);
             Assert.Equal(("EURUSD", 5), (back!.SymbolName, back.Timeframe));
-            back.Close();
+            // The template holds every chart open when it was saved: all of them came back.
+            foreach (var open in service.GetAllMdiWindows())
+                open.Close();
         }
         finally
         {
