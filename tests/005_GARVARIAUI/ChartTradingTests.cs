@@ -147,6 +147,8 @@ public class ChartTradingTests : IAsyncLifetime
         })).Data!;
         await WaitUntilAsync(() => view.StockChart.DrawingManager.Drawings.OfType<GARVARIA.UI.Chart.Drawing.AlertLine>().Any(l => l.AlertId == alert.Id), "the new alert's line");
 
+        // Ticks that come before the program's symbol cache is filled carry 2 digits for a while.
+        await WaitUntilAsync(() => view.ViewModel.SymbolDigits == 5, "EURUSD's digits on the chart");
         typeof(StockChartView).GetMethod("OnAlertLineDragCompleted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
             .Invoke(view, new object[] { alert.Id, 1.0856886926829268 });
         double saved = 0;
