@@ -595,7 +595,6 @@ namespace GARVARIA.UI.ViewModels
                 // request is rejected we restore the row and surface the error.
                 await Dispatcher.UIThread.InvokeAsync(
                     () => Positions.Remove(position));
-                PositionLineService.Instance.ForcePositionsUpdatedImmediate();
                 RequestFooterUpdate();
 
                 var closeRequest = new CloseMarketOrderRequest
@@ -661,7 +660,6 @@ namespace GARVARIA.UI.ViewModels
                 // second stop-out close.
                 await Dispatcher.UIThread.InvokeAsync(
                     () => Positions.Remove(position));
-                PositionLineService.Instance.ForcePositionsUpdatedImmediate();
                 RequestFooterUpdate();
 
                 CloseReasonRegistry.Record(position.Ticket.Value, comment);

@@ -317,7 +317,6 @@ public partial class TradePanelViewModel
 
             Journal.Add(JournalSource.Trading, $"✅ Closed {position.Symbol} #{position.Ticket} (vol {position.Volume})");
             await Dispatcher.UIThread.InvokeAsync(() => Positions.Remove(position));
-            PositionLineService.Instance.ForcePositionsUpdatedImmediate();
             RequestFooterUpdate();
             return true;
         }

@@ -844,9 +844,6 @@ namespace GARVARIA.UI.ViewModels
                     if (position != null)
                     {
                         Positions.Remove(position);
-                        // Runs only if the row was actually present, so a duplicate close event
-                        // does not refresh the chart lines again.
-                        PositionLineService.Instance.ForcePositionsUpdatedImmediate();
                         RequestFooterUpdate();
                     }
                 });
