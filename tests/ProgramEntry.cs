@@ -13,5 +13,13 @@ namespace Tests;
 internal static class ProgramEntry
 {
     [ModuleInitializer]
-    internal static void UseProgramAssembly() => Assembly.SetEntryAssembly(typeof(GARVARIA.UI.App).Assembly);
+    internal static void UseProgramAssembly()
+    {
+        Assembly.SetEntryAssembly(typeof(GARVARIA.UI.App).Assembly);
+        // Each run starts from a first start's saved state, as on a clean machine: the program's
+        // settings folders are the run's own, so no earlier run's charts or layouts come back.
+        var root = Directory.CreateTempSubdirectory("garvaria-tests-").FullName;
+        foreach (var (variable, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("XDG_DATA_HOME", "data") })
+            Environment.SetEnvironmentVariable(variable, Directory.CreateDirectory(Path.Combine(root, folder)).FullName);
+    }
 }

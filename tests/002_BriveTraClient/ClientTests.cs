@@ -109,10 +109,18 @@ public class ClientTests
         Assert.True(created.Success, created.Message);
         await StandInClient.WaitUntilAsync(() => trading.GetSLTPOrderByPositionId(positionId) != null, "the cached SL/TP");
         var sltpId = trading.GetSLTPOrderByPositionId(positionId)!.Id;
+        // The deletion is announced even when the request's own answer comes before the server's
+        // event: the update's event holds the server's later events back until the delete has answered.
+        var deleted = false;
+        using var held = new ManualResetEventSlim();
+        s.Client.Session.EventHandler.SLTPOrderUpdated += (_, _) => held.Wait(TimeSpan.FromSeconds(5));
+        s.Client.Session.EventHandler.SLTPOrderDeleted += (_, order) => deleted |= order.Id == sltpId;
         var updated = await trading.UpdateSLTPOrderAsync(sltpId, 0.5, Math.Round(price - 0.02, 5), Math.Round(price + 0.02, 5));
         Assert.True(updated.Success, updated.Message);
         Assert.Equal(Math.Round(price - 0.02, 5), (await trading.GetSLTPOrderAsync(sltpId)).Data!.StopLoss);
         Assert.True((await trading.DeleteSLTPOrderAsync(sltpId)).Success);
+        held.Set();
+        await StandInClient.WaitUntilAsync(() => deleted, "the SL/TP deletion event", 5);
 
         var pending = await trading.CreatePendingOrderAsync(EurUsd, EnPendingType.SellLimit, 0.3, Math.Round(price + 0.02, 5));
         var moved = await trading.UpdatePendingOrderAsync(pending.Data!.Id, Math.Round(price + 0.03, 5), 0.4);

@@ -36,6 +36,7 @@ public class ChartTradingTests : IAsyncLifetime
     {
         try { await BriveTraClientService.Instance.LogoutAsync(); } catch { }
         AuthenticationService.Instance.Logout();
+        GARVARIA.UI.App.Services?.GetService<SymbolCacheService>()?.Clear();
         await _server.StopAsync();
         await _server.DisposeAsync();
     }
@@ -147,7 +148,9 @@ public class ChartTradingTests : IAsyncLifetime
         })).Data!;
         await WaitUntilAsync(() => view.StockChart.DrawingManager.Drawings.OfType<GARVARIA.UI.Chart.Drawing.AlertLine>().Any(l => l.AlertId == alert.Id), "the new alert's line");
 
-        // Ticks that come before the program's symbol cache is filled carry 2 digits for a while.
+        // Market Watch rows send ticks with the digits of the program's symbol cache, which the
+        // program's start loads at each login; the headless app has no desktop start to do it.
+        await GARVARIA.UI.App.Services!.GetRequiredService<SymbolCacheService>().LoadSymbolsAsync(force: true);
         await WaitUntilAsync(() => view.ViewModel.SymbolDigits == 5, "EURUSD's digits on the chart");
         typeof(StockChartView).GetMethod("OnAlertLineDragCompleted", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
             .Invoke(view, new object[] { alert.Id, 1.0856886926829268 });

@@ -44,5 +44,8 @@ public class ContainerTests
         Assert.Same(services.GetService<TradePanelViewModel>(), services.GetService<TradePanelViewModel>());
         Assert.Same(services.GetService<ChartViewModel>(), services.GetService<ChartViewModel>());
         Assert.Same(services.GetService<ChartDataService>(), services.GetService<ChartDataService>());
+        // This container's Market Watch would otherwise follow every later login with a symbol
+        // cache that nothing loads, and send its quotes to the charts with 2 digits.
+        services.GetRequiredService<SymbolsViewModel>().Dispose();
     }
 }

@@ -319,13 +319,10 @@ public sealed class SLTPOrderService
             };
             var rowsAffected = await _apiClient.DeleteAsync<long>(url, request, cancellationToken);
 
-            // Zero rows means the server found nothing to delete; the cached entry is kept in that
-            // case.
+            // The cached entry leaves with the server's delete event, which announces the deletion
+            // (SLTPOrderDeleted); removed here first, that event found nothing and went unannounced.
             if (rowsAffected > 0)
             {
-                // The cache entry is removed only after the server confirms, so a failed call
-                // leaves local state as it was.
-                _repository.Remove(orderId);
                 _logger.Debug($"Deleted SL/TP order: {orderId}.");
                 return new ApiResponse<bool>
                 {
