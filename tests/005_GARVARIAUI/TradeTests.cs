@@ -632,6 +632,21 @@ public class TradeTests
     }
 
     [AvaloniaFact]
+    public async Task History_SLTP_view_shows_the_SLTP_changes_in_a_grid()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var panel = await PanelAsync().WaitAsync(Limit);
+        var view = await HistoryViewAsync(panel.HistoryViewModel);
+        panel.HistoryViewModel.ShowSLTPCommand.Execute(null);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        var shown = view.GetLogicalDescendants().OfType<Avalonia.Controls.DataGrid>().Single(g => g.IsVisible);
+        Assert.Same(panel.HistoryViewModel.SLTPItems, shown.ItemsSource);
+        ((Avalonia.Controls.Window)view.Parent!).Close();
+        panel.Dispose();
+    }
+
+    [AvaloniaFact]
     public async Task History_summary_shows_money_as_the_footer_does()
     {
         await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
