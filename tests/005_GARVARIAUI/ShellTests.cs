@@ -18,6 +18,7 @@ using GARVARIA.UI.Views.ToolsMenu;
 using GARVARIA.UI;
 using Microsoft.Extensions.DependencyInjection;
 using GARVARIA.UI.Views.ToolWindow;
+using Tests.GARVARIAInfrastructure;
 using Xunit;
 
 namespace Tests.GARVARIAUI;
@@ -248,6 +249,27 @@ public class ShellTests
 
         Assert.Empty(MdiChartService.Instance.GetMdiWindows());
         Assert.Equal(ThemeMode.Light, ThemeService.Instance.CurrentMode);
+        App.SuppressShutdownPersistence = false;
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Reset_interface_brings_a_hidden_symbol_back_to_market_watch_and_its_saved_list()
+    {
+        await using var session = await StandInSession.StartAsync();
+        await session.LoginAsync();
+        var (window, view) = await ShowMainViewAsync();
+        var watch = App.Services!.GetRequiredService<SymbolsViewModel>();
+        for (var i = 0; i < 200 && !watch.Symbols.Any(s => s.Symbol == "XAUUSD"); i++)
+            await Task.Delay(50);
+        await watch.RemoveSymbolFromDisplayListAsync(watch.Symbols.First(s => s.Symbol == "XAUUSD").SymbolId);
+
+        await view.ResetInterfaceAsync();
+
+        Assert.Contains(watch.Symbols, s => s.Symbol == "XAUUSD");
+        var saved = new SymbolDisplayListPersistenceService();
+        saved.SetClientId(AuthenticationService.Instance.UserId?.ToString(), AuthenticationService.Instance.SelectedServer);
+        Assert.Contains((await saved.LoadDisplayListAsync()).Symbols, s => s.SymbolName == "XAUUSD");
         App.SuppressShutdownPersistence = false;
         window.Close();
     }

@@ -200,10 +200,11 @@ public partial class MainView
     }
 
     /// <summary>
-    /// Erases the saved layout of the signed-in user (open charts, dock panels, toolbar) and puts
-    /// the interface back to its defaults: the open chart windows close and the theme goes back
-    /// to Light, the theme of a first start. The shutdown save is suppressed afterwards, so the
-    /// layout that was on screen before the reset is not written back on exit.
+    /// Erases the saved layout of the signed-in user (open charts, dock panels, toolbar, Market
+    /// Watch list) and puts the interface back to its defaults: the open chart windows close, the
+    /// theme goes back to Light, the theme of a first start, and Market Watch shows the list of a
+    /// first login. The shutdown save is suppressed afterwards, so the layout that was on screen
+    /// before the reset is not written back on exit.
     /// </summary>
     public async Task ResetInterfaceAsync()
     {
@@ -223,6 +224,10 @@ public partial class MainView
         var toolbarVm = App.Services?.GetService<ToolbarConfigurationViewModel>();
         if (toolbarVm != null)
             await toolbarVm.ResetToDefaultAsync();
+
+        var symbolsVm = App.Services?.GetService<SymbolsViewModel>();
+        if (symbolsVm != null)
+            await symbolsVm.ResetDisplayListAsync();
     }
 
     /// <summary>
