@@ -249,6 +249,27 @@ public class ChartTests
     }
 
     [AvaloniaFact]
+    public void Volumes_pane_shows_the_charts_bars_after_chart_options_apply()
+    {
+        var view = new StockChartView("volumes-sync", "EURUSD", default, 1);
+        new Window { Width = 900, Height = 600, Content = view }.Show();
+        view.ViewModel.LoadCandles(History(200));
+        view.StockChart.AddVolume();
+        var options = new ChartOptionsViewModel();
+        options.LoadFromChart(view.StockChart, view.ViewModel);
+        options.ApplyToChart(view.StockChart, view.ViewModel);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+
+        var pane = view.OscillatorPaneManager!.GetPane(Assert.Single(view.OscillatorPaneManager.GetPaneIds()))!;
+        int Field(string name) => (int)typeof(GARVARIA.UI.Chart.Oscillators.OscillatorPane)
+            .GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(pane)!;
+        Assert.Equal(view.StockChart.GetVisibleXRange(), (Field("_startIndex"), Field("_endIndex")));
+        view.Dispose();
+    }
+
+    [AvaloniaFact]
     public void Toolbar_actions_reach_the_active_chart_view()
     {
         var view = new StockChartView("toolbar-test", "EURUSD", default, 1);

@@ -371,6 +371,9 @@ public partial class StockChart : Control
                                 int currentVisible = _viewport.EndIndex - _viewport.StartIndex;
                                 _viewport.EndIndex = maxEndIndex;
                                 _viewport.StartIndex = Math.Max(0, maxEndIndex - currentVisible);
+                                // Changes made while rendering are not forwarded, so the new
+                                // range is announced once this pass is over.
+                                Dispatcher.UIThread.Post(BroadcastViewport);
                             }
 
                             // Changing EndIndex can change the visible count, so bar spacing is
