@@ -121,6 +121,22 @@ public class TradeTests
     }
 
     [AvaloniaFact]
+    public async Task Login_to_another_account_leaves_only_its_rows_and_figures_in_the_panel()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var panel = await PanelAsync().WaitAsync(Limit);
+        await BuyAsync(await OrderWindowAsync().WaitAsync(Limit), panel).WaitAsync(Limit);
+
+        // File → Login to trade Account: 5003 holds no position and a balance of 5,000.
+        await new RegisterWindowModel { ServerSearchText = "Stand-in", Login = "5003", Password = "Trader#2", RememberMe = false }
+            .LoginToAccountAsync().WaitAsync(Limit);
+        Assert.True(await WaitUntil(() => panel.Positions.Count == 0 && panel.Balance == 5000 && panel.Equity == 5000),
+            $"{panel.Positions.Count} rows, balance {panel.Balance}, equity {panel.Equity} after the switch");
+        panel.Dispose();
+    }
+
+    [AvaloniaFact]
     public async Task Trade_panel_view_shows_the_position_rows_and_its_menu()
     {
         await using var session = await StandInSession.StartAsync().WaitAsync(Limit);

@@ -93,8 +93,15 @@ public partial class TradePanelViewModel
         });
 
         // The session events belong to the client of one login: subscribe again after each
-        // login, and empty the panel when the session ends.
-        AuthenticationService.Instance.OnLoginSucceeded += _ => SubscribeToEvents();
+        // login (a login to another account also reloads the rows, as InitializeAsync does; an
+        // automated re-login only subscribes), and empty the panel when the session ends.
+        AuthenticationService.Instance.OnLoginSucceeded += response =>
+        {
+            if (AuthenticationService.Instance.IsReLogging)
+                SubscribeToEvents();
+            else
+                _ = InitializeAsync();
+        };
         AuthenticationService.Instance.OnLogout += () =>
         {
             if (!AuthenticationService.Instance.IsReLogging)
