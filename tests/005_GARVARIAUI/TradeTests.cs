@@ -232,6 +232,23 @@ public class TradeTests
     }
 
     [AvaloniaFact]
+    public async Task Order_window_with_the_volume_emptied_refuses_the_order_with_its_volume_message()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var window = (GARVARIA.UI.Views.ToolWindow.NewTradeWindow)TradingWindowManager.Instance.ShowNewTradeWindow("EURUSD", Eurusd, 0, 0)!;
+        var order = window.ViewModel;
+        Assert.True(await WaitUntil(() => order.BidPrice > 0 && order.AskPrice > order.BidPrice), "no live prices");
+
+        order.Volume = 0.1;
+        window.GetLogicalDescendants().OfType<Avalonia.Controls.NumericUpDown>().Single(f => Equals(f.Tag, "Volume")).Value = null;
+        Assert.False(await order.OnSellButtonClickRequest());
+        Assert.Equal("Sell rejected: volume must be a positive number.", order.VolumeWarning);
+        Assert.Empty((await BriveTraClientService.Instance.Client!.Trading.GetAllPositionsAsync()).Data ?? Enumerable.Empty<Position>());
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Close_losing_keeps_winners_and_close_all_empties_the_panel()
     {
         await using var session = await StandInSession.StartAsync().WaitAsync(Limit);

@@ -51,7 +51,7 @@ public partial class NewTradeWindowViewModel : ObservableObject
     [ObservableProperty] private double _bidPrice;
     [ObservableProperty] private double _askPrice;
     [ObservableProperty] private int _priceDigits = 5;
-    [ObservableProperty] private double _volume = 0.01;
+    [ObservableProperty] private double? _volume = 0.01;
     [ObservableProperty] private double _stopLoss;
     [ObservableProperty] private double _takeProfit;
     [ObservableProperty] private double _pendingPrice;
@@ -138,7 +138,7 @@ public partial class NewTradeWindowViewModel : ObservableObject
         }
     }
 
-    partial void OnVolumeChanged(double value) => RevalidateVolume();
+    partial void OnVolumeChanged(double? value) => RevalidateVolume();
 
     partial void OnStopLossChanged(double value) => OnPropertyChanged(nameof(HasSLTPChanged));
 
@@ -155,7 +155,7 @@ public partial class NewTradeWindowViewModel : ObservableObject
             VolumeWarning = Volume > 0 ? null : TradabilityGuardMessage(BriveTra.Core.Models.Market.Symbols.EnTradabilityReason.VolumeInvalid);
             return;
         }
-        VolumeWarning = SymbolTradingRules.TryValidate(SymbolId, Volume, side, out var reason) ? null : reason;
+        VolumeWarning = SymbolTradingRules.TryValidate(SymbolId, Volume ?? 0, side, out var reason) ? null : reason;
     }
 
     private static string TradabilityGuardMessage(BriveTra.Core.Models.Market.Symbols.EnTradabilityReason reason)
@@ -223,7 +223,7 @@ public partial class NewTradeWindowViewModel : ObservableObject
 
         var operation = side == EnSideType.Buy ? TradeOperation.OpenBuy : TradeOperation.OpenSell;
         RevalidateVolume(side);
-        if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(SymbolId, operation, Volume, SymbolName))
+        if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(SymbolId, operation, Volume ?? 0, SymbolName))
             return Fail(VolumeWarning ?? "Order blocked.");
         if (!TryValidateSLTP(side == EnSideType.Buy ? AskPrice : BidPrice, side, out var sltpError))
             return Fail(sltpError);
@@ -232,7 +232,7 @@ public partial class NewTradeWindowViewModel : ObservableObject
         try
         {
             string label = side == EnSideType.Buy ? "Buy" : "Sell";
-            var response = await client.Trading.OpenMarketOrderAsync(new NewMarketOrderRequest(side, Volume, SymbolId, Comment)
+            var response = await client.Trading.OpenMarketOrderAsync(new NewMarketOrderRequest(side, Volume ?? 0, SymbolId, Comment)
             {
                 AccountId = SessionContextManager.Instance.AccountId
             });
@@ -245,7 +245,7 @@ public partial class NewTradeWindowViewModel : ObservableObject
 
             if (StopLoss > 0 || TakeProfit > 0)
             {
-                var sltp = await client.Trading.CreateSLTPOrderAsync(ticket, Volume, StopLoss > 0 ? StopLoss : null, TakeProfit > 0 ? TakeProfit : null);
+                var sltp = await client.Trading.CreateSLTPOrderAsync(ticket, Volume ?? 0, StopLoss > 0 ? StopLoss : null, TakeProfit > 0 ? TakeProfit : null);
                 if (sltp?.Success != true)
                     return Fail($"Position #{ticket} opened, but SL/TP was refused: {sltp?.Message}");
             }
@@ -269,7 +269,7 @@ public partial class NewTradeWindowViewModel : ObservableObject
 
         bool isBuy = PendingOrderType is PendingOrderType.BuyLimit or PendingOrderType.BuyStop;
         var operation = _pendingOrder != null ? TradeOperation.ModifyPending : isBuy ? TradeOperation.CreatePendingBuy : TradeOperation.CreatePendingSell;
-        if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(SymbolId, operation, Volume, SymbolName))
+        if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(SymbolId, operation, Volume ?? 0, SymbolName))
             return Fail(VolumeWarning ?? "Order blocked.");
         if (!TryValidateSLTP(PendingPrice, isBuy ? EnSideType.Buy : EnSideType.Sell, out var sltpError))
             return Fail(sltpError);
@@ -280,8 +280,8 @@ public partial class NewTradeWindowViewModel : ObservableObject
             double? sl = StopLoss > 0 ? StopLoss : null;
             double? tp = TakeProfit > 0 ? TakeProfit : null;
             var response = _pendingOrder != null
-                ? await client.Trading.UpdatePendingOrderAsync(_pendingOrder.Id, PendingPrice, Volume, sl, tp, Comment)
-                : await client.Trading.CreatePendingOrderAsync(SymbolId, ToPendingType(PendingOrderType), Volume, PendingPrice, sl, tp, null, Comment);
+                ? await client.Trading.UpdatePendingOrderAsync(_pendingOrder.Id, PendingPrice, Volume ?? 0, sl, tp, Comment)
+                : await client.Trading.CreatePendingOrderAsync(SymbolId, ToPendingType(PendingOrderType), Volume ?? 0, PendingPrice, sl, tp, null, Comment);
             if (response?.Success != true || response.Data == null)
                 return Fail(response?.Message ?? "No response from trading server.");
 
@@ -355,14 +355,14 @@ public partial class NewTradeWindowViewModel : ObservableObject
         if (_position == null)
             return Fail("No position to close.");
         bool partial = Volume > 0 && Volume < _position.Lots;
-        if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(SymbolId, partial ? TradeOperation.PartialClose : TradeOperation.Close, Volume, SymbolName))
+        if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(SymbolId, partial ? TradeOperation.PartialClose : TradeOperation.Close, Volume ?? 0, SymbolName))
             return Fail("Close blocked.");
 
         var result = await client.Trading.CloseMarketOrderAsync(new CloseMarketOrderRequest
         {
             AccountId = SessionContextManager.Instance.AccountId,
             PositionId = _position.Ticket,
-            Amount = partial ? Volume : _position.Lots
+            Amount = partial ? Volume ?? 0 : _position.Lots
         });
         if (result?.Success != true)
             return Fail(result?.Message ?? "Close refused.");
