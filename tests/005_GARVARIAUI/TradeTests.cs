@@ -265,6 +265,23 @@ public class TradeTests
     }
 
     [AvaloniaFact]
+    public async Task Position_window_with_the_volume_emptied_refuses_the_close_and_the_position_stays()
+    {
+        await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
+        await session.LoginAsync().WaitAsync(Limit);
+        var panel = await PanelAsync().WaitAsync(Limit);
+        await BuyAsync(await OrderWindowAsync().WaitAsync(Limit), panel);
+        var window = (GARVARIA.UI.Views.ToolWindow.NewTradeWindow)TradingWindowManager.Instance.ShowModifyPositionWindow(panel.Positions[0])!;
+
+        window.GetLogicalDescendants().OfType<Avalonia.Controls.NumericUpDown>().Single(f => Equals(f.Tag, "Volume")).Value = null;
+        Assert.False(await window.ViewModel.OnCloseButtonClickRequest());
+        Assert.Equal("Buy rejected: volume must be a positive number.", window.ViewModel.StatusMessage);
+        Assert.Single((await BriveTraClientService.Instance.Client!.Trading.GetAllPositionsAsync()).Data ?? Enumerable.Empty<Position>());
+        window.Close();
+        panel.Dispose();
+    }
+
+    [AvaloniaFact]
     public async Task Close_losing_keeps_winners_and_close_all_empties_the_panel()
     {
         await using var session = await StandInSession.StartAsync().WaitAsync(Limit);

@@ -354,6 +354,8 @@ public partial class NewTradeWindowViewModel : ObservableObject
 
         if (_position == null)
             return Fail("No position to close.");
+        if (Volume is not > 0)
+            return Fail(VolumeWarning ?? "Close blocked.");
         bool partial = Volume > 0 && Volume < _position.Lots;
         if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(SymbolId, partial ? TradeOperation.PartialClose : TradeOperation.Close, Volume ?? 0, SymbolName))
             return Fail("Close blocked.");
