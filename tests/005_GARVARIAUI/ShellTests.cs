@@ -254,6 +254,23 @@ public class ShellTests
     }
 
     [AvaloniaFact]
+    public async Task Reset_interface_gives_the_navigator_its_default_height_after_it_was_closed()
+    {
+        var (window, view) = await ShowMainViewAsync();
+        double NavigatorHeight() => view.GetVisualDescendants().OfType<Navigator>().Single().Bounds.Height;
+        var defaultHeight = NavigatorHeight();
+
+        // Closed, Market Watch takes the whole column; the reset shares it out as at first.
+        view.ToggleDockToolFromHotKey("NavigatorDock");
+        await view.ResetInterfaceAsync();
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.Equal(defaultHeight, NavigatorHeight());
+        App.SuppressShutdownPersistence = false;
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Reset_interface_brings_a_hidden_symbol_back_to_market_watch_and_its_saved_list()
     {
         await using var session = await StandInSession.StartAsync();

@@ -186,6 +186,10 @@ public partial class MainView
             dockable.Proportion = _defaultDockProportionCache[id];
         }
 
+        // The dock's panels don't take up a proportion set on a dockable: one still on screen would
+        // keep its size (the whole column once its neighbour was closed), so they get the defaults.
+        SymbolsView.ApplyDockProportions(dockControl);
+
         foreach (var dock in _defaultDockOwnerCache.Values.Distinct())
         {
             if (dock is ToolDock toolDock && toolDock.ActiveDockable == null)

@@ -303,7 +303,7 @@ public partial class SymbolsView : UserControl
     /// proportion set on a dockable, so the ones set above are handed to them here and the
     /// panels laid out again.
     /// </summary>
-    private static void ApplyDockProportions(Control dockControl)
+    internal static void ApplyDockProportions(Control dockControl)
     {
         foreach (var panel in dockControl.GetVisualDescendants().OfType<Dock.Controls.ProportionalStackPanel.ProportionalStackPanel>())
         {
