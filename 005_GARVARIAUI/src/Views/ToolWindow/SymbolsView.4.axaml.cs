@@ -300,7 +300,7 @@ public partial class SymbolsView : UserControl
 
     /// <summary>
     /// The dock's panels write their proportions back to the dockables but don't take up a
-    /// proportion set on a dockable, so the ones set above are handed to them here and the
+    /// proportion set on a dockable, so the ones the caller set are handed to them here and the
     /// panels laid out again.
     /// </summary>
     internal static void ApplyDockProportions(Control dockControl)
