@@ -356,7 +356,7 @@ public partial class NewTradeWindowViewModel : ObservableObject
             return Fail("No position to close.");
         if (Volume is not > 0)
             return Fail(VolumeWarning ?? "Close blocked.");
-        bool partial = Volume > 0 && Volume < _position.Lots;
+        bool partial = Volume < _position.Lots;
         if (!await TradeRequestValidator.Instance.EnsureAllowedAsync(SymbolId, partial ? TradeOperation.PartialClose : TradeOperation.Close, Volume ?? 0, SymbolName))
             return Fail("Close blocked.");
 
