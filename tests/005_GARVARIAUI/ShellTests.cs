@@ -130,8 +130,13 @@ public class ShellTests
         await restored.RestoreDockPanelStateAsync();
         Assert.False(restored.IsToolVisible("Navigator"));
         Assert.True(restored.IsToolVisible("MarketWatch"));
+        // Its dock goes with it, so no empty gap stays, and View → Navigator brings it back.
+        Assert.False(restored.IsToolVisible("NavigatorDock"));
+        restored.ToggleDockToolFromHotKey("NavigatorDock");
+        Assert.True(restored.IsToolVisible("Navigator"));
 
         // Reset puts the hidden panel back where the default layout has it.
+        restored.ToggleDockToolFromHotKey("NavigatorDock");
         restored.ResetDockLayout();
         Assert.True(restored.IsToolVisible("Navigator"));
         second.Close();
@@ -249,7 +254,25 @@ public class ShellTests
 
         Assert.Empty(MdiChartService.Instance.GetMdiWindows());
         Assert.Equal(ThemeMode.Light, ThemeService.Instance.CurrentMode);
-        App.SuppressShutdownPersistence = false;
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_chart_opened_after_a_reset_interface_is_saved_at_exit()
+    {
+        var (window, view) = await ShowMainViewAsync();
+        var workspace = App.Services!.GetRequiredService<WorkspacePersistenceService>();
+        workspace.SetClientId("shell-test-" + Guid.NewGuid().ToString("N"));
+        await view.ResetInterfaceAsync();
+        await MdiChartService.Instance.OpenChartAsync("EURUSD", new SymbolId(1));
+
+        App.WorkspaceRestoreCompleted = true;
+        await App.SaveWorkspaceAsync(view);
+        App.WorkspaceRestoreCompleted = false;
+
+        Assert.Single((await workspace.LoadWorkspaceAsync())!.MdiWindows);
+        foreach (var chart in MdiChartService.Instance.GetAllMdiWindows())
+            chart.Close();
         window.Close();
     }
 
@@ -266,7 +289,6 @@ public class ShellTests
         Dispatcher.UIThread.RunJobs();
 
         Assert.Equal(defaultHeight, NavigatorHeight());
-        App.SuppressShutdownPersistence = false;
         window.Close();
     }
 
@@ -287,7 +309,6 @@ public class ShellTests
         var saved = new SymbolDisplayListPersistenceService();
         saved.SetClientId(AuthenticationService.Instance.UserId?.ToString(), AuthenticationService.Instance.SelectedServer);
         Assert.Contains((await saved.LoadDisplayListAsync()).Symbols, s => s.SymbolName == "XAUUSD");
-        App.SuppressShutdownPersistence = false;
         window.Close();
     }
 

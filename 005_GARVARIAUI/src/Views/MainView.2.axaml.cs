@@ -936,6 +936,15 @@ namespace GARVARIA.UI.Views
                         }
                         else if (!shouldBeVisible && currentlyVisible)
                         {
+                            // A tool alone in its ToolDock was hidden with that dock (its ✕ or the
+                            // View menu), so it is closed the same way: no empty dock is left, and
+                            // the View menu's toggle of the dock brings it back.
+                            if (dockable.Owner is ToolDock soleOwner && soleOwner.VisibleDockables?.Count(d => d is not ProportionalDockSplitter) == 1)
+                            {
+                                dockControl.Factory.CloseDockable(dockable);
+                                continue;
+                            }
+
                             //  If the dockable has an owner, just remove it from VisibleDockables (panel is preserved in cache)
                             if (dockable.Owner is IDock ownerDock && ownerDock.VisibleDockables != null)
                             {

@@ -207,8 +207,8 @@ public partial class MainView
     /// Erases the saved layout of the signed-in user (open charts, dock panels, toolbar, Market
     /// Watch list) and puts the interface back to its defaults: the open chart windows close, the
     /// theme goes back to Light, the theme of a first start, and Market Watch shows the list of a
-    /// first login. The shutdown save is suppressed afterwards, so the layout that was on screen
-    /// before the reset is not written back on exit.
+    /// first login. The shutdown save is suppressed while the reset runs, so the layout that was on
+    /// screen before it is not written back by an exit in between; what is done afterwards is saved.
     /// </summary>
     public async Task ResetInterfaceAsync()
     {
@@ -232,6 +232,8 @@ public partial class MainView
         var symbolsVm = App.Services?.GetService<SymbolsViewModel>();
         if (symbolsVm != null)
             await symbolsVm.ResetDisplayListAsync();
+
+        App.SuppressShutdownPersistence = false;
     }
 
     /// <summary>
