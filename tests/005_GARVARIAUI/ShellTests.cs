@@ -18,6 +18,7 @@ using GARVARIA.UI.Views.ToolsMenu;
 using GARVARIA.UI;
 using Microsoft.Extensions.DependencyInjection;
 using GARVARIA.UI.Views.ToolWindow;
+using GARVARIA.UI.Helpers;
 using Tests.GARVARIAInfrastructure;
 using Xunit;
 
@@ -140,6 +141,77 @@ public class ShellTests
         restored.ResetDockLayout();
         Assert.True(restored.IsToolVisible("Navigator"));
         second.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_panel_shown_again_after_a_hide_comes_back_at_its_share_each_time()
+    {
+        var (window, view) = await ShowMainViewAsync();
+        double NavigatorHeight() => view.GetVisualDescendants().OfType<Navigator>().Single().Bounds.Height;
+        double WatchWidth() => view.GetVisualDescendants().OfType<SymbolsView>().Single().Bounds.Width;
+        var (height, width) = (NavigatorHeight(), WatchWidth());
+        var factory = view.GetVisualDescendants().OfType<Dock.Avalonia.Controls.DockControl>().Single().Factory!;
+        void Settle()
+        {
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        // View → Navigator (Ctrl+N) three times, then both panels closed with their ✕ and
+        // brought back with View.
+        for (var round = 0; round < 3; round++)
+        {
+            view.ToggleDockToolFromHotKey("NavigatorDock");
+            Settle();
+            view.ToggleDockToolFromHotKey("NavigatorDock");
+            Settle();
+            Assert.Equal(height, NavigatorHeight());
+        }
+        factory.CloseDockable(DockPositionRegistry.Instance.GetDockable("Navigator"));
+        Settle();
+        factory.CloseDockable(DockPositionRegistry.Instance.GetDockable("MarketWatch"));
+        Settle();
+        view.ToggleDockToolFromHotKey("MarketWatchDock");
+        view.ToggleDockToolFromHotKey("NavigatorDock");
+        Settle();
+
+        Assert.Equal(height, NavigatorHeight());
+        Assert.Equal(width, WatchWidth());
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task After_an_account_switch_the_layout_at_exit_is_saved_under_the_account_switched_to()
+    {
+        var server = TradingServer.StandIn.Create("http://127.0.0.1:0");
+        await server.StartAsync();
+        Brand.SetRuntimeOverride("ApiBaseUrl", server.Urls.First());
+        try
+        {
+            await LoginWindowModel.LoginToServerAsync("5001", "Trader#1", "Stand-in", false);
+            var (window, view) = await ShowMainViewAsync();
+            // File → Login to trade Account, then a chart and File → Exit.
+            await LoginWindowModel.LoginToServerAsync("5003", "Trader#2", "Stand-in", false);
+            await MdiChartService.Instance.OpenChartAsync("GBPUSD", new SymbolId(2));
+            App.WorkspaceRestoreCompleted = true;
+            await App.SaveWorkspaceAsync(view);
+            App.WorkspaceRestoreCompleted = false;
+
+            // The next start's auto-login takes 5003, and the restore reads its client's files.
+            var workspace = new WorkspacePersistenceService();
+            workspace.SetClientId(AuthenticationService.Instance.UserId!.ToString());
+            Assert.Contains((await workspace.LoadWorkspaceAsync())?.MdiWindows ?? new(), w => w.SymbolName == "GBPUSD");
+            foreach (var chart in MdiChartService.Instance.GetAllMdiWindows())
+                chart.Close();
+            window.Close();
+        }
+        finally
+        {
+            await BriveTraClientService.Instance.LogoutAsync();
+            AuthenticationService.Instance.Logout();
+            await server.StopAsync();
+            await server.DisposeAsync();
+        }
     }
 
     private static MenuItem FindItem(MainMenuView menu, Func<MenuItem, bool> match) =>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Dock.Model.Avalonia.Controls;
 using Dock.Model.Controls;
 using Dock.Model.Core;
@@ -467,6 +468,27 @@ namespace GARVARIA.UI.Views
                 parentDock.VisibleDockables.Insert(idx, dockable);
             }
             return true;
+        }
+
+        /// <summary>
+        /// A dockable shown again brings back the proportion it had when it was hidden, while the
+        /// panels beside it kept the room they filled meanwhile. At each level up to the root they
+        /// are scaled to share what it leaves, so it comes back at its own share and not at
+        /// p/(1+p) of the room, less after each hide and show.
+        /// </summary>
+        public static void ShareOwnerWith(IDockable dockable)
+        {
+            while (dockable.Owner is IDock owner && owner.VisibleDockables != null && owner.VisibleDockables.Contains(dockable))
+            {
+                var others = owner.VisibleDockables.Where(d => d != dockable && d is not Dock.Model.Avalonia.Controls.ProportionalDockSplitter && !double.IsNaN(d.Proportion)).ToList();
+                double rest = others.Sum(d => d.Proportion);
+                if (dockable.Proportion > 0 && dockable.Proportion < 1 && rest > 0)
+                {
+                    foreach (var other in others)
+                        other.Proportion *= (1 - dockable.Proportion) / rest;
+                }
+                dockable = owner;
+            }
         }
 
         /// <summary>

@@ -8,6 +8,7 @@ using Dock.Model.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.Extensions.DependencyInjection;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Controls;
 using GARVARIA.UI.ViewModels;
@@ -187,6 +188,17 @@ public partial class MainView : UserControl
     private void SubscribeToAuthenticationEvent()
     {
         var authService = AuthenticationService.Instance;
+
+        // A login to another account while the program runs (File → Login to trade Account)
+        // keeps the layout on screen; from then on it is saved under that account, the one the
+        // next start logs in to.
+        authService.OnLoginSucceeded += _ =>
+        {
+            var clientId = authService.UserId?.ToString();
+            App.Services?.GetService<GARVARIA.Application.Services.WorkspacePersistenceService>()?.SetClientId(clientId);
+            App.Services?.GetService<GARVARIA.Application.Services.DockStatePersistenceService>()?.SetClientId(clientId);
+            App.Services?.GetService<GARVARIA.Application.Services.UISettingsPersistenceService>()?.SetClientId(clientId);
+        };
 
         // An already authenticated user gets the restore scheduled directly, because
         // OnLoginSucceeded has already fired and would not fire again.
@@ -379,6 +391,7 @@ public partial class MainView : UserControl
                 }
                 else
                 {
+                    var share = dockable.Proportion;
                     // State saved by HidingDockFactory takes precedence; the manual reinsertion
                     // below runs only when that restore is unavailable or fails.
                     if (HidingDockFactory.HasSavedState(dockableId) &&
@@ -387,6 +400,7 @@ public partial class MainView : UserControl
                         dock.Factory.SetActiveDockable(dockable);
                         if (dockable is ToolDock toolDock)
                             ActivateToolDockChild(dock.Factory, toolDock);
+                        ShareRoomWith(dock, dockable, share);
                         return;
                     }
 
@@ -466,6 +480,7 @@ public partial class MainView : UserControl
                                 ActivateToolDockChild(dock.Factory, toolDock);
                         }
                     }
+                    ShareRoomWith(dock, dockable, share);
                 }
             }
             else
@@ -611,15 +626,35 @@ public partial class MainView : UserControl
                     RestoreDockableToOwner(ownerId, dockableOwner);
                 }
 
+                var share = dockable.Proportion;
                 RestoreDockableToOwner(dockableId, dockable);
                 dock.Factory.SetActiveDockable(dockable);
                 if (dockable is ToolDock toolDock)
                     ActivateToolDockChild(dock.Factory, toolDock);
+                ShareRoomWith(dock, dockable, share);
             }
         }
         catch (Exception)
         {
         }
+    }
+
+    /// <summary>
+    /// A tool shown again gets back the share it had when it was hidden, which its restore may
+    /// have replaced with an older one, and the panels that filled its room make way for it.
+    /// </summary>
+    private static void ShareRoomWith(DockControl dock, IDockable dockable, double share)
+    {
+        // Laying out the panels of docks put back with it shares the room out among all that
+        // stand there now, so its owners' proportions are taken before and set again after.
+        var shares = new List<(IDockable Dockable, double Proportion)> { (dockable, share) };
+        for (var owner = dockable.Owner; owner != null; owner = owner.Owner)
+            shares.Add((owner, owner.Proportion));
+        dock.UpdateLayout();
+        foreach (var (shown, proportion) in shares)
+            shown.Proportion = proportion;
+        HidingDockFactory.ShareOwnerWith(dockable);
+        SymbolsView.ApplyDockProportions(dock);
     }
 
     /// <summary>
