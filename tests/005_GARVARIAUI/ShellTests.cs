@@ -171,8 +171,9 @@ public class ShellTests
         Settle();
         factory.CloseDockable(DockPositionRegistry.Instance.GetDockable("MarketWatch"));
         Settle();
-        view.ToggleDockToolFromHotKey("MarketWatchDock");
         view.ToggleDockToolFromHotKey("NavigatorDock");
+        Settle();
+        view.ToggleDockToolFromHotKey("MarketWatchDock");
         Settle();
 
         Assert.Equal(height, NavigatorHeight());

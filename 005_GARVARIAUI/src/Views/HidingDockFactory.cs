@@ -482,6 +482,10 @@ namespace GARVARIA.UI.Views
             {
                 var others = owner.VisibleDockables.Where(d => d != dockable && d is not Dock.Model.Avalonia.Controls.ProportionalDockSplitter && !double.IsNaN(d.Proportion)).ToList();
                 double rest = others.Sum(d => d.Proportion);
+                // One hidden while it stood alone had the whole room; beside others it takes an
+                // even share of it.
+                if (dockable.Proportion >= 1 && others.Count > 0)
+                    dockable.Proportion = 1.0 / (others.Count + 1);
                 if (dockable.Proportion > 0 && dockable.Proportion < 1 && rest > 0)
                 {
                     foreach (var other in others)
