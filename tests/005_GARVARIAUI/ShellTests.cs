@@ -184,35 +184,23 @@ public class ShellTests
     [AvaloniaFact]
     public async Task After_an_account_switch_the_layout_at_exit_is_saved_under_the_account_switched_to()
     {
-        var server = TradingServer.StandIn.Create("http://127.0.0.1:0");
-        await server.StartAsync();
-        Brand.SetRuntimeOverride("ApiBaseUrl", server.Urls.First());
-        try
-        {
-            await LoginWindowModel.LoginToServerAsync("5001", "Trader#1", "Stand-in", false);
-            var (window, view) = await ShowMainViewAsync();
-            // File → Login to trade Account, then a chart and File → Exit.
-            await LoginWindowModel.LoginToServerAsync("5003", "Trader#2", "Stand-in", false);
-            await MdiChartService.Instance.OpenChartAsync("GBPUSD", new SymbolId(2));
-            App.WorkspaceRestoreCompleted = true;
-            await App.SaveWorkspaceAsync(view);
-            App.WorkspaceRestoreCompleted = false;
+        await using var session = await StandInSession.StartAsync();
+        await LoginWindowModel.LoginToServerAsync("5001", "Trader#1", "Stand-in", false);
+        var (window, view) = await ShowMainViewAsync();
+        // File → Login to trade Account, then a chart and File → Exit.
+        await LoginWindowModel.LoginToServerAsync("5003", "Trader#2", "Stand-in", false);
+        await MdiChartService.Instance.OpenChartAsync("GBPUSD", new SymbolId(2));
+        App.WorkspaceRestoreCompleted = true;
+        await App.SaveWorkspaceAsync(view);
+        App.WorkspaceRestoreCompleted = false;
 
-            // The next start's auto-login takes 5003, and the restore reads its client's files.
-            var workspace = new WorkspacePersistenceService();
-            workspace.SetClientId(AuthenticationService.Instance.UserId!.ToString());
-            Assert.Contains((await workspace.LoadWorkspaceAsync())?.MdiWindows ?? new(), w => w.SymbolName == "GBPUSD");
-            foreach (var chart in MdiChartService.Instance.GetAllMdiWindows())
-                chart.Close();
-            window.Close();
-        }
-        finally
-        {
-            await BriveTraClientService.Instance.LogoutAsync();
-            AuthenticationService.Instance.Logout();
-            await server.StopAsync();
-            await server.DisposeAsync();
-        }
+        // The next start's auto-login takes 5003, and the restore reads its client's files.
+        var workspace = new WorkspacePersistenceService();
+        workspace.SetClientId(AuthenticationService.Instance.UserId!.ToString());
+        Assert.Contains((await workspace.LoadWorkspaceAsync())?.MdiWindows ?? new(), w => w.SymbolName == "GBPUSD");
+        foreach (var chart in MdiChartService.Instance.GetAllMdiWindows())
+            chart.Close();
+        window.Close();
     }
 
     private static MenuItem FindItem(MainMenuView menu, Func<MenuItem, bool> match) =>
