@@ -36,6 +36,19 @@ namespace GARVARIA.UI.Views
         #region Tool Management
 
         /// <summary>
+        /// All three persistence services get the client id before any load or save, so dock,
+        /// workspace and UI settings use the same user's files. An empty id leaves them unchanged.
+        /// </summary>
+        private static void SetPersistenceClientId(string? clientId)
+        {
+            if (string.IsNullOrEmpty(clientId))
+                return;
+            App.Services?.GetService<GARVARIA.Application.Services.WorkspacePersistenceService>()?.SetClientId(clientId);
+            App.Services?.GetService<GARVARIA.Application.Services.DockStatePersistenceService>()?.SetClientId(clientId);
+            App.Services?.GetService<GARVARIA.Application.Services.UISettingsPersistenceService>()?.SetClientId(clientId);
+        }
+
+        /// <summary>
         /// Restore dockable back to its owner or dock factory
         /// </summary>
         private void RestoreDockableToOwner(string toolId, IDockable dockable)
@@ -390,15 +403,7 @@ namespace GARVARIA.UI.Views
                 //  Ensure ClientId is correct  use the converted value
                 var clientId = AuthenticationService.Instance.UserId?.ToString();
                 Console.WriteLine($"[Restore] clientId={clientId ?? "<null>"}");
-                if (!string.IsNullOrEmpty(clientId))
-                {
-                    // All three persistence services get the client id before any load, so dock,
-                    // workspace and UI settings read the same user's files. An empty id leaves
-                    // them unchanged.
-                    workspaceService.SetClientId(clientId);
-                    App.Services?.GetService<GARVARIA.Application.Services.DockStatePersistenceService>()?.SetClientId(clientId);
-                    App.Services?.GetService<GARVARIA.Application.Services.UISettingsPersistenceService>()?.SetClientId(clientId);
-                }
+                SetPersistenceClientId(clientId);
 
                 //  Restore the dock panel state before loading the workspace
                 try

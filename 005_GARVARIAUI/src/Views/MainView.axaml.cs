@@ -8,7 +8,6 @@ using Dock.Model.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Extensions.DependencyInjection;
 using GARVARIA.Infrastructure.Services;
 using GARVARIA.UI.Controls;
 using GARVARIA.UI.ViewModels;
@@ -192,13 +191,7 @@ public partial class MainView : UserControl
         // A login to another account while the program runs (File → Login to trade Account)
         // keeps the layout on screen; from then on it is saved under that account, the one the
         // next start logs in to.
-        authService.OnLoginSucceeded += _ =>
-        {
-            var clientId = authService.UserId?.ToString();
-            App.Services?.GetService<GARVARIA.Application.Services.WorkspacePersistenceService>()?.SetClientId(clientId);
-            App.Services?.GetService<GARVARIA.Application.Services.DockStatePersistenceService>()?.SetClientId(clientId);
-            App.Services?.GetService<GARVARIA.Application.Services.UISettingsPersistenceService>()?.SetClientId(clientId);
-        };
+        authService.OnLoginSucceeded += _ => SetPersistenceClientId(authService.UserId?.ToString());
 
         // An already authenticated user gets the restore scheduled directly, because
         // OnLoginSucceeded has already fired and would not fire again.
