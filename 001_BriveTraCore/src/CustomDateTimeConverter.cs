@@ -27,6 +27,17 @@ namespace BriveTra.Core.Converters
                 return null;
             }
 
+            // Date tokens already parsed by the reader are taken as they are; text without an
+            // offset is taken as UTC.
+            if (reader.Value is DateTime readDate)
+            {
+                return readDate.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(readDate, DateTimeKind.Utc) : readDate.ToUniversalTime();
+            }
+            if (reader.Value is DateTimeOffset readOffset)
+            {
+                return readOffset.UtcDateTime;
+            }
+
             string dateStr = reader.Value?.ToString();
             if (string.IsNullOrWhiteSpace(dateStr))
             {
