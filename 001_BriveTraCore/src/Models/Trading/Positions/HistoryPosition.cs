@@ -60,9 +60,10 @@ namespace BriveTra.Core.Models.Trading.Positions
 
             CloseTime = closeValue.DateTime;
             ClosePrice = closeValue.ClosePrice;
-            // Only the open commission is divided: it is spread per unit of opened amount, then
-            // the close commission is added. Close 3 with open 10 over amount 5 gives 3 + 2 = 5.
-            Commission = (closeValue.Commission ?? 0) + (openValue.PositionOpenCommission ?? 0) / openValue.Amount;
+            // Only the open commission is divided: it is spread per unit of opened amount, scaled by
+            // the closed amount, then the close commission is added. Close 3 with open 10 over
+            // amount 5, closing 1 unit, gives 3 + 2 = 5.
+            Commission = (closeValue.Commission ?? 0) + (openValue.PositionOpenCommission ?? 0) / openValue.Amount * closeValue.Amount;
             Interest = closeValue.Intereset ?? 0;
             ProfitLoss = closeValue.ProfitLoss ?? 0;
 
