@@ -650,12 +650,21 @@ public class MarketDataFacade
     }
 
     /// <summary>
-    /// Despite the plural name, this deserializes a single MarketTickQuote and wraps it in a
-    /// one-item list. A JSON array does not match here.
+    /// This deserializes a JSON array of ticks, or a single MarketTickQuote wrapped in a
+    /// one-item list.
     /// </summary>
     private static bool TryDeserializeTicks(string json, out List<MarketTickQuote> ticks)
     {
         ticks = new List<MarketTickQuote>();
+
+        // Only an array is read as a list, so a single tick does not log a failed list parse.
+        if (json.TrimStart().StartsWith('[') &&
+            Infrastructure.Serialization.JsonSerializer.Instance.TryDeserialize<List<MarketTickQuote>>(json, out var tickList) && tickList != null)
+        {
+            tickList.RemoveAll(t => t == null);
+            ticks = tickList;
+            return true;
+        }
 
         // A null result counts as failure, so a literal "null" payload falls through to the
         // envelope attempt.
