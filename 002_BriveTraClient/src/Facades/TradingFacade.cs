@@ -187,6 +187,8 @@ public class TradingFacade
         // facade's account id.
         request.AccountId = _accountId;
         var positionId = request.PositionId;
+        // Read before the call, which may already shrink the cached position on a partial close.
+        double? openAmount = _positionService.GetCachedPosition(positionId)?.Amount;
 
         // TCS that represents *this call's* completion. Late writers
         // complete it via TrySetResult, which is idempotent.
@@ -209,8 +211,34 @@ public class TradingFacade
                     .CloseOrderAsync(request, cancellationToken)
                     .ConfigureAwait(false);
 
-                // Complete the promise with the server's accept/reject status.
-                tcs.TrySetResult(response.Success);
+                // A server rejection completes the promise at once; an accepted close waits for
+                // the position to be reported closed, bounded by the timeout.
+                if (!response.Success)
+                {
+                    tcs.TrySetResult(false);
+                    return response;
+                }
+
+                // A partial close leaves the rest of the position open, so no close report follows.
+                if (response.Data?.RemainingAmount > 0 || request.Amount < openAmount)
+                {
+                    tcs.TrySetResult(true);
+                    return response;
+                }
+
+                bool confirmed = await WaitForCloseConfirmationAsync(positionId, waiter, cancellationToken)
+                    .ConfigureAwait(false);
+                if (!confirmed)
+                {
+                    return new ApiResponse<Core.Models.Trading.Orders.CloseMarketOrder>
+                    {
+                        Success = false,
+                        Data = response.Data,
+                        Message = $"Close of position {positionId} was not confirmed",
+                        Timestamp = DateTime.UtcNow
+                    };
+                }
+
                 return response;
             }
             finally
