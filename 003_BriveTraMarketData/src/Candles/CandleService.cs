@@ -59,7 +59,7 @@ namespace BriveTra.MarketData.Candles
                     request.To,
                     cancellationToken);
 
-                if (bars is not null)
+                if (bars is not null && bars.Count > 0)
                 {
                     _logger.Debug($"V2 chart-history OK. Symbol={request.SymbolId.Value}, Period={request.Period}, Count={bars.Count}");
                     return Ok(bars.Select(b => MapBarDtoToCandle(b, request.SymbolId.Value, request.Period)));
@@ -130,7 +130,7 @@ namespace BriveTra.MarketData.Candles
                     windowTo,
                     cancellationToken);
 
-                if (bars is not null)
+                if (bars is not null && bars.Count > 0)
                 {
                     // Sort newest-first so Take keeps the most recent N bars, then sort back to
                     // ascending so the chart receives them oldest-first. For example, with 250
