@@ -24,6 +24,7 @@ public sealed class AlertService(IRestApiClient apiClient, IAlertRepository repo
     private readonly IRestApiClient _apiClient = apiClient ?? throw new ArgumentNullException(nameof(apiClient));
     private readonly FileLogger _logger = LogManager.Instance.GetLogger(nameof(AlertService));
     private readonly IAlertRepository _repository = repository ?? throw new ArgumentNullException(nameof(repository));
+    private volatile bool _allAlertsLoaded;
 
     /// <summary>
     /// Occurs when a new alert is received from the server.
@@ -55,9 +56,9 @@ public sealed class AlertService(IRestApiClient apiClient, IAlertRepository repo
             // response just like a network error.
             var alerts = _repository.GetAll();
 
-            // Any non-empty cache short-circuits the server, so alerts created elsewhere stay
-            // unseen until the cache is emptied; only an empty cache triggers a fetch.
-            if (alerts.Any())
+            // Once the full list has been fetched, a non-empty cache short-circuits the server, so
+            // alerts created elsewhere stay unseen until the cache is emptied.
+            if (_allAlertsLoaded && alerts.Any())
             {
                 _logger.Debug("Returned cached alerts.");
                 return new ApiResponse<IEnumerable<Alert>> { Success = true, Data = alerts };
@@ -72,6 +73,7 @@ public sealed class AlertService(IRestApiClient apiClient, IAlertRepository repo
             {
                 // Cache the fetched alerts
                 foreach (var alert in response) _repository.AddOrUpdate(alert);
+                _allAlertsLoaded = true;
 
                 _logger.Debug("Fetched alerts from API.");
                 return new ApiResponse<IEnumerable<Alert>> { Success = true, Data = response };
