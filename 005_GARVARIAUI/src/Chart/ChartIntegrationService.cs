@@ -20,6 +20,7 @@ namespace GARVARIA.UI.Chart
         private GARVARIA.UI.ViewModels.ChartViewModel? _legacyChartVm;
         private GARVARIA.UI.ViewModels.ChartTabViewModel? _tabVm;
         private readonly List<Action> _unsubscribeActions = new();
+        private readonly Dictionary<Guid, string> _indicatorTypes = new();
 
         #endregion
 
@@ -344,16 +345,18 @@ namespace GARVARIA.UI.Chart
 
             Action<Domain.Models.Indicators.IndicatorInstance> addedHandler = (instance) =>
             {
+                _indicatorTypes[instance.Id] = instance.Type ?? "";
                 ApplyIndicatorToChart(instance);
                 IndicatorsChanged?.Invoke();
             };
 
             Action<Guid> removedHandler = (id) =>
             {
-                // The chart is asked to remove the Guid's string form. A hyphenated Guid contains
-                // none of RSI, MACD, STOCH, CCI or ATR, so by the shown code this always goes to
-                // RemoveIndicator and never to RemoveOscillator.
-                RemoveIndicatorFromChart(id.ToString());
+                // The chart is asked to remove the type recorded when the instance was added, so
+                // oscillators go to RemoveOscillator. Unknown ids fall back to the Guid's string form.
+                var name = _indicatorTypes.TryGetValue(id, out var t) ? t : id.ToString();
+                _indicatorTypes.Remove(id);
+                RemoveIndicatorFromChart(name);
                 IndicatorsChanged?.Invoke();
             };
 
