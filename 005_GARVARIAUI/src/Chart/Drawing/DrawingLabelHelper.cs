@@ -37,7 +37,7 @@ namespace GARVARIA.UI.Chart.Drawing
             double badgeX = chartWidth;
             // Centres the 16 px badge on the level, then keeps it fully inside the price area;
             // with y = 3 it sits at 0, not -5.
-            double badgeY = Math.Clamp(y - 8, 0, chartHeight - 16);
+            double badgeY = Math.Clamp(y - 8, 0, Math.Max(0, chartHeight - 16));
             var bgColor = Color.FromArgb(0xE6, color.R, color.G, color.B);
             var rect = new Rect(badgeX, badgeY, badgeW, 16);
             ctx.DrawRectangle(new SolidColorBrush(bgColor), null, rect, 2, 2);
@@ -65,7 +65,7 @@ namespace GARVARIA.UI.Chart.Drawing
             double badgeW = Math.Max(64, text.Width + 12);
             // Centres the badge on x but keeps it within the width; a 64 px badge at x = 10 starts
             // at 0.
-            double badgeX = Math.Clamp(x - badgeW / 2, 0, chartWidth - badgeW);
+            double badgeX = Math.Clamp(x - badgeW / 2, 0, Math.Max(0, chartWidth - badgeW));
             // Placed at chartHeight, i.e. in the time-axis row below the plot area.
             double badgeY = chartHeight;
             var bgColor = Color.FromArgb(0xFF, color.R, color.G, color.B);
