@@ -572,12 +572,12 @@ public class DrawingManager
         }
         if (_isDragging && _selectedDrawing != null)
         {
-            // Deltas are taken from the previous move, not from the press point, so each move
-            // event applies only its own increment and the last position is stored right after.
-            double dx = chartX - _dragLastX;
+            // Deltas are taken from the last applied position, not from the press point. Only whole
+            // bars are applied to x, and the unapplied fraction carries over to the next move.
+            double dx = Math.Round(chartX - _dragLastX);
             double dy = chartY - _dragLastY;
             ApplyDrag(_selectedDrawing, _dragHandle, dx, dy);
-            _dragLastX = chartX;
+            _dragLastX += dx;
             _dragLastY = chartY;
             return true;
         }
@@ -940,7 +940,7 @@ public class DrawingManager
 
     /// <summary>
     /// Drag deltas arrive in chart units: dx in bar-index units, dy in price. dx is rounded per
-    /// move event, so a pointer creeping 0.4 bars per event never moves an index, while prices
+    /// call, and the caller carries any unapplied fraction, while prices
     /// follow exactly. Example: dx 1.6 moves indices by 2 bars.
     /// </summary>
     private static void ApplyDrag(DrawingObject d, string handle, double dx, double dy)
