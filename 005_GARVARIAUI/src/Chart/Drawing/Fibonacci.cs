@@ -218,18 +218,19 @@ namespace GARVARIA.UI.Chart.Drawing
                 // Each fan ray passes through the End column at a fraction of the vertical pixel
                 // move. For example, y1 200, y2 100 and level 0.5 give yEnd 150.
                 double yEnd = (y1 + dy * level);
-                double xEnd = chartWidth; // Extend to right edge
+                double xEnd = dx < 0 ? 0 : chartWidth; // Extend to the edge on the end anchor's side
 
-                // Calculate y at chartWidth assuming line continues
+                // Calculate y at xEnd assuming line continues
                 // slope m = (yEnd - y1) / (dx)
-                // yAtChartWidth = y1 + m * (chartWidth - x1)
+                // yAtChartWidth = y1 + m * (xEnd - x1)
+                if (dx == 0) continue;
                 double slope = (yEnd - y1) / dx;
-                // The ray is extended to the right chart edge. With x1 0, dx 100 and chartWidth
-                // 600, the slope is -0.5 and yAtWidth is -100. Points off-canvas are left for the
-                // renderer to clip.
-                double yAtWidth = y1 + slope * (chartWidth - x1);
+                // The ray is extended to the chart edge on the end anchor's side. With x1 0, dx
+                // 100 and chartWidth 600, the slope is -0.5 and yAtWidth is -100. Points
+                // off-canvas are left for the renderer to clip.
+                double yAtWidth = y1 + slope * (xEnd - x1);
                 
-                // Draw from start to the right edge 
+                // Draw from start to the chart edge
                 context.DrawLine(pen, new Point(x1, y1), new Point(xEnd, yAtWidth));
             }
 
