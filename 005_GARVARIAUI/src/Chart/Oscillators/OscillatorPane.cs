@@ -1012,12 +1012,12 @@ public class OscillatorPane : UserControl
             return;
         }
 
-        // While a trendline is half drawn, the pointer moves only the preview end. The next Redraw
-        // picks it up; CrosshairMoved is not raised during this.
+        // While a trendline is half drawn, the pointer moves only the preview end, and Redraw
+        // shows it; CrosshairMoved is not raised during this.
         if (_drawingInProgress is not null)
         {
             _drawingPreviewEnd = pos;
-            DrawCrosshair();
+            Redraw();
             return;
         }
 
