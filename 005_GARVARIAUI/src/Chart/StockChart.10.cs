@@ -147,7 +147,7 @@ public partial class StockChart : Control
                 e.Handled = true;
                 return;
             }
-            double candleIndex = _viewport.XToIndex(pos.X, chartBounds.Width, theme.YScaleWidth);
+            double candleIndex = _viewport.XToIndex(pos.X, chartBounds.Width, yScaleWidth);
             double price = _viewport.YToPrice(pos.Y, chartBounds.Height);
             var hitDrawing = HitTestDrawing(candleIndex, price, chartBounds.Width, chartBounds.Height);
             if (hitDrawing != null)
