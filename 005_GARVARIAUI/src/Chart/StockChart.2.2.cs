@@ -516,7 +516,7 @@ public partial class StockChart : Control
         // Bar count is the absolute index distance, so measuring backwards gives the same count.
         int barCount = Math.Abs(_measureEndIndex - _measureStartIndex);
         double priceDiff = _measureEndPrice - _measureStartPrice;
-        int points = (int)Math.Round(Math.Abs(priceDiff) * 100_000);
+        int points = (int)Math.Round(Math.Abs(priceDiff) * Math.Pow(10, PriceDigits));
         // The percent is relative to the start price. A zero start price shows 0% instead of
         // dividing by zero.
         double percent = _measureStartPrice != 0
