@@ -584,7 +584,7 @@ public partial class StockChart : Avalonia.Controls.Control
         var labelRectX = chartRect.Right;
         // Keeps the price label fully inside the plot vertically. At a cursor near the top, y
         // minus half the height would go above Top, so the label is clamped to Top.
-        var labelRectY = Math.Clamp(y - labelRectHeight / 2, chartRect.Top, chartRect.Bottom - labelRectHeight);
+        var labelRectY = Math.Max(chartRect.Top, Math.Min(y - labelRectHeight / 2, chartRect.Bottom - labelRectHeight));
 
         var labelRect = new Rect(labelRectX, labelRectY, labelRectWidth, labelRectHeight);
         context.DrawRectangle(crosshairLabelBrush, null, labelRect, 2, 2);
@@ -609,7 +609,7 @@ public partial class StockChart : Avalonia.Controls.Control
             var timeRectHeight = Math.Max(scaleHeight, timeLabelText.Height + 4);
             // Centres the time label on the crosshair but clamps it between the left and right
             // chart edges. A 60 px label at x = 10 starts at Left, not at -20.
-            var timeRectX = Math.Clamp(x - timeRectWidth / 2, chartRect.Left, chartRect.Right - timeRectWidth);
+            var timeRectX = Math.Max(chartRect.Left, Math.Min(x - timeRectWidth / 2, chartRect.Right - timeRectWidth));
             var timeRectY = chartRect.Bottom;
 
             var timeRect = new Rect(timeRectX, timeRectY, timeRectWidth, timeRectHeight);
