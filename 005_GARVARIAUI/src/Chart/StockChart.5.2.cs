@@ -210,8 +210,9 @@ namespace GARVARIA.UI.Chart
         {
             if (Candles.Count < period) return;
             
-            if (!_indicatorConfigs.Any(c => c.Type == "Envelopes"))
+            if (!_indicatorConfigs.Any(c => c.Type == "Envelopes" && c.Period == period && c.Item3 == deviation))
             {
+                _indicatorConfigs.RemoveAll(c => c.Type == "Envelopes" && c.Period == period);
                 // The deviation is kept in the third tuple slot so the setup can be rebuilt from
                 // the config list.
                 _indicatorConfigs.Add(("Envelopes", period, deviation, 0, 0));
