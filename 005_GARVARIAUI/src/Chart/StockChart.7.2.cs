@@ -307,7 +307,7 @@ namespace GARVARIA.UI.Chart
                         boxStartIdx = i;
                         barsSinceTopUpdate = 0;
                     }
-                    else if (Candles[i].Low < boxBottom)
+                    else if (Candles[i].Low < boxBottom && barsSinceTopUpdate < 3)
                     {
                         boxBottom = Candles[i].Low;
                         barsSinceTopUpdate = 0;
@@ -317,8 +317,8 @@ namespace GARVARIA.UI.Chart
                         barsSinceTopUpdate++;
                     }
 
-                    // A lower low has already lowered boxBottom above, so this condition can hold
-                    // only when the low breaks boxBottom and the counter already reaches 3.
+                    // Once the counter reaches 3 boxBottom is no longer lowered above, so this
+                    // condition holds when a later low breaks boxBottom and closes the box.
                     if (Candles[i].Low < boxBottom && barsSinceTopUpdate >= 3)
                     {
                         boxes.Add((boxStartIdx, i, boxTop, boxBottom, true));
