@@ -151,7 +151,7 @@ public partial class StockChart : Control
     /// </summary>
     public void AddChaikinVolatility(int period = 10, int smoothPeriod = 10, Color? color = null)
     {
-        if (Candles.Count < period + 1) return;
+        if (Candles.Count < Math.Max(period + 1, smoothPeriod)) return;
         if (!_indicatorConfigs.Any(c => c.Type == "ChaikinVol" && c.Period == period))
             _indicatorConfigs.Add(("ChaikinVol", period, smoothPeriod, 0, 0));
         IndicatorChanged?.Invoke();
@@ -161,13 +161,13 @@ public partial class StockChart : Control
             highLowDiff[i] = Candles[i].High - Candles[i].Low;
 
         var smoothedDiff = new double[Candles.Count];
-        // The smoothing uses period, not smoothPeriod; smoothPeriod is only stored in the config
-        // and shown in the label.
-        var multiplier = 2.0 / (period + 1);
-        // The exponential smoothing is seeded with the plain average of the first period ranges.
-        // Entries before period-1 stay 0.
-        smoothedDiff[period - 1] = highLowDiff.Take(period).Average();
-        for (int i = period; i < Candles.Count; i++)
+        // The smoothing uses smoothPeriod, which is also stored in the config and shown in the
+        // label.
+        var multiplier = 2.0 / (smoothPeriod + 1);
+        // The exponential smoothing is seeded with the plain average of the first smoothPeriod ranges.
+        // Entries before smoothPeriod-1 stay 0.
+        smoothedDiff[smoothPeriod - 1] = highLowDiff.Take(smoothPeriod).Average();
+        for (int i = smoothPeriod; i < Candles.Count; i++)
             smoothedDiff[i] = (highLowDiff[i] - smoothedDiff[i - 1]) * multiplier + smoothedDiff[i - 1];
 
         var values = new double[Candles.Count];
