@@ -30,21 +30,37 @@ namespace GARVARIA.UI.Chart
             if (string.IsNullOrWhiteSpace(configName))
                 return false;
 
-            // The number between the first "(" and ")" is used as the period. Titles like
-            // "Stochastic (14,3)" fail int.TryParse and "MACD" has no brackets, so both leave
-            // parsedPeriod at 0.
+            // The first number between "(" and ")" is used as the period. In titles like
+            // "Stochastic (14,3)" the second number must match too. "MACD" has no brackets, so
+            // its "#n" suffix picks the nth config of that name.
             int open = paneName.IndexOf('(');
             int close = paneName.IndexOf(')');
             int parsedPeriod = 0;
+            int parsedParam = int.MinValue;
             if (open >= 0 && close > open + 1)
-                int.TryParse(paneName.Substring(open + 1, close - open - 1).Trim(), out parsedPeriod);
+            {
+                var parts = paneName.Substring(open + 1, close - open - 1).Split(',');
+                int.TryParse(parts[0].Trim(), out parsedPeriod);
+                if (parts.Length > 1 && !int.TryParse(parts[1].Trim(), out parsedParam))
+                    parsedParam = int.MinValue;
+            }
+            int parsedOrdinal = 1;
+            int hash = paneName.LastIndexOf('#');
+            if (hash > close && !int.TryParse(paneName.Substring(hash + 1).Trim(), out parsedOrdinal))
+                parsedOrdinal = 1;
 
             // A name-plus-period match is tried first. With no period, or no exact match, the
             // first config with the same name is removed instead. With two RSI(14) entries, the
             // first one in the list is removed even if the "#2" pane was closed.
             int foundIndex = parsedPeriod > 0
-                ? _indicatorConfigs.FindIndex(c => c.Item1 == configName && c.Item2 == parsedPeriod)
+                ? _indicatorConfigs.FindIndex(c => c.Item1 == configName && c.Item2 == parsedPeriod
+                    && (parsedParam == int.MinValue || c.Item3 == parsedParam))
                 : -1;
+            if (foundIndex < 0 && parsedPeriod <= 0 && parsedOrdinal > 1)
+            {
+                int seen = 0;
+                foundIndex = _indicatorConfigs.FindIndex(c => c.Item1 == configName && ++seen == parsedOrdinal);
+            }
             if (foundIndex < 0)
                 foundIndex = _indicatorConfigs.FindIndex(c => c.Item1 == configName);
             if (foundIndex < 0)
@@ -341,9 +357,8 @@ namespace GARVARIA.UI.Chart
             
     var rMac = macdColor ?? Avalonia.Media.Colors.Red;
     var rSig = signalColor ?? Avalonia.Media.Color.Parse("#8C3A3A");
-            var recalcKey = $"MACD|{fastPeriod}|{slowPeriod}|{signalPeriod}";
-            // The count covers every MACD config regardless of its periods, while recalcKey
-            // includes all three periods.
+            var recalcKey = "MACD";
+            // The count and recalcKey both cover every MACD config regardless of its periods.
             var ord = NextOscillatorOrdinal(recalcKey, CountConfigs("MACD"));
             var secName = AppendOscillatorOrdinal("MACD", ord);
             var keyMac = ord <= 1 ? "MACD" : $"MACD_{ord}";
@@ -415,7 +430,7 @@ namespace GARVARIA.UI.Chart
             
             var rk = kColor ?? Avalonia.Media.Colors.Blue;
             var rd = dColor ?? Avalonia.Media.Colors.Orange;
-            var recalcKey = $"STOCH|{kPeriod}|{dPeriod}";
+            var recalcKey = "STOCH";
             var ord = NextOscillatorOrdinal(recalcKey, CountConfigs("STOCH"));
             // %K and %D are sent together, one pane with both lines.
             var secName = AppendOscillatorOrdinal($"Stochastic ({kPeriod},{dPeriod})", ord);
