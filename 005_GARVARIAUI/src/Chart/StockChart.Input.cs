@@ -485,7 +485,7 @@ public partial class StockChart
                     // The saved range is rejected if it cuts off visible data or is more than 6
                     // times the data span. For example, data of 100..110 rejects any saved range
                     // wider than 60.
-                    if (state.MinPrice < dataMin || state.MaxPrice > dataMax ||
+                    if (state.MinPrice > dataMin || state.MaxPrice < dataMax ||
                         (dataRange > 0 && savedRange > dataRange * 6))
                         manualY = false;
                 }
