@@ -40,6 +40,7 @@ public partial class StockChartViewModel : ObservableObject, IDisposable
     [ObservableProperty] private double _priceChange;
     private bool _suppressStateSave;
     private SymbolId _symbolId;
+    private int _timeframeRequestId;
 
     public int CurrentPeriod { get; private set; } = 1;
 
@@ -270,6 +271,8 @@ public partial class StockChartViewModel : ObservableObject, IDisposable
         if (oldPeriod == newPeriod)
             return;
 
+        var requestId = ++_timeframeRequestId;
+
         if (_chartRef != null && _chartRef.TryGetTarget(out var chart))
         {
             var state = chart.CaptureUserState();
@@ -291,6 +294,9 @@ public partial class StockChartViewModel : ObservableObject, IDisposable
 
                 var loaded = await _chartDataService.LoadLastCandlesAsync(
                     _symbolId, Symbol, newPeriod, 500, false);
+
+                if (requestId != _timeframeRequestId)
+                    return;
 
                 if (loaded)
                 {
@@ -323,11 +329,18 @@ public partial class StockChartViewModel : ObservableObject, IDisposable
             }
             catch (Exception)
             {
+                if (requestId == _timeframeRequestId)
+                {
+                    CurrentPeriod = oldPeriod;
+                    Interval = PeriodToIntervalString(oldPeriod);
+                    _candleIntervalMs = GetIntervalMs(Interval);
+                }
             }
         }
         finally
         {
-            _suppressStateSave = false;
+            if (requestId == _timeframeRequestId)
+                _suppressStateSave = false;
         }
     }
 
