@@ -325,8 +325,8 @@ internal sealed class Program
     }
 
     /// <summary>
-    /// Both decimal and group separators are ".", so "1.234" is ambiguous when parsing; digit
-    /// grouping only appears with group-separating formats such as "N".
+    /// The decimal separator is "." and the group separator is ",", so "1.234" parses as a
+    /// fraction; digit grouping only appears with group-separating formats such as "N".
     /// </summary>
     public static void ApplyDotNumberFormat()
     {
@@ -334,11 +334,11 @@ internal sealed class Program
         {
             var dotFormat = (NumberFormatInfo)CultureInfo.InvariantCulture.NumberFormat.Clone();
             dotFormat.NumberDecimalSeparator = ".";
-            dotFormat.NumberGroupSeparator = ".";
+            dotFormat.NumberGroupSeparator = ",";
             dotFormat.PercentDecimalSeparator = ".";
-            dotFormat.PercentGroupSeparator = ".";
+            dotFormat.PercentGroupSeparator = ",";
             dotFormat.CurrencyDecimalSeparator = ".";
-            dotFormat.CurrencyGroupSeparator = ".";
+            dotFormat.CurrencyGroupSeparator = ",";
 
             // Cloning the current culture keeps its date, calendar and text rules and replaces
             // only the number format.

@@ -147,7 +147,7 @@ public class TradeTests
 
         var view = new GARVARIA.UI.Views.TradePanel { DataContext = panel };
         var window = new Avalonia.Controls.Window { Content = view, Width = 1200, Height = 400 };
-        // The footer's money reads as the status bar's under the program's number culture ("." for both separators, Program.ApplyDotNumberFormat).
+        // The footer's money reads as the status bar's whatever the number culture, here one with "." for both separators.
         var culture = System.Globalization.CultureInfo.CurrentCulture;
         var dot = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
         dot.NumberFormat.NumberGroupSeparator = ".";
@@ -702,7 +702,7 @@ public class TradeTests
         await using var session = await StandInSession.StartAsync().WaitAsync(Limit);
         await session.LoginAsync().WaitAsync(Limit);
         var panel = await PanelAsync().WaitAsync(Limit);
-        // The program's number culture: "." for both separators (Program.ApplyDotNumberFormat).
+        // The summary reads the same whatever the number culture, here one with "." for both separators.
         var culture = System.Globalization.CultureInfo.CurrentCulture;
         var dot = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
         dot.NumberFormat.NumberGroupSeparator = ".";
