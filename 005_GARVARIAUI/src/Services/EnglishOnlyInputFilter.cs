@@ -10,8 +10,9 @@ namespace GARVARIA.UI.Services;
 /// Keystrokes and clipboard pastes of every TextBox are routed through here:
 /// typed characters outside ASCII are rejected, and non-ASCII clipboard
 /// content is dropped entirely.
-/// The class handlers are installed on TopLevel at the Tunnel stage, so they
-/// see the events before they reach the TextBox.
+/// The text-input handler is installed on TopLevel at the Tunnel stage, so it
+/// sees keystrokes before they reach the TextBox; the paste handler listens at
+/// the Bubble stage, the only stage on which that event is routed.
 /// </summary>
 public static class EnglishOnlyInputFilter
 {
@@ -34,7 +35,7 @@ public static class EnglishOnlyInputFilter
 
         TextBox.PastingFromClipboardEvent.AddClassHandler<TopLevel>(
             OnPastingFromClipboard,
-            RoutingStrategies.Tunnel,
+            RoutingStrategies.Bubble,
             handledEventsToo: false);
     }
 
