@@ -88,13 +88,14 @@ public static class OscillatorDrawingsPersistence {
         var tmp = path + ".tmp";
 
         // A leftover .tmp means a save stopped between the write and the Move. It is promoted only
-        // when newer than the main file or when no main file exists; an older .tmp stays on disk
-        // untouched.
+        // when it parses and is newer than the main file or no main file exists; otherwise the .tmp
+        // stays on disk untouched.
         if (File.Exists(tmp)) {
             var tmpInfo = new FileInfo(tmp);
             var mainInfo = File.Exists(path) ? new FileInfo(path) : null;
             if (mainInfo == null || tmpInfo.LastWriteTimeUtc > mainInfo.LastWriteTimeUtc) {
                 try {
+                    JsonSerializer.Deserialize<List<OscillatorPaneDrawingsSnapshot>>(File.ReadAllText(tmp), JsonOptions);
                     File.Move(tmp, path, overwrite: true);
                     Console.WriteLine($"[OscillatorDrawings] ♻️ Recovered orphan .tmp for {chartId}");
                 } catch { /* best-effort */ }
