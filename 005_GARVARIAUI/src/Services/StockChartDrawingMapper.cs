@@ -197,7 +197,8 @@ public static class StockChartDrawingMapper
         if (!string.IsNullOrEmpty(dto.Key))
             obj.Key = dto.Key;
 
-        // Description is written on save but not restored here.
+        // Description is written on save and restored here.
+        obj.Description         = dto.Description ?? obj.Description;
         obj.Name                = dto.Name;
         obj.LineColor           = StockChartDrawingDto.HexToColor(dto.LineColorHex);
         obj.LineWeight          = dto.LineWeight;
