@@ -139,6 +139,8 @@ public static class StockChartIndicatorPersistence
             {
                 try
                 {
+                    // The tmp must parse in full before it may replace the main snapshot.
+                    JsonSerializer.Deserialize<List<IndicatorConfigSnapshot>>(System.IO.File.ReadAllText(tmp), JsonOptions);
                     System.IO.File.Move(tmp, path, overwrite: true);
                     Console.WriteLine($"[Indicators] ♻️ Recovered orphan snapshot .tmp for chart {chartId}");
                 }
