@@ -117,7 +117,7 @@ namespace GARVARIA.UI.Services.Trading
             }
             catch
             {
-                return true;
+                return false;
             }
         }
 
