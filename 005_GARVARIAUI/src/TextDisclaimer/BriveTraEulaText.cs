@@ -30,7 +30,7 @@ public static class BriveTraEulaText
                 // Same directory resolution as the risk disclosure: entry assembly location, then
                 // process path, then empty.
                 var exeDir = Path.GetDirectoryName(
-                                 Assembly.GetEntryAssembly()?.Location
+                                 (string.IsNullOrEmpty(Assembly.GetEntryAssembly()?.Location) ? null : Assembly.GetEntryAssembly()!.Location)
                              ?? Environment.ProcessPath
                              ?? string.Empty)
                              ?? string.Empty;
