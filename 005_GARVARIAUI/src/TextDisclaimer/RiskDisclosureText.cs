@@ -33,8 +33,9 @@ public static class RiskDisclosureText
                 // The entry assembly location comes first, then the process path; with neither,
                 // the empty string makes GetDirectoryName return null, which is also mapped to
                 // empty.
+                var location = Assembly.GetEntryAssembly()?.Location;
                 var exeDir = Path.GetDirectoryName(
-                                 Assembly.GetEntryAssembly()?.Location
+                                 (string.IsNullOrEmpty(location) ? null : location)
                              ?? Environment.ProcessPath
                              ?? string.Empty)
                              ?? string.Empty;
