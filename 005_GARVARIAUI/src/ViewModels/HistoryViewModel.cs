@@ -36,8 +36,8 @@ namespace GARVARIA.UI.ViewModels
         /// <summary>
         /// Each set holds the tickets already appended to the matching grid collection. Populating
         /// adds only tickets that are not yet in the set, so repeated polls over overlapping
-        /// windows never add a row twice. A ticket is removed from its set when its row is trimmed
-        /// off the front of a capped collection.
+        /// windows never add a row twice. A ticket stays in its set when its row is trimmed off the
+        /// front of a capped collection.
         /// </summary>
         private readonly HashSet<ulong> _seenDealsOrdersTickets = new();
         private readonly HashSet<ulong> _seenDealsTickets = new();
@@ -338,7 +338,11 @@ namespace GARVARIA.UI.ViewModels
             }
             catch (Exception)
             {
-                // ignored
+                // Polling retries the load from the start of the requested range.
+                if (AuthenticationService.Instance.IsAuthenticated)
+                {
+                    StartRealtime();
+                }
             }
         }
 
@@ -940,10 +944,9 @@ namespace GARVARIA.UI.ViewModels
                     DealsItems.Add(deal);
                 }
                 // Each grid keeps at most 5000 rows, and the oldest are removed first. The trimmed
-                // ticket is forgotten, so the seen set stays in step with the rows shown.
+                // ticket stays in the seen set, so cached rows are not appended again.
                 while (DealsItems.Count > 5000)
                 {
-                    _seenDealsTickets.Remove(DealsItems[0].Ticket);
                     DealsItems.RemoveAt(0);
                 }
 
@@ -953,7 +956,6 @@ namespace GARVARIA.UI.ViewModels
                 }
                 while (PositionsItems.Count > 5000)
                 {
-                    _seenPositionsTickets.Remove(PositionsItems[0].Id);
                     PositionsItems.RemoveAt(0);
                 }
 
@@ -963,7 +965,6 @@ namespace GARVARIA.UI.ViewModels
                 }
                 while (OrdersItems.Count > 5000)
                 {
-                    _seenOrdersTickets.Remove(OrdersItems[0].Ticket);
                     OrdersItems.RemoveAt(0);
                 }
 
@@ -973,7 +974,6 @@ namespace GARVARIA.UI.ViewModels
                 }
                 while (SLTPItems.Count > 5000)
                 {
-                    _seenSLTPTickets.Remove(SLTPItems[0].Ticket);
                     SLTPItems.RemoveAt(0);
                 }
 
@@ -983,7 +983,6 @@ namespace GARVARIA.UI.ViewModels
                 }
                 while (TransactionsItems.Count > 5000)
                 {
-                    _seenTransactionsTickets.Remove(TransactionsItems[0].Ticket);
                     TransactionsItems.RemoveAt(0);
                 }
 
@@ -993,7 +992,6 @@ namespace GARVARIA.UI.ViewModels
                 }
                 while (DealsOrdersItems.Count > 5000)
                 {
-                    _seenDealsOrdersTickets.Remove(DealsOrdersItems[0].Ticket);
                     DealsOrdersItems.RemoveAt(0);
                 }
 
@@ -1169,7 +1167,10 @@ namespace GARVARIA.UI.ViewModels
                     await PopulateAllFromCacheAsync(generation);
 
                     // Move from pointer forward for next cycle
-                    _fromUtc = toUtc.AddSeconds(-3);
+                    if (IsGenerationCurrent(generation))
+                    {
+                        _fromUtc = toUtc.AddSeconds(-3);
+                    }
 
                     // A cancelled delay throws TaskCanceledException, which leaves the loop
                     // cleanly.
