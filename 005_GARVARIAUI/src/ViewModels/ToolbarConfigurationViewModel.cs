@@ -336,8 +336,8 @@ public partial class ToolbarConfigurationViewModel : ObservableObject
     partial void SubscribeToChartController();
 
     /// <summary>
-    /// Items whose command maps to no DrawingMode count as None, so they light up when the chart
-    /// drops to None.
+    /// Items whose command maps to no DrawingMode are left as they are, so their own highlight
+    /// is kept when the drawing mode changes.
     /// </summary>
     private void UpdateSelectionState(DrawingMode newMode)
     {
@@ -347,9 +347,8 @@ public partial class ToolbarConfigurationViewModel : ObservableObject
                     if (item.IsSelectable && !item.IsTimeframeItem && !item.IsIndependentToggle)
                     {
                         var mappedCommand = MapCommandToDrawingMode(item.CommandName);
-                        var itemDrawingMode = Enum.TryParse<DrawingMode>(mappedCommand, out var mode)
-                            ? mode
-                            : DrawingMode.None;
+                        if (!Enum.TryParse<DrawingMode>(mappedCommand, out var itemDrawingMode))
+                            continue;
                         item.IsSelected = itemDrawingMode == newMode;
                     }
     }
@@ -476,6 +475,7 @@ public partial class ToolbarConfigurationViewModel : ObservableObject
         }
         catch (Exception)
         {
+            throw;
         }
     }
 }
