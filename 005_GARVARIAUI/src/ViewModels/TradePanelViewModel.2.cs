@@ -495,7 +495,7 @@ namespace GARVARIA.UI.ViewModels
         // level and immediately issues a close request at the current market price.
         // A one-shot set prevents duplicate requests if multiple ticks arrive before
         // the position actually closes on the server.
-        private void OnMarketTickReceivedForLimitTrigger(object sender, MarketTickQuote tick)
+        private async void OnMarketTickReceivedForLimitTrigger(object sender, MarketTickQuote tick)
         {
             if (_isPausedForContextMenu || _isDisposed || tick == null)
                 return;
@@ -505,10 +505,9 @@ namespace GARVARIA.UI.ViewModels
             if (bid <= 0 || ask <= 0)
                 return;
 
-            // Positions is enumerated on the tick thread while close handlers remove and add rows
-            // through the UI dispatcher. A change during this loop can make the enumerator throw,
-            // and no handler here catches it.
-            foreach (var position in Positions)
+            // Positions is changed on the UI thread by close handlers, so the loop walks a copy
+            // taken on the UI thread rather than the live collection.
+            foreach (var position in await Dispatcher.UIThread.InvokeAsync(() => Positions.ToList()))
             {
                 if (position.SymbolId != tick.SymbolId)
                     continue;
