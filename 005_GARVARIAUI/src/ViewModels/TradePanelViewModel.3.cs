@@ -82,9 +82,11 @@ namespace GARVARIA.UI.ViewModels
         {
             try
             {
-                // A substring match also picks up stop-limit types. For example, "Buy Stop Limit"
-                // is deleted here as well as by DeleteStopLimitOrdersAsync.
-                var ordersToDelete = PendingOrders.Where(o => o.Type.Contains("Limit", StringComparison.OrdinalIgnoreCase)).ToList();
+                // Any type that mentions Stop is excluded, so "Buy Stop Limit" is left to
+                // DeleteStopLimitOrdersAsync.
+                var ordersToDelete = PendingOrders.Where(o =>
+                    o.Type.Contains("Limit", StringComparison.OrdinalIgnoreCase) &&
+                    !o.Type.Contains("Stop", StringComparison.OrdinalIgnoreCase)).ToList();
 
                 // Nothing to delete means no journal entry at all.
                 if (!ordersToDelete.Any())
