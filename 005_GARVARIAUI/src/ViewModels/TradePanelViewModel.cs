@@ -602,9 +602,17 @@ namespace GARVARIA.UI.ViewModels
             // This loop reads Positions on the event's thread, outside the dispatcher, just to
             // decide whether posting is worth it.
             bool matchesAnyPosition = false;
-            foreach (var pos in Positions)
+            try
             {
-                if (pos.SymbolId == e.SymbolId) { matchesAnyPosition = true; break; }
+                foreach (var pos in Positions)
+                {
+                    if (pos.SymbolId == e.SymbolId) { matchesAnyPosition = true; break; }
+                }
+            }
+            catch (Exception)
+            {
+                // The collection changed mid-scan; let the dispatcher pass decide.
+                matchesAnyPosition = true;
             }
             if (!matchesAnyPosition)
             {
