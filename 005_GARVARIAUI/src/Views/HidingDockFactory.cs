@@ -450,6 +450,7 @@ namespace GARVARIA.UI.Views
                 {
                     // The splitter was in front, so it takes the old position and the dock goes
                     // right after it.
+                    idx = Math.Min(saved.Index - 1, parentDock.VisibleDockables.Count);
                     parentDock.VisibleDockables.Insert(idx, saved.Splitter);
                     idx = Math.Min(idx + 1, parentDock.VisibleDockables.Count);
                     parentDock.VisibleDockables.Insert(idx, dockable);
