@@ -432,7 +432,7 @@ public partial class MainView : UserControl
                                     ? savedIdx 
                                     : owner.VisibleDockables.Count;
                                 
-                                _toolSplitterCache.TryGetValue(dockableId, out var splitter);
+                                bool hadSplitterEntry = _toolSplitterCache.TryGetValue(dockableId, out var splitter);
                                 bool splitterStillPresent = splitter != null && owner.VisibleDockables.Contains(splitter);
 
                                 if (splitter != null && !splitterStillPresent)
@@ -445,7 +445,7 @@ public partial class MainView : UserControl
                                     owner.VisibleDockables.Insert(safeIndex, splitter);
                                     owner.VisibleDockables.Insert(Math.Min(safeIndex + 1, owner.VisibleDockables.Count), dockable);
                                 }
-                                else if (owner.VisibleDockables.Count > 0 && !splitterStillPresent)
+                                else if (!hadSplitterEntry && owner.VisibleDockables.Count > 0 && !splitterStillPresent)
                                 {
                                     var newSplitter = new ProportionalDockSplitter();
                                     int safeIndex = Math.Min(insertIndex, owner.VisibleDockables.Count);
