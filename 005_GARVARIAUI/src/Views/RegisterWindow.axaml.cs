@@ -215,8 +215,9 @@ namespace GARVARIA.UI.Views
                 await writer.WriteAsync(ViewModel.GetAllCredentialsText());
                 await writer.FlushAsync();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Journal.Add(JournalSource.Trade, $"Failed to save account credentials: {ex.Message}");
             }
         }
 
