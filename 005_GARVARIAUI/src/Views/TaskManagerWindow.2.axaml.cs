@@ -502,6 +502,8 @@ public partial class TaskManagerWindow : Window
             {
                 // The report is written synchronously on the UI thread, and GetGpuInfo below
                 // starts external processes, so the window can pause while exporting.
+                try
+                {
                 using (var sw = new System.IO.StreamWriter(file.Path.LocalPath))
                 {
                     sw.WriteLine("=== GARVARIA Task Manager Report ===");
@@ -570,6 +572,11 @@ public partial class TaskManagerWindow : Window
                 }
 
                 StatusText.Text = $"Report exported to {file.Path.LocalPath}";
+                }
+                catch (Exception ex)
+                {
+                    StatusText.Text = $"Export failed: {ex.Message}";
+                }
             }
         }
     }
