@@ -621,6 +621,7 @@ namespace GARVARIA.UI.Views
             {
                 // The active interface is chosen again on every tick, so the figures follow
                 // whichever adapter currently has the most received traffic.
+                NetworkInterface? previousInterface = _activeNetworkInterface;
                 _activeNetworkInterface = GetActiveNetworkInterface();
                 if (_activeNetworkInterface == null)
                 {
@@ -644,13 +645,21 @@ namespace GARVARIA.UI.Views
                 IPInterfaceStatistics stats = _activeNetworkInterface.GetIPStatistics();
                 long currentBytesReceived = stats.BytesReceived;
                 long currentBytesSent = stats.BytesSent;
+                // When another adapter is chosen, its own counters become the baseline.
+                if (previousInterface == null || previousInterface.Id != _activeNetworkInterface.Id)
+                {
+                    _lastBytesReceived = currentBytesReceived;
+                    _lastBytesSent = currentBytesSent;
+                    _sessionStartBytesReceived = currentBytesReceived;
+                    _sessionStartBytesSent = currentBytesSent;
+                }
                 // This delta is a per-second rate only because the timer fires once a second. For
                 // example, 1,500,000 bytes between ticks is shown as about 1.5 MB/s.
                 long downloadSpeed = currentBytesReceived - _lastBytesReceived;
                 long uploadSpeed = currentBytesSent - _lastBytesSent;
 
-                // Negative deltas, such as after a counter reset or a change of the chosen
-                // interface, are shown as zero and never become a peak.
+                // Negative deltas, such as after a counter reset, are shown as zero and never
+                // become a peak.
                 if (downloadSpeed < 0) downloadSpeed = 0;
                 if (uploadSpeed < 0) uploadSpeed = 0;
 
@@ -670,7 +679,7 @@ namespace GARVARIA.UI.Views
                 NetPeakDownText.Text = $"↓ {FormatSpeed(_peakDownloadSpeed)}/s";
                 NetPeakUpText.Text = $"↑ {FormatSpeed(_peakUploadSpeed)}/s";
 
-                // Session totals (relative to app start baseline)
+                // Session totals (relative to the baseline of the chosen adapter)
                 long sessionRx = currentBytesReceived - _sessionStartBytesReceived;
                 long sessionTx = currentBytesSent - _sessionStartBytesSent;
                 if (sessionRx < 0) sessionRx = 0;
