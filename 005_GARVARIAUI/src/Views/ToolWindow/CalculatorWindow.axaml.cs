@@ -204,13 +204,16 @@ namespace GARVARIA.UI.Views.ToolWindow
             // underneath, the card goes over it, and the glow line goes on top. All three share a
             // margin of 4 and a corner radius of 16 so their edges line up. The acrylic layer
             // takes no hit tests, so clicks fall through to the card.
-            root.Children.Add(new ExperimentalAcrylicBorder
+            var acrylicMaterial = CreateAcrylicMaterial();
+            var acrylicBorder = new ExperimentalAcrylicBorder
             {
                 IsHitTestVisible = false,
                 CornerRadius = new CornerRadius(16),
                 Margin = new Thickness(4),
-                Material = CreateAcrylicMaterial()
-            });
+                Material = acrylicMaterial
+            };
+            acrylicMaterial.Bind(ExperimentalAcrylicMaterial.TintColorProperty, acrylicBorder.GetResourceObservable("ChartOptionsAcrylicTintColor"));
+            root.Children.Add(acrylicBorder);
 
             var card = new Border { Margin = new Thickness(4), Child = BuildCardGrid() };
             card.Classes.Add("CCard");
@@ -234,9 +237,9 @@ namespace GARVARIA.UI.Views.ToolWindow
                 TintOpacity = 0.88,
                 MaterialOpacity = 0.78
             };
-            // The tint color comes from a dynamic resource, so it follows theme changes without
-            // rebuilding the material. TintOpacity and MaterialOpacity are fixed values.
-            BindResource(material, ExperimentalAcrylicMaterial.TintColorProperty, "ChartOptionsAcrylicTintColor");
+            // The tint color is bound to a resource through the acrylic border in BuildContent, so
+            // it follows theme changes without rebuilding the material. TintOpacity and
+            // MaterialOpacity are fixed values.
             return material;
         }
 
@@ -589,7 +592,7 @@ namespace GARVARIA.UI.Views.ToolWindow
 
         /// <summary>
         /// This binding helper is used for properties set directly on controls rather than through
-        /// styles, such as the acrylic tint and per-button backgrounds.
+        /// styles, such as per-button backgrounds.
         /// </summary>
         private static void BindResource(AvaloniaObject target, AvaloniaProperty property, string resourceKey)
         {
