@@ -1037,6 +1037,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                     // changes while the awaits run.
                     var symbol = CurrentSymbol;
                     var symbolId = CurrentSymbolId;
+                    var period = CurrentPeriod;
 
                     System.Diagnostics.Debug.WriteLine($"[Refresh] Starting background refresh for {symbol} (SymbolId={symbolId}, Period={CurrentPeriod}) - NOT changing symbol");
 
@@ -1080,6 +1081,12 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
 
                     // Fetch recent data from C# SDK (last 5 days)
                     var newCandles = await _chartDataService!.RefreshRecentCandlesAsync(symbol, symbolId, (int)CurrentPeriod);
+
+                    // The chart may have switched symbol or timeframe while the awaits ran.
+                    if (symbol != CurrentSymbol || !Equals(symbolId, CurrentSymbolId) || !Equals(period, CurrentPeriod))
+                    {
+                        return;
+                    }
                     
                     System.Diagnostics.Debug.WriteLine($"[Refresh] Fetched {newCandles.Count} candles from SDK, updating existing chart (preserving zoom/scroll)");
                     
@@ -1118,6 +1125,13 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                         newCandles = mergedCandles;
                     }
                     
+                    // Older candles already on the chart are kept in front of the refreshed window.
+                    if (_currentChartData != null && _currentChartData.Count > 0)
+                    {
+                        var firstNewTime = newCandles.Count > 0 ? newCandles.Min(c => c.Time) : DateTime.MaxValue;
+                        newCandles = _currentChartData.Where(c => c.Time < firstNewTime).Concat(newCandles).OrderBy(c => c.Time).ToList();
+                    }
+
                     // CRITICAL: Pass tab ID to ensure data is loaded into the correct chart instance
                     // This prevents data mixing between different chart tabs/instances
                     var chartTabId = Id.ToString(); // Use the chart's GUID as tab ID
