@@ -349,6 +349,7 @@ public partial class ChartController
             return;
 
         var savedTabId = CurrentTabId;
+        var savedPeriod = CurrentPeriod;
 
         try
         {
@@ -390,17 +391,20 @@ public partial class ChartController
             }
 
             var candlesNeeded = ChartTimeframeUtilities.GetRecommendedCandleCount(newPeriod);
-            _currentChartData = await _chartDataService.GetChartDataAsync(CurrentSymbol, newPeriod, candlesNeeded);
+            var newChartData = await _chartDataService.GetChartDataAsync(CurrentSymbol, newPeriod, candlesNeeded);
 
-            if (_currentChartData == null || _currentChartData.Count == 0)
+            if (newChartData == null || newChartData.Count == 0)
             {
+                CurrentPeriod = savedPeriod;
                 // The previous tab id is restored only when the data fetch returned null, not when
                 // it returned an empty list, and only if the old id belongs to the same symbol.
-                if (_currentChartData == null && savedTabId != null && savedTabId != CurrentTabId &&
+                if (newChartData == null && savedTabId != null && savedTabId != CurrentTabId &&
                     savedTabId.StartsWith(CurrentSymbol.ToLower() + ":", StringComparison.OrdinalIgnoreCase))
                     CurrentTabId = savedTabId;
                 return;
             }
+
+            _currentChartData = newChartData;
 
             Dispatcher.UIThread.Post(() =>
             {
@@ -468,6 +472,7 @@ public partial class ChartController
         }
         catch (Exception)
         {
+            CurrentPeriod = savedPeriod;
             if (_currentChartData == null && savedTabId != null && savedTabId != CurrentTabId &&
                 savedTabId.StartsWith(CurrentSymbol.ToLower() + ":", StringComparison.OrdinalIgnoreCase))
                 CurrentTabId = savedTabId;
@@ -643,8 +648,8 @@ public partial class ChartController
                     else
                     {
                         // Any other case rebuilds the whole plot, which also removes drawings and
-                        // indicator plottables. The indicators are cleared here and rendered again
-                        // just below.
+                        // indicator plottables. Drawings are rendered again after the rebuild; the
+                        // indicators are cleared here and rendered again just below.
                         _avaPlot.Plot.Clear();
                         _chartPlottables.Clear();
                         _candlestickPlot = null;
@@ -655,6 +660,10 @@ public partial class ChartController
                         _candlestickPlot = plotResult.CandlestickPlot;
                         _currentChartPlot = plotResult.MainPlot;
                         _chartPlottables = new List<IPlottable>(plotResult.AllPlottables);
+
+                        foreach (var drawing in SelectableDrawings)
+                            if (drawing.DrawingSettings.IsVisible)
+                                drawing.Render(_avaPlot);
 
                         if (needsAutoFit)
                         {
