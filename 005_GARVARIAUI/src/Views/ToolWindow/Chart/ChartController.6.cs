@@ -150,12 +150,12 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
             // only wipe and reload identical state.
             if (string.IsNullOrEmpty(CurrentSymbol) || CurrentPeriod == newPeriod) return;
 
+            int previousPeriod = CurrentPeriod;
             try
             {
                 // Copied up front since the fields may change while this method awaits.
                 string symbolName = CurrentSymbol!;
                 var symbolId = CurrentSymbolId;
-                int previousPeriod = CurrentPeriod;
 
                 // The period is switched before loading so the zoom handler and history download
                 // use the new timeframe; it is restored below if loading fails.
@@ -226,6 +226,10 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                 // async void has no caller to receive exceptions, so every failure must be caught
                 // here or it would reach the dispatcher.
                 System.Diagnostics.Debug.WriteLine($"[Chart] Error loading period {newPeriod}m: {ex.Message}");
+                if (CurrentPeriod == newPeriod)
+                {
+                    CurrentPeriod = previousPeriod;
+                }
             }
         }
 
