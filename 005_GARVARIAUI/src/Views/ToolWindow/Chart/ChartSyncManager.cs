@@ -328,9 +328,12 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
             {
                 _dirtyCharts.Clear();
             }
-            // Stops the timer but leaves the pending flag as it is. With the flag still set,
-            // RequestBatchRefresh returns early until ForceRefresh clears it.
+            // Stops the timer and clears the pending flag, so the next request starts it again.
             _refreshThrottleTimer?.Stop();
+            lock (_batchLock)
+            {
+                _batchRefreshPending = false;
+            }
         }
         
         public bool IsReady()
