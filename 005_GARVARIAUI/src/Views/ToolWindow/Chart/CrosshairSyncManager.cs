@@ -43,6 +43,8 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
 
             // A null argument would throw when subscribing below, after the old chart's handlers
             // were already removed.
+            if (_mainChart != mainChart)
+                _mainCrosshair = null;
             _mainChart = mainChart;
 
             // Subscribe to new chart
@@ -301,6 +303,23 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                         _mainCrosshair.Value.hLine.IsVisible = false;
                 }
                 _mainChart.Refresh();
+            }
+
+            // Shared X axis chart
+            if (_sharedAxisControl != null && _sharedAxisCrosshair.HasValue)
+            {
+                var sharedChart = _sharedAxisControl.GetPlot();
+                if (sharedChart != null)
+                {
+                    lock (sharedChart.Plot.Sync)
+                    {
+                        if (_sharedAxisCrosshair.Value.vLine != null)
+                            _sharedAxisCrosshair.Value.vLine.IsVisible = false;
+                        if (_sharedAxisCrosshair.Value.hLine != null)
+                            _sharedAxisCrosshair.Value.hLine.IsVisible = false;
+                    }
+                    sharedChart.Refresh();
+                }
             }
 
             // Oscillator charts
