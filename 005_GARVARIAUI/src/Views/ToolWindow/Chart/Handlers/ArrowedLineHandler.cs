@@ -31,6 +31,7 @@ public class ArrowedLineHandler(
     private int _clickCount;
     private double _startX;
     private double _startY;
+    private AvaPlot? _previewPlot;
 
     public override void Activate()
     {
@@ -44,14 +45,16 @@ public class ArrowedLineHandler(
 
     public override void Deactivate()
     {
-        CleanupPreview(null);
+        CleanupPreview(_previewPlot);
+        _previewPlot?.Refresh();
         base.Deactivate();
     }
 
     public override void Reset()
     {
         _clickCount = 0;
-        CleanupPreview(null);
+        CleanupPreview(_previewPlot);
+        _previewPlot?.Refresh();
         base.Reset();
     }
 
@@ -144,6 +147,7 @@ public class ArrowedLineHandler(
     private void DrawArrowPreview(AvaPlot avaPlot,
         double startX, double startY, double endX, double endY)
     {
+        _previewPlot = avaPlot;
         lock (avaPlot.Plot.Sync)
         {
             // Draw the line
@@ -220,6 +224,7 @@ public class ArrowedLineHandler(
             new Coordinates(arrowLeftDataX, arrowLeftDataY),
             new Coordinates(arrowRightDataX, arrowRightDataY)
         ]);
+        arrowPolygon.Axes.YAxis = plot.Axes.Right;
 
         if (isPreview)
         {
