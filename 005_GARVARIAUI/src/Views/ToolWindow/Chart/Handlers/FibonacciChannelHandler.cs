@@ -29,6 +29,7 @@ public class FibonacciChannelHandler(
     private double _pointAy;
     private double _pointBx;
     private double _pointBy;
+    private AvaPlot? _avaPlot;
 
     public override void Activate()
     {
@@ -40,14 +41,16 @@ public class FibonacciChannelHandler(
 
     public override void Deactivate()
     {
-        CleanupPreview(null);
+        CleanupPreview(_avaPlot);
+        _avaPlot?.Refresh();
         base.Deactivate();
     }
 
     public override void Reset()
     {
         _clickCount = 0;
-        CleanupPreview(null);
+        CleanupPreview(_avaPlot);
+        _avaPlot?.Refresh();
         base.Reset();
     }
 
@@ -56,6 +59,7 @@ public class FibonacciChannelHandler(
         if (!IsActive)
             return false;
 
+        _avaPlot = avaPlot;
         _clickCount++;
         if (_clickCount == 1)
         {
@@ -111,6 +115,7 @@ public class FibonacciChannelHandler(
         if (!IsActive || _clickCount == 0)
             return false;
 
+        _avaPlot = avaPlot;
         CleanupPreview(avaPlot);
         if (_clickCount == 1)
             DrawLinePreview(avaPlot, _pointAx, _pointAy, coords.X, coords.Y);
@@ -190,9 +195,9 @@ public class FibonacciChannelHandler(
             // divisor.
             double distance = Math.Abs(dy * pointCx - dx * pointCy + pointBx * pointAy - pointBy * pointAx)
                               / Math.Sqrt(dx * dx + dy * dy);
-            // The sign of the cross product puts levels on C's side of the base line, so level 1.0
-            // passes through C.
-            var isAbove = dx * (pointCy - pointAy) - dy * (pointCx - pointAx) >= 0;
+            // The sign of the cross product, taken with the direction of dx, puts levels on C's side
+            // of the base line, so level 1.0 passes through C.
+            var isAbove = (dx * (pointCy - pointAy) - dy * (pointCx - pointAx)) * dx >= 0;
             var newDistance = isAbove ? distance : -distance;
 
             // Calculate fibonacci levels
