@@ -26,6 +26,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
         private int _clickCount = 0;
         private double _startX, _startY;
         private readonly List<IPlottable> _previewParts = [];
+        private AvaPlot _previewPlot;
 
         public FibonacciFanHandler(
             IChartToolbarBridge bridge,
@@ -52,14 +53,16 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
 
         public override void Deactivate()
         {
-            CleanupPreview(null);
+            CleanupPreview(_previewPlot);
+            _previewPlot?.Refresh();
             base.Deactivate();
         }
 
         public override void Reset()
         {
             _clickCount = 0;
-            CleanupPreview(null);
+            CleanupPreview(_previewPlot);
+            _previewPlot?.Refresh();
             base.Reset();
         }
 
@@ -132,6 +135,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
             CleanupPreview(avaPlot);
 
             // Draw preview lines
+            _previewPlot = avaPlot;
             DrawFibonacciFanPreview(avaPlot, _startX, _startY, coords.X, coords.Y);
 
             avaPlot.Refresh();
