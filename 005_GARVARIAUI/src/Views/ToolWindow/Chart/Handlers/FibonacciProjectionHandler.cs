@@ -26,6 +26,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
         private double _pointAx, _pointAy;
         private double _pointBx, _pointBy;
         private readonly List<IPlottable> _previewParts = [];
+        private AvaPlot _previewPlot;
 
         public FibonacciProjectionHandler(
             IChartToolbarBridge bridge,
@@ -126,6 +127,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
             if (!IsActive || _clickCount == 0) return false;
 
             // Clean up previous preview
+            _previewPlot = avaPlot;
             CleanupPreview(avaPlot);
 
             // Draw preview lines
@@ -153,6 +155,8 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
         /// </summary>
         private void CleanupPreview(AvaPlot avaPlot)
         {
+            bool refresh = avaPlot == null;
+            avaPlot ??= _previewPlot;
             if (avaPlot == null) return;
 
             lock (avaPlot.Plot.Sync)
@@ -163,6 +167,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
                 }
                 _previewParts.Clear();
             }
+            if (refresh) avaPlot.Refresh();
         }
 
         /// <summary>
