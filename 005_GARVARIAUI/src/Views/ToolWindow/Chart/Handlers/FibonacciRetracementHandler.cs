@@ -25,6 +25,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
         private int _clickCount = 0;
         private double _startX, _startY; // Start anchor
         private readonly List<IPlottable> _previewParts = [];
+        private AvaPlot _previewPlot; // Plot that currently holds the preview parts
 
         public FibonacciRetracementHandler(
             IChartToolbarBridge bridge,
@@ -47,14 +48,16 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
 
         public override void Deactivate()
         {
-            CleanupPreview(null);
+            CleanupPreview(_previewPlot);
+            _previewPlot?.Refresh();
             base.Deactivate();
         }
 
         public override void Reset()
         {
             _clickCount = 0;
-            CleanupPreview(null);
+            CleanupPreview(_previewPlot);
+            _previewPlot?.Refresh();
             base.Reset();
         }
 
@@ -116,6 +119,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
 
             // Update preview lines during mouse movement
             CleanupPreview(avaPlot);
+            _previewPlot = avaPlot;
 
             DrawFibonacciPreview(avaPlot, _startX, _startY, coords.X, coords.Y);
             avaPlot.Refresh();
