@@ -24,6 +24,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
         /// preview is on the plot.
         /// </summary>
         private HorizontalLine _previewLine = null;
+        private AvaPlot _previewPlot = null;
 
         public HorizontalLineHandler(
             IChartToolbarBridge bridge,
@@ -45,7 +46,8 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
 
         public override void Deactivate()
         {
-            CleanupPreview(null);
+            CleanupPreview(_previewPlot);
+            _previewPlot?.Refresh();
             base.Deactivate();
         }
 
@@ -103,6 +105,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Handlers
                 _previewLine.LineWidth = 2;
                 _previewLine.LinePattern = LinePattern.Dotted;
                 _previewLine.Axes.YAxis = avaPlot.Plot.Axes.Right;
+                _previewPlot = avaPlot;
             }
 
             avaPlot.Refresh();
