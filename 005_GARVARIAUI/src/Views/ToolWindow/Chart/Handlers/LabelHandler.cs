@@ -20,6 +20,7 @@ public class LabelHandler : ChartActionHandlerBase
     private readonly List<SelectableDrawingObject> _selectableDrawings;
     private readonly ChartController? _chartController;
     private LabelDrawing? _previewLabel;
+    private AvaPlot? _previewPlot;
 
     public LabelHandler(
         IChartToolbarBridge bridge,
@@ -46,7 +47,9 @@ public class LabelHandler : ChartActionHandlerBase
 
     public override void Deactivate()
     {
-        CleanupPreview();
+        var plot = _previewLabel != null ? _previewPlot : null;
+        CleanupPreview(plot);
+        plot?.Refresh();
         base.Deactivate();
     }
 
@@ -103,6 +106,7 @@ public class LabelHandler : ChartActionHandlerBase
                 textSettings.BackgroundColor = Colors.Gray.WithAlpha(100);
             }
             _previewLabel.Render(avaPlot);
+            _previewPlot = avaPlot;
         }
 
         avaPlot.Refresh();
