@@ -22,6 +22,7 @@ public class RayHandler : ChartActionHandlerBase
 
     private int _clickCount;
     private Scatter? _previewLine;
+    private AvaPlot? _previewPlot;
     private double _startX;
     private double _startY;
 
@@ -119,6 +120,7 @@ public class RayHandler : ChartActionHandlerBase
         lock (avaPlot.Plot.Sync)
         {
             CleanupPreview(avaPlot);
+            _previewPlot = avaPlot;
 
             // Calculate ray direction to the chart edge for the preview
             var axisLimits = avaPlot.Plot.Axes.GetLimits();
@@ -168,12 +170,18 @@ public class RayHandler : ChartActionHandlerBase
 
     private void CleanupPreview(AvaPlot? avaPlot = null)
     {
-        if (_previewLine != null && avaPlot != null)
+        var plot = avaPlot ?? _previewPlot;
+        if (_previewLine != null && plot != null)
         {
-            lock (avaPlot.Plot.Sync)
+            lock (plot.Plot.Sync)
             {
-                avaPlot.Plot.Remove(_previewLine);
+                plot.Plot.Remove(_previewLine);
                 _previewLine = null;
+            }
+
+            if (avaPlot == null)
+            {
+                plot.Refresh();
             }
         }
     }
