@@ -17,6 +17,7 @@ public class VerticalLineHandler : ChartActionHandlerBase
     private readonly List<SelectableDrawingObject> _selectableDrawings;
     private readonly string? _text;
     private VerticalLine? _previewLine;
+    private AvaPlot? _previewPlot;
 
     /// <summary>
     ///     Constructor for VerticalLineHandler.
@@ -45,7 +46,9 @@ public class VerticalLineHandler : ChartActionHandlerBase
 
     public override void Deactivate()
     {
-        CleanupPreview();
+        var previewPlot = _previewPlot;
+        CleanupPreview(previewPlot);
+        previewPlot?.Refresh();
         base.Deactivate();
     }
 
@@ -91,6 +94,7 @@ public class VerticalLineHandler : ChartActionHandlerBase
             CleanupPreview(avaPlot);
 
             _previewLine = avaPlot.Plot.Add.VerticalLine(coords.X);
+            _previewPlot = avaPlot;
             _previewLine.Color = Colors.Gray;
             _previewLine.LineWidth = 2;
             _previewLine.LinePattern = LinePattern.Dotted;
