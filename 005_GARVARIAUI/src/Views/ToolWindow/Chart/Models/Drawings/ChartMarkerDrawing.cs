@@ -192,6 +192,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings
             _controlPointMarkers = new List<Scatter>();
 
             var startMarker = avaPlot.Plot.Add.Scatter(new[] { _topPoint.X }, new[] { _topPoint.Y });
+            startMarker.Axes.YAxis = avaPlot.Plot.Axes.Right;
             startMarker.Color = Colors.Cyan;
             startMarker.MarkerSize = 12;
             startMarker.MarkerShape = MarkerShape.FilledCircle;
@@ -199,6 +200,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings
             _controlPointMarkers.Add(startMarker);
 
             var endMarker = avaPlot.Plot.Add.Scatter(new[] { _bottomPoint.X }, new[] { _bottomPoint.Y });
+            endMarker.Axes.YAxis = avaPlot.Plot.Axes.Right;
             endMarker.Color = Colors.Cyan;
             endMarker.MarkerSize = 12;
             endMarker.MarkerShape = MarkerShape.FilledCircle;
