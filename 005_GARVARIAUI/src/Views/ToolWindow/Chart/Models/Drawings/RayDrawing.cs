@@ -147,7 +147,12 @@ public class RayDrawing : SelectableDrawingObject
         var yAtBoundary = _startPoint.Y + slope * (xBoundary - _startPoint.X);
 
         // Check if Y is within bounds
-        yAtBoundary = Math.Max(limits.Bottom, Math.Min(limits.Top, yAtBoundary));
+        var clampedY = Math.Max(limits.Bottom, Math.Min(limits.Top, yAtBoundary));
+        if (clampedY != yAtBoundary && slope != 0)
+        {
+            xBoundary = _startPoint.X + (clampedY - _startPoint.Y) / slope;
+        }
+        yAtBoundary = clampedY;
 
         return new Coordinates(xBoundary, yAtBoundary);
     }
