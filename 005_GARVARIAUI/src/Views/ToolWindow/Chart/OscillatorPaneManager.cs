@@ -27,6 +27,7 @@ public partial class OscillatorPaneManager
     private readonly RowDefinition? _sharedAxisRow; // Reference to shared axis row
     private readonly Dictionary<Guid, OscillatorPaneControl> _oscillatorPanes = new();
     private readonly Dictionary<Guid, GridSplitter> _oscillatorSplitters = new();
+    private readonly Dictionary<Guid, (IndicatorInstance Instance, IndicatorDefinition Definition)> _oscillatorSettings = new();
 
     public OscillatorPaneManager(Grid container, ChartView chartView, Avalonia.Controls.RowDefinition mainChartRow, ChartSynchronizationManager chartSyncManager, RowDefinition? oscillatorContainerRow = null, GridSplitter? mainOscillatorSplitter = null, ChartSyncManager? newChartSyncManager = null, CrosshairSyncManager? crosshairSyncManager = null, RowDefinition? sharedAxisRow = null)
     {
@@ -57,6 +58,7 @@ public partial class OscillatorPaneManager
                 // A known id re-initialises the existing pane in place, so no rows, splitters,
                 // handlers or sync registrations are added twice.
                 _oscillatorPanes[instance.Id].Initialize(instance, definition, displayName);
+                _oscillatorSettings[instance.Id] = (instance, definition);
                 return;
             }
 
@@ -66,7 +68,13 @@ public partial class OscillatorPaneManager
             // The handlers capture instance.Id, so each pane always closes, maximises or opens
             // settings for its own indicator.
             pane.OnCloseRequested += (s, e) => RemoveOscillator(instance.Id);
-            pane.OnSettingsRequested += (s, e) => ShowSettings(instance, definition);
+            pane.OnSettingsRequested += (s, e) =>
+            {
+                (IndicatorInstance Instance, IndicatorDefinition Definition) current;
+                lock (_collectionLock)
+                    current = _oscillatorSettings.GetValueOrDefault(instance.Id, (instance, definition));
+                ShowSettings(current.Instance, current.Definition);
+            };
             pane.OnMaximizeRequested += (s, e) => MaximizePane(instance.Id);
             pane.OnMinimizeRequested += (s, e) => RestoreAllPanes();
 
@@ -170,6 +178,7 @@ public partial class OscillatorPaneManager
 
             _container.Children.Remove(pane);
             _oscillatorPanes.Remove(instanceId);
+            _oscillatorSettings.Remove(instanceId);
 
             if (hasSplitter && _oscillatorSplitters.TryGetValue(instanceId, out var splitter))
             {
@@ -267,14 +276,20 @@ public partial class OscillatorPaneManager
 
             _oscillatorPanes.Clear();
             _oscillatorSplitters.Clear();
+            _oscillatorSettings.Clear();
             // Every row definition in the container is dropped, splitter rows included, so the
             // next added pane starts again at row 0 with no splitter.
             _container.RowDefinitions.Clear();
 
             _container.IsVisible = false;
+            if (_mainOscillatorSplitter != null) _mainOscillatorSplitter.IsVisible = false;
 
-            // Only the main chart row is reset here. The splitter, oscillator container row and
-            // shared axis row keep their current settings.
+            // The splitter, oscillator container row and shared axis row are hidden, and the main
+            // chart row takes the full height.
+            if (_oscillatorContainerRow != null)
+                _oscillatorContainerRow.Height = new GridLength(0);
+            if (_sharedAxisRow != null)
+                _sharedAxisRow.Height = new GridLength(0);
             if (_mainChartRow != null)
                 _mainChartRow.Height = new GridLength(1, GridUnitType.Star);
         }
