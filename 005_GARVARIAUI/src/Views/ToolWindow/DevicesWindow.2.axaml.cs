@@ -360,7 +360,7 @@ public partial class DevicesWindow : Window
             [Grid.ColumnProperty] = 2,
             Classes = { "DvCloseBtn" },
             VerticalAlignment = VerticalAlignment.Top,
-            Content = new SelectableTextBlock
+            Content = new TextBlock
             {
                 Text = "✕",
                 FontSize = 11,
@@ -576,7 +576,7 @@ public partial class DevicesWindow : Window
                 Spacing = 3,
                 Children =
                 {
-                    new SelectableTextBlock
+                    new TextBlock
                     {
                         Text = "✅ Save",
                         Foreground = Solid(0xFFFFFFFF),
@@ -604,7 +604,7 @@ public partial class DevicesWindow : Window
             [Grid.ColumnProperty] = 2,
             Classes = { "DvPrimaryBtn" },
             Background = Solid(0x20607080),
-            Content = new SelectableTextBlock
+            Content = new TextBlock
             {
                 Text = "Cancel",
                 Foreground = Solid(0xFF5A6A80),
@@ -759,8 +759,8 @@ public partial class DevicesWindow : Window
         Spacing = 4,
         Children =
         {
-            new SelectableTextBlock { Text = icon, FontSize = 10, VerticalAlignment = VerticalAlignment.Center },
-            new SelectableTextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center }
+            new TextBlock { Text = icon, FontSize = 10, VerticalAlignment = VerticalAlignment.Center },
+            new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center }
         }
     };
 
@@ -828,13 +828,13 @@ public partial class DevicesWindow : Window
     }
 
     /// <summary>
-    /// Runs the change on the thread pool without awaiting; view model properties it sets are then
-    /// raised from a background thread.
+    /// Starts the change from the UI thread without awaiting; view model properties it sets are
+    /// raised on the UI thread.
     /// </summary>
     private void OnSubmitPasswordChange(object? sender, RoutedEventArgs e)
     {
         if (DataContext is DevicesViewModel vm)
-            System.Threading.Tasks.Task.Run(async () => await vm.ChangePasswordAsync());
+            _ = vm.ChangePasswordAsync();
     }
 
     /// <summary>
@@ -852,6 +852,6 @@ public partial class DevicesWindow : Window
     private void OnTerminateAllClick(object? sender, RoutedEventArgs e)
     {
         if (DataContext is DevicesViewModel vm)
-            System.Threading.Tasks.Task.Run(async () => await vm.TerminateOtherSessionsAsync());
+            _ = vm.TerminateOtherSessionsAsync();
     }
 }
