@@ -16,6 +16,8 @@ public partial class DevicesWindow : Window
     public DevicesWindow()
     {
         InitializeComponent();
+        ViewModel = new DevicesViewModel();
+        DataContext = ViewModel;
     }
 
     private void InitializeComponent()
