@@ -431,8 +431,9 @@ public partial class MarketWatchView : UserControl
     {
         // Show Symbols tab, hide others
         SymbolsContent.IsVisible = true;
-        // Only the Ticks and Details panels are hidden here. MarketWatchContent and TradingContent
-        // keep their current visibility.
+        // The grid, trading card, Ticks and Details panels are all hidden here.
+        MarketWatchContent.IsVisible = false;
+        TradingContent.IsVisible = false;
         TicksContent.IsVisible = false;
         FavoritesContent.IsVisible = false;
         
@@ -516,6 +517,7 @@ public partial class MarketWatchView : UserControl
     {
         // Show Ticks tab, hide others
         MarketWatchContent.IsVisible = false;
+        TradingContent.IsVisible = false;
         TicksContent.IsVisible = true;
         FavoritesContent.IsVisible = false;
         // Same guarded hide as in the Trading handler; the other panels are set directly.
@@ -557,6 +559,7 @@ public partial class MarketWatchView : UserControl
     {
         // Show Favorites tab, hide others
         MarketWatchContent.IsVisible = false;
+        TradingContent.IsVisible = false;
         TicksContent.IsVisible = false;
         FavoritesContent.IsVisible = true;
         if (SymbolsContent != null)
