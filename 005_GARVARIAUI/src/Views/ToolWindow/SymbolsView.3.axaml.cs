@@ -85,8 +85,8 @@ public partial class SymbolsView : UserControl
             // skipped.
             if (Math.Abs(deltaX) >= 0.5 || Math.Abs(deltaY) >= 0.5)
                 floatingWindow.Position = new PixelPoint(
-                    floatingWindow.Position.X + (int)Math.Round(deltaX),
-                    floatingWindow.Position.Y + (int)Math.Round(deltaY));
+                    floatingWindow.Position.X + (int)Math.Round(deltaX * floatingWindow.RenderScaling),
+                    floatingWindow.Position.Y + (int)Math.Round(deltaY * floatingWindow.RenderScaling));
             
             try
             {
@@ -130,8 +130,11 @@ public partial class SymbolsView : UserControl
                         // The screen pointer position is computed now, while the panel is still
                         // inside the old window. The float moves the view, so this position cannot
                         // be recomputed afterwards.
-                        var absoluteMouseX = windowPos.X + (int)pointInWindow.X;
-                        var absoluteMouseY = windowPos.Y + (int)pointInWindow.Y;
+                        var screenMouse = oldWindow != null
+                            ? oldWindow.PointToScreen(pointInWindow)
+                            : new PixelPoint(windowPos.X + (int)pointInWindow.X, windowPos.Y + (int)pointInWindow.Y);
+                        var absoluteMouseX = screenMouse.X;
+                        var absoluteMouseY = screenMouse.Y;
                         _floatInProgress = true;
                         dockControl.Factory.FloatDockable(dockable);
                         // This forces capture to be taken again on the next move, in case the
@@ -151,7 +154,8 @@ public partial class SymbolsView : UserControl
                                 var newFloatingWindow = this.FindAncestorOfType<Window>();
                                 if (newFloatingWindow == null || newFloatingWindow is MainWindow)
                                     return;
-                                newFloatingWindow.Position = new PixelPoint(absoluteMouseX - (int)clickOffset.X, absoluteMouseY - (int)clickOffset.Y);
+                                var scaling = newFloatingWindow.RenderScaling;
+                                newFloatingWindow.Position = new PixelPoint(absoluteMouseX - (int)(clickOffset.X * scaling), absoluteMouseY - (int)(clickOffset.Y * scaling));
                                 try
                                 {
                                     savedPointer.Capture(this);
@@ -226,8 +230,8 @@ public partial class SymbolsView : UserControl
             var deltaY = mousePosInView.Y - offsetInView.Y;
             if (Math.Abs(deltaX) >= 0.5 || Math.Abs(deltaY) >= 0.5)
                 winRef.Position = new PixelPoint(
-                    winRef.Position.X + (int)Math.Round(deltaX),
-                    winRef.Position.Y + (int)Math.Round(deltaY));
+                    winRef.Position.X + (int)Math.Round(deltaX * winRef.RenderScaling),
+                    winRef.Position.Y + (int)Math.Round(deltaY * winRef.RenderScaling));
             
             try
             {
