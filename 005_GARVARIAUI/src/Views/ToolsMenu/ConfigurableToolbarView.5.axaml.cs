@@ -127,7 +127,7 @@ public partial class ConfigurableToolbarView : UserControl
     }
 
     // Layout of a single toolbar group: separator, drag handle and its items
-    private static Control BuildToolbarGroup()
+    private Control BuildToolbarGroup()
     {
         var root = new StackPanel
         {
