@@ -32,6 +32,7 @@ public partial class ConfigurableToolbarView : UserControl
     private Point _ghostOffsetInBorder;
     private bool _isDragging;
     private bool _isPointerCaptured;
+    private bool _liveReorderMoved;
     private ToolbarGroupViewModel? _lastTargetGroup;
     private ToolbarRowViewModel? _sourceRow;
     private Point _startPoint;
@@ -423,7 +424,7 @@ public partial class ConfigurableToolbarView : UserControl
         var targetBorder = FindGroupBorderAtPoint(currentPoint);
 
         // Releasing over the dragged group itself or over empty space commits nothing new. Moves
-        // already made live stay in the collections.
+        // already made live stay in the collections and are marked as changed.
         if (targetBorder != null && targetBorder != _draggedBorder)
         {
             if (targetBorder.DataContext is ToolbarGroupViewModel targetGroup)
@@ -443,6 +444,10 @@ public partial class ConfigurableToolbarView : UserControl
                     }
                 }
             }
+        }
+        else if (_liveReorderMoved)
+        {
+            MarkConfigurationChanged();
         }
 
         ResetDragState();
@@ -475,6 +480,7 @@ public partial class ConfigurableToolbarView : UserControl
             {
                 groups.Move(fromIndex, toIndex);
                 UpdateGroupOrders(groups);
+                _liveReorderMoved = true;
             }
         }
         else
@@ -489,6 +495,7 @@ public partial class ConfigurableToolbarView : UserControl
 
             // Update source row for subsequent moves
             _sourceRow = targetRow;
+            _liveReorderMoved = true;
         }
     }
 
@@ -602,6 +609,7 @@ public partial class ConfigurableToolbarView : UserControl
         _sourceRow = null;
         _draggedBorder = null;
         _isDragging = false;
+        _liveReorderMoved = false;
         _lastTargetGroup = null;
     }
 
