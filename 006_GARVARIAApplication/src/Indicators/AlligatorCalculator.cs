@@ -75,7 +75,7 @@ public class AlligatorCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 // StateData stays empty because CanCalculateIncrementally always returns false for
