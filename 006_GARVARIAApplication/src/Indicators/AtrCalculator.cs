@@ -48,7 +48,7 @@ namespace GARVARIA.Application.Indicators
             double prevATR = 0;
 
             // Check if we can do incremental calculation
-            if (CanCalculateIncrementally(ohlcData, previousState))
+            if (CanCalculateIncrementally(ohlcData, previousState) && HasSameLength(previousState!, length))
             {
                 // INCREMENTAL: Reuse cached results + calculate only new candles
                 results = new List<(DateTime, double?)>(previousState!.CachedResults["ATR"]);
@@ -186,9 +186,9 @@ namespace GARVARIA.Application.Indicators
             int previousCount = previousState.CandleCount;
             int currentCount = ohlcData.Count;
 
-            if (currentCount < previousCount)
+            if (currentCount <= previousCount)
             {
-                // Data was truncated - full recalc
+                // Data was truncated or the last candle may have been updated - full recalc
                 return false;
             }
 
@@ -215,6 +215,19 @@ namespace GARVARIA.Application.Indicators
             }
 
             return true;
+        }
+
+        private static bool HasSameLength(IndicatorCalculationState state, int length)
+        {
+            if (!state.StateData.TryGetValue("Length", out var stored))
+            {
+                return false;
+            }
+
+            int storedLength = stored is System.Text.Json.JsonElement element
+                ? element.GetInt32()
+                : Convert.ToInt32(stored);
+            return storedLength == length;
         }
 
         /// <summary>
