@@ -48,7 +48,7 @@ namespace GARVARIA.Application.Indicators
             newState = new IndicatorCalculationState
             {
                 CandleCount = ohlcData.Count,
-                LastCandleTime = ohlcData.Last().Time,
+                LastCandleTime = ohlcData.Count > 0 ? ohlcData[ohlcData.Count - 1].Time : default,
                 CachedResults = new Dictionary<string, List<(DateTime, double?)>>
                 {
                     ["AO"] = aoResults
