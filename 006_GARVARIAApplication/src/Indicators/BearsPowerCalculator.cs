@@ -44,9 +44,12 @@ namespace GARVARIA.Application.Indicators
 
             var results = new List<(DateTime Time, double? Value)>();
             double prevEMA = 0;
+            double prevEMABeforeLast = 0;
 
             // Check if we can do incremental calculation
-            if (CanCalculateIncrementally(ohlcData, previousState))
+            if (CanCalculateIncrementally(ohlcData, previousState)
+                && previousState!.StateData.TryGetValue("Length", out var prevLength)
+                && IndicatorStateValue.ToInt32(prevLength) == length)
             {
                 // INCREMENTAL: Reuse cached results + calculate only new candles
                 results = new List<(DateTime, double?)>(
@@ -56,9 +59,14 @@ namespace GARVARIA.Application.Indicators
                 // Get last EMA value from metadata
                 prevEMA = IndicatorStateValue.ToDouble(previousState.StateData["PrevEMA"]);
 
-                // Continues from the first uncached candle, relying on the cached list having
-                // exactly CandleCount entries.
-                int startIndex = previousState.CandleCount;
+                // Recomputes the newest cached candle, which may still be forming, from the EMA
+                // before it, relying on the cached list having exactly CandleCount entries.
+                int startIndex = Math.Max(0, previousState.CandleCount - 1);
+                if (previousState.CandleCount > 0)
+                {
+                    prevEMA = IndicatorStateValue.ToDouble(previousState.StateData["PrevEMABeforeLast"]);
+                    results.RemoveAt(results.Count - 1);
+                }
                 int totalCandles = ohlcData.Count;
 
                 // Calculate only new candles
@@ -66,6 +74,7 @@ namespace GARVARIA.Application.Indicators
 
                 for (int i = startIndex; i < totalCandles; i++)
                 {
+                    prevEMABeforeLast = prevEMA;
                     // The first EMA sits at index length-1, seeded by the simple average of the
                     // first length closes.
                     if (i < length - 1)
@@ -118,6 +127,7 @@ namespace GARVARIA.Application.Indicators
 
                 for (int i = 0; i < ohlcData.Count; i++)
                 {
+                    prevEMABeforeLast = prevEMA;
                     if (i < length - 1)
                     {
                         results.Add((ohlcData[i].Time, null));
@@ -155,7 +165,7 @@ namespace GARVARIA.Application.Indicators
             newState = new IndicatorCalculationState
             {
                 CandleCount = ohlcData.Count,
-                LastCandleTime = ohlcData.Last().Time,
+                LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
                 CachedResults = new Dictionary<string, List<(DateTime, double?)>>
                 {
                     ["BearsPower"] = results
@@ -163,6 +173,7 @@ namespace GARVARIA.Application.Indicators
                 StateData = new Dictionary<string, object>
                 {
                     ["PrevEMA"] = prevEMA,
+                    ["PrevEMABeforeLast"] = prevEMABeforeLast,
                     ["Length"] = length
                 }
             };
@@ -188,7 +199,7 @@ namespace GARVARIA.Application.Indicators
             }
 
             // Need EMA metadata for incremental
-            if (!previousState.StateData.ContainsKey("PrevEMA"))
+            if (!previousState.StateData.ContainsKey("PrevEMA") || !previousState.StateData.ContainsKey("PrevEMABeforeLast"))
             {
                 return false;
             }
