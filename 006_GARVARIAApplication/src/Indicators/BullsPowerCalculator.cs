@@ -57,9 +57,8 @@ namespace GARVARIA.Application.Indicators
 
                 for (int i = startIndex; i < endIndex; i++)
                 {
-                    // Unlike the full pass, this branch has no SMA seed. If the previous state
-                    // held fewer than length candles, the first EMA grows from the stored PrevEMA,
-                    // which was 0, rather than from an average.
+                    // As in the full pass, the first EMA at index length - 1 is seeded with the
+                    // plain average of the first length closes.
                     if (i < length - 1)
                     {
                         // Not enough data for calculation yet
@@ -68,7 +67,9 @@ namespace GARVARIA.Application.Indicators
                     else
                     {
                         // Calculate EMA incrementally: EMA = (Close - PrevEMA) * multiplier + PrevEMA
-                        prevEMA = (ohlcData[i].Close - prevEMA) * multiplier + prevEMA;
+                        prevEMA = i == length - 1
+                            ? ohlcData.Take(length).Average(c => (double)c.Close)
+                            : (ohlcData[i].Close - prevEMA) * multiplier + prevEMA;
 
                         // Bulls Power = High - EMA
                         var bullsPower = ohlcData[i].High - prevEMA;
