@@ -199,7 +199,9 @@ public class CciCalculator : IIndicatorCalculatorEnhanced
         int previousCount = previousState.CandleCount;
 
         // Can calculate incrementally if new candles have been appended
-        return currentCount >= previousCount;
+        return currentCount > previousCount && previousCount > 0
+            && ohlcData[previousCount - 1].Time == previousState.LastCandleTime
+            && ohlcData[0].Time == previousState.CachedResults["CCI"][0].Item1;
     }
 
     /// <summary>
