@@ -70,7 +70,8 @@ public class ChaikinOscillatorCalculator : IIndicatorCalculatorEnhanced
         double cumulativeAD = 0;
 
         // Check if we can use incremental calculation
-        bool canUseIncremental = CanCalculateIncrementally(ohlcData, previousState);
+        bool canUseIncremental = CanCalculateIncrementally(ohlcData, previousState)
+            && HasSameLengths(previousState, fastLength, slowLength);
 
         if (canUseIncremental && previousState != null)
         {
@@ -269,6 +270,18 @@ public class ChaikinOscillatorCalculator : IIndicatorCalculatorEnhanced
         }
 
         return true; // Can use incremental calculation
+    }
+
+    /// <summary>
+    /// Checks that the stored state was built with the same fast and slow lengths
+    /// </summary>
+    private static bool HasSameLengths(IndicatorCalculationState state, int fastLength, int slowLength)
+    {
+        return state != null
+            && state.StateData.TryGetValue("FastLength", out var fast)
+            && state.StateData.TryGetValue("SlowLength", out var slow)
+            && (fast is JsonElement fe ? fe.GetInt32() : Convert.ToInt32(fast)) == fastLength
+            && (slow is JsonElement se ? se.GetInt32() : Convert.ToInt32(slow)) == slowLength;
     }
 
     /// <summary>
