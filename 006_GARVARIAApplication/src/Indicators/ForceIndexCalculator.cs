@@ -55,14 +55,20 @@ public class ForceIndexCalculator : IIndicatorCalculatorEnhanced
 
             // Calculate only new candles
             int newCandleCount = previousState.CandleCount;
+            // The last cached bar is computed again, since its candle may still be updating.
+            if (newCandleCount > 0)
+            {
+                newCandleCount--;
+                result.RemoveAt(result.Count - 1);
+            }
             // Example: period 13 gives alpha = 2/14 ≈ 0.143.
             double alpha = 2.0 / (period + 1);
 
             // result starts as a copy of the cached list, so appending here leaves previousState's
-            // list untouched. Only indexes from the old CandleCount to the end are added.
+            // list untouched. Only indexes from the old last bar to the end are added.
             for (int i = newCandleCount; i < ohlcData.Count; i++)
             {
-                // This is reached only when the previous CandleCount was 0.
+                // This is reached only when the previous CandleCount was 0 or 1.
                 if (i == 0)
                 {
                     result.Add((ohlcData[i].Time, null));
@@ -85,7 +91,19 @@ public class ForceIndexCalculator : IIndicatorCalculatorEnhanced
                 if (maMethod == "EMA")
                 {
                     // Incremental EMA calculation
-                    indicatorValue = (force - prevEma) * alpha + prevEma;
+                    if (i == period)
+                    {
+                        // Seed with the SMA of forces 1 through period, as in the full calculation.
+                        double seedSum = 0;
+                        for (int j = 1; j <= period; j++)
+                            seedSum += ohlcData[j].Volume * (priceData[j] - priceData[j - 1]);
+                        indicatorValue = seedSum / period;
+                    }
+                    else
+                    {
+                        prevEma = result[i - 1].Value ?? prevEma;
+                        indicatorValue = (force - prevEma) * alpha + prevEma;
+                    }
                     prevEma = indicatorValue;
                     result.Add((ohlcData[i].Time, indicatorValue));
                 }
