@@ -146,7 +146,7 @@ namespace GARVARIA.Application.Indicators
                 double eMinus = Math.Exp(-4.6 * (d - 1));
                 // For d = 1, alpha is 1 and the output equals the price. For d = 1.5, alpha is
                 // about 0.10. For d = 2, alpha is about 0.01, which gives heavy smoothing.
-                double alpha = eMinus;
+                double alpha = Math.Max(0.01, Math.Min(1.0, eMinus));
 
                 // Previous FrAMA
                 double prevFrama = results[i - 1].Value ?? sourceData[i - 1];
