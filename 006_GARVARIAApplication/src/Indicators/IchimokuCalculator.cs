@@ -135,7 +135,7 @@ public class IchimokuCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime Time, double? Value)>>
             {
                 // The cached lists are the same list instances held in instance.Series, not
