@@ -37,7 +37,10 @@ public class MoneyFlowIndexCalculator : IIndicatorCalculatorEnhanced
 
         List<(DateTime Time, double? Value)> result;
 
-        if (CanCalculateIncrementally(ohlcData, previousState))
+        if (previousState != null
+            && previousState.StateData.TryGetValue("Period", out var cachedPeriod)
+            && IndicatorStateValue.ToInt32(cachedPeriod) == period
+            && CanCalculateIncrementally(ohlcData, previousState))
         {
             // Incremental calculation
             result = new List<(DateTime Time, double? Value)>(previousState!.CachedResults["MFI"]);
@@ -83,7 +86,7 @@ public class MoneyFlowIndexCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData[^1].Time : default,
             CachedResults = new Dictionary<string, List<(DateTime Time, double? Value)>>
             {
                 ["MFI"] = result
@@ -104,7 +107,7 @@ public class MoneyFlowIndexCalculator : IIndicatorCalculatorEnhanced
         List<OHLCData> ohlcData,
         IndicatorCalculationState? previousState)
     {
-        // StateData must hold "Period", but its value is not compared with the current input.
+        // StateData must hold "Period"; its value is compared with the current input by CalculateIncremental.
         if (previousState == null || !previousState.CachedResults.ContainsKey("MFI"))
             return false;
 
