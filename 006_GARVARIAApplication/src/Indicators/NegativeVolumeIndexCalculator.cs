@@ -38,8 +38,9 @@ namespace GARVARIA.Application.Indicators
             // The index starts at 1000 on the first bar and every change is a percentage of the
             // running value.
             double nvi = 1000.0; // Starting value
-            // Indexing bar 0 throws on empty data.
-            resultSeries.Add((ohlcData[0].Time, nvi));
+            // Empty data yields an empty series.
+            if (ohlcData.Count > 0)
+                resultSeries.Add((ohlcData[0].Time, nvi));
 
             for (int i = 1; i < ohlcData.Count; i++)
             {
@@ -65,7 +66,7 @@ namespace GARVARIA.Application.Indicators
             newState = new IndicatorCalculationState
             {
                 CandleCount = ohlcData.Count,
-                LastCandleTime = ohlcData.Last().Time,
+                LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
                 CachedResults = new Dictionary<string, List<(DateTime time, double? value)>>
                 {
                     ["NVI"] = resultSeries
