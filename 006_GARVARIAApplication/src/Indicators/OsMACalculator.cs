@@ -45,7 +45,8 @@ public class OsMACalculator : IIndicatorCalculatorEnhanced
         var priceData = ExtractPriceData(ohlcData, appliedPrice);
         
         // Incremental calculation
-        if (CanCalculateIncrementally(ohlcData, previousState))
+        if (CanCalculateIncrementally(ohlcData, previousState) &&
+            SettingsMatch(previousState!, fastPeriod, slowPeriod, signalPeriod, appliedPrice))
         {
             // Use cached results
             result = new List<(DateTime, double?)>(previousState!.CachedResults["OsMA"]);
@@ -112,12 +113,22 @@ public class OsMACalculator : IIndicatorCalculatorEnhanced
         if (currentCount < previousCount)
             return false;
         
-        // Unlike OBV and SAR, no candle-time check is made, so a replaced history with the same or
-        // a slightly larger count is treated as a continuation.
+        if (previousCount == 0 || ohlcData[previousCount - 1].Time != previousState.LastCandleTime)
+            return false;
+        
+        // A gap of more than 100 new candles is recalculated in full.
         if (currentCount > previousCount + 100)
             return false;
         
         return true;
+    }
+
+    private static bool SettingsMatch(IndicatorCalculationState state, int fastPeriod, int slowPeriod, int signalPeriod, string appliedPrice)
+    {
+        return state.StateData.GetValueOrDefault("FastEMAPeriod")?.ToString() == fastPeriod.ToString()
+            && state.StateData.GetValueOrDefault("SlowEMAPeriod")?.ToString() == slowPeriod.ToString()
+            && state.StateData.GetValueOrDefault("SignalSMAPeriod")?.ToString() == signalPeriod.ToString()
+            && state.StateData.GetValueOrDefault("AppliedPrice")?.ToString() == appliedPrice;
     }
 
     private List<(DateTime, double?)> CalculateOsMAFull(
@@ -250,32 +261,47 @@ public class OsMACalculator : IIndicatorCalculatorEnhanced
         double fastK = 2.0 / (fastPeriod + 1);
         double slowK = 2.0 / (slowPeriod + 1);
         
-        // Recalculate EMAs and MACD for the affected range
-        for (int i = removeCount; i < priceData.Count; i++)
+        // Recalculate EMAs and MACD from the first candle
+        prevFastEma = 0;
+        prevSlowEma = 0;
+        for (int i = 0; i < priceData.Count; i++)
         {
-            // The saved EMAs are advanced from removeCount onward with no seed step and no replay
-            // from the old values.
-            if (i >= fastPeriod - 1)
+            // Each EMA is seeded with an SMA at its period end and advanced from there, as in the
+            // full calculation.
+            if (i == fastPeriod - 1)
+            {
+                double sum = 0;
+                for (int j = 0; j < fastPeriod; j++)
+                    sum += priceData[i - j];
+                prevFastEma = sum / fastPeriod;
+            }
+            else if (i > fastPeriod - 1)
             {
                 double emaFast = (priceData[i] - prevFastEma) * fastK + prevFastEma;
                 prevFastEma = emaFast;
             }
             
-            if (i >= slowPeriod - 1)
+            if (i == slowPeriod - 1)
+            {
+                double sum = 0;
+                for (int j = 0; j < slowPeriod; j++)
+                    sum += priceData[i - j];
+                prevSlowEma = sum / slowPeriod;
+            }
+            else if (i > slowPeriod - 1)
             {
                 double emaSlow = (priceData[i] - prevSlowEma) * slowK + prevSlowEma;
                 prevSlowEma = emaSlow;
             }
             
-            // macdValues index 0 corresponds to candle removeCount, hence the offset macdIdx
-            // below.
+            // macdValues index matches the candle index, so macdIdx below equals i.
             macdValues.Add(prevFastEma - prevSlowEma);
         }
         
         // Add new results
         for (int i = removeCount; i < priceData.Count; i++)
         {
-            int macdIdx = i - removeCount;
+            int macdIdx = i;
             
             if (i < slowPeriod + signalPeriod - 2)
             {
@@ -290,8 +316,7 @@ public class OsMACalculator : IIndicatorCalculatorEnhanced
                 for (int j = 0; j < signalPeriod; j++)
                 {
                     int idx = macdIdx - j;
-                    // Windows that would reach before removeCount are skipped, yet the sum is
-                    // still divided by the full signalPeriod.
+                    // Every window lies within macdValues, so the sum covers the full signalPeriod.
                     if (idx >= 0 && idx < macdValues.Count)
                         sum += macdValues[idx];
                 }
