@@ -31,8 +31,8 @@ namespace GARVARIA.Application.Indicators
             var period = Convert.ToInt32(instance.InputValues.GetValueOrDefault("Periods", 2));
             var levels = Convert.ToInt32(instance.InputValues.GetValueOrDefault("Levels", 10));
             var source = instance.InputValues.GetValueOrDefault("Source", "Close")?.ToString() ?? "Close";
-            // Weighted and Median fall through to Close in ExtractSourceData, even though the
-            // definition offers them.
+            // Weighted and Median are mapped in ExtractSourceData alongside the other sources the
+            // definition offers.
             var sourceData = ExtractSourceData(ohlcData, source);
 
             var result = new List<(DateTime Time, double? Value)>();
@@ -145,6 +145,8 @@ namespace GARVARIA.Application.Indicators
                 "high" => ohlcData.Select(c => c.High).ToList(),
                 "low" => ohlcData.Select(c => c.Low).ToList(),
                 "typical" => ohlcData.Select(c => (c.High + c.Low + c.Close) / 3.0).ToList(),
+                "weighted" => ohlcData.Select(c => (c.High + c.Low + c.Close + c.Close) / 4.0).ToList(),
+                "median" => ohlcData.Select(c => (c.High + c.Low) / 2.0).ToList(),
                 _ => ohlcData.Select(c => c.Close).ToList()
             };
         }
