@@ -44,7 +44,10 @@ namespace GARVARIA.Application.Indicators
             List<(DateTime Time, double? Value)> signalResult;
 
             // Check if incremental calculation is possible
-            if (CanCalculateIncrementally(ohlcData, previousState))
+            if (CanCalculateIncrementally(ohlcData, previousState) &&
+                previousState.StateData != null &&
+                previousState.StateData.TryGetValue("Period", out var previousPeriod) &&
+                IndicatorStateValue.ToInt32(previousPeriod) == period)
             {
                 // Use incremental calculation
                 rviResult = new List<(DateTime Time, double? Value)>((List<(DateTime Time, double? Value)>)previousState.CachedResults["RVI"]);
@@ -77,7 +80,7 @@ namespace GARVARIA.Application.Indicators
 newState = new IndicatorCalculationState
             {
                 CandleCount = ohlcData.Count,
-                LastCandleTime = ohlcData.Last().Time,
+                LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
                 CachedResults = new Dictionary<string, List<(DateTime, double?)>>
                 {
                     ["RVI"] = rviResult,
