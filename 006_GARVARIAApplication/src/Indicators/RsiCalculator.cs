@@ -44,7 +44,7 @@ namespace GARVARIA.Application.Indicators
             double avgLoss = 0;
 
             // Check if incremental calculation is possible
-            if (CanCalculateIncrementally(ohlcData, previousState))
+            if (CanCalculateIncrementally(ohlcData, previousState) && previousState.CandleCount > length && ohlcData.Count > previousState.CandleCount)
             {
                 // Use incremental calculation
                 result = new List<(DateTime Time, double? Value)>((List<(DateTime Time, double? Value)>)previousState.CachedResults["RSI"]);
