@@ -37,17 +37,18 @@ namespace GARVARIA.Application.Indicators
             List<(DateTime Time, double? Value)> stdDevResult;
 
             // Check if we can do incremental calculation
-            if (CanCalculateIncrementally(ohlcData, previousState))
+            if (CanCalculateIncrementally(ohlcData, previousState) && SameSettings(previousState!, period, maMethod, source))
             {
                 // The cached list is copied before appending, so the previous state's results are
-                // not changed; entries before CandleCount are kept as they were.
+                // not changed; entries before the last cached candle are kept as they were.
                 stdDevResult = new List<(DateTime Time, double? Value)>(previousState!.CachedResults["StdDev"]);
-                var startIndex = previousState.CandleCount;
+                var startIndex = previousState.CandleCount - 1;
+                stdDevResult.RemoveRange(startIndex, stdDevResult.Count - startIndex);
 
                 // Calculate MA for full data (needed for StdDev calculation)
                 var maValues = CalculateMa(sourceData, period, maMethod);
 
-                // Only candles from the previous count onward are added, so earlier values are
+                // Only the last cached candle and newer ones are computed, so earlier values are
                 // never recomputed even if those candles changed.
                 for (int i = startIndex; i < ohlcData.Count; i++)
                 {
@@ -106,7 +107,17 @@ namespace GARVARIA.Application.Indicators
 
             // A shorter list means candles were removed, so the cached results no longer line up
             // with the input and a full pass is needed.
-            return ohlcData.Count >= previousState.CandleCount;
+            return previousState.CandleCount > 0
+                && ohlcData.Count >= previousState.CandleCount
+                && ohlcData[previousState.CandleCount - 1].Time == previousState.LastCandleTime;
+        }
+
+        private static bool SameSettings(IndicatorCalculationState state, int period, string method, string source)
+        {
+            return state.StateData != null
+                && state.StateData.TryGetValue("Period", out var p) && IndicatorStateValue.ToInt32(p) == period
+                && state.StateData.TryGetValue("Method", out var m) && m?.ToString() == method
+                && state.StateData.TryGetValue("Source", out var s) && s?.ToString() == source;
         }
 
         private List<double?> CalculateStdDevFull(List<double> sourceData, int period, string method)
