@@ -34,7 +34,8 @@ namespace GARVARIA.Application.Indicators
             List<(DateTime Time, double? Value)> signalResult;
 
             // Check if we can do incremental calculation
-            if (CanCalculateIncrementally(ohlcData, previousState))
+            if (CanCalculateIncrementally(ohlcData, previousState) &&
+                HasSameParameters(previousState!, kPeriod, dPeriod, slowing))
             {
                 mainResult = new List<(DateTime Time, double? Value)>(previousState!.CachedResults["Main"]);
                 signalResult = new List<(DateTime Time, double? Value)>(previousState.CachedResults["Signal"]);
@@ -84,10 +85,26 @@ namespace GARVARIA.Application.Indicators
             if (previousState == null || !previousState.CachedResults.ContainsKey("Main"))
                 return false;
 
+            // The cached values only apply to the same candle series they were computed from.
+            var cachedMain = previousState.CachedResults["Main"];
+            if (cachedMain.Count > 0 && ohlcData.Count > 0 && cachedMain[0].Time != ohlcData[0].Time)
+                return false;
+            if (previousState.CandleCount > 0 && ohlcData.Count >= previousState.CandleCount &&
+                ohlcData[previousState.CandleCount - 1].Time != previousState.LastCandleTime)
+                return false;
+
             var newDataCount = ohlcData.Count - previousState.CandleCount;
             // More than 100 new candles forces a full pass instead of patching the cached lists.
             return ohlcData.Count >= previousState.CandleCount &&
                    newDataCount <= 100; // Max reasonable incremental update
+        }
+
+        private static bool HasSameParameters(IndicatorCalculationState state, int kPeriod, int dPeriod, int slowing)
+        {
+            return state.StateData != null &&
+                   state.StateData.TryGetValue("KPeriod", out var k) && IndicatorStateValue.ToInt32(k) == kPeriod &&
+                   state.StateData.TryGetValue("DPeriod", out var d) && IndicatorStateValue.ToInt32(d) == dPeriod &&
+                   state.StateData.TryGetValue("Slowing", out var s) && IndicatorStateValue.ToInt32(s) == slowing;
         }
 
 
