@@ -119,7 +119,7 @@ public class StochasticMomentumIndexCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = totalCount,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = totalCount > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 ["SMI"] = result,
