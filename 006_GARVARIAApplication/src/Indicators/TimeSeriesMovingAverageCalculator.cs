@@ -30,8 +30,7 @@ public class TimeSeriesMovingAverageCalculator : IIndicatorCalculatorEnhanced
         // Reads "Periods", plural, to match the definition's input key; when the key is absent it
         // falls back to 14.
         var periodCount = Convert.ToInt32(instance.InputValues.GetValueOrDefault("Periods", 14));
-        // Unrecognized sources, including "Weighted" and "Median", fall through to Close inside
-        // ExtractSourceData.
+        // Unrecognized sources fall through to Close inside ExtractSourceData.
         var source = instance.InputValues.GetValueOrDefault("Source", "Close")?.ToString() ?? "Close";
 
         // Extract price data based on source
@@ -120,6 +119,8 @@ public class TimeSeriesMovingAverageCalculator : IIndicatorCalculatorEnhanced
             "high" => ohlcData.Select(c => c.High).ToList(),
             "low" => ohlcData.Select(c => c.Low).ToList(),
             "typical" => ohlcData.Select(c => (c.High + c.Low + c.Close) / 3.0).ToList(),
+            "median" => ohlcData.Select(c => (c.High + c.Low) / 2.0).ToList(),
+            "weighted" => ohlcData.Select(c => (c.High + c.Low + 2.0 * c.Close) / 4.0).ToList(),
             _ => ohlcData.Select(c => c.Close).ToList()
         };
     }
