@@ -46,7 +46,7 @@ namespace GARVARIA.Application.Indicators
             List<(DateTime time, double? value)> results;
 
             // Check if we can do incremental calculation
-            if (CanCalculateIncrementally(ohlcData, previousState))
+            if (CanCalculateIncrementally(ohlcData, previousState) && SettingsMatch(previousState!, periodCMO, periodEMA, source))
             {
                 // The cached list is copied before new candles are appended, so the previous
                 // state's list is left unchanged.
@@ -86,8 +86,8 @@ namespace GARVARIA.Application.Indicators
                 stopwatch.Stop();
             }
 
-            // The periods and source are saved in StateData, but the incremental check does not
-            // compare them, so changing an input still reuses the old cache.
+            // The periods and source are saved in StateData so a later call can tell whether the
+            // inputs changed before it reuses the cache.
             newState = new IndicatorCalculationState
             {
                 CandleCount = ohlcData.Count,
@@ -121,7 +121,18 @@ namespace GARVARIA.Application.Indicators
             if (ohlcData.Count < prevCount)
                 return false;
 
+            if (prevCount > 0 && ohlcData[prevCount - 1].Time != previousState.LastCandleTime)
+                return false;
+
             return true;
+        }
+
+        private static bool SettingsMatch(IndicatorCalculationState state, int periodCMO, int periodEMA, string source)
+        {
+            return state.StateData != null
+                && state.StateData.TryGetValue("PeriodCMO", out var prevCMO) && IndicatorStateValue.ToInt32(prevCMO) == periodCMO
+                && state.StateData.TryGetValue("PeriodEMA", out var prevEMA) && IndicatorStateValue.ToInt32(prevEMA) == periodEMA
+                && state.StateData.TryGetValue("Source", out var prevSource) && prevSource?.ToString() == source;
         }
 
         #region Private Methods
