@@ -37,10 +37,12 @@ public class VolumeCalculator : IIndicatorCalculatorEnhanced
             volumeValues = new List<(DateTime, double?)>(previousState!.CachedResults["Volume"]);
             directionValues = new List<(DateTime, double?)>(previousState.CachedResults["Direction"]);
 
-            // Resumes at the first bar not covered by the cache. When the candle count has not
-            // grown, the loop adds nothing and the cached series are returned as they were.
-            int startIndex = previousState.CandleCount;
+            // Resumes at the last cached bar, which may still be forming, and recalculates it
+            // along with any bars not covered by the cache.
+            int startIndex = Math.Max(0, previousState.CandleCount - 1);
             int count = ohlcData.Count;
+            if (volumeValues.Count > startIndex) volumeValues.RemoveRange(startIndex, volumeValues.Count - startIndex);
+            if (directionValues.Count > startIndex) directionValues.RemoveRange(startIndex, directionValues.Count - startIndex);
 
             for (int i = startIndex; i < count; i++)
             {
