@@ -46,15 +46,19 @@ public class WilliamsPercentRangeCalculator : IIndicatorCalculatorEnhanced
         List<(DateTime Time, double? Value)> results;
 
         // Check if we can calculate incrementally
-        if (CanCalculateIncrementally(ohlcData, previousState))
+        if (CanCalculateIncrementally(ohlcData, previousState)
+            && previousState!.StateData.TryGetValue("Period", out var prevPeriod)
+            && IndicatorStateValue.ToInt32(prevPeriod) == period)
         {
             // The cached list is copied so that appending new candles leaves the previous state's
             // results intact.
             results = new List<(DateTime, double?)>(previousState!.CachedResults["WPR"]);
 
-            // Only candles after the cached count are computed; earlier cached values are reused
+            // The last cached candle and any newer ones are computed; earlier cached values are reused
             // even if those candles changed.
-            var startIdx = previousState.CandleCount;
+            var startIdx = Math.Max(0, previousState.CandleCount - 1);
+            if (results.Count > startIdx)
+                results.RemoveRange(startIdx, results.Count - startIdx);
 
             for (int i = startIdx; i < ohlcData.Count; i++)
             {
