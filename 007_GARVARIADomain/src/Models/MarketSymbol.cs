@@ -715,9 +715,9 @@ public class MarketSymbol : INotifyPropertyChanged
     {
         get
         {
-            // This always shows two decimals regardless of Digits. A high of 1.10254 and a low of
-            // 1.09871 show as "1.10  /  1.10".
-            return _high.ToString("F2", CultureInfo.InvariantCulture) + "  /  " + _low.ToString("F2", CultureInfo.InvariantCulture);
+            // This shows Digits decimals, like the other Text properties. A high of 1.10254 and a
+            // low of 1.09871 with Digits 5 show as "1.10254  /  1.09871".
+            return FormatPrice(_high, Digits) + "  /  " + FormatPrice(_low, Digits);
         }
     }
 
