@@ -59,18 +59,18 @@ public static class ChartDataDecimator
 
         for (var i = 0; i < threshold - 2; i++)
         {
-            // Bucket i covers indices from floor((i+1)*every)+1 up to but not including
-            // floor((i+2)*every)+1; with every = 100, bucket 0 is 101 to 200.
-            var rangeStart = (int)Math.Floor((i + 1) * every) + 1;
-            var rangeEnd = (int)Math.Floor((i + 2) * every) + 1;
+            // Bucket i covers indices from floor(i*every)+1 up to but not including
+            // floor((i+1)*every)+1; with every = 100, bucket 0 is 1 to 100.
+            var rangeStart = (int)Math.Floor(i * every) + 1;
+            var rangeEnd = (int)Math.Floor((i + 1) * every) + 1;
             rangeEnd = Math.Min(rangeEnd, data.Count - 1);
 
             // حساب متوسط النطاق التالي
             double avgX = 0;
             double avgY = 0;
             // The next bucket's average point, in index and Close, is the third triangle corner.
-            var avgStart = (int)Math.Floor((i + 2) * every) + 1;
-            var avgEnd = (int)Math.Floor((i + 3) * every) + 1;
+            var avgStart = (int)Math.Floor((i + 1) * every) + 1;
+            var avgEnd = (int)Math.Floor((i + 2) * every) + 1;
             // Capped at Count rather than Count-1, so the last point can count in the final
             // average.
             avgEnd = Math.Min(avgEnd, data.Count);
