@@ -229,12 +229,12 @@ public class BatchChartRenderer
                         _pendingCharts.Clear();
                         _batchPending = false;
 
-                        // Render all pending charts in parallel
-                        Parallel.ForEach(chartsToRender, chartId =>
+                        // Render all pending charts in sequence on the UI thread
+                        foreach (var chartId in chartsToRender)
                         {
                             if (_coalescers.TryGetValue(chartId, out var coalescer))
                                 coalescer.ForceRender();
-                        });
+                        }
                     }
                 });
             }
