@@ -180,7 +180,7 @@ public partial class ScottPlotIndicatorRenderer : GARVARIA.Domain.Models.Indicat
             _oscillatorAxisLimits[instance.Id] = limits;
         }
 
-        plot.Axes.AutoScale(false);
+        plot.Axes.ContinuouslyAutoscale = false;
     }
 
     private void RenderWprOscillator(IndicatorInstance instance, IndicatorDefinition definition, Plot plot, RenderReason reason = RenderReason.DataUpdate)
@@ -332,7 +332,7 @@ public partial class ScottPlotIndicatorRenderer : GARVARIA.Domain.Models.Indicat
             _oscillatorAxisLimits[instance.Id] = limits;
         }
 
-        plot.Axes.AutoScale(false);
+        plot.Axes.ContinuouslyAutoscale = false;
     }
 
     private void RenderTrixOscillator(IndicatorInstance instance, IndicatorDefinition definition, Plot plot, RenderReason reason = RenderReason.DataUpdate)
@@ -521,6 +521,6 @@ public partial class ScottPlotIndicatorRenderer : GARVARIA.Domain.Models.Indicat
             _oscillatorAxisLimits[instance.Id] = limits;
         }
 
-        plot.Axes.AutoScale(false);
+        plot.Axes.ContinuouslyAutoscale = false;
     }
 }
