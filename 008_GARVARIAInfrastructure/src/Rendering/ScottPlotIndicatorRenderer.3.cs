@@ -199,7 +199,7 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
 
         // Disable auto-scaling to preserve manual limits (zoom/pan)
         // This prevents ScottPlot from re-fitting all data, which would reset user zoom/pan
-        plot.Axes.AutoScale(false);
+        plot.Axes.ContinuouslyAutoscale = false;
     }
 
     /// <summary>
@@ -430,7 +430,7 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
 
         // Disable auto-scaling to preserve manual limits (zoom/pan)
         // This prevents ScottPlot from re-fitting all data, which would reset user zoom/pan
-        plot.Axes.AutoScale(false);
+        plot.Axes.ContinuouslyAutoscale = false;
     }
 
     /// <summary>
@@ -654,6 +654,6 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
 
         // Disable auto-scaling to preserve manual limits (zoom/pan)
         // This prevents ScottPlot from re-fitting all data, which would reset user zoom/pan
-        plot.Axes.AutoScale(false);
+        plot.Axes.ContinuouslyAutoscale = false;
     }
 }
