@@ -144,8 +144,9 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
 			_oscillatorAxisLimits[instance.Id] = limits;
 		}
 		
-		// Autoscale again without inverting the horizontal axis
-		plot.Axes.AutoScale(invertX: false);
+		// Autoscale again without inverting the horizontal axis, unless saved limits were restored
+		if (!savedLimits.HasValue)
+			plot.Axes.AutoScale(invertX: false);
 	}
 
 	private void RenderSingleSeries(IndicatorInstance instance, IndicatorDefinition definition, Plot plot)
