@@ -601,7 +601,7 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
 
         // Autoscaling is turned off after the limits are set, so later data changes keep this
         // view.
-        plot.Axes.AutoScale(false);
+        plot.Axes.ContinuouslyAutoscale = false;
     }
 
     /// <summary>
@@ -816,6 +816,6 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
             _oscillatorAxisLimits[instance.Id] = plot.Axes.GetLimits(plot.Axes.Bottom, plot.Axes.Right);
         }
 
-        plot.Axes.AutoScale(false);
+        plot.Axes.ContinuouslyAutoscale = false;
     }
 }
