@@ -30,8 +30,8 @@ namespace GARVARIA.Infrastructure.Services
     {
         private readonly string _cacheDirectory;
         /// <summary>
-        /// The lists here are mutated in place by UpdateLastCandleAsync under the key's write lock,
-        /// so readers may see them change.
+        /// The lists here are replaced, not mutated, by UpdateLastCandleAsync under the key's write
+        /// lock, so readers always see a stable snapshot.
         /// </summary>
         private readonly ConcurrentDictionary<string, List<OHLCData>> _memoryCache = new();
         private readonly ConcurrentDictionary<string, SemaphoreSlim> _writeLocks = new();
@@ -211,11 +211,11 @@ namespace GARVARIA.Infrastructure.Services
             try
             {
                 using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-                // A corrupt or unreadable file yields null, which callers treat the same as no
-                // cache.
+                // A corrupt or missing file yields null, which callers treat the same as no
+                // cache. Other IO errors, such as a sharing violation, propagate.
                 return JsonSerializer.Deserialize<CacheFile>(fs, JsonOptions);
             }
-            catch (Exception)
+            catch (Exception ex) when (ex is not IOException || ex is FileNotFoundException || ex is DirectoryNotFoundException)
             {
                 return null;
             }
@@ -328,7 +328,7 @@ namespace GARVARIA.Infrastructure.Services
                 var hot = GetOrLoadHotTail(symbolId, timeframe);
                 // The whole tail fits within the request, so a copy is returned rather than the
                 // cached list.
-                if (hot.Count <= count) return new List<OHLCData>(hot);
+                if (hot.Count <= count && count <= HotTailSize) return new List<OHLCData>(hot);
                 // Here hot.Count is greater than count, so the range is in bounds. With 2000
                 // resident and count 500, indices 1500 to 1999 are returned.
                 if (count <= HotTailSize) return hot.GetRange(hot.Count - count, count);
@@ -501,9 +501,10 @@ namespace GARVARIA.Infrastructure.Services
             {
                 // Loading the tail here also makes the series resident, even when it was not in
                 // memory before.
-                var tail = GetOrLoadHotTail(symbolId, timeframe);
+                var tail = new List<OHLCData>(GetOrLoadHotTail(symbolId, timeframe));
 
                 bool committed = false;
+                var toPersist = new List<OHLCData> { candle };
                 if (tail.Count == 0)
                 {
                     tail.Add(candle);
@@ -521,6 +522,7 @@ namespace GARVARIA.Infrastructure.Services
                     else if (candle.Time > last.Time)
                     {
                         tail.Add(candle);
+                        toPersist.Insert(0, last);
                         committed = true;
                     }
                     else
@@ -537,6 +539,7 @@ namespace GARVARIA.Infrastructure.Services
                 if (tail.Count > HotTailSize)
                     tail.RemoveRange(0, tail.Count - HotTailSize);
 
+                _memoryCache[key] = tail;
                 TouchLru(key);
 
                 // Only flush to disk when a candle was appended (committed = true). Other updates stay memory-only.
@@ -544,7 +547,7 @@ namespace GARVARIA.Infrastructure.Services
                 {
                     await Task.Run(() =>
                     {
-                        var merged = MergeSorted(LoadFullFromDisk(symbolId, timeframe), new List<OHLCData> { candle });
+                        var merged = MergeSorted(LoadFullFromDisk(symbolId, timeframe), toPersist);
                         WriteToDiskAtomic(symbolId, timeframe, merged);
                     }).ConfigureAwait(false);
                 }
@@ -560,14 +563,14 @@ namespace GARVARIA.Infrastructure.Services
         public async Task FlushAsync(SymbolId symbolId, int timeframe)
         {
             var key = GetCacheKey(symbolId, timeframe);
-            // The tail is read before the lock is taken. The merge then uses that list, which may
-            // have changed while waiting.
+            // The tail is read again once the lock is held, so the merge uses the current list.
             if (!_memoryCache.TryGetValue(key, out var tail) || tail.Count == 0) return;
 
             var gate = GetWriteLock(key);
             await gate.WaitAsync().ConfigureAwait(false);
             try
             {
+                if (!_memoryCache.TryGetValue(key, out tail) || tail.Count == 0) return;
                 await Task.Run(() =>
                 {
                     // Memory candles win on equal time, so unpersisted live updates overwrite
