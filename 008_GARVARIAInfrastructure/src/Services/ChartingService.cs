@@ -278,7 +278,7 @@ public class ChartingService
             }
             
             // Step 2: Request from server
-            int requestedCount = (int)((to - from).TotalMinutes / period) + 10;
+            int requestedCount = (int)((to - from).TotalMinutes / PeriodToMinutes(period)) + 10;
             var serverCandles = await FetchCandlesFromServerAsync(symbolId, period, Math.Max(requestedCount, 100));
             
             // Filter to requested range
@@ -359,8 +359,9 @@ public class ChartingService
                 // Get the newly added older candles
                 var olderCandles = serverCandles
                     .Where(c => c.Time < beforeTime)
-                    .OrderBy(c => c.Time)
+                    .OrderByDescending(c => c.Time)
                     .Take(count)
+                    .OrderBy(c => c.Time)
                     .ToList();
                 
                 if (olderCandles.Count > 0)
@@ -645,6 +646,40 @@ public class ChartingService
         var computed = (int)(ageMinutes / candleMinutes);
         if (computed <= 0) return 0;
         return computed;
+    }
+
+    /// <summary>
+    /// Candle period in minutes for a timeframe code, matching ComputeMissingCandleCount.
+    /// </summary>
+    private static int PeriodToMinutes(int period)
+    {
+        return period switch
+        {
+            1 => 1,
+            2 => 5,
+            3 => 15,
+            4 => 30,
+            5 => 60,
+            6 => 240,
+            7 => 1440,
+            8 => 10080,
+            9 => 43200,
+            10 => 2,
+            11 => 3,
+            12 => 4,
+            13 => 6,
+            14 => 10,
+            15 => 12,
+            16 => 20,
+            17 => 120,
+            18 => 180,
+            19 => 360,
+            20 => 480,
+            21 => 720,
+            22 => 900,
+            23 => 1200,
+            _ => 1
+        };
     }
 
 
