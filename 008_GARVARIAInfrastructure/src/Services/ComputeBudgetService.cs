@@ -230,8 +230,8 @@ public sealed class ComputeBudgetService
             var lower = output.ToLowerInvariant();
             // Software and remote-session adapters count as no GPU so rendering does not lean on
             // an emulated device.
-            if (lower.Contains("basic render") || lower.Contains("basic display") ||
-                lower.Contains("remote") || lower.Contains("hyper-v"))
+            if (lower.Split(',').All(a => a.Contains("basic render") || a.Contains("basic display") ||
+                a.Contains("remote") || a.Contains("hyper-v")))
                 return (false, output); // virtual / software adapter → CPU-only policy
             return (true, output);
         }
