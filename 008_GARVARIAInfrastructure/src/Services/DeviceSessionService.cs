@@ -801,11 +801,12 @@ public class DeviceSessionService
             DateTime? currentLoginUtc = client.Session.LoginTime;
             ClientSessionDto? currentMatch = null;
             // This uses the same nearest-login-time rule as GetActiveSessionsAsync, so the session
-            // kept here is the one shown as current on screen. Internal transport sessions are not
-            // filtered out here, so they are disconnected as well.
+            // kept here is the one shown as current on screen. Internal transport sessions are left
+            // out of the match only, so they are disconnected as well.
             if (currentLoginUtc != null)
             {
                 currentMatch = sessions
+                    .Where(s => !IsInternalTransportSession(s.SessionType))
                     .Where(s => s.IsActive)
                     .OrderBy(s => Math.Abs((s.LoginTime - currentLoginUtc.Value).TotalSeconds))
                     .FirstOrDefault();
