@@ -251,14 +251,15 @@ namespace GARVARIA.Infrastructure.Services
                 // Detaching the previous client before recording the new one keeps at most one
                 // client subscribed at a time.
                 DetachInternal_Locked();
-                _attachedClient = client;
                 // The handler is captured under the lock, but subscription happens after the lock
                 // is released.
                 newSessionHandler = client.Session?.EventHandler;
+                if (newSessionHandler != null)
+                    _attachedClient = client;
             }
 
-            // The client is recorded as attached even with no session handler; a later Attach to
-            // the same client then returns early and never subscribes.
+            // The client is recorded as attached only when it has a session handler; a later
+            // Attach to the same client then subscribes once the session exists.
             if (newSessionHandler == null)
                 return;
 
