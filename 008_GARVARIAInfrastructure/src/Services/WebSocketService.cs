@@ -46,10 +46,11 @@ public class WebSocketService : IAsyncDisposable
     private async Task ReceiveLoopAsync(CancellationToken cancellationToken)
     {
         var buffer = new byte[8192];
+        var socket = _socket;
 
         try
         {
-            while (_socket is not null && _socket.State == WebSocketState.Open && !cancellationToken.IsCancellationRequested)
+            while (socket is not null && socket.State == WebSocketState.Open && !cancellationToken.IsCancellationRequested)
             {
                 var sb = new StringBuilder();
                 WebSocketReceiveResult result;
@@ -58,12 +59,12 @@ public class WebSocketService : IAsyncDisposable
                 // buffer arrives as one string.
                 do
                 {
-                    result = await _socket.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationToken);
+                    result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationToken);
 
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
                         OnClosed?.Invoke();
-                        await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closed by client", cancellationToken);
+                        await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closed by client", cancellationToken);
                         return;
                     }
 
