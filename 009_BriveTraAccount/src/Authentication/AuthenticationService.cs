@@ -117,8 +117,13 @@ public sealed class AuthenticationService
             StartAutoRefresh();
         }
 
-        // This can be null when V1 login failed, despite the non-nullable return type.
-        return response!;
+        // A failed V1 login is reported as an exception, keeping the return value non-null.
+        if (response == null)
+        {
+            throw new AuthenticationException("Login failed.");
+        }
+
+        return response;
     }
 
     private static bool IsV2EndpointMissing(Exception ex)
