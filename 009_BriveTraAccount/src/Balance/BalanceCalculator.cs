@@ -28,7 +28,9 @@ public sealed class BalanceCalculator
             return 0; // No margin in use = 0% level
 
         // Example: equity 1500, used margin 1000 gives 150.00.
-        return Math.Round((equity / usedMargin) * 100, 2);
+        var level = Math.Round((equity / usedMargin) * 100, 2);
+        // With margin in use, a level of zero or below stays negative so it is not read as no positions.
+        return level > 0 ? level : Math.Min(level, -double.Epsilon);
     }
 
     /// <summary>
@@ -37,7 +39,7 @@ public sealed class BalanceCalculator
     public static bool IsMarginCallReached(double marginLevel, double marginCallLevel)
     {
         // MarginLevel of 0 means no open positions (not a margin call)
-        return marginLevel > 0 && marginLevel <= marginCallLevel;
+        return marginLevel != 0 && marginLevel <= marginCallLevel;
     }
 
     /// <summary>
@@ -46,6 +48,6 @@ public sealed class BalanceCalculator
     public static bool IsStopOutReached(double marginLevel, double stopOutLevel)
     {
         // MarginLevel of 0 means no open positions (not a stop out)
-        return marginLevel > 0 && marginLevel <= stopOutLevel;
+        return marginLevel != 0 && marginLevel <= stopOutLevel;
     }
 }
