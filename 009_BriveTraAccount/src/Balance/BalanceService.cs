@@ -147,6 +147,10 @@ public sealed class BalanceService
                 // Equal to the plain sum of FloatingProfit; example: +50 and -20 give 30.
                 _accountBalances.FloatingProfitLoss = totalProfit - totalLoss;
             }
+            else
+            {
+                _accountBalances.FloatingProfitLoss = 0;
+            }
         }
     }
 
