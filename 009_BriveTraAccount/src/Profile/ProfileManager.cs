@@ -64,7 +64,7 @@ public sealed class ProfileManager
             _profiles[userId] = profile;
 
             // Inject session context into SessionContextManager (hedging compliant)
-            var currentAccountId = SessionContextManager.Instance.AccountId;
+            var currentAccountId = _currentAccountId ?? SessionContextManager.Instance.AccountId;
             SessionContextManager.Instance.SetContext(userId, currentAccountId);
 
             _logger.Info($"Current profile set for UserId: {userId}, Username: {profile.FullName}");
