@@ -168,9 +168,8 @@ public sealed class RetryHandler
         var currentDelay = _initialRetryDelay;
         Exception? lastException = null;
 
-        // If the attempt limit is zero or negative the loop never runs and the default of T is
-        // returned without calling the operation.
-        while (attempt < _maxRetryAttempts)
+        // If the attempt limit is zero or negative the operation still runs once with no retry.
+        while (attempt < Math.Max(_maxRetryAttempts, 1))
         {
             attempt++;
 
@@ -207,7 +206,7 @@ public sealed class RetryHandler
         if (lastException != null)
             throw lastException;
 
-        // Reached only when the loop body never ran, so no exception was recorded.
+        // Not reached in practice, since the loop always runs and records an exception before leaving.
         return default!;
     }
 
