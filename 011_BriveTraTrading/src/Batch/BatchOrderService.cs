@@ -55,12 +55,16 @@ namespace BriveTra.Trading.Batch
             try
             {
                 _logger.Debug($"Closing all market orders for account: {accountId}.");
-                // The bool returned by the server is discarded here. Success below only means the
-                // POST completed without throwing.
-                await _apiClient.PostAsync<object, bool>("/api/Batch/CloseAllMarketOrders", new
+                // The bool returned by the server is checked. A false reply is reported as failure.
+                var succeeded = await _apiClient.PostAsync<object, bool>("/api/Batch/CloseAllMarketOrders", new
                 {
                     accountId = accountId
                 }, cancellationToken);
+                if (!succeeded)
+                {
+                    _logger.Warning($"Failed to close all market orders for account {accountId}: server returned false.");
+                    return new ApiResponse<bool> { Success = false, Message = "Failed to close all market orders" };
+                }
                 _logger.Debug($"Close-all market orders request accepted for account {accountId} " +
                     "(closes will arrive via WebSocket).");
                 // Local positions are left untouched. The repository is expected to change when
@@ -87,12 +91,17 @@ namespace BriveTra.Trading.Batch
             try
             {
                 _logger.Debug($"Closing all market orders by hedge for account: {accountId}.");
-                // As with the plain close-all, the server's bool result is ignored and no local
+                // As with the plain close-all, the server's bool result is checked and no local
                 // state is changed.
-                await _apiClient.PostAsync<object, bool>("/api/Batch/CloseAllMarketOrdersByHedge", new
+                var succeeded = await _apiClient.PostAsync<object, bool>("/api/Batch/CloseAllMarketOrdersByHedge", new
                 {
                     accountId = accountId
                 }, cancellationToken);
+                if (!succeeded)
+                {
+                    _logger.Warning($"Failed to close all market orders by hedge for account {accountId}: server returned false.");
+                    return new ApiResponse<bool> { Success = false, Message = "Failed to close all market orders by hedge" };
+                }
                 _logger.Debug($"Close-all-by-hedge request accepted for account {accountId} " +
                     "(closes will arrive via WebSocket).");
                 return new ApiResponse<bool> { Success = true, Data = true, Message = "Close-all-by-hedge request accepted; awaiting server confirmation." };
@@ -119,8 +128,8 @@ namespace BriveTra.Trading.Batch
                     accountId = accountId
                 }, cancellationToken);
 
-                // Unlike the close-all methods, this one reports failure when the server answers
-                // false.
+                // As in the close-all methods, a false answer from the server is reported as
+                // failure.
                 if (succeeded)
                 {
                     _logger.Debug($"Deleted all pending orders for account: {accountId}.");
