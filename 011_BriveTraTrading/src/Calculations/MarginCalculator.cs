@@ -70,7 +70,9 @@ namespace BriveTra.Trading.Calculations
             }
 
             // The level is a percentage; for example equity 1500 over used margin 1000 gives 150.
-            return Math.Round((equity / usedMargin) * 100, 2, DecimalScale.Rounding);
+            var level = Math.Round((equity / usedMargin) * 100, 2, DecimalScale.Rounding);
+            // With margin in use, a level of zero or below stays negative so it is not read as no exposure.
+            return level > 0 ? level : Math.Min(level, -double.Epsilon);
         }
 
         /// <inheritdoc />
@@ -83,7 +85,8 @@ namespace BriveTra.Trading.Calculations
         public bool IsStopOut(double marginLevel, double stopOutLevel)
         {
             // A zero or negative threshold means stop-out is not configured, so it never triggers.
-            if (stopOutLevel <= 0)
+            // A margin level of exactly 0 means no open exposure, so it never triggers either.
+            if (stopOutLevel <= 0 || marginLevel == 0)
             {
                 return false;
             }
@@ -95,8 +98,9 @@ namespace BriveTra.Trading.Calculations
         /// <inheritdoc />
         public bool IsMarginCall(double marginLevel, double marginCallLevel)
         {
-            // A zero or negative threshold disables the margin call, in the same way as stop-out.
-            if (marginCallLevel <= 0)
+            // A zero or negative threshold disables the margin call, in the same way as stop-out,
+            // and a margin level of exactly 0 (no open exposure) never triggers it.
+            if (marginCallLevel <= 0 || marginLevel == 0)
             {
                 return false;
             }
