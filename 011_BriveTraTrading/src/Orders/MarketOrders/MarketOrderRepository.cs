@@ -33,8 +33,8 @@ namespace BriveTra.Trading.Orders.MarketOrders
         }
 
         /// <summary>
-        /// Replaces only an id already present; an unknown id is ignored. Between the check and the
-        /// write another thread may remove the entry, and the write then adds it back.
+        /// Replaces only an id already present; an unknown id is ignored. The write succeeds only
+        /// while the entry is still present, so an entry removed by another thread is not added back.
         /// </summary>
         public void Update(MarketOrder order)
         {
@@ -43,9 +43,12 @@ namespace BriveTra.Trading.Orders.MarketOrders
                 throw new ArgumentNullException(nameof(order));
             }
 
-            if (_orders.ContainsKey(order.Id))
+            while (_orders.TryGetValue(order.Id, out var existing))
             {
-                _orders[order.Id] = order;
+                if (_orders.TryUpdate(order.Id, order, existing))
+                {
+                    break;
+                }
             }
         }
 
