@@ -27,11 +27,12 @@ public sealed class PendingOrderRepository
         if (order is null)
             throw new ArgumentNullException(nameof(order));
 
-        // Only replaces an existing entry; an unknown id is dropped. The check and the write are
-        // separate steps, so a concurrent Remove in between can re-add the order.
-        if (_orders.ContainsKey(order.Id))
+        // Only replaces an existing entry; an unknown id is dropped. The write only succeeds while
+        // the entry is still present, so a concurrent Remove cannot be undone.
+        while (_orders.TryGetValue(order.Id, out var existing))
         {
-            _orders[order.Id] = order;
+            if (_orders.TryUpdate(order.Id, order, existing))
+                break;
         }
     }
 
