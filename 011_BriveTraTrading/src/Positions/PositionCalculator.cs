@@ -124,10 +124,9 @@ public sealed class PositionCalculator
 
                 // Update position
                 position.CurrentPrice = closingPrice;
-                // UpdateCurrentPrice then receives the caller's price, which may differ from
-                // closingPrice set just above because closingPrice carries the spread-adjusted
-                // ask; their order decides which value is left on the position.
-                position.UpdateCurrentPrice(currentPrice);
+                // UpdateCurrentPrice then receives the same closingPrice, which carries the
+                // spread-adjusted ask, so the shown price matches the price used for profit/loss.
+                position.UpdateCurrentPrice(closingPrice);
                 position.UpdateProfitLoss(profitLoss);
             }
             catch (Exception ex)
