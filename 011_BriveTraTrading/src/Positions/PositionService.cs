@@ -220,14 +220,30 @@ public sealed class PositionService : IPositionService
             // Works only from the cache, so positions for this symbol that were never cached are
             // not closed.
             var positions = _repository.GetByAccountId(accountId);
+            var allClosed = true;
             foreach (var position in positions)
             {
                 if (position.SymbolId == symbolId)
                 {
-                    // Each close result is ignored, so this reports success even when some closes
-                    // fail or are rejected by the guard.
-                    await ClosePositionAsync(position.Id, cancellationToken);
+                    // Each close result is checked, so a close that fails or is rejected by the
+                    // guard makes the whole call report failure.
+                    var closeResult = await ClosePositionAsync(position.Id, cancellationToken);
+                    if (!closeResult.Success)
+                    {
+                        allClosed = false;
+                    }
                 }
+            }
+
+            if (!allClosed)
+            {
+                _logger.Warning($"Failed to close one or more positions for account {accountId} and symbol {symbolId}.");
+                return new ApiResponse<bool>
+                {
+                    Success = false,
+                    Data = false,
+                    Message = "Failed to close one or more positions"
+                };
             }
 
             return new ApiResponse<bool>
