@@ -77,10 +77,18 @@ namespace BriveTra.Trading.Symbols
             if (parametersList is null) throw new ArgumentNullException(nameof(parametersList));
             lock (_lockObject)
             {
-                // Readers without the lock can see an empty or partly refilled cache between Clear
-                // and the end of the loop.
-                _cache.Clear();
-                foreach (var p in parametersList) _cache[p.SymbolId] = p;
+                // Readers without the lock can see a mix of old and new entries until the stale
+                // ones are removed after the loop.
+                var keep = new HashSet<SymbolId>();
+                foreach (var p in parametersList)
+                {
+                    _cache[p.SymbolId] = p;
+                    keep.Add(p.SymbolId);
+                }
+                foreach (var key in _cache.Keys)
+                {
+                    if (!keep.Contains(key)) _cache.TryRemove(key, out _);
+                }
             }
         }
 
