@@ -25,6 +25,7 @@ public sealed class SymbolService : ISymbolService
     private readonly IRestApiClient _apiClient;
     private readonly FileLogger _logger;
     private readonly ISymbolRepository _repository;
+    private volatile bool _allSymbolsLoaded;
 
     public SymbolService(IRestApiClient apiClient, ISymbolRepository repository)
     {
@@ -35,8 +36,8 @@ public sealed class SymbolService : ISymbolService
 
     /// <summary>
     /// Returns a snapshot of every symbol.
-    /// When the cache is empty the API is called and the cache populated;
-    /// otherwise the symbols are served from the cache.
+    /// Until a full list has been loaded the API is called and the cache populated;
+    /// after that the symbols are served from the cache.
     /// </summary>
     public async Task<ApiResponse<IEnumerable<Symbol>>>
         GetAllSymbolsAsync(CancellationToken cancellationToken = default)
@@ -45,11 +46,10 @@ public sealed class SymbolService : ISymbolService
         {
             _logger.Debug("Fetching all symbols.");
 
-            // An empty cache is the only trigger for the API call, so once any symbol is cached
-            // (for example one added by GetSymbolByIdAsync) this method serves that partial set
-            // and never fetches the rest.
+            // The cache is served only after a full list has been loaded, so a partial set
+            // (for example one symbol added by GetSymbolByIdAsync) still triggers the API call.
             var cached = _repository.GetAll();
-            if (cached.Any())
+            if (_allSymbolsLoaded && cached.Any())
             {
                 _logger.Debug("Returned cached symbols.");
                 return new ApiResponse<IEnumerable<Symbol>>
@@ -74,6 +74,7 @@ public sealed class SymbolService : ISymbolService
                 // AddRange runs before the reply is built, so callers that read the cache right
                 // after this method returns see the fetched symbols.
                 _repository.AddRange(symbols);
+                _allSymbolsLoaded = true;
                 _logger.Debug("Fetched symbols from API.");
                 return new ApiResponse<IEnumerable<Symbol>>
                 {
