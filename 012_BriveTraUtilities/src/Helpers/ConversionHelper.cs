@@ -326,9 +326,9 @@ namespace BriveTra.Utilities.Helpers
         /// <returns>Converted local date-time value.</returns>
         public static DateTime UnixTimestampToDateTime(long timestamp)
         {
-            // DateTime of this offset holds the UTC clock reading with Kind Unspecified; no shift
-            // to the local zone is applied.
-            return DateTimeOffset.FromUnixTimeSeconds(timestamp).DateTime;
+            // LocalDateTime shifts the UTC instant to the local zone and returns it with Kind
+            // Local.
+            return DateTimeOffset.FromUnixTimeSeconds(timestamp).LocalDateTime;
         }
 
         /// <summary>
@@ -338,8 +338,8 @@ namespace BriveTra.Utilities.Helpers
         /// <returns>Converted local date-time value.</returns>
         public static DateTime UnixTimestampMillisecondsToDateTime(long timestamp)
         {
-            // As above: the UTC reading, with Kind Unspecified.
-            return DateTimeOffset.FromUnixTimeMilliseconds(timestamp).DateTime;
+            // As above: the local reading, with Kind Local.
+            return DateTimeOffset.FromUnixTimeMilliseconds(timestamp).LocalDateTime;
         }
 
         /// <summary>
