@@ -42,6 +42,38 @@ public class NotificationTests
     }
 
     [Fact]
+    public async Task Alerts_ListHoldsTheAlertsOfAnEarlierSession_AfterOneIsCreated()
+    {
+        await using var s = await StandInClient.StartAsync();
+        var earlier = await s.Client.Notifications.CreateAlertAsync(new NewAlertRequest
+        {
+            SymbolId = EurUsd, Condition = EnAlertConditions.BidGreater, Type = EnAlertType.SoundAlertType, Value = 100
+        });
+        Assert.True(earlier.Success, earlier.Message);
+        await s.Client.LogoutAsync().WaitAsync(TimeSpan.FromSeconds(15));
+
+        using var next = StandInClient.Build(s.BaseUrl);
+        await next.LoginAsync(StandInClient.User, StandInClient.Password).WaitAsync(TimeSpan.FromSeconds(30));
+        try
+        {
+            var created = await next.Notifications.CreateAlertAsync(new NewAlertRequest
+            {
+                SymbolId = EurUsd, Condition = EnAlertConditions.BidGreater, Type = EnAlertType.SoundAlertType, Value = 101
+            });
+            Assert.True(created.Success, created.Message);
+
+            var all = await next.Notifications.GetAllAlertsAsync();
+            Assert.True(all.Success, all.Message);
+            Assert.Contains(all.Data!, a => a.Id == earlier.Data!.Id);
+            Assert.Contains(all.Data!, a => a.Id == created.Data!.Id);
+        }
+        finally
+        {
+            await next.LogoutAsync().WaitAsync(TimeSpan.FromSeconds(15));
+        }
+    }
+
+    [Fact]
     public async Task Mail_IsListedReadSentPushedAndDeleted()
     {
         await using var s = await StandInClient.StartAsync();
