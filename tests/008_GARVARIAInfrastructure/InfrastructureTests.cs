@@ -131,6 +131,63 @@ public class ChartDataTests
     }
 
     [Fact]
+    public async Task Candle_cache_serves_a_request_longer_than_its_memory_tail_from_disk()
+    {
+        var cache = new CandleCacheService { HotTailSize = 100 };
+        var symbolId = new BriveTra.Core.Models.ValueObject.SymbolId(990001);
+        var start = new DateTime(2024, 1, 1);
+        var candles = Enumerable.Range(0, 300)
+            .Select(i => new GARVARIA.Domain.Models.OHLCData { Time = start.AddMinutes(i), Open = 1, High = 1, Low = 1, Close = 1 })
+            .ToList();
+        cache.ClearCache(symbolId, 1);
+        try
+        {
+            await cache.SaveCandlesAsync(symbolId, 1, candles);
+
+            var loaded = await cache.LoadLastCandlesAsync(symbolId, 1, 250);
+
+            Assert.Equal(candles.Skip(50).Select(c => c.Time), loaded.Select(c => c.Time));
+        }
+        finally
+        {
+            cache.ClearCache(symbolId, 1);
+        }
+    }
+
+    [Fact]
+    public async Task Scrolling_back_past_a_short_cache_brings_the_candles_just_before_the_view()
+    {
+        await using var server = await StandInSession.StartAsync();
+        await server.LoginAsync();
+        var symbolId = await EurUsdAsync();
+        var candleCache = new CandleCacheService();
+        var charting = new ChartingService(candleCache, new IndicatorCacheService(), new RequestsApiService(),
+            new IndicatorService((IndicatorPersistenceService?)null));
+        const int m15 = 3;
+        candleCache.ClearCache(symbolId, m15);
+        try
+        {
+            var history = (await charting.LoadInitialChartAsync(symbolId, m15, 1000)).Candles;
+            Assert.True(history.Count > 150);
+            // The cache holds only the newest 50 candles, the server a longer history.
+            candleCache.ClearCache(symbolId, m15);
+            var cached = history.GetRange(history.Count - 50, 50);
+            await candleCache.SaveCandlesAsync(symbolId, m15, cached);
+
+            // The view starts 20 candles into the cache, so the cache has too few before it.
+            var result = await charting.LoadMoreCandlesAsync(symbolId, m15, cached[20].Time, 100);
+
+            Assert.Equal("Server", result.Source);
+            Assert.Equal(100, result.Candles.Count);
+            Assert.Equal(cached[19].Time, result.Candles[^1].Time);
+        }
+        finally
+        {
+            candleCache.ClearCache(symbolId, m15);
+        }
+    }
+
+    [Fact]
     public async Task Refreshed_candles_reach_only_their_own_symbol()
     {
         await using var server = await StandInSession.StartAsync();
