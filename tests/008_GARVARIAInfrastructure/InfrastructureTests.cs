@@ -231,6 +231,37 @@ public class ChartDataTests
 }
 
 [Collection("GARVARIAInfrastructure")]
+public class IndicatorRendererTests
+{
+    // The renderer finds an oscillator pane's plot by the names GetPlot and Plot.
+    private sealed class Pane
+    {
+        public ScottPlot.Plot Plot { get; } = new();
+        public Pane GetPlot() => this;
+    }
+
+    [Fact]
+    public void Rsi_pane_keeps_the_users_zoom_on_a_data_update()
+    {
+        var pane = new Pane();
+        var renderer = new GARVARIA.Infrastructure.Rendering.ScottPlotIndicatorRenderer();
+        renderer.SetOscillatorPaneProvider(_ => pane);
+        var start = new DateTime(2024, 1, 1);
+        var rsi = new GARVARIA.Domain.Models.Indicators.IndicatorInstance { Type = "RSI", DisplayName = "RSI(14)" };
+        rsi.Series["RSI"] = Enumerable.Range(0, 50).Select(i => (start.AddMinutes(i), (double?)(40 + i % 20))).ToList();
+        var definition = new GARVARIA.Domain.Models.Indicators.IndicatorDefinition { Type = "RSI" };
+        var plot = pane.Plot;
+
+        renderer.Render(rsi, definition, plot);
+        plot.Axes.SetLimits(10, 30, 20, 80, plot.Axes.Bottom, plot.Axes.Right);
+        renderer.Render(rsi, definition, plot);
+
+        var limits = plot.Axes.GetLimits(plot.Axes.Bottom, plot.Axes.Right);
+        Assert.Equal((10.0, 30.0, 20.0, 80.0), (limits.Left, limits.Right, limits.Bottom, limits.Top));
+    }
+}
+
+[Collection("GARVARIAInfrastructure")]
 public class AccountEventTests
 {
     [Fact]
