@@ -16,6 +16,7 @@ public class ChartMarkerHandler : ChartActionHandlerBase
     private readonly List<SelectableDrawingObject> _selectableDrawings;
 
     private VerticalLine? _previewLine;
+    private AvaPlot? _previewPlot;
 
     public ChartMarkerHandler(IChartToolbarBridge bridge,
         List<SelectableDrawingObject> selectableDrawings, ChartController? chartController = null)
@@ -33,7 +34,8 @@ public class ChartMarkerHandler : ChartActionHandlerBase
 
     public override void Deactivate()
     {
-        CleanupPreview(null);
+        CleanupPreview(_previewPlot);
+        _previewPlot?.Refresh();
         base.Deactivate();
     }
 
@@ -72,6 +74,7 @@ public class ChartMarkerHandler : ChartActionHandlerBase
             CleanupPreview(avaPlot);
             _previewLine =
                 avaPlot.Plot.Add.VerticalLine(coords.X);
+            _previewPlot = avaPlot;
             // Semi-transparent violet: the fourth component is alpha 128 of 255.
             _previewLine.Color = new Color(138, 43, 226, 128);
             _previewLine.LineWidth = 2;
