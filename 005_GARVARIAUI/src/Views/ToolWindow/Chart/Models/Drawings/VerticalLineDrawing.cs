@@ -164,6 +164,7 @@ public class VerticalLineDrawing : SelectableDrawingObject
 
         // Add start point marker
         var startMarker = avaPlot.Plot.Add.Scatter((double[])[_topPoint.X], [_topPoint.Y]);
+        startMarker.Axes.YAxis = avaPlot.Plot.Axes.Right;
         startMarker.Color = Colors.Cyan;
         startMarker.MarkerSize = 12;
         startMarker.MarkerShape = MarkerShape.FilledCircle;
@@ -172,6 +173,7 @@ public class VerticalLineDrawing : SelectableDrawingObject
 
         // Add end point marker
         var endMarker = avaPlot.Plot.Add.Scatter((double[])[_bottomPoint.X], [_bottomPoint.Y]);
+        endMarker.Axes.YAxis = avaPlot.Plot.Axes.Right;
         endMarker.Color = Colors.Cyan;
         endMarker.MarkerSize = 12;
         endMarker.MarkerShape = MarkerShape.FilledCircle;
