@@ -40,4 +40,34 @@ public class LegacyDrawingTests
         Assert.Empty(drawings);
         Assert.Empty(plot.GetPlottables());
     }
+
+    [AvaloniaFact]
+    public void Steep_ray_is_picked_along_its_own_line()
+    {
+        var avaPlot = new AvaPlot();
+        var plot = avaPlot.Plot;
+        plot.Axes.SetLimits(0, 100, 0, 100, plot.Axes.Bottom, plot.Axes.Right);
+        // Slope 20: the ray leaves the view through the top edge at x = 14.5, not at the right edge.
+        var ray = new RayDrawing(new Coordinates(10, 10), new Coordinates(12, 50));
+        ray.Render(avaPlot);
+        plot.RenderInMemory(800, 600);
+
+        var selection = new DrawingSelectionManager(new List<SelectableDrawingObject> { ray });
+        Assert.False(selection.TrySelect(new Coordinates(60, 60), avaPlot));
+        Assert.True(selection.TrySelect(new Coordinates(13, 70), avaPlot));
+    }
+
+    [AvaloniaFact]
+    public void Vertical_line_preview_goes_when_another_tool_is_chosen()
+    {
+        var avaPlot = new AvaPlot();
+        var handler = new VerticalLineHandler(ChartToolbarBridge.Instance, new List<SelectableDrawingObject>());
+
+        handler.Activate();
+        handler.OnPointerMoved(new Coordinates(40, 50), avaPlot);
+        Assert.Single(avaPlot.Plot.GetPlottables());
+
+        handler.Deactivate();
+        Assert.Empty(avaPlot.Plot.GetPlottables());
+    }
 }
