@@ -383,11 +383,14 @@ public class DockPanelDragHelper
             // numbers to work with.
             var winPos = currentWin?.Position ?? new PixelPoint(100, 100);
             var posInWin = e.GetPosition(currentWin!);
-            // Screen position is window origin plus the pointer offset inside it; e.g. window at
-            // (200,100) and pointer at (40,15) gives (240,115). Fractions are dropped by the int
-            // cast.
-            int absMouseX = winPos.X + (int)posInWin.X;
-            int absMouseY = winPos.Y + (int)posInWin.Y;
+            // Screen position in pixels, from the window; without one, the fixed origin plus the
+            // pointer offset inside it, e.g. (100,100) and pointer at (40,15) gives (140,115).
+            // Fractions are dropped by the int cast.
+            var screenMouse = currentWin != null
+                ? currentWin.PointToScreen(posInWin)
+                : new PixelPoint(winPos.X + (int)posInWin.X, winPos.Y + (int)posInWin.Y);
+            int absMouseX = screenMouse.X;
+            int absMouseY = screenMouse.Y;
 
             // FloatDockable — triggers Avalonia layout and creates the floating window.
             dockControl.Factory.FloatDockable(dockable);
@@ -424,8 +427,8 @@ public class DockPanelDragHelper
 
                     // Position window so cursor stays at grip point
                     windowToMove.Position = new PixelPoint(
-                        absMouseX - (int)offsetInView.X,
-                        absMouseY - (int)offsetInView.Y);
+                        absMouseX - (int)(offsetInView.X * windowToMove.RenderScaling),
+                        absMouseY - (int)(offsetInView.Y * windowToMove.RenderScaling));
 
                     // Re-take pointer capture on the owner, which now lives in the floating window.
                     try
@@ -495,8 +498,8 @@ public class DockPanelDragHelper
         if (Math.Abs(dx) > 0.5 || Math.Abs(dy) > 0.5)
         {
             var newPos = new PixelPoint(
-                win.Position.X + (int)Math.Round(dx),
-                win.Position.Y + (int)Math.Round(dy));
+                win.Position.X + (int)Math.Round(dx * win.RenderScaling),
+                win.Position.Y + (int)Math.Round(dy * win.RenderScaling));
             win.Position = newPos;
         }
 
@@ -615,8 +618,8 @@ public class DockPanelDragHelper
             if (Math.Abs(dx) > 0.5 || Math.Abs(dy) > 0.5)
             {
                 var newPos = new PixelPoint(
-                    winRef.Position.X + (int)Math.Round(dx),
-                    winRef.Position.Y + (int)Math.Round(dy));
+                    winRef.Position.X + (int)Math.Round(dx * winRef.RenderScaling),
+                    winRef.Position.Y + (int)Math.Round(dy * winRef.RenderScaling));
                 winRef.Position = newPos;
             }
 
