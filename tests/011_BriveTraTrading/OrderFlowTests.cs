@@ -30,10 +30,15 @@ public class OrderFlowTests
             SessionContextManager.Instance.SetContext(login.Client!.Id, account);
 
             var symbols = SymbolRepository.Instance;
-            var loaded = await new SymbolService(api, symbols).GetSymbolByNameAsync("EURUSD");
+            var symbolService = new SymbolService(api, symbols);
+            var loaded = await symbolService.GetSymbolByNameAsync("EURUSD");
             Assert.True(loaded.Success, loaded.Message);
             var eurusd = symbols.GetByName("EURUSD");
             Assert.NotNull(eurusd);
+            // The full list is the server's, not the one symbol cached just above.
+            var listed = await symbolService.GetAllSymbolsAsync();
+            Assert.True(listed.Success, listed.Message);
+            Assert.Contains(listed.Data!, s => s.Name == "GBPUSD");
 
             var positions = new PositionRepository();
             var orders = new MarketOrderService(api, positions, symbols);

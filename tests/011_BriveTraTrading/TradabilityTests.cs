@@ -1,7 +1,12 @@
 using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Market.Symbols;
+using BriveTra.Core.Models.Trading.Positions;
 using BriveTra.Core.Models.ValueObject;
+using BriveTra.Infrastructure.Http;
+using BriveTra.Infrastructure.Http.Configuration;
+using BriveTra.Trading.Calculations;
 using BriveTra.Trading.Orders;
+using BriveTra.Trading.Positions;
 using BriveTra.Trading.Symbols;
 using Xunit;
 
@@ -43,6 +48,23 @@ public class TradabilityTests : IDisposable
         Assert.False(response.Success);
         Assert.Equal("TRADE_STATUS_CLOSED", response.ErrorCode);
         Assert.StartsWith("Close position rejected", response.Message);
+    }
+
+    [Fact]
+    public async Task CloseAllBySymbol_ReportsTheRefusedClose()
+    {
+        var symbol = Add(9207, s => s.TradeStatus = EnTradeStatus.Close);
+        var account = new AccountId(5001);
+        using var api = new RestApiClient(new HttpConfig { BaseUrl = "http://127.0.0.1:1" });
+        var positions = new PositionRepository();
+        var service = new PositionService(api, positions,
+            new PositionCalculator(new ProfitCalculator(), new MarginCalculator(), SymbolRepository.Instance), SymbolRepository.Instance);
+        service.CachePosition(new Position { Id = new TicketId(1), AccountId = account, SymbolId = symbol.Id, Side = EnSideType.Buy, Amount = 1 });
+
+        var result = await service.CloseAllPositionsBySymbolAsync(account, symbol.Id);
+
+        Assert.False(result.Success);
+        Assert.NotNull(positions.Get(new TicketId(1)));
     }
 
     [Fact]
