@@ -40,9 +40,12 @@ public sealed class SLTPOrderRepository
     {
         if (order == null) throw new ArgumentNullException(nameof(order));
         // Unlike PositionRepository.Update, this never inserts: an unknown ticket is ignored. The
-        // check and write are two separate steps, so a concurrent Remove in between can let the
-        // write add the order back.
-        if (_orders.ContainsKey(order.Id)) _orders[order.Id] = order;
+        // write only succeeds while the entry is still present, so a concurrent Remove cannot be
+        // undone.
+        while (_orders.TryGetValue(order.Id, out var existing))
+        {
+            if (_orders.TryUpdate(order.Id, order, existing)) break;
+        }
     }
 
     /// <summary>
