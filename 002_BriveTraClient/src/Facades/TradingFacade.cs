@@ -983,8 +983,9 @@ public class TradingFacade
             double marginLevel = summary?.MarginLevel ?? 0;
             double usedMargin = summary?.UsedMargin ?? 0;
 
-            // No margin level or no used margin: no stop-out.
-            if (marginLevel <= 0 || usedMargin <= 0) return null;
+            // No margin level or no used margin: no stop-out. With margin in use, a level of zero or
+            // below (equity gone) is the worst state and is checked below.
+            if (marginLevel == 0 || usedMargin <= 0) return null;
 
             double stopOutThreshold = BriveTra.Account.Parameters.ParametersCache.Instance
                 .GetGeneralParameters()?.MaximumLiquidationPoint ?? 0;
