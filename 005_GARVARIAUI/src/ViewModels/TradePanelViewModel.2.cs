@@ -404,7 +404,7 @@ namespace GARVARIA.UI.ViewModels
                 // A missing or non-positive MarginCallPoint falls back to 100. For example, a
                 // margin level of 85 then raises the warning, while 0 (no margin used) never does.
                 double marginCallPoint = general.MarginCallPoint > 0 ? general.MarginCallPoint : 100;
-                IsMarginCallWarning = _marginLevel > 0 && _marginLevel < marginCallPoint;
+                IsMarginCallWarning = _marginLevel != 0 && _marginLevel < marginCallPoint;
 
                 double liquidationPoint = general.MinimumLiquidationPoint;
                 // A non-positive liquidation point turns off both stop-out tracking and
@@ -414,12 +414,12 @@ namespace GARVARIA.UI.ViewModels
 
                 // Balance mode compares equity with the liquidation point and MarginLevel mode
                 // compares the margin level. Any other type never counts as stop-out. A zero value
-                // is read as "not calculated", not as a breach. For example, with MarginLevel
+                // is read as "not calculated", not as a breach; a negative one is. For example, with MarginLevel
                 // mode, point 50 and a margin level of 42, the account is in the zone.
                 bool inStopOutZone = general.MinimumLiquidationType switch
                 {
-                    EnMinimumLiquidationType.Equity => _equity > 0 && _equity <= liquidationPoint,
-                    EnMinimumLiquidationType.MarginLevel => _marginLevel > 0 && _marginLevel <= liquidationPoint,
+                    EnMinimumLiquidationType.Equity => _equity != 0 && _equity <= liquidationPoint,
+                    EnMinimumLiquidationType.MarginLevel => _marginLevel != 0 && _marginLevel <= liquidationPoint,
                     _ => false
                 };
 
