@@ -92,12 +92,13 @@ public partial class StockChart : Control
     {
         if (Candles.Count < period) return;
 
-        // Unlike the other period-based indicators, this check ignores the period. Only the first
-        // Envelopes call is recorded, with that call's period and deviation. A later call with
-        // another period still draws its own Env_*_{period} series, but that series has no config
-        // entry.
-        if (!_indicatorConfigs.Any(c => c.Type == "Envelopes"))
+        // Each period is recorded once, with its latest deviation, so a later call with another
+        // period or deviation has a config entry for its own Env_*_{period} series.
+        if (!_indicatorConfigs.Any(c => c.Type == "Envelopes" && c.Period == period && c.P1 == deviation))
+        {
+            _indicatorConfigs.RemoveAll(c => c.Type == "Envelopes" && c.Period == period);
             _indicatorConfigs.Add(("Envelopes", period, deviation, 0, 0));
+        }
 
         IndicatorChanged?.Invoke();
 
