@@ -308,7 +308,7 @@ public partial class StockChart
                     boxStart = i;
                     reversalCounter = 0;
                 }
-                else if (Candles[i].Low < lastBoxBottom)
+                else if (Candles[i].Low < lastBoxBottom && reversalCounter < 3)
                 {
                     // New local low while inside box - reset box bottom and reversal counter
                     lastBoxBottom = Candles[i].Low;
