@@ -617,10 +617,9 @@ public partial class StockChart
         double hoverWidth = hoverText.Width + 16;
         double hoverHeight = hoverText.Height + 8;
         // The tooltip is centred on the pointer and kept 2 px inside the chart. If the chart is
-        // narrower than the tooltip, Math.Clamp gets min greater than max and throws.
-        double hoverX = Math.Clamp(_hoveredPointerPos.X - hoverWidth / 2,
-            chartRect.Left + 2,
-            chartRect.Right - hoverWidth - 2);
+        // narrower than the tooltip, it starts at the left edge.
+        double hoverX = Math.Max(chartRect.Left + 2, Math.Min(_hoveredPointerPos.X - hoverWidth / 2,
+            chartRect.Right - hoverWidth - 2));
         double hoverTopY = hoverY - hoverHeight - 4;
         // If the tooltip would go past the top, it flips below the line.
         if (hoverTopY < chartRect.Top + 2)
