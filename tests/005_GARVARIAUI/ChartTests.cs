@@ -111,6 +111,30 @@ public class ChartTests
     }
 
     [AvaloniaFact]
+    public void Chart_squeezed_below_its_labels_height_still_draws_a_line_and_the_crosshair()
+    {
+        var chart = new StockChart { Candles = Candles(200), Height = 26, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top };
+        var window = new Window { Width = 900, Height = 500, Content = chart };
+        window.Show();
+        DrawingGroup Render()
+        {
+            var drawing = new DrawingGroup();
+            using (var context = drawing.Open())
+                chart.Render(context);
+            return drawing;
+        }
+        Render();
+
+        // The plot is then a few pixels tall, less than a price badge or the crosshair's label.
+        var (min, max) = chart.GetVisibleYRange();
+        chart.DrawingManager.AddDrawing(new HorizontalLine((min + max) / 2));
+        chart.SetCrosshairMeasureMode(true);
+        window.MouseMove(chart.CoordinatesToPixel(new ChartCoordinates(150, (min + max) / 2)));
+
+        Assert.NotEmpty(Render().Children);
+    }
+
+    [AvaloniaFact]
     public void Stochastic_gator_and_adx_send_all_their_lines_to_their_panes()
     {
         var chart = ShownChart(200);
@@ -124,6 +148,21 @@ public class ChartTests
         Assert.Equal(new[] { "%K", "%D" }, panes["Stochastic (14,3)"]);
         Assert.Equal(new[] { "Upper", "Lower" }, panes["Gator"]);
         Assert.Equal(new[] { "ADX", "+DI", "-DI" }, panes["ADX (14)"]);
+    }
+
+    [AvaloniaFact]
+    public void Closing_the_second_stochastics_pane_removes_that_stochastic()
+    {
+        var chart = ShownChart(200);
+        var panes = new List<string>();
+        chart.MultiSeriesOscillatorAdded += (name, _, _, _, _) => panes.Add(name);
+        chart.AddStochastic(14, 3);
+        chart.AddStochastic(5, 3);
+        Assert.Equal("Stochastic (5,3) #2", panes[^1]);
+
+        Assert.True(chart.RemoveOscillatorInstanceByPaneName("Stochastic (5,3) #2"));
+        var left = Assert.Single(chart.GetIndicatorSnapshot());
+        Assert.Equal(("STOCH", 14.0), (left.Name, left.Period));
     }
 
     [AvaloniaFact]
@@ -171,6 +210,23 @@ public class ChartTests
         Assert.Empty(manager.Drawings);
     }
 
+    [Fact]
+    public void Trend_line_dragged_in_small_steps_follows_the_pointer()
+    {
+        var vp = new ChartViewport { StartIndex = 0, EndIndex = 100, MinPrice = 1.0, MaxPrice = 2.0 };
+        vp.SetBarSpacingSilent(8);
+        var manager = new DrawingManager();
+        var line = new TrendLine(10, 1.2, 50, 1.6);
+        manager.AddDrawing(line);
+
+        // Ten moves of 0.3 bars take the pointer 3 bars right; the line goes with it.
+        Assert.True(manager.OnPointerPressed(30, 1.4, vp, 800, 400));
+        for (int i = 1; i <= 10; i++)
+            manager.OnPointerMoved(30 + i * 0.3, 1.4);
+        manager.OnPointerReleased();
+        Assert.Equal((13, 53), (line.StartIndex, line.EndIndex));
+    }
+
     [AvaloniaFact]
     public async Task Drawings_survive_a_save_and_load()
     {
@@ -196,6 +252,29 @@ public class ChartTests
         {
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
         }
+    }
+
+    [Fact]
+    public async Task Oscillator_drawings_stay_when_a_later_save_was_cut_off()
+    {
+        var drawing = new GARVARIA.UI.Chart.Oscillators.OscillatorPaneDrawing { StartIndex = 10, StartValue = 30, EndIndex = 40, EndValue = 70 };
+        await OscillatorDrawingsPersistence.SaveAsync("osc-cut-off", new Dictionary<string, IReadOnlyList<GARVARIA.UI.Chart.Oscillators.OscillatorPaneDrawing>>
+        {
+            ["RSI (14)"] = new[] { drawing }
+        });
+
+        // The program stopped while writing the next save: its .tmp holds only the file's start.
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            GARVARIA.Domain.Branding.Brand.AppDataFolder, "OscillatorDrawings", "osc-cut-off.json");
+        var saved = File.ReadAllText(path);
+        File.WriteAllText(path + ".tmp", saved.Substring(0, saved.Length / 2));
+        File.SetLastWriteTimeUtc(path + ".tmp", File.GetLastWriteTimeUtc(path).AddMinutes(1));
+
+        var loaded = Assert.Single(OscillatorDrawingsPersistence.Load("osc-cut-off"));
+        Assert.Equal("RSI (14)", loaded.PaneName);
+        Assert.Equal((10, 40), (loaded.Drawings[0].StartIndex, loaded.Drawings[0].EndIndex));
+        OscillatorDrawingsPersistence.Delete("osc-cut-off");
+        File.Delete(path + ".tmp");
     }
 
     [AvaloniaFact]
