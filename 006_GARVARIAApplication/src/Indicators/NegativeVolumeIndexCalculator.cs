@@ -85,14 +85,15 @@ namespace GARVARIA.Application.Indicators
 
         private static List<double> ExtractSourceData(List<OHLCData> ohlcData, string source)
         {
-            // Matched case-insensitively; Weighted, Median and any unknown name fall back to
-            // Close.
+            // Matched case-insensitively; any unknown name falls back to Close.
             return source.ToLower() switch
             {
                 "open" => ohlcData.Select(c => c.Open).ToList(),
                 "high" => ohlcData.Select(c => c.High).ToList(),
                 "low" => ohlcData.Select(c => c.Low).ToList(),
                 "typical" => ohlcData.Select(c => (c.High + c.Low + c.Close) / 3).ToList(),
+                "weighted" => ohlcData.Select(c => (c.High + c.Low + 2 * c.Close) / 4).ToList(),
+                "median" => ohlcData.Select(c => (c.High + c.Low) / 2).ToList(),
                 _ => ohlcData.Select(c => c.Close).ToList()
             };
         }
