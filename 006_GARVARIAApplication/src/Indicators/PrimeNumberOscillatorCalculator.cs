@@ -108,6 +108,8 @@ public class PrimeNumberOscillatorCalculator : IIndicatorCalculatorEnhanced
             "high" => ohlcData.Select(c => c.High).ToList(),
             "low" => ohlcData.Select(c => c.Low).ToList(),
             "typical" => ohlcData.Select(c => (c.High + c.Low + c.Close) / 3).ToList(),
+            "weighted" => ohlcData.Select(c => (c.High + c.Low + 2 * c.Close) / 4).ToList(),
+            "median" => ohlcData.Select(c => (c.High + c.Low) / 2).ToList(),
             _ => ohlcData.Select(c => c.Close).ToList(),
         };
     }
