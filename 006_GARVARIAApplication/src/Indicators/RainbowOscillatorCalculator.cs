@@ -115,13 +115,14 @@ namespace GARVARIA.Application.Indicators
 
         private static List<double> ExtractSourceData(List<OHLCData> ohlcData, string source)
         {
-            // Weighted and Median are offered in the definition but fall back to Close here.
             return source.ToLower() switch
             {
                 "open" => ohlcData.Select(c => c.Open).ToList(),
                 "high" => ohlcData.Select(c => c.High).ToList(),
                 "low" => ohlcData.Select(c => c.Low).ToList(),
                 "typical" => ohlcData.Select(c => (c.High + c.Low + c.Close) / 3.0).ToList(),
+                "weighted" => ohlcData.Select(c => (c.High + c.Low + 2.0 * c.Close) / 4.0).ToList(),
+                "median" => ohlcData.Select(c => (c.High + c.Low) / 2.0).ToList(),
                 _ => ohlcData.Select(c => c.Close).ToList()
             };
         }
