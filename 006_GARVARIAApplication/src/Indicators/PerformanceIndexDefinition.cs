@@ -25,9 +25,6 @@ public static class PerformanceIndexDefinition
             {
                 new()
                 {
-                    // Only Open, High, Low, Close and Typical have their own branch in the
-                    // calculator. "Weighted" and "Median" fall through to Close, so picking them
-                    // gives the same line as Close.
                     Name = "Source",
                     DisplayName = "Source",
                     Type = IndicatorInputType.Enum,
