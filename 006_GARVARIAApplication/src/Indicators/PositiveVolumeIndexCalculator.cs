@@ -89,6 +89,8 @@ public class PositiveVolumeIndexCalculator : IIndicatorCalculatorEnhanced
             "high" => ohlcData.Select(c => c.High).ToList(),
             "low" => ohlcData.Select(c => c.Low).ToList(),
             "typical" => ohlcData.Select(c => (c.High + c.Low + c.Close) / 3.0).ToList(),
+            "weighted" => ohlcData.Select(c => (c.High + c.Low + 2.0 * c.Close) / 4.0).ToList(),
+            "median" => ohlcData.Select(c => (c.High + c.Low) / 2.0).ToList(),
             _ => ohlcData.Select(c => c.Close).ToList()
         };
     }

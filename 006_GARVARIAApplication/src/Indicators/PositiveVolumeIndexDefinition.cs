@@ -25,8 +25,6 @@ public static class PositiveVolumeIndexDefinition
             {
                 new()
                 {
-                    // "Weighted" and "Median" have no branch in the calculator, so they fall
-                    // through to Close.
                     Name = "Source",
                     DisplayName = "Source",
                     Type = IndicatorInputType.Enum,
