@@ -148,6 +148,40 @@ public class IndicatorTests
         AssertSeries(new double?[] { null, 50, 31.25 }, asi.Series["ASI"]);
     }
 
+    [Fact]
+    public void Frama_smoothing_factor_stays_at_most_one()
+    {
+        var service = Registered();
+        var instance = service.CreateInstance("FrAMA", new Dictionary<string, object> { ["Period"] = 2 });
+
+        // Steps of 5 with ranges of 2: the half windows do not overlap, the fractal dimension
+        // falls below one, and the factor is held at 1, so FrAMA is the close itself.
+        service.CalculateIndicator(instance, Candles(0, 5, 10, 15, 20, 25, 30));
+
+        AssertSeries(new double?[] { 0, 5, 10, 15, 20, 25, 30 }, instance.Series["FrAMA"]);
+    }
+
+    [Theory]
+    [InlineData("Median")]
+    [InlineData("Weighted")]
+    public void Time_series_moving_average_uses_the_chosen_source(string source)
+    {
+        var service = Registered();
+        var candles = Wave();
+        var prices = candles.Select(c => new OHLCData
+        {
+            Time = c.Time, Open = c.Open, High = c.High, Low = c.Low, Volume = c.Volume,
+            Close = source == "Median" ? (c.High + c.Low) / 2 : (c.High + c.Low + 2 * c.Close) / 4
+        }).ToList();
+        var chosen = service.CreateInstance("TimeSeriesMovingAverage", new Dictionary<string, object> { ["Source"] = source });
+        var onClose = service.CreateInstance("TimeSeriesMovingAverage");
+
+        service.CalculateIndicator(chosen, candles);
+        service.CalculateIndicator(onClose, prices);
+
+        AssertSame(onClose.Series["TSMA"], chosen.Series["TSMA"], source);
+    }
+
     /// <summary>
     /// Every calculator continued from the state of a run over the first candles gives the values
     /// of a full run, with the state as kept in memory or as read back from the cache's JSON, and
