@@ -12,7 +12,7 @@ using GARVARIA.UI.Chart.Models;
 namespace GARVARIA.UI.Chart;
 
 /// <summary>
-/// StockChart's state: the field declarations (moved here from StockChart.10.cs, whose methods
+/// StockChart's state: the field declarations (moved here from StockChart.OlderCore.cs, whose methods
 /// repeat older copies of StockChart.cs's) and the render throttle.
 /// </summary>
 public partial class StockChart
