@@ -110,11 +110,11 @@ namespace BriveTra.MarketData.Ticks
             }
 
             // Update symbol prices
-            symbol.Bid = Convert.ToDouble(tick.Bid);
+            symbol.Bid = tick.Bid;
             // Ask stays the broker Ask the market-data facade stored: the tick's Ask carries the spread.
             // A missing High or Low is written as 0, replacing the symbol's previous value.
-            symbol.High = Convert.ToDouble(tick.High ?? 0);
-            symbol.Low = Convert.ToDouble(tick.Low ?? 0);
+            symbol.High = tick.High ?? 0;
+            symbol.Low = tick.Low ?? 0;
             symbol.LastQuoteTime = tick.Timestamp;
 
             // Save updated symbol
