@@ -264,9 +264,7 @@ namespace BriveTra.Trading.Orders.MarketOrders
                             // because there is nothing to update.
                             if (partialPosition != null)
                             {
-                                // RemainingAmount is converted explicitly to double, the type of
-                                // Position.Amount.
-                                partialPosition.Amount = (double)closeOrder.RemainingAmount;
+                                partialPosition.Amount = closeOrder.RemainingAmount;
                                 _repository.AddOrUpdate(partialPosition);
                             }
                         }
