@@ -160,7 +160,7 @@ public sealed class RefreshTokenHandler
                 await Task.Delay(checkInterval, cancellationToken);
 
                 // Check if token needs refresh
-                if (_tokenManager.IsTokenNearExpiry(TimeSpan.FromMinutes(2)))
+                if (_tokenManager.IsTokenNearExpiry(RefreshBuffer))
                 {
                     _logger.Info("Token near expiry, attempting auto-refresh");
                     // The result is ignored; a failed refresh is logged inside and the loop keeps
