@@ -139,7 +139,7 @@ public static class TradabilityGuard
 
         // Minute of the week with Sunday as day 0, in the range 0 to 10079. Example: Monday 09:30
         // is 1*1440 + 570 = 2010.
-        var scoreOf = (int)utcNow.DayOfWeek * 24 * 60 + utcNow.Hour * 60 + utcNow.Minute;
+        var nowMinutesOfWeek = (int)utcNow.DayOfWeek * 24 * 60 + utcNow.Hour * 60 + utcNow.Minute;
 
         // All four weekly fields at their defaults means no weekly window is configured, so the
         // weekly check is skipped.
@@ -163,8 +163,8 @@ public static class TradabilityGuard
                 // (8520) to Monday 06:00 (1800) is open at Sunday 12:00 (720). The close minute
                 // itself is outside.
                 var inside = from < to
-                    ? (scoreOf >= from && scoreOf < to)
-                    : (scoreOf >= from || scoreOf < to);
+                    ? (nowMinutesOfWeek >= from && nowMinutesOfWeek < to)
+                    : (nowMinutesOfWeek >= from || nowMinutesOfWeek < to);
                 if (!inside)
                     return false;
             }
