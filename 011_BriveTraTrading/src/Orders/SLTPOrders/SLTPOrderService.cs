@@ -163,11 +163,11 @@ public sealed class SLTPOrderService
             {
                 // CheckClose is used even for a new order, because an SL/TP order exists to close
                 // the position later.
-                var prePreCheck = Trading.Symbols.TradabilityGuard.CheckClose(_symbolRepository, prePosition.SymbolId);
-                if (!prePreCheck.IsAllowed)
+                var tradability = Trading.Symbols.TradabilityGuard.CheckClose(_symbolRepository, prePosition.SymbolId);
+                if (!tradability.IsAllowed)
                 {
-                    _logger.Warning($"New SL/TP order rejected pre-flight for position {positionId}: {prePreCheck.Reason}.");
-                    return Trading.Symbols.TradabilityGuard.ToErrorResponse<SLTPOrder>(prePreCheck, "New SL/TP order");
+                    _logger.Warning($"New SL/TP order rejected pre-flight for position {positionId}: {tradability.Reason}.");
+                    return Trading.Symbols.TradabilityGuard.ToErrorResponse<SLTPOrder>(tradability, "New SL/TP order");
                 }
             }
 
@@ -239,11 +239,11 @@ public sealed class SLTPOrderService
             // server.
             if (preCached is not null)
             {
-                var prePreCheck = Trading.Symbols.TradabilityGuard.CheckClose(_symbolRepository, preCached.SymbolId);
-                if (!prePreCheck.IsAllowed)
+                var tradability = Trading.Symbols.TradabilityGuard.CheckClose(_symbolRepository, preCached.SymbolId);
+                if (!tradability.IsAllowed)
                 {
-                    _logger.Warning($"Update SL/TP order {orderId} rejected pre-flight: {prePreCheck.Reason}.");
-                    return Trading.Symbols.TradabilityGuard.ToErrorResponse<SLTPOrder>(prePreCheck, "Update SL/TP order");
+                    _logger.Warning($"Update SL/TP order {orderId} rejected pre-flight: {tradability.Reason}.");
+                    return Trading.Symbols.TradabilityGuard.ToErrorResponse<SLTPOrder>(tradability, "Update SL/TP order");
                 }
             }
 
@@ -300,11 +300,11 @@ public sealed class SLTPOrderService
             // locally when the order is cached.
             if (preCached is not null)
             {
-                var prePreCheck = Trading.Symbols.TradabilityGuard.CheckClose(_symbolRepository, preCached.SymbolId);
-                if (!prePreCheck.IsAllowed)
+                var tradability = Trading.Symbols.TradabilityGuard.CheckClose(_symbolRepository, preCached.SymbolId);
+                if (!tradability.IsAllowed)
                 {
-                    _logger.Warning($"Delete SL/TP order {orderId} rejected pre-flight: {prePreCheck.Reason}.");
-                    return Trading.Symbols.TradabilityGuard.ToErrorResponse<bool>(prePreCheck, "Delete SL/TP order");
+                    _logger.Warning($"Delete SL/TP order {orderId} rejected pre-flight: {tradability.Reason}.");
+                    return Trading.Symbols.TradabilityGuard.ToErrorResponse<bool>(tradability, "Delete SL/TP order");
                 }
             }
 
