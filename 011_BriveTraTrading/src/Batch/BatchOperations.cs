@@ -37,7 +37,6 @@ namespace BriveTra.Trading.Batch
         /// <summary>
         /// Gets positions by symbol.
         /// 20260424: Delegates to IPositionRepository.
-        /// 20260501: OPT-P003 — single pass over the repository snapshot.
         /// </summary>
         public IEnumerable<Position> GetPositionsBySymbol(AccountId accountId, SymbolId symbolId)
         {
@@ -55,7 +54,6 @@ namespace BriveTra.Trading.Batch
         /// <summary>
         /// Gets positions by side.
         /// 20260424: Delegates to IPositionRepository.
-        /// 20260501: OPT-P003 — single pass over the repository snapshot.
         /// </summary>
         public IEnumerable<Position> GetPositionsBySide(AccountId accountId, EnSideType side)
         {
@@ -71,7 +69,6 @@ namespace BriveTra.Trading.Batch
         /// <summary>
         /// Gets profitable positions.
         /// 20260424: Delegates to IPositionRepository.
-        /// 20260501: OPT-P003 — single pass over the repository snapshot.
         /// </summary>
         public IEnumerable<Position> GetProfitablePositions(AccountId accountId)
         {
@@ -88,7 +85,6 @@ namespace BriveTra.Trading.Batch
         /// <summary>
         /// Gets losing positions.
         /// 20260424: Delegates to IPositionRepository.
-        /// 20260501: OPT-P003 — single pass over the repository snapshot.
         /// </summary>
         public IEnumerable<Position> GetLosingPositions(AccountId accountId)
         {
@@ -104,12 +100,8 @@ namespace BriveTra.Trading.Batch
         /// <summary>
         /// Gets hedged position pairs.
         /// 20260424: Delegates to IPositionRepository.
-        /// 20260501: OPT-P003 P1-2 — replaced O(n^2) inner LINQ scan with a
-        /// single pass that partitions buys/sells, sorts each list once
-        /// (O(n log n)), and pairs by index. Same semantics as the previous
-        /// implementation (positional pairing by sorted DateTime, ignoring the
-        /// duration window in the temporal mode) but linear-log instead of
-        /// quadratic, which matters for accounts with many open positions.
+        /// A single pass partitions buys/sells, sorts each list once
+        /// (O(n log n)), and pairs by index (positional pairing by sorted DateTime).
         /// </summary>
         public IEnumerable<(Position BuyPosition, Position SellPosition)> GetHedgedPositionPairs(
             AccountId accountId,
@@ -190,12 +182,12 @@ namespace BriveTra.Trading.Batch
         /// <summary>
         /// Performs bulk operations on positions.
         /// 20260424: Groups positions by symbol using IPositionRepository snapshot.
-        /// 20260501: OPT-P003 — build groupings directly from the grouped dict to avoid the
-        /// second Select/Enumerate pass over the original list.
+        /// Builds groupings directly from the grouped dict, without a second pass over the
+        /// original list.
         /// </summary>
         public IEnumerable<IGrouping<SymbolId, Position>> GroupPositionsBySymbol(AccountId accountId)
         {
-            // 20260501: OPT-P003 — group directly into a dictionary; skips the LINQ GroupBy indirection.
+            // Groups directly into a dictionary; skips the LINQ GroupBy indirection.
             var grouped = new Dictionary<SymbolId, List<Position>>();
             foreach (var position in _positionRepository.GetByAccountId(accountId))
             {

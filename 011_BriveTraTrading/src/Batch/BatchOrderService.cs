@@ -51,7 +51,6 @@ namespace BriveTra.Trading.Batch
         /// </summary>
         public async Task<ApiResponse<bool>> CloseAllMarketOrdersAsync(AccountId accountId, CancellationToken cancellationToken = default)
         {
-            // 20260502: Log format migrated to LNT (logging-style guide).
             try
             {
                 _logger.Debug($"Closing all market orders for account: {accountId}.");
@@ -87,7 +86,6 @@ namespace BriveTra.Trading.Batch
         /// </summary>
         public async Task<ApiResponse<bool>> CloseAllMarketOrdersByHedgeAsync(AccountId accountId, CancellationToken cancellationToken = default)
         {
-            // 20260502: Log format migrated to LNT (logging-style guide).
             try
             {
                 _logger.Debug($"Closing all market orders by hedge for account: {accountId}.");
@@ -116,7 +114,6 @@ namespace BriveTra.Trading.Batch
         /// <summary>
         /// Deletes all pending orders.
         /// 20260424: Now returns ApiResponse&lt;bool&gt;.
-        /// 20260502: Log format migrated to LNT.
         /// </summary>
         public async Task<ApiResponse<bool>> DeleteAllPendingOrdersAsync(AccountId accountId, CancellationToken cancellationToken = default)
         {
@@ -150,7 +147,6 @@ namespace BriveTra.Trading.Batch
         /// <summary>
         /// Deletes all SL/TP orders.
         /// 20260424: Now returns ApiResponse&lt;bool&gt;.
-        /// 20260502: Log format migrated to LNT.
         /// </summary>
         public async Task<ApiResponse<bool>> DeleteAllSLTPOrdersAsync(AccountId accountId, CancellationToken cancellationToken = default)
         {
@@ -185,7 +181,6 @@ namespace BriveTra.Trading.Batch
         /// </summary>
         public async Task<ApiResponse<bool>> CloseAllPositionsBySymbolAsync(AccountId accountId, SymbolId symbolId, CancellationToken cancellationToken = default)
         {
-            // 20260502: Log format migrated to LNT (logging-style guide).
             try
             {
                 // No server request is made here. The matching positions are only dropped from the
@@ -217,7 +212,6 @@ namespace BriveTra.Trading.Batch
         /// </summary>
         public async Task<ApiResponse<bool>> CloseAllPositionsBySideAsync(AccountId accountId, EnSideType side, CancellationToken cancellationToken = default)
         {
-            // 20260502: Log format migrated to LNT (logging-style guide).
             try
             {
                 _logger.Debug($"Closing positions for account {accountId} with side {side}.");
@@ -244,7 +238,6 @@ namespace BriveTra.Trading.Batch
         /// </summary>
         public async Task<ApiResponse<bool>> CloseProfitablePositionsAsync(AccountId accountId, CancellationToken cancellationToken = default)
         {
-            // 20260502: Log format migrated to LNT (logging-style guide).
             try
             {
                 _logger.Debug($"Closing profitable positions for account: {accountId}.");
@@ -272,7 +265,6 @@ namespace BriveTra.Trading.Batch
         /// </summary>
         public async Task<ApiResponse<bool>> CloseLosingPositionsAsync(AccountId accountId, CancellationToken cancellationToken = default)
         {
-            // 20260502: Log format migrated to LNT (logging-style guide).
             try
             {
                 _logger.Debug($"Closing losing positions for account: {accountId}.");
