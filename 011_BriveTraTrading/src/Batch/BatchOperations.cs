@@ -101,7 +101,8 @@ namespace BriveTra.Trading.Batch
         /// Gets hedged position pairs.
         /// 20260424: Delegates to IPositionRepository.
         /// A single pass partitions buys/sells, sorts each list once
-        /// (O(n log n)), and pairs by index (positional pairing by sorted DateTime).
+        /// (O(n log n)), and pairs by index (positional pairing by sorted DateTime, ignoring the
+        /// duration window in the temporal mode).
         /// </summary>
         public IEnumerable<(Position BuyPosition, Position SellPosition)> GetHedgedPositionPairs(
             AccountId accountId,
