@@ -53,7 +53,7 @@ public class EnvelopesCalculator : IIndicatorCalculatorEnhanced
 
         // Calculate moving average
         double[] maResults = new double[ohlcData.Count];
-        int mabegin = 0;
+        int weightSum = 0;
 
         MovingAverageHelpers.CalculateMA(
             maMethod,
@@ -63,7 +63,7 @@ public class EnvelopesCalculator : IIndicatorCalculatorEnhanced
             period: period,
             price: sourceData.ToArray(),
             buffer: maResults,
-            weightSum: ref mabegin
+            weightSum: ref weightSum
         );
 
         // Calculate upper and lower bands

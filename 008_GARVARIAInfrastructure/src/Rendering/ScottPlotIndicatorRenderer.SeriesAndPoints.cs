@@ -457,7 +457,7 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
 			return;
 		
 		// Create arrays for fill
-		var filloX = new List<double>();
+		var fillX = new List<double>();
 		var upperY = new List<double>();
 		var lowerY = new List<double>();
 		
@@ -471,19 +471,19 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
 			
 			if (upper.HasValue && lower.HasValue)
 			{
-				filloX.Add(i);
+				fillX.Add(i);
 				upperY.Add(upper.Value);
 				lowerY.Add(lower.Value);
 			}
 		}
 		
-		if (filloX.Count > 0)
+		if (fillX.Count > 0)
 		{
 			// Fill color with slight transparency
 			var fillColor = Colors.Blue.WithAlpha(0.1);
 			
 			// The fill is drawn on the Right axis, like the band lines, so it lines up with them.
-			var fillPlottable = plot.Add.FillY(filloX.ToArray(), lowerY.ToArray(), upperY.ToArray());
+			var fillPlottable = plot.Add.FillY(fillX.ToArray(), lowerY.ToArray(), upperY.ToArray());
 			fillPlottable.FillColor = fillColor;
 			fillPlottable.LineWidth = 0;
 			fillPlottable.Axes.YAxis = plot.Axes.Right;

@@ -156,9 +156,9 @@ public class ChartingService
                     // Request the gap plus 5 candles of overlap so the last cached bar, which may
                     // have been partial, is rewritten. The clamp keeps the request between 6 and
                     // 5000, e.g. a 3-bar gap asks for 8 and a 20000-bar gap asks for 5000.
-                    int newCout = Math.Clamp(missingCandles + 5, 6, 5000);
+                    int requestCount = Math.Clamp(missingCandles + 5, 6, 5000);
                     var gapSw = Stopwatch.StartNew();
-                    var serverCandles = await FetchCandlesFromServerAsync(symbolId, period, newCout).ConfigureAwait(false);
+                    var serverCandles = await FetchCandlesFromServerAsync(symbolId, period, requestCount).ConfigureAwait(false);
                     gapSw.Stop();
                     if (serverCandles.Count > 0)
                     {
