@@ -57,13 +57,13 @@ namespace GARVARIA.Application.Indicators
             {
                 // === INCREMENTAL PATH ===
                 results = new List<(DateTime Date, double? Value)>(
-                    (List<(DateTime Date, double? Value)>)previousState!.CachedResults["ADX"]);
+                    previousState!.CachedResults["ADX"]);
                 // The cached lists are copied, so the lists stored in the previous state are not
                 // modified by appending.
                 pdiResults = new List<(DateTime Date, double? Value)>(
-                    (List<(DateTime Date, double? Value)>)previousState.CachedResults["PDI"]);
+                    previousState.CachedResults["PDI"]);
                 ndiResults = new List<(DateTime Date, double? Value)>(
-                    (List<(DateTime Date, double? Value)>)previousState.CachedResults["NDI"]);
+                    previousState.CachedResults["NDI"]);
 
                 // Keys here must match the StateData dictionary written at the end of this method.
                 var sd = (Dictionary<string, object?>)previousState.StateData!;

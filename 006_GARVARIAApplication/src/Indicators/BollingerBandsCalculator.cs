@@ -65,13 +65,13 @@ namespace GARVARIA.Application.Indicators
             {
                 // INCREMENTAL: Reuse previous results and add new ones
                 upperResults = new List<(DateTime Time, double? Value)>(
-                    (List<(DateTime Time, double? Value)>)previousState.CachedResults["Upper"]);
+                    previousState.CachedResults["Upper"]);
                 // Cached lists are copied, so appending here never mutates the lists held by the
                 // previous state.
                 middleResults = new List<(DateTime Time, double? Value)>(
-                    (List<(DateTime Time, double? Value)>)previousState.CachedResults["Middle"]);
+                    previousState.CachedResults["Middle"]);
                 lowerResults = new List<(DateTime Time, double? Value)>(
-                    (List<(DateTime Time, double? Value)>)previousState.CachedResults["Lower"]);
+                    previousState.CachedResults["Lower"]);
 
                 // Restore previous rolling state
                 sum = IndicatorStateValue.ToDouble(previousState.StateData["Sum"]);

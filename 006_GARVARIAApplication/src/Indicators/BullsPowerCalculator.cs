@@ -44,7 +44,7 @@ namespace GARVARIA.Application.Indicators
             {
                 // INCREMENTAL: Reuse previous results and add new ones
                 results = new List<(DateTime Time, double? Value)>(
-                    (List<(DateTime Time, double? Value)>)previousState.CachedResults["BullsPower"]);
+                    previousState.CachedResults["BullsPower"]);
 
                 // Restore previous EMA value
                 prevEMA = IndicatorStateValue.ToDouble(previousState.StateData["PrevEMA"]);
@@ -68,7 +68,7 @@ namespace GARVARIA.Application.Indicators
                     {
                         // Calculate EMA incrementally: EMA = (Close - PrevEMA) * multiplier + PrevEMA
                         prevEMA = i == length - 1
-                            ? ohlcData.Take(length).Average(c => (double)c.Close)
+                            ? ohlcData.Take(length).Average(c => c.Close)
                             : (ohlcData[i].Close - prevEMA) * multiplier + prevEMA;
 
                         // Bulls Power = High - EMA

@@ -63,11 +63,11 @@ public class MacdCalculator : IIndicatorCalculatorEnhanced
         {
             // Incremental calculation
             macdLine = new List<(DateTime Time, double? Value)>(
-                (List<(DateTime Time, double? Value)>)previousState!.CachedResults["MACD"]);
+                previousState!.CachedResults["MACD"]);
             signalLine = new List<(DateTime Time, double? Value)>(
-                (List<(DateTime Time, double? Value)>)previousState.CachedResults["Signal"]);
+                previousState.CachedResults["Signal"]);
             histogram = new List<(DateTime Time, double? Value)>(
-                (List<(DateTime Time, double? Value)>)previousState.CachedResults["Histogram"]);
+                previousState.CachedResults["Histogram"]);
             
             // Get previous EMA values
             fastEma = IndicatorStateValue.ToNullableDouble(previousState.StateData["FastEMA"]);

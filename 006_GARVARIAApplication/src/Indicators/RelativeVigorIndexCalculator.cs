@@ -50,8 +50,8 @@ namespace GARVARIA.Application.Indicators
                 IndicatorStateValue.ToInt32(previousPeriod) == period)
             {
                 // Use incremental calculation
-                rviResult = new List<(DateTime Time, double? Value)>((List<(DateTime Time, double? Value)>)previousState.CachedResults["RVI"]);
-                signalResult = new List<(DateTime Time, double? Value)>((List<(DateTime Time, double? Value)>)previousState.CachedResults["Signal"]);
+                rviResult = new List<(DateTime Time, double? Value)>(previousState.CachedResults["RVI"]);
+                signalResult = new List<(DateTime Time, double? Value)>(previousState.CachedResults["Signal"]);
                 
                 // Bars before this index were already computed. The incremental pass re-derives a
                 // tail before it.

@@ -47,7 +47,7 @@ namespace GARVARIA.Application.Indicators
             if (CanCalculateIncrementally(ohlcData, previousState) && previousState.CandleCount > length && ohlcData.Count > previousState.CandleCount)
             {
                 // Use incremental calculation
-                result = new List<(DateTime Time, double? Value)>((List<(DateTime Time, double? Value)>)previousState.CachedResults["RSI"]);
+                result = new List<(DateTime Time, double? Value)>(previousState.CachedResults["RSI"]);
                 
                 // Get previous average gain and loss from state data
                 var stateValues = previousState.StateData;
