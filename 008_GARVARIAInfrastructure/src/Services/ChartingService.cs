@@ -474,17 +474,14 @@ public class ChartingService
                     // Populate results from cache
                     if (cachedState.CachedResults.ContainsKey("__Values"))
                     {
-                        // These casts assume the cached entries were stored as List<(DateTime,
-                        // double?)>. Any other type throws here and is reported as an error
-                        // result.
-                        indicator.Values = (List<(DateTime, double?)>)cachedState.CachedResults["__Values"];
+                        indicator.Values = cachedState.CachedResults["__Values"];
                     }
                     
                     // Data snapshots
                     indicator.Series.Clear();
                     foreach (var kv in cachedState.CachedResults.Where(kv => kv.Key != "__Values"))
                     {
-                        indicator.Series[kv.Key] = (List<(DateTime, double?)>)kv.Value;
+                        indicator.Series[kv.Key] = kv.Value;
                     }
                     
                     totalSw.Stop();
