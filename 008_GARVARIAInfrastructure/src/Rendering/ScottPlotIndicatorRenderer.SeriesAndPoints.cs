@@ -434,14 +434,14 @@ public partial class ScottPlotIndicatorRenderer : IIndicatorRenderer
 		// Handle special fill cases for specific indicators
 		// Bollinger Bands - fill between bands
 		if (instance.Series.ContainsKey("Upper") && instance.Series.ContainsKey("Lower") && 
-			(bool)(instance.StyleValues.GetValueOrDefault("FillBands", false) as bool? ?? false))
+			(instance.StyleValues.GetValueOrDefault("FillBands", false) as bool? ?? false))
 		{
 			RenderBandFill(instance, plot);
 		}
 		
 		// Ichimoku - cloud fill between Span A and Span B
 		if (instance.Series.ContainsKey("SpanA") && instance.Series.ContainsKey("SpanB") && 
-			(bool)(instance.StyleValues.GetValueOrDefault("FillCloud", true) as bool? ?? true))
+			(instance.StyleValues.GetValueOrDefault("FillCloud", true) as bool? ?? true))
 		{
 			RenderIchimokuCloud(instance, plot);
 		}
