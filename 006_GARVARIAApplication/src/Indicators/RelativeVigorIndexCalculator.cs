@@ -199,7 +199,7 @@ newState = new IndicatorCalculationState
 
                     // Dividing by 6 normalises the 1-2-2-1 weights. Four equal RVI values give
                     // that same value back.
-                    var signalValue = weightedSum / 6; // Sum of weights (1+2+2+1 = 6)
+                    var signalValue = weightedSum / AveragePeriod; // Sum of weights (1+2+2+1 = 6)
                     signalResult.Add((ohlcData[i].Time, signalValue));
                 }
             }
@@ -278,7 +278,7 @@ newState = new IndicatorCalculationState
                                      2 * rviResult[i - 2].Value.GetValueOrDefault() + 
                                      rviResult[i - 3].Value.GetValueOrDefault();
 
-                    var signalValue = weightedSum / 6; // Sum of weights (1+2+2+1 = 6)
+                    var signalValue = weightedSum / AveragePeriod; // Sum of weights (1+2+2+1 = 6)
                     
                     if (signalResult.Count <= i)
                         signalResult.Add((ohlcData[i].Time, signalValue));
