@@ -24,8 +24,7 @@ public class MacdCalculator : IIndicatorCalculatorEnhanced
     {
         // Calculate always does a full pass, because passing no previous state makes the
         // incremental path fall back to computing every candle from scratch.
-        var result = CalculateIncremental(ohlcData, instance, null, out _);
-        return result;
+        return CalculateIncremental(ohlcData, instance, null, out _);
     }
 
     /// <summary>

@@ -294,15 +294,13 @@ public class OsMACalculator : IIndicatorCalculatorEnhanced
                 prevSlowEma = emaSlow;
             }
             
-            // macdValues index matches the candle index, so macdIdx below equals i.
+            // macdValues index matches the candle index.
             macdValues.Add(prevFastEma - prevSlowEma);
         }
         
         // Add new results
         for (int i = removeCount; i < priceData.Count; i++)
         {
-            int macdIdx = i;
-            
             if (i < slowPeriod + signalPeriod - 2)
             {
                 // Appends only; after the truncation above, result.Count equals i on each pass, so
@@ -315,13 +313,13 @@ public class OsMACalculator : IIndicatorCalculatorEnhanced
                 double sum = 0;
                 for (int j = 0; j < signalPeriod; j++)
                 {
-                    int idx = macdIdx - j;
+                    int idx = i - j;
                     // Every window lies within macdValues, so the sum covers the full signalPeriod.
                     if (idx >= 0 && idx < macdValues.Count)
                         sum += macdValues[idx];
                 }
                 double signal = sum / signalPeriod;
-                double osma = macdValues[macdIdx] - signal;
+                double osma = macdValues[i] - signal;
                 
                 if (result.Count <= i)
                     result.Add((ohlcData[i].Time, osma));
