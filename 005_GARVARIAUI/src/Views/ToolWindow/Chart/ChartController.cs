@@ -337,8 +337,8 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                                 {
                                     lock (_avaPlot.Plot.Sync)
                                     {
-                                        // Autoscale is turned off first so the restored limits are
-                                        // not replaced on the next render.
+                                        // AutoScale(false) fits the axes to the data now (false: X is
+                                        // not inverted); the saved limits set below replace that fit.
                                         _avaPlot.Plot.Axes.AutoScale(false);
                                         // Limits are applied to the bottom X axis and the right Y
                                         // axis, which hold the price series.
