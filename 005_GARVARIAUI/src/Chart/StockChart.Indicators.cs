@@ -49,9 +49,10 @@ namespace GARVARIA.UI.Chart
             if (hash > close && !int.TryParse(paneName.Substring(hash + 1).Trim(), out parsedOrdinal))
                 parsedOrdinal = 1;
 
-            // A name-plus-period match is tried first. With no period, or no exact match, the
-            // first config with the same name is removed instead. With two RSI(14) entries, the
-            // first one in the list is removed even if the "#2" pane was closed.
+            // A name-plus-period match is tried first. With no period, a "#n" suffix picks the
+            // nth config of that name; failing both, the first config with the same name is
+            // removed instead. With two RSI(14) entries, the first one in the list is removed even
+            // if the "#2" pane was closed.
             int foundIndex = parsedPeriod > 0
                 ? _indicatorConfigs.FindIndex(c => c.Item1 == configName && c.Item2 == parsedPeriod
                     && (parsedParam == int.MinValue || c.Item3 == parsedParam))
