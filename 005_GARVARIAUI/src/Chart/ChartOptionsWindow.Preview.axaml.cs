@@ -38,7 +38,7 @@ public partial class ChartOptionsWindow : Window
         // The sample set is used whenever there are no real bars, so candles always has at least
         // one element and candles[^1] below is valid.
         var candles = vm.PreviewCandles is { Count: > 0 }
-            ? vm.PreviewCandles.Select(c => (O: (double)c.Open, H: (double)c.High, L: (double)c.Low, C: (double)c.Close)).ToArray()
+            ? vm.PreviewCandles.Select(c => (O: c.Open, H: c.High, L: c.Low, C: c.Close)).ToArray()
             : SampleCandles;
 
         var n = candles.Length;

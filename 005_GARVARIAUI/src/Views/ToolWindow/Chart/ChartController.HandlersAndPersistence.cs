@@ -126,7 +126,7 @@ public partial class ChartController
 
                 plot.Axes.AutoScale(false);
 
-                plot.Axes.SetLimits((double)startIndex, endIndex, originalLimits.Bottom, originalLimits.Top,
+                plot.Axes.SetLimits(startIndex, endIndex, originalLimits.Bottom, originalLimits.Top,
                     plot.Axes.Bottom, plot.Axes.Right);
 
                 // SetLimits can move the vertical range. Reapplying the original bottom and top
@@ -215,7 +215,7 @@ public partial class ChartController
                 }
 
                 plot.Axes.AutoScale(false);
-                plot.Axes.SetLimits((double)startIndex, endIndex, minPrice, maxPrice, plot.Axes.Bottom,
+                plot.Axes.SetLimits(startIndex, endIndex, minPrice, maxPrice, plot.Axes.Bottom,
                     plot.Axes.Right);
             }
 

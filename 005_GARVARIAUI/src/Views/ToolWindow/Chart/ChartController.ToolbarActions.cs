@@ -1053,7 +1053,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                         var dataService = (CandleCacheService)App.Services!.GetService(typeof(CandleCacheService))!;
                         // Only the last 10 candles are requested. Any gap larger than that is
                         // expected to be covered by the SDK fetch below.
-                        var recentCandles = await dataService.LoadLastCandlesAsync(symbolId, (int)CurrentPeriod, 10);
+                        var recentCandles = await dataService.LoadLastCandlesAsync(symbolId, CurrentPeriod, 10);
                         
                         // Check if we got the newly added candle from database
                         if (_currentChartData != null && _currentChartData.Count > 0)
@@ -1080,7 +1080,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart
                     }
 
                     // Fetch recent data from C# SDK (last 5 days)
-                    var newCandles = await _chartDataService!.RefreshRecentCandlesAsync(symbol, symbolId, (int)CurrentPeriod);
+                    var newCandles = await _chartDataService!.RefreshRecentCandlesAsync(symbol, symbolId, CurrentPeriod);
 
                     // The chart may have switched symbol or timeframe while the awaits ran.
                     if (symbol != CurrentSymbol || !Equals(symbolId, CurrentSymbolId) || !Equals(period, CurrentPeriod))

@@ -106,7 +106,7 @@ namespace GARVARIA.UI.Views.ToolWindow.Chart.Models.Drawings
             var s = avaPlot.Plot.Add.Scatter(xs, ys);
             s.Axes.YAxis = avaPlot.Plot.Axes.Right;
             s.MarkerShape = ScottPlot.MarkerShape.None;
-            s.Color = DrawingSettings.Color.WithAlpha((double)DrawingSettings.Opacity);
+            s.Color = DrawingSettings.Color.WithAlpha(DrawingSettings.Opacity);
             s.LineWidth = DrawingSettings.Thickness;
             s.LineStyle.Pattern = DrawingSettings.LinePattern;
             _parts.Add(s);
