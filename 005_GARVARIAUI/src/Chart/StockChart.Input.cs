@@ -571,9 +571,8 @@ public partial class StockChart
             // Empty space = desired gap between last candle and right chart edge (never the zoom breadth).
             if (value)
             {
-                // Enabling keeps an existing margin of 10 or more. Otherwise it uses
-                // MaxZoomMinVisibleCandles.
-                if (ChartShiftBars < 10) ChartShiftBars = MaxZoomMinVisibleCandles;
+                // Enabling keeps an existing margin of 10 or more. Otherwise it uses 20.
+                if (ChartShiftBars < 10) ChartShiftBars = 20;
                 ChartShiftManuallySet = false;
             }
             else
@@ -667,7 +666,7 @@ public partial class StockChart
             // A spacing of 0 or less means "not fixed". Positive values are clamped into 0.5..50.
             _viewport.BarSpacing = Math.Clamp(pointsPerBar.Value, 0.5, 50.0);
             _isManualBarSpacing = true;
-            double chartWidthForFit = Math.Max(YScaleRightPadding, GetChartRect().Width);
+            double chartWidthForFit = Math.Max(10.0, GetChartRect().Width);
             // For example, a chart 800 wide at a spacing of 8 shows 100 bars. At least 5 bars are
             // always shown.
             int visibleBars = Math.Max(5, (int)(chartWidthForFit / _viewport.BarSpacing));

@@ -36,8 +36,8 @@ namespace GARVARIA.UI.Chart
                 new Point(chartRect.Right, lineY));
 
             // Tags use a font one point larger than the crosshair label; until that size is
-            // measured, YScaleRightPadding stands in as the font size.
-            double fontSize = _effCrosshairFontSize > 0 ? _effCrosshairFontSize + 1.0 : YScaleRightPadding;
+            // measured, 10 stands in as the font size.
+            double fontSize = _effCrosshairFontSize > 0 ? _effCrosshairFontSize + 1.0 : 10.0;
 
             var priceText = new FormattedText(
                 FormatPrice(yValue),
@@ -48,9 +48,9 @@ namespace GARVARIA.UI.Chart
                 Brushes.White);
 
             // The tag is at least 12 px tall and otherwise 2 px taller than the text on each side;
-            // the overhang is about half that height, kept between 6 and YScaleRightPadding.
+            // the overhang is about half that height, kept between 6 and 10.
             double tagHeight = Math.Max(12, priceText.Height + 4);
-            double tagOverhang = Math.Clamp(tagHeight * 0.55, 6.0, YScaleRightPadding);
+            double tagOverhang = Math.Clamp(tagHeight * 0.55, 6.0, 10.0);
             double arrowSize = 2.0;
             double tagContentW = priceText.Width + 8.0;
             // The tag may be no wider than the axis column plus its overhang, with at least 12 px
@@ -107,9 +107,8 @@ namespace GARVARIA.UI.Chart
             {
                 double spread = Math.Abs(ask - bid);
                 // When ask equals bid, the gap is one unit at the last of PriceDigits decimal
-                // places (at least one place), using YScaleRightPadding as the base, so the two
-                // lines never overlap.
-                if (spread <= 0) spread = Math.Pow(YScaleRightPadding, -Math.Max(PriceDigits, 1));
+                // places (at least one place), so the two lines never overlap.
+                if (spread <= 0) spread = Math.Pow(10, -Math.Max(PriceDigits, 1));
                 yValue = bid + spread;
             }
 
@@ -122,7 +121,7 @@ namespace GARVARIA.UI.Chart
                 new Point(chartRect.Left, lineY),
                 new Point(chartRect.Right, lineY));
 
-            double fontSize = _effCrosshairFontSize > 0 ? _effCrosshairFontSize + 1.0 : YScaleRightPadding;
+            double fontSize = _effCrosshairFontSize > 0 ? _effCrosshairFontSize + 1.0 : 10.0;
 
             var priceText = new FormattedText(
                 FormatPrice(yValue),
@@ -135,7 +134,7 @@ namespace GARVARIA.UI.Chart
             // Tag geometry matches DrawBidPriceLine exactly, so bid and ask tags line up. Change
             // both together.
             double tagHeight = Math.Max(12, priceText.Height + 4);
-            double tagOverhang = Math.Clamp(tagHeight * 0.55, 6.0, YScaleRightPadding);
+            double tagOverhang = Math.Clamp(tagHeight * 0.55, 6.0, 10.0);
             double arrowSize = 2.0;
             double tagContentW = priceText.Width + 8.0;
             double axisW = Math.Max(tagOverhang + 12.0, yScaleRect.Width + tagOverhang);
@@ -175,8 +174,8 @@ namespace GARVARIA.UI.Chart
             int lastCandleIdx = Candles.Count - 1;
             double lastXCenter = _viewport.IndexToX(lastCandleIdx, chartRect.Width, theme.YScaleWidth);
             // The marker follows the centre of the last candle but never moves within
-            // YScaleRightPadding of the plot's left edge.
-            return Math.Max(lastXCenter, chartRect.Left + YScaleRightPadding);
+            // 10 px of the plot's left edge.
+            return Math.Max(lastXCenter, chartRect.Left + 10);
         }
 
         private void DrawChartShift(DrawingContext context, Rect chartRect)
@@ -186,7 +185,7 @@ namespace GARVARIA.UI.Chart
             // While dragging, the marker follows the pointer, held between the same left limit and
             // 70 px from the right edge.
             double markerX = _isShiftMarkerDragging
-                ? Math.Clamp(_shiftMarkerDragX, chartRect.Left + YScaleRightPadding, chartRect.Right - 70)
+                ? Math.Clamp(_shiftMarkerDragX, chartRect.Left + 10, chartRect.Right - 70)
                 : GetShiftMarkerX(chartRect);
 
             // The marker is hidden when its position falls outside the plot.
@@ -567,10 +566,9 @@ namespace GARVARIA.UI.Chart
             if (_isYAxisDragging)
             {
                 // Dragging down enlarges the price range and dragging up shrinks it. The scale
-                // changes by a factor of e every 200 px, clamped between 0.1 and
-                // YScaleRightPadding.
+                // changes by a factor of e every 200 px, clamped between 0.1 and 10.
                 double zoomFactor = Math.Exp((position.Y - _yAxisDragStartY) / 200.0);
-                zoomFactor = Math.Clamp(zoomFactor, 0.1, YScaleRightPadding);
+                zoomFactor = Math.Clamp(zoomFactor, 0.1, 10.0);
 
                 double origRange = _yAxisDragStartMaxPrice - _yAxisDragStartMinPrice;
                 double newRange = origRange * zoomFactor;
@@ -591,7 +589,7 @@ namespace GARVARIA.UI.Chart
                 // Dragging right shows fewer bars. The right edge stays fixed and the visible
                 // count stays between 5 and MaxVisibleCandles.
                 double zoomFactor = Math.Exp(-(position.X - _xAxisDragStartX) / 200.0);
-                zoomFactor = Math.Clamp(zoomFactor, 0.1, YScaleRightPadding);
+                zoomFactor = Math.Clamp(zoomFactor, 0.1, 10.0);
 
                 int origRange = _xAxisDragStartEndIndex - _xAxisDragStartStartIndex;
                 int newRange = Math.Clamp((int)(origRange * zoomFactor), 5, MaxVisibleCandles);

@@ -532,7 +532,7 @@ public partial class StockChart : Control
         // Display Interval label below the main text
         string intervalLabel = FormatIntervalLabel(Interval);
         var typefaceInterval = new Typeface("Segoe UI", FontStyle.Normal, FontWeight.Medium);
-        double intervalFontSize = Math.Max(11.0, baseSize * ZoomStepRatio);
+        double intervalFontSize = Math.Max(11.0, baseSize * 0.8);
         var intervalColor = Color.FromArgb(170, textColor.R, textColor.G, textColor.B);
         var intervalBrush = new SolidColorBrush(intervalColor);
         var intervalFormatted = new FormattedText(intervalLabel, System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typefaceInterval, intervalFontSize, intervalBrush);
@@ -559,7 +559,7 @@ public partial class StockChart : Control
 
         // Large Bold Centered Text
         var typeface = new Typeface("Segoe UI", FontStyle.Normal, FontWeight.Bold);
-        double baseSize = Math.Max(MaxYZoomFactor, Math.Min(72.0, backgroundRect.Width / 10.0));
+        double baseSize = Math.Max(30.0, Math.Min(72.0, backgroundRect.Width / 10.0));
 
         var textColor = theme.ScaleTextColor;
         var textBrush = new SolidColorBrush(Color.FromArgb(102, textColor.R, textColor.G, textColor.B));

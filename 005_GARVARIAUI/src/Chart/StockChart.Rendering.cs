@@ -28,9 +28,9 @@ public partial class StockChart
         var dashedPen = new Pen(sellColor, 1) { DashStyle = new Avalonia.Media.DashStyle(new double[] { 4, 3 }, 0) };
         var solidPen = new Pen(sellColor, 1.5);
 
-        // Marker size follows bar spacing but stays at least 5 px and at most YScaleRightPadding.
+        // Marker size follows bar spacing but stays at least 5 px and at most 10 px.
         // For example, a spacing of 8 gives 4, so 5 is used.
-        double markerSize = Math.Max(5, Math.Min(YScaleRightPadding, _viewport.BarSpacing * 0.5));
+        double markerSize = Math.Max(5, Math.Min(10, _viewport.BarSpacing * 0.5));
 
         foreach (var item in _tradeHistoryItems)
         {
@@ -380,7 +380,7 @@ public partial class StockChart
         // Each edge is widened by half a bar so the box covers whole candle bodies instead of
         // stopping at their centres.
         double maxRightEdge = _viewport.BarSpacing * 0.5;
-        double textMinWidth = MaxYZoomFactor;
+        double textMinWidth = 30.0;
 
         for (int b = startIdx; b < boxes.Count; b++)
         {
@@ -431,7 +431,7 @@ public partial class StockChart
                     System.Globalization.CultureInfo.InvariantCulture,
                     FlowDirection.LeftToRight,
                     _manropeTypeface,
-                    YScaleRightPadding,
+                    10,
                     topBrush);
                 context.DrawText(topFt, new Point(x1 + 4, y1 + 2));
 
@@ -439,7 +439,7 @@ public partial class StockChart
                     System.Globalization.CultureInfo.InvariantCulture,
                     FlowDirection.LeftToRight,
                     _manropeTypeface,
-                    YScaleRightPadding,
+                    10,
                     bottomBrush);
                 context.DrawText(botFt, new Point(x1 + 4, y2 - 14));
             }
@@ -469,9 +469,9 @@ public partial class StockChart
         if (_isPositionLineDragging && _draggedPositionLine is not null && _positionLineDragActivated)
         {
             double draggedY = _viewport.PriceToY(_draggedPositionLinePrice, chartRect.Height);
-            // Lines are kept up to YScaleRightPadding past the top and bottom so a line just
+            // Lines are kept up to 10 px past the top and bottom so a line just
             // outside the area still shows.
-            if (draggedY >= chartRect.Top - YScaleRightPadding && draggedY <= chartRect.Bottom + YScaleRightPadding)
+            if (draggedY >= chartRect.Top - 10 && draggedY <= chartRect.Bottom + 10)
             {
                 bool isPendingEntry = _draggedPositionLine.LineType == PositionOverlayLineType.EntryPrice &&
                                       _draggedPositionLine.IsPendingOrder;
@@ -511,7 +511,7 @@ public partial class StockChart
                     draggedLabel,
                     System.Globalization.CultureInfo.InvariantCulture,
                     FlowDirection.LeftToRight,
-                    _manropeTypeface, YScaleRightPadding, Avalonia.Media.Brushes.White);
+                    _manropeTypeface, 10, Avalonia.Media.Brushes.White);
 
                 var bgBrush = new SolidColorBrush(draggedColor);
                 var textRect = new Rect(chartRect.Right - draggedText.Width - 12, draggedY - 8, draggedText.Width + 8, 16);
@@ -531,7 +531,7 @@ public partial class StockChart
 
             double y = _viewport.PriceToY(line.Price, chartRect.Height);
 
-            if (y < chartRect.Top - YScaleRightPadding || y > chartRect.Bottom + YScaleRightPadding)
+            if (y < chartRect.Top - 10 || y > chartRect.Bottom + 10)
                 continue;
 
             var color = Avalonia.Media.Color.Parse(line.ColorHex);
@@ -549,7 +549,7 @@ public partial class StockChart
                 var lbl = new FormattedText(line.Label,
                     System.Globalization.CultureInfo.InvariantCulture,
                     FlowDirection.LeftToRight,
-                    _manropeTypeface, YScaleRightPadding, Avalonia.Media.Brushes.White);
+                    _manropeTypeface, 10, Avalonia.Media.Brushes.White);
                 double lx = chartRect.Left + 6;
                 // A buy entry label sits above the line and a sell entry label sits below it.
                 double ly = line.IsBuy ? y - lbl.Height - 2 : y + 2;
@@ -563,7 +563,7 @@ public partial class StockChart
                     $"{(line.LineType == PositionOverlayLineType.TakeProfit ? "TP" : "SL")} @ {FormatPrice(line.Price)}",
                     System.Globalization.CultureInfo.InvariantCulture,
                     FlowDirection.LeftToRight,
-                    _manropeTypeface, YScaleRightPadding, new SolidColorBrush(color, 1.0));
+                    _manropeTypeface, 10, new SolidColorBrush(color, 1.0));
                 double lx = chartRect.Left + 6;
                 double ly = y - lbl.Height - 2;
                 context.DrawText(lbl, new Point(lx, ly));
@@ -600,7 +600,7 @@ public partial class StockChart
         }
 
         double hoverY = _viewport.PriceToY(hovered.Price, chartRect.Height);
-        if (hoverY < chartRect.Top - YScaleRightPadding || hoverY > chartRect.Bottom + YScaleRightPadding)
+        if (hoverY < chartRect.Top - 10 || hoverY > chartRect.Bottom + 10)
         {
             return;
         }

@@ -332,7 +332,7 @@ public partial class StockChart : Control
 
         // Axis background brushes
         var bgColor = theme.BackgroundColor;
-        _xScaleBgBrush = new SolidColorBrush(Color.FromArgb((byte)MaxShiftBars, bgColor.R, bgColor.G, bgColor.B));
+        _xScaleBgBrush = new SolidColorBrush(Color.FromArgb(200, bgColor.R, bgColor.G, bgColor.B));
         _yScaleBgBrush = new SolidColorBrush(Color.FromArgb(128, bgColor.R, bgColor.G, bgColor.B));
 
         _gridPen = new Pen(_gridBrush, 1);
