@@ -405,7 +405,7 @@ public partial class StockChart : Control
             double dist = Math.Abs(pixelY - lineY);
             // A line is hit only within 6 pixels vertically; among several lines in range the
             // closest one wins.
-            if (dist <= 6 && dist < closestDist)
+            if (dist <= PositionLineHitThresholdPx && dist < closestDist)
             {
                 closest = line;
                 closestDist = dist;

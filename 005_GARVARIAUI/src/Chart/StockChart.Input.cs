@@ -398,7 +398,7 @@ public partial class StockChart
     {
         var now = DateTime.UtcNow;
         // Calls within 800 ms of the last accepted request are dropped, not queued.
-        if ((now - _lastLoadMoreHistoryRequest).TotalMilliseconds < 800) return;
+        if ((now - _lastLoadMoreHistoryRequest).TotalMilliseconds < LoadMoreHistoryCooldownMs) return;
         _lastLoadMoreHistoryRequest = now;
         LoadMoreHistoryRequested?.Invoke();
     }
@@ -669,7 +669,7 @@ public partial class StockChart
             double chartWidthForFit = Math.Max(10.0, GetChartRect().Width);
             // For example, a chart 800 wide at a spacing of 8 shows 100 bars. At least 5 bars are
             // always shown.
-            int visibleBars = Math.Max(5, (int)(chartWidthForFit / _viewport.BarSpacing));
+            int visibleBars = Math.Max(MinVisibleCandles, (int)(chartWidthForFit / _viewport.BarSpacing));
             // Rechter Rand wie ankommend behalten (kein Absprung nach links).
             int anchorEnd = _viewport.EndIndex > 0 ? _viewport.EndIndex : Candles.Count + ChartShiftBars;
             _viewport.StartIndex = Math.Max(0, anchorEnd - visibleBars);

@@ -168,7 +168,7 @@ namespace GARVARIA.UI.Chart
             // With no candles the marker sits at a fixed 70 px from the right edge. That is also
             // the limit used while dragging.
             if (Candles.Count == 0)
-                return chartRect.Right - 70;
+                return chartRect.Right - ShiftMarkerRightMargin;
 
             var theme = ChartTheme ?? ChartTheme.Dark;
             int lastCandleIdx = Candles.Count - 1;
@@ -185,7 +185,7 @@ namespace GARVARIA.UI.Chart
             // While dragging, the marker follows the pointer, held between the same left limit and
             // 70 px from the right edge.
             double markerX = _isShiftMarkerDragging
-                ? Math.Clamp(_shiftMarkerDragX, chartRect.Left + 10, chartRect.Right - 70)
+                ? Math.Clamp(_shiftMarkerDragX, chartRect.Left + 10, chartRect.Right - ShiftMarkerDragRightMargin)
                 : GetShiftMarkerX(chartRect);
 
             // The marker is hidden when its position falls outside the plot.
@@ -207,8 +207,8 @@ namespace GARVARIA.UI.Chart
             {
                 // A downward triangle 14 px wide and 8.4 px tall hangs from the top edge of the
                 // plot.
-                gctx.BeginFigure(new Point(markerX - 7, chartRect.Top), true);
-                gctx.LineTo(new Point(markerX + 7, chartRect.Top));
+                gctx.BeginFigure(new Point(markerX - ShiftMarkerSize, chartRect.Top), true);
+                gctx.LineTo(new Point(markerX + ShiftMarkerSize, chartRect.Top));
                 gctx.LineTo(new Point(markerX, chartRect.Top + 8.4));
                 gctx.EndFigure(true);
             }
@@ -229,7 +229,7 @@ namespace GARVARIA.UI.Chart
             double markerX = GetShiftMarkerX(chartRect);
             // The hit box pads the 14 px triangle by 4 px on the left and 4 px on the right, and
             // is 18.5 px tall. That makes it easier to grab than the drawn shape.
-            return new Rect(markerX - 7 - 4, chartRect.Top, 7 + 7 + 8, 18.5);
+            return new Rect(markerX - ShiftMarkerSize - 4, chartRect.Top, ShiftMarkerSize + ShiftMarkerSize + 8, 18.5);
         }
 
         private int MaxEndIndex
@@ -547,7 +547,7 @@ namespace GARVARIA.UI.Chart
             {
                 double yDelta = Math.Abs(position.Y - _positionLineDragStartPoint.Y);
                 // A 3 px vertical dead zone stops a simple click on a line from moving its price.
-                if (!_positionLineDragActivated && yDelta >= 3)
+                if (!_positionLineDragActivated && yDelta >= PositionLineDragThresholdPx)
                 {
                     _positionLineDragActivated = true;
                     _isPositionLineDragging = true;
@@ -587,12 +587,12 @@ namespace GARVARIA.UI.Chart
             if (_isXAxisDragging)
             {
                 // Dragging right shows fewer bars. The right edge stays fixed and the visible
-                // count stays between 5 and MaxVisibleCandles.
+                // count stays between MinVisibleCandles and MaxVisibleCandles.
                 double zoomFactor = Math.Exp(-(position.X - _xAxisDragStartX) / 200.0);
                 zoomFactor = Math.Clamp(zoomFactor, 0.1, 10.0);
 
                 int origRange = _xAxisDragStartEndIndex - _xAxisDragStartStartIndex;
-                int newRange = Math.Clamp((int)(origRange * zoomFactor), 5, MaxVisibleCandles);
+                int newRange = Math.Clamp((int)(origRange * zoomFactor), MinVisibleCandles, MaxVisibleCandles);
 
                 int newStart = Math.Max(0, _xAxisDragStartEndIndex - newRange);
                 _viewport.StartIndex = newStart;
@@ -655,7 +655,7 @@ namespace GARVARIA.UI.Chart
 
                     // Panning toward older data and coming within 5 bars of the first candle asks
                     // for more history.
-                    if (barDelta > 0 && newStart <= 5)
+                    if (barDelta > 0 && newStart <= LoadMoreHistoryThreshold)
                     {
                         RequestLoadMoreHistory();
                     }

@@ -271,7 +271,7 @@ public partial class StockChart : Control
         // viewport, so repeated updates do not compound.
         int originalVisibleCandles = _xAxisDragStartEndIndex - _xAxisDragStartStartIndex;
         int newVisibleCandles = (int)(originalVisibleCandles * zoomFactor);
-        newVisibleCandles = Math.Clamp(newVisibleCandles, 5, MaxVisibleCandles);
+        newVisibleCandles = Math.Clamp(newVisibleCandles, MinVisibleCandles, MaxVisibleCandles);
 
         // The right edge stays anchored at the starting EndIndex and only StartIndex moves. The
         // start never drops below 0, so near the beginning fewer bars than requested may show.
@@ -361,7 +361,7 @@ public partial class StockChart : Control
                         if (neededShift != ChartShiftBars)
                         {
                             int oldEndIndex = _viewport.EndIndex;
-                            ChartShiftBars = Math.Clamp(neededShift, 0, MaxShiftBars);
+                            ChartShiftBars = Math.Clamp(neededShift, MinShiftBars, MaxShiftBars);
                             int maxEndIndex = Candles.Count + ChartShiftBars;
                             // The view only follows the new shift when it was already showing the
                             // last two candles or later. A user scrolled back into history keeps
