@@ -222,16 +222,16 @@ namespace GARVARIA.UI.Chart.Drawing
 
                 // Calculate y at xEnd assuming line continues
                 // slope m = (yEnd - y1) / (dx)
-                // yAtChartWidth = y1 + m * (xEnd - x1)
+                // yAtEdge = y1 + m * (xEnd - x1)
                 if (dx == 0) continue;
                 double slope = (yEnd - y1) / dx;
                 // The ray is extended to the chart edge on the end anchor's side. With x1 0, dx
-                // 100 and chartWidth 600, the slope is -0.5 and yAtWidth is -100. Points
+                // 100 and chartWidth 600, the slope is -0.5 and yAtEdge is -100. Points
                 // off-canvas are left for the renderer to clip.
-                double yAtWidth = y1 + slope * (xEnd - x1);
+                double yAtEdge = y1 + slope * (xEnd - x1);
                 
                 // Draw from start to the chart edge
-                context.DrawLine(pen, new Point(x1, y1), new Point(xEnd, yAtWidth));
+                context.DrawLine(pen, new Point(x1, y1), new Point(xEnd, yAtEdge));
             }
 
             if (IsSelected) DrawSelectionHandles(context, x1, y1, x2, y2);
