@@ -308,7 +308,7 @@ internal sealed class Program
 
             // Requires the provider type to have a public parameterless constructor; otherwise
             // this throws and the outer catch leaves the original provider in place.
-            var noOpProvider = Activator.CreateInstance(noOpType) as object;
+            var noOpProvider = Activator.CreateInstance(noOpType);
             if (noOpProvider is null)
                 return;
 

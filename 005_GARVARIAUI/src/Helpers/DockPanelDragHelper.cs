@@ -888,7 +888,7 @@ public class DockPanelDragHelper
             }
 
             // Save grandparent proportions: siblings of the parent (handles Screener restore)
-            var grandparent = (dockable.Owner as Dock.Model.Core.IDockable)?.Owner as IDock;
+            var grandparent = dockable.Owner?.Owner as IDock;
             if (grandparent != null)
             {
                 State.GrandparentProportions.Clear();

@@ -166,7 +166,7 @@ namespace GARVARIA.UI.ViewModels
                             if (latestPosition.StopLoss.Value > 0)
                             {
                                 existing.StopLoss = latestPosition.StopLoss.Value;
-                                existing.StopLossValue = (double?)latestPosition.StopLoss.Value;
+                                existing.StopLossValue = latestPosition.StopLoss.Value;
                                 existing.StopLossDisplay = latestPosition.StopLoss.Value.ToString($"F{existing.SymbolDigits}");
                             }
                         }
@@ -182,7 +182,7 @@ namespace GARVARIA.UI.ViewModels
                             if (latestPosition.TakeProfit.Value > 0)
                             {
                                 existing.TakeProfit = latestPosition.TakeProfit.Value;
-                                existing.TakeProfitValue = (double?)latestPosition.TakeProfit.Value;
+                                existing.TakeProfitValue = latestPosition.TakeProfit.Value;
                                 existing.TakeProfitDisplay = latestPosition.TakeProfit.Value.ToString($"F{existing.SymbolDigits}");
                             }
                         }

@@ -335,7 +335,7 @@ public partial class SymbolsView : UserControl
         CollapseAllExcept(marketTabContentDock, marketWatchDock);
 
         // Schritt 2: Eltern-Dock innerhalb des übergeordneten Docks maximieren
-        var toolWindowDock = ((IDockable)marketTabContentDock).Owner as IDock;
+        var toolWindowDock = marketTabContentDock.Owner as IDock;
         if (toolWindowDock != null)
             CollapseAllExcept(toolWindowDock, marketTabContentDock);
 

@@ -118,7 +118,7 @@ public partial class SymbolsView : UserControl
                     break;
                 }
 
-                parent = parent.Parent as StyledElement;
+                parent = parent.Parent;
             }
         }
 
@@ -136,7 +136,7 @@ public partial class SymbolsView : UserControl
                     break;
                 }
 
-                parent = parent.Parent as StyledElement;
+                parent = parent.Parent;
             }
         }
 
