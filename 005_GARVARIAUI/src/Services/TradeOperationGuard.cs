@@ -54,10 +54,10 @@ public static class TradeOperationGuard
         SinglePositionFlags flags = SinglePositionFlags.RequireOpenMarket | SinglePositionFlags.RequireValidVolume)
     {
         if (position == null) { ToastService.Instance.ShowError("Position is missing — refresh the panel and try again.", operation); return TradeOperationGate.Fail("position null"); }
-        // The account context is checked only if a client exists. r1 always holds the reason from
-        // whichever check failed first.
-        if (!TryGetClient(out _, out var r1) || !TryGetAccountContext(out r1))
-        { ToastService.Instance.ShowError(r1, operation); Journal.Add(JournalSource.System, $"⛔ {operation} blocked: {r1}"); return TradeOperationGate.Fail(r1); }
+        // The account context is checked only if a client exists. contextReason always holds the
+        // reason from whichever check failed first.
+        if (!TryGetClient(out _, out var contextReason) || !TryGetAccountContext(out contextReason))
+        { ToastService.Instance.ShowError(contextReason, operation); Journal.Add(JournalSource.System, $"⛔ {operation} blocked: {contextReason}"); return TradeOperationGate.Fail(contextReason); }
         if (flags.HasFlag(SinglePositionFlags.RequireOpenMarket))
         {
             var st = MarketStatusService.Check(GetCachedSymbol(position.SymbolId), null);
@@ -65,24 +65,24 @@ public static class TradeOperationGuard
             // st.Reason as it is.
             if (st.IsClosed) { var reason = $"Market is closed for {position.Symbol}: {st.Reason ?? "outside trading session"}."; ToastService.Instance.ShowError(reason, operation); Journal.Add(JournalSource.System, $"⛔ {operation} blocked for #{position.Ticket} ({position.Symbol}): {st.Reason}"); return TradeOperationGate.Fail(reason); }
         }
-        if (flags.HasFlag(SinglePositionFlags.RequireValidVolume) && !TryParseVolume(position.Volume, out _, out var vreason))
-        { ToastService.Instance.ShowError($"{vreason} ({position.Symbol} #{position.Ticket})", operation); Journal.Add(JournalSource.System, $"⛔ {operation} blocked for #{position.Ticket}: {vreason}"); return TradeOperationGate.Fail(vreason); }
+        if (flags.HasFlag(SinglePositionFlags.RequireValidVolume) && !TryParseVolume(position.Volume, out _, out var volumeReason))
+        { ToastService.Instance.ShowError($"{volumeReason} ({position.Symbol} #{position.Ticket})", operation); Journal.Add(JournalSource.System, $"⛔ {operation} blocked for #{position.Ticket}: {volumeReason}"); return TradeOperationGate.Fail(volumeReason); }
         return TradeOperationGate.Pass();
     }
 
     public static TradeOperationGate RequirePendingOrder(string operation, PendingOrderViewModel order)
     {
         if (order == null) { ToastService.Instance.ShowError("Pending order is missing — refresh the panel and try again.", operation); return TradeOperationGate.Fail("order null"); }
-        if (!TryGetClient(out _, out var r1) || !TryGetAccountContext(out r1))
-        { ToastService.Instance.ShowError(r1, operation); Journal.Add(JournalSource.System, $"⛔ {operation} blocked: {r1}"); return TradeOperationGate.Fail(r1); }
+        if (!TryGetClient(out _, out var contextReason) || !TryGetAccountContext(out contextReason))
+        { ToastService.Instance.ShowError(contextReason, operation); Journal.Add(JournalSource.System, $"⛔ {operation} blocked: {contextReason}"); return TradeOperationGate.Fail(contextReason); }
         return TradeOperationGate.Pass();
     }
 
     // ---------- Bulk ----------
     public static TradeOperationGate RequireBulk<T>(string operation, ICollection<T> items, string emptyKind)
     {
-        if (!TryGetClient(out _, out var r1) || !TryGetAccountContext(out r1))
-        { ToastService.Instance.ShowBulkError(operation, r1); Journal.Add(JournalSource.System, $"⛔ {operation} blocked (Bulk): {r1}"); return TradeOperationGate.Fail(r1); }
+        if (!TryGetClient(out _, out var contextReason) || !TryGetAccountContext(out contextReason))
+        { ToastService.Instance.ShowBulkError(operation, contextReason); Journal.Add(JournalSource.System, $"⛔ {operation} blocked (Bulk): {contextReason}"); return TradeOperationGate.Fail(contextReason); }
         // An empty selection is reported as a warning, not an error, yet the gate still fails so
         // the caller does nothing.
         if (items == null || items.Count == 0)
@@ -113,8 +113,8 @@ public static class TradeOperationGuard
             }
             // Each position records only its first failing check. A row on a closed market with a
             // bad volume is therefore reported as market closed.
-            if (reason == null && flags.HasFlag(SinglePositionFlags.RequireValidVolume) && !TryParseVolume(pos.Volume, out _, out var vr))
-                reason = $"{pos.Symbol} #{pos.Ticket}: {vr}";
+            if (reason == null && flags.HasFlag(SinglePositionFlags.RequireValidVolume) && !TryParseVolume(pos.Volume, out _, out var volumeReason))
+                reason = $"{pos.Symbol} #{pos.Ticket}: {volumeReason}";
 
             // Every position ends up in exactly one of the two lists, so eligible plus skipped
             // always equals all.Count.
