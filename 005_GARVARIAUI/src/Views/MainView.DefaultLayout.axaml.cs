@@ -243,12 +243,12 @@ public partial class MainView
     /// (MainView.ToolContent.*.cs), so a view that is not in the build leaves its tool empty
     /// instead of keeping the main view from building.
     /// </summary>
-    private static partial class XamlClosure_11
+    private static partial class ToolContent
     {
         private static TemplateResult<Control> Result(Control? control) => new(control ?? new Panel(), new NameScope());
 
         /// <summary>Market Watch.</summary>
-        public static object Build_1(IServiceProvider? _)
+        public static object CreateMarketWatch(IServiceProvider? _)
         {
             Control? content = null;
             BuildMarketWatch(ref content);
@@ -256,10 +256,10 @@ public partial class MainView
         }
 
         /// <summary>Navigator.</summary>
-        public static object Build_2(IServiceProvider? _) => Result(new Navigator());
+        public static object CreateNavigator(IServiceProvider? _) => Result(new Navigator());
 
         /// <summary>Chart area: the MDI host of the chart windows.</summary>
-        public static object Build_3(IServiceProvider? _)
+        public static object CreateChartArea(IServiceProvider? _)
         {
             Control? content = null;
             BuildChartArea(ref content);
@@ -267,7 +267,7 @@ public partial class MainView
         }
 
         /// <summary>Terminal: the trade panel.</summary>
-        public static object Build_4(IServiceProvider? _)
+        public static object CreateTerminal(IServiceProvider? _)
         {
             Control? content = null;
             BuildTradePanel(ref content);
@@ -275,7 +275,7 @@ public partial class MainView
         }
 
         /// <summary>History.</summary>
-        public static object Build_5(IServiceProvider? _)
+        public static object CreateHistory(IServiceProvider? _)
         {
             Control? content = null;
             BuildHistory(ref content);
@@ -283,14 +283,14 @@ public partial class MainView
         }
 
         /// <summary>Journal.</summary>
-        public static object Build_6(IServiceProvider? _) =>
+        public static object CreateJournal(IServiceProvider? _) =>
             Result(new JournalView { DataContext = App.Services?.GetService<JournalViewModel>() });
 
         /// <summary>Alerts.</summary>
-        public static object Build_7(IServiceProvider? _) => Result(new AlertsView());
+        public static object CreateAlerts(IServiceProvider? _) => Result(new AlertsView());
 
         /// <summary>News.</summary>
-        public static object Build_8(IServiceProvider? _)
+        public static object CreateNews(IServiceProvider? _)
         {
             Control? content = null;
             BuildNews(ref content);
@@ -298,7 +298,7 @@ public partial class MainView
         }
 
         /// <summary>Mailbox.</summary>
-        public static object Build_9(IServiceProvider? _) => Result(new MailboxView());
+        public static object CreateMailbox(IServiceProvider? _) => Result(new MailboxView());
 
         static partial void BuildMarketWatch(ref Control? content);
         static partial void BuildChartArea(ref Control? content);

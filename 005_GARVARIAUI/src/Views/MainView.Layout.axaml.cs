@@ -131,7 +131,7 @@ public partial class MainView : UserControl
 		{
 			Title = "Market Watch",
 			Id = "MarketWatch",
-			Content = new Func<IServiceProvider, object>(XamlClosure_11.Build_1)
+			Content = new Func<IServiceProvider, object>(ToolContent.CreateMarketWatch)
 		}));
 		leftColumnDock.VisibleDockables.Add(marketWatchDock);
 
@@ -149,7 +149,7 @@ public partial class MainView : UserControl
 		{
 			Title = "Navigator",
 			Id = "Navigator",
-			Content = new Func<IServiceProvider, object>(XamlClosure_11.Build_2)
+			Content = new Func<IServiceProvider, object>(ToolContent.CreateNavigator)
 		}));
 		leftColumnDock.VisibleDockables.Add(navigatorBottomDock);
 
@@ -167,7 +167,7 @@ public partial class MainView : UserControl
 			CanPin = false,
 			CanFloat = false
 		});
-		mdiDock.VisibleDockables.Add(CreateLockedTool(nameScope, "TradeWindow", "Charts", XamlClosure_11.Build_3));
+		mdiDock.VisibleDockables.Add(CreateLockedTool(nameScope, "TradeWindow", "Charts", ToolContent.CreateChartArea));
 		topRow.VisibleDockables.Add(mdiDock);
 
 		mainLayout.VisibleDockables.Add(topRow);
@@ -189,12 +189,12 @@ public partial class MainView : UserControl
 			CanPin = false,
 			CanFloat = false
 		});
-		bottomPane.VisibleDockables.Add(CreateLockedTool(nameScope, "Terminal", "Trade Panel", XamlClosure_11.Build_4));
-		bottomPane.VisibleDockables.Add(CreateLockedTool(nameScope, "HistoryTool", "History", XamlClosure_11.Build_5));
-		bottomPane.VisibleDockables.Add(CreateLockedTool(nameScope, "JournalTool", "Journal", XamlClosure_11.Build_6));
-		bottomPane.VisibleDockables.Add(CreateLockedTool(nameScope, "AlertsTool", "Alerts", XamlClosure_11.Build_7));
-		bottomPane.VisibleDockables.Add(CreateLockedTool(nameScope, "NewsTool", "News", XamlClosure_11.Build_8));
-		bottomPane.VisibleDockables.Add(CreateLockedTool(nameScope, "MailboxTool", "Mailbox", XamlClosure_11.Build_9));
+		bottomPane.VisibleDockables.Add(CreateLockedTool(nameScope, "Terminal", "Trade Panel", ToolContent.CreateTerminal));
+		bottomPane.VisibleDockables.Add(CreateLockedTool(nameScope, "HistoryTool", "History", ToolContent.CreateHistory));
+		bottomPane.VisibleDockables.Add(CreateLockedTool(nameScope, "JournalTool", "Journal", ToolContent.CreateJournal));
+		bottomPane.VisibleDockables.Add(CreateLockedTool(nameScope, "AlertsTool", "Alerts", ToolContent.CreateAlerts));
+		bottomPane.VisibleDockables.Add(CreateLockedTool(nameScope, "NewsTool", "News", ToolContent.CreateNews));
+		bottomPane.VisibleDockables.Add(CreateLockedTool(nameScope, "MailboxTool", "Mailbox", ToolContent.CreateMailbox));
 		mainLayout.VisibleDockables.Add(bottomPane);
 
 		root.VisibleDockables.Add(mainLayout);

@@ -8,7 +8,7 @@ namespace GARVARIA.UI.Views;
 
 public partial class MainView
 {
-    private static partial class XamlClosure_11
+    private static partial class ToolContent
     {
         /// <summary>
         /// Content of the Terminal tool (the trade panel).
