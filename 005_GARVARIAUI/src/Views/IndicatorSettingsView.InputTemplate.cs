@@ -9,13 +9,13 @@ using Avalonia.Layout;
 using GARVARIA.UI.Converters;
 #nullable disable
 public partial class IndicatorSettingsView : Window {
-    private partial class XamlClosure_10 {
+    private partial class InputRowTemplate {
         /// <summary>
         /// Builds one parameter row: label in the auto-width column, all five inputs stacked in the
         /// same cell of the star column. Only the input whose kind matches Definition.Type is
         /// visible, so the inputs share one cell (each bound to the value of its kind) without overlapping.
         /// </summary>
-        public static object Build_1(IServiceProvider serviceProvider) {
+        public static object Build(IServiceProvider serviceProvider) {
             INameScope nameScope = serviceProvider?.GetService(typeof(INameScope)) as INameScope;
 
             // Each input's visibility comes from the converter comparing Definition.Type with the

@@ -381,10 +381,10 @@ public partial class IndicatorSettingsView : Window
     }
 
     /// <summary>One input row; the row's DataContext is an IndicatorInputViewModel.</summary>
-    private static Control BuildInputItemTemplate() => (Control)XamlClosure_10.Build_1(null!);
+    private static Control BuildInputItemTemplate() => (Control)InputRowTemplate.Build(null!);
 
     /// <summary>Style rows have the same shape as input rows (definition, value of each kind).</summary>
-    private static Control BuildStyleItemTemplate() => (Control)XamlClosure_10.Build_1(null!);
+    private static Control BuildStyleItemTemplate() => (Control)InputRowTemplate.Build(null!);
 
     /// <summary>One level card; the row's DataContext is an IndicatorLevelViewModel.</summary>
     private static Control BuildLevelItemTemplate() => BuildIndicatorLineTemplate();

@@ -22,7 +22,7 @@ public partial class RegisterWindow : Window
         // The company cards are the compiled item template of RegisterWindow.axaml.g.cs.
         var companyList = this.FindControl<ListBox>("CompanyResultsList");
         if (companyList != null)
-            companyList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_41.Build_1(null), supportsRecycling: true);
+            companyList.ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)CompanyCardTemplate.Build(null), supportsRecycling: true);
 
         ViewModel.RegistrationCompleted += OnRegistrationCompleted;
         ViewModel.CloseRequested += OnCloseRequested;

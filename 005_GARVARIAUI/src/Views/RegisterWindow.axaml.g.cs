@@ -6,9 +6,9 @@ namespace GARVARIA.UI.Views
     public partial class RegisterWindow : 
         global::Avalonia.Controls.Window
     {
-        private partial class XamlClosure_41
+        private partial class CompanyCardTemplate
         {
-            public static object Build_1(global::System.IServiceProvider? serviceProvider)
+            public static object Build(global::System.IServiceProvider? serviceProvider)
             {
                 var card = new global::Avalonia.Controls.Border();
                 card.Classes.Add("CompanyResultCard");

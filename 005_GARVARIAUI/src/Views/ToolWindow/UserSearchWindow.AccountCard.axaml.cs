@@ -11,7 +11,7 @@ namespace GARVARIA.UI.Views.ToolWindow;
 
 public partial class UserSearchWindow : Avalonia.Controls.Window
 {
-    private partial class XamlClosure_53
+    private partial class AccountCardTemplate
     {
         private const string MonospaceFont = "Consolas,Menlo,monospace";
         private const string DefaultFont = "$Default";
@@ -22,7 +22,7 @@ public partial class UserSearchWindow : Avalonia.Controls.Window
         /// IsActive, IsInactive, IsExpanded, Name, Server, Balance, Equity, HasLastLogin and
         /// LastLogin.
         /// </summary>
-        public static object Build_1(System.IServiceProvider serviceProvider)
+        public static object Build(System.IServiceProvider serviceProvider)
         {
             var card = new Border();
             // The two class bindings are complementary, so exactly one of UsAccActive or UsAccCard

@@ -640,7 +640,7 @@ public partial class UserSearchWindow : Window
         {
             [!ItemsControl.ItemsSourceProperty] = new Binding("FilteredAccounts"),
             Margin = new Thickness(0, 0, 0, 70),
-            ItemTemplate = new FuncDataTemplate<AccountItemViewModel>((_, _) => (Control)XamlClosure_53.Build_1(serviceProvider))
+            ItemTemplate = new FuncDataTemplate<AccountItemViewModel>((_, _) => (Control)AccountCardTemplate.Build(serviceProvider))
         };
 
         // The vertical scrollbar is hidden but scrolling still works by wheel and touch.
