@@ -44,7 +44,7 @@ namespace GARVARIA.UI.Views.ToolsMenu
                     : targetLangCode;
 
                 // 显示语言切换确认对话框，等待用户选择
-                bool userConfirmed = await ShowComfirmationScreenChangedLanguageAsync(targetLangCode, newLanguageName);
+                bool userConfirmed = await ShowConfirmationScreenChangedLanguageAsync(targetLangCode, newLanguageName);
                 // If the user cancels, the checkmark and the current language stay unchanged, so
                 // the menu keeps matching the active language.
                 if (!userConfirmed) return;  // 用户取消，不做任何操作

@@ -12,7 +12,7 @@ namespace GARVARIA.UI.Views.ToolsMenu;
 
 public partial class MainMenuView : UserControl
 {
-    private async Task<bool> ShowComfirmationScreenChangedLanguageAsync(string targetLangCode, string newLanguageName)
+    private async Task<bool> ShowConfirmationScreenChangedLanguageAsync(string targetLangCode, string newLanguageName)
     {
         var loc = LocalizationService.Instance;
         // Stays false unless a confirm path sets it, so closing with the ✕ button or Escape
