@@ -156,12 +156,16 @@ public class ClientTests
         var client = s.Client;
 
         await client.SwitchAccountAsync(new AccountId(5002));
+        // The events socket follows the switch: the new account's trade comes back as an event.
+        var pushed = false;
+        client.Session.EventHandler.AccountTransactionReceived += (_, t) => pushed |= t.AccountId.Value == 5002;
         var opened = await client.Trading.OpenMarketOrderAsync(new NewMarketOrderRequest(EnSideType.Sell, 0.1, EurUsd));
 
         Assert.True(opened.Success, opened.Message);
         Assert.Equal(5002ul, opened.Data!.AccountId.Value);
         var positions = await client.Trading.GetAllPositionsAsync();
         Assert.Contains(positions.Data!, p => p.Id == opened.Data.Id && p.AccountId.Value == 5002);
+        await StandInClient.WaitUntilAsync(() => pushed, "the new account's transaction event", 5);
     }
 
     [Fact]

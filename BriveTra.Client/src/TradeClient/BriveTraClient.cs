@@ -803,11 +803,17 @@ namespace BriveTra.Client.TradeClient
             if (!Session.ClientId.HasValue)
                 throw new InvalidOperationException("ClientId is not available.");
 
-            // The events socket stays subscribed to the previous account; only the local session,
-            // the account and trading facades and the loaded data move to the new account.
+            // The events socket moves with the local session, the account and trading facades and
+            // the loaded data: the previous account is unsubscribed and the new one subscribed.
+            var previousAccountId = Session.AccountId;
             Session.SwitchAccount(accountId);
             Account.SetCurrentAccountId(accountId);
             Trading.SetAccountId(accountId);
+            if (previousAccountId != accountId)
+            {
+                await TryUnsubscribeFromWebSocketAsync(previousAccountId, cancellationToken);
+                await SubscribeToWebSocketAsync(accountId, cancellationToken);
+            }
             await LoadInitialDataAsync(Session.ClientId.Value, accountId, cancellationToken);
             StartTradingPolling();
         }
