@@ -3,6 +3,9 @@ using BriveTra.Core.Models.Notifications;
 using BriveTra.Core.Models.Notifications.Alerts;
 using BriveTra.Core.Models.Notifications.Mails;
 using BriveTra.Core.Models.ValueObject;
+using BriveTra.Infrastructure.Http;
+using BriveTra.Infrastructure.Http.Configuration;
+using BriveTra.Notifications.Mails;
 using Tests.BriveTraClient;
 using Xunit;
 
@@ -97,6 +100,14 @@ public class NotificationTests
         Assert.True(deleted.Success, deleted.Message);
         inbox = await notifications.GetAllMailsAsync();
         Assert.DoesNotContain(inbox.Data!, m => m.Id == welcome.Id);
+
+        // A pushed deletion is passed on to the mail service's subscribers.
+        using var rest = new RestApiClient(new HttpConfig { BaseUrl = s.BaseUrl });
+        var mails = new MailService(rest);
+        var gone = 0ul;
+        mails.MailDeleted += (_, id) => gone = id;
+        new MailHandler(mails).HandleMessage($"{{\"eventType\":3,\"value\":{{\"Id\":{welcome.Id}}}}}");
+        await StandInClient.WaitUntilAsync(() => gone == welcome.Id, "the passed-on mail deletion", 5);
     }
 
     [Fact]

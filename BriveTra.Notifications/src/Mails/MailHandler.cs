@@ -68,16 +68,10 @@ namespace BriveTra.Notifications.Mails
                     break;
                 case WebSocketConstants.Type.Delete:
                     _logger.Debug("Processing mail event type 3.");
-                    // Id 0 is treated as no mail and skips the server lookup.
+                    // Id 0 is treated as no mail and raises no deletion.
                     if (eventData.Value.Id > 0)
                     {
-                        // The fetched mail is not used after the check, so on delete only a server
-                        // request is made; no event is raised.
-                        var mail = await _mailService.GetMailAsync(eventData.Value.Id);
-                        if (mail?.Data != null)
-                        {
-                            break;
-                        }
+                        _mailService.OnMailDeleted(eventData.Value.Id);
                     }
                     break;
                 default:

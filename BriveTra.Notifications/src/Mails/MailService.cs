@@ -28,6 +28,11 @@ namespace BriveTra.Notifications.Mails
         /// </summary>
         public event EventHandler<Mail>? MailReceived;
 
+        /// <summary>
+        /// Raised with the id of a mail the server deleted, on the thread that calls OnMailDeleted.
+        /// </summary>
+        public event EventHandler<ulong>? MailDeleted;
+
         public async Task<ApiResponse<IEnumerable<Mail>>> GetAllMailsAsync(CancellationToken cancellationToken = default)
         {
             try
@@ -222,6 +227,12 @@ namespace BriveTra.Notifications.Mails
 
             _logger.Debug($"Mail received: {mail.Id}.");
             MailReceived?.Invoke(this, mail);
+        }
+
+        public void OnMailDeleted(ulong mailId)
+        {
+            _logger.Debug($"Mail deleted: {mailId}.");
+            MailDeleted?.Invoke(this, mailId);
         }
     }
 }
