@@ -5,6 +5,7 @@ using BriveTra.Core.Models.ValueObject;
 using BriveTra.Infrastructure.Http;
 using BriveTra.Infrastructure.Http.Configuration;
 using BriveTra.Infrastructure.Session;
+using BriveTra.Trading.Batch;
 using BriveTra.Trading.Calculations;
 using BriveTra.Trading.Orders.MarketOrders;
 using BriveTra.Trading.Positions;
@@ -79,6 +80,13 @@ public class OrderFlowTests
 
             var again = await positionService.ClosePositionAsync(position.Id);
             Assert.False(again.Success);
+
+            // Closing all of a symbol's positions closes them on the server, not only in the cache.
+            await orders.CreateNewOrderAsync(new NewMarketOrderRequest(EnSideType.Buy, 0.01, eurusd.Id) { AccountId = account });
+            await positionService.GetAllPositionsFromApiAsync(account);
+            var batch = new BatchOrderService(api, positions, new BatchOperations(positions));
+            Assert.True((await batch.CloseAllPositionsBySymbolAsync(account, eurusd.Id)).Success);
+            Assert.DoesNotContain((await positionService.GetAllPositionsFromApiAsync(account)).Data!, p => p.SymbolId == eurusd.Id);
         }
         finally
         {

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Models.Common.Responses;
+using BriveTra.Core.Models.Trading.Orders;
 using BriveTra.Core.Models.Trading.Positions;
 using BriveTra.Core.Models.ValueObject;
 using BriveTra.Core.Interfaces.Connections;
@@ -24,7 +25,8 @@ namespace BriveTra.Trading.Batch
     {
         /// <summary>
         /// The close-all and delete-all methods act only through the REST client. The
-        /// close-by-filter methods act only on the local repository.
+        /// close-by-filter methods close each matching cached position through the REST client
+        /// and drop it from the local repository once the server returns the closed order.
         /// </summary>
         private readonly IRestApiClient _apiClient;
         private readonly BatchOperations _batchOperations;
@@ -178,25 +180,28 @@ namespace BriveTra.Trading.Batch
         /// <summary>
         /// Closes positions by symbol.
         /// 20260424: Removes positions from cached repository.
+        /// Each position is closed through the REST API before it leaves the repository.
         /// </summary>
         public async Task<ApiResponse<bool>> CloseAllPositionsBySymbolAsync(AccountId accountId, SymbolId symbolId, CancellationToken cancellationToken = default)
         {
             try
             {
-                // No server request is made here. The matching positions are only dropped from the
-                // local repository.
+                // Each matching position is closed on the server, and dropped from the local
+                // repository only once the server returns it closed.
                 _logger.Debug($"Closing positions for account {accountId} and symbol {symbolId}.");
 
-                // Remove the closed positions from the in-memory cache
+                var allClosed = true;
                 foreach (var position in _batchOperations.GetPositionsBySymbol(accountId, symbolId))
                 {
                     // Removing inside the loop is possible because GetPositionsBySymbol returns a
                     // list built before the loop starts, not a live view of the repository.
-                    _positionRepository.Remove(position.Id);
+                    allClosed &= await ClosePositionAsync(position, cancellationToken);
                 }
 
+                if (!allClosed)
+                    return new ApiResponse<bool> { Success = false, Message = "Failed to close one or more positions by symbol" };
                 // Success is reported even when no position matched. An exception part way through
-                // leaves the earlier removals in place.
+                // leaves the earlier closes and removals in place.
                 return new ApiResponse<bool> { Success = true, Data = true };
             }
             catch (Exception ex)
@@ -209,6 +214,7 @@ namespace BriveTra.Trading.Batch
         /// <summary>
         /// Closes positions by side.
         /// 20260424: Removes positions from cached repository.
+        /// Each position is closed through the REST API before it leaves the repository.
         /// </summary>
         public async Task<ApiResponse<bool>> CloseAllPositionsBySideAsync(AccountId accountId, EnSideType side, CancellationToken cancellationToken = default)
         {
@@ -216,13 +222,15 @@ namespace BriveTra.Trading.Batch
             {
                 _logger.Debug($"Closing positions for account {accountId} with side {side}.");
 
-                // Remove the closed positions from the in-memory cache
+                var allClosed = true;
                 foreach (var position in _batchOperations.GetPositionsBySide(accountId, side))
                 {
                     // The side filter spans every symbol on the account.
-                    _positionRepository.Remove(position.Id);
+                    allClosed &= await ClosePositionAsync(position, cancellationToken);
                 }
 
+                if (!allClosed)
+                    return new ApiResponse<bool> { Success = false, Message = "Failed to close one or more positions by side" };
                 return new ApiResponse<bool> { Success = true, Data = true };
             }
             catch (Exception ex)
@@ -235,6 +243,7 @@ namespace BriveTra.Trading.Batch
         /// <summary>
         /// Closes profitable positions.
         /// 20260424: Removes positions from cached repository.
+        /// Each position is closed through the REST API before it leaves the repository.
         /// </summary>
         public async Task<ApiResponse<bool>> CloseProfitablePositionsAsync(AccountId accountId, CancellationToken cancellationToken = default)
         {
@@ -242,14 +251,16 @@ namespace BriveTra.Trading.Batch
             {
                 _logger.Debug($"Closing profitable positions for account: {accountId}.");
 
-                // Remove the closed positions from the in-memory cache
+                var allClosed = true;
                 foreach (var position in _batchOperations.GetProfitablePositions(accountId))
                 {
-                    // Only positions whose ProfitLoss is strictly above zero are removed.
+                    // Only positions whose ProfitLoss is strictly above zero are closed.
                     // Break-even positions stay.
-                    _positionRepository.Remove(position.Id);
+                    allClosed &= await ClosePositionAsync(position, cancellationToken);
                 }
 
+                if (!allClosed)
+                    return new ApiResponse<bool> { Success = false, Message = "Failed to close one or more profitable positions" };
                 return new ApiResponse<bool> { Success = true, Data = true };
             }
             catch (Exception ex)
@@ -262,6 +273,7 @@ namespace BriveTra.Trading.Batch
         /// <summary>
         /// Closes losing positions.
         /// 20260424: Removes positions from cached repository.
+        /// Each position is closed through the REST API before it leaves the repository.
         /// </summary>
         public async Task<ApiResponse<bool>> CloseLosingPositionsAsync(AccountId accountId, CancellationToken cancellationToken = default)
         {
@@ -269,13 +281,15 @@ namespace BriveTra.Trading.Batch
             {
                 _logger.Debug($"Closing losing positions for account: {accountId}.");
 
-                // Remove the closed positions from the in-memory cache
+                var allClosed = true;
                 foreach (var position in _batchOperations.GetLosingPositions(accountId))
                 {
-                    // Only positions whose ProfitLoss is strictly below zero are removed.
-                    _positionRepository.Remove(position.Id);
+                    // Only positions whose ProfitLoss is strictly below zero are closed.
+                    allClosed &= await ClosePositionAsync(position, cancellationToken);
                 }
 
+                if (!allClosed)
+                    return new ApiResponse<bool> { Success = false, Message = "Failed to close one or more losing positions" };
                 return new ApiResponse<bool> { Success = true, Data = true };
             }
             catch (Exception ex)
@@ -283,6 +297,25 @@ namespace BriveTra.Trading.Batch
                 _logger.Error($"Error closing losing positions for account {accountId}.", ex);
                 return new ApiResponse<bool> { Success = false, Message = "Error closing losing positions: " + ex.Message };
             }
+        }
+
+        /// <summary>
+        /// Closes the whole amount of one position on the server (the same call as
+        /// PositionService.ClosePositionAsync) and removes it from the repository once the
+        /// server returns the closed order.
+        /// </summary>
+        private async Task<bool> ClosePositionAsync(Position position, CancellationToken cancellationToken)
+        {
+            var closed = await _apiClient.PostAsync<object, CloseMarketOrder>("/api/MarketOrders/Close", new CloseMarketOrderRequest
+            {
+                AccountId = position.AccountId,
+                Amount = position.Amount,
+                PositionId = position.Id
+            }, cancellationToken);
+            if (closed == null)
+                return false;
+            _positionRepository.Remove(position.Id);
+            return true;
         }
     }
 }
