@@ -79,6 +79,18 @@ public class ConversionHelperTests
     }
 }
 
+public class MathHelperTests
+{
+    [Fact]
+    public void Price_AlreadyOnTheDigits_IsKept()
+    {
+        Assert.Equal(1.1, MathHelper.NormalizePrice(1.1, 5));
+        Assert.Equal(1.23457, MathHelper.NormalizePrice(1.234561, 5));
+        Assert.Equal(1.15, MathHelper.RoundToZero(1.15, 2));
+        Assert.Equal(1.23, MathHelper.RoundToZero(1.239, 2));
+    }
+}
+
 // The time classes share the TimeZoneManager singleton, so they are tested in one class.
 public class TimeConverterTests
 {

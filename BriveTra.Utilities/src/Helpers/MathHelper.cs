@@ -14,10 +14,10 @@ namespace BriveTra.Utilities.Helpers
         public static double RoundAwayFromZero(double value, int digits)
         {
             // Any remainder, not only a midpoint, moves the result away from zero: 1.231 at 2
-            // digits gives 1.24, and -1.231 gives -1.24. A product a hair above a whole number,
-            // from binary rounding, also moves up a step.
+            // digits gives 1.24, and -1.231 gives -1.24. Binary noise is dropped first (1.1 x 10^5
+            // gives 110000.00000000001), so a value already on the digits is kept.
             double power = Math.Pow(10, digits);
-            double shifted = value * power;
+            double shifted = Math.Round(value * power, 6);
             return shifted >= 0 ? Math.Ceiling(shifted) / power : Math.Floor(shifted) / power;
         }
 
@@ -29,9 +29,10 @@ namespace BriveTra.Utilities.Helpers
         /// <returns>Rounded value.</returns>
         public static double RoundToZero(double value, int digits)
         {
-            // Drops the remainder: 1.239 at 2 digits gives 1.23, and -1.239 gives -1.23.
+            // Drops the remainder: 1.239 at 2 digits gives 1.23, and -1.239 gives -1.23. Binary
+            // noise is dropped first (1.15 x 100 gives 114.99999999999999), so 1.15 stays 1.15.
             double power = Math.Pow(10, digits);
-            double shifted = value * power;
+            double shifted = Math.Round(value * power, 6);
             return shifted >= 0 ? Math.Floor(shifted) / power : Math.Ceiling(shifted) / power;
         }
 
