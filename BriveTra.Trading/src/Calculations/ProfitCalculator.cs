@@ -117,7 +117,9 @@ namespace BriveTra.Trading.Calculations
         private static double RoundToZero(double value, int digits)
         {
             double power = DecimalScale.GetPowerOfTen(digits);
-            double scaled = value * power;
+            // Binary noise is dropped first, as in RoundAwayFromZero, so a value already on the
+            // precision is not pulled one point inward.
+            double scaled = Math.Round(value * power, 6);
 
             double rounded = scaled >= 0 ? Math.Floor(scaled) : Math.Ceiling(scaled);
             return rounded / power;
