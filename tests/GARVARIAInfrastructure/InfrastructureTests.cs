@@ -293,6 +293,30 @@ public class AccountEventTests
 }
 
 [Collection("GARVARIAInfrastructure")]
+public class OrderSenderTests
+{
+    [Fact]
+    public async Task Stop_limit_order_is_placed_as_a_stop_order()
+    {
+        await using var server = await StandInSession.StartAsync();
+        await server.LoginAsync();
+        var client = BriveTraClientService.Instance.Client!;
+        await new SymbolCacheService().LoadSymbolsAsync();
+        var ask = client.MarketData.GetCachedSymbolByName("EURUSD")!.Ask;
+        var order = new GARVARIA.Domain.Models.Trading.Order
+        {
+            Symbol = "EURUSD", Side = GARVARIA.Domain.Models.Trading.OrderSide.Buy, Volume = 0.1m,
+            Type = GARVARIA.Domain.Models.Trading.OrderType.StopLimit, Price = (decimal)Math.Round(ask + 0.01, 5)
+        };
+
+        await new GARVARIA.Infrastructure.Trading.BriveTraOrderSender(client).SendAsync(order);
+
+        Assert.Equal(GARVARIA.Domain.Models.Trading.OrderStatus.Pending, order.Status);
+        Assert.Equal(EnPendingType.BuyStop, Assert.Single((await client.Trading.GetAllPendingOrdersAsync()).Data!).Type);
+    }
+}
+
+[Collection("GARVARIAInfrastructure")]
 public class ThemeTests
 {
     // The theme is applied to the running Application, on its UI thread.

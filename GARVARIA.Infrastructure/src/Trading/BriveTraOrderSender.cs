@@ -44,7 +44,8 @@ namespace GARVARIA.Infrastructure.Trading
             {
                 OrderType.BuyLimit => side == EnSideType.Buy ? EnPendingType.BuyLimit : EnPendingType.SellLimit,
                 OrderType.BuyStop => side == EnSideType.Buy ? EnPendingType.BuyStop : EnPendingType.SellStop,
-                _ => side == EnSideType.Buy ? EnPendingType.BuyLimit : EnPendingType.SellLimit,
+                // A stop-limit order is triggered at its stop price, as a stop order is.
+                _ => side == EnSideType.Buy ? EnPendingType.BuyStop : EnPendingType.SellStop,
             };
 
             var resp2 = await _client.Trading.CreatePendingOrderAsync(
