@@ -50,6 +50,10 @@ public class LoginTests
         AccountsManagerService.Instance.AddOrUpdateAccount(response, "Stand-in", "5001", "Trader#1");
         try
         {
+            // The saved password is not the plain Base64 of older files, which still read back.
+            var base64 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("Trader#1"));
+            Assert.NotEqual(base64, AccountsManagerService.Instance.GetLastActiveAccount().Password);
+            Assert.Equal("Trader#1", AccountsManagerService.Instance.DecryptPassword(base64));
             await BriveTraClientService.Instance.LogoutAsync();
 
             Assert.True(await AccountsManagerService.Instance.AutoLoginAsync());

@@ -5,6 +5,7 @@ using BriveTra.Core.Models.Account.Authentication;
 using BriveTra.Core.Models.ValueObject;
 using GARVARIA.Domain.Branding;
 using GARVARIA.Domain.Models;
+using Microsoft.AspNetCore.DataProtection;
 
 namespace GARVARIA.Infrastructure.Services
 {
@@ -14,6 +15,9 @@ namespace GARVARIA.Infrastructure.Services
     public class AccountsManagerService
     {
         private const string ACCOUNTS_FILE = "accounts.dat";
+        // Keys are kept in the user's profile (on Windows, sealed to the user by DPAPI).
+        private static readonly IDataProtector PasswordProtector =
+            DataProtectionProvider.Create(Brand.AppDataFolder).CreateProtector("AccountsManagerService.Password");
         private static AccountsManagerService _instance;
         private AccountsStorage _storage = new AccountsStorage();
 
@@ -304,11 +308,20 @@ namespace GARVARIA.Infrastructure.Services
 
         private string EncryptPassword(string password)
         {
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(password));
+            return PasswordProtector.Protect(password);
         }
 
         public string DecryptPassword(string encryptedPassword)
         {
+            try
+            {
+                return PasswordProtector.Unprotect(encryptedPassword);
+            }
+            catch
+            {
+                // An accounts file written before holds the password in Base64.
+            }
+
             try
             {
                 byte[] encrypted = Convert.FromBase64String(encryptedPassword);
