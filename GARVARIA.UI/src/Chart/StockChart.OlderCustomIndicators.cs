@@ -111,10 +111,10 @@ namespace GARVARIA.UI.Chart
                 var highestIdx = highs.IndexOf(highs.MaxBy(c => c.High));
                 var lowestIdx = lows.IndexOf(lows.MinBy(c => c.Low));
                 // highestIdx is the position inside the window, from 0 (oldest) to period - 1
-                // (newest). With period 14, index 0 gives 100 and index 13 gives 100 / 14, about
+                // (newest). With period 14, index 13 gives 100 and index 0 gives 100 / 14, about
                 // 7.1. When values tie, MaxBy and MinBy return the first, the oldest.
-                aroonUp[i] = ((period - highestIdx) / (double)period) * 100;
-                aroonDown[i] = ((period - lowestIdx) / (double)period) * 100;
+                aroonUp[i] = ((period - (period - 1 - highestIdx)) / (double)period) * 100;
+                aroonDown[i] = ((period - (period - 1 - lowestIdx)) / (double)period) * 100;
             }
 
             var upClr = upColor ?? Colors.Green;
@@ -148,8 +148,8 @@ namespace GARVARIA.UI.Chart
                 var lows = Candles.Skip(i - period + 1).Take(period).ToList();
                 var highestIdx = highs.IndexOf(highs.MaxBy(c => c.High));
                 var lowestIdx = lows.IndexOf(lows.MinBy(c => c.Low));
-                aroonUp[i] = ((period - highestIdx) / (double)period) * 100;
-                aroonDown[i] = ((period - lowestIdx) / (double)period) * 100;
+                aroonUp[i] = ((period - (period - 1 - highestIdx)) / (double)period) * 100;
+                aroonDown[i] = ((period - (period - 1 - lowestIdx)) / (double)period) * 100;
             }
 
             // The result runs from -100 to 100. It is 0 wherever both series are still unfilled.
