@@ -375,6 +375,30 @@ public class ChartTests
         view.Dispose();
     }
 
+    [AvaloniaFact]
+    public void Closed_oscillator_panes_leave_the_sync_and_crosshair_managers()
+    {
+        var view = new GARVARIA.UI.Views.ToolWindow.ChartView(new GARVARIA.UI.ViewModels.ChartTabViewModel("osc-close", "", default, 1));
+        new Window { Width = 900, Height = 600, Content = view }.Show();
+        object Field(object o, string name) => o.GetType()
+            .GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(o)!;
+        var panes = (OscillatorPaneManager)Field(view, "_oscillatorPaneManager");
+        var sync = (System.Collections.ICollection)Field(Field(view, "_chartSyncManager"), "_oscillatorCharts");
+        var cross = (System.Collections.ICollection)Field(Field(view, "_crosshairSyncManager"), "_oscillatorCharts");
+        var definition = new GARVARIA.Domain.Models.Indicators.IndicatorDefinition();
+        var first = new GARVARIA.Domain.Models.Indicators.IndicatorInstance { DisplayName = "RSI" };
+        panes.AddOrUpdateOscillator(first, definition);
+        panes.AddOrUpdateOscillator(new GARVARIA.Domain.Models.Indicators.IndicatorInstance { DisplayName = "CCI" }, definition);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal((2, 2), (sync.Count, cross.Count));
+
+        panes.RemoveOscillator(first.Id);
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Equal((1, 1), (sync.Count, cross.Count));
+        panes.ClearAll();
+        Assert.Equal((0, 0), (sync.Count, cross.Count));
+    }
+
     private static List<GARVARIA.Domain.Models.OHLCData> History(int count) => Candles(count).Select(c => new GARVARIA.Domain.Models.OHLCData
     {
         Time = DateTimeOffset.FromUnixTimeMilliseconds(c.Time).UtcDateTime, Open = c.Open, High = c.High, Low = c.Low, Close = c.Close, Volume = c.Volume

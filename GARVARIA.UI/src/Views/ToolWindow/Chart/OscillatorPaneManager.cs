@@ -179,6 +179,8 @@ public partial class OscillatorPaneManager
             _container.Children.Remove(pane);
             _oscillatorPanes.Remove(instanceId);
             _oscillatorSettings.Remove(instanceId);
+            _newChartSyncManager?.RemoveOscillatorChart(pane.GetPlot());
+            _crosshairSyncManager?.RemoveOscillatorChart(pane.GetPlot());
 
             if (hasSplitter && _oscillatorSplitters.TryGetValue(instanceId, out var splitter))
             {
@@ -264,6 +266,8 @@ public partial class OscillatorPaneManager
             foreach (var id in _oscillatorPanes.Keys)
             {
                 _chartSyncManager.UnregisterChart($"oscillator_{id}");
+                _newChartSyncManager?.RemoveOscillatorChart(_oscillatorPanes[id].GetPlot());
+                _crosshairSyncManager?.RemoveOscillatorChart(_oscillatorPanes[id].GetPlot());
             }
 
             // The snapshot lets children be removed from the grid while the pane collection is
