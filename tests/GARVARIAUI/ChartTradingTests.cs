@@ -129,6 +129,17 @@ public class ChartTradingTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
+    public void Chart_menu_trade_item_follows_the_latest_ask_move()
+    {
+        var menu = new ChartContextMenuViewModel(new ChartViewModel(GARVARIA.UI.App.Services!.GetRequiredService<ChartDataService>()));
+        foreach (var (ask, expected) in new[] { (1.1000, "SellLimit"), (1.1002, "BuyLimit"), (1.1001, "SellLimit") })
+        {
+            menu.RefreshMenuItems(0, 1, false, ask, EurUsd, ask - 0.0001, "EURUSD");
+            Assert.Equal(expected, menu.MenuItems.Single(m => m.CommandName is "SellLimit" or "BuyLimit").CommandName);
+        }
+    }
+
+    [AvaloniaFact]
     public async Task Alert_created_while_the_chart_is_open_shows_its_line_moves_to_a_rounded_price_and_leaves_when_deleted()
     {
         ManagerEventBus.Instance.StartAutoTracking(); // as the program's start does, with the Alerts list

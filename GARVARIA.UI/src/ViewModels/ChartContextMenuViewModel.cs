@@ -136,10 +136,10 @@ namespace GARVARIA.UI.ViewModels
             _currentVolume = currentVolume;
             _currentTimeframe = currentTimeframe;
             _isQuickTradePanelVisible = isQuickTradePanelVisible;
-            // The old ask must be saved before it is overwritten, otherwise the next refresh would
-            // compare the price with itself and always report "not going up". Example: asks 1.1000
-            // then 1.1002 give 1.1002 > 1.1000, so Buy is shown.
-            _previousAskPrice = _currentAskPrice;
+            // This refresh's ask is kept for the next refresh to compare with, so the direction
+            // follows the latest move. Example: asks 1.1000 then 1.1002 give 1.1002 > 1.1000, so
+            // Buy is shown.
+            _previousAskPrice = currentAskPrice;
             _currentAskPrice = currentAskPrice;
             _currentBidPrice = currentBidPrice;
             _currentSymbolId = symbolId;
