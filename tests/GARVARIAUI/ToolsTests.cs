@@ -142,6 +142,8 @@ public class ToolsSpecificationTests
         var rows = new SymbolSpecificationViewModel(eurusd).Rows;
         Assert.Equal("0.00001", rows.Single(r => r.Name == "Tick size").Value);
         Assert.Equal("1", rows.Single(r => r.Name == "Tick value").Value);
+        var captions = rows.First(r => r.IsColumnHeader);
+        Assert.Equal(("Quotes", "Trade"), (captions.Value, captions.Col2));
     }
 
     [Fact]

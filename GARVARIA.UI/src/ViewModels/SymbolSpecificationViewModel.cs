@@ -144,11 +144,12 @@ namespace GARVARIA.UI.ViewModels
 
         private void AddColumnHeader(string name, string c2, string c3)
         {
-            Rows.Add(new SpecRow(name, "", SpecIconKind.None, "")
+            // The first caption goes into Value and the second into Col2, over the quotes and trade
+            // times that AddSessionRow puts there.
+            Rows.Add(new SpecRow(name, c2, SpecIconKind.None, "")
             {
                 IsColumnHeader = true,
-                Col2 = c2,
-                Col3 = c3
+                Col2 = c3
             });
         }
 
@@ -169,7 +170,7 @@ namespace GARVARIA.UI.ViewModels
         private void AddSessionRow(string day, string quotes, string trade)
         {
             // Quotes go in Value and trade times in Col2, matching the "Quotes" and "Trade"
-            // captions from AddColumnHeader, which go in Col2 and Col3 of the header row.
+            // captions from AddColumnHeader, which go in Value and Col2 of the header row.
             Rows.Add(new SpecRow(day, quotes, SpecIconKind.Calendar, "Sessions")
             {
                 Col2 = trade
