@@ -31,7 +31,7 @@ public partial class HistoryViews : UserControl
         };
         // The converter gets these four values in this order; reordering them changes what each
         // input means to it.
-        binding.Bindings.Add(new Binding("OpenPrice"));
+        binding.Bindings.Add(new Binding("ClosePrice"));
         binding.Bindings.Add(new Binding("StopLoss"));
         binding.Bindings.Add(new Binding("TakeProfit"));
         binding.Bindings.Add(new Binding("Comment"));

@@ -115,7 +115,7 @@ public partial class HistoryViews : UserControl
     }
 
     /// <summary>
-    /// All four of OpenPrice, StopLoss, TakeProfit and Comment feed the converter, so a change to
+    /// All four of ClosePrice, StopLoss, TakeProfit and Comment feed the converter, so a change to
     /// any of them recolours the stop-loss cell; the parameter picks background ("SLBg") or text
     /// ("SL") colour.
     /// </summary>
@@ -127,7 +127,7 @@ public partial class HistoryViews : UserControl
         Converter = new CloseReasonColorConverter(),
         Bindings =
         {
-          new Binding("OpenPrice"),
+          new Binding("ClosePrice"),
           new Binding("StopLoss"),
           new Binding("TakeProfit"),
           new Binding("Comment")

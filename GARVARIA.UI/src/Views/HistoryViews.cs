@@ -29,7 +29,7 @@ public partial class HistoryViews : UserControl
             Converter = new CloseReasonColorConverter(),
             Bindings =
             {
-                new Binding("OpenPrice"),
+                new Binding("ClosePrice"),
                 new Binding("StopLoss"),
                 new Binding("TakeProfit"),
                 new Binding("Comment")
@@ -41,7 +41,7 @@ public partial class HistoryViews : UserControl
         // open-price column.
         text.Bind(TextBlock.TextProperty, new Binding("TakeProfit") { StringFormat = "{0:F5}" });
         text.Classes.Add("HistoryGridCell");
-        // The binding order OpenPrice, StopLoss, TakeProfit, Comment gives the converter its
+        // The binding order ClosePrice, StopLoss, TakeProfit, Comment gives the converter its
         // values by position, so reordering these bindings changes which value it reads in each
         // slot.
         text.Bind(TextBlock.ForegroundProperty, new MultiBinding
@@ -50,7 +50,7 @@ public partial class HistoryViews : UserControl
             Converter = new CloseReasonColorConverter(),
             Bindings =
             {
-                new Binding("OpenPrice"),
+                new Binding("ClosePrice"),
                 new Binding("StopLoss"),
                 new Binding("TakeProfit"),
                 new Binding("Comment")
