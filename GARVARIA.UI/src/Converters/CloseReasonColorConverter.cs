@@ -9,7 +9,7 @@ namespace GARVARIA.UI.Converters
 {
     /// <summary>
     /// Multi-value converter that colors columns' text by comparing two price values.
-    /// Expects 4 bindings: [0] Price (Open / Bid), [1] StopLoss, [2] TakeProfit,
+    /// Expects 4 bindings: [0] Price (Close), [1] StopLoss, [2] TakeProfit,
     /// [3] Comment (e.g. "[sl 2.83]"). "Row" mode colors the whole row; columns mode colors only
     /// the cell when its value matches TP or SL. When the comment carries no indicator and the
     /// price equals both levels, the column side decides the color.
