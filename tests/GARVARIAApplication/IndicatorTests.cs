@@ -214,6 +214,29 @@ public class IndicatorTests
         }
     }
 
+    /// <summary>
+    /// A state kept under other inputs, or over candles that have since moved on, is not
+    /// continued: the values are those of a fresh run.
+    /// </summary>
+    [Theory]
+    [InlineData("ADX", "Period", 10)]
+    public void A_state_from_other_inputs_or_candles_is_not_continued(string type, string input, object value)
+    {
+        var service = Registered();
+        var candles = Wave();
+        var calculator = (IIndicatorCalculatorEnhanced)service.GetCalculator(type)!;
+
+        var changed = service.CreateInstance(type);
+        calculator.CalculateIncremental(candles.Take(70).ToList(), changed, null, out var state);
+        changed.InputValues[input] = value;
+        var expected = calculator.CalculateIncremental(candles, service.CreateInstance(type, new() { [input] = value }), null, out _);
+        AssertSame(expected, calculator.CalculateIncremental(candles, changed, state, out _), $"{type}.{input}");
+
+        var moved = Wave(81).Skip(1).ToList();
+        calculator.CalculateIncremental(candles, changed, null, out state);
+        AssertSame(calculator.CalculateIncremental(moved, changed, null, out _), calculator.CalculateIncremental(moved, changed, state, out _), type);
+    }
+
     [Fact]
     public void Recalculating_an_instance_on_other_candles_starts_afresh()
     {

@@ -53,7 +53,9 @@ namespace GARVARIA.Application.Indicators
 
             // Both branches run the same per-candle steps; the incremental one restores sums and
             // cached series, then handles only candles from the previous count onward.
-            if (CanCalculateIncrementally(ohlcData, previousState))
+            if (CanCalculateIncrementally(ohlcData, previousState)
+                && previousState!.StateData.TryGetValue("Period", out var prevPeriod)
+                && IndicatorStateValue.ToInt32(prevPeriod) == period)
             {
                 // === INCREMENTAL PATH ===
                 results = new List<(DateTime Date, double? Value)>(
@@ -241,8 +243,9 @@ namespace GARVARIA.Application.Indicators
         }
 
         /// <summary>
-        /// Incremental mode requires a previous state with cached ADX and a candle count that has
-        /// not shrunk; equal counts add no candles and return the cached series.
+        /// Incremental mode requires a previous state with cached ADX, a candle count that has
+        /// not shrunk and the old last candle still at its place; equal counts add no candles and
+        /// return the cached series.
         /// </summary>
         public bool CanCalculateIncrementally(
             List<OHLCData> ohlcData,
@@ -253,6 +256,7 @@ namespace GARVARIA.Application.Indicators
 
             int prevCount = previousState.CandleCount;
             if (ohlcData.Count < prevCount) return false; // Data shrank
+            if (prevCount > 0 && ohlcData[prevCount - 1].Time != previousState.LastCandleTime) return false; // Data replaced
 
             return true;
         }
