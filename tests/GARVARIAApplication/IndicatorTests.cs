@@ -216,10 +216,13 @@ public class IndicatorTests
 
     /// <summary>
     /// A state kept under other inputs, or over candles that have since moved on, is not
-    /// continued: the values are those of a fresh run.
+    /// continued, and one kept under the same inputs continues to the values of a fresh run.
     /// </summary>
     [Theory]
     [InlineData("ADX", "Period", 10)]
+    [InlineData("AMA", "PeriodAMA", 12)]
+    [InlineData("AMA", "Source", "High")]
+    [InlineData("AMA", "ShiftAMA", 2)]
     public void A_state_from_other_inputs_or_candles_is_not_continued(string type, string input, object value)
     {
         var service = Registered();
@@ -231,6 +234,8 @@ public class IndicatorTests
         changed.InputValues[input] = value;
         var expected = calculator.CalculateIncremental(candles, service.CreateInstance(type, new() { [input] = value }), null, out _);
         AssertSame(expected, calculator.CalculateIncremental(candles, changed, state, out _), $"{type}.{input}");
+        calculator.CalculateIncremental(candles.Take(70).ToList(), changed, null, out state);
+        AssertSame(expected, calculator.CalculateIncremental(candles, changed, state, out _), $"{type}.{input} kept");
 
         var moved = Wave(81).Skip(1).ToList();
         calculator.CalculateIncremental(candles, changed, null, out state);

@@ -64,8 +64,9 @@ public class AmaCalculator : IIndicatorCalculatorEnhanced
         // computed.
         int startPos = 0;
 
-        // Incremental calculation
-        if (CanCalculateIncrementally(ohlcData, previousState))
+        // Incremental calculation, only over an unshifted series kept under the same settings
+        if (CanCalculateIncrementally(ohlcData, previousState) && shiftAma == 0
+            && SettingsMatch(previousState!, periodAma, fastEma, slowEma, shiftAma, sourceStr))
         {
             // The cached list is copied so that appending new candles does not alter the list held
             // by the previous state.
@@ -151,8 +152,8 @@ public class AmaCalculator : IIndicatorCalculatorEnhanced
         // Apply shift
         if (shiftAma != 0)
         {
-            // The shifted series is what gets cached, so a later incremental pass reads shifted
-            // values as the previous AMA.
+            // The shifted series is what gets cached, so a shifted series is never continued
+            // incrementally.
             values = ApplyShift(values, shiftAma, ohlcData);
         }
 
@@ -194,12 +195,23 @@ public class AmaCalculator : IIndicatorCalculatorEnhanced
             return false;
 
         var lastCachedCount = previousState.CandleCount;
-        // Fewer candles than cached means the history was replaced or trimmed, so the cache cannot
-        // be extended.
+        // Fewer candles than cached, or another candle at the old last place, means the history was
+        // replaced or trimmed, so the cache cannot be extended.
         if (ohlcData.Count < lastCachedCount)
+            return false;
+        if (lastCachedCount > 0 && ohlcData[lastCachedCount - 1].Time != previousState.LastCandleTime)
             return false;
 
         return true;
+    }
+
+    private static bool SettingsMatch(IndicatorCalculationState state, int periodAma, int fastEma, int slowEma, int shiftAma, string source)
+    {
+        return state.StateData.TryGetValue("PeriodAMA", out var period) && IndicatorStateValue.ToInt32(period) == periodAma
+            && state.StateData.TryGetValue("FastPeriodEMA", out var fast) && IndicatorStateValue.ToInt32(fast) == fastEma
+            && state.StateData.TryGetValue("SlowPeriodEMA", out var slow) && IndicatorStateValue.ToInt32(slow) == slowEma
+            && state.StateData.TryGetValue("ShiftAMA", out var shift) && IndicatorStateValue.ToInt32(shift) == shiftAma
+            && state.StateData.TryGetValue("Source", out var prevSource) && prevSource?.ToString() == source;
     }
 
     /// <summary>
