@@ -223,6 +223,8 @@ public class IndicatorTests
     [InlineData("AMA", "PeriodAMA", 12)]
     [InlineData("AMA", "Source", "High")]
     [InlineData("AMA", "ShiftAMA", 2)]
+    [InlineData("Momentum", "Period", 10)]
+    [InlineData("Momentum", "AppliedPrice", "Open")]
     public void A_state_from_other_inputs_or_candles_is_not_continued(string type, string input, object value)
     {
         var service = Registered();

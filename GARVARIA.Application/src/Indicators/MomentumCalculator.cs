@@ -37,7 +37,9 @@ public class MomentumCalculator : IIndicatorCalculatorEnhanced
 
         List<(DateTime Time, double? Value)> result;
 
-        if (CanCalculateIncrementally(ohlcData, previousState))
+        if (CanCalculateIncrementally(ohlcData, previousState)
+            && previousState!.StateData.TryGetValue("Period", out var prevPeriod) && IndicatorStateValue.ToInt32(prevPeriod) == period
+            && previousState.StateData.TryGetValue("AppliedPrice", out var prevPrice) && prevPrice?.ToString() == appliedPrice)
         {
             // Incremental calculation
             result = new List<(DateTime Time, double? Value)>(previousState!.CachedResults["Momentum"]);
@@ -103,8 +105,8 @@ public class MomentumCalculator : IIndicatorCalculatorEnhanced
         List<OHLCData> ohlcData,
         IndicatorCalculationState? previousState)
     {
-        // Period and AppliedPrice stored in StateData are not compared here, so a changed input
-        // still appends using the new settings onto values cached with the old ones.
+        // Period and AppliedPrice stored in StateData are compared by CalculateIncremental, which
+        // has the instance's inputs.
         if (previousState == null || !previousState.CachedResults.ContainsKey("Momentum"))
             return false;
 
