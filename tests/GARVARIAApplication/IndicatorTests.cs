@@ -276,5 +276,9 @@ public class IndicatorTests
         var whole = service.CreateInstance("MovingAverage", new Dictionary<string, object> { ["Length"] = 4 });
         service.CalculateIndicator(whole, candles);
         AssertSeries(new double?[] { null, null, null, 2.5 }, whole.Values);
+
+        var sar = service.CreateInstance("SAR");
+        service.CalculateIndicator(sar, new List<OHLCData>());
+        Assert.Empty(sar.Values);
     }
 }
