@@ -182,6 +182,20 @@ public class IndicatorTests
         AssertSame(onClose.Series["TSMA"], chosen.Series["TSMA"], source);
     }
 
+    [Fact]
+    public void Volume_shows_a_bar_without_volume_as_zero()
+    {
+        var service = Registered();
+        var candles = Candles(1, 2, 3);
+        candles[1].Volume = 0;
+        var instance = service.CreateInstance("Volume");
+
+        service.CalculateIndicator(instance, candles);
+
+        AssertSeries(new double?[] { 100, 0, 102 }, instance.Series["Volume"]);
+        AssertSeries(new double?[] { 0, -1, 1 }, instance.Series["Direction"]);
+    }
+
     /// <summary>
     /// Every calculator continued from the state of a run over the first candles gives the values
     /// of a full run, with the state as kept in memory or as read back from the cache's JSON, and

@@ -48,10 +48,6 @@ public class VolumeCalculator : IIndicatorCalculatorEnhanced
             {
                 var bar = ohlcData[i];
                 double vol = bar.Volume;
-                if (vol == 0)
-                {
-                    vol = Random.Shared.Next(1, 11);
-                }
                 volumeValues.Add((bar.Time, vol));
 
                 // Determine direction
@@ -60,7 +56,6 @@ public class VolumeCalculator : IIndicatorCalculatorEnhanced
                 if (i > 0)
                 {
                     double prevVol = ohlcData[i - 1].Volume;
-                    if (prevVol == 0) prevVol = Random.Shared.Next(1, 11);
                     if (vol > prevVol) direction = 1;        // green
                     else if (vol < prevVol) direction = -1;   // red
                     else direction = 0;                        // neutral/white
@@ -80,10 +75,6 @@ public class VolumeCalculator : IIndicatorCalculatorEnhanced
             {
                 var bar = ohlcData[i];
                 double vol = bar.Volume;
-                if (vol == 0)
-                {
-                    vol = Random.Shared.Next(1, 11);
-                }
                 volumeValues.Add((bar.Time, vol));
 
                 // Determine direction
@@ -93,7 +84,6 @@ public class VolumeCalculator : IIndicatorCalculatorEnhanced
                 if (i > 0)
                 {
                     double prevVol = ohlcData[i - 1].Volume;
-                    if (prevVol == 0) prevVol = Random.Shared.Next(1, 11);
                     if (vol > prevVol) direction = 1;
                     else if (vol < prevVol) direction = -1;
                     else direction = 0;
