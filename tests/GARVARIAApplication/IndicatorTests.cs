@@ -199,16 +199,20 @@ public class IndicatorTests
     /// <summary>
     /// Every calculator continued from the state of a run over the first candles gives the values
     /// of a full run, with the state as kept in memory or as read back from the cache's JSON, and
-    /// also when the earlier run ended before the indicator's first value.
+    /// also when the earlier run ended before the indicator's first value, or when the candles
+    /// have since moved on by some bars.
     /// </summary>
     [Theory]
     [InlineData(70, false)]
     [InlineData(70, true)]
     [InlineData(10, true)]
-    public void Incremental_calculation_gives_the_full_values(int firstRun, bool stateFromJson)
+    [InlineData(80, false, 1)]
+    [InlineData(70, true, 5)]
+    public void Incremental_calculation_gives_the_full_values(int firstRun, bool stateFromJson, int moved = 0)
     {
         var service = Registered();
-        var candles = Wave();
+        var first = Wave();
+        var candles = Wave(80 + moved).Skip(moved).ToList();
 
         foreach (var definition in service.GetAllDefinitions())
         {
@@ -217,7 +221,7 @@ public class IndicatorTests
             var expected = calculator.CalculateIncremental(candles, full, null, out _);
 
             var resumed = service.CreateInstance(definition.Type);
-            calculator.CalculateIncremental(candles.Take(firstRun).ToList(), resumed, null, out var state);
+            calculator.CalculateIncremental(first.Take(firstRun).ToList(), resumed, null, out var state);
             if (stateFromJson)
                 state.StateData = JsonSerializer.Deserialize<Dictionary<string, object?>>(JsonSerializer.Serialize(state.StateData))!;
             var actual = calculator.CalculateIncremental(candles, resumed, state, out _);
@@ -229,8 +233,8 @@ public class IndicatorTests
     }
 
     /// <summary>
-    /// A state kept under other inputs, or over candles that have since moved on, is not
-    /// continued, and one kept under the same inputs continues to the values of a fresh run.
+    /// A state kept under other inputs is not continued, and one kept under the same inputs
+    /// continues to the values of a fresh run.
     /// </summary>
     [Theory]
     [InlineData("ADX", "Period", 10)]
@@ -239,23 +243,45 @@ public class IndicatorTests
     [InlineData("AMA", "ShiftAMA", 2)]
     [InlineData("Momentum", "Period", 10)]
     [InlineData("Momentum", "AppliedPrice", "Open")]
-    public void A_state_from_other_inputs_or_candles_is_not_continued(string type, string input, object value)
+    [InlineData("ADXW", "Period", 10)]
+    [InlineData("BollingerBands", "Length", 15)]
+    [InlineData("BollingerBands", "StdDev", 3.0)]
+    [InlineData("BollingerBands", "Source", "High")]
+    [InlineData("BullsPower", "Length", 10)]
+    [InlineData("CCI", "Length", 15)]
+    [InlineData("DeMarker", "Period", 10)]
+    [InlineData("ForceIndex", "Period", 10)]
+    [InlineData("ForceIndex", "MAMethod", "EMA")]
+    [InlineData("ForceIndex", "AppliedPrice", "High")]
+    [InlineData("MACD", "FastLength", 10)]
+    [InlineData("MACD", "SignalLength", 5)]
+    [InlineData("MACD", "Source", "High")]
+    [InlineData("MovingAverage", "Length", 15)]
+    [InlineData("MovingAverage", "Method", "EMA")]
+    [InlineData("MovingAverage", "Source", "High")]
+    [InlineData("RSI", "Length", 10)]
+    [InlineData("RSI", "Source", "High")]
+    [InlineData("SAR", "Step", 0.03)]
+    [InlineData("SAR", "Maximum", 0.3)]
+    public void A_state_kept_under_other_inputs_is_not_continued(string type, string input, object value)
     {
         var service = Registered();
         var candles = Wave();
         var calculator = (IIndicatorCalculatorEnhanced)service.GetCalculator(type)!;
 
+        var fresh = service.CreateInstance(type, new() { [input] = value });
+        var expected = calculator.CalculateIncremental(candles, fresh, null, out _);
+
         var changed = service.CreateInstance(type);
         calculator.CalculateIncremental(candles.Take(70).ToList(), changed, null, out var state);
         changed.InputValues[input] = value;
-        var expected = calculator.CalculateIncremental(candles, service.CreateInstance(type, new() { [input] = value }), null, out _);
-        AssertSame(expected, calculator.CalculateIncremental(candles, changed, state, out _), $"{type}.{input}");
-        calculator.CalculateIncremental(candles.Take(70).ToList(), changed, null, out state);
-        AssertSame(expected, calculator.CalculateIncremental(candles, changed, state, out _), $"{type}.{input} kept");
-
-        var moved = Wave(81).Skip(1).ToList();
-        calculator.CalculateIncremental(candles, changed, null, out state);
-        AssertSame(calculator.CalculateIncremental(moved, changed, null, out _), calculator.CalculateIncremental(moved, changed, state, out _), type);
+        foreach (var run in new[] { "changed", "kept" })
+        {
+            AssertSame(expected, calculator.CalculateIncremental(candles, changed, state, out _), $"{type}.{input} {run}");
+            foreach (var (name, series) in fresh.Series)
+                AssertSame(series, changed.Series[name], $"{type}.{input} {run} {name}");
+            calculator.CalculateIncremental(candles.Take(70).ToList(), changed, null, out state);
+        }
     }
 
     [Fact]

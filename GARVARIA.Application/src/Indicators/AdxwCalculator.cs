@@ -51,7 +51,8 @@ public class AdxwCalculator : IIndicatorCalculatorEnhanced
 
         // The cached lists are copied first, so appending new candles leaves the lists held by the
         // previous state unchanged.
-        if (CanCalculateIncrementally(ohlcData, previousState))
+        if (CanCalculateIncrementally(ohlcData, previousState)
+            && IndicatorStateValue.ToInt32(previousState!.StateData["Period"]) == period)
         {
             // Incremental calculation
             adxwValues = new List<(DateTime, double?)>(previousState!.CachedResults["ADXW"]);
@@ -229,8 +230,8 @@ public class AdxwCalculator : IIndicatorCalculatorEnhanced
     }
 
     /// <summary>
-    /// The only checks are that a cached ADXW result exists and that the candle count did not
-    /// shrink. Period and candle times are not compared.
+    /// Checks that a cached ADXW result exists, that the candle count did not shrink and that the
+    /// old last candle is still at its place. The period is compared by CalculateIncremental.
     /// </summary>
     public bool CanCalculateIncrementally(List<OHLCData> ohlcData, IndicatorCalculationState? previousState)
     {
@@ -244,6 +245,8 @@ public class AdxwCalculator : IIndicatorCalculatorEnhanced
         int previousCount = previousState.CandleCount;
         if (ohlcData.Count < previousCount)
             return false; // Data was replaced/truncated
+        if (previousCount > 0 && ohlcData[previousCount - 1].Time != previousState.LastCandleTime)
+            return false; // Data was replaced
 
         return true;
     }

@@ -58,10 +58,12 @@ namespace GARVARIA.Application.Indicators
             double sum = 0;
             double sumOfSquares = 0;
 
-            // The incremental path assumes the first CandleCount candles are the same ones that
-            // were cached; only the count is checked, so a replaced history would be extended with
-            // stale values.
-            if (CanCalculateIncrementally(ohlcData, previousState))
+            // The incremental path continues only the series of the same inputs over the same
+            // first CandleCount candles, judged by the count and the time of the old last candle.
+            if (CanCalculateIncrementally(ohlcData, previousState)
+                && previousState.StateData.TryGetValue("Length", out var prevLength) && IndicatorStateValue.ToInt32(prevLength) == length
+                && previousState.StateData.TryGetValue("StdDev", out var prevStdDev) && IndicatorStateValue.ToDouble(prevStdDev) == stdDev
+                && previousState.StateData.TryGetValue("Source", out var prevSource) && prevSource?.ToString() == source)
             {
                 // INCREMENTAL: Reuse previous results and add new ones
                 upperResults = new List<(DateTime Time, double? Value)>(
@@ -206,9 +208,9 @@ namespace GARVARIA.Application.Indicators
         }
 
         /// <summary>
-        /// Incremental reuse requires all three cached series, both running sums and no shrink in
-        /// the candle count. Length, StdDev and Source changes are not compared, so a settings
-        /// change keeps old values in the cached prefix.
+        /// Incremental reuse requires all three cached series, both running sums, no shrink in the
+        /// candle count and the old last candle still at its place. Length, StdDev and Source are
+        /// compared by CalculateIncremental.
         /// </summary>
         public bool CanCalculateIncrementally(List<OHLCData> ohlcData, IndicatorCalculationState previousState)
         {
@@ -230,7 +232,8 @@ namespace GARVARIA.Application.Indicators
             var newCandleCount = ohlcData.Count;
             var previousCandleCount = previousState.CandleCount;
 
-            return newCandleCount >= previousCandleCount;
+            return newCandleCount >= previousCandleCount
+                && (previousCandleCount == 0 || ohlcData[previousCandleCount - 1].Time == previousState.LastCandleTime);
         }
 
         private void CalculateBollingerBandsOptimized(List<OHLCData> ohlcData, List<double> prices, int length, double stdDevMultiplier,

@@ -40,7 +40,9 @@ namespace GARVARIA.Application.Indicators
             List<(DateTime Time, double? Value)> results;
             double prevEMA = 0;
 
-            if (CanCalculateIncrementally(ohlcData, previousState))
+            if (CanCalculateIncrementally(ohlcData, previousState)
+                && previousState.StateData.TryGetValue("Length", out var prevLength)
+                && IndicatorStateValue.ToInt32(prevLength) == length)
             {
                 // INCREMENTAL: Reuse previous results and add new ones
                 results = new List<(DateTime Time, double? Value)>(

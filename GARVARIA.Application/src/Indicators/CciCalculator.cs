@@ -64,7 +64,8 @@ public class CciCalculator : IIndicatorCalculatorEnhanced
         }
 
         // Check if we can use incremental calculation
-        bool canUseIncremental = CanCalculateIncrementally(ohlcData, previousState);
+        bool canUseIncremental = CanCalculateIncrementally(ohlcData, previousState)
+            && previousState.StateData.TryGetValue("Length", out var prevLength) && IndicatorStateValue.ToInt32(prevLength) == length;
 
         // Both branches fill this list, and it is then stored in the instance, in the new state
         // and returned.
@@ -194,8 +195,8 @@ public class CciCalculator : IIndicatorCalculatorEnhanced
 
         // Check if new data is a simple append
         int currentCount = ohlcData.Count;
-        // The stored length is not compared here, so the caller decides whether a state built with
-        // another length may be reused.
+        // The stored length is not compared here; CalculateIncremental compares it with the
+        // instance's length.
         int previousCount = previousState.CandleCount;
 
         // Can calculate incrementally if new candles have been appended

@@ -52,7 +52,8 @@ public class DeMarkerCalculator : IIndicatorCalculatorEnhanced
         double avgDeMin = 0;
 
         // Check if we can do incremental calculation
-        if (CanCalculateIncrementally(ohlcData, previousState))
+        if (CanCalculateIncrementally(ohlcData, previousState)
+            && IndicatorStateValue.ToInt32(previousState!.StateData["Period"]) == period)
         {
             // Use cached results and continue from where we left off
             results = new List<(DateTime, double?)>(previousState!.CachedResults["DeMarker"]);

@@ -40,7 +40,10 @@ public class ForceIndexCalculator : IIndicatorCalculatorEnhanced
         double prevEma = 0;
 
         // Check if we can calculate incrementally
-        if (CanCalculateIncrementally(ohlcData, previousState))
+        if (CanCalculateIncrementally(ohlcData, previousState)
+            && previousState!.StateData.TryGetValue("Period", out var prevPeriod) && IndicatorStateValue.ToInt32(prevPeriod) == period
+            && previousState.StateData.TryGetValue("MAMethod", out var prevMethod) && prevMethod?.ToString() == maMethod
+            && previousState.StateData.TryGetValue("AppliedPrice", out var prevPrice) && prevPrice?.ToString() == appliedPrice)
         {
             // Incremental calculation - reuse previous data
             result = new List<(DateTime Time, double? Value)>(previousState!.CachedResults["ForceIndex"]);

@@ -56,9 +56,13 @@ public class MacdCalculator : IIndicatorCalculatorEnhanced
         double? signalEma = null;
         
         // The incremental path copies the cached lists and appends only candles from index
-        // CandleCount onward, so it assumes the first CandleCount candles are unchanged since the
-        // state was saved.
-        if (CanCalculateIncrementally(ohlcData, previousState))
+        // CandleCount onward, so it needs the same inputs and the first CandleCount candles
+        // unchanged since the state was saved.
+        if (CanCalculateIncrementally(ohlcData, previousState)
+            && previousState!.StateData.TryGetValue("FastLength", out var prevFast) && IndicatorStateValue.ToInt32(prevFast) == fastLength
+            && previousState.StateData.TryGetValue("SlowLength", out var prevSlow) && IndicatorStateValue.ToInt32(prevSlow) == slowLength
+            && previousState.StateData.TryGetValue("SignalLength", out var prevSignal) && IndicatorStateValue.ToInt32(prevSignal) == signalLength
+            && previousState.StateData.TryGetValue("Source", out var prevSource) && prevSource?.ToString() == source)
         {
             // Incremental calculation
             macdLine = new List<(DateTime Time, double? Value)>(
@@ -270,9 +274,10 @@ public class MacdCalculator : IIndicatorCalculatorEnhanced
         var currentCount = ohlcData.Count;
         var cachedCount = previousState.CandleCount;
         
-        // Only the count is compared; the period lengths and source stored in StateData are not
-        // checked, so changing inputs requires dropping the old state.
-        return currentCount >= cachedCount;
+        // The count and the time of the old last candle are compared here; the period lengths and
+        // source stored in StateData are compared by CalculateIncremental.
+        return currentCount >= cachedCount
+            && (cachedCount == 0 || ohlcData[cachedCount - 1].Time == previousState.LastCandleTime);
     }
 
     private List<double> ExtractSourceData(List<OHLCData> ohlcData, string source)

@@ -67,10 +67,15 @@ namespace GARVARIA.Application.Indicators
             var prevCalc = 0;
             var maBuffer = new double[ratesTotal];
             var weightSum = 0;
-            // Resuming continues the cached main line, so it needs that line unshifted, past its
-            // first full window, and no level lines (their buffers are not cached).
+            // Resuming continues the cached main line, so it needs that line kept under the same
+            // inputs, unshifted, past its first full window, and no level lines (their buffers are
+            // not cached).
             if (CanCalculateIncrementally(ohlcData, previousState) && shift == 0 &&
-                !levels.Any(l => l.IsVisible) && previousState!.CandleCount > period)
+                !levels.Any(l => l.IsVisible) && previousState!.CandleCount > period
+                && previousState.StateData.TryGetValue("Period", out var prevPeriod) && IndicatorStateValue.ToInt32(prevPeriod) == period
+                && previousState.StateData.TryGetValue("Method", out var prevMethod) && prevMethod?.ToString() == method
+                && previousState.StateData.TryGetValue("Source", out var prevSource) && prevSource?.ToString() == sourceStr
+                && previousState.StateData.TryGetValue("Shift", out var prevShift) && IndicatorStateValue.ToInt32(prevShift) == shift)
             {
                 // The helpers restart one bar back, so the buffer is filled with the cached values
                 // first; the linear weighted MA also needs its weight sum back.
@@ -179,13 +184,15 @@ namespace GARVARIA.Application.Indicators
 
         public bool CanCalculateIncrementally(List<OHLCData> ohlcData, IndicatorCalculationState? previousState)
         {
-            // Resuming needs a cached main line and no fewer candles than before; otherwise the
-            // full calculation runs.
+            // Resuming needs a cached main line, no fewer candles than before and the old last
+            // candle still at its place; otherwise the full calculation runs.
             if (previousState == null || !previousState.CachedResults.ContainsKey("MA"))
                 return false;
 
             var previousCandleCount = previousState.CandleCount;
             if (ohlcData.Count < previousCandleCount)
+                return false;
+            if (previousCandleCount > 0 && ohlcData[previousCandleCount - 1].Time != previousState.LastCandleTime)
                 return false;
 
             return true;

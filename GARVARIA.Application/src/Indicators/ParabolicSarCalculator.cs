@@ -39,7 +39,9 @@ public class ParabolicSarCalculator : IIndicatorCalculatorEnhanced
         double lastAf;
         bool lastIsLong;
         
-        if (CanCalculateIncrementally(ohlcData, previousState))
+        if (CanCalculateIncrementally(ohlcData, previousState)
+            && previousState!.StateData.TryGetValue("Step", out var prevStep) && IndicatorStateValue.ToDouble(prevStep) == step
+            && previousState.StateData.TryGetValue("Maximum", out var prevMaximum) && IndicatorStateValue.ToDouble(prevMaximum) == maximum)
         {
             // Use cached results - append new SAR values
             result = new List<(DateTime, double?)>(previousState!.CachedResults["SAR"]);
@@ -109,8 +111,11 @@ public class ParabolicSarCalculator : IIndicatorCalculatorEnhanced
         int previousCount = previousState.CandleCount;
         int currentCount = ohlcData.Count;
 
-        // Can calculate incrementally if we have same or more candles
+        // Can calculate incrementally if we have same or more candles, with the old last one
+        // still at its place
         if (currentCount < previousCount)
+            return false;
+        if (previousCount > 0 && ohlcData[previousCount - 1].Time != previousState.LastCandleTime)
             return false;
 
         return true;

@@ -108,8 +108,10 @@ newState = new IndicatorCalculationState
             var newCandleCount = ohlcData.Count;
             var previousCandleCount = previousState.CandleCount;
             
-            // Incremental calculation is possible if we have at most 100 new candles
-            return newCandleCount >= previousCandleCount && newCandleCount <= previousCandleCount + 100;
+            // Incremental calculation is possible if we have at most 100 new candles and the old
+            // last candle is still at its place
+            return newCandleCount >= previousCandleCount && newCandleCount <= previousCandleCount + 100
+                && (previousCandleCount == 0 || ohlcData[previousCandleCount - 1].Time == previousState.LastCandleTime);
         }
 
         /// <summary>

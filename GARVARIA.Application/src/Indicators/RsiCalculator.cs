@@ -44,7 +44,9 @@ namespace GARVARIA.Application.Indicators
             double avgLoss = 0;
 
             // Check if incremental calculation is possible
-            if (CanCalculateIncrementally(ohlcData, previousState) && previousState.CandleCount > length && ohlcData.Count > previousState.CandleCount)
+            if (CanCalculateIncrementally(ohlcData, previousState) && previousState.CandleCount > length && ohlcData.Count > previousState.CandleCount
+                && IndicatorStateValue.ToInt32(previousState.StateData["Length"]) == length
+                && previousState.StateData.TryGetValue("Source", out var prevSource) && prevSource?.ToString() == source)
             {
                 // Use incremental calculation
                 result = new List<(DateTime Time, double? Value)>(previousState.CachedResults["RSI"]);
@@ -157,10 +159,13 @@ namespace GARVARIA.Application.Indicators
             var newCandleCount = ohlcData.Count;
             var previousCandleCount = previousState.CandleCount;
             
-            // Any number of added bars is accepted. Only a shrinking series forces a full pass. A
-            // changed Length or Source is not compared to the stored values.
+            // Any number of added bars is accepted. A shrinking series, or another candle at the
+            // old last place, forces a full pass. Length and Source are compared by
+            // CalculateIncremental.
             if (newCandleCount < previousCandleCount)
                 return false; // Timeframe change or data reset
+            if (previousCandleCount > 0 && ohlcData[previousCandleCount - 1].Time != previousState.LastCandleTime)
+                return false; // Data replaced
                 
             return true;
         }

@@ -117,8 +117,8 @@ public class VolumeCalculator : IIndicatorCalculatorEnhanced
     }
 
     /// <summary>
-    /// Incremental calculation needs a prior state that holds both cached series, and at least as
-    /// many candles as before.
+    /// Incremental calculation needs a prior state that holds both cached series, at least as
+    /// many candles as before, and the old last candle still at its place.
     /// </summary>
     public bool CanCalculateIncrementally(List<OHLCData> ohlcData, IndicatorCalculationState? previousState)
     {
@@ -126,6 +126,7 @@ public class VolumeCalculator : IIndicatorCalculatorEnhanced
             return false;
 
         // Can do incremental if new candles added (always simple moving, no lookback window)
-        return ohlcData.Count >= previousState.CandleCount;
+        return ohlcData.Count >= previousState.CandleCount
+            && (previousState.CandleCount == 0 || ohlcData[previousState.CandleCount - 1].Time == previousState.LastCandleTime);
     }
 }

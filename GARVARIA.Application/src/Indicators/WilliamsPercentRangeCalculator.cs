@@ -144,8 +144,13 @@ public class WilliamsPercentRangeCalculator : IIndicatorCalculatorEnhanced
 
         var prevCount = previousState.CandleCount;
         var currentCount = ohlcData.Count;
-        // A shorter history means candles were removed, so cached indexes no longer line up.
+        // A shorter history means candles were removed, and another candle at the old last place
+        // means they were replaced, so cached indexes no longer line up.
         if (currentCount < prevCount)
+        {
+            return false;
+        }
+        if (prevCount > 0 && ohlcData[prevCount - 1].Time != previousState.LastCandleTime)
         {
             return false;
         }
