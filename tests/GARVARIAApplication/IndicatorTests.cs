@@ -206,6 +206,8 @@ public class IndicatorTests
     [InlineData(70, false)]
     [InlineData(70, true)]
     [InlineData(10, true)]
+    [InlineData(1, false)]
+    [InlineData(5, true)]
     [InlineData(80, false, 1)]
     [InlineData(70, true, 5)]
     public void Incremental_calculation_gives_the_full_values(int firstRun, bool stateFromJson, int moved = 0)

@@ -194,6 +194,10 @@ public class AmaCalculator : IIndicatorCalculatorEnhanced
         if (previousState == null || !previousState.CachedResults.ContainsKey("AMA"))
             return false;
 
+        // A run that ended before the seed candle at index PeriodAMA - 1 left no AMA to continue.
+        if (previousState.CandleCount < IndicatorStateValue.ToInt32(previousState.StateData["PeriodAMA"]))
+            return false;
+
         var lastCachedCount = previousState.CandleCount;
         // Fewer candles than cached, or another candle at the old last place, means the history was
         // replaced or trimmed, so the cache cannot be extended.

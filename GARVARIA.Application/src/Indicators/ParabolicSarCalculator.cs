@@ -111,6 +111,10 @@ public class ParabolicSarCalculator : IIndicatorCalculatorEnhanced
         int previousCount = previousState.CandleCount;
         int currentCount = ohlcData.Count;
 
+        // A run of fewer than two candles left no trend to continue from.
+        if (previousCount < 2)
+            return false;
+
         // Can calculate incrementally if we have same or more candles, with the old last one
         // still at its place
         if (currentCount < previousCount)
