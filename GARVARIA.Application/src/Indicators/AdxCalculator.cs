@@ -215,12 +215,12 @@ namespace GARVARIA.Application.Indicators
             instance.Series["PDI"] = pdiResults;
             instance.Series["NDI"] = ndiResults;
 
-            // The state records the candle count, so the next call resumes at that index;
-            // ohlcData.Last() requires at least one candle.
+            // The state records the candle count, so the next call resumes at that index; an empty
+            // candle list leaves LastCandleTime at its default.
             newState = new IndicatorCalculationState
             {
                 CandleCount = ohlcData.Count,
-                LastCandleTime = ohlcData.Last().Time,
+                LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
                 CachedResults = new Dictionary<string, List<(DateTime Date, double? Value)>>
                 {
                     ["ADX"] = results,

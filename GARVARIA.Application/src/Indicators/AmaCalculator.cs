@@ -164,7 +164,7 @@ public class AmaCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime time, double? value)>>
             {
                 // The same list instance is cached, stored on the instance and returned.
@@ -182,8 +182,7 @@ public class AmaCalculator : IIndicatorCalculatorEnhanced
             }
         };
 
-        // ohlcData.Last() above throws on an empty candle list, so callers must pass at least one
-        // candle.
+        // An empty candle list leaves LastCandleTime above at its default.
         return values;
     }
 

@@ -167,7 +167,7 @@ public class CciCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 // The same list instance is cached, stored in the instance and returned.

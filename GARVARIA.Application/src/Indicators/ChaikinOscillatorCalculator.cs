@@ -192,7 +192,7 @@ public class ChaikinOscillatorCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 // The stored totals and EMAs are those after the last candle. The next incremental

@@ -86,11 +86,11 @@ public class ChaikinVolatilityCalculator : IIndicatorCalculatorEnhanced
         instance.Series["ChaikinVolatility"] = result;
 
         sw.Stop();
-        // ohlcData.Last() throws on an empty list, so at least one candle is required here.
+        // An empty candle list leaves LastCandleTime at its default.
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 ["ChaikinVolatility"] = result

@@ -47,11 +47,11 @@ public class ComparativeRelativeStrengthCalculator : IIndicatorCalculatorEnhance
         instance.Series["CRS"] = result;
 
         sw.Stop();
-        // ohlcData.Last() throws on an empty list, so at least one candle is required.
+        // An empty candle list leaves LastCandleTime at its default.
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 ["CRS"] = result

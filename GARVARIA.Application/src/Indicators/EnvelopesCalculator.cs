@@ -27,8 +27,7 @@ public class EnvelopesCalculator : IIndicatorCalculatorEnhanced
     /// <summary>
     /// Every bar is recomputed and previousState is never read. Writes both bands to
     /// instance.Series but returns only the upper band, so the lower band is read from
-    /// instance.Series["Lower"]. ohlcData must not be empty, because Last() below throws on an
-    /// empty list.
+    /// instance.Series["Lower"]. An empty candle list leaves LastCandleTime at its default.
     /// </summary>
     public List<(DateTime Time, double? Value)> CalculateIncremental(
         List<OHLCData> ohlcData, 
@@ -102,7 +101,7 @@ public class EnvelopesCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 ["Upper"] = upperBand,

@@ -91,11 +91,11 @@ namespace GARVARIA.Application.Indicators
             instance.Series["Lower"] = lowerResults;
 
             stopwatch.Stop();
-            // ohlcData must be non-empty, because Last() is taken here.
+            // An empty candle list leaves LastCandleTime at its default.
             newState = new IndicatorCalculationState
             {
                 CandleCount = ohlcData.Count,
-                LastCandleTime = ohlcData.Last().Time,
+                LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
                 CachedResults = new Dictionary<string, List<(DateTime Time, double? Value)>>
                 {
                     ["Upper"] = upperResults,

@@ -42,12 +42,12 @@ namespace GARVARIA.Application.Indicators
             var results = CalculateFrAMAFull(ohlcData, sourceData, period);
 
             stopwatch.Stop();
-            // ohlcData must be non-empty. The full calculation returns an empty list for an empty
-            // input, but Last() here does not accept one.
+            // The full calculation returns an empty list for an empty input, and LastCandleTime
+            // then stays at its default.
             newState = new IndicatorCalculationState
             {
                 CandleCount = ohlcData.Count,
-                LastCandleTime = ohlcData.Last().Time,
+                LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
                 CachedResults = new Dictionary<string, List<(DateTime Time, double? Value)>>
                 {
                     ["FrAMA"] = results

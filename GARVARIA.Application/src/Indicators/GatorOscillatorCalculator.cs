@@ -24,7 +24,7 @@ public class GatorOscillatorCalculator : IIndicatorCalculatorEnhanced
     
     /// <summary>
     /// Rebuilds both series from scratch each time; previousState is ignored, and an empty candle
-    /// list throws at Last() when building the new state.
+    /// list leaves the new state's LastCandleTime at its default.
     /// </summary>
     public List<(DateTime Time, double? Value)> CalculateIncremental(
         List<GARVARIA.Domain.Models.OHLCData> ohlcData,
@@ -78,7 +78,7 @@ public class GatorOscillatorCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime Time, double? Value)>>
             {
                 ["Upper"] = upper,

@@ -23,7 +23,7 @@ public class HighLowBandsCalculator : IIndicatorCalculatorEnhanced
     }
     
     /// <summary>
-    /// Always recalculates in full; an empty candle list throws at Last().
+    /// Always recalculates in full; an empty candle list leaves LastCandleTime at its default.
     /// </summary>
     public List<(DateTime Time, double? Value)> CalculateIncremental(
         List<GARVARIA.Domain.Models.OHLCData> ohlcData,
@@ -128,7 +128,7 @@ public class HighLowBandsCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime Time, double? Value)>>
             {
                 ["Top"] = topBand,

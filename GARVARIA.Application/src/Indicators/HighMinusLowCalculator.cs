@@ -22,7 +22,7 @@ public class HighMinusLowCalculator : IIndicatorCalculatorEnhanced
     }
     
     /// <summary>
-    /// Rebuilds the whole series each call; an empty list throws at Last().
+    /// Rebuilds the whole series each call; an empty list leaves LastCandleTime at its default.
     /// </summary>
     public List<(DateTime Time, double? Value)> CalculateIncremental(
         List<GARVARIA.Domain.Models.OHLCData> ohlcData,
@@ -45,7 +45,7 @@ public class HighMinusLowCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime Time, double? Value)>>
             {
                 ["HML"] = hmlData

@@ -121,11 +121,9 @@ public class HistoricalVolatilityCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime Time, double? Value)>>
             {
-                // Ohlc data must be non-empty by this point, because Last() above throws on an
-                // empty list.
                 ["HV"] = hvResults
             },
             StateData = new Dictionary<string, object>()

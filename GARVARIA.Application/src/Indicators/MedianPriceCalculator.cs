@@ -36,11 +36,11 @@ public class MedianPriceCalculator : IIndicatorCalculatorEnhanced
         instance.Series["MedianPrice"] = median;
         stopwatch.Stop();
 
-        // Last() throws on an empty list, so ohlcData must contain at least one candle.
+        // An empty candle list leaves LastCandleTime at its default.
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime Time, double? Value)>> { ["MedianPrice"] = median },
             StateData = new Dictionary<string, object>()
         };

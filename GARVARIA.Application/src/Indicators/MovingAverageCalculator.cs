@@ -57,7 +57,6 @@ namespace GARVARIA.Application.Indicators
             // Extract price array
             var prices = ExtractPrices(ohlcData, source);
             var priceArray = prices.ToArray();
-            // An empty ohlcData still reaches ohlcData.Last() further down, which throws.
             var ratesTotal = ohlcData.Count;
 
             // Initialize result dictionary
@@ -165,7 +164,7 @@ namespace GARVARIA.Application.Indicators
             newState = new IndicatorCalculationState
             {
                 CandleCount = ratesTotal,
-                LastCandleTime = ohlcData.Last().Time,
+                LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
                 CachedResults = resultSeries,
                 StateData = new Dictionary<string, object>
                 {

@@ -83,7 +83,7 @@ namespace GARVARIA.Application.Indicators
             newState = new IndicatorCalculationState
             {
                 CandleCount = ohlcData.Count,
-                LastCandleTime = ohlcData.Last().Time,
+                LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
                 CachedResults = new Dictionary<string, List<(DateTime Time, double? Value)>>
                 {
                     ["StdDev"] = stdDevResult

@@ -40,11 +40,11 @@ public class TrixCalculator : IIndicatorCalculatorEnhanced
 
         stopwatch.Stop();
 
-        // Uses Last(), so an empty candle list throws here after the calculation has already run.
+        // An empty candle list leaves LastCandleTime at its default.
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 ["TRIX"] = trixResult

@@ -30,11 +30,11 @@ public class TypicalPriceCalculator : IIndicatorCalculatorEnhanced
         instance.Series["TP"] = result;
         stopwatch.Stop();
 
-        // Uses Last(), so an empty candle list throws here.
+        // An empty candle list leaves LastCandleTime at its default.
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>> { ["TP"] = result },
             StateData = new Dictionary<string, object>()
         };

@@ -88,11 +88,11 @@ public class VariableMovingAverageCalculator : IIndicatorCalculatorEnhanced
 
         stopwatch.Stop();
 
-        // Last() throws on an empty candle list, so callers must pass at least one candle.
+        // An empty candle list leaves LastCandleTime at its default.
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 ["VMA"] = results

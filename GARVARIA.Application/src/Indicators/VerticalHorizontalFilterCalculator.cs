@@ -75,11 +75,11 @@ public class VerticalHorizontalFilterCalculator : IIndicatorCalculatorEnhanced
 
         stopwatch.Stop();
 
-        // Last() throws when no candles are supplied.
+        // An empty candle list leaves LastCandleTime at its default.
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 ["VHF"] = results

@@ -98,11 +98,11 @@ public class VolumeCalculator : IIndicatorCalculatorEnhanced
         instance.Series["Volume"] = volumeValues;
         instance.Series["Direction"] = directionValues;
 
-        // ohlcData must be non-empty, because Last() throws on an empty list.
+        // An empty candle list leaves LastCandleTime at its default.
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 // These cache keys must match the ones CanCalculateIncrementally checks, or every

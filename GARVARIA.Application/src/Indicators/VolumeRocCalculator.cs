@@ -52,11 +52,11 @@ public class VolumeRocCalculator : IIndicatorCalculatorEnhanced
 
         stopwatch.Stop();
 
-        // ohlcData must be non-empty here, because Last() throws otherwise.
+        // An empty candle list leaves LastCandleTime at its default.
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>> { ["VROC"] = roc },
             StateData = new Dictionary<string, object?>()
         };

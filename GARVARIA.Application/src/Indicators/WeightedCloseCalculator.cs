@@ -38,11 +38,11 @@ namespace GARVARIA.Application.Indicators
 
             stopwatch.Stop();
 
-            // Last() requires at least one bar.
+            // An empty candle list leaves LastCandleTime at its default.
             newState = new IndicatorCalculationState
             {
                 CandleCount = ohlcData.Count,
-                LastCandleTime = ohlcData.Last().Time,
+                LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
                 CachedResults = new Dictionary<string, List<(DateTime, double?)>> { ["WC"] = result },
                 StateData = new Dictionary<string, object?>()
             };

@@ -54,7 +54,7 @@ public class WellesWilderSmoothingCalculator : IIndicatorCalculatorEnhanced
         // value.
         double? wws = null;
 
-        // An empty candle list yields no results, but ohlcData.Last() below then throws.
+        // An empty candle list yields no results, and LastCandleTime below stays at its default.
         for (int i = 0; i < ohlcData.Count; i++)
         {
             if (wws == null)
@@ -82,7 +82,7 @@ public class WellesWilderSmoothingCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 ["WWS"] = results
