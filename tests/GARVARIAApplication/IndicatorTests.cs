@@ -319,8 +319,11 @@ public class IndicatorTests
         service.CalculateIndicator(whole, candles);
         AssertSeries(new double?[] { null, null, null, 2.5 }, whole.Values);
 
-        var sar = service.CreateInstance("SAR");
-        service.CalculateIndicator(sar, new List<OHLCData>());
-        Assert.Empty(sar.Values);
+        foreach (var definition in service.GetAllDefinitions())
+        {
+            var none = service.CreateInstance(definition.Type);
+            service.CalculateIndicator(none, new List<OHLCData>());
+            Assert.Empty(none.Values);
+        }
     }
 }

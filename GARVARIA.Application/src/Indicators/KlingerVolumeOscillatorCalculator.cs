@@ -57,8 +57,9 @@ public class KlingerVolumeOscillatorCalculator : IIndicatorCalculatorEnhanced
 
         var shortEma = new double[ohlcData.Count];
         var longEma = new double[ohlcData.Count];
-        // With an empty series this index throws; so does Last() further down.
-        shortEma[0] = longEma[0] = vf[0];
+        // An empty series has no first bar to seed the averages with.
+        if (ohlcData.Count > 0)
+            shortEma[0] = longEma[0] = vf[0];
         for (int i = 1; i < ohlcData.Count; i++)
         {
             shortEma[i] = vf[i] * shortK + shortEma[i - 1] * (1 - shortK);
@@ -89,7 +90,7 @@ public class KlingerVolumeOscillatorCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>> { ["KVO"] = kvoList, ["Signal"] = signalList },
             StateData = new Dictionary<string, object>()
         };

@@ -40,9 +40,10 @@ public class MassIndexCalculator : IIndicatorCalculatorEnhanced
         // With emaPeriod 9 the multiplier is 2 / 10 = 0.2, so each bar adds 20% of its own value
         // and keeps 80% of the previous EMA.
         var multiplier = 2.0 / (emaPeriod + 1);
-        // The first bar seeds the EMA with its raw range, so an empty ohlcData throws here rather
-        // than returning an empty list.
-        ranges[0] = ohlcData[0].High - ohlcData[0].Low;
+        // The first bar seeds the EMA with its raw range; an empty ohlcData has none and gives an
+        // empty list.
+        if (ohlcData.Count > 0)
+            ranges[0] = ohlcData[0].High - ohlcData[0].Low;
         
         for (int i = 1; i < ohlcData.Count; i++)
         {
@@ -52,7 +53,8 @@ public class MassIndexCalculator : IIndicatorCalculatorEnhanced
         
         // Step 2: Calculate double EMA of the single EMA
         var doubleEMA = new double[ohlcData.Count];
-        doubleEMA[0] = ranges[0];
+        if (ohlcData.Count > 0)
+            doubleEMA[0] = ranges[0];
         
         for (int i = 1; i < ohlcData.Count; i++)
         {
@@ -93,11 +95,11 @@ public class MassIndexCalculator : IIndicatorCalculatorEnhanced
         instance.Series["MI"] = result;
         stopwatch.Stop();
 
-        // Last() throws on an empty list, so callers must pass at least one candle.
+        // An empty candle list leaves LastCandleTime at its default.
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime Time, double? Value)>> { ["MI"] = result },
             StateData = new Dictionary<string, object>()
         };

@@ -32,9 +32,9 @@ public class PositiveVolumeIndexCalculator : IIndicatorCalculatorEnhanced
 
         // Start with base value of 1000
         double pvi = 1000.0;
-        // Indexing the first candle throws on empty input, so at least one candle is needed. The
-        // first point is always the base 1000.
-        results.Add((ohlcData[0].Time, pvi));
+        // The first point is always the base 1000; empty input gives no points.
+        if (ohlcData.Count > 0)
+            results.Add((ohlcData[0].Time, pvi));
 
         // PVI only changes when volume increases
         for (int i = 1; i < ohlcData.Count; i++)
@@ -63,7 +63,7 @@ public class PositiveVolumeIndexCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 { "PVI", results }

@@ -40,7 +40,8 @@ public class PriceOscillatorCalculator : IIndicatorCalculatorEnhanced
         var emaLong = new double[ohlcData.Count];
 
         // Initialize
-        emaShort[0] = emaLong[0] = sourceData[0];
+        if (ohlcData.Count > 0)
+            emaShort[0] = emaLong[0] = sourceData[0];
 
         for (int i = 1; i < ohlcData.Count; i++)
         {
@@ -76,7 +77,7 @@ public class PriceOscillatorCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 { "PO", results }

@@ -30,8 +30,9 @@ public class PriceVolumeTrendCalculator : IIndicatorCalculatorEnhanced
         var pvt = 0.0;
 
         // The first candle has no prior value, so the running total starts at zero; an empty
-        // candle list throws here.
-        results.Add((ohlcData[0].Time, pvt));
+        // candle list gives no values.
+        if (ohlcData.Count > 0)
+            results.Add((ohlcData[0].Time, pvt));
 
         for (int i = 1; i < ohlcData.Count; i++)
         {
@@ -51,7 +52,7 @@ public class PriceVolumeTrendCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime Time, double? Value)>>
             {
                 { "PVT", results }

@@ -31,7 +31,8 @@ public class SwingIndexCalculator : IIndicatorCalculatorEnhanced
         var results = new List<(DateTime Time, double? Value)>();
 
         // First candle has no previous candle, so SI is undefined
-        results.Add((ohlcData[0].Time, null));
+        if (ohlcData.Count > 0)
+            results.Add((ohlcData[0].Time, null));
 
         for (int i = 1; i < ohlcData.Count; i++)
         {
@@ -87,7 +88,7 @@ public class SwingIndexCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 ["SI"] = results

@@ -36,8 +36,8 @@ public class TradeVolumeIndexCalculator : IIndicatorCalculatorEnhanced
 
         // First bar has no previous, start at 0
         double tviValue = 0;
-        // Indexing [0] throws on an empty candle list, so at least one candle is required.
-        tviSeries.Add((ohlcData[0].Time, tviValue));
+        if (ohlcData.Count > 0)
+            tviSeries.Add((ohlcData[0].Time, tviValue));
 
         // Direction persistence: retains last direction when movement is less than MinTickValue
         int direction = 1;
@@ -69,7 +69,7 @@ public class TradeVolumeIndexCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 ["TVI"] = tviSeries

@@ -29,8 +29,9 @@ public class TrueRangeCalculator : IIndicatorCalculatorEnhanced
         var result = new List<(DateTime, double?)>();
 
         // The first candle has no previous close, so only its high minus low is used; an empty
-        // list throws here.
-        result.Add((ohlcData[0].Time, ohlcData[0].High - ohlcData[0].Low));
+        // list gives no values.
+        if (ohlcData.Count > 0)
+            result.Add((ohlcData[0].Time, ohlcData[0].High - ohlcData[0].Low));
 
         for (int i = 1; i < ohlcData.Count; i++)
         {
@@ -49,7 +50,7 @@ public class TrueRangeCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>> { ["TR"] = result },
             StateData = new Dictionary<string, object>()
         };

@@ -40,9 +40,9 @@ public class VolumeOscillatorCalculator : IIndicatorCalculatorEnhanced
         double[] emaShort = new double[ohlcData.Count];
         double[] emaLong = new double[ohlcData.Count];
 
-        // Both EMAs are seeded with the first bar's volume. This requires at least one bar,
-        // otherwise indexing [0] throws.
-        emaShort[0] = emaLong[0] = ohlcData[0].Volume;
+        // Both EMAs are seeded with the first bar's volume, when there is one.
+        if (ohlcData.Count > 0)
+            emaShort[0] = emaLong[0] = ohlcData[0].Volume;
 
         for (int i = 1; i < ohlcData.Count; i++)
         {
@@ -88,7 +88,7 @@ public class VolumeOscillatorCalculator : IIndicatorCalculatorEnhanced
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>> { ["VO"] = volumeOscillator },
             StateData = new Dictionary<string, object?>()
         };

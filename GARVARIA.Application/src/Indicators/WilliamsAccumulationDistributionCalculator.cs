@@ -47,12 +47,12 @@ public class WilliamsAccumulationDistributionCalculator : IIndicatorCalculatorEn
         double ad = 0.0;
 
         // First candle has no previous close, AD starts at 0
-        results.Add((ohlcData[0].Time, ad));
+        if (ohlcData.Count > 0)
+            results.Add((ohlcData[0].Time, ad));
 
         // Subsequent candles: calculate AD change based on price movement
         for (int i = 1; i < ohlcData.Count; i++)
         {
-            // Indexing ohlcData[0] before the loop throws on an empty list.
             var candle = ohlcData[i];
             var prevClose = ohlcData[i - 1].Close;
 
@@ -83,7 +83,7 @@ public class WilliamsAccumulationDistributionCalculator : IIndicatorCalculatorEn
         newState = new IndicatorCalculationState
         {
             CandleCount = ohlcData.Count,
-            LastCandleTime = ohlcData.Last().Time,
+            LastCandleTime = ohlcData.Count > 0 ? ohlcData.Last().Time : default,
             CachedResults = new Dictionary<string, List<(DateTime, double?)>>
             {
                 // This key must match the "WAD" series name and the definition's output name.
