@@ -119,7 +119,7 @@ public class ParabolicSarCalculator : IIndicatorCalculatorEnhanced
         // still at its place
         if (currentCount < previousCount)
             return false;
-        if (previousCount > 0 && ohlcData[previousCount - 1].Time != previousState.LastCandleTime)
+        if (ohlcData[previousCount - 1].Time != previousState.LastCandleTime)
             return false;
 
         return true;
