@@ -1,8 +1,11 @@
+using System.Net;
+using System.Net.Http.Headers;
 using BriveTra.Client.Facades;
 using BriveTra.Core.Enums;
 using BriveTra.Core.Exceptions;
 using BriveTra.Core.Models.Trading.Orders;
 using BriveTra.Core.Models.ValueObject;
+using Microsoft.AspNetCore.Builder;
 using Xunit;
 
 namespace Tests.BriveTraClient;
@@ -210,7 +213,14 @@ public class ClientTests
     [Fact]
     public async Task Reconnect_ForcesTokenRefreshAndReconnects_ThenLogoutClearsSession()
     {
-        await using var s = await StandInClient.StartAsync();
+        // The server lacks the V2 logout endpoint, so logout has to end the session through V1.
+        await using var s = await StandInClient.StartAsync(configure: app => app.Use(async (context, next) =>
+        {
+            if (context.Request.Path.Equals("/api/v2/client/Auth/logout", StringComparison.OrdinalIgnoreCase))
+                context.Response.StatusCode = 404;
+            else
+                await next();
+        }));
         var client = s.Client;
         var before = client.Account.GetCurrentAccessToken();
         string? refreshed = null;
@@ -223,9 +233,13 @@ public class ClientTests
         Assert.True(client.IsConnected);
         Assert.NotNull(await client.GetServerTimeAsync());
 
+        var token = client.Account.GetCurrentAccessToken();
         await client.LogoutAsync();
         Assert.False(client.IsAuthenticated);
         Assert.Null(client.Account.GetCurrentAccessToken());
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync(s.BaseUrl + "/api/v2/client/Sessions")).StatusCode);
     }
 
     [Fact]

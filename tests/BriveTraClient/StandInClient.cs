@@ -34,9 +34,11 @@ public sealed class StandInClient : IAsyncDisposable
     public string BaseUrl { get; }
     public BriveTra.Client.TradeClient.BriveTraClient Client { get; }
 
-    public static async Task<StandInClient> StartAsync(bool login = true, string? settingsFile = null)
+    /// <param name="configure">Runs on the server before it starts, e.g. to add a middleware.</param>
+    public static async Task<StandInClient> StartAsync(bool login = true, string? settingsFile = null, Action<WebApplication>? configure = null)
     {
         var server = TradingServer.StandIn.Create("http://127.0.0.1:0", settingsFile);
+        configure?.Invoke(server);
         await server.StartAsync();
         var session = new StandInClient(server, server.Urls.First());
         if (login)

@@ -430,6 +430,7 @@ public sealed class AuthenticationService
         // after logout.
         StopAutoRefresh();
 
+        var fallingBackToV1 = false;
         try
         {
             await _apiClient.PostAsync<object, object>(endpoint, new { }, cancellationToken);
@@ -439,23 +440,33 @@ public sealed class AuthenticationService
         {
             _logger.Warning($"[{operationId}] REST client disposed during V2 logout; treating as already logged out.", ex);
         }
+        catch (Exception ex) when (IsV2EndpointMissing(ex))
+        {
+            // A failure that marks the V2 endpoint missing (see IsV2EndpointMissing) is passed on,
+            // so LogoutAsync falls back to the V1 logout, which needs the session and clears it.
+            fallingBackToV1 = true;
+            throw;
+        }
         catch (Exception ex)
         {
             _logger.Warning($"[{operationId}] V2 client logout call failed; clearing local session anyway.", ex);
         }
         finally
         {
-            // Local tokens are always cleared, whatever the server call did, so logout on this
-            // path never throws for a failed server call.
-            _tokenManager.ClearTokens();
-            
-            try
+            // Local tokens are cleared whatever the server call did, except when the V1 fallback
+            // is still to log out with them; other failed server calls do not throw on this path.
+            if (!fallingBackToV1)
             {
-                _apiClient.ClearAuthToken();
-            }
-            catch (Exception ex)
-            {
-                _logger.Warning($"[{operationId}] Failed to clear auth token after logout.", ex);
+                _tokenManager.ClearTokens();
+
+                try
+                {
+                    _apiClient.ClearAuthToken();
+                }
+                catch (Exception ex)
+                {
+                    _logger.Warning($"[{operationId}] Failed to clear auth token after logout.", ex);
+                }
             }
         }
     }
