@@ -340,44 +340,45 @@ public class ChartDataService {
         // periods above 1, a new candle is still started every minute.
         var currentCandleTime = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0);
 
-        if (chartList.Count == 0) {
-            // Unlike the refresh merge and UpdateLastCandle, this method changes the list without
-            // taking the list lock.
-            chartList.Add(new OHLCData {
-                Time = currentCandleTime,
-                Open = price,
-                High = price,
-                Low = price,
-                Close = price
-            });
-            return;
-        }
-
-        var lastCandle = chartList.Last();
-
-        // A tick with a time earlier than the last candle changes nothing. A new candle opens at
-        // the previous close, so there is no gap between candles.
-        if (lastCandle.Time < currentCandleTime) {
-            // Brand new candle for the current timeframe
-            var newCandle = new OHLCData {
-                Time = currentCandleTime,
-                Open = lastCandle.Close,
-                High = Math.Max(lastCandle.Close, price),
-                Low = Math.Min(lastCandle.Close, price),
-                Close = price
-            };
-            chartList.Add(newCandle);
-
-            // Maintain optimal memory cache size
-            if (chartList.Count > 1000) {
-                chartList.RemoveAt(0);
+        // The list is changed under the same lock that the refresh merge and UpdateLastCandle take.
+        lock (chartList) {
+            if (chartList.Count == 0) {
+                chartList.Add(new OHLCData {
+                    Time = currentCandleTime,
+                    Open = price,
+                    High = price,
+                    Low = price,
+                    Close = price
+                });
+                return;
             }
-        }
-        else if (lastCandle.Time == currentCandleTime) {
-            // Modify the currently open candle
-            lastCandle.High = Math.Max(lastCandle.High, price);
-            lastCandle.Low = Math.Min(lastCandle.Low, price);
-            lastCandle.Close = price;
+
+            var lastCandle = chartList.Last();
+
+            // A tick with a time earlier than the last candle changes nothing. A new candle opens at
+            // the previous close, so there is no gap between candles.
+            if (lastCandle.Time < currentCandleTime) {
+                // Brand new candle for the current timeframe
+                var newCandle = new OHLCData {
+                    Time = currentCandleTime,
+                    Open = lastCandle.Close,
+                    High = Math.Max(lastCandle.Close, price),
+                    Low = Math.Min(lastCandle.Close, price),
+                    Close = price
+                };
+                chartList.Add(newCandle);
+
+                // Maintain optimal memory cache size
+                if (chartList.Count > 1000) {
+                    chartList.RemoveAt(0);
+                }
+            }
+            else if (lastCandle.Time == currentCandleTime) {
+                // Modify the currently open candle
+                lastCandle.High = Math.Max(lastCandle.High, price);
+                lastCandle.Low = Math.Min(lastCandle.Low, price);
+                lastCandle.Close = price;
+            }
         }
     }
     
