@@ -212,6 +212,21 @@ public class ChartDataTests
     }
 
     [Fact]
+    public void A_tick_on_an_hourly_chart_moves_the_hours_candle()
+    {
+        var (data, _, _, _) = CreateServices();
+        const int h1 = 5;
+        var now = DateTime.UtcNow;
+        var hour = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc);
+        data.UpdateChartData("EURUSD", h1, [new GARVARIA.Domain.Models.OHLCData { Time = hour, Open = 1.1, High = 1.1, Low = 1.1, Close = 1.1 }]);
+
+        data.AddTick("EURUSD", 1.2, h1);
+
+        var candle = Assert.Single(data.GetChartData("EURUSD", h1));
+        Assert.Equal((hour, 1.2, 1.2), (candle.Time, candle.High, candle.Close));
+    }
+
+    [Fact]
     public async Task Indicator_values_are_calculated_then_served_from_the_indicator_cache()
     {
         await using var server = await StandInSession.StartAsync();

@@ -334,11 +334,15 @@ public class ChartDataService {
         // returns silently without throwing.
         ArgumentNullException.ThrowIfNull(dataType);
 
-        // MT5 style: getting the current candle start time (floor current time to the minute)
+        // MT5 style: getting the current candle start time (floor current time to the period)
         var now = DateTime.Now;
-        // The candle time is the local clock truncated to the minute, whatever the period is. For
-        // periods above 1, a new candle is still started every minute.
-        var currentCandleTime = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0);
+        // The clock is floored to the period's span, as AggregateM1ToHigherTimeframe does, so an
+        // H1 tick lands in the hour's candle. Days and weeks fall on midnight and on Monday, since
+        // DateTime.MinValue is a Monday midnight; a month starts on its first day.
+        var span = TimeSpan.FromMinutes(TimeframeMinutes(period)).Ticks;
+        var currentCandleTime = period == 9
+            ? new DateTime(now.Year, now.Month, 1, 0, 0, 0, now.Kind)
+            : new DateTime(now.Ticks / span * span, now.Kind);
 
         // The list is changed under the same lock that the refresh merge and UpdateLastCandle take.
         lock (chartList) {
