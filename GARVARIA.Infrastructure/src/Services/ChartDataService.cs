@@ -334,8 +334,9 @@ public class ChartDataService {
         // returns silently without throwing.
         ArgumentNullException.ThrowIfNull(dataType);
 
-        // MT5 style: getting the current candle start time (floor current time to the period)
-        var now = DateTime.Now;
+        // MT5 style: getting the current candle start time (floor current time to the period).
+        // The time is UTC, as the server's and the cache's candles are.
+        var now = DateTime.UtcNow;
         // The clock is floored to the period's span, as AggregateM1ToHigherTimeframe does, so an
         // H1 tick lands in the hour's candle. Days and weeks fall on midnight and on Monday, since
         // DateTime.MinValue is a Monday midnight; a month starts on its first day.
