@@ -122,6 +122,23 @@ public class IndicatorTests
     }
 
     [Fact]
+    public void Adx_matches_hand_figures_after_flat_seed_candles()
+    {
+        var service = Registered();
+        var instance = service.CreateInstance("ADX", new Dictionary<string, object> { ["Period"] = 2 });
+        var candles = Candles(100, 100, 100, 100, 101, 102);
+        candles.ForEach(c => (c.High, c.Low) = (c.Close, c.Close));
+
+        service.CalculateIndicator(instance, candles);
+
+        // The seed over candles 1 to 3 has no range, so the DIs and ADX start at 0; each rise of 1
+        // is then all +DM, DX 100, and ADX moves halfway to it.
+        AssertSeries(new double?[] { null, null, null, null, 50, 75 }, instance.Series["ADX"]);
+        AssertSeries(new double?[] { null, 0, 0, 0, 100, 100 }, instance.Series["PDI"]);
+        AssertSeries(new double?[] { null, 0, 0, 0, 0, 0 }, instance.Series["NDI"]);
+    }
+
+    [Fact]
     public void Welles_wilder_smoothing_matches_hand_figures()
     {
         var service = Registered();

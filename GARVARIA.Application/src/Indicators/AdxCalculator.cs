@@ -104,8 +104,8 @@ namespace GARVARIA.Application.Indicators
                         // the starting ADX for the smoothing.
                         if (i == period * 2 - 1)
                         {
-                            pdi = 100 * (sumPlusDM / sumTrueRange);
-                            ndi = 100 * (sumMinusDM / sumTrueRange);
+                            pdi = sumTrueRange == 0 ? 0 : 100 * (sumPlusDM / sumTrueRange);
+                            ndi = sumTrueRange == 0 ? 0 : 100 * (sumMinusDM / sumTrueRange);
                             double diSum = pdi + ndi;
                             double diDiff = Math.Abs(pdi - ndi);
                             adx = diSum == 0 ? 0 : 100 * diDiff / diSum;
@@ -177,8 +177,8 @@ namespace GARVARIA.Application.Indicators
 
                         if (i == period * 2 - 1)
                         {
-                            pdi = 100 * (sumPlusDM / sumTrueRange);
-                            ndi = 100 * (sumMinusDM / sumTrueRange);
+                            pdi = sumTrueRange == 0 ? 0 : 100 * (sumPlusDM / sumTrueRange);
+                            ndi = sumTrueRange == 0 ? 0 : 100 * (sumMinusDM / sumTrueRange);
                             double diSum = pdi + ndi;
                             double diDiff = Math.Abs(pdi - ndi);
                             adx = diSum == 0 ? 0 : 100 * diDiff / diSum;
