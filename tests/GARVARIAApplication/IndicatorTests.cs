@@ -179,9 +179,15 @@ public class IndicatorTests
     }
 
     [Theory]
-    [InlineData("Median")]
-    [InlineData("Weighted")]
-    public void Time_series_moving_average_uses_the_chosen_source(string source)
+    [InlineData("TimeSeriesMovingAverage", "TSMA", "Median")]
+    [InlineData("TimeSeriesMovingAverage", "TSMA", "Weighted")]
+    [InlineData("WellesWilderSmoothing", "WWS", "Median")]
+    [InlineData("WellesWilderSmoothing", "WWS", "Weighted")]
+    [InlineData("PriceROC", "ROC", "Median")]
+    [InlineData("PriceROC", "ROC", "Weighted")]
+    [InlineData("PriceVolumeTrend", "PVT", "Median")]
+    [InlineData("PriceVolumeTrend", "PVT", "Weighted")]
+    public void A_calculator_uses_the_chosen_source(string type, string output, string source)
     {
         var service = Registered();
         var candles = Wave();
@@ -190,13 +196,13 @@ public class IndicatorTests
             Time = c.Time, Open = c.Open, High = c.High, Low = c.Low, Volume = c.Volume,
             Close = source == "Median" ? (c.High + c.Low) / 2 : (c.High + c.Low + 2 * c.Close) / 4
         }).ToList();
-        var chosen = service.CreateInstance("TimeSeriesMovingAverage", new Dictionary<string, object> { ["Source"] = source });
-        var onClose = service.CreateInstance("TimeSeriesMovingAverage");
+        var chosen = service.CreateInstance(type, new Dictionary<string, object> { ["Source"] = source });
+        var onClose = service.CreateInstance(type);
 
         service.CalculateIndicator(chosen, candles);
         service.CalculateIndicator(onClose, prices);
 
-        AssertSame(onClose.Series["TSMA"], chosen.Series["TSMA"], source);
+        AssertSame(onClose.Series[output], chosen.Series[output], $"{type} {source}");
     }
 
     [Fact]

@@ -73,13 +73,15 @@ public class PriceRocCalculator : IIndicatorCalculatorEnhanced
 
     private static List<double> ExtractSourceData(List<OHLCData> ohlcData, string source)
     {
-        // Unknown sources, including "Weighted" and "Median", fall back to Close.
+        // Unknown sources fall back to Close.
         return source.ToLower() switch
         {
             "open" => ohlcData.Select(c => c.Open).ToList(),
             "high" => ohlcData.Select(c => c.High).ToList(),
             "low" => ohlcData.Select(c => c.Low).ToList(),
             "typical" => ohlcData.Select(c => (c.High + c.Low + c.Close) / 3).ToList(),
+            "weighted" => ohlcData.Select(c => (c.High + c.Low + 2 * c.Close) / 4).ToList(),
+            "median" => ohlcData.Select(c => (c.High + c.Low) / 2).ToList(),
             _ => ohlcData.Select(c => c.Close).ToList(),
         };
     }

@@ -107,14 +107,14 @@ public class WellesWilderSmoothingCalculator : IIndicatorCalculatorEnhanced
     /// </summary>
     private static List<double> ExtractSourceData(List<OHLCData> ohlcData, string source)
     {
-        // "Weighted" and "Median" are offered by the definition but have no case here, so they
-        // fall through to Close.
         return source.ToLower() switch
         {
             "open" => ohlcData.Select(c => c.Open).ToList(),
             "high" => ohlcData.Select(c => c.High).ToList(),
             "low" => ohlcData.Select(c => c.Low).ToList(),
             "typical" => ohlcData.Select(c => (c.High + c.Low + c.Close) / 3).ToList(),
+            "weighted" => ohlcData.Select(c => (c.High + c.Low + 2 * c.Close) / 4).ToList(),
+            "median" => ohlcData.Select(c => (c.High + c.Low) / 2).ToList(),
             _ => ohlcData.Select(c => c.Close).ToList() // Default to Close
         };
     }
