@@ -223,7 +223,8 @@ public class IndicatorTests
     /// Every calculator continued from the state of a run over the first candles gives the values
     /// of a full run, with the state as kept in memory or as read back from the cache's JSON, and
     /// also when the earlier run ended before the indicator's first value, or when the candles
-    /// have since moved on by some bars.
+    /// have since moved on by some bars, or when the earlier run's last candle was still forming
+    /// and has other prices now.
     /// </summary>
     [Theory]
     [InlineData(70, false)]
@@ -233,10 +234,18 @@ public class IndicatorTests
     [InlineData(5, true)]
     [InlineData(80, false, 1)]
     [InlineData(70, true, 5)]
-    public void Incremental_calculation_gives_the_full_values(int firstRun, bool stateFromJson, int moved = 0)
+    [InlineData(80, false, 0, true)]
+    [InlineData(70, true, 0, true)]
+    public void Incremental_calculation_gives_the_full_values(int firstRun, bool stateFromJson, int moved = 0, bool lastChanged = false)
     {
         var service = Registered();
         var first = Wave();
+        if (lastChanged)
+        {
+            var forming = first[firstRun - 1];
+            (forming.Open, forming.High, forming.Low, forming.Close, forming.Volume) =
+                (forming.Open + 0.3, forming.High + 3, forming.Low - 3, forming.Close - 1.1, forming.Volume + 300);
+        }
         var candles = Wave(80 + moved).Skip(moved).ToList();
 
         foreach (var definition in service.GetAllDefinitions())

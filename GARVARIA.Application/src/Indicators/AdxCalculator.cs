@@ -235,7 +235,8 @@ namespace GARVARIA.Application.Indicators
                     ["SumND"] = sumMinusDM,
                     ["PDI"] = pdi,
                     ["NDI"] = ndi,
-                    ["ADX"] = adx
+                    ["ADX"] = adx,
+                    ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
                 }
             };
 
@@ -244,8 +245,8 @@ namespace GARVARIA.Application.Indicators
 
         /// <summary>
         /// Incremental mode requires a previous state with cached ADX, a candle count that has
-        /// not shrunk and the old last candle still at its place; equal counts add no candles and
-        /// return the cached series.
+        /// not shrunk and the old last candle still at its place with the same prices; equal
+        /// counts add no candles and return the cached series.
         /// </summary>
         public bool CanCalculateIncrementally(
             List<OHLCData> ohlcData,
@@ -257,6 +258,7 @@ namespace GARVARIA.Application.Indicators
             int prevCount = previousState.CandleCount;
             if (ohlcData.Count < prevCount) return false; // Data shrank
             if (prevCount > 0 && ohlcData[prevCount - 1].Time != previousState.LastCandleTime) return false; // Data replaced
+            if (!IndicatorStateValue.SameLastCandle(ohlcData, previousState)) return false; // Last candle changed
 
             return true;
         }

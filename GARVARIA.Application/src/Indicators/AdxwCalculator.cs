@@ -222,7 +222,8 @@ public class AdxwCalculator : IIndicatorCalculatorEnhanced
                 ["NDS"] = nds,
                 ["PDI"] = pdi,
                 ["NDI"] = ndi,
-                ["ADXW"] = adxw
+                ["ADXW"] = adxw,
+                ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
             }
         };
 
@@ -231,7 +232,8 @@ public class AdxwCalculator : IIndicatorCalculatorEnhanced
 
     /// <summary>
     /// Checks that a cached ADXW result exists, that the candle count did not shrink and that the
-    /// old last candle is still at its place. The period is compared by CalculateIncremental.
+    /// old last candle is still at its place with the same prices. The period is compared by
+    /// CalculateIncremental.
     /// </summary>
     public bool CanCalculateIncrementally(List<OHLCData> ohlcData, IndicatorCalculationState? previousState)
     {
@@ -247,6 +249,8 @@ public class AdxwCalculator : IIndicatorCalculatorEnhanced
             return false; // Data was replaced/truncated
         if (previousCount > 0 && ohlcData[previousCount - 1].Time != previousState.LastCandleTime)
             return false; // Data was replaced
+        if (!IndicatorStateValue.SameLastCandle(ohlcData, previousState))
+            return false; // Last candle changed
 
         return true;
     }

@@ -178,7 +178,8 @@ public class AmaCalculator : IIndicatorCalculatorEnhanced
                 ["ShiftAMA"] = shiftAma,
                 ["Source"] = sourceStr,
                 ["FastSC"] = fastSC,
-                ["SlowSC"] = slowSC
+                ["SlowSC"] = slowSC,
+                ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
             }
         };
 
@@ -198,11 +199,13 @@ public class AmaCalculator : IIndicatorCalculatorEnhanced
             return false;
 
         var lastCachedCount = previousState.CandleCount;
-        // Fewer candles than cached, or another candle at the old last place, means the history was
-        // replaced or trimmed, so the cache cannot be extended.
+        // Fewer candles than cached, or another candle or other prices at the old last place, means
+        // the history was replaced, trimmed or still forming, so the cache cannot be extended.
         if (ohlcData.Count < lastCachedCount)
             return false;
         if (lastCachedCount > 0 && ohlcData[lastCachedCount - 1].Time != previousState.LastCandleTime)
+            return false;
+        if (!IndicatorStateValue.SameLastCandle(ohlcData, previousState))
             return false;
 
         return true;

@@ -152,7 +152,8 @@ namespace GARVARIA.Application.Indicators
                 StateData = new Dictionary<string, object>
                 {
                     ["PrevATR"] = prevATR,
-                    ["Length"] = length
+                    ["Length"] = length,
+                    ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
                 }
             };
 
@@ -164,7 +165,7 @@ namespace GARVARIA.Application.Indicators
 
         /// <summary>
         /// Incremental reuse is allowed only when the old candles are still a prefix of the new
-        /// list, judged by count and by the time of the old last candle.
+        /// list, judged by count and by the time and prices of the old last candle.
         /// </summary>
         public bool CanCalculateIncrementally(
             List<OHLCData> ohlcData,
@@ -207,7 +208,8 @@ namespace GARVARIA.Application.Indicators
                 // a replaced or shifted history.
                 var currentLastCandleTime = ohlcData[previousCount - 1].Time;
 
-                if (previousLastTime != currentLastCandleTime)
+                if (previousLastTime != currentLastCandleTime
+                    || !IndicatorStateValue.SameLastCandle(ohlcData, previousState))
                 {
                     // Data at previous cutoff point changed - full recalc
                     return false;

@@ -59,7 +59,8 @@ namespace GARVARIA.Application.Indicators
             double sumOfSquares = 0;
 
             // The incremental path continues only the series of the same inputs over the same
-            // first CandleCount candles, judged by the count and the time of the old last candle.
+            // first CandleCount candles, judged by the count and the time and prices of the old
+            // last candle.
             if (CanCalculateIncrementally(ohlcData, previousState)
                 && previousState.StateData.TryGetValue("Length", out var prevLength) && IndicatorStateValue.ToInt32(prevLength) == length
                 && previousState.StateData.TryGetValue("StdDev", out var prevStdDev) && IndicatorStateValue.ToDouble(prevStdDev) == stdDev
@@ -159,7 +160,8 @@ namespace GARVARIA.Application.Indicators
                         ["SumOfSquares"] = sumOfSquares,
                         ["Length"] = length,
                         ["StdDev"] = stdDev,
-                        ["Source"] = source
+                        ["Source"] = source,
+                        ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
                     }
                 };
 
@@ -199,7 +201,8 @@ namespace GARVARIA.Application.Indicators
                         ["SumOfSquares"] = sumOfSquares,
                         ["Length"] = length,
                         ["StdDev"] = stdDev,
-                        ["Source"] = source
+                        ["Source"] = source,
+                        ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
                     }
                 };
 
@@ -209,8 +212,8 @@ namespace GARVARIA.Application.Indicators
 
         /// <summary>
         /// Incremental reuse requires all three cached series, both running sums, no shrink in the
-        /// candle count and the old last candle still at its place. Length, StdDev and Source are
-        /// compared by CalculateIncremental.
+        /// candle count and the old last candle still at its place with the same prices. Length,
+        /// StdDev and Source are compared by CalculateIncremental.
         /// </summary>
         public bool CanCalculateIncrementally(List<OHLCData> ohlcData, IndicatorCalculationState previousState)
         {
@@ -233,7 +236,8 @@ namespace GARVARIA.Application.Indicators
             var previousCandleCount = previousState.CandleCount;
 
             return newCandleCount >= previousCandleCount
-                && (previousCandleCount == 0 || ohlcData[previousCandleCount - 1].Time == previousState.LastCandleTime);
+                && (previousCandleCount == 0 || ohlcData[previousCandleCount - 1].Time == previousState.LastCandleTime)
+                && IndicatorStateValue.SameLastCandle(ohlcData, previousState);
         }
 
         private void CalculateBollingerBandsOptimized(List<OHLCData> ohlcData, List<double> prices, int length, double stdDevMultiplier,

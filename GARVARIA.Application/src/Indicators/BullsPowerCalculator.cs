@@ -139,7 +139,8 @@ namespace GARVARIA.Application.Indicators
                 StateData = new Dictionary<string, object>
                 {
                     ["PrevEMA"] = prevEMA,
-                    ["Length"] = length
+                    ["Length"] = length,
+                    ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
                 }
             };
 
@@ -183,11 +184,11 @@ namespace GARVARIA.Application.Indicators
             // Additional safety check - verify last candle time matches
             if (previousCount > 0 && currentCount > 0)
             {
-                // The candle at the old last index must carry the cached time; otherwise the
-                // history has changed and the cached values no longer match.
+                // The candle at the old last index must carry the cached time and prices;
+                // otherwise the history has changed and the cached values no longer match.
                 var lastPreviousTime = previousState.LastCandleTime;
                 var currentCandleTime = ohlcData[previousCount - 1].Time;
-                if (lastPreviousTime != currentCandleTime)
+                if (lastPreviousTime != currentCandleTime || !IndicatorStateValue.SameLastCandle(ohlcData, previousState))
                 {
                     return false;
                 }

@@ -175,7 +175,8 @@ public class CciCalculator : IIndicatorCalculatorEnhanced
             },
             StateData = new Dictionary<string, object>
             {
-                ["Length"] = length
+                ["Length"] = length,
+                ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
             }
         };
 
@@ -202,6 +203,7 @@ public class CciCalculator : IIndicatorCalculatorEnhanced
         // Can calculate incrementally if new candles have been appended
         return currentCount > previousCount && previousCount > 0
             && ohlcData[previousCount - 1].Time == previousState.LastCandleTime
+            && IndicatorStateValue.SameLastCandle(ohlcData, previousState)
             && ohlcData[0].Time == previousState.CachedResults["CCI"][0].Item1;
     }
 

@@ -205,7 +205,8 @@ public class ChaikinOscillatorCalculator : IIndicatorCalculatorEnhanced
                 ["PrevSlowEMA"] = prevSlowEMA,
                 ["CumulativeAD"] = cumulativeAD,
                 ["FastLength"] = fastLength,
-                ["SlowLength"] = slowLength
+                ["SlowLength"] = slowLength,
+                ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
             }
         };
 
@@ -267,6 +268,12 @@ public class ChaikinOscillatorCalculator : IIndicatorCalculatorEnhanced
             {
                 return false; // Historical data was inserted
             }
+        }
+
+        // The old last candle may have been forming and changed since
+        if (!IndicatorStateValue.SameLastCandle(ohlcData, previousState))
+        {
+            return false;
         }
 
         return true; // Can use incremental calculation

@@ -129,7 +129,8 @@ public class DeMarkerCalculator : IIndicatorCalculatorEnhanced
             {
                 ["AvgDeMax"] = avgDeMax,
                 ["AvgDeMin"] = avgDeMin,
-                ["Period"] = period
+                ["Period"] = period,
+                ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
             }
         };
 
@@ -168,12 +169,12 @@ public class DeMarkerCalculator : IIndicatorCalculatorEnhanced
         // Verify that existing candles haven't changed
         if (previousCandleCount > 0 && currentCandleCount > 0)
         {
-            // Only the candle at the old last position is checked, by time. Changes to earlier
-            // candles, or to the last candle's prices, are not detected.
+            // Only the candle at the old last position is checked, by time and prices. Changes to
+            // earlier candles are not detected.
             var lastCachedTime = ohlcData[previousCandleCount - 1].Time;
             var storedLastTime = previousState.LastCandleTime;
 
-            if (lastCachedTime != storedLastTime)
+            if (lastCachedTime != storedLastTime || !IndicatorStateValue.SameLastCandle(ohlcData, previousState))
                 return false; // Last candle changed
         }
 

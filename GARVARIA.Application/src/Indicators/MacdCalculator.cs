@@ -240,7 +240,8 @@ public class MacdCalculator : IIndicatorCalculatorEnhanced
                 ["FastLength"] = fastLength,
                 ["SlowLength"] = slowLength,
                 ["SignalLength"] = signalLength,
-                ["Source"] = source
+                ["Source"] = source,
+                ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
             }
         };
         
@@ -274,10 +275,11 @@ public class MacdCalculator : IIndicatorCalculatorEnhanced
         var currentCount = ohlcData.Count;
         var cachedCount = previousState.CandleCount;
         
-        // The count and the time of the old last candle are compared here; the period lengths and
-        // source stored in StateData are compared by CalculateIncremental.
+        // The count and the time and prices of the old last candle are compared here; the period
+        // lengths and source stored in StateData are compared by CalculateIncremental.
         return currentCount >= cachedCount
-            && (cachedCount == 0 || ohlcData[cachedCount - 1].Time == previousState.LastCandleTime);
+            && (cachedCount == 0 || ohlcData[cachedCount - 1].Time == previousState.LastCandleTime)
+            && IndicatorStateValue.SameLastCandle(ohlcData, previousState);
     }
 
     private List<double> ExtractSourceData(List<OHLCData> ohlcData, string source)

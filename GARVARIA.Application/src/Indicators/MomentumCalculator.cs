@@ -87,7 +87,8 @@ public class MomentumCalculator : IIndicatorCalculatorEnhanced
             StateData = new Dictionary<string, object>
             {
                 ["Period"] = period,
-                ["AppliedPrice"] = appliedPrice
+                ["AppliedPrice"] = appliedPrice,
+                ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
             }
         };
 
@@ -99,7 +100,7 @@ public class MomentumCalculator : IIndicatorCalculatorEnhanced
 
     /// <summary>
     /// A cache is reused only when the list has grown by 0 to 100 bars and the bar at the old last
-    /// index still has the cached time.
+    /// index still has the cached time and prices.
     /// </summary>
     public bool CanCalculateIncrementally(
         List<OHLCData> ohlcData,
@@ -131,7 +132,7 @@ public class MomentumCalculator : IIndicatorCalculatorEnhanced
             // the current last bar, which is still appended zero times.
             var lastNewTime = ohlcData[oldCandleCount - 1].Time;
 
-            if (lastOldTime != lastNewTime)
+            if (lastOldTime != lastNewTime || !IndicatorStateValue.SameLastCandle(ohlcData, previousState))
                 return false; // Data doesn't match
         }
 

@@ -93,7 +93,8 @@ public class MoneyFlowIndexCalculator : IIndicatorCalculatorEnhanced
             },
             StateData = new Dictionary<string, object>
             {
-                ["Period"] = period
+                ["Period"] = period,
+                ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
             }
         };
 
@@ -129,10 +130,10 @@ public class MoneyFlowIndexCalculator : IIndicatorCalculatorEnhanced
         {
             var lastOldTime = previousState.LastCandleTime;
             // This must be the bar at the old last index in the new data, whose time must equal
-            // the cached LastCandleTime.
+            // the cached LastCandleTime and whose prices must equal the cached ones.
             var lastNewTime = ohlcData[oldCandleCount - 1].Time;
 
-            if (lastOldTime != lastNewTime)
+            if (lastOldTime != lastNewTime || !IndicatorStateValue.SameLastCandle(ohlcData, previousState))
                 return false; // Data doesn't match
         }
 

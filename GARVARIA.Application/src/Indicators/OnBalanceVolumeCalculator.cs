@@ -136,7 +136,8 @@ public class OnBalanceVolumeCalculator : IIndicatorCalculatorEnhanced
             },
             StateData = new Dictionary<string, object>
             {
-                { "CurrentOBV", currentOBV }
+                { "CurrentOBV", currentOBV },
+                { "LastCandle", IndicatorStateValue.LastCandle(ohlcData) }
             }
         };
         
@@ -146,7 +147,7 @@ public class OnBalanceVolumeCalculator : IIndicatorCalculatorEnhanced
 
     /// <summary>
     /// Incremental reuse needs the cached series, the running total, no shrinkage, at most 100 new
-    /// candles, and the same time for the last previously seen candle.
+    /// candles, and the same time and prices for the last previously seen candle.
     /// </summary>
     public bool CanCalculateIncrementally(List<OHLCData> ohlcData, IndicatorCalculationState? previousState)
     {
@@ -173,7 +174,7 @@ public class OnBalanceVolumeCalculator : IIndicatorCalculatorEnhanced
             // Detects a replaced history: if the candle at the old last index has a different
             // time, the cached totals no longer apply.
             var expectedLastTime = ohlcData[previousCount - 1].Time;
-            if (lastPreviousTime != expectedLastTime)
+            if (lastPreviousTime != expectedLastTime || !IndicatorStateValue.SameLastCandle(ohlcData, previousState))
                 return false;
         }
         

@@ -88,7 +88,8 @@ public class ParabolicSarCalculator : IIndicatorCalculatorEnhanced
                 { "LastAF", lastAf },
                 { "LastIsLong", lastIsLong },
                 { "Step", step },
-                { "Maximum", maximum }
+                { "Maximum", maximum },
+                { "LastCandle", IndicatorStateValue.LastCandle(ohlcData) }
             }
         };
 
@@ -116,10 +117,12 @@ public class ParabolicSarCalculator : IIndicatorCalculatorEnhanced
             return false;
 
         // Can calculate incrementally if we have same or more candles, with the old last one
-        // still at its place
+        // still at its place and with the same prices
         if (currentCount < previousCount)
             return false;
         if (ohlcData[previousCount - 1].Time != previousState.LastCandleTime)
+            return false;
+        if (!IndicatorStateValue.SameLastCandle(ohlcData, previousState))
             return false;
 
         return true;

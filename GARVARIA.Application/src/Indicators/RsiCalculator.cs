@@ -129,7 +129,8 @@ namespace GARVARIA.Application.Indicators
                     ["AvgGain"] = avgGain,
                     ["AvgLoss"] = avgLoss,
                     ["Length"] = length,
-                    ["Source"] = source
+                    ["Source"] = source,
+                    ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
                 }
             };
 
@@ -159,13 +160,15 @@ namespace GARVARIA.Application.Indicators
             var newCandleCount = ohlcData.Count;
             var previousCandleCount = previousState.CandleCount;
             
-            // Any number of added bars is accepted. A shrinking series, or another candle at the
-            // old last place, forces a full pass. Length and Source are compared by
+            // Any number of added bars is accepted. A shrinking series, or another candle or other
+            // prices at the old last place, forces a full pass. Length and Source are compared by
             // CalculateIncremental.
             if (newCandleCount < previousCandleCount)
                 return false; // Timeframe change or data reset
             if (previousCandleCount > 0 && ohlcData[previousCandleCount - 1].Time != previousState.LastCandleTime)
                 return false; // Data replaced
+            if (!IndicatorStateValue.SameLastCandle(ohlcData, previousState))
+                return false; // Last candle changed
                 
             return true;
         }

@@ -100,7 +100,8 @@ namespace GARVARIA.Application.Indicators
                 {
                     ["PeriodCMO"] = periodCMO,
                     ["PeriodEMA"] = periodEMA,
-                    ["Source"] = source
+                    ["Source"] = source,
+                    ["LastCandle"] = IndicatorStateValue.LastCandle(ohlcData)
                 }
             };
 
@@ -122,6 +123,8 @@ namespace GARVARIA.Application.Indicators
                 return false;
 
             if (prevCount > 0 && ohlcData[prevCount - 1].Time != previousState.LastCandleTime)
+                return false;
+            if (!IndicatorStateValue.SameLastCandle(ohlcData, previousState))
                 return false;
 
             return true;
