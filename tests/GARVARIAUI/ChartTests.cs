@@ -85,6 +85,17 @@ public class ChartTests
 
         chart.RemoveIndicator("SMA");
         Assert.Equal("RSI", Assert.Single(chart.GetIndicatorSnapshot()).Name);
+
+        // Chaikin Volatility's pane compares the smoothed range with its value period bars back,
+        // as the indicator calculator does, on candles whose range changes.
+        chart.Candles = new ObservableCollection<Candle>(chart.Candles!.Select((c, i) => c with { High = c.High + 0.0001 * (i % 25) }));
+        chart.AddChaikinVolatility();
+        var expected = new ChaikinVolatilityCalculator().Calculate(chart.Candles.Select(c => new GARVARIA.Domain.Models.OHLCData
+            { Time = DateTimeOffset.FromUnixTimeMilliseconds(c.Time).UtcDateTime, High = c.High, Low = c.Low }).ToList(),
+            new GARVARIA.Domain.Models.Indicators.IndicatorInstance());
+        var chaikin = panes.Single(p => p.Name.StartsWith("Chaikin Vol")).Values;
+        Assert.Contains(expected, e => e.Value is > 1);
+        Assert.All(expected.Select((e, i) => (e.Value ?? 0, chaikin[i])), pair => Assert.Equal(pair.Item1, pair.Item2, 9));
     }
 
     [AvaloniaFact]

@@ -173,10 +173,11 @@ public partial class StockChart : Control
         var values = new double[Candles.Count];
         for (int i = period; i < Candles.Count; i++)
         {
-            // Percent change of the smoothed range from the previous bar. A zero previous value
-            // gives 0 instead of a division by zero. Example: 2.0 then 2.2 gives 10.
-            if (smoothedDiff[i - 1] != 0)
-                values[i] = (smoothedDiff[i] - smoothedDiff[i - 1]) / smoothedDiff[i - 1] * 100;
+            // Percent change of the smoothed range from period bars back. A zero earlier value
+            // (still before the seed) gives 0 instead of a division by zero. Example: 2.0 period
+            // bars back and 2.2 now gives 10.
+            if (smoothedDiff[i - period] != 0)
+                values[i] = (smoothedDiff[i] - smoothedDiff[i - period]) / smoothedDiff[i - period] * 100;
             else
                 values[i] = 0;
         }

@@ -185,12 +185,13 @@ namespace GARVARIA.UI.Chart
 
             var vol = new double[Candles.Count];
             // The output starts at index period because each value compares smoothed[i] with
-            // smoothed[i - 1]. Entries before that stay 0, and a zero previous value also gives 0
-            // instead of dividing by zero.
+            // smoothed[i - period], the smoothed range period bars back. Entries before that stay
+            // 0, and a zero earlier value (still before the seed) also gives 0 instead of dividing
+            // by zero.
             for (int i = period; i < Candles.Count; i++)
             {
-                if (smoothed[i - 1] != 0)
-                    vol[i] = ((smoothed[i] - smoothed[i - 1]) / smoothed[i - 1]) * 100;
+                if (smoothed[i - period] != 0)
+                    vol[i] = ((smoothed[i] - smoothed[i - period]) / smoothed[i - period]) * 100;
                 else
                     vol[i] = 0;
             }
