@@ -462,7 +462,12 @@ public class ChartTests
         objects.GetVisualDescendants().OfType<Button>().First(b => Equals(b.Content, "Delete")).RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
         Assert.Empty(view.StockChart.DrawingManager.Drawings);
         objects.Close();
+        var menuViewModel = typeof(StockChartView).GetField("_menuViewModel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(view)!;
         view.Dispose();
+        // Closed, the chart's menu no longer hangs on the theme service.
+        var themeChanged = (Delegate?)typeof(GARVARIA.Infrastructure.Services.ThemeService).GetField("ThemeChanged", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .GetValue(GARVARIA.Infrastructure.Services.ThemeService.Instance);
+        Assert.DoesNotContain(themeChanged?.GetInvocationList() ?? Array.Empty<Delegate>(), d => ReferenceEquals(d.Target, menuViewModel));
     }
 
     [AvaloniaFact]

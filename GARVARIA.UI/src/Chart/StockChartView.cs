@@ -521,6 +521,7 @@ public partial class StockChartView : UserControl, IDisposable
         if (App.Services?.GetService<ViewModels.AlertsViewModel>() is { } alertsList)
             alertsList.Alerts.CollectionChanged -= OnAlertsListChanged;
         IntegrationService?.Dispose();
+        _menuViewModel?.Dispose();
         ViewModel.Dispose();
     }
 }

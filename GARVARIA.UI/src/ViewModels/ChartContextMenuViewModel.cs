@@ -26,7 +26,7 @@ using Avalonia.Threading;
 
 namespace GARVARIA.UI.ViewModels
 {
-    public class ChartContextMenuViewModel : ObservableObject
+    public class ChartContextMenuViewModel : ObservableObject, IDisposable
     {
         public Func<Task>? OnScreenshotRequested { get; set; }
         public Action<string>? OnMenuCommandRequested { get; set; }
@@ -63,7 +63,8 @@ namespace GARVARIA.UI.ViewModels
             GARVARIA.Infrastructure.Services.ThemeService.Instance.ThemeChanged += OnThemeChanged;
         }
 
-        ~ChartContextMenuViewModel()
+        /// <summary>Leaves the theme service's event, which would otherwise hold this menu after its chart closes.</summary>
+        public void Dispose()
         {
             GARVARIA.Infrastructure.Services.ThemeService.Instance.ThemeChanged -= OnThemeChanged;
         }
