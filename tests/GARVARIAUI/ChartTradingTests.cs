@@ -129,7 +129,7 @@ public class ChartTradingTests : IAsyncLifetime
     }
 
     [AvaloniaFact]
-    public void Chart_menu_trade_item_follows_the_latest_ask_move()
+    public async Task Chart_menu_trade_item_follows_the_latest_ask_move()
     {
         var menu = new ChartContextMenuViewModel(new ChartViewModel(GARVARIA.UI.App.Services!.GetRequiredService<ChartDataService>()));
         foreach (var (ask, expected) in new[] { (1.1000, "SellLimit"), (1.1002, "BuyLimit"), (1.1001, "SellLimit") })
@@ -137,6 +137,13 @@ public class ChartTradingTests : IAsyncLifetime
             menu.RefreshMenuItems(0, 1, false, ask, EurUsd, ask - 0.0001, "EURUSD");
             Assert.Equal(expected, menu.MenuItems.Single(m => m.CommandName is "SellLimit" or "BuyLimit").CommandName);
         }
+
+        // A Buy Limit at the clicked price sent while the connection is down tells the user it failed.
+        menu.RefreshMenuItems(0, 1, false, 1.1001, EurUsd, 1.1000, "EURUSD", rightClickPrice: 1.0950);
+        await _server.StopAsync(new CancellationToken(true));
+        menu.ExecuteCommand("BuyLimitAtPrice");
+        await WaitUntilAsync(() => ToastService.Instance.Last?.Title == "BUY LIMIT Rejected", "the failed order's message");
+        Assert.Equal(Avalonia.Controls.Notifications.NotificationType.Error, ToastService.Instance.Last!.Value.Type);
     }
 
     [AvaloniaFact]

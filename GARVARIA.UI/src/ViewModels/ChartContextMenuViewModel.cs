@@ -953,8 +953,9 @@ namespace GARVARIA.UI.ViewModels
                     return;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                GARVARIA.UI.Services.ToastService.Instance.ShowError($"Buy Market failed: {ex.Message}", "Error");
             }
         }
 
@@ -1017,8 +1018,9 @@ namespace GARVARIA.UI.ViewModels
                     return;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                GARVARIA.UI.Services.ToastService.Instance.ShowError($"Sell Market failed: {ex.Message}", "Error");
             }
         }
 
@@ -1203,9 +1205,14 @@ namespace GARVARIA.UI.ViewModels
                     // Refresh TradePanelWindow immediately to show new pending order line
                     GARVARIA.UI.Services.PositionLineService.Instance.RequestTradePanelRefresh();
                 }
+                else
+                {
+                    GARVARIA.UI.Services.ToastService.Instance.ShowError(response.Message ?? "No response from trading server.", $"{orderName} Rejected");
+                }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                GARVARIA.UI.Services.ToastService.Instance.ShowError($"{orderName} failed: {ex.Message}", "Error");
             }
         }
 
