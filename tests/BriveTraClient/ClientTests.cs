@@ -27,6 +27,12 @@ public class ClientTests
         Assert.Equal(10000, summary.Balance);
         Assert.Equal(10000, summary.Equity);
         Assert.NotEmpty(client.MarketData.GetCachedSymbols());
+
+        // The program disposes a client it replaces without logging out; the shared hub stops with it.
+        var hub = BriveTra.Infrastructure.SignalR.MarketDataHubManager.Instance;
+        await StandInClient.WaitUntilAsync(() => hub.State == EnConnectionState.Connected, "the market-data hub");
+        client.Dispose();
+        Assert.Equal(EnConnectionState.Disconnected, hub.State);
     }
 
     [Fact]

@@ -595,8 +595,10 @@ namespace BriveTra.Client.TradeClient
             {
                 StopReconnectLoop();
                 // Dispose blocks on async teardown. Polling stops before the socket disconnects,
-                // and any failure in either is only logged.
+                // and any failure in either is only logged. The shared market-data hub stops
+                // too, as at logout, so it does not run on with this client's session.
                 StopTradingPollingAsync().GetAwaiter().GetResult();
+                StopSignalRAsync(CancellationToken.None).GetAwaiter().GetResult();
                 DisconnectWebSocketsAsync(CancellationToken.None).GetAwaiter().GetResult();
             }
             catch (Exception ex)
