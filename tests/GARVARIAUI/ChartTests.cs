@@ -623,6 +623,9 @@ public class ChartTests
         Assert.Equal(Avalonia.Media.Color.Parse("#102030"), chart.ChartTheme!.BackgroundColor);
         Assert.Same(chart.ChartTheme, chartVm.Theme);
         Assert.Equal((1.0, 1.3), chart.GetVisibleYRange());
+        // The integration service's chart properties turn the grid back on.
+        new ChartIntegrationService(chart, chartVm).ApplyChartProperties(true, "Black", Colors.Green, Colors.Red);
+        Assert.True(chart.ShowGrid);
 
         options.ResetToDefaults();
         Assert.True(options.IsCandlesticks);

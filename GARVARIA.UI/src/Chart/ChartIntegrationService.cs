@@ -523,6 +523,7 @@ namespace GARVARIA.UI.Chart
                 BearishFillColor = bearishColor
             };
             _chart.ChartTheme = theme;
+            _chart.ShowGrid = showGrid;
             _chart.Refresh();
         }
 
