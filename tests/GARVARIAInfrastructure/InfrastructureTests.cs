@@ -151,6 +151,9 @@ public class ChartDataTests
             var loaded = await cache.LoadLastCandlesAsync(symbolId, 1, 250);
 
             Assert.Equal(candles.Skip(50).Select(c => c.Time), loaded.Select(c => c.Time));
+            // Days after the last cached minute the cache has a gap; within that minute it has none.
+            Assert.True(await cache.HasGapAsync(symbolId, 1, candles[^1].Time.AddDays(3)));
+            Assert.False(await cache.HasGapAsync(symbolId, 1, candles[^1].Time.AddSeconds(30)));
         }
         finally
         {

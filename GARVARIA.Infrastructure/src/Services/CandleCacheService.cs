@@ -617,8 +617,9 @@ namespace GARVARIA.Infrastructure.Services
         {
             // Treat "no cache" as a gap so the caller triggers a full fetch.
             var last = GetLastCandleTime(symbolId, timeframe);
-            // Reports a gap only when neither memory nor disk has a candle.
-            return Task.FromResult(last is null);
+            // A cached last candle a whole period or more before currentTime leaves candles missing.
+            return Task.FromResult(last is null ||
+                (currentTime - last.Value).TotalMinutes >= ChartingService.PeriodToMinutes(timeframe));
         }
 
         public void EvictFromMemory(SymbolId symbolId, int timeframe)

@@ -648,7 +648,7 @@ public class ChartingService
     /// <summary>
     /// Candle period in minutes for a timeframe code, matching ComputeMissingCandleCount.
     /// </summary>
-    private static int PeriodToMinutes(int period)
+    internal static int PeriodToMinutes(int period)
     {
         return period switch
         {
